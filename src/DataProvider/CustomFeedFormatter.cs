@@ -1,0 +1,48 @@
+using System;
+namespace DataProvider {
+    internal sealed class CustomFeedFormatter : IStatementWriter, IParameterBinder {
+        private IExpressionBuilder builder = null;
+        private SqlTextBuilder buffer = new SqlTextBuilder();
+        public CustomFeedFormatter(IExpressionBuilder f) {
+            builder = f;
+        }
+        public void ProcessItem(ScriptContext pool, ElementInfo ds) {
+            CacheRowWriter sd = new CacheRowWriter(ds);
+            sd.e(false);
+            string outdata = builder.Xu(sd);
+            if (outdata != null && !outdata.Equals("")) {
+                buffer.rY(outdata);
+                WriteBuffer(pool);
+            }
+        }
+        public void Flush(ScriptContext pool) {
+            string outdata = builder.kO();
+            if (outdata != null && !outdata.Equals("")) {
+                buffer.rY(outdata);
+                WriteBuffer(pool);
+            }
+        }
+        private void WriteBuffer(ScriptContext rt) {
+            try {
+                byte[] bt = ByteConverter.U(buffer.ToString());
+                if (rt.Writer != null) {
+                    rt.Writer.kG(bt);
+                    rt.Writer.kt();
+                }
+                buffer = new SqlTextBuilder();
+            } catch (Exception e) {
+                throw new ProviderException("mirorel:repsonse", "Unable to write to the response." + "The write failed because of the following error." + ExceptionFormatter.e(e));
+            }
+        }
+        public void WriteError(ScriptContext pool, ProviderException ex) {
+            throw ex;
+        }
+        public void Initialize(ScriptContext rt) {
+            string outdata = builder.fk(new CacheRowWriter(rt.PeekMeta()), null);
+            if (outdata != null && !outdata.Equals("")) {
+                buffer.rY(outdata);
+                WriteBuffer(rt);
+            }
+        }
+    }
+}

@@ -1,0 +1,724 @@
+using System;
+namespace DataProvider
+{
+	internal class FeedResponseWriter : ODataWriterBase
+	{
+		public override void Flush(ScriptContext f)
+		{
+			bool flag = this.IsStarted || this.FormatAsEntry;
+			if (!flag)
+			{
+				this.StartFeed(f, null);
+			}
+			this.WriteFeedFooter(f);
+		}
+		public override void Initialize(ScriptContext f)
+		{
+			base.Initialize(f);
+			checked
+			{
+				bool flag = Helpers.d("FormatAsEntry", f.ResponseOptions);
+				if (flag)
+				{
+					this.FormatAsEntry = true;
+				}
+				flag = (this.FeedNode == null);
+				if (flag)
+				{
+					this.FeedNode = f.GetMetaItem();
+				}
+				this.requestMethod = this.FeedNode.d("");
+				flag = f.ResponseOptions.G.N() > 0;
+				if (flag)
+				{
+					ResultItem resultItem = (ResultItem)f.ResponseOptions.G.m();
+					flag = (resultItem != null);
+					if (flag)
+					{
+						this.Operation = resultItem.c();
+					}
+				}
+				else
+				{
+					string text = this.FeedNode.XX("_opname", false);
+					flag = (text != null);
+					if (flag)
+					{
+						this.Operation = (InfoResult)f.ResponseOptions.U.U(text);
+					}
+				}
+				flag = (this.FeedNode != null && this.FeedNode.d("odata:title") != null);
+				if (flag)
+				{
+					this.FeedTitle = this.FeedNode.d("odata:title");
+					this.BaseUrl = this.FeedNode.d("odata:link");
+					flag = (this.BaseUrl == null);
+					if (flag)
+					{
+						this.BaseUrl = "";
+					}
+					int num = this.BaseUrl.IndexOf(".rsc");
+					flag = (num > -1);
+					if (flag)
+					{
+						this.BaseUrl = StringHelper.N(this.BaseUrl, 0, num + 4) + "/";
+					}
+					string text2 = RestrictKeyword.ExtractTargetName(HttpContextAccessor.c());
+					flag = !ValueHelper.Ak(text2);
+					if (flag)
+					{
+						this.BaseUrl = this.BaseUrl + "@" + text2 + "/";
+					}
+				}
+				flag = (this.FormatAsEntry && this.entryNamespaces != null);
+				if (flag)
+				{
+					this.entryNamespaces.rY("").rY(this.GetDataNamespace()).rY("\"");
+					this.entryNamespaces.rY("").rY("http://www.w3.org/2005/Atom").rY("\"");
+					this.entryNamespaces.rY("").rY(this.GetMetadataNamespace()).rY("\"");
+					this.entryNamespaces.rY("").rY("http://www.melmetro.com/ns?MirorelOps/v2/").rY("\"");
+					this.entryNamespaces.rY("").rY(this.BaseUrl).rY("\"");
+				}
+				string text3 = this.FeedNode.XX("odata:select", true);
+				flag = !Helpers.m(text3);
+				if (flag)
+				{
+					string[] array = ValueHelper.NW(text3, true);
+					for (int i = 0; i < array.Length; i++)
+					{
+						this.SelectedProperties.e(array[i].ToLower(), array[i]);
+					}
+				}
+				flag = (this.Operation != null);
+				if (flag)
+				{
+					flag = (this.Operation.arf == null || this.Operation.arf.h() != 1 || !((FormatOptions)this.Operation.arf.B(0)).alias.Equals("*"));
+					if (flag)
+					{
+						for (int i = 0; i < this.Operation.arh.h(); i++)
+						{
+							FormatOptions options = (FormatOptions)this.Operation.arh.B(i);
+							string text4 = options.owner;
+							flag = ValueHelper.Ak(text4);
+							if (flag)
+							{
+								text4 = options.alias;
+							}
+							string typeName = options.schema;
+							this.PropertyMap.e(text4.ToLower(), new FeedResponseWriter.ColumnMapping(text4, typeName));
+							flag = options.showHidden;
+							if (flag)
+							{
+								this.keyColumns.Add(text4);
+							}
+						}
+					}
+					else
+					{
+						this.SelectAll = true;
+					}
+				}
+				else
+				{
+					flag = (this.FeedNode.m("odata:key") > 0);
+					if (flag)
+					{
+						int num2 = this.FeedNode.m("odata:key");
+						for (int i = 0; i < num2; i++)
+						{
+							this.keyColumns.Add(this.FeedNode.g("odata:key", i));
+						}
+					}
+				}
+				for (int i = 0; i < this.keyColumns.U(); i++)
+				{
+					string text5 = this.keyColumns.L(i);
+					flag = (text5 != null && text5.IndexOf(':') > -1);
+					if (flag)
+					{
+						this.keyColumns.V(StringHelper.y(text5, text5.IndexOf(':') + 1), i);
+					}
+				}
+			}
+		}
+		public override void ProcessItem(ScriptContext f, ElementInfo k)
+		{
+			bool flag = this.IsStarted || this.FormatAsEntry;
+			if (!flag)
+			{
+				this.StartFeed(f, k);
+			}
+			bool flag2 = true;
+			string text = f.GetMetaItem().d("odata:top");
+			flag = (ValueHelper.Ak(text) || !text.Equals("0"));
+			if (!flag)
+			{
+				flag2 = false;
+			}
+			flag = ValueHelper.Ak(k.d("odata:return_count"));
+			if (!flag)
+			{
+				flag2 = false;
+			}
+			flag = flag2;
+			if (flag)
+			{
+				this.WriteEntryRecord(f, k);
+			}
+		}
+		protected internal void BuildKeyPredicate(ElementInfo f)
+		{
+			checked
+			{
+				this.KeyPredicate.x(0);
+				this.KeyPredicate.rY("(");
+				this.KeyString = "";
+				int num = 0;
+				for (int i = 0; i < this.keyColumns.U(); i++)
+				{
+					bool flag = this.keyColumns.L(i) != null;
+					if (flag)
+					{
+						num++;
+					}
+				}
+				bool flag2 = num > 0;
+				if (flag2)
+				{
+					for (int i = 0; i < this.keyColumns.U(); i++)
+					{
+						string text = this.keyColumns.L(i);
+						bool flag = text != null;
+						if (flag)
+						{
+							string text2 = f.d(text);
+							flag = (text2 == null);
+							if (flag)
+							{
+								text2 = this.ItemCount.ToString();
+							}
+							flag = !Helpers.m(this.KeyString);
+							if (flag)
+							{
+								this.KeyString += ",";
+								this.KeyPredicate.rY(",");
+							}
+							this.KeyString += text2;
+							string text3 = this.GetPropertyType(text.ToLower());
+							flag = (!Helpers.m(text3) && !text3.ToLower().Equals("string"));
+							if (!flag)
+							{
+								flag = (num > 1);
+								if (flag)
+								{
+									this.KeyPredicate.rY(text).rY("=");
+								}
+								this.KeyPredicate.rY("'" + Helpers.i(text2) + "'");
+							}
+							else
+							{
+								this.KeyPredicate.rY(text2);
+							}
+						}
+					}
+				}
+				else
+				{
+					this.KeyString = this.ItemCount.ToString();
+					this.KeyPredicate.rY(this.KeyString);
+				}
+				this.KeyPredicate.rY(")");
+			}
+		}
+		protected internal string GetEdmType(string f)
+		{
+			string text = this.GetPropertyType(f);
+			string result;
+			checked
+			{
+				bool flag = text != null && !text.ToLower().Equals("string");
+				if (!flag)
+				{
+					result = (this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmString : ODataWriterBase.TypeString;
+				}
+				else
+				{
+					text = text.ToLower();
+					flag = (text.Equals("datetime") || text.Equals("date"));
+					if (flag)
+					{
+						result = (this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmDateTime : ODataWriterBase.TypeDateTimeOffset;
+					}
+					else
+					{
+						flag = (text.Equals("int") || text.Equals("integer"));
+						if (flag)
+						{
+							result = (this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmInt32 : ODataWriterBase.TypeInt32;
+						}
+						else
+						{
+							flag = (text.Equals("bool") || text.Equals("boolean"));
+							if (flag)
+							{
+								result = (this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmBoolean : ODataWriterBase.TypeBoolean;
+							}
+							else
+							{
+								flag = text.Equals("double");
+								if (flag)
+								{
+									result = (this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmDouble : ODataWriterBase.TypeDouble;
+								}
+								else
+								{
+									flag = text.Equals("decimal");
+									if (flag)
+									{
+										result = (this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmDecimal : ODataWriterBase.TypeDecimal;
+									}
+									else
+									{
+										result = (this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmString : ODataWriterBase.TypeString;
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+			return result;
+		}
+		protected internal override void FlushResponse(ScriptContext f)
+		{
+			bool flag = this.statusApplied;
+			if (!flag)
+			{
+				this.ApplyStatus(f);
+				this.statusApplied = true;
+			}
+			base.FlushResponse(f);
+		}
+		protected internal void ApplyStatus(ScriptContext f)
+		{
+			this.ApplyStatusCode(f, false);
+		}
+		protected internal virtual void ApplyStatusCode(ScriptContext f, bool k)
+		{
+			bool flag = k;
+			if (flag)
+			{
+				f.FindItem("_response").Xb("statuscode", "400");
+			}
+			else
+			{
+				flag = (this.requestMethod != null && StringHelper.i(this.requestMethod, "post"));
+				if (flag)
+				{
+					flag = (f.FindItem("") != null);
+					if (flag)
+					{
+						flag = (this.KeyPredicate != null && this.KeyPredicate.T() > 0);
+						if (flag)
+						{
+							f.FindItem("").Xb("Location", this.BaseUrl + this.FeedTitle + this.KeyPredicate);
+						}
+						f.FindItem("_response").Xb("statuscode", "201");
+					}
+				}
+				else
+				{
+					flag = (this.requestMethod != null && StringHelper.i(this.requestMethod, "delete"));
+					if (flag)
+					{
+						flag = (f.FindItem("") != null);
+						if (flag)
+						{
+							f.FindItem("_response").Xb("statuscode", "204");
+						}
+					}
+				}
+			}
+		}
+		protected internal override void WriteErrorBody(ScriptContext f, ProviderException k)
+		{
+			try
+			{
+				bool flag = !this.statusApplied;
+				if (flag)
+				{
+					this.ApplyStatusCode(f, true);
+					this.statusApplied = true;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			base.WriteErrorBody(f, k);
+			this.FormatAsEntry = true;
+		}
+		protected internal virtual void WriteFeedHeader(ScriptContext f, ElementInfo k)
+		{
+			checked
+			{
+				base.Output.rY("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
+				base.Output.rY("<feed xmlns=\"http://www.w3.org/2005/Atom\" ");
+				base.Output.rY("xml:base=\"" + this.BaseUrl + "\" ");
+				base.Output.rY("xmlns:m=\"" + this.GetMetadataNamespace() + "\" ");
+				base.Output.rY("xmlns:info=\"http://www.melmetro.com/ns?MirorelOps/v2/\" ");
+				base.Output.rY("xmlns:d=\"").rY(this.GetDataNamespace()).rY("\"");
+				base.Output.rY(">\r\n");
+				base.Output.rY(ODataWriterBase.Indent1 + "<title type=\"text\">");
+				base.Output.rY(this.FeedTitle);
+				base.Output.rY("</title>\r\n");
+				SqlTextBuilder idOutput = base.Output;
+				string[] idParts = new string[5];
+				idParts[0] = ODataWriterBase.Indent1;
+				idParts[1] = "<id>";
+				idParts[2] = this.BaseUrl;
+				idParts[3] = this.FeedTitle;
+				idParts[4] = "/</id>\r\n";
+				idOutput.rY(string.Concat(idParts));
+				base.Output.rY(ODataWriterBase.Indent1 + "<updated>");
+				bool flag = this.FeedNode.XX("atom:updated", true) == null;
+				if (flag)
+				{
+					base.Output.rY(Helpers.W());
+				}
+				else
+				{
+					base.Output.rY(this.FeedNode.XX("atom:updated", true));
+				}
+				base.Output.rY("</updated>\r\n");
+				flag = (this.Operation != null);
+				if (flag)
+				{
+					base.Output.rY(this.Operation.q());
+				}
+				SqlTextBuilder linkOutput = base.Output;
+				string[] linkParts = new string[6];
+				linkParts[0] = ODataWriterBase.Indent1;
+				linkParts[1] = "<link rel=\"self\" title=\"";
+				linkParts[2] = this.FeedTitle;
+				linkParts[3] = "\" href=\"";
+				linkParts[4] = this.FeedTitle;
+				linkParts[5] = "\" />\r\n";
+				linkOutput.rY(string.Concat(linkParts));
+				string text = this.FeedNode.XX("odata:return_count", true);
+				flag = !Helpers.m(text);
+				if (flag)
+				{
+					base.Output.rY(ODataWriterBase.Indent1 + "<m:count>" + text + "</m:count>");
+				}
+			}
+		}
+		protected internal virtual void WriteEntryRecord(ScriptContext f, ElementInfo k)
+		{
+			checked
+			{
+				this.ItemCount++;
+				bool flag = this.FormatAsEntry;
+				if (flag)
+				{
+					flag = this.singleEntryWritten;
+					if (flag)
+					{
+						this.HasError = true;
+						throw new ProviderException("mirorel:dataservices", "Multiple entries found for key-based query.");
+					}
+					this.singleEntryXml = "<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"yes\"?>";
+					this.singleEntryXml += this.BuildEntry(f, k);
+					this.singleEntryWritten = true;
+				}
+				else
+				{
+					base.Output.rY(this.BuildEntry(f, k));
+					this.EntriesWritten++;
+					flag = (this.EntriesWritten > 150);
+					if (flag)
+					{
+						this.FlushResponse(f);
+						this.EntriesWritten = 0;
+					}
+				}
+			}
+		}
+		protected internal virtual void WriteFeedFooter(ScriptContext f)
+		{
+			bool flag = !this.FormatAsEntry;
+			if (flag)
+			{
+				string text = this.GetNextLink(f);
+				flag = (text != null);
+				if (flag)
+				{
+					base.Output.rY("<link rel=\"next\" href=\"").rY(text.Replace("&", "&amp;")).rY("\" />\r\n");
+				}
+				base.Output.rY("</feed>\r\n");
+				this.FlushResponse(f);
+			}
+			else
+			{
+				flag = this.singleEntryWritten;
+				if (flag)
+				{
+					base.Output.rY(this.singleEntryXml);
+					this.FlushResponse(f);
+				}
+			}
+		}
+		protected internal string GetNextLink(ScriptContext f)
+		{
+			checked
+			{
+				int num = ValueHelper.A(f.GetMetaItem().XX("odata:serverpagingsize", true), 0);
+				bool flag = num > 0;
+				string result;
+				if (flag)
+				{
+					int num2 = ValueHelper.A(f.GetMetaItem().XX("odata:skip", true), 0);
+					int num3 = ValueHelper.A(f.GetMetaItem().XX("prov:count", true), 0);
+					flag = (num3 >= num);
+					if (flag)
+					{
+						result = this.BuildPagedUrl("$skip", (num2 + num3).ToString());
+						return result;
+					}
+				}
+				result = null;
+				return result;
+			}
+		}
+		protected internal string GetPropertyName(string f)
+		{
+			bool flag = !Helpers.m(f) && this.PropertyMap.ContainsKey(f);
+			string x;
+			if (flag)
+			{
+				FeedResponseWriter.ColumnMapping mapping = (FeedResponseWriter.ColumnMapping)this.PropertyMap.U(f);
+				x = mapping.Name;
+			}
+			else
+			{
+				x = "";
+			}
+			return x;
+		}
+		protected internal string GetPropertyType(string f)
+		{
+			bool flag = !Helpers.m(f) && this.PropertyMap.ContainsKey(f);
+			string v;
+			if (flag)
+			{
+				FeedResponseWriter.ColumnMapping mapping = (FeedResponseWriter.ColumnMapping)this.PropertyMap.U(f);
+				v = mapping.TypeName;
+			}
+			else
+			{
+				v = "";
+			}
+			return v;
+		}
+		private void StartFeed(ScriptContext f, ElementInfo k)
+		{
+			this.IsStarted = true;
+			try
+			{
+				this.WriteFeedHeader(f, k);
+			}
+			catch (ProviderException ex)
+			{
+				this.WriteError(f, ex);
+			}
+		}
+		private string BuildPagedUrl(string f, string k)
+		{
+			SqlTextBuilder builder = new SqlTextBuilder();
+			string text = Helpers.i(this.BaseUrl) + Helpers.i(this.FeedTitle);
+			int num = checked(text.IndexOf(f));
+			bool flag = num > 0;
+			if (flag)
+			{
+				int num2 = text.IndexOf("&;", checked(num + 1));
+				builder.rY(StringHelper.N(text, 0, num - 1));
+				flag = (num2 > num);
+				if (flag)
+				{
+					builder.rY(StringHelper.y(text, num2));
+				}
+			}
+			else
+			{
+				builder.rY(text);
+			}
+			flag = (builder.ToString().IndexOf('?') > -1);
+			if (flag)
+			{
+				builder.rY("&;");
+			}
+			else
+			{
+				builder.rY("?");
+			}
+			builder.rY(f).rY("=").rY(k);
+			return builder.ToString();
+		}
+		private string BuildEntry(ScriptContext f, ElementInfo k)
+		{
+			this.entryBuilder.x(0);
+			this.BuildKeyPredicate(k);
+			bool flag = this.FormatAsEntry;
+			checked
+			{
+				if (flag)
+				{
+					this.entryBuilder.rY("<entry");
+					this.entryBuilder.rY(this.entryNamespaces.ToString());
+					this.entryBuilder.rY(">\n");
+				}
+				else
+				{
+					this.entryBuilder.rY("<entry>\n");
+				}
+				this.entryBuilder.rY("<title>").rY(this.KeyString).rY("</title>");
+				this.entryBuilder.rY("<id>").rY(Helpers.i(this.BaseUrl) + Helpers.i(this.FeedTitle) + this.KeyPredicate.ToString()).rY("</id>");
+				flag = (this.ContainerName != null && this.ContainerName.Length > 0);
+				if (flag)
+				{
+					this.entryBuilder.rY("<category term=\"").rY(this.ContainerName + "." + this.FeedTitle).rY("\" scheme=\"").rY(this.GetSchemeNamespace()).rY("\" />");
+				}
+				bool flag2 = false;
+				int num = 0;
+				while (true)
+				{
+					int num2 = num;
+					int num3 = this.keyColumns.U();
+					flag = (num2 >= num3);
+					if (flag)
+					{
+						break;
+					}
+					flag2 = (!Helpers.m(this.keyColumns.L(num)) && !Helpers.m(k.d(this.keyColumns.L(num))));
+					flag = flag2;
+					if (flag)
+					{
+						break;
+					}
+					num++;
+				}
+				flag = flag2;
+				if (flag)
+				{
+					this.entryBuilder.rY("<link rel=\"edit\" title=\"").rY(this.FeedTitle).rY("\" href=\"").rY(this.FeedTitle).rY(this.KeyPredicate.ToString()).rY("\"/>");
+				}
+				this.entryBuilder.rY("<content type=\"application/xml\">\n").rY("\t\t<m:properties>\n");
+				flag = this.SelectAll;
+			}
+			NodeEnumerator enumerator;
+			if (flag)
+			{
+				enumerator = k.B(null).R();
+			}
+			else
+			{
+				enumerator = this.PropertyMap.S();
+			}
+			while (enumerator.rI())
+			{
+				checked
+				{
+					string text = (string)enumerator.rj();
+					flag = (this.SelectedProperties.J() > 0 && !this.SelectedProperties.ContainsKey("*") && !this.SelectedProperties.ContainsKey(text));
+					if (flag)
+					{
+						continue;
+					}
+					string text2 = k.d(text);
+					string text3 = this.GetEdmType(text);
+					flag = this.SelectAll;
+					if (!flag)
+					{
+						text = this.GetPropertyName(text);
+					}
+					this.entryBuilder.rY("<d:").rY(text);
+					flag = Helpers.m(text3);
+					if (!flag)
+					{
+						flag = (!"".Equals(text2) || text3.Equals((this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmString : ODataWriterBase.TypeString));
+						if (!flag)
+						{
+							text2 = null;
+						}
+						this.entryBuilder.rY(" m:type=\"").rY(text3).rY("\"");
+						flag = (text2 == null);
+						if (flag)
+						{
+							this.entryBuilder.rY(" m:null=\"true\"");
+						}
+						else
+						{
+							flag = text3.Equals((this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmDateTime : ODataWriterBase.TypeDateTimeOffset);
+							if (flag)
+							{
+								DateTimeValue dateValue = DateTimeValue.J(text2, false, System.Globalization.CultureInfo.InvariantCulture);
+								text2 = dateValue.wE("");
+							}
+							else
+							{
+								flag = text3.Equals((this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmBoolean : ODataWriterBase.TypeBoolean);
+								if (flag)
+								{
+									text2 = (ValueHelper.c(text2, false) ? "true" : "false");
+								}
+							}
+						}
+					}
+					flag = (text2 == null);
+					if (flag)
+					{
+						this.entryBuilder.rY("/>");
+					}
+					else
+					{
+						this.entryBuilder.rY(">").rY(Helpers.i(text2)).rY("</d:").rY(text).rY(">");
+					}
+				}
+			}
+			this.entryBuilder.rY("\t\t</m:properties>\n");
+			this.entryBuilder.rY("</content>\n");
+			this.entryBuilder.rY("</entry>");
+			return this.entryBuilder.ToString();
+		}
+		private bool singleEntryWritten = false;
+		protected internal ElementInfo FeedNode = null;
+		private string singleEntryXml = "";
+		protected internal string BaseUrl = "";
+		protected internal string FeedTitle = "";
+		protected internal bool FormatAsEntry = false;
+		private string requestMethod = null;
+		protected internal HeaderCollection SelectedProperties = new HeaderCollection();
+		private SqlTextBuilder entryBuilder = new SqlTextBuilder();
+		private SqlTextBuilder entryNamespaces = new SqlTextBuilder();
+		protected internal SqlTextBuilder KeyPredicate = new SqlTextBuilder();
+		internal string KeyString = "";
+		protected internal HeaderCollection PropertyMap = new HeaderCollection();
+		private IndexList<string> keyColumns = new IndexList<string>();
+		protected internal int EntriesWritten = 0;
+		protected internal int ItemCount = 0;
+		private bool statusApplied = false;
+		protected internal bool SelectAll = false;
+		public FeedResponseWriter()
+		{
+		}
+		protected internal sealed class ColumnMapping
+		{
+			public string Name;
+			public string TypeName;
+			public ColumnMapping(string f, string k)
+			{
+				this.Name = f;
+				this.TypeName = k;
+			}
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace DataProvider
+{
+	internal sealed class FlagState
+	{
+		public bool Active = false;
+		public FlagState()
+		{
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace DataProvider
+{
+    internal class ParserUtilities
+    {
+        private ParserUtilities() { }
+    }
+}

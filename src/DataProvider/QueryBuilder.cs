@@ -1,0 +1,9 @@
+using EvdeFen.Sql;
+
+namespace DataProvider
+{
+    class QueryBuilder
+    {
+
+    }
+}

@@ -1,0 +1,167 @@
+namespace DataProvider
+{
+    using System;
+    /// <summary>
+    ///  Writes the collected items as a SOAP response.
+    /// </summary>
+    internal sealed class SoapResponseWriter : IStatementWriter, IParameterBinder
+    {
+        /// <summary>
+        ///  Any exception
+        /// </summary>
+        private ProviderException error = null;
+        private void WriteStart(string name)
+        {
+            buffer.rY('<').rY(name).rY(" xmlns='").rY("http://ns.provider.example/ops/v2/anonymous/").rY("'>");
+        }
+        private void WriteEnvelopeStart(ScriptContext context)
+        {
+            buffer.rY("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+            buffer.rY("<soap:Envelope xmlns:soap='").rY("http://schemas.xmlsoap.org/soap/envelope/").rY("'>").rY("<soap:Body>");
+        }
+        private void WriteEnd(string name)
+        {
+            buffer.rY("</").rY(name).rY(">");
+        }
+        private void WriteEnvelopeEnd()
+        {
+            buffer.rY("</soap:Body></soap:Envelope>");
+        }
+        public void ProcessItem(ScriptContext context, ElementInfo item)
+        {
+            ElementInfo copy = ElementInfo.h(item, false);
+            items.Add((object)copy);
+        }
+        public void Flush(ScriptContext context)
+        {
+            this.WriteEnvelopeStart(context);
+            if (this.error == null)
+            {
+                string responseName = WsdlGenerator.GetServiceName() + "Response";
+                this.WriteStart(responseName);
+                for (int i = 0; i < items.h(); i++)
+                    this.WriteItem((ElementInfo)items.B(i));
+                this.WriteEnd(responseName);
+            }
+            else
+            {
+                this.WriteFault();
+            }
+            this.WriteEnvelopeEnd();
+            this.WriteResponse(context);
+        }
+        private void WriteResponse(ScriptContext context)
+        {
+            try
+            {
+                byte[] messages = ByteConverter.U(buffer.ToString());
+                ResponseStream os = context.Writer;
+                if (os != null)
+                {
+                    os.kG(messages);
+                    os.kt();
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new ProviderException("mirorel:soap_repsonse", "Unable to write SOAP to the response.The write failed because of the following error." + ExceptionFormatter.e(ex));
+            }
+        }
+        public void WriteError(ScriptContext context, ProviderException exception)
+        {
+            this.error = exception;
+        }
+        private void WriteItem(ElementInfo item)
+        {
+            buffer.rY("<Item>");
+            NodeList attrs = item.B("*");
+            if (attrs.h() > 0)
+                attrs.Sort();
+            bool genericOnly = operation.arf == null || (operation.arf.h() == 1 && ((FormatOptions)operation.arf.B(0)).alias.Equals("*"));
+            if (genericOnly)
+            {
+                for (int j = 0; j < attrs.h(); j++)
+                {
+                    buffer.rY("<Attr>").rY("<Name");
+                    string key = (string)attrs.B(j);
+                    int bIdx = key.IndexOf(':');
+                    if (bIdx > 0)
+                    {
+                        string prefix = StringHelper.N(key, 0, bIdx);
+                        string xnamespace = item.kn(prefix);
+                        if (xnamespace == null)
+                        {
+                            xnamespace = "http://backend.userland.com/rss2";
+                        }
+                        buffer.rY(" xmlns:").rY(prefix).rY("='").rY(xnamespace).rY("'");
+                    }
+                    buffer.rY(">").rY(key).rY("</Name>");
+                    for (int i = 1; i <= item.m(key); i++)
+                    {
+                        String value = Helpers.i(item.g(key, i));
+                        buffer.rY("<Value>").rY(value).rY("</Value>");
+                    }
+                    buffer.rY("</Attr>");
+                }
+            }
+            else
+            {
+                for (int i = 0; i < operation.arf.h(); i++)
+                {
+                    FormatOptions node = (FormatOptions)operation.arf.B(i);
+                    string key = node.owner;
+                    if (key == null || key.Length == 0)
+                        key = node.alias;
+                    if (key.EndsWith("#"))
+                        key = StringHelper.N(key, 0, key.Length - 1);
+                    for (int j = 1; j <= item.m(key.ToLower()); j++)
+                    {
+                        String value = Helpers.i(item.g(key.ToLower(), j));
+                        buffer.rY("<").rY(key).rY(">").rY(value).rY("</").rY(key).rY(">");
+                    }
+                }
+            }
+            buffer.rY("</Item>");
+        }
+        private void WriteFault()
+        {
+            string faultCode = "soap:Server";
+            if (Helpers.p("soap:Client", error.k()) || Helpers.p("Client", error.k()))
+            {
+                faultCode = "soap:Client";
+            }
+            buffer.rY("<soap:Fault>").rY("<faultcode>").rY(faultCode).rY("</faultcode>").rY("").rY(Helpers.i(ExceptionFormatter.e(error))).rY("").rY("<detail>").rY(error.ToString()).rY("</detail>").rY("</soap:Fault>");
+        }
+        /// <summary>
+        ///  Find the operation whose results are written
+        /// </summary>
+        /// <param name="context">connection</param>
+        public void Initialize(ScriptContext context)
+        {
+            if (session == null)
+            {
+                session = context.GetMetaItem();
+            }
+            if (context.ResponseOptions.G.N() > 0)
+            {
+                ResultItem template = (ResultItem)context.ResponseOptions.G.m();
+                if (template != null)
+                {
+                    this.operation = template.c();
+                }
+            }
+            else
+            {
+                string opname = session.XX("_opname", false);
+                if (opname != null)
+                {
+                    this.operation = (InfoResult)context.ResponseOptions.U.U(opname);
+                }
+            }
+        }
+        private NodeList items = new NodeList();
+        private SqlTextBuilder buffer = new SqlTextBuilder();
+        private InfoResult operation = null;
+        public ElementInfo session = null;
+    }
+}

@@ -1,0 +1,8 @@
+using DataProvider;
+
+namespace EvdeFen.Sql {
+    public interface IMultipleResultSet {
+        bool NextResult();
+        bool IsSPOutputResult();
+    }
+}

@@ -1,0 +1,7 @@
+using DataProvider;
+
+namespace EvdeFen.Sql {
+    public interface INextPageWatcher {
+        void OnNextPage();
+    }
+}

@@ -1,0 +1,5 @@
+namespace EvdeFen.Sql {
+    public interface ISqlExprEvaluator {
+        SqlValue Evaluate(SqlExpression expr);
+    }
+}

@@ -1,0 +1,12 @@
+namespace EvdeFen.Sql {
+    public enum JoinType {
+        LEFT,
+        RIGHT,
+        FULL,
+        INNER,
+        CROSS,
+        NATURAL,
+        COMMA,
+        NONE,
+    }
+}

@@ -1,0 +1,5 @@
+namespace EvdeFen.Sql {
+    public enum SortOrder {
+        Asc, Desc
+    }
+}

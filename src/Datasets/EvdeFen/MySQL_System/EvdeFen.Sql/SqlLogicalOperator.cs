@@ -1,0 +1,7 @@
+namespace EvdeFen.Sql {    
+    public enum SqlLogicalOperator {
+        Unknown,
+        And,
+        Or
+    }
+}

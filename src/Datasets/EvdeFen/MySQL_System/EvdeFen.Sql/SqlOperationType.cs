@@ -1,0 +1,10 @@
+namespace EvdeFen.Sql {
+    public enum SqlOperationType {
+        CONCAT,
+        PLUS,
+        MINUS,
+        MULTIPLY,
+        DIVIDE,
+        MODULUS
+    }
+}

@@ -1,0 +1,10 @@
+namespace EvdeFen.Sql {
+    public enum SqlValueType {
+        UNKNOWN,
+        NULL,
+        STRING,
+        BOOLEAN,
+        NUMBER,
+        DATETIME
+    }
+}

@@ -1,0 +1,26 @@
+namespace EvdeFen.Sql {
+    public enum StatementType {
+        UNPARSED,
+        SELECT,
+        SELECTINTO,
+        DELETE,
+        INSERT,
+        UPSERT,
+        UPDATE,
+        CACHE,
+        REPLICATE,
+        GETDELETED,
+        METAQUERY,
+        MEMORYQUERY,
+        LOADMEMORYQUERY,
+        QUERYCACHE,
+        RESET,
+        EXEC,
+        CALL,
+        CREATE,
+        DROP,
+        COMMIT,
+        XML,
+        UNKNOWNORSP,
+    }
+}

@@ -1,0 +1,8 @@
+namespace EvdeFen.Sql {
+    public enum UnionType {
+        UNION,
+        UNION_ALL,
+        EXCEPT,
+        INTERSECT,
+    }
+}

@@ -1,0 +1,667 @@
+using System;
+
+namespace DataProvider
+{
+
+	internal class JsonFeedWriter : FeedResponseWriter
+	{
+		public override void Initialize(ScriptContext f)
+		{
+			base.Initialize(f);
+			typeName = "Internal" + ContainerName + "Schema." + EntitySetName;
+
+			entryUri = BaseUrl + FeedTitle;
+		}
+
+		protected internal override bool IsJson()
+		{
+			bool f = true;
+			return f;
+		}
+
+		public static string MetadataPropertyName = "__metadata";
+
+		public static string UriPropertyName = "uri";
+
+		public static string TypePropertyName = "type";
+
+		protected internal override void WriteErrorBody(ScriptContext f, ProviderException k)
+		{
+			base.WriteErrorBody(f, k);
+			errorWritten = true;
+		}
+
+		protected internal override void WriteFeedHeader(ScriptContext f, ElementInfo k)
+		{
+			string t = FeedNode.XX("odata:callback", true);
+			string x;
+
+			bool z = Helpers.m(t) || !IsCallbackName(t);
+			if (!z)
+			{
+				this.Output.rY(t).rY("(");
+			}
+			z = !(ProtocolVersion >= ODataWriterBase.Version3);
+			if (!z)
+			{
+				z = !(ProtocolVersion >= ODataWriterBase.Version4);
+				if (!z)
+				{
+					this.Output.rY("{\"@odata.context\":\"");
+				}
+				else
+				{
+					this.Output.rY("{\"odata.metadata\":\"");
+				}
+				this.Output.rY(BaseUrl).rY("$metadata#").rY(FeedTitle).rY("\",");
+				x = FeedNode.XX("odata:return_count", true);
+				z = Helpers.m(x);
+				if (!z)
+				{
+					z = !(ProtocolVersion >= ODataWriterBase.Version4);
+					if (!z)
+					{
+						this.Output.rY("\"@odata.count\":" + x + ",");
+					}
+					else
+					{
+						this.Output.rY("\"odata.count\":" + x + ",");
+					}
+				}
+				this.Output.rY("\"value\":[");
+			}
+			else
+			{
+				z = !(ProtocolVersion == ODataWriterBase.Version1);
+				if (!z)
+				{
+					this.Output.rY("{\r\n");
+					this.Output.rY("");
+				}
+				else
+				{
+					this.Output.rY("{\r\n");
+					this.Output.rY("");
+					this.Output.rY("\"results\": ");
+				}
+				this.Output.rY("[");
+			}
+		}
+
+		protected internal override void WriteEntryRecord(ScriptContext f, ElementInfo k)
+		{
+			this.ItemCount++;
+			BuildKeyPredicate(k);
+			string t;
+			bool x;
+			NodeEnumerator z;
+			string aa, ad, ae;
+
+			bool af = !FormatAsEntry;
+			if (!af)
+			{
+				t = FeedNode.XX("odata:callback", true);
+				af = Helpers.m(t) || !IsCallbackName(t);
+				if (!af)
+				{
+					this.Output.rY(t).rY("(");
+				}
+			}
+			af = entryCount <= 0;
+			if (!af)
+			{
+				this.Output.rY(", ");
+			}
+			this.Output.rY("{");
+			af = !FormatAsEntry;
+			if (!af)
+			{
+				af = !(ProtocolVersion >= ODataWriterBase.Version3);
+				if (!af)
+				{
+					af = !(ProtocolVersion >= ODataWriterBase.Version4);
+					if (!af)
+					{
+						this.Output.rY("\"@odata.context\":\"").rY(BaseUrl).rY("$metadata#").rY(FeedTitle).rY("/$entity\"");
+					}
+					else
+					{
+						this.Output.rY("\"odata.metadata\":\"").rY(BaseUrl).rY("$metadata#").rY(FeedTitle).rY("/@Element\"");
+					}
+					WriteSeparator();
+				}
+				else
+				{
+					this.Output.rY("");
+				}
+			}
+			af = !(ProtocolVersion < ODataWriterBase.Version3);
+			if (!af)
+			{
+				WriteMetadata(entryUri, typeName);
+			}
+
+			x = false;
+
+			af = !SelectAll;
+			if (!af)
+			{
+				z = k.B((string)null).R();
+			}
+			else
+			{
+				z = PropertyMap.S();
+			}
+
+			while (z.rI())
+			{
+				aa = (string)z.rj();
+				af = SelectedProperties.J() <= 0 || SelectedProperties.ContainsKey("*") || SelectedProperties.ContainsKey(aa);
+				if (af)
+				{
+					ad = k.d(aa);
+					af = !(ProtocolVersion < ODataWriterBase.Version3) && !x;
+					if (!af)
+					{
+						WriteSeparator();
+					}
+					ae = GetPropertyType(aa);
+					af = SelectAll;
+					if (!af)
+					{
+						aa = GetPropertyName(aa);
+					}
+					WriteTypedProperty(aa, ae, ad);
+					x = true;
+				}
+			}
+			af = !FormatAsEntry || !(ProtocolVersion <= ODataWriterBase.Version2);
+			if (!af)
+			{
+				this.Output.rY("}");
+			}
+
+			this.Output.rY("}");
+
+			EntriesWritten++;
+			af = EntriesWritten <= 150;
+			if (!af)
+			{
+				FlushResponse(f);
+				EntriesWritten = 0;
+			}
+
+			entryCount++;
+		}
+
+		protected internal override void WriteFeedFooter(ScriptContext f)
+		{
+			string k, t, x;
+			bool z = !errorWritten;
+			if (z)
+			{
+				z = FormatAsEntry;
+				if (!z)
+				{
+					z = !(ProtocolVersion >= ODataWriterBase.Version3);
+					if (!z)
+					{
+						k = GetNextLink(f);
+						z = !Helpers.m(k);
+						if (!z)
+						{
+							this.Output.rY("]}");
+						}
+						else
+						{
+							this.Output.rY("],\r\n");
+							z = !(ProtocolVersion >= ODataWriterBase.Version4);
+							if (!z)
+							{
+								this.Output.rY("\"@odata.nextLink\":\"");
+							}
+							else
+							{
+								this.Output.rY("\"odata.nextLink\":\"");
+							}
+							this.Output.rY(k).rY("\"\r\n}");
+						}
+					}
+					else
+					{
+						this.Output.rY("\r\n]");
+						z = !(ProtocolVersion == ODataWriterBase.Version1);
+						if (!z)
+						{
+							this.Output.rY("}");
+						}
+						else
+						{
+							k = f.GetMetaItem().d("odata:nexturl");
+							z = !Helpers.m(k);
+							if (!z)
+							{
+								k = GetNextLink(f);
+							}
+							z = Helpers.m(k);
+							if (!z)
+							{
+								this.Output.rY(",\r\n\"__next\": \"").rY(k).rY("\"");
+							}
+							t = FeedNode.XX("odata:count", true);
+							z = !Helpers.m(t);
+							if (!z)
+							{
+								t = FeedNode.XX("odata:return_count", true);
+							}
+							z = Helpers.m(t);
+							if (!z)
+							{
+								this.Output.rY(",\r\n\"__count\": \"").rY(t).rY("\"");
+							}
+							this.Output.rY("\r\n}\r\n");
+							this.Output.rY("}");
+						}
+					}
+				}
+				x = FeedNode.XX("odata:callback", true);
+				z = Helpers.m(x) || !IsCallbackName(x);
+				if (!z)
+				{
+					this.Output.rY(");");
+				}
+
+				FlushResponse(f);
+			}
+		}
+
+		private static bool IsCallbackName(string f)
+		{
+			if (string.IsNullOrEmpty(f) || char.IsDigit(f[0]))
+			{
+				return false;
+			}
+			foreach (char c in f)
+			{
+				if (!char.IsLetterOrDigit(c) && c != '_' && c != '$' && c != '.')
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		private void WriteMetadata(string f, string k)
+		{
+			this.Output.rY("\r\n\"").rY(JsonFeedWriter.MetadataPropertyName).rY("\": {\r\n");
+			bool t = f == null;
+			if (!t)
+			{
+				this.Output.rY("\"").rY(JsonFeedWriter.UriPropertyName).rY("\": \"").rY(f).rY(this.KeyPredicate.ToString()).rY("\"");
+			}
+			t = k == null;
+			if (!t)
+			{
+				t = f == null;
+				if (!t)
+				{
+					WriteSeparator();
+				}
+				this.Output.rY("\"").rY(JsonFeedWriter.TypePropertyName).rY("\": \"").rY(k).rY("\"\r\n");
+			}
+			this.Output.rY("}");
+		}
+
+		private int entryCount = 0;
+
+		private string typeName = null;
+
+		private string entryUri = null;
+
+		private bool errorWritten = false;
+
+		public JsonFeedWriter() : base()
+		{
+		}
+	}
+}
+
+namespace DataProvider
+{
+
+	internal sealed class CollectionWriter : JsonFeedWriter
+	{
+		public override void Initialize(ScriptContext f)
+		{
+			int k;
+			FormatOptions t;
+			string x, z;
+
+			base.Initialize(f);
+			FormatAsEntry = false;
+
+			this.FeedTitle = "Collection(" + ContainerName + "." + EntitySetName + "Output)";
+			bool ad = Operation == null;
+			if (!ad)
+			{
+				this.PropertyMap.Clear();
+				k = 0;
+				while (k < Operation.arf.h())
+				{
+					t = (FormatOptions)Operation.arf.B(k);
+					x = t.alias;
+					z = t.schema;
+					this.PropertyMap.e(x.ToLower(), new FeedResponseWriter.ColumnMapping(x, z));
+
+					k++;
+				}
+			}
+		}
+
+		public override void Flush(ScriptContext f)
+		{
+			ElementInfo k;
+
+			bool t = Operation == null || Operation.arf != null && Operation.arf.h() != 0 || ItemCount > 0;
+			if (!t)
+			{
+				k = f.FindItem("_response");
+				t = k == null;
+				if (!t)
+				{
+					k.Xb("statuscode", "" + 204);
+				}
+			}
+			else
+			{
+				base.Flush(f);
+			}
+		}
+
+		protected internal override void ApplyStatusCode(ScriptContext f, bool k)
+		{
+			ElementInfo t = f.FindItem("_response");
+			bool x = t == null;
+			if (!x)
+			{
+				x = !k;
+				if (!x)
+				{
+					t.Xb("statuscode", "400");
+				}
+				else
+				{
+					t.Xb("statuscode", "200");
+				}
+			}
+		}
+	}
+}
+
+namespace DataProvider
+{
+
+	internal class ServiceDocumentWriter : ODataWriterBase
+	{
+		public override void Flush(ScriptContext f)
+		{
+			bool j = IsStarted;
+			if (!j)
+			{
+				InitializeBaseUrl(f);
+			}
+
+			this.WriteServiceFooter();
+			FlushResponse(f);
+		}
+
+		public override void ProcessItem(ScriptContext f, ElementInfo j)
+		{
+			bool k = IsStarted;
+			if (!k)
+			{
+				InitializeBaseUrl(f);
+			}
+
+			k = j == null || ValueHelper.Ak(j.d("odata:kind")) || ValueHelper.Ak(j.d("odata:name")) || !j.d("odata:kind").ToLower().Equals("entityset");
+			if (!k)
+			{
+				WriteCollection(j.d("odata:name"));
+			}
+			else
+			{
+				k = j == null || ValueHelper.Ak(j.d("odata:kind")) || ValueHelper.Ak(j.d("odata:name")) || !j.d("odata:kind").ToLower().Equals("singleton") || !(ProtocolVersion >= ODataWriterBase.Version4);
+				if (!k)
+				{
+					WriteElement("metadata:singleton", j.d("odata:name"));
+				}
+			}
+			FlushResponse(f);
+		}
+
+		protected internal string BaseUrl = "";
+
+		protected internal virtual void WriteServiceHeader(string f)
+		{
+			this.Output.rY("<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"yes\"?>\r\n");
+			this.Output.rY("<service xml:base=\"");
+			bool j = !(f == null);
+			if (!j)
+			{
+				f = "Default";
+			}
+			this.Output.rY(this.BaseUrl);
+			this.Output.rY("\" ");
+			this.Output.rY("xmlns:atom=\"http://www.w3.org/2005/Atom\" ");
+			this.Output.rY("xmlns:app=\"http://www.w3.org/2007/app\" ");
+			j = !(ProtocolVersion >= ODataWriterBase.Version4);
+			if (!j)
+			{
+				this.Output.rY("xmlns:metadata=\"").rY("http://docs.oasis-open.org/odata/ns/metadata").rY("\" ");
+				this.Output.rY("metadata:context=\"$metadata\" ");
+			}
+			this.Output.rY("xmlns=\"http://www.w3.org/2007/app\">\r\n");
+			this.Output.rY(ODataWriterBase.Indent1 + "<workspace>\r\n");
+			this.Output.rY(ODataWriterBase.Indent2 + "<atom:title>" + f + "</atom:title>\r\n");
+		}
+
+		protected internal virtual void WriteCollection(string f)
+		{
+			WriteElement("collection", f);
+		}
+
+		protected internal virtual void WriteElement(string f, string j)
+		{
+			this.Output.rY(ODataWriterBase.Indent2 + "<" + f + " href=\"");
+			this.Output.rY(Helpers.i(j));
+			this.Output.rY("\">\r\n");
+			this.Output.rY(ODataWriterBase.Indent3 + "<atom:title>");
+			this.Output.rY(Helpers.i(j));
+			this.Output.rY("</atom:title>\r\n");
+			this.Output.rY(ODataWriterBase.Indent2 + "</" + f + ">\r\n");
+		}
+
+		protected internal virtual void WriteServiceFooter()
+		{
+			this.Output.rY(ODataWriterBase.Indent1 + "</workspace>\r\n</service>\r\n");
+		}
+
+		protected internal void InitializeBaseUrl(ScriptContext f)
+		{
+			IsStarted = true;
+			int k;
+			string n;
+
+			ElementInfo j = f.GetMetaItem();
+			BaseUrl = j.d("rss:link");
+			bool r = j == null || j.d("odata:link") == null;
+			if (!r)
+			{
+				BaseUrl = j.d("odata:link");
+				r = !(BaseUrl == null);
+				if (!r)
+				{
+					BaseUrl = "";
+				}
+				k = BaseUrl.IndexOf(".rsc");
+				r = k <= -1;
+				if (!r)
+				{
+					BaseUrl = StringHelper.N(BaseUrl, 0, k + 4) + "/";
+				}
+				n = RestrictKeyword.ExtractTargetName(HttpContextAccessor.c());
+				r = ValueHelper.Ak(n);
+				if (!r)
+				{
+					BaseUrl = BaseUrl + "@" + n + "/";
+				}
+			}
+			WriteServiceHeader(EntitySetName);
+			FlushResponse(f);
+		}
+
+		protected internal override string GetContentType(ScriptContext f)
+		{
+			ElementInfo j = f.GetMetaItem();
+			string k = j.d("odata:format");
+			string n, r;
+
+			bool t = !Helpers.m(k);
+			if (!t)
+			{
+				n = f.FindItem("").d("Accept");
+				t = Helpers.m(n);
+				if (!t)
+				{
+					t = n.IndexOf("application/xml") <= -1 && !(n.IndexOf("application/atom+xml") > -1);
+					if (!t)
+					{
+						r = "application/xml;charset=utf-8";
+					}
+					else
+					{
+						r = "application/atomsvc+xml;charset=utf-8";
+					}
+				}
+				else
+				{
+					r = "application/atomsvc+xml;charset=utf-8";
+				}
+			}
+			else
+			{
+				t = !StringHelper.i(k, "xml") && !StringHelper.i(k, "application/atom+xml");
+				if (!t)
+				{
+					r = "application/xml;charset=utf-8";
+				}
+				else
+				{
+					r = "application/atomsvc+xml;charset=utf-8";
+				}
+			}
+			return r;
+		}
+
+		public ServiceDocumentWriter() : base()
+		{
+		}
+	}
+}
+
+namespace DataProvider
+{
+
+	internal sealed class JsonServiceDocumentWriter : ServiceDocumentWriter
+	{
+		private int itemsWritten = 0;
+
+		public override void ProcessItem(ScriptContext f, ElementInfo j)
+		{
+			bool k = IsStarted;
+			if (!k)
+			{
+				InitializeBaseUrl(f);
+			}
+
+			k = j == null || ValueHelper.Ak(j.d("odata:name")) || Helpers.F(j.d("odata:kind"), "FunctionImport");
+			if (!k)
+			{
+				k = itemsWritten <= 0;
+				if (!k)
+				{
+					this.Output.rY(",");
+				}
+				k = !(ProtocolVersion > ODataWriterBase.Version3);
+				if (!k)
+				{
+					this.Output.rY("{\"name\":\"" + JsonFormatter.y(j.d("odata:name")) + "\",\"kind\":\"" + JsonFormatter.y(j.d("odata:kind")) + "\",\"url\":\"" + JsonFormatter.y(j.d("odata:name")) + "\"}");
+				}
+				else
+				{
+					k = !(ProtocolVersion > ODataWriterBase.Version2);
+					if (!k)
+					{
+						this.Output.rY("{\"name\":\"" + JsonFormatter.y(j.d("odata:name")) + "\",\"url\":\"" + JsonFormatter.y(j.d("odata:name")) + "\"}");
+					}
+					else
+					{
+						this.Output.rY("\"" + JsonFormatter.y(j.d("odata:name")) + "\"");
+					}
+				}
+				itemsWritten++;
+			}
+			FlushResponse(f);
+		}
+
+		protected internal override bool IsJson()
+		{
+			bool f = true;
+			return f;
+		}
+
+		protected internal override string GetContentType(ScriptContext f)
+		{
+			string j = "application/json;charset=utf-8";
+			return j;
+		}
+
+		protected internal override void WriteServiceHeader(string f)
+		{
+			bool j = !(ProtocolVersion >= ODataWriterBase.Version4);
+			if (!j)
+			{
+				this.Output.rY("{\"@odata.context\":\"" + this.BaseUrl + "$metadata\",\"value\":[");
+			}
+			else
+			{
+				j = !(ProtocolVersion > ODataWriterBase.Version2);
+				if (!j)
+				{
+					this.Output.rY("{\"odata.metadata\":\"" + this.BaseUrl + "$metadata\",\"value\":[");
+				}
+				else
+				{
+					this.Output.rY("{\r\n");
+					this.Output.rY("\"d\" : {\r\n");
+					this.Output.rY("\"EntitySets\" : [\r\n");
+				}
+			}
+		}
+
+		protected internal override void WriteServiceFooter()
+		{
+			bool f = !(ProtocolVersion > ODataWriterBase.Version2);
+			if (!f)
+			{
+				this.Output.rY("]}");
+			}
+			else
+			{
+				this.Output.rY("\r\n]");
+				this.Output.rY("\r\n}");
+				this.Output.rY("\r\n}");
+			}
+		}
+	}
+}

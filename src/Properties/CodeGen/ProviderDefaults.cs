@@ -1,0 +1,4 @@
+namespace DataProvider {
+  internal class ProviderDefaults {
+  }
+}

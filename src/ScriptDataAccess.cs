@@ -1,0 +1,913 @@
+using System;
+using System.Data.Common;
+using EvdeFen.Sql;
+
+namespace DataProvider
+{
+    class ScriptDataAccess : SqlDataAccessBase, EvdeFen.Sql.IDataAccess, EvdeFen.Sql.IDataNode
+    {
+        internal static char[] PathSeparators;
+
+        public ScriptDataAccess(EvdeFen.Sql.IDataAccess iDat)
+            : base(iDat)
+        {
+        }
+
+        // The transaction script sys_transaction.rsd takes precedence over the native source.
+        // It is invoked with the Verb GETAUTOCOMMIT, SETAUTOCOMMIT, BEGIN, COMMIT, ROLLBACK or SETISOLATIONLEVEL.
+        public override bool GetAutoCommit()
+        {
+            bool b;
+            string a = "sys_transaction.rsd";
+            bool z1 = ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), a));
+
+            bool z2 = this.GetSqlDialect().y(a);
+            if ((z1) || (z2))
+            {
+                HeaderCollection x1 = new HeaderCollection();
+                x1.e("Verb","GETAUTOCOMMIT");
+                string x2 = ValueHelper.W(Connection.GetDataPath(), a);
+                ExpressionList<IValueBag> x3=RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
+
+                if (x3 != null && x3.GetCount() > 0)
+                {
+                    b = ValueHelper.c(x3.GetItem(0).ks("autocommit"), true);
+                }
+                else
+                {
+                    b = true;
+                }
+            }
+            else
+            {
+                if (InnerAccess != null)
+                {
+                    b = InnerAccess.GetAutoCommit();
+                }
+                else
+                {
+                    b = true;
+                }
+            }
+
+            return b;
+        }
+
+        public override void SetAutoCommit(bool aCommit)
+        {
+            
+            string a = "sys_transaction.rsd";
+            bool z1 = ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), a));
+            bool z2 = this.GetSqlDialect().y(a);
+            if ((z1) || (z2))
+            {
+                HeaderCollection x1 = new HeaderCollection();
+                x1.e("Verb","SETAUTOCOMMIT");
+                x1.e("AutoCommit", aCommit ? "true" : "false");
+                string x2 = ValueHelper.W(Connection.GetDataPath(), a);
+                RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
+            }
+            else
+            {
+                if (InnerAccess != null)
+                {
+                    InnerAccess.SetAutoCommit(aCommit);
+                }
+            }
+            
+        }
+
+        public override void BeginTransaction()
+        {
+            
+            string a = "sys_transaction.rsd";
+            bool z1 = ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), a));
+            bool z2 = this.GetSqlDialect().y(a);
+            if ((z1) || (z2))
+            {
+                HeaderCollection x1 = new HeaderCollection();
+                x1.e("Verb","BEGIN");
+                string x2 = ValueHelper.W(Connection.GetDataPath(), a);
+                RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
+            }
+            else
+            {
+                if (InnerAccess != null)
+                {
+                    InnerAccess.BeginTransaction();
+                }
+            }
+            
+        }
+
+        public override void CommitTransaction()
+        {
+            
+            string a = "sys_transaction.rsd";
+            bool z1 = ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), a));
+            bool z2 = this.GetSqlDialect().y(a);
+            if ((z1) || (z2))
+            {
+                HeaderCollection x1 = new HeaderCollection();
+                x1.e("Verb","COMMIT");
+                string x2 = ValueHelper.W(Connection.GetDataPath(), a);
+                RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
+            }
+            else
+            {
+                if (InnerAccess != null)
+                {
+                    InnerAccess.CommitTransaction();
+                }
+            }
+            
+        }
+
+        public override void RollbackTransaction()
+        {
+            
+            string a = "sys_transaction.rsd";
+            bool z1 = ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), a));
+            bool z2 = this.GetSqlDialect().y(a);
+            if ((z1) || (z2))
+            {
+                HeaderCollection x1 = new HeaderCollection();
+                x1.e("Verb","ROLLBACK");
+                string x2 = ValueHelper.W(Connection.GetDataPath(), a);
+                RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
+            }
+            else
+            {
+                if (InnerAccess != null)
+                {
+                    InnerAccess.RollbackTransaction();
+                }
+            }
+            
+        }
+        public override int GetIsolationLevel()
+        {
+            int b;
+            if (InnerAccess != null)
+            {
+                b = InnerAccess.GetIsolationLevel();
+            }
+            else
+            {
+                b = -1;
+            }
+
+            return b;
+        }
+        public override void SetIsolationLevel(int aIsoLevel)
+        {
+            
+            string a = "sys_transaction.rsd";
+            bool z1 = ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), a));
+            bool z2 = this.GetSqlDialect().y(a);
+            if ((z1) || (z2))
+            {
+                HeaderCollection x1 = new HeaderCollection();
+                x1.e("Verb","SETISOLATIONLEVEL");
+                switch (aIsoLevel)
+                {
+                    case 4096:
+                        x1.e("IsolationLevel", "READ COMMITTED");
+                        break;
+                    case 256:
+                        x1.e("IsolationLevel", "READ UNCOMMITTED");
+                        break;
+                    case 65536:
+                        x1.e("IsolationLevel", "REPEATABLE READ");
+                        break;
+                    case 1048576:
+                        x1.e("IsolationLevel", "SERIALIZABLE");
+                        break;
+                    case -1:
+                        x1.e("IsolationLevel", "REPEATABLE READ");
+                        break;
+                    default:        
+                        throw new ProviderException("ConnectionException", ErrorFactory3.W("Feature is not supported.", ""));
+                }
+                string x2 = ValueHelper.W(Connection.GetDataPath(), a);
+                RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
+            }
+            else
+            {
+                if (InnerAccess != null)
+                {
+                    InnerAccess.SetIsolationLevel(aIsoLevel);
+                }
+            }
+            
+        }
+        public override string[] GetCatalogs()
+        {
+            ExpressionList<string> list = new ExpressionList<string>();
+
+            if (InnerAccess != null)
+            {
+                string[] fromSource = InnerAccess.GetCatalogs();
+                if (fromSource != null)
+                {
+                    foreach (string str in fromSource)
+                        list.Add(str);
+                }
+            }
+
+            string b = "sys_catalogs.rsd";
+            if ((ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), b))) || (this.GetSqlDialect().y(b)))
+            {
+                string c = ValueHelper.W(Connection.GetDataPath(), b);
+                ExpressionList<IValueBag> d=RunQuery(null, null, 0, c, null, 0, AuthTrigger.Scripted);
+
+                if (d != null)
+                {
+                    using (Enumerator<IValueBag> enumerator = d.GetEnumerator2())
+                    {
+                        while (enumerator.MoveNext())
+                        {
+                            IValueBag entry = enumerator.Current;
+                            list.Add(entry.ks("BaseCatalogName"));
+                        }
+                    }
+                }
+
+            }
+            else
+            {
+                throw ErrorFactory3.A("ConnectionException", "Invalid object name '{0}'.", b);
+            }
+
+            return list.ToTypedArray(typeof(string));
+
+
+        }
+        public override SchemaInfo[] GetSchemas(string aCatalog)
+        {
+            ExpressionList<SchemaInfo> list = new ExpressionList<SchemaInfo>();
+
+            if (InnerAccess != null)
+            {
+                SchemaInfo[] fromSource = InnerAccess.GetSchemas(aCatalog);
+                if (fromSource != null)
+                {
+                    foreach (SchemaInfo si in fromSource)
+                        list.Add(si);
+                }
+            }
+
+            string b = "sys_schemas.rsd";
+            if ((ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), b))) || (this.GetSqlDialect().y(b)))
+            {
+                string c = ValueHelper.W(Connection.GetDataPath(), b);
+
+                HeaderCollection d = new HeaderCollection();
+                if (aCatalog != null)
+                {
+                    d.e("BaseCatalogName", aCatalog);
+                }
+
+                ExpressionList<IValueBag> e = RunQuery(null, null, 0, c, d, 0, AuthTrigger.Scripted);
+
+                if (e != null)
+                {
+                    using (Enumerator<IValueBag> enumerator = e.GetEnumerator2())
+                    {
+                        while (enumerator.MoveNext())
+                        {
+                            IValueBag entry = enumerator.Current;
+                            list.Add(new SchemaInfo(entry.ks("BaseCatalogName"), entry.ks("BaseSchemaName")));
+                        }
+                    }
+                }
+
+            }
+            else
+            {
+                throw ErrorFactory3.A("ConnectionException", "Invalid object name '{0}'.", b);
+            }
+
+            return list.ToTypedArray(typeof(SchemaInfo));
+        }      
+
+        public override TableInfo[] GetTables(string aCatalog, string aSchema)
+        {
+            TableInfo[] fromMetadata = LoadTables(aCatalog, aSchema, CacheKind.Table);
+            if (fromMetadata != null)
+            {
+                return fromMetadata;
+            }
+
+            if (InnerAccess != null)
+            {
+                return InnerAccess.GetTables(aCatalog, aSchema);
+            }
+            else
+            {
+                return new TableInfo[0];
+            }
+        }
+        public override TableInfo[] GetViews(string aCatalog, string aSchema)
+        {
+            TableInfo[] fromMetadata = LoadTables(aCatalog, aSchema, CacheKind.View);
+            if (fromMetadata != null)
+            {
+                return fromMetadata;
+            }
+
+            if (InnerAccess != null)
+            {
+                return InnerAccess.GetViews(aCatalog, aSchema);
+            }
+            else
+            {
+                return new TableInfo[0];
+            }
+        }
+        public override ColumnInfo[] GetColumns(string aCatalog, string aSchema, string aTable)
+        {
+            ColumnInfo[] fromMetadata = LoadTableColumns(aCatalog, aSchema, aTable);
+            if (fromMetadata != null)
+            {
+                return fromMetadata;
+            }
+
+            if (InnerAccess != null)
+            {
+                return InnerAccess.GetColumns(aCatalog, aSchema,aTable);
+            }
+            else
+            {
+                return new ColumnInfo[0];
+            }
+        }
+
+        public override SpInfo[] GetProcedures(string aCatalog, string aSchema)
+        {
+            ExpressionList<SpInfo> list = new ExpressionList<SpInfo>();
+
+            string b = "sys_sps.rsd";
+            if ((ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), b))) || (this.GetSqlDialect().y(b)))
+            {
+                string c = ValueHelper.W(Connection.GetDataPath(), b);
+                ExpressionList<IValueBag> d = null;
+                HeaderCollection f = new HeaderCollection();
+
+                if (aCatalog != null)
+                {
+                    f.e("BaseCatalogName", aCatalog);
+                }
+                if (aSchema != null)
+                {
+                    f.e("BaseSchemaName", aSchema);
+                }
+                d = RunQuery(null, null, 0, c, f, 0, AuthTrigger.Metadata);
+
+                using (Enumerator<IValueBag> enumerator = d.GetEnumerator2())
+                {
+                    while (enumerator.MoveNext())
+                    {
+                        IValueBag entry = enumerator.Current;
+
+                        string catalog = entry.ks("BaseCatalogName");
+                        string schema = entry.ks("BaseSchemaName");
+                        string entryName = entry.ks("ProcedureName");
+                        string entryType = entry.ks("ProcedureType");
+                        if (ValueHelper.Ak(entryType))
+                            entryType = "PROCEDURE";
+                        string entryDescription = entry.ks("Description");
+
+                        bool isCatalog = (aCatalog == null) || (catalog == null) || StringHelper.i(aCatalog, catalog);
+                        bool isSchema = (aSchema == null) || (schema == null) || StringHelper.i(aSchema, schema);
+                        if ((isCatalog) && (isSchema))
+                        {
+                            list.Add(new SpInfo(GetCatalogOrDefault(catalog), GetSchemaOrDefault(schema), entryName, entryType, entryDescription, null));
+                        }
+                    }
+                }
+
+            }
+
+            if (InnerAccess != null)
+            {
+                SpInfo[] fromSource = InnerAccess.GetProcedures(aCatalog,aSchema);
+                if (fromSource != null)
+                {
+                    foreach (SpInfo sp in fromSource)
+                        list.Add(sp);
+                }
+            }
+
+            return list.ToTypedArray(typeof(SpInfo));
+        }
+        public override SpParameterInfo[] GetProcedureParameters(string aCatalog, string aSchema, string aSpName)
+        {
+            string b = "sys_sps.rsd";
+            if ((ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), b))) || (this.GetSqlDialect().y(b)))
+            {
+                HeaderCollection d = new HeaderCollection();
+                IValueBag d1 = OptionsFactory.CreateDefaultRow();
+                d1.XE("description", "Stored procedure listing from sys script.");
+                string com= ValueHelper.W(Connection.GetDataPath(), b);
+                d.e("ProcedureName",aSpName);
+                if (aCatalog != null)
+                {
+                    d.e("BaseCatalogName", aCatalog);
+                }
+                if (aSchema != null)
+                {
+                    d.e("BaseSchemaName", aSchema);
+                }
+                ExpressionList<IValueBag> ol = RunQuery(null, null, 0, com, d, 0, AuthTrigger.Metadata);
+                int z2=0;
+                ExpressionList<SpParameterInfo> spInfo = new ExpressionList<SpParameterInfo>();
+
+                using (Enumerator<IValueBag> enumerator = ol.GetEnumerator2())
+                {
+                    while (enumerator.MoveNext())
+                    {
+                        IValueBag entry = enumerator.Current;
+                        string catalog = entry.ks("BaseCatalogName");
+                        string schema = entry.ks("BaseSchemaName");
+                        string entryName = entry.ks("ProcedureName");
+
+                        if (!ValueHelper.Ak(entryName))
+                        {
+                            string paramName = entry.ks("ParameterName");
+                            string paramDir = entry.ks("Direction");
+                            string paramType = entry.ks("SystemDataType");
+                            string paramLen = entry.ks("ColumnSize");
+                            if (ValueHelper.Ak(paramLen))
+                                paramLen = "2000";
+                            string precision = entry.ks("NumericScale");
+                            string paramDescription = entry.ks("Description");
+
+                            spInfo.Add(ColumnMetadataFactory.CreateSpParameterInfo(GetCatalogOrDefault(catalog), GetSchemaOrDefault(schema), entryName, paramName, paramDir, paramType, paramLen, precision, paramDescription, z2++));
+                        }
+                    }
+                }
+
+                return spInfo.ToTypedArray(typeof(SpParameterInfo));
+            }
+            else
+            {
+                if (InnerAccess != null)
+                {
+                    return InnerAccess.GetProcedureParameters(aCatalog,aSchema,aSpName);
+                }
+            }
+
+            return new SpParameterInfo[0];
+        }
+        public override IResultSet ExecuteQuery(SQLQuery query, ExpressionList<QueryParameter> parameters, int queryOptions)
+        {
+            IResultSet rs = null;
+
+            SqlParser statement = query.GetQuery();
+            if (!CacheFlags.HasFlagTwo(queryOptions))
+            {
+                SqlUtilities.BindStatementParameters(statement, parameters, MySqlProviderOptions.OptionBuilder.GetConfigAsStringArray(DbOptions.PreferredDateFormats, new string[0]));
+            }
+
+            if (statement.GetCreateTable() != null)
+            {
+                rs = CreateTable(query);
+            }
+            else if (statement.GetDrop() != null)
+            {
+                rs = DropTable(query);
+            }
+            else
+            {
+                int cType = query.GetCommandType();
+                this.ResetPagingState();
+                string tableName = GetTargetName(statement, cType);
+                if (ColumnMetadataFactory.IsDeletedTable(tableName))
+                {
+                    tableName = ColumnMetadataFactory.StripTableSuffix(tableName);
+                }
+
+                bool isCall = (cType == 1) && (statement.GetExec()==null);
+
+                string src;
+                if (isCall)
+                {
+                    src = ValueHelper.W(Connection.GetDataPath(), "sys_data.rsd");
+                }
+                else
+                {
+                    src = ValueHelper.W(Connection.GetDataPath(), "sys_call.rsd");
+                }
+
+                HeaderCollection vars = new CommandBuilder(Connection).BuildParameters(statement, cType, parameters);
+                vars.e("Table", tableName);
+
+                rs = ExecuteStatement(query, parameters, queryOptions, src, vars);
+            }
+
+            if (rs == null)
+            {
+                if (InnerAccess != null)
+                {
+                    rs = InnerAccess.ExecuteQuery(query, parameters, queryOptions);
+                }
+            }
+
+            return rs;
+
+        }
+        public override void TestConnection()
+        {
+            
+            if (InnerAccess != null)
+            {
+                InnerAccess.TestConnection();
+            }
+
+            string b = "sys_connect.rsd";
+            if ((ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), b))) || (this.GetSqlDialect().y(b)))
+            {
+                string c = ValueHelper.W(Connection.GetDataPath(), b);
+                RunQuery(null, null, 0, c, null, 0, AuthTrigger.Scripted);
+            }
+            else
+            {
+                throw ErrorFactory3.A("600", "This provider does not support testing connections.");
+            }
+            
+        }
+        public override void Connect()
+        {
+            
+            if (InnerAccess != null)
+            {
+                InnerAccess.Connect();
+            }
+
+            if (MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.UseConnectionPooling))
+            {
+                string a = "sys_connect.rsd";
+                if ((ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), a))) || (this.GetSqlDialect().y(a)))
+                {
+                    string b = ValueHelper.W(Connection.GetDataPath(), a);
+                    RunQuery(null, null, 0, b, null, 0, AuthTrigger.Scripted);
+                }
+            }
+            
+        }
+        public override void Disconnect()
+        {
+            if (InnerAccess != null)
+            {
+                InnerAccess.Disconnect();
+            }
+
+            try
+            {
+                string a = "sys_disconnect.rsd";
+                if ((ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), a))) || (this.GetSqlDialect().y(a)))
+                {
+                    string b = ValueHelper.W(Connection.GetDataPath(), a);
+                    HeaderCollection c = new HeaderCollection();
+                    RunQuery(null, null, 0, b, c, 0, AuthTrigger.DataAccess);
+                }
+            }
+            catch (Exception e)
+            {
+                Connection.WriteLog(ExceptionFormatter.e(e), 0);
+            }
+        }
+        internal ColumnInfo[] BuildColumnInfos(string aTable, ExpressionList<IValueBag> entries, bool full)
+        {
+          ExpressionList<EvdeFen.Sql.ColumnInfo> list = new ExpressionList<EvdeFen.Sql.ColumnInfo>();
+          int j = 0;
+
+          bool mIsMultischema = MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleSchemas);
+          bool normalizeSchema = this.Connection.GetBooleanProperty("Normalizeschema", false);
+          for (int i = 0; (i < entries.GetCount()); i++)
+          {
+              IValueBag entry = entries.GetItem(i);
+
+              // Sys_* tables use different name for DataType.
+              string schemaDataType = entry.ks("SystemDataType");
+              schemaDataType = MapIgnoredType(schemaDataType);
+
+              string tempScale = entry.ks("DECIMAL_DIGITS");
+
+              if (tempScale == null)
+              {
+                  tempScale = entry.ks("NumericScale");
+              }
+              if (tempScale == null)
+              {
+                  tempScale = entry.ks("scale");
+              }
+
+              string size = entry.ks("ColumnSize");
+
+              // Do not allow the size attribute to exceed what is ordained by the data type.
+              size = ApplyMaxPrecision(size, schemaDataType);
+              tempScale = SqlDataAccessBase.FormatTypeSize(size, tempScale, schemaDataType);
+
+              string nullable = entry.ks("IsNullable");
+              if (nullable == null)
+              {
+                  nullable = entry.ks("IS_NULLABLE");
+              }
+
+              string currentTable = aTable;
+
+              if (mIsMultischema)
+              {
+                  currentTable = entry.ks("TableName");
+                  if (ValueHelper.Ak(currentTable))
+                      currentTable = aTable;
+              }
+              else
+                  currentTable = aTable;
+
+              string ownedBy = entry.ks("IS_OWNED_BY_DB");
+
+              var isHidden = ValueHelper.c(entry.ks("IsHidden"), false);
+              if (!isHidden && normalizeSchema)
+              {
+                  var normalized = entry.ks("Normalized");
+                  if (!(ValueHelper.Ak(normalized) || ValueHelper.c(normalized, true)))
+                  {
+                      isHidden = true;
+                  }
+              }
+
+              if (!full && isHidden)
+              {
+                  continue;
+              }
+
+              string columnName = entry.ks("ColumnName");
+              if (this.Connection.IsUpperCaseIdentifiers())
+              {
+                  if (columnName != null)
+                  {
+                      columnName = columnName.ToUpper();
+                  }
+                  if (currentTable != null)
+                  {
+                      currentTable = currentTable.ToUpper();
+                  }
+              }
+
+              string catalog = this.Connection.ResolveCatalog();
+              string schema = this.Connection.ResolveSchema();
+
+              if (mIsMultischema)
+              {
+                  if (entry.ks("BaseCatalogName") != null)
+                  {
+                      catalog = entry.ks("BaseCatalogName");
+                  }
+                  if (entry.ks("BaseSchemaName") != null)
+                  {
+                      schema = entry.ks("BaseSchemaName");
+                  }
+              }
+
+              if (entry.ks("TableName") != null)
+              {
+                  aTable = entry.ks("TableName");
+              }
+              if (entry.ks("ColumnName") != null)
+              {
+                  columnName = entry.ks("ColumnName");
+              }
+              bool isKey = ValueHelper.c(entry.ks("IsKey"), false);
+              bool isReadOnly = ValueHelper.c(entry.ks("IsReadOnly"), false);
+              bool isGenerated = ValueHelper.c(entry.ks("IsDBGenerated"), false);
+              bool isAutoIncrement = ValueHelper.c(entry.ks("IsAutoIncrement"),false);
+              string desc = entry.ks("Description");
+              string spec = entry.ks("PROPERTIES");
+              string refs = entry.ks("REFERENCES");
+
+              var props = ToValueMap(entry);
+
+              EvdeFen.Sql.ColumnInfo col = ColumnMetadataFactory.BuildColumnInfo(catalog, schema, aTable, columnName, size, j++, schemaDataType, isKey, isReadOnly, nullable, desc, spec, tempScale, isGenerated, ownedBy, isHidden, isAutoIncrement, refs, props);
+
+              list.Add(col);
+          }
+
+          return list.ToTypedArray(typeof(ColumnInfo));
+        }
+
+        protected internal override bool ShouldIncludeSchema(ExpressionList<IValueBag> e3)
+        {
+            bool result = true;
+
+            return result;
+        }
+
+        private ColumnInfo[] LoadTableColumns(string catalog, string schema, string table)
+        {
+            ExpressionList<IValueBag> entries = new ExpressionList<IValueBag>();
+
+            string b = "sys_tablecolumns.rsd";
+            if ((ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), b))) || (this.GetSqlDialect().y(b)))
+            {
+                string c = ValueHelper.W(Connection.GetDataPath(), b);
+                HeaderCollection d = new HeaderCollection();
+                d.e("TableName",table);
+
+                if (catalog != null)
+                {
+                    d.e("BaseCatalogName", catalog);
+                }
+                if (schema != null)
+                {
+                    d.e("BaseSchemaName", schema);
+                }
+
+                if (entries.GetCount() == 0)
+                {
+                    if (Connection.GetBooleanProperty("offline", false) == false)
+                    {
+                        entries = RunQuery(null, null, 0, c, d, 0, AuthTrigger.Metadata);
+                    }
+                }
+                return BuildColumnInfos(table, entries, true);
+
+            }
+            return null;
+        }
+        private TableInfo[] LoadTables(string catalog, string schema, CacheKind type)
+        {
+            string b;
+            if (type == CacheKind.View)
+            {
+                b = "sys_views.rsd";
+            }
+            else
+            {
+                b = "sys_tables.rsd";
+            }
+
+            if ((ValueHelper.U(ValueHelper.W(Connection.GetDataPath(), b))) || (this.GetSqlDialect().y(b)))
+            {
+                string c = ValueHelper.W(Connection.GetDataPath(), b);
+
+                HeaderCollection d = new HeaderCollection();
+                if (catalog != null)
+                {
+                    d.e("BaseCatalogName", catalog);
+                }
+                if (schema != null)
+                {
+                    d.e("BaseSchemaName", schema);
+                }
+
+                ExpressionList<IValueBag> entries = null;
+                ExpressionList<TableInfo> list = new ExpressionList<TableInfo>();
+
+                if ((entries == null) || (entries.GetCount() < 1))
+                {
+                    entries = RunQuery(null, null, 0, c, d, 0, AuthTrigger.Metadata);
+                }
+
+                using (Enumerator<IValueBag> enumerator = entries.GetEnumerator2())
+                {
+                    while (enumerator.MoveNext())
+                    {
+                        IValueBag entry = enumerator.Current;
+                        string catalogEntry = entry.ks("BaseCatalogName");
+                        string schemaEntry = entry.ks("BaseSchemaName");
+                        string entryName = entry.ks("TableName");
+                        string entryDescription = entry.ks("Description");
+                        bool isHidden = ValueHelper.c(entry.ks("IsHidden"),false);
+
+                        bool IsCatalog = (catalog == null) || (catalogEntry == null) || StringHelper.i(catalog, catalogEntry);
+                        bool IsSchema = (schema == null) || (schemaEntry == null) || StringHelper.i(schema, schemaEntry);
+
+                        if ((IsCatalog) && (IsSchema))
+                        {
+                            HeaderCollection tmap = ToValueMap(entry);
+                            list.Add(new TableInfo(GetCatalogOrDefault(catalogEntry), GetSchemaOrDefault(schemaEntry), entryName, "TABLE", null, entryDescription, isHidden, tmap));
+                        }
+                    }
+                }
+
+                return list.ToTypedArray(typeof(TableInfo));
+            }
+
+            return null;
+        }
+
+        private CacheResultSetBase CreateTable(SQLQuery sqlQuery)
+        {
+            CacheResultSetBase result = null;
+
+            SqlParser query = sqlQuery.GetQuery();
+            string file = "sys_tables.rsd";
+            string path = ValueHelper.W(Connection.GetDataPath(), file);
+
+            ScriptFile fi = new ScriptFile(path);
+
+            if ((!fi.B())&&(!this.GetSqlDialect().y(file)))
+                return result;
+
+            SqlCreateTableStatement create = query.GetCreateTable();
+
+            HeaderCollection var = new HeaderCollection();
+            var.e("table", create.GetTableName());
+            var.e("query", query.GetOriginal());
+
+            if (!MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.SupportDDL))
+            {
+                string methods = LoadMetadata(file, true).GetItem(0).ks("info:methods");
+                if ((methods == null) || (!methods.ToLower().Contains("post")))
+                {
+                    throw ErrorFactory3.A("ExecuteException", "The query cannot be executed: [CREATE TABLE] is not supported.");
+                }
+                TableInfoList matches = Connection.ListTables(null, null, create.GetTableName());
+                if (matches.Count() > 0)
+                {
+                    if (create.GetCreateIfNotExists())
+                    {
+                        return new NullCursor();
+                    }
+                    else
+                    {
+                        throw ErrorFactory3.A("ExecuteException", "The table [{0}] already exists.", create.GetTableName());
+                    }
+                }
+            }
+
+            this.RunRequest(new SQLQuery(query, 1), null, 0, file, var, 1, AuthTrigger.Ddl);
+
+            return new EmptyResultWrapper(0);
+        }
+        private CacheResultSetBase DropTable(SQLQuery sqlQuery)
+        {
+            CacheResultSetBase result = null;
+
+            SqlParser query = sqlQuery.GetQuery();
+            string file = "sys_tables.rsd";
+            string path = ValueHelper.W(Connection.GetDataPath(), file);
+
+            ScriptFile fi = new ScriptFile(path);
+
+            if ((!fi.B()) && (!this.GetSqlDialect().y(file)))
+                return result;
+
+            SqlDropStatement drop = query.GetDrop();
+
+            HeaderCollection var = new HeaderCollection();
+            var.e("table", drop.GetTableName());
+            var.e("query", query.GetOriginal());
+
+            if (!MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.SupportDDL))
+            {
+                string methods = LoadMetadata(file, true).GetItem(0).ks("info:methods");
+
+                if ((methods == null) || (!methods.ToLower().Contains("delete")))
+                {
+                    throw ErrorFactory3.A("ExecuteException", "The query cannot be executed: [DROP TABLE] is not supported.");
+                }
+
+                SqlTable table = drop.GetTable();
+                TableInfoList matches = Connection.ListTables(table.GetCatalog(), table.GetSchema(), table.GetName());
+                if (matches.Count() <= 0)
+                {
+                    if (drop.GetDropIfExist())
+                    {
+                        return new NullCursor();
+                    }
+                    else
+                    {
+                        throw ErrorFactory3.A("ExecuteException", "The table [{0}] does not exist.", drop.GetTableName());
+                    }
+                }
+            }
+            this.RunRequest(new SQLQuery(query, 1), null, 0, file, var, 3, AuthTrigger.Ddl);
+
+            return new EmptyResultWrapper(0);
+        }   
+
+        private static HeaderCollection ToValueMap(IValueBag aWhere)
+        {
+            HeaderCollection map = new HeaderCollection();
+
+            string[] names = aWhere.ks();
+
+            for (int i = 0; i < names.Length; i++)
+            {
+                string name = names[i];
+                if (aWhere.Xv(name,0) != null)
+                {
+                    map.e(name, aWhere.Xv(name, 0));
+                }
+            }
+
+            HeaderCollection tmap = map;
+            return tmap;
+        }
+
+    }
+}

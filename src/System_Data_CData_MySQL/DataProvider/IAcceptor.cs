@@ -1,0 +1,6 @@
+namespace DataProvider {
+	internal interface IAcceptor<TContext> {
+		void Accept<TResult>(IMapper<TResult,TContext> mapper);
+		IAcceptor<TContext> GetInner();
+	}
+}

@@ -1,0 +1,7 @@
+namespace DataProvider {
+	internal interface IBlobHandleSet {
+		BigNumber GetP();
+		BigNumber GetQ();
+		BigNumber GetG();
+	}
+}

@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IBlobProvider {
+		IBlobHandleSet GetParameters();
+	}
+}

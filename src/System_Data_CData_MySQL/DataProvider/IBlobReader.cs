@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IBlobReader : IBlobProvider, IPublicBlob, IByteSource {
+		BigNumber GetPublicValue();
+	}
+}

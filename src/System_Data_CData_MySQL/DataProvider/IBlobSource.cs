@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IBlobSource : IBlobProvider, IPrivateBlob, IByteSource {
+		BigNumber GetPrivateValue();
+	}
+}

@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IBlobStore : IPublicBlob, IByteSource, IStreamHolder {
+		BigNumber GetPublicExponent();
+	}
+}

@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IBlobWriterHost : IPrivateBlob, IByteSource, IStreamHolder {
+		BigNumber GetPrivateExponent();
+	}
+}

@@ -1,0 +1,7 @@
+using EvdeFen.Sql;
+namespace DataProvider {
+  internal interface ICacheWriter {
+    void Execute(ScriptContext context);
+    void WriteOutput(CodeWriter writer);
+  }
+}

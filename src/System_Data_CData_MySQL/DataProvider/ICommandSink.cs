@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface ICommandSink {
+		void AddRow(ISchemaWriter writer);
+	}
+}

@@ -1,0 +1,6 @@
+using EvdeFen.Sql;
+namespace DataProvider {
+	internal interface IConditionHolder {
+    SqlConditionNode GetConditionNode();
+	}
+}

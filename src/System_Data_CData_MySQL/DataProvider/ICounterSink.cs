@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface ICounterSink {
+		void WriteLog(string message, int level);
+	}
+}

@@ -1,0 +1,12 @@
+namespace DataProvider {
+	internal interface IDocumentSource {
+		string GetPath();
+		IValueReader GetReader();
+		IDocumentWriter GetWriter();
+		IKeyValueSource GetKeyValues();
+		string GetMethod();
+		bool IsSecure();
+    bool IsInRole(string role);
+    string MapPath(string path);
+	}
+}

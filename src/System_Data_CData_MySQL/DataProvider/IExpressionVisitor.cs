@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IExpressionVisitor {
+		void Visit(ScriptContext context);
+	}
+}

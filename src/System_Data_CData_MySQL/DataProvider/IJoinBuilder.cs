@@ -1,0 +1,6 @@
+namespace DataProvider {
+	internal interface IJoinBuilder {
+		string Invoke(string[] left, string[] right);
+		string GetDescription();
+	}
+}

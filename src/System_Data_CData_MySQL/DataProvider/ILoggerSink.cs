@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface ILoggerSink {
+		void Log(string message);
+	}
+}

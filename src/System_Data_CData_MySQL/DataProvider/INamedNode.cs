@@ -1,0 +1,6 @@
+namespace DataProvider {
+	internal interface INamedNode {
+		string GetDescription();
+		void Execute(ISchemaWriter writer);
+	}
+}

@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IOrderingSource {
+    ExpressionList<IExprList> GetRows();
+	}
+}

@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IParameterBinder {
+		void ProcessItem(ScriptContext context, ElementInfo item);
+	}
+}

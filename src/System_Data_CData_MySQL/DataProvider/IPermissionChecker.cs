@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IPermissionChecker {
+		bool HasPermission(ScriptFile file, string permission);
+	}
+}

@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IProgressSink {
+		void ReportProgress(string message, int percent);
+	}
+}

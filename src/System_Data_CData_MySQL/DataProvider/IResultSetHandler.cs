@@ -1,0 +1,12 @@
+using System;
+using EvdeFen.Sql;
+namespace DataProvider {
+	internal interface IResultSetHandler {
+		void OnStatementStart(string sql, Boolean isQuery);
+		void OnStatementEnd(string sql, Boolean success);
+		void OnResultSet(string sql, IResultSet results);
+		void OnOutputParameters(string sql, IResultSet results);
+		void OnReturnValue(string sql, IResultSet results);
+		void OnError(int code, string message);
+	}
+}

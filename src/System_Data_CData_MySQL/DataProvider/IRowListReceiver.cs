@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IRowListReceiver {
+    void ReceiveRows(IValueBag[] rows);
+	}
+}

@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IRowPrinter {
+		void SetOtherwise(ElementNode node);
+	}
+}

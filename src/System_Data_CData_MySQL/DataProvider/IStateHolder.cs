@@ -1,0 +1,6 @@
+namespace DataProvider {
+	internal interface IStateHolder {
+		ResultItem GetRichTemplate();
+    void Render(ScriptContext context);
+	}
+}

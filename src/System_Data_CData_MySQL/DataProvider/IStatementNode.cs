@@ -1,0 +1,6 @@
+using System;
+namespace DataProvider {
+	internal interface IStatementNode : IExprNode, IListItem {
+		Boolean IsPseudoColumn();
+	}
+}

@@ -1,0 +1,6 @@
+namespace DataProvider {
+	internal interface IStringListSource {
+    string[] GetItems();
+		bool HasMore();
+	}
+}

@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IStringTransform {
+		string Localize(string key, string text);
+	}
+}

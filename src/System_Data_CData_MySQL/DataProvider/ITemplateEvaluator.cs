@@ -1,0 +1,6 @@
+namespace DataProvider {
+	internal interface ITemplateEvaluator {
+    string Evaluate(IValueBag values, string[] args);
+		string GetName();
+	}
+}

@@ -1,0 +1,6 @@
+using System;
+namespace DataProvider {
+	internal interface ITypeResolver {
+		Type GetTypeByName(string name);
+	}
+}

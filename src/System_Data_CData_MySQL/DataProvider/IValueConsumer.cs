@@ -1,0 +1,5 @@
+namespace DataProvider {
+	internal interface IValueConsumer {
+		void AddItem(IValueBag item);
+	}
+}

@@ -1,0 +1,7 @@
+namespace DataProvider {
+	internal interface IValueSource {
+		object GetValue();
+		object GetOldValue();
+		object GetNewValue();
+	}
+}

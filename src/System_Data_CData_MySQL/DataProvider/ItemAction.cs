@@ -1,0 +1,3 @@
+namespace DataProvider {
+	internal delegate void ItemAction(ScriptContext context);
+}

@@ -1,0 +1,4 @@
+using System;
+namespace DataProvider {
+	internal delegate Boolean ItemPredicate(ProviderException error, ScriptContext context);
+}

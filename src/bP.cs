@@ -1,0 +1,9 @@
+namespace DataProvider
+{
+	/// <summary>
+	/// Packet without a body.
+	/// </summary>
+	internal class EmptyPacket : MySqlPacketBase
+	{
+	}
+}

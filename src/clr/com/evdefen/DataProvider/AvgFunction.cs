@@ -1,0 +1,10 @@
+namespace DataProvider
+{
+    sealed class AvgFunction : AggregateFunction
+    {
+        public AvgFunction()
+            : base("AVG")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DataProvider
+{
+    sealed class CountFunction : AggregateFunction
+    {
+        public CountFunction()
+            : base("COUNT", 11)
+        {
+        }
+    }
+}

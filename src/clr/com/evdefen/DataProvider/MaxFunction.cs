@@ -1,0 +1,10 @@
+namespace DataProvider
+{
+    sealed class MaxFunction : AggregateFunction
+    {
+        public MaxFunction()
+            : base("MAX")
+        {
+        }
+    }
+}

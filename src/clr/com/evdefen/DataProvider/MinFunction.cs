@@ -1,0 +1,10 @@
+namespace DataProvider
+{
+    sealed class MinFunction : AggregateFunction
+    {
+        public MinFunction()
+            : base("MIN")
+        {
+        }
+    }
+}

@@ -1,0 +1,140 @@
+using EvdeFen.Sql;
+
+namespace DataProvider
+{
+    class SqlPagedCursor : PagedCursor<IDataConnection, IResultSet>
+    {
+        private IDataAccess dataAccess;
+        private IDataAccess parentAccess;
+        private bool positioned = false;
+
+        internal SqlPagedCursor(IDataConnection connection, IDataAccess parentAccess, IDataAccess dataAccess, bool cached, int batchSize, int pageSize, int limit, int offset, SqlTable table, int ordinal, JoinType joinType) : base(connection, cached, batchSize, pageSize, limit, offset, table, ordinal, joinType)
+        {
+            this.dataAccess = dataAccess;
+            this.parentAccess = parentAccess;
+        }
+
+        protected override ColumnInfo[] ReadColumnMetadata(IResultSet resultSet, IQueryContext context)
+        {
+            ColumnInfo[] metadata = resultSet.GetMetadata();
+            return metadata;
+        }
+
+        protected override void CloseResult(IResultSet resultSet)
+        {
+            if (resultSet != null)
+            {
+                resultSet.Close();
+            }
+        }
+
+        protected override IResultSet OpenResult(IDataConnection connection, IQueryPlanner planner, SqlTable table, bool joined)
+        {
+            int flags = joined ? 16 : 0;
+            IResultSet resultSet;
+            if (table.GetQuery() != null && table.GetQuery() is SqlSelectStatement)
+            {
+                var statement = (SqlSelectStatement)table.GetQuery();
+                var node = new DataAccessNode(dataAccess);
+                node.SetParent(this.parentAccess);
+                node.SetConnection(connection);
+                var parameters = new ExpressionList<QueryParameter>();
+                using (SqlCollectionEnum<SqlValueExpression> enumerator = statement.GetParameterList().GetEnumerator())
+                {
+                    while (enumerator.MoveNext())
+                    {
+                        var expression = enumerator.Current;
+                        var parameter = new QueryParameter(expression.GetParameterName(), expression.GetParameterDataType(), expression.GetParameterValue());
+                        parameters.Add(parameter);
+                    }
+                }
+                resultSet = node.ExecuteStatement(statement, parameters, flags);
+            }
+            else
+            {
+                IQueryContext context = planner.GetWriter();
+                SqlTextBuilder sql = new SqlTextBuilder();
+                sql.Append("SELECT ");
+                ExpressionList<IColumnNode> columns = context.GetColumnsForAlias(table.GetAlias());
+                bool selectAll = columns.GetCount() == 0;
+                bool hasPseudoColumns = false;
+                using (var enumerator = columns.GetEnumerator2())
+                {
+                    while (enumerator.MoveNext())
+                    {
+                        IColumnNode column = enumerator.Current;
+                        selectAll = selectAll || StringUtil.EqualsIgnoreCase(column.GetColumnAlias(), "*");
+                        hasPseudoColumns = hasPseudoColumns || column.IsPseudoColumn();
+                    }
+                }
+                bool written = false;
+                if (selectAll)
+                {
+                    sql.Append("[*]");
+                    written = true;
+                }
+                if (!selectAll || hasPseudoColumns)
+                {
+                    using (var enumerator = columns.GetEnumerator2())
+                    {
+                        while (enumerator.MoveNext())
+                        {
+                            IColumnNode column = enumerator.Current;
+                            if (selectAll && !column.IsPseudoColumn())
+                            {
+                                continue;
+                            }
+                            if (written)
+                            {
+                                sql.Append(", ");
+                            }
+                            sql.Append(column.ToSqlText());
+                            written = true;
+                        }
+                    }
+                }
+                sql.Append(" FROM ").Append(table.GetFullName('[', ']'));
+                if (!StringUtil.IsNullOrEmpty(table.GetAlias()))
+                {
+                    sql.Append(" AS [").Append(table.GetAlias()).Append("]");
+                }
+                string joins = planner.GetJoinSql(table);
+                sql.Append(" ").Append(joins);
+                ExpressionList<QueryParameter> queryParameters = planner.GetParameters(table);
+                resultSet = dataAccess.ExecuteQuery(new SQLQuery(SqlParser.Parse(sql.ToString()), 1), queryParameters, flags);
+            }
+            return resultSet;
+        }
+
+        protected override void RewindResult(IResultSet resultSet)
+        {
+            resultSet.Absolute(CachedResultSet.BeforeFirstRow);
+            positioned = true;
+        }
+
+        protected override IExprList ReadNextRow(IResultSet resultSet, IExprList row)
+        {
+            IExprList filled;
+            if (resultSet == null || !positioned || !resultSet.Next())
+            {
+                positioned = false;
+                filled = null;
+            }
+            else
+            {
+                int count = resultSet.GetColumnCount();
+                for (int i = 0; i < count; i++)
+                {
+                    row.AddFlattened(new DataValue(resultSet.GetValue(i)));
+                }
+                filled = row;
+            }
+            return filled;
+        }
+
+        protected override void AttachPageWatcher(IResultSet resultSet, INextPageWatcher watcher)
+        {
+            resultSet.AddNextPageWatcher(watcher);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DataProvider
+{
+    sealed class SumFunction : AggregateFunction
+    {
+        public SumFunction()
+            : base("SUM")
+        {
+        }
+    }
+}

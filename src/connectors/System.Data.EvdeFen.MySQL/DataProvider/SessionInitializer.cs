@@ -1,0 +1,6 @@
+namespace DataProvider {
+	internal class SessionInitializer {
+		public virtual void Initialize(BaseConnection connection) {
+		}
+	}
+}

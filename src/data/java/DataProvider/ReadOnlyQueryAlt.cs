@@ -1,0 +1,6 @@
+using EvdeFen.Sql;
+
+namespace DataProvider {
+  internal sealed class ReadOnlyQueryAlt : ReadOnlyQuery {
+  }
+}

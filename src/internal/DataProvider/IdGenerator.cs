@@ -1,0 +1,11 @@
+using System;
+
+namespace DataProvider {
+internal class IdGenerator {
+  public static string NewHexId() {
+    string s = Guid.NewGuid().GetHashCode().ToString("x");
+    return s;
+  }
+}
+
+}

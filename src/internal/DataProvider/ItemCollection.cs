@@ -1,0 +1,19 @@
+namespace DataProvider {
+internal class ItemCollection : IValueConsumer {
+	public void AddItem(IValueBag progressListener) {
+		((CacheRowWriter) progressListener).T(true);
+		this.listeners.Add(progressListener);
+
+		__count++;
+	}
+	
+  internal ExpressionList<IValueBag> GetItems() {
+    return this.listeners;
+  }
+  
+  private ExpressionList<IValueBag> listeners = new ExpressionList<IValueBag>();
+
+  private int __count = 0;
+}
+
+}

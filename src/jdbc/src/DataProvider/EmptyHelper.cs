@@ -1,0 +1,9 @@
+namespace DataProvider
+{
+    internal class EmptyHelper
+    {
+        public EmptyHelper()
+        {
+        }
+    }
+}

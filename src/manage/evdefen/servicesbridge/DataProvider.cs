@@ -1,0 +1,460 @@
+namespace DataProvider {
+    /// <summary>
+    /// <para>mirorel:restrict keyword allows you to restrict code within a scriptlet
+    /// tag based upon whether or not there is an authenticated user, whether
+    /// the authenticated user has a specific role, or whether the request has a certain
+    /// auth token.
+    /// </para>
+    /// <para>Multiple users, roles or auth tokens may be separated by commas,
+    /// such as role="RoleA,RoleB". If the user has one of the
+    /// roles of RoleA or RoleB, it will allow the contents to be executed.
+    /// </para>
+    /// <para>Usage: mirorel:restrict [user='USERNAME'] [role='ROLE'] [authtoken='tokenrequired'] [visibility='local']
+    /// </para>
+    /// </summary>
+    sealed class RestrictKeyword : ICacheWriter, IRowPrinter 
+    {
+        private ElementNode theParser;
+        private ICacheWriter theTagProcessor;
+        public bool IsGlobalVisibility = true;
+
+        public int CompilePhase = 0;
+        private AttributeValue reqRoleScriptletNode = null;
+        private AttributeValue reqUserScriptletNode = null;
+        private AttributeValue reqAuthTokenScriptletNode = null;
+        private NodeList reqUsersArray = new NodeList();
+        private NodeList reqRolesArray = new NodeList();
+        private NodeList reqAuthtokenArray = new NodeList();
+    
+        private string topMessage = "";
+        private string bottomMessage = "";
+        private string att = null;
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="the">the element node of the restrict keyword.</param>
+        public RestrictKeyword ( ElementNode the )
+        {
+            this.theParser = the;
+            att = this.theParser.q.blt;
+            theTagProcessor = null;
+
+            NodeList nodeVector = this.theParser.e();
+
+            if ( nodeVector != null && nodeVector.h() > 0 )
+                CompilePhase = 1;
+
+            if ( CompilePhase == 0 )
+            {
+                ScriptRunner.F ( the.c() );
+                if ( ! ( the.c().v is ResultItem ) )
+                    throw new MirorelSyntaxException("mirorel:restrict", "mirorel:restrict can only appear at the top of the script.",the);
+            }
+
+            NodeEnumerator attributes = the.E.R();
+
+            while ( attributes.rI() )
+            {
+                AttributeNode node = (AttributeNode)attributes.rj();
+
+                string key = node.d();
+                string val = node.h();
+
+                if ( key.ToLower().StartsWith("user") )
+                {
+                    reqUserScriptletNode = new AttributeValue( val , this.theParser );
+                }
+                else if ( StringHelper.i(key,"role") )
+                {
+                    reqRoleScriptletNode = new AttributeValue( val, this.theParser );
+                }
+                else if ( StringHelper.i(key,"authtoken") )
+                {
+                    reqAuthTokenScriptletNode = new AttributeValue ( val, this.theParser );
+                }
+                else if ( StringHelper.i(key,"visibility") )
+                {
+                    IsGlobalVisibility = !StringHelper.i(val, "local");
+                }
+                else
+                {
+                    throw new MirorelSyntaxException("mirorel:restrict", "Unknown attribute " + key + ".",the);
+                }
+            }
+        }
+
+        public void Execute(ScriptContext the)
+        {
+            if ( CompilePhase != 1 )
+                return;
+
+            if ( IsAuthorized( the ) )
+            {
+                NodeEnumerator children = this.theParser.e().R();
+
+                while ( children.rI() )
+                {
+                    ElementNode n = (ElementNode)children.rj();
+                    ICacheWriter handler = (ICacheWriter)n.v;
+                    if ( handler != null )
+                        handler.Execute( the );
+                }
+            }
+            else if ( theTagProcessor != null )
+            {
+                theTagProcessor.Execute( the );
+            }
+        }
+
+        /// <summary>
+        /// IsAuthorized is a method that does the logic for
+        /// the mirorel:restrict keyword. It returns true if the user is authorized
+        /// to use the scriptlet contents.
+        /// </summary>
+        /// <param name="the">the ScriptContext to process.</param>      
+        public bool IsAuthorized ( ScriptContext the )
+        {
+            bool authorized = false;
+
+            if ( reqUserScriptletNode != null )
+                this.reqUsersArray = Helpers.tp( reqUserScriptletNode.S( the ) , "," );
+
+            if ( reqRoleScriptletNode != null )
+                this.reqRolesArray = Helpers.tp ( reqRoleScriptletNode.S( the ) , "," );
+
+            if ( reqAuthTokenScriptletNode != null )
+                this.reqAuthtokenArray = Helpers.tp( reqAuthTokenScriptletNode.S( the ), "," );
+
+            IDocumentSource wu = HttpContextAccessor.c();
+            string currUserName = null;
+            string authToken = null;
+            bool tokenFromUrl = false;
+
+            if ( wu != null )
+            {
+                currUserName = wu.X();
+                authToken = wu.Q().A(ConnectionKeys.EvdefenAuthTokenProperty);
+                if ( authToken == null )
+                    authToken = wu.Q().A(ConnectionKeys.MelmeTroAuthTokenProperty);
+                if ( authToken == null )
+                {
+                    authToken = wu.Q().k("@" + ConnectionKeys.AuthTokenProperty);
+                    tokenFromUrl = wu.Q().w().IndexOf("@" + ConnectionKeys.AuthTokenProperty) > 0;
+                }
+                if ( authToken == null )
+                {
+                    authToken = ExtractTargetName(wu);
+                    if ( authToken != null )
+                        tokenFromUrl = true;
+                }
+            }
+
+            if ( authToken == null )
+                authToken = the.ResponseOptions.f;
+
+            // Evaluate the attributes and return true if there is a match.
+
+            if ( this.reqUsersArray != null && currUserName != null )
+            {
+                for ( int i=0; i<reqUsersArray.h(); i++)
+                {
+                    if ( StringHelper.i( currUserName, (string)reqUsersArray.L(i) ) )
+                    {
+                        authorized = true;
+                        break;
+                    }
+                }
+            }
+
+            if ( this.reqRolesArray != null && !authorized && currUserName != null)
+            {
+                for ( int i=0; i<reqRolesArray.h(); i++)
+                {
+                    if ( wu.Y((string)reqRolesArray.L(i)))
+                    {
+                        authorized = true;
+                        break;
+                    }
+                }
+            }
+
+            if ( this.reqAuthtokenArray != null && ! authorized && authToken != null )
+            {
+                for ( int i=0; i<reqAuthtokenArray.h(); i++)
+                {
+                    if ( authToken.Equals( (string)reqAuthtokenArray.L(i) ) )
+                    {
+                        authorized = true;
+                        break;
+                    }
+                }
+            }
+
+            if ( ! authorized )
+            {
+                ScriptContext context = the.Clone(the.PeekProcessor(), the.Writer, the.Caller);
+                context.ResponseOptions = the.ResponseOptions;
+                ISchemaWriter miroRelParser = new ScriptCall(context);
+
+                string script = Helpers.XB(this.att);
+                string root = Helpers.XB(the.ResponseOptions.s);
+                if ( script.IndexOf(root) != -1 && root.Length < script.Length )
+                    script = StringHelper.y(script, root.Length);
+
+                IValueBag input = miroRelParser.CreateItem();
+                input.XE(ConnectionKeys.UserProperty, currUserName);
+                input.XE(ConnectionKeys.RolesProperty, "");
+                if ( wu != null )
+                {
+                    input.XE(ConnectionKeys.MethodProperty, wu.Q().d());
+                    input.XE(ConnectionKeys.IpAddressProperty, wu.Q().X());
+                }
+                else
+                {
+                    input.XE(ConnectionKeys.MethodProperty, the.GetMetaItem().d(""));
+                }
+                input.XE(ConnectionKeys.ScriptProperty, script);
+                input.XE(ConnectionKeys.AuthTokenProperty, authToken);
+
+                IValueBag[] users = miroRelParser.QueryItems(ScriptEngine.SuffixText, input);
+                IValueBag userRule;
+                string allow;
+
+                if ( users != null && users.Length > 0 )
+                {
+                    userRule = users[0];
+                    allow = userRule.ks(ConnectionKeys.AllowProperty);
+                    topMessage = userRule.ks(ConnectionKeys.ErrorMessageProperty);
+                    bottomMessage = userRule.ks(ConnectionKeys.ErrorCodeProperty);
+                    if ( allow != null && StringHelper.i(allow, "true") )
+                        authorized = true;
+                }
+
+                if ( ! authorized )
+                {
+                    string password = "";
+                    string user = currUserName;
+                    string userType = "";
+
+                    if ( wu != null )
+                    {
+                        ElementInfo headers = the.FindItem("");
+                        string auth = headers.d("Authorization");
+
+                        if ( auth != null && auth.Length > 0 )
+                        {
+                            string[] authValsSplit = StringHelper.m(auth, " ");
+
+                            if ( authValsSplit.Length > 1 )
+                            {
+                                userType = authValsSplit[0];
+                                string encoded = authValsSplit[1];
+
+                                if ( userType.ToLower().Equals("basic") )
+                                {
+                                    encoded = Helpers.Xm(encoded);
+                                    user = StringHelper.m(encoded, ":")[0];
+                                    password = StringHelper.m(encoded, ":")[1];
+                                }
+                            }
+                        }
+                    }
+
+                    if ( ( user != null && user.Length > 0 ) || ( authToken != null && authToken.Length > 0 ) )
+                    {
+                        IValueBag login = miroRelParser.CreateItem();
+                        login.XE(ConnectionKeys.UserProperty, user);
+                        login.XE(ConnectionKeys.PasswordProperty, password);
+                        login.XE(ConnectionKeys.AuthMethodProperty, userType);
+                        login.XE(ConnectionKeys.AuthTokenProperty, authToken);
+                        login.XE(ConnectionKeys.AuthTokenFromUrlProperty, tokenFromUrl.ToString());
+
+                        users = miroRelParser.QueryItems(ScriptEngine.Separator, login);
+
+                        if ( users != null && users.Length > 0 )
+                        {
+                            userRule = users[0];
+                            allow = userRule.ks(ConnectionKeys.AllowProperty);
+                            topMessage = userRule.ks(ConnectionKeys.ErrorMessageProperty);
+                            bottomMessage = userRule.ks(ConnectionKeys.ErrorCodeProperty);
+                            if ( allow != null && StringHelper.i(allow, "true") )
+                            {
+                                if ( wu != null )
+                                    currUserName = wu.X();
+                                if ( currUserName == null || currUserName.Length == 0 )
+                                    currUserName = userRule.ks(ConnectionKeys.UserProperty);
+                            }
+                        }
+                    }
+
+                    if ( ( currUserName != null && currUserName.Length > 0 ) || ( authToken != null && authToken.Length > 0 ) )
+                    {
+                        input = miroRelParser.CreateItem();
+                        input.XE(ConnectionKeys.UserProperty, currUserName);
+                        input.XE(ConnectionKeys.RolesProperty, "");
+                        if ( wu != null )
+                        {
+                            input.XE(ConnectionKeys.MethodProperty, wu.Q().d());
+                            input.XE(ConnectionKeys.IpAddressProperty, wu.Q().X());
+                        }
+                        else
+                        {
+                            input.XE(ConnectionKeys.MethodProperty, the.GetMetaItem().d(""));
+                        }
+                        input.XE(ConnectionKeys.ScriptProperty, script);
+
+                        users = miroRelParser.QueryItems(ScriptEngine.SuffixText, input);
+
+                        if ( users != null && users.Length > 0 )
+                        {
+                            userRule = users[0];
+                            allow = userRule.ks(ConnectionKeys.AllowProperty);
+                            topMessage = userRule.ks(ConnectionKeys.ErrorMessageProperty);
+                            bottomMessage = userRule.ks(ConnectionKeys.ErrorCodeProperty);
+                            if ( allow != null && StringHelper.i(allow, "true") )
+                                authorized = true;
+                        }
+                    }
+                }
+            }
+
+            if ( authorized && currUserName != null && currUserName.Length > 0 )
+            {
+                Zs keyVal = (Zs) the.Items.U("_mirorel");
+                keyVal.r = currUserName;
+            }
+
+            if ( ! authorized && wu != null)
+            {
+                ElementInfo newKV = the.FindItem("");
+                newKV.Xb("WWW-Authenticate","Basic realm=\"EvdeFen Web Server\"");
+
+                ElementInfo httpKV = the.FindItem("_response");
+                httpKV.Xb("statuscode","401");
+                httpKV.Xb("statusdescription","Unauthorized.");
+
+                wu.Y().H(401,"Unauthorized.");
+            }
+
+            return authorized;
+        }
+
+        /// <summary>
+        /// This method is used to get the top message 
+        /// if mirorel:restrict fails
+        /// </summary>
+        /// <returns>String value of the top message.</returns>
+        public string GetAuthorizedUser()
+        {
+            return this.topMessage;
+        }
+
+        /// <summary>
+        /// This method is used to get the bottom message 
+        /// if mirorel:restrict fails
+        /// </summary>
+        /// <returns>String value of the bottom message.</returns>
+        public string GetAuthorizedPassword() 
+        {
+            return this.bottomMessage;
+        }
+
+        public void SetOtherwise(ElementNode node)
+        {
+            if ( node.v is ZI )
+            {
+                this.theParser.h(node);
+                this.theTagProcessor = (ZI)node.v;
+            }
+        }
+
+        /// <summary>
+        /// Returns the first segment of the request path after the servlet path
+        /// that starts with the '@' symbol. Will chop off the prefixed '@' symbol.
+        /// </summary>
+        /// <param name="jc">the request to read the path from.</param>
+        /// <returns>String with the segment, or null if there is none.</returns>
+        public static string ExtractTargetName ( IDocumentSource jc )
+        {
+            string retMe = null;
+
+            if ( jc == null)
+                return null;
+
+            string pathInfo = jc.Q().g();
+            string servPath = jc.Q().v();
+            string reqUserPath = StringHelper.y(pathInfo, servPath.Length);
+
+            if ( reqUserPath.Length > 1 )
+            {
+                string[] odp = StringHelper.m(reqUserPath, "/");
+
+                foreach (string key in odp)
+                {
+                    if ( key.StartsWith ("@") && key.Length > 1)
+                    {
+                        retMe = StringHelper.y(key,1);
+                        break;
+                    }
+                }
+            }
+            return retMe;
+        }
+
+        /// <summary>
+        /// CompileInit declares the restrict keyword in the compiled code.
+        /// It must not be used when restrict has children in its document.
+        /// </summary>
+        /// <param name="cc">the code writer.</param>
+        /// <returns>the name of the declared variable.</returns>
+        public string CompileInit(CodeWriter cc)
+        {
+            if ( CompilePhase == 1 )
+                throw new ProviderException("mirorel:compile", "The block MIRORELRestrictKeyWord only should not be compiled via compileInit.");
+
+            if ( theParser != null )
+                cc.WriteMember(theParser).NewLine();
+
+            string name = cc.DeclareVariable("MIRORELRestrictKeyWord", new object[] { CompilePhase, reqUserScriptletNode, reqRoleScriptletNode,
+                    reqAuthTokenScriptletNode, IsGlobalVisibility, "getFileBeingParsed()" });
+            cc.EndStatement();
+
+            return name;
+        }
+
+        public void WriteOutput(CodeWriter cc)
+        {
+            if (CompilePhase == 0)
+                throw new ProviderException("mirorel:compile", "The file MIRORELRestrictKeyWord only should be compiled via MIRORELRootKeyWord.");
+
+            if ( theParser != null )
+                cc.WriteMember(theParser).NewLine();
+            cc.Write("if (").WriteCall("MIRORELRestrictKeyWord", new object[] { CompilePhase, reqUserScriptletNode, reqRoleScriptletNode,
+                    reqAuthTokenScriptletNode, IsGlobalVisibility, "getFileBeingParsed()" }).Write(".isAuthorized(").WriteName().Write(")) {").NewLine().Indent();
+
+            NodeEnumerator children = theParser.e().R();
+
+            while ( children.rI() )
+            {
+                ElementNode n = (ElementNode)children.rj();
+                ICacheWriter handler = (ICacheWriter)n.v;
+                if ( handler != null )
+                    handler.WriteOutput(cc);
+            }
+
+            if ( theTagProcessor != null)
+            {
+                cc.Dedent().Write("} else {").NewLine().Indent();
+                theTagProcessor.WriteOutput(cc);
+            }
+
+            cc.Dedent().Write("}").NewLine();
+        }
+
+        public void SetScript(string c)
+        {
+            this.att = c;
+        }
+    }
+}
