@@ -122,6 +122,36 @@ namespace DataProvider
 			return connected;
 		}
 
+		// Sends the request (method, url, post data, headers) through the connection; an error status is raised with its code.
+		public string Send(string requestMethod, string requestUrl, byte[] data, string type)
+		{
+			method = requestMethod;
+			postData = data;
+			contentType = type;
+			url = requestUrl ?? url;
+			responseHeaders.Clear();
+			responseCookies.Clear();
+			var headers = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+			NodeEnumerator names = requestHeaders.GetKeys();
+			while (names.rI())
+			{
+				string name = (string)names.rj();
+				headers.Add(new System.Collections.Generic.KeyValuePair<string, string>(name, (string)requestHeaders.U(name)));
+			}
+			responseData = connection.Send(method, url, headers, postData, contentType);
+			responseText = Encoding.GetEncoding(charset).GetString(responseData);
+			if (statusCode >= 400)
+			{
+				lastError = statusCode + " " + statusText;
+				throw ErrorMessages.CreateException("HttpException", "HTTP protocol error. {0} {1}", statusCode, statusText);
+			}
+			return responseText;
+		}
+
+		public int GetStatusCode() { return statusCode; }
+		public HeaderCollection GetResponseHeaders() { return responseHeaders; }
+		public HeaderCollection GetResponseCookies() { return responseCookies; }
+
 		public static void RemoveIdleConnections(string connectionName)
 		{
 			IndexList<string> keysToClose = new IndexList<string>();
@@ -161,7 +191,7 @@ namespace DataProvider
 		{
 			string user = settings.ks("user");
 			string password = settings.ks("password");
-			string authScheme = settings.ks("");
+			string authScheme = settings.ks("authscheme");
 			string kerberosSpn = settings.ks("kerberosspn");
 			string kerberosRealm = settings.ks("kerberosrealm");
 			string kerberosKdc = settings.ks("kerberoskdc");
@@ -282,7 +312,7 @@ namespace DataProvider
 				proxyUser = settings.ks("proxy_user");
 				proxyPassword = settings.ks("proxy_password");
 				proxyAuthToken = settings.ks("proxy_authtoken");
-				proxyAuthScheme = settings.ks("");
+				proxyAuthScheme = settings.ks("proxy_authscheme");
 				string sslType = settings.ks("proxy_ssltype");
 				if (sslType != null)
 				{
@@ -519,6 +549,7 @@ namespace DataProvider
 
 			public void ReportHeader(string name, int code, string value)
 			{
+				owner.responseHeaders.e(name, value);
 				if (owner.writeSink != null)
 				{
 					owner.writeSink.ReportHeader(name, code, value);

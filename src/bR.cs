@@ -170,7 +170,7 @@ namespace DataProvider
 						if (b2 != 0)
 						{
 							isTerminator = false;
-							buf.kG(b);
+							buf.kG(new byte[] { (byte)b });
 							break;
 						}
 					}
@@ -181,7 +181,7 @@ namespace DataProvider
 					}
 				}
 
-				buf.kG(b);
+				buf.kG(new byte[] { (byte)b });
 			}
 
 			try

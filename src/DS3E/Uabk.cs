@@ -66,7 +66,7 @@ namespace DataProvider {
                 if (ResponseOptions.ScriptName==null) {
                     ResponseOptions.ScriptName=scriptName;
                 }
-                request.Run(this,true);
+                request.Send(this,true);
             } finally {
                 if (output!=null) {
                     PopOutput();
@@ -108,6 +108,7 @@ namespace DataProvider {
             ElementInfo input=EnsureItem("_input");
             GetItems().Put("_input",input);
             ElementInfo meta=EnsureItem("_meta");
+            EnsureItem("_response");
             ElementInfo output=EnsureItem("_output");
             output.AppendChild(input);
             GetItems().Put("_output",output);

@@ -22,6 +22,15 @@ namespace DataProvider
             EnsureCapacity(1); buffer[length++] = value; return this;
         }
 
+        public ByteBuilder Append(byte[] data, int offset, int count)
+        {
+            EnsureCapacity(count); SystemUtil.CopyArray(data, offset, buffer, length, count); length += count; return this;
+        }
+
+        public int GetLength() { return length; }
+
+        public void Clear() { length = 0; }
+
         private void EnsureCapacity(int count)
         {
             int required = length + count;

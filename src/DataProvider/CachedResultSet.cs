@@ -79,12 +79,11 @@ namespace DataProvider
 
         private void Connect()
         {
-            dataAccessNode.Connect();
+            // the shared data access is opened and closed by the connection (BaseConnection.Connect/Disconnect)
         }
 
         private void Disconnect()
         {
-            dataAccessNode.Disconnect();
             if (state != null)
             {
                 state.Release();

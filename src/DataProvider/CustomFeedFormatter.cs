@@ -9,14 +9,14 @@ namespace DataProvider {
         public void ProcessItem(ScriptContext pool, ElementInfo ds) {
             CacheRowWriter sd = new CacheRowWriter(ds);
             sd.e(false);
-            string outdata = builder.Xu(sd);
+            string outdata = builder.Build(sd);
             if (outdata != null && !outdata.Equals("")) {
                 buffer.rY(outdata);
                 WriteBuffer(pool);
             }
         }
         public void Flush(ScriptContext pool) {
-            string outdata = builder.kO();
+            string outdata = builder.GetSuffix();
             if (outdata != null && !outdata.Equals("")) {
                 buffer.rY(outdata);
                 WriteBuffer(pool);
@@ -38,7 +38,7 @@ namespace DataProvider {
             throw ex;
         }
         public void Initialize(ScriptContext rt) {
-            string outdata = builder.fk(new CacheRowWriter(rt.PeekMeta()), null);
+            string outdata = builder.GetPrefix();
             if (outdata != null && !outdata.Equals("")) {
                 buffer.rY(outdata);
                 WriteBuffer(rt);

@@ -60,7 +60,7 @@ namespace DataProvider
 				buffer.a(this.streamDependency);
 				buffer.h(this.weight);
 			}
-			buffer.i(HeadersFrame.EncodeHeaders(this.useHuffman));
+			buffer.i(HeadersFrame.EncodeHeaders(this.headers, this.useHuffman));
 			if (this.padLength > 0)
 			{
 				buffer.i(new byte[this.padLength]);
@@ -90,24 +90,24 @@ namespace DataProvider
 			byte[] block = buffer.i();
 			this.headers = HeadersFrame.DecodeHeaderBlock(block, 0, block.Length - this.padLength);
 		}
-		public static byte[] EncodeHeaders(bool huffman)
+		public static byte[] EncodeHeaders(HeaderList headers, bool huffman)
 		{
 			FrameBuffer buffer = new FrameBuffer();
-			for (int i = 0; i < HpackTables.byk.e(); i++)
+			for (int i = 0; i < headers.e(); i++)
 			{
-				string name = ((HeaderField)HpackTables.byk.c(i)).N().ToLower();
-				string value = ((HeaderField)HpackTables.byk.c(i)).V();
+				string name = ((HeaderField)headers.c(i)).N().ToLower();
+				string value = ((HeaderField)headers.c(i)).V();
 				int index = HpackTables.T.y(new HeaderField(name, value));
 				if (index != -1)
 				{
-					buffer.R((byte)(index | 128));
+					HeadersFrame.EncodeInteger(buffer, index, 128, 128);
 				}
 				else
 				{
 					index = HpackTables.T.g(name);
 					if (index != -1)
 					{
-						buffer.R((byte)(index | 64));
+						HeadersFrame.EncodeInteger(buffer, index, 64, 64);
 					}
 					else
 					{
@@ -116,12 +116,12 @@ namespace DataProvider
 						{
 							byte[] encoded = HuffmanCodec.q(name);
 							int encodedLength = encoded.Length;
-							buffer.R((byte)(encodedLength | 128));
+							HeadersFrame.EncodeInteger(buffer, encodedLength, 128, 128);
 							buffer.S(encoded, 0, encodedLength);
 						}
 						else
 						{
-							buffer.R((byte)name.Length);
+							HeadersFrame.EncodeInteger(buffer, name.Length, 128, 0);
 							buffer.i(AsciiStrings.sP(name));
 						}
 					}
@@ -129,12 +129,12 @@ namespace DataProvider
 					{
 						byte[] encoded = HuffmanCodec.q(value);
 						int encodedLength = encoded.Length;
-						buffer.R((byte)(encodedLength | 128));
+						HeadersFrame.EncodeInteger(buffer, encodedLength, 128, 128);
 						buffer.S(encoded, 0, encodedLength);
 					}
 					else
 					{
-						buffer.R((byte)value.Length);
+						HeadersFrame.EncodeInteger(buffer, value.Length, 128, 0);
 						buffer.i(AsciiStrings.sP(value));
 					}
 				}
@@ -142,29 +142,37 @@ namespace DataProvider
 			byte[] result = buffer.U();
 			return result;
 		}
+		// RFC 7541 section 5.1 integers; prefix is 2^N for an N-bit prefix.
+		private static void EncodeInteger(FrameBuffer buffer, int value, int prefix, int flags)
+		{
+			int mask = prefix - 1;
+			if (value < mask)
+			{
+				buffer.h(flags | value);
+				return;
+			}
+			buffer.h(flags | mask);
+			for (value -= mask; value >= 128; value >>= 7)
+			{
+				buffer.h((value & 127) | 128);
+			}
+			buffer.h(value);
+		}
 		private static int DecodeInteger(FrameBuffer buffer, int value, int prefix)
 		{
 			int mask = prefix - 1;
-			int result;
-			if ((value & mask) == mask)
+			int result = value & mask;
+			if (result == mask)
 			{
-				int high = 0;
-				int low = 0;
-				value = buffer.h();
-				if (value > prefix)
+				int next;
+				int shift = 0;
+				do
 				{
-					low = value - prefix;
-					high = buffer.h();
+					next = buffer.h();
+					result += (next & 127) << shift;
+					shift += 7;
 				}
-				else
-				{
-					low = value;
-				}
-				result = mask * (high + 1) + low;
-			}
-			else
-			{
-				result = (value & mask);
+				while ((next & 128) == 128);
 			}
 			return result;
 		}

@@ -230,6 +230,8 @@ namespace DataProvider
         {
         }
 
+        public void d() { Disconnect(); }
+
         #endregion
 
         public void Clear()

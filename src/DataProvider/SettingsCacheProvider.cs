@@ -127,7 +127,7 @@ namespace DataProvider
             catch (Exception e)
             {
                 IErrorLog log = (IErrorLog)context.CreateService("log.service");
-                log.XQ(e);
+                log.LogError(e);
             }
             return names;
         }

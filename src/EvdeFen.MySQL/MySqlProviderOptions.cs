@@ -39,12 +39,15 @@ namespace DataProvider {
       OptionBuilder.Config(DbOptions.SortTables, true);
       OptionBuilder.Config(DbOptions.SortProcedures, true);
       OptionBuilder.Config(DbOptions.Dialect, "MySQL");
+      OptionBuilder.Config(DbOptions.SourceResolvesFunctions, "UnregisteredFunction");
       OptionBuilder.Config(DbOptions.DateTimeFormats, new string[1] { "yyyy-MM-dd HH:mm:ss" });
       SqlParser.RegisterDialectProcessor(new MySqlDialectProcessor());
     }
 
     public static IDataAccess CreateDataAccess(MySqlConnectionContext manager) {
-      return new MySqlDataContext();
+      IDataAccess access = new MySqlDataContext();
+      // Support Enhanced SQL (qF): SELECTs run through the client-side engine (DataAccessNode -> CachedResultSet).
+      return manager == MySqlConnectionContext.qF ? new DataAccessNode(access) : access;
     }
   }
 }

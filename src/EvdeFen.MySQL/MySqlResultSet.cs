@@ -29,6 +29,8 @@ namespace DataProvider {
       endOfRows = false;
     }
 
+    public MySqlResultSet(SqlStatement statement, ValueConverter queryData) : this((ProviderCommand)null, queryData) { }
+
     public bool Previous() {
       throw new ProviderException("MySqlResult", "Moving previous is not supported by current cursor.");
     }

@@ -255,7 +255,7 @@ namespace DataProvider {
 			ExpressionList<IValueBag> dataList;
 			if ((MySqlProviderOptions.TypeNames != null && MySqlProviderOptions.TypeNames.ContainsKey(path))) {
 				// see if the column info is in memory
-				xswColumns = (INamedNode) CacheSerializer.c( MySqlProviderOptions.TypeNames.i( path ) );
+				xswColumns = (INamedNode) CacheSerializer.c( MySqlProviderOptions.TypeNames.Get( path ) );
 			}
 
 			if ((xswColumns == null)) {

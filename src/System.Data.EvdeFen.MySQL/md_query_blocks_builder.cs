@@ -332,8 +332,11 @@ namespace DataProvider {
 			if( orderBy.Length > 0 ) {
 				text.rY( orderBy );
 			}
-			if( !(limit < 0 && offset < 0) ) {
+			if( limit >= 0 ) {
 				text.rY( " LIMIT " ).rY( limit.ToString() );
+				if( offset > 0 ) {
+					text.rY( " OFFSET " ).rY( offset.ToString() );
+				}
 			}
 			return text.ToString();
 		}

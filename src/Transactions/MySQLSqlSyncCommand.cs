@@ -33,10 +33,10 @@ namespace DataProvider {
 
           bool bulk = (block.GetCount() > 1);
           for (int cnt = 0; cnt < block.GetCount(); cnt++) {
-            String query = block.GetCommand(cnt).ReplaceValueWithIndicies(bulk);
-            TypedHashtable<String, String> parms = block.GetCommand(cnt).xmlAttribs;
+            String query = block.GetCommand(cnt).BuildCommand(bulk);
+            TypedHashtable<String, String> parms = block.GetCommand(cnt).parameterMap;
             if (bulk) {
-              errTempTableName = block.GetCommand(cnt).OperationType + "#Temp";
+              errTempTableName = block.GetCommand(cnt).tableName + "#Temp";
             }
 
             NodeEnumerator attribs = parms.GetKeys();
@@ -54,7 +54,7 @@ namespace DataProvider {
 
           // Execute any batch updates gathered
           if (block.GetCount() > 1) {
-            String query = block.GetCommand(0).Batch();
+            String query = block.GetCommand(0).BuildUpdateOrDelete();
             IResultSet irs = ExecSql(query, Parameters);
             if (irs.GetRowsAffected() > 0) {
               rowsAffected += irs.GetRowsAffected();

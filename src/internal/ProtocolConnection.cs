@@ -277,7 +277,7 @@ namespace DataProvider {
 
             if (initialData.Length > 5 && initialData[4] == 255) {
                MySqlErrorPacket error = ProtocolHelper.ReadErrorPacket(new MemoryByteReader(initialData),
-                                           prv_connectionContext.GetCharsetId(), MySqlCharset.Latin1Encoding);
+                                           prv_connectionContext.GetCapabilities(), MySqlCharset.Latin1Encoding);
                prv_traceLogger.Log(5, "Handshake", error.GetDetail());
                throw ResourceMessages.CreateException("Handshake", error.GetDetail(), new object[0]);
             }
@@ -300,8 +300,8 @@ namespace DataProvider {
 
             writer = new PacketWriter();
             byte[] scramble = handshake.GetBuffer();
-            ProtocolPackets.WriteHandshakeResponse(handshake.GetText(), scramble, scramble.Length,
-                                                   prv_connectionContext.GetCharsetId(),
+            ProtocolPackets.WriteHandshakeResponse(handshake.GetText(), scramble, prv_connectionContext.GetCharsetId(),
+                                                   prv_connectionContext.GetCapabilities(),
                                                    prv_connectionContext.GetClientFlags(), prv_maxAllowedPacket,
                                                    prv_user.GetText(), prv_passwd.GetText(), prv_dbname.GetText(),
                                                    writer);
@@ -317,7 +317,7 @@ namespace DataProvider {
                prv_traceLogger.Log(5, "Handshake", "Handshake OK.");
             } else if (responseType == 255) {
                MySqlErrorPacket error = new MySqlErrorPacket();
-               ProtocolPackets.ReadStmtPrepareOk(responseData, responseLength, prv_connectionContext.GetCharsetId(),
+               ProtocolPackets.ReadStmtPrepareOk(responseData, responseLength, prv_connectionContext.GetCapabilities(),
                                                  prv_connectionContext.GetEncoding(), error);
                String detail = error.GetDetail();
                prv_traceLogger.Log(3, "Error", detail);
@@ -367,11 +367,11 @@ namespace DataProvider {
          smt.Execute(row);
 
          while(row.Next()) {
-            int id = (int) row.GetValue(2, 11);
+            object id = row.GetValue(2, 11);
             String charsetName = (String) row.GetValue(1, 16);
 
-            if (charsetName != null) {
-               prv_connectionContext.AddCharset(id, charsetName);
+            if (charsetName != null && id != null) {
+               prv_connectionContext.AddCharset((int) id, charsetName);
             }
          }
          QueryBuilder charsetName2 = new QueryBuilder();

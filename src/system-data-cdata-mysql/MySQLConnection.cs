@@ -5,6 +5,7 @@ using System.IO;
 
 namespace DataProvider {
 	internal class MirorelDataAccess : SqlDataAccessBase, EvdeFen.Sql.IDataAccess, EvdeFen.Sql.IDataNode {
+		public MirorelDataAccess(IDataAccess parent) : base(parent) { }
 		public override bool GetAutoCommit() {
 			if (InnerAccess != null) {
 				return InnerAccess.GetAutoCommit();
@@ -498,7 +499,7 @@ namespace DataProvider {
 				}
 				INamedNode node = null;
 				if (MySqlProviderOptions.TypeNames != null && MySqlProviderOptions.TypeNames.ContainsKey(file)) {
-					node = (INamedNode)CacheSerializer.c(MySqlProviderOptions.TypeNames.i(file));
+					node = (INamedNode)CacheSerializer.c(MySqlProviderOptions.TypeNames.Get(file));
 				}
 				ExpressionList<IValueBag> infoItems;
 				if (node == null) {

@@ -11,6 +11,9 @@ namespace DataProvider {
     }
 
     public ColumnInfo GetColumnAt(int index) { return GetAt(index); }
+    public ExpressionList<ColumnInfo> L() { return GetItems(); }
+    public bool W(String name) { return ContainsName(name); }
+    public bool ContainsColumn(String name) { return ContainsName(name); }
     public ColumnInfo GetColumnByName(String name) { return GetByName(name); }
 
     public String GetColumnId(int index) { return GetAt(index).GetId(); }

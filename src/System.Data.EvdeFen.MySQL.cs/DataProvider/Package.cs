@@ -236,7 +236,7 @@ namespace DataProvider
             IMetadataSource source = new ResourceLoader(null);
             try
             {
-                if (!source.ff(path, ""))
+                if (!source.Exists(path, ""))
                     throw new IOException();
             }
             catch (IOException)
@@ -352,7 +352,7 @@ namespace DataProvider
         {
             this.element = element;
             ScriptRunner.F(this.element.c());
-            if (!(this.element.c().v is nd) && !(this.element.c().v is ZO))
+            if (!(this.element.c().v is CallElement))
                 throw new MirorelSyntaxException("mirorel:first", "mirorel:first can only be within mirorel:call or mirorel:enum.",
                         this.element);
             if (element.E == null || element.E.h() == 0)
@@ -757,7 +757,7 @@ namespace DataProvider
                     try
                     {
                         IStreamSource source = new ResourceLoader(context);
-                        input = (ResponseStream)source.I(path, "r", false);
+                        input = (ResponseStream)source.OpenInputStream(path, "r", false);
                         byte[] buffer = new byte[10240];
                         int count;
                         while ((count = input.H(buffer, 0, 10240)) > 0)

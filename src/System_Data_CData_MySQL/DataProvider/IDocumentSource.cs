@@ -8,5 +8,10 @@ namespace DataProvider {
 		bool IsSecure();
     bool IsInRole(string role);
     string MapPath(string path);
+    IValueReader Q();
+    IDocumentWriter Y();
+    bool Y(string role);
+    string X();
+    void Initialize();
 	}
 }

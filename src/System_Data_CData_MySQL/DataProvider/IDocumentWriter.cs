@@ -12,5 +12,8 @@ namespace DataProvider {
 		void Redirect(string url);
 		void SetBuffered(bool buffered);
 		string GetContentType();
+    int i();
+    void h(int code);
+    void H(int code, string description);
 	}
 }

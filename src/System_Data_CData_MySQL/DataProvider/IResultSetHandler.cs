@@ -8,5 +8,9 @@ namespace DataProvider {
 		void OnOutputParameters(string sql, IResultSet results);
 		void OnReturnValue(string sql, IResultSet results);
 		void OnError(int code, string message);
+		void OnMessage(int level, string message);
+		void OnInsert(string changeSet, IResultSet row);
+		void OnDelete(string changeSet, IResultSet row);
+		void OnUpdate(string changeSet, IResultSet row);
 	}
 }

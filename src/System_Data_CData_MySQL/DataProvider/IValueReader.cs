@@ -29,5 +29,12 @@ namespace DataProvider {
 		string GetUserName();
 		string GetBody();
     void SetPath(string path);
+    string A(string name);
+    string k(string name);
+    string w();
+    string d();
+    string X();
+    string g();
+    string v();
 	}
 }

@@ -25,6 +25,9 @@ internal class FormatOptions2 {
     this.__nfi = nfi;
   }
 
+  public int l() { return GetFormatVersion(); }
+  public CultureInfo GetValueFormat() { return GetCulture(); }
+
   private int __index = 2;
   private string __resourceDirPath = null;
   private System.Globalization.CultureInfo __nfi;

@@ -318,6 +318,9 @@ internal class ValueConverter {
     return retVal;
   }
 
+  public object J(string strValue, int iJDBCType, int iPrecision) { return ConvertTo(strValue, iJDBCType, iPrecision); }
+  public string c(object obj) { return ToText(obj); }
+
   public static ValueConverter Instance;
   private static DateTimeValue LOCK = new DateTimeValue();
 

@@ -116,7 +116,7 @@ namespace DataProvider
 			return;
 		}
 
-		public void OnEvdeFenSection(string text)
+		public void OnCDataSection(string text)
 		{
 			return;
 		}

@@ -9,7 +9,7 @@ namespace DataProvider
 	//error is set, further events are ignored.
 
 
-	internal class XmlEventWriter : IStringWriter
+	internal partial class XmlEventWriter : IStringWriter
 	{
 		
 		//The error raised while handling the events
@@ -189,6 +189,10 @@ namespace DataProvider
 				}
 			}
 
+			if (path.Equals("/")){
+				//the row element itself: its attributes are named @name
+				return "";
+			}
 			//replace the /'s and ['s, take out the .'s and ]'s
 			char[] characters = new char[path.Length];
 			int length = 0;
@@ -521,7 +525,7 @@ namespace DataProvider
 				if (inEncapsulation){
 					WriteEncapsulated(encapsulationPath.ToString(), textBuffer.ToString());
 				}else{
-					if (column != null){
+					if (column != null && (column.Length > 0 || textBuffer.ToString().Trim().Length > 0)){
 						SetNodeValue(ApplyDefaultNamespace(column), textBuffer.ToString());
 						//store the repetition so we get get the node index later.
 						SetNodeValue("xml:repeatElementOrder", column);

@@ -629,7 +629,7 @@ namespace DataProvider
           		    }
           		    if (System.IO.Directory.Exists(c))
           		    {
-              		    c = c + "\\" + CacheFileName;
+              		    c = System.IO.Path.Combine(c, CacheFileName);
           		    }
           		    c = "data source=file:" + c;
       	      }

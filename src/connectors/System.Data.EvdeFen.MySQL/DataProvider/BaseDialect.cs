@@ -2,6 +2,11 @@ using System;
 
 namespace DataProvider {
 	internal class BaseDialect : EvdeFen.Sql.IDialect {
+		internal sealed class GenericFunction : SqlFunction {
+			public GenericFunction(string name, int type, int minArgs, int maxArgs) : base(name, type, minArgs, maxArgs) { }
+			public override bool IsEvaluatedOnServer() { return true; }
+		}
+
 		public virtual EvdeFen.Sql.RebuildOptions GetRebuildOptions() {
 			EvdeFen.Sql.RebuildOptions options = EvdeFen.Sql.RebuildOptions.SQLite;
 			return options;

@@ -11,7 +11,7 @@ namespace DataProvider {
 		}
 
 		internal static void InitializeBuiltinFunctions() {
-			builtinFunctions = CollectionFactory.CreateHashtable();
+			builtinFunctions = new TypedHashtable<string, EvdeFen.Sql.IFunction>();
 			if (ValueHelper.IsNullOrEmpty(MySqlProviderOptions.OptionBuilder.GetConfigAsString(EvdeFen.Sql.DbOptions.SourceResolvesFunctions, ""))) {
 				String[] names = MySqlProviderOptions.OptionBuilder.GetConfigAsStringArray(EvdeFen.Sql.DbOptions.ServerSideFunctions, null);
 				for (int index = 0; names != null && index < names.Length; ++index) {

@@ -12,7 +12,7 @@ namespace DataProvider {
 		}
 
 		public System.Type GetTypeByName(string name) {
-			ITypeResolver lockTarget;
+			ITypeResolver lockTarget = null;
 			bool lockTaken = false;
 			Type type;
 			try

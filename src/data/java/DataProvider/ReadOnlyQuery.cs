@@ -121,7 +121,7 @@ namespace DataProvider {
               if (columns.IsKey(i)) {
                 keyCount++;
                 string columnName = columns.GetColumnName3(i);
-                if (!columns.IsKey(columnName)) {
+                if (SqlUtilities.FindRightOperand(statement.GetCriteria(), columnName) == null) {
                   onlyKeyCriteria = false;
                   break;
                 }

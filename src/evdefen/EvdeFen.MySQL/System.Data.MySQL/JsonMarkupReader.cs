@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 namespace DataProvider
 {
-    internal sealed class JsonMarkupReader : JsonReaderBase
+    internal sealed partial class JsonMarkupReader : JsonReaderBase
     {
         private const int StateStart = 0;
         private const int StateRoot = 1;

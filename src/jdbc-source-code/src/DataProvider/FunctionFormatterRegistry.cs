@@ -96,7 +96,7 @@ namespace DataProvider
             }
             else
             {
-                result = wpT.c(name);
+                result = System.Type.GetType(name, false, true);
             }
             return result;
         }

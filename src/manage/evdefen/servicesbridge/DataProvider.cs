@@ -321,7 +321,7 @@ namespace DataProvider {
 
             if ( authorized && currUserName != null && currUserName.Length > 0 )
             {
-                Zs keyVal = (Zs) the.Items.U("_mirorel");
+                EngineItem keyVal = (EngineItem) the.Items.U("_mirorel");
                 keyVal.r = currUserName;
             }
 
@@ -362,10 +362,10 @@ namespace DataProvider {
 
         public void SetOtherwise(ElementNode node)
         {
-            if ( node.v is ZI )
+            if ( node.v is CatchElement )
             {
                 this.theParser.h(node);
-                this.theTagProcessor = (ZI)node.v;
+                this.theTagProcessor = (CatchElement)node.v;
             }
         }
 

@@ -777,7 +777,7 @@ namespace DataProvider {
 				}
 				if (loggerSink != null) {
 					if ((f == -1) || (f <= GetVerbosity())) {
-						loggerSink.P(a);
+						loggerSink.Log(a);
 					}
 				}
 			} catch (Exception){}
@@ -1571,6 +1571,23 @@ namespace DataProvider {
 				}
 			}
 		}
+
+		// Short names used by MirorelDataAccess and MetaData.
+		internal String NN() { return GetDataPath(); }
+		internal String Nb() { return GetBaseDirectory(); }
+		internal String Ni() { return GetLocation(); }
+		internal bool NM() { return IsUpperCaseIdentifiers(); }
+		internal String N() { return ResolveCatalog(); }
+		internal String i() { return ResolveSchema(); }
+		internal bool A(String a, bool f) { return GetBooleanProperty(a, f); }
+		internal String[] U() { return GetCatalogs2(); }
+		internal SchemaInfo[] D(String a) { return GetSchemas2(a); }
+		internal TableInfoList e(String a, String f, String k) { return ListTables(a, f, k); }
+		internal TableInfoList v(String a, String f, String k) { return ListViews(a, f, k); }
+		internal ColumnInfoCollection o(String a, String f, String k) { return FilterColumns(a, f, k, true, true); }
+		internal ColumnInfoCollection d(String a, String f, String k) { return FindColumns(a, f, k); }
+		internal ProcedureInfoList w(String a, String f, String k) { return FindProcedures(a, f, k); }
+		internal StoredProcedureParameterList l(String a, String f, String k) { return FindProcedureParameters(a, f, k); }
 
 		private static System.Globalization.CultureInfo ParseCulture(String culture){
 			System.Globalization.CultureInfo cultureInfo = System.Globalization.CultureInfo.InvariantCulture;

@@ -7,6 +7,8 @@ namespace DataProvider
         private IDataAccess dataAccess;
         private IDataAccess parentAccess;
         private bool positioned = false;
+        private ExpressionList<object[]> buffered;
+        private int next;
 
         internal SqlPagedCursor(IDataConnection connection, IDataAccess parentAccess, IDataAccess dataAccess, bool cached, int batchSize, int pageSize, int limit, int offset, SqlTable table, int ordinal, JoinType joinType) : base(connection, cached, batchSize, pageSize, limit, offset, table, ordinal, joinType)
         {
@@ -32,6 +34,7 @@ namespace DataProvider
         {
             int flags = joined ? 16 : 0;
             IResultSet resultSet;
+            buffered = null;
             if (table.GetQuery() != null && table.GetQuery() is SqlSelectStatement)
             {
                 var statement = (SqlSelectStatement)table.GetQuery();
@@ -70,7 +73,7 @@ namespace DataProvider
                 bool written = false;
                 if (selectAll)
                 {
-                    sql.Append("[*]");
+                    sql.Append("*");
                     written = true;
                 }
                 if (!selectAll || hasPseudoColumns)
@@ -101,31 +104,45 @@ namespace DataProvider
                 string joins = planner.GetJoinSql(table);
                 sql.Append(" ").Append(joins);
                 ExpressionList<QueryParameter> queryParameters = planner.GetParameters(table);
-                resultSet = dataAccess.ExecuteQuery(new SQLQuery(SqlParser.Parse(sql.ToString()), 1), queryParameters, flags);
+                SqlBuilder rebuilt = SqlBuilder.CreateBuilder();  // the [quoted] text in the server's dialect
+                rebuilt.SetStatement(SqlParser.Parse(sql.ToString()).GetStatement());
+                resultSet = dataAccess.ExecuteQuery(new SQLQuery(SqlParser.Parse(rebuilt.Build()), 1), queryParameters, flags);
             }
             return resultSet;
         }
 
         protected override void RewindResult(IResultSet resultSet)
         {
-            resultSet.Absolute(CachedResultSet.BeforeFirstRow);
+            // the server's cursor is forward-only: the table is read once into memory and rewound there
+            if (buffered == null)
+            {
+                buffered = new ExpressionList<object[]>();
+                resultSet.GetMetadata();
+                int count = resultSet.GetColumnCount();
+                while (resultSet.Next())
+                {
+                    object[] values = new object[count];
+                    for (int i = 0; i < count; i++) values[i] = resultSet.GetValue(i);
+                    buffered.Add(values);
+                }
+            }
+            next = 0;
             positioned = true;
         }
 
         protected override IExprList ReadNextRow(IResultSet resultSet, IExprList row)
         {
             IExprList filled;
-            if (resultSet == null || !positioned || !resultSet.Next())
+            if (resultSet == null || !positioned || buffered == null || next >= buffered.GetCount())
             {
                 positioned = false;
                 filled = null;
             }
             else
             {
-                int count = resultSet.GetColumnCount();
-                for (int i = 0; i < count; i++)
+                foreach (object value in buffered.GetItem(next++))
                 {
-                    row.AddFlattened(new DataValue(resultSet.GetValue(i)));
+                    row.AddFlattened(new DataValue(value));
                 }
                 filled = row;
             }

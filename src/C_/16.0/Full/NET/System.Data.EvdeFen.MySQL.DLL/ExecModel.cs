@@ -263,7 +263,7 @@ namespace DataProvider
 			public static bool IsSelectQuery(SQLQuery query)
 			{
 				bool result;
-				bool isSelect = ((Enum) query.GetQuery().GetStatementType()).CompareTo(StatementType.SELECT) == 0;
+				bool isSelect = ((Enum) query.GetQuery().GetStatementType()).CompareTo(EvdeFen.Sql.StatementType.SELECT) == 0 && query.GetQuery().GetSelect().GetTable() != null;
 				if (!isSelect)
 				{
 					result = false;

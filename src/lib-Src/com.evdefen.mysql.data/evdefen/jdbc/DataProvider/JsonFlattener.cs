@@ -2,7 +2,7 @@ using System;
 
 namespace DataProvider
 {
-	internal class JsonFlattener : IStringSink
+	internal partial class JsonFlattener : IStringSink
 	{
 		public static string XmlFormat = "xml";
 

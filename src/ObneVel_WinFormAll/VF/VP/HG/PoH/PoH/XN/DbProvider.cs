@@ -189,6 +189,8 @@ namespace DataProvider
                     vConn = new SqliteConnection();
                     providerName = pProvider;
                 }
+                else if (string.Compare(pProvider, "System.Data.CData.MySQL", true) == 0)
+                    vConn = new System.Data.CData.MySQL.MySQLConnection();
 
                 if (vConn == null && (vConn = CreateFromFactory(pProvider, out pMessage)) != null)
                 {

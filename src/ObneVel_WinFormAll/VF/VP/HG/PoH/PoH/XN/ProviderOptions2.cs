@@ -139,6 +139,11 @@ namespace DataProvider
             this.timeout = pValue;
         }
 
+        public bool IsDropTable() { return loaded; }
+        public bool IsAlterTable() { return readOnly; }
+        public bool IsTruncateTable() { return pooled; }
+        public bool T() { return locked; }
+
         private bool initialized = false;
         private bool dirty = false;
         private bool cacheEnabled = true;

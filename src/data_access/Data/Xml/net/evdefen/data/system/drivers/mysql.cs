@@ -622,6 +622,10 @@ namespace DataProvider {
 			protocol = null;
 		}
 
+		internal ProtocolConnection GetProtocol() {
+			return protocol;
+		}
+
 		private BaseConnection GetConnection() {
 			return connection;
 		}

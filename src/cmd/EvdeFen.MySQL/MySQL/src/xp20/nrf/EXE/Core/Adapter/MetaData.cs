@@ -95,8 +95,8 @@ namespace DataProvider {
                     rows = ReadColumns(catalog, schema, table, isForeignKey ? 4 : 2);
                 } else if (ValueHelper.g("sys_connection_props", query.GetTableName())) {
                     var metadata = ProviderCapabilities.GetConnectionStringMetadata();
-                    metadata.y();
-                    rows = metadata.L();
+                    metadata.Sort();
+                    rows = metadata.GetItems();
                 } else if (ValueHelper.g("sys_sqlinfo", query.GetTableName())) {
                     rows = ReadSqlInfo(query.GetCriteria());
                 }

@@ -1,0 +1,44 @@
+// Mutable text buffer (StringBuilder wrapper) used to build SQL, XML and JSON text.
+using System;
+using System.Globalization;
+using System.Text;
+
+namespace DataProvider
+{
+    public class SqlTextBuilder
+    {
+        private readonly StringBuilder text;
+
+        public SqlTextBuilder() { text = new StringBuilder(); }
+        public SqlTextBuilder(int capacity) { text = new StringBuilder(capacity); }
+        public SqlTextBuilder(string value) { text = new StringBuilder(value); }
+
+        public SqlTextBuilder Append(object value)
+        {
+            IFormattable formattable = value as IFormattable;
+            text.Append(formattable != null ? formattable.ToString(null, CultureInfo.InvariantCulture) : value);
+            return this;
+        }
+        public SqlTextBuilder Append(char value) { text.Append(value); return this; }
+        public SqlTextBuilder Append(string value) { text.Append(value); return this; }
+        public SqlTextBuilder rY(object value) { return Append(value); }
+        public SqlTextBuilder rY(char value) { return Append(value); }
+        public SqlTextBuilder rY(string value) { return Append(value); }
+
+        public int GetLength() { return text.Length; }
+        public int Length() { return text.Length; }
+        public int T() { return text.Length; }
+
+        public void SetLength(int length) { text.Length = length; }
+        public void x(int length) { SetLength(length); }
+        public void e(int length) { SetLength(length); }
+
+        public char CharAt(int index) { return text[index]; }
+        public char a(int index) { return CharAt(index); }
+
+        public int IndexOf(string value) { return text.ToString().IndexOf(value, System.StringComparison.Ordinal); }
+        public int o(string value) { return IndexOf(value); }
+
+        public override string ToString() { return text.ToString(); }
+    }
+}

@@ -1,0 +1,154 @@
+// A command sent over a ProtocolConnection: text (1) or stored procedure call (4).
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace DataProvider {
+	internal class ProviderCommand {
+		private string sql;
+		private int commandType;
+		private ProtocolConnection protocol;
+		private List<object[]> parameters = new List<object[]>();
+
+		public ProviderCommand(string sql, int commandType, ProtocolConnection protocol) {
+			this.sql = sql;
+			this.commandType = commandType;
+			this.protocol = protocol;
+		}
+
+		public void AddParameter(string name, int type, string value) {
+			parameters.Add(new object[] { name, type, value, false });
+		}
+
+		public void AddOutputParameter(string name) {
+			parameters.Add(new object[] { name, 254, null, true });
+		}
+
+		public MySqlResultSet ExecuteReader() {
+			bool hasOutput;
+			string text = BuildText(out hasOutput);
+			StatementBase2 statement = new StatementBase2();
+			statement.Initialize(protocol.GetSession(), text, protocol.GetLogger());
+			statement.SetHasOutput(hasOutput);
+			MySqlResultSet result = new MySqlResultSet(this, protocol.GetSettings());
+			statement.Execute(result);
+			return result;
+		}
+
+		public int ExecuteNonQuery() {
+			MySqlResultSet result = ExecuteReader();
+			int affected = result.GetRowsAffected();
+			while (result.NextResult()) {
+				affected += result.GetRowsAffected();
+			}
+			return affected;
+		}
+
+		// COM_STMT_PREPARE; the result holds the parameter and column fields, its current row is the statement id.
+		public MySqlResultSet Prepare() {
+			DatabaseConnection session = protocol.GetSession();
+			PacketChannel channel = session.GetChannel();
+			MemoryByteWriter writer = new MemoryByteWriter();
+			writer.WriteByte(22);
+			writer.WriteBytes(session.GetEncoding().GetEncoding().GetBytes(sql));
+			channel.Send(ProtocolHelper.WrapPacket(writer.ToArray(), 0), true);
+			byte[] first = channel.ReadRaw();
+			if (ProtocolHelper.ReadResponseType(first) == 255) {
+				MySqlErrorPacket error = ProtocolHelper.ReadErrorPacket(new MemoryByteReader(first), session.GetCapabilities(), session.GetResponseEncoding());
+				throw new ProviderException("Statement", error.FormatError());
+			}
+			int statementId = first[5] | first[6] << 8 | first[7] << 16 | first[8] << 24;
+			int columns = first[9] | first[10] << 8, paramCount = first[11] | first[12] << 8;
+			List<byte[]> fields = new List<byte[]>();
+			int total = (paramCount > 0 ? paramCount + 1 : 0) + (columns > 0 ? columns + 1 : 0);
+			for (int i = 0; i < total; i++) {
+				fields.Add(channel.ReadRaw());
+			}
+			MySqlResultSet result = new MySqlResultSet(this, protocol.GetSettings());
+			result.Reset(session, new Packet(fields));
+			result.ReadParameterAndColumnFields(paramCount, columns);
+			result.SetCurrentRow(statementId);
+			return result;
+		}
+
+		// The SQL text with the parameters written in as literals; a procedure becomes CALL plus a SELECT of its outputs.
+		private string BuildText(out bool hasOutput) {
+			hasOutput = false;
+			if (commandType == 4) {
+				StringBuilder call = new StringBuilder("CALL ").Append(sql).Append("(");
+				StringBuilder select = new StringBuilder();
+				for (int i = 0; i < parameters.Count; i++) {
+					object[] p = parameters[i];
+					string var = "@_p_" + Trim((string)p[0]);
+					if (i > 0) call.Append(", ");
+					if ((bool)p[3]) {
+						call.Append(var);
+						select.Append(select.Length == 0 ? "SELECT " : ", ").Append(var).Append(" AS `").Append(Trim((string)p[0]).Replace("`", "``")).Append("`");
+					} else {
+						call.Append(Literal(p));
+					}
+				}
+				call.Append(")");
+				hasOutput = select.Length > 0;
+				return hasOutput ? call + "; " + select : call.ToString();
+			}
+			if (parameters.Count == 0) {
+				return sql;
+			}
+			StringBuilder b = new StringBuilder();
+			int next = 0;
+			for (int i = 0; i < sql.Length; i++) {
+				char c = sql[i];
+				if (c == '\'' || c == '"' || c == '`') {
+					int end = i + 1;
+					while (end < sql.Length && sql[end] != c) {
+						if (sql[end] == '\\' && c != '`') end++;
+						end++;
+					}
+					b.Append(sql, i, Math.Min(end + 1, sql.Length) - i);
+					i = end;
+				} else if (c == '?' && next < parameters.Count) {
+					b.Append(Literal(parameters[next++]));
+				} else if (c == '@' && (i + 1 >= sql.Length || sql[i + 1] != '@') && (i == 0 || sql[i - 1] != '@')) {
+					int end = i + 1;
+					while (end < sql.Length && (char.IsLetterOrDigit(sql[end]) || sql[end] == '_' || sql[end] == '$')) end++;
+					object[] p = Find(sql.Substring(i + 1, end - i - 1));
+					if (p != null && !(bool)p[3]) {
+						b.Append(Literal(p));
+					} else {
+						b.Append(sql, i, end - i);
+					}
+					i = end - 1;
+				} else {
+					b.Append(c);
+				}
+			}
+			return b.ToString();
+		}
+
+		private static string Trim(string name) {
+			return name != null && name.StartsWith("@") ? name.Substring(1) : name;
+		}
+
+		private object[] Find(string name) {
+			foreach (object[] p in parameters) {
+				if (string.Equals(Trim((string)p[0]), name, StringComparison.OrdinalIgnoreCase)) return p;
+			}
+			return null;
+		}
+
+		private static string Literal(object[] p) {
+			string value = (string)p[2];
+			int type = (int)p[1];
+			if (value == null) return "NULL";
+			if (type == 16) {
+				return (value == "1" || StringHelper.EqualsIgnoreCase(value, "true")) ? "1" : "0";
+			}
+			decimal d;
+			if ((type == 1 || type == 2 || type == 3 || type == 8) && decimal.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) {
+				return value;
+			}
+			return "'" + value.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\0", "\\0") + "'";
+		}
+	}
+}

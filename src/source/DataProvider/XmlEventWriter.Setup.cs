@@ -1,0 +1,71 @@
+// Constructor and entry points of XmlEventWriter: an XML document read into the rows of a script's output.
+namespace DataProvider
+{
+	internal partial class XmlEventWriter
+	{
+		// repeat: the element that makes a row (/root/item), or /root/* for each child of /root.
+		public XmlEventWriter(ISchemaWriter writer, string repeat)
+		{
+			nodeFactory = writer;
+			ElementAliases = new HeaderCollection();
+			ContentAliases = new HeaderCollection();
+			MappedPaths = new HeaderCollection();
+			encapsulatedColumns = new HeaderCollection();
+			PendingValues = new TypedHashtable<string, IndexList<string>>();
+			RepeatPaths = new TypedHashtable<string, string>();
+			ExcludedPaths = new TypedHashtable<string, string>();
+			SkipPaths = new TypedHashtable<string, string>();
+			Nodes = new ExpressionList<IValueBag>();
+			PendingNodes = new ExpressionList<IValueBag>();
+			Counters = new ExpressionList<HeaderCollection>();
+			CurrentNode = writer.CreateItem();
+			CandidateNode = writer.CreateItem();
+			currentPath = new SqlTextBuilder();
+			contentPath = new SqlTextBuilder();
+			repeatPath = new SqlTextBuilder();
+			textBuffer = new SqlTextBuilder();
+			encapsulationPath = new SqlTextBuilder();
+			pathLengths = new IndexList<int>();
+			contentLengths = new IndexList<int>();
+			repeatLengths = new IndexList<int>();
+			wrapperLengths = new IndexList<int>();
+			elementText = new TypedHashtable<string, SqlTextBuilder>();
+			contentText = new TypedHashtable<string, SqlTextBuilder>();
+			rowText = new TypedHashtable<string, SqlTextBuilder>();
+			contentMarker = rowMarker = repeatMarker = namespacePrefix = "";
+			valueSeparator = ",";
+			pathSeparator = '.';
+			encapsulationFormat = XmlFormatName;
+			wrapRepeats = true;
+			string path = (repeat ?? "/").TrimEnd('/');
+			if (path.EndsWith("/*")) SkipPaths.Put(path, path);
+			else RepeatPaths.Put(path, path);
+			valueSource = new MirorelParser(this, null);
+		}
+
+		// A column taken from an element or attribute path (/root/item/name, /root/item@id) instead of the inferred name.
+		public void MapColumn(string column, string path)
+		{
+			MappedPaths.e(path, column);
+		}
+
+		// Reads the document and sends each row, with the values found outside the rows, to the writer.
+		public void Read(string xml)
+		{
+			valueSource.U(xml);
+			if (PendingError != null) throw PendingError;
+			for (int i = 0; i < Nodes.GetCount(); i++)
+			{
+				IValueBag row = nodeFactory.GetResultItem();
+				ValueHelper.K(Nodes.GetItem(i), row, false);
+				NodeEnumerator keys = PendingValues.GetKeys();
+				while (keys.rI())
+				{
+					string key = (string)keys.rj();
+					foreach (string value in PendingValues.Get(key)) row.XQ(key, value);
+				}
+				nodeFactory.Flush();
+			}
+		}
+	}
+}
