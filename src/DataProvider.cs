@@ -74,7 +74,7 @@ namespace DataProvider
 			{
 				key = ValueHelper.NA("{0}:{1}", connectionName, suffix);
 			}
-			if (!ValueHelper.Ak(key))
+			if (ValueHelper.Ak(key))
 			{
 				isPooled = false;
 				poolKey = null;

@@ -58,6 +58,7 @@ namespace DataProvider { using EvdeFen.Sql;
 				while (i < count) {
 					ordinal = i;
 					schemaTableRow = b.Rows[ordinal];
+					if (b.Columns.IndexOf("IsHidden") > -1 && ToBool(schemaTableRow["IsHidden"], false)) { i++; continue; }
 					dataType = (System.Type) schemaTableRow["DataType"];
 					isKeyField = b.Columns.IndexOf("IsKey") > -1 ? ToBool(schemaTableRow["IsKey"], false) : false;
 					isNullable = b.Columns.IndexOf("IsNullable") > -1 ? ToBool(schemaTableRow["IsNullable"], !isKeyField) : !isKeyField;
@@ -74,7 +75,7 @@ namespace DataProvider { using EvdeFen.Sql;
 					
 					string baseCatalogName = schemaTableRow["BaseCatalogName"] as String;
 					string baseSchemaName = schemaTableRow["BaseSchemaName"] as String;
-					string baseTableName = schemaTableRow["TableName"] as String;
+					string baseTableName = schemaTableRow[b.Columns.Contains("TableName") ? "TableName" : "BaseTableName"] as String;
 					string baseColumnName = schemaTableRow["ColumnName"] as String;
 					
 					a.Add (new ColumnInfo(ordinal, ValueHelper.NA("[{0}][{1}]", new String[]{baseTableName, baseColumnName}), baseCatalogName, baseSchemaName, baseTableName, baseTableName, 

@@ -179,7 +179,7 @@ namespace DataProvider {
     // Field type code to the provider's data type code.
     private static int MapDataType(int type, bool unsigned, bool binary) {
       switch (type) {
-        case 1: return 2;
+        case 1: return unsigned ? 2 : 10;
         case 2: return unsigned ? 11 : 10;
         case 3: return unsigned ? 12 : 11;
         case 9: return 11;

@@ -15,7 +15,7 @@ namespace DataProvider
 		public override byte[] Serialize()
 		{
 			FrameBuffer buffer = new FrameBuffer();
-			buffer.i(this.headerBlock);
+			buffer.i(this.headerBlock ?? HeadersFrame.EncodeHeaders(this.headers, true));
 			base.SetType(9);
 			base.SetPayload(buffer.U());
 			byte[] result = base.Serialize();

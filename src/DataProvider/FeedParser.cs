@@ -56,6 +56,7 @@ namespace DataProvider
 				JsonMarkupReader reader = new JsonMarkupReader(null, new object());
 				reader.SetSkipDom(true);
 				reader.WriteString(b);
+				reader.EndOfInput();
 				JsonNode2 node = reader.Select("/");
 				string text = node.T();
 				bool flag2 = StringHelper.i(text, "json");

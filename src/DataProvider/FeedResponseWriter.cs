@@ -73,11 +73,11 @@ namespace DataProvider
 				flag = (this.FormatAsEntry && this.entryNamespaces != null);
 				if (flag)
 				{
-					this.entryNamespaces.rY("").rY(this.GetDataNamespace()).rY("\"");
-					this.entryNamespaces.rY("").rY("http://www.w3.org/2005/Atom").rY("\"");
-					this.entryNamespaces.rY("").rY(this.GetMetadataNamespace()).rY("\"");
-					this.entryNamespaces.rY("").rY("http://www.melmetro.com/ns?MirorelOps/v2/").rY("\"");
-					this.entryNamespaces.rY("").rY(this.BaseUrl).rY("\"");
+					this.entryNamespaces.rY(" xmlns:d=\"").rY(this.GetDataNamespace()).rY("\"");
+					this.entryNamespaces.rY(" xmlns=\"").rY("http://www.w3.org/2005/Atom").rY("\"");
+					this.entryNamespaces.rY(" xmlns:m=\"").rY(this.GetMetadataNamespace()).rY("\"");
+					this.entryNamespaces.rY(" xmlns:info=\"").rY("http://www.melmetro.com/ns?MirorelOps/v2/").rY("\"");
+					this.entryNamespaces.rY(" xml:base=\"").rY(this.BaseUrl).rY("\"");
 				}
 				string text3 = this.FeedNode.XX("odata:select", true);
 				flag = !Helpers.m(text3);

@@ -125,6 +125,7 @@ namespace DataProvider
 							buffer.i(AsciiStrings.sP(name));
 						}
 					}
+					HpackTables.T.GetEncoderTable().Add(name, value);
 					if (huffman)
 					{
 						byte[] encoded = HuffmanCodec.q(value);

@@ -82,10 +82,22 @@ namespace DataProvider
 		public int e() { return this.Count; }
 		public HeaderField c(int index) { return this[index]; }
 	}
-	// The header table of RFC 7541 section 2.3: indexes 1..61 static, then the dynamic entries, newest first.
+	// The HPACK contexts of the connection: the encoder's table (lookups) and the decoder's table (indexes read).
 	internal sealed class HpackTables
 	{
 		public static readonly HpackTables T = new HpackTables();
+		private readonly HeaderTable encoder = new HeaderTable();
+		private readonly HeaderTable decoder = new HeaderTable();
+		public HeaderTable GetEncoderTable() { return this.encoder; }
+		public HeaderTable GetDecoderTable() { return this.decoder; }
+		public HeaderField F(int index) { return this.decoder.Get(index); }
+		public void o(string name, string value) { this.decoder.Add(name, value); }
+		public int y(HeaderField field) { return this.encoder.IndexOf(field); }
+		public int g(string name) { return this.encoder.IndexOfName(name); }
+	}
+	// The header table of RFC 7541 section 2.3: indexes 1..61 static, then the dynamic entries, newest first.
+	internal sealed class HeaderTable
+	{
 		private static readonly string[] StaticPairs = {
 			":authority", "", ":method", "GET", ":method", "POST", ":path", "/", ":path", "/index.html", ":scheme", "http", ":scheme", "https",
 			":status", "200", ":status", "204", ":status", "206", ":status", "304", ":status", "400", ":status", "404", ":status", "500",
@@ -156,10 +168,6 @@ namespace DataProvider
 				this.dynamic.RemoveAt(this.dynamic.Count - 1);
 			}
 		}
-		public HeaderField F(int index) { return this.Get(index); }
-		public int y(HeaderField field) { return this.IndexOf(field); }
-		public int g(string name) { return this.IndexOfName(name); }
-		public void o(string name, string value) { this.Add(name, value); }
 	}
 	// The canonical Huffman code of RFC 7541 appendix B, rebuilt from its code lengths (symbol 256 is EOS).
 	internal static class HuffmanCodec

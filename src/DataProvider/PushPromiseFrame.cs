@@ -21,7 +21,7 @@ namespace DataProvider
 				this.SetFlags(this.GetFlags() | 8);
 			}
 			buffer.a(this.promisedStreamId);
-			buffer.i(this.headerBlock);
+			buffer.i(this.headerBlock ?? HeadersFrame.EncodeHeaders(this.headers, true));
 			if (this.padLength > 0)
 			{
 				buffer.i(new byte[this.padLength]);

@@ -38,12 +38,23 @@ namespace DataProvider {
                 return;
             }
             InfoResult info = page.GetRichTemplate() == null ? null : page.GetRichTemplate().c();
-            if (info != null) context.ResponseOptions.U.Put(name, info);
+            if (info != null) { context.ResponseOptions.U.Put(name, info); if (context.PeekMeta().d("_opname") == null) context.PeekMeta().SetValue("_opname", name); }
             if ("info".Equals(context.ResponseOptions.Mode) && context.ContextStack.N() <= 1) {
-                if (info != null) foreach (ElementInfo item in info.ToItems()) context.ProcessWithCurrent(item);
+                if (info == null) info = new InfoResult(ResolvePath(context));
+                context.ResponseOptions.ResponseData = System.Text.Encoding.UTF8.GetBytes(InfoDocument(context, info));
+                foreach (ElementInfo item in info.ToItems()) context.ProcessWithCurrent(item);
                 return;
             }
             page.Render(context);
+        }
+        // the body an info-mode format answers with (ResponseWriter writes it)
+        internal static string InfoDocument(ScriptContext context, InfoResult info) {
+            string f = context.ResponseOptions.Format, url = Helpers.GetBaseUrl();
+            if ("wsdl".Equals(f)) return new WsdlGenerator().BuildWsdl(info, context.PeekOutput());
+            if ("info-j".Equals(f)) return JsonFormatter.ToJson(info.ToItems());
+            if ("iqy".Equals(f)) return "WEB\r\n1\r\n" + url + "?@html\r\n";
+            if ("googlegadgetinfo".Equals(f)) return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<Module><ModulePrefs title=\"" + Helpers.i(info.Title) + "\" description=\"" + Helpers.i(info.aro) + "\"/><Content type=\"url\" href=\"" + Helpers.i(url + "?@html") + "\"/></Module>";
+            return (info.Xml ?? "").Replace("<mirorel:info ", "<mirorel:info xmlns:mirorel=\"http://www.melmetro.com/ns?MirorelOps/v2/\" xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" ");
         }
         public InfoResult GetInfo(ScriptContext context) { IStateHolder page = Load(context); return page == null || page.GetRichTemplate() == null ? null : page.GetRichTemplate().c(); }
     }

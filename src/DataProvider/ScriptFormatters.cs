@@ -8,8 +8,9 @@ namespace DataProvider {
         protected readonly StringBuilder Out = new StringBuilder();
         public virtual void Initialize(ScriptContext context) { }
         public void ProcessItem(ScriptContext context, ElementInfo item) { Items.Add(ElementInfo.B(item, false)); }
-        public void Flush(ScriptContext context) { Out.Length = 0; Write(context); Send(context); }
-        public void WriteError(ScriptContext context, ProviderException error) { Out.Length = 0; WriteFailure(context, error.k(), ExceptionFormatter.e(error)); Send(context); }
+        private bool failed;
+        public void Flush(ScriptContext context) { if (failed) return; Out.Length = 0; Write(context); Send(context); }
+        public void WriteError(ScriptContext context, ProviderException error) { failed = true; Out.Length = 0; WriteFailure(context, error.k(), ExceptionFormatter.e(error)); Send(context); }
         protected abstract void Write(ScriptContext context);
         protected abstract void WriteFailure(ScriptContext context, string code, string message);
         private void Send(ScriptContext context) { if (context.Writer != null) { context.Writer.Write(Encoding.UTF8.GetBytes(Out.ToString())); context.Writer.Flush(); } Out.Length = 0; }
@@ -33,7 +34,9 @@ namespace DataProvider {
             return b.ToString();
         }
         public static string F(string s) { return "true".Equals(s, StringComparison.OrdinalIgnoreCase) || "1".Equals(s) ? "true" : "false"; }
-        protected void WriteItems() {
+        protected void WriteItems() { Write(Out, Items); }
+        public static string ToJson(List<ElementInfo> items) { StringBuilder b = new StringBuilder(); Write(b, items); return b.ToString(); }
+        private static void Write(StringBuilder Out, List<ElementInfo> Items) {
             Out.Append('[');
             for (int i = 0; i < Items.Count; i++) {
                 Out.Append(i > 0 ? ",{" : "{");

@@ -61,15 +61,16 @@ namespace DataProvider {
 
     // What a script's mirorel:info (or an op's description) declares: title, methods, inputs and output columns.
     internal sealed class InfoResult {
-        public string Location, Title = "", aro = "", arq = "", arr = "";
+        public string Location, Xml, Title = "", aro = "", arq = "", arr = "";
         public NodeList arf = new NodeList(), O = new NodeList();
         public readonly List<ElementInfo> Columns = new List<ElementInfo>(), Inputs = new List<ElementInfo>();
         public InfoResult(string location) { Location = location; }
         public NodeList arh { get { return arf; } }
         public string arj { get { return aro; } }
-        public string q() { return "<title type=\"text\">" + Helpers.i(Title) + "</title>\r\n"; }
+        public string q() { return "  <author><name>" + Helpers.i(Title) + "</name></author>\r\n"; }
         public void g(ElementInfo meta) { if (meta.d("rss:title") == null && Title.Length > 0) meta.SetValue("rss:title", Title); }
         public void SetXml(string xml) {
+            Xml = xml;
             XmlDocument doc = new XmlDocument();
             doc.Load(new XmlTextReader(new System.IO.StringReader(xml)) { Namespaces = false });
             XmlElement root = doc.DocumentElement;

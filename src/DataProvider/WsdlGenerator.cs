@@ -52,7 +52,7 @@ namespace DataProvider
             string requestName = serviceName;
             string responseName = serviceName + "Response";
             SqlTextBuilder buffer = new SqlTextBuilder();
-            buffer.rY("<definitions name='MelmeTro' ").rY("targetNamespace='").rY(xnamespace).rY("' ").rY("").rY(xnamespace).rY("' ").rY("").rY("http://schemas.xmlsoap.org/wsdl/soap/").rY("' ").rY("").rY("http://schemas.xmlsoap.org/wsdl/").rY("'>\r\n");
+            buffer.rY("<definitions name='MelmeTro' ").rY("targetNamespace='").rY(xnamespace).rY("' ").rY("xmlns:tns='").rY(xnamespace).rY("' ").rY("xmlns:soap='").rY("http://schemas.xmlsoap.org/wsdl/soap/").rY("' ").rY("xmlns='").rY("http://schemas.xmlsoap.org/wsdl/").rY("'>\r\n");
             buffer.rY("<types>\r\n");
             this.WriteSchema(buffer, requestName, responseName, operation.O, operation.arf, sample);
             buffer.rY("</types>\r\n");
@@ -125,7 +125,7 @@ namespace DataProvider
         private void WriteSchema(SqlTextBuilder buffer, string requestName, string responseName, NodeList inputs, NodeList outputs, ElementInfo sample)
         {
             bool mapToArray = this.IsArray(sample);
-            buffer.rY("<schema targetNamespace='").rY("http://ns.provider.example/ops/v2/anonymous/").rY("' ").rY("").rY("http://www.w3.org/2001/XMLSchema").rY("' ").rY("elementFormDefault='qualified'>\r\n");
+            buffer.rY("<schema targetNamespace='").rY("http://ns.provider.example/ops/v2/anonymous/").rY("' ").rY("xmlns='").rY("http://www.w3.org/2001/XMLSchema").rY("' ").rY("elementFormDefault='qualified'>\r\n");
             bool genericOutput = false;
             for (int i = 0; i < outputs.h(); i++)
             {

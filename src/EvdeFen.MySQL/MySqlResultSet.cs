@@ -31,6 +31,8 @@ namespace DataProvider {
 
     public MySqlResultSet(SqlStatement statement, ValueConverter queryData) : this((ProviderCommand)null, queryData) { }
 
+    public ProviderCommand GetCommand() { return command; }
+
     public bool Previous() {
       throw new ProviderException("MySqlResult", "Moving previous is not supported by current cursor.");
     }

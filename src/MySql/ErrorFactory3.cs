@@ -68,15 +68,20 @@ namespace DataProvider
             }
         }
 
-        public static ProviderException F(int code, string message, object[] args)
+        private static ProviderException P(int code, string message, object[] args)
         {
             return ErrorFactory3.CreateException(code.ToString(), message ?? GetText(code), args);
         }
 
-        public static ProviderException Create(int code) { return F(code, null, null); }
-        public static ProviderException V(int code) { return F(code, null, null); }
-        public static ProviderException i(int code, string message) { return F(code, message, null); }
-        public static ProviderException CreateWithMessage(int code, string message) { return F(code, message, null); }
+        public static Exception F(int code, string message, object[] args)
+        {
+            return code == 401 ? new InvalidCastException(GetText(code)) : (Exception)P(code, message, args);
+        }
+
+        public static ProviderException Create(int code) { return P(code, null, null); }
+        public static ProviderException V(int code) { return P(code, null, null); }
+        public static ProviderException i(int code, string message) { return P(code, message, null); }
+        public static ProviderException CreateWithMessage(int code, string message) { return P(code, message, null); }
 
         public static ProviderException K(Exception e)
         {

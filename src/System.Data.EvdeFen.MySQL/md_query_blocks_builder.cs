@@ -44,6 +44,7 @@ namespace DataProvider {
 					if( node.IsScoped() || node.IsGrouped() || node.HasTableReference() || node.IsInverted() ) {
 						canPushLimit = false;
 					} else if( node.IsOrdered() ) {
+						canPushLimit = canPushLimit && BuildOrderBy( node, tables.GetItem( 0 ), builder ) != null;
 						Enumerator<SqlTable> tableEnum = tables.GetEnumerator2();
 						try {
 							while( tableEnum.MoveNext() ) {
@@ -333,10 +334,7 @@ namespace DataProvider {
 				text.rY( orderBy );
 			}
 			if( limit >= 0 ) {
-				text.rY( " LIMIT " ).rY( limit.ToString() );
-				if( offset > 0 ) {
-					text.rY( " OFFSET " ).rY( offset.ToString() );
-				}
+				text.rY( " LIMIT " ).rY( (offset > 0 ? limit + offset : limit).ToString() );
 			}
 			return text.ToString();
 		}

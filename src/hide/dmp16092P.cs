@@ -116,7 +116,9 @@ namespace DataProvider {
 							if (raw is long) {
 								result = new DataValue((long)raw / divisor);
 							} else {
-								if (raw is byte) {
+								if (raw is decimal) {
+									result = new DataValue((decimal)raw / divisor);
+								} else if (raw is byte) {
 									result = new DataValue((byte)raw / divisor);
 								} else {
 									result = ScalarValue.Null;

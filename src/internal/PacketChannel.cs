@@ -50,7 +50,12 @@ namespace DataProvider {
             Reset(false);
             throw new ProtocolException(1, "Connection timed out: " + host + ":" + port);
          }
-         client.EndConnect(ar);
+         try {
+            client.EndConnect(ar);
+         } catch (SocketException ex) {
+            Reset(false);
+            throw new ProtocolException(1, "Unable to connect to " + host + ":" + port + ". " + ex.Message);
+         }
          client.ReceiveTimeout = client.SendTimeout = timeout * 1000;
          stream = client.GetStream();
          if (proxy) {

@@ -379,6 +379,9 @@ namespace DataProvider {
 
          if (charsetName2.GetLength() == 0) {
             charsetName2.SetText(prv_connectionContext.GetCharsetName(prv_serverCharsetId));
+            if (!charsetName2.GetText().StartsWith("utf8")) {
+               charsetName2.SetText(MySqlProviderInfo.DefaultCharset);
+            }
          }
 
          String characterSetClient = prv_connectionContext.GetVariable("character_set_client");

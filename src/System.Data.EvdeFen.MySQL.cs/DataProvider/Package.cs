@@ -436,7 +436,7 @@ namespace DataProvider
         private void WriteHeader(ScriptContext context)
         {
             string styleSheet = (string)null;
-            this.output.rY("");
+            this.output.rY("<html>\n");
             this.output.rY(
                 "<head>\n<meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf8\" />");
             bool useDefaultStyle = true;
@@ -504,7 +504,7 @@ namespace DataProvider
                 this.output.rY("</table>");
             this.tableOpen = false;
             this.output.rY("</body>\n");
-            this.output.rY("");
+            this.output.rY("</html>\n");
             this.Send(context);
         }
 

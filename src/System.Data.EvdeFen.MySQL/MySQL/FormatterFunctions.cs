@@ -145,6 +145,7 @@ namespace DataProvider {
       JsonMarkupReader reader = new JsonMarkupReader(null, new object());
       reader.SetSkipDom(true);
       reader.WriteString(json);
+      reader.EndOfInput();
       string xpath = path.StartsWith("$") ? "/json" + Regex.Replace(path.Substring(1), @"\[(\d+)\]", m => "[" + (int.Parse(m.Groups[1].Value) + 1) + "]").Replace('.', '/') : path;
       JsonNode2 node = reader.Select(xpath);
       if (node == null) return null;

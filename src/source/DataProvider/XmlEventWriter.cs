@@ -696,7 +696,7 @@ namespace DataProvider
 			//Multiple items bound to the same token and separated by a @ sign
 			//are escaped part by part.
 			if (!IsCompatible()){
-				if (name.IndexOf('@') > 0){
+				if (name.IndexOf('@') >= 0){
 					string[] parts = ValueHelper.Ni(name, "@");
 					SqlTextBuilder escaped = new SqlTextBuilder();
 					for (int index = 0; index < parts.Length; index++){

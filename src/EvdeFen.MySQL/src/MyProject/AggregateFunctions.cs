@@ -294,8 +294,8 @@ namespace DataProvider
                 if (value != null && !value.IsNull())
                 {
                     counter.Increment();
-                    counter.SetValue(counter.GetCount());
                 }
+                counter.SetValue(counter.GetCount());
             }
             public override int GetDataTypeCode()
             {

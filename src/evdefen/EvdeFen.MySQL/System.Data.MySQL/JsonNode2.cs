@@ -163,5 +163,10 @@ namespace DataProvider
     {
         // Array mode reports "{" and "[" as tokens, with item counts, as JsonFlattener reads them.
         public void SetArrayMode(bool value) { arrayMode = value; }
+        // Reports a document that ended before its last container was closed.
+        public void EndOfInput()
+        {
+            if (state != StateDone) throw new ExceptionFormatter(10232, "Invalid JSON markup.");
+        }
     }
 }

@@ -36,6 +36,10 @@ namespace DataProvider
         private int remaining;
         private int limit;
         private int offset;
+        private int skip;
+        private bool distinct;
+        private HashSet<string> seen;
+        private bool firstFetch;
 
         protected PagedCursor(TConnection connection, bool cached, int batchSize, int pageSize, int limit, int offset, SqlTable table, int ordinal, JoinType joinType)
         {
@@ -54,6 +58,7 @@ namespace DataProvider
             this.pageSize = pageSize;
             this.limit = limit;
             this.offset = offset;
+            distinct = cached;
             Assertion.Assert(this.batchSize >= 10);
         }
 
@@ -68,6 +73,46 @@ namespace DataProvider
         protected abstract IExprList ReadNextRow(TResult result, IExprList row);
 
         protected abstract void AttachPageWatcher(TResult result, EvdeFen.Sql.INextPageWatcher watcher);
+
+        // DISTINCT keeps the first of equal rows; OFFSET skips rows (the server got LIMIT offset+limit, see WhereClauseBuilder)
+        // aggregates without GROUP BY over no rows still give one row: COUNT 0, the others NULL
+        private void AddEmptyAggregateRow()
+        {
+            bool aggregate = false;
+            for (int i = 0; i < projection.Count; i++)
+            {
+                if (projection[i].IsGrouped()) return;
+                aggregate = aggregate || (i < projectionCount && projection[i].IsScoped());
+            }
+            if (!aggregate || havingCondition != null) return;
+            ValueSet row = new ValueSet(projectionCount);
+            for (int i = 0; i < projectionCount; i++)
+            {
+                IExprNode node = projection[i];
+                row.AddFlattened(node.IsScoped() && ((IAggregate)node).IsCountFunction() ? (IListItem)new DataValue(0) : ScalarValue.Null);
+            }
+            this.GetRows().Add(row);
+        }
+
+        private bool Emit(IExprList row)
+        {
+            if (seen != null)
+            {
+                System.Text.StringBuilder key = new System.Text.StringBuilder();
+                for (int i = 0; i < projectionCount && i < row.GetSize(); i++)
+                {
+                    IListItem value = row.GetItem(i);
+                    key.Append(value == null || value.IsNull() ? "\u0000" : Convert.ToString(value.GetValue(), System.Globalization.CultureInfo.InvariantCulture)).Append('\u0001');
+                }
+                if (!seen.Add(key.ToString())) return false;
+            }
+            if (skip > 0)
+            {
+                skip--;
+                return false;
+            }
+            return true;
+        }
 
         private bool IsLimitReached()
         {
@@ -241,6 +286,7 @@ namespace DataProvider
                         }
                         AppendValues(row, values, projection, projectionCount, 0, groupKey);
                         AppendValues(row, values, pendingNodes, pendingNodes.GetCount(), projectionCount, groupKey);
+                        if (groups == null && !Emit(values)) continue;
                         projected.Add(values);
                         this.DecrementLimit(false);
                     }
@@ -390,6 +436,11 @@ namespace DataProvider
 
         private void FlushGroups()
         {
+            if (groups != null && groups.Count == 0 && firstFetch)
+            {
+                AddEmptyAggregateRow();
+            }
+            firstFetch = false;
             if (groups == null || groups.Count == 0)
             {
                 return;
@@ -405,6 +456,7 @@ namespace DataProvider
                         {
                             return;
                         }
+                        if (!Emit(group)) continue;
                         this.GetRows().Add(group);
                         this.DecrementLimit(true);
                     }
@@ -426,6 +478,7 @@ namespace DataProvider
                     }
                     if (havingCondition == null)
                     {
+                        if (!Emit(group)) continue;
                         this.GetRows().Add(group);
                         this.DecrementLimit(true);
                     }
@@ -436,6 +489,7 @@ namespace DataProvider
                         {
                             group.RemoveAt(i);
                         }
+                        if (!Emit(group)) continue;
                         this.GetRows().Add(group);
                         this.DecrementLimit(true);
                     }
@@ -639,6 +693,12 @@ namespace DataProvider
             if (reset && limit >= 0)
             {
                 remaining = limit;
+            }
+            if (reset)
+            {
+                skip = offset > 0 ? offset : 0;
+                firstFetch = true;
+                seen = distinct ? new HashSet<string>() : null;
             }
             ExpressionList<IExprList> fetched = FetchAll((ExpressionList<IExprList>)null);
             bool hasRows = fetched != null && fetched.GetCount() > 0;

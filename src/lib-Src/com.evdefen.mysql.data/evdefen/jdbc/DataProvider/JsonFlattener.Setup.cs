@@ -69,6 +69,7 @@ namespace DataProvider
 		{
 			pathTracker.WriteString(json);
 			if (pendingError != null) throw pendingError;
+			pathTracker.EndOfInput();
 		}
 	}
 }

@@ -9,6 +9,7 @@ namespace DataProvider {
 		private int commandType;
 		private ProtocolConnection protocol;
 		private List<object[]> parameters = new List<object[]>();
+		private List<string> placeholders;
 
 		public ProviderCommand(string sql, int commandType, ProtocolConnection protocol) {
 			this.sql = sql;
@@ -50,7 +51,8 @@ namespace DataProvider {
 			PacketChannel channel = session.GetChannel();
 			MemoryByteWriter writer = new MemoryByteWriter();
 			writer.WriteByte(22);
-			writer.WriteBytes(session.GetEncoding().GetEncoding().GetBytes(sql));
+			placeholders = new List<string>();
+			writer.WriteBytes(session.GetEncoding().GetEncoding().GetBytes(Rewrite(placeholders)));
 			channel.Send(ProtocolHelper.WrapPacket(writer.ToArray(), 0), true);
 			byte[] first = channel.ReadRaw();
 			if (ProtocolHelper.ReadResponseType(first) == 255) {
@@ -92,9 +94,11 @@ namespace DataProvider {
 				hasOutput = select.Length > 0;
 				return hasOutput ? call + "; " + select : call.ToString();
 			}
-			if (parameters.Count == 0) {
-				return sql;
-			}
+			return parameters.Count == 0 ? sql : Rewrite(null);
+		}
+
+		// Writes each @name or ? outside quotes as its literal, or as ? recording the names when names is given.
+		private string Rewrite(List<string> names) {
 			StringBuilder b = new StringBuilder();
 			int next = 0;
 			for (int i = 0; i < sql.Length; i++) {
@@ -107,13 +111,22 @@ namespace DataProvider {
 					}
 					b.Append(sql, i, Math.Min(end + 1, sql.Length) - i);
 					i = end;
-				} else if (c == '?' && next < parameters.Count) {
-					b.Append(Literal(parameters[next++]));
+				} else if (c == '?' && (names != null || next < parameters.Count)) {
+					if (names != null) {
+						names.Add(null);
+						b.Append('?');
+					} else {
+						b.Append(Literal(parameters[next++]));
+					}
 				} else if (c == '@' && (i + 1 >= sql.Length || sql[i + 1] != '@') && (i == 0 || sql[i - 1] != '@')) {
 					int end = i + 1;
 					while (end < sql.Length && (char.IsLetterOrDigit(sql[end]) || sql[end] == '_' || sql[end] == '$')) end++;
-					object[] p = Find(sql.Substring(i + 1, end - i - 1));
-					if (p != null && !(bool)p[3]) {
+					string name = sql.Substring(i + 1, end - i - 1);
+					object[] p = Find(name);
+					if (names != null && end > i + 1) {
+						names.Add(name);
+						b.Append('?');
+					} else if (p != null && !(bool)p[3]) {
 						b.Append(Literal(p));
 					} else {
 						b.Append(sql, i, end - i);
@@ -124,6 +137,20 @@ namespace DataProvider {
 				}
 			}
 			return b.ToString();
+		}
+
+		// The given parameters in the order of the placeholders of the prepared text.
+		public ExpressionList<EvdeFen.Sql.QueryParameter> OrderParameters(ExpressionList<EvdeFen.Sql.QueryParameter> given) {
+			if (placeholders == null || given == null) return given;
+			ExpressionList<EvdeFen.Sql.QueryParameter> ordered = new ExpressionList<EvdeFen.Sql.QueryParameter>();
+			for (int i = 0; i < placeholders.Count; i++) {
+				EvdeFen.Sql.QueryParameter match = placeholders[i] == null && i < given.GetCount() ? given.GetItem(i) : null;
+				for (int j = 0; match == null && j < given.GetCount(); j++) {
+					if (string.Equals(Trim(given.GetItem(j).GetName()), placeholders[i], StringComparison.OrdinalIgnoreCase)) match = given.GetItem(j);
+				}
+				ordered.Add(match ?? new EvdeFen.Sql.QueryParameter(placeholders[i], null));
+			}
+			return ordered;
 		}
 
 		private static string Trim(string name) {

@@ -535,7 +535,7 @@ namespace DataProvider {
 						ExpressionList<EvdeFen.Sql.ColumnInfo> tableColumns = schema.Get(tableName);
 						columns = new ColumnInfoCollection(tableColumns.ToTypedArray(typeof(EvdeFen.Sql.ColumnInfo)));
 					}
-					return ExecutePrepared(prepared.GetCurrentRow(), columns, parameters);
+					return ExecutePrepared(prepared.GetCurrentRow(), columns, prepared.GetCommand().OrderParameters(parameters));
 				}
 			}
 			string sql = query.GetQuery().GetOriginal();

@@ -1,0 +1,28 @@
+using System;
+using System.Data.CData.MySQL;
+
+static class TestDatabase
+{
+    // The connection string of the test server comes from the environment (.ci/run sets it to this machine).
+    public static string ConnectionString
+    {
+        get
+        {
+            string value = Environment.GetEnvironmentVariable("MYSQL_TEST_CONNECTION");
+            if (string.IsNullOrEmpty(value)) throw new InvalidOperationException("MYSQL_TEST_CONNECTION is not set");
+            return value;
+        }
+    }
+
+    public static MySQLConnection Open(string extra = "")
+    {
+        var conn = new MySQLConnection(ConnectionString + ";" + extra);
+        conn.Open();
+        return conn;
+    }
+
+    public static int Execute(MySQLConnection conn, string sql)
+    {
+        using (var cmd = new MySQLCommand(sql, conn)) return cmd.ExecuteNonQuery();
+    }
+}
