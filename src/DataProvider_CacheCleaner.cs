@@ -29,7 +29,7 @@ namespace DataProvider {
 
 			foreach (string name in names) {
 				CacheEntry2 entry = cache.GetEntry (name);
-				if (entry.IsExpired ()) {
+				if (entry != null && entry.IsExpired ()) {
 					cache.DropTable (name);
 				}
 			}

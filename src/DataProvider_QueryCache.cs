@@ -198,6 +198,7 @@ namespace DataProvider { using EvdeFen.Sql;
 				try {
 					this.database.OpenConnection ();
 					// by reencoding the query, we get names in the form "A as B" correctly quoted ("A as [B]")
+					if (parser.GetSelect ().IsAsteriskQuery ()) parser = WildcardExpander.ExpandParser (parser, statement);
 					string sql = SqlBuilder.CreateBuilder ("Sqlite").Build (parser.GetStatement ());
 					System.Data.IDataReader reader = this.database.ExecuteReader (sql, (System.Data.CommandBehavior) statement.GetBehavior (), statement.GetCommandParameters ());
 					ExpressionList<IValueBag> rows = CacheManager.ReadRows (reader, connection);

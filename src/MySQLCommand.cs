@@ -89,8 +89,19 @@ namespace System.Data.CData.MySQL
 			set { updatedRowSource = value; }
 		}
 
+		// Stops the running statement with KILL QUERY sent on a second connection.
 		public override void Cancel()
 		{
+			if (connection == null || connection.State != ConnectionState.Open)
+			{
+				return;
+			}
+			string id = connection.GetProtocol().GetSession().GetVariable("pseudo_thread_id");
+			using (MySQLConnection other = new MySQLConnection(connection.ConnectionString))
+			{
+				other.Open();
+				new ProviderCommand("KILL QUERY " + id, 1, other.GetProtocol()).ExecuteNonQuery();
+			}
 		}
 
 		public new MySQLParameter CreateParameter()
@@ -171,7 +182,7 @@ namespace System.Data.CData.MySQL
 				int index = parameters.IndexOf(columns[i].GetColumnAlias());
 				if (index >= 0 && parameters[index].Direction != ParameterDirection.Input)
 				{
-					parameters[index].Value = rs.GetValue(i) ?? DBNull.Value;
+					parameters[index].SetOutput(rs.GetValue(i));
 				}
 			}
 			return true;
@@ -219,8 +230,15 @@ namespace System.Data.CData.MySQL
 
 		protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
 		{
-			MySQLDataReader reader = new MySQLDataReader(Run(), SchemaDefinitions.SchemaTableName);
+			EvdeFen.Sql.IResultSet rs = Run();
+			bool outputs = commandType == CommandType.StoredProcedure && rs is EvdeFen.Sql.IMultipleResultSet && !ReadOutputs(rs);
+			MySQLDataReader reader = new MySQLDataReader(rs, SchemaDefinitions.SchemaTableName);
 			reader.AdvanceResult();
+			if (outputs)
+			{
+				// Output parameters that follow result sets get their values when the reader is closed.
+				reader.AddClosed(delegate { while (!ReadOutputs(rs) && ((EvdeFen.Sql.IMultipleResultSet)rs).NextResult()) { } });
+			}
 			if ((behavior & CommandBehavior.CloseConnection) != 0)
 			{
 				MySQLConnection conn = connection;
@@ -317,6 +335,14 @@ namespace System.Data.CData.MySQL
 				case DbType.Time: return 17;
 				default: return 16;
 			}
+		}
+
+		// Stores an output value converted to the parameter's type.
+		internal void SetOutput(object v)
+		{
+			Type type = dbTypeSet ? SchemaDefinitions.GetClrType(ToDataType(dbType)) : typeof(object);
+			bool convert = (type.IsPrimitive || type == typeof(decimal) || type == typeof(string)) && v is IConvertible;
+			value = v == null ? DBNull.Value : convert ? Convert.ChangeType(v, type, System.Globalization.CultureInfo.InvariantCulture) : v;
 		}
 
 		internal EvdeFen.Sql.QueryParameter ToQueryParameter()

@@ -23,7 +23,8 @@ namespace DataProvider
 
 		public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
 		{
-			MessageBox.Show(Convert.ToString(value), "About");
+			string url = "http://www.provider.example";
+			if (Environment.OSVersion.Platform == PlatformID.Unix) global::System.Diagnostics.Process.Start("xdg-open", url); else global::System.Diagnostics.Process.Start(url);
 			return value;
 		}
 	}
@@ -157,7 +158,7 @@ namespace System.Data.CData.MySQL
 			return connection;
 		}
 
-		private ProtocolConnection GetProtocol()
+		internal ProtocolConnection GetProtocol()
 		{
 			return ((MySqlDataContext)GetOpenConnection().GetDataAccess()).GetProtocol();
 		}
@@ -239,7 +240,7 @@ namespace System.Data.CData.MySQL
 				table.Columns.Add("CollectionName", typeof(string));
 				table.Columns.Add("NumberOfRestrictions", typeof(int));
 				table.Columns.Add("NumberOfIdentifierParts", typeof(int));
-				foreach (string name in new[] { "MetaDataCollections", "DataSourceInformation", "DataTypes", "ReservedWords", "Restrictions" })
+				foreach (string name in new[] { "MetaDataCollections", "DataSourceInformation", "DataTypes", "ReservedWords", "Restrictions", "ConnectionProperties" })
 				{
 					table.Rows.Add(name, 0, 0);
 				}
@@ -262,6 +263,16 @@ namespace System.Data.CData.MySQL
 						string name = q[i].Substring(q[i].IndexOf('.') + 1);
 						table.Rows.Add(q[0], name, name, i - 1);
 					}
+				}
+				return table;
+			}
+			if (Is(collectionName, MetaDataCollectionNames.ConnectionProperties))
+			{
+				table.Columns.Add("Name", typeof(string));
+				table.Columns.Add("Value", typeof(string));
+				foreach (string name in t().ListConnectionPropertyNames())
+				{
+					table.Rows.Add(name, Is(name, "password") ? "" : t().GetConnectionProperty(name));
 				}
 				return table;
 			}

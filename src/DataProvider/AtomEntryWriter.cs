@@ -69,7 +69,7 @@ namespace DataProvider
 							if (flag)
 							{
 								this.Output.rY(ODataWriterBase.Indent2 + "<" + text2 + ">");
-								this.Output.rY(text3);
+								this.Output.rY(Helpers.i(text3));
 								this.Output.rY("</" + text2 + ">\r\n");
 							}
 							else
@@ -92,7 +92,7 @@ namespace DataProvider
 						if (flag)
 						{
 							this.Output.rY(ODataWriterBase.Indent2 + "<" + k + ">");
-							this.Output.rY(text3);
+							this.Output.rY(Helpers.i(text3));
 							this.Output.rY("</" + k + ">\r\n");
 						}
 						else

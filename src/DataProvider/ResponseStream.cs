@@ -31,10 +31,11 @@ namespace DataProvider {
     }
 
     internal sealed class ItemStack {
+        // index 0 is the top
         private readonly List<object> items = new List<object>();
-        public void Push(object o) { items.Add(o); }
-        public object Pop() { if (items.Count == 0) throw new InvalidOperationException("empty stack"); object o = items[items.Count - 1]; items.RemoveAt(items.Count - 1); return o; }
-        public object Peek() { return items.Count == 0 ? null : items[items.Count - 1]; }
+        public void Push(object o) { items.Insert(0, o); }
+        public object Pop() { if (items.Count == 0) throw new InvalidOperationException("empty stack"); object o = items[0]; items.RemoveAt(0); return o; }
+        public object Peek() { return items.Count == 0 ? null : items[0]; }
         public object GetAt(int i) { return i < items.Count ? items[i] : null; }
         public void InsertAt(object o, int i) { items.Insert(i, o); }
         public int N() { return items.Count; }

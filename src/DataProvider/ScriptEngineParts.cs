@@ -41,20 +41,11 @@ namespace DataProvider {
             if (info != null) { context.ResponseOptions.U.Put(name, info); if (context.PeekMeta().d("_opname") == null) context.PeekMeta().SetValue("_opname", name); }
             if ("info".Equals(context.ResponseOptions.Mode) && context.ContextStack.N() <= 1) {
                 if (info == null) info = new InfoResult(ResolvePath(context));
-                context.ResponseOptions.ResponseData = System.Text.Encoding.UTF8.GetBytes(InfoDocument(context, info));
+                context.ResponseOptions.ResponseData = System.Text.Encoding.UTF8.GetBytes(EvdeFen.Sql.WSDL.InfoDocument.Build(context, info));
                 foreach (ElementInfo item in info.ToItems()) context.ProcessWithCurrent(item);
                 return;
             }
             page.Render(context);
-        }
-        // the body an info-mode format answers with (ResponseWriter writes it)
-        internal static string InfoDocument(ScriptContext context, InfoResult info) {
-            string f = context.ResponseOptions.Format, url = Helpers.GetBaseUrl();
-            if ("wsdl".Equals(f)) return new WsdlGenerator().BuildWsdl(info, context.PeekOutput());
-            if ("info-j".Equals(f)) return JsonFormatter.ToJson(info.ToItems());
-            if ("iqy".Equals(f)) return "WEB\r\n1\r\n" + url + "?@html\r\n";
-            if ("googlegadgetinfo".Equals(f)) return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<Module><ModulePrefs title=\"" + Helpers.i(info.Title) + "\" description=\"" + Helpers.i(info.aro) + "\"/><Content type=\"url\" href=\"" + Helpers.i(url + "?@html") + "\"/></Module>";
-            return (info.Xml ?? "").Replace("<mirorel:info ", "<mirorel:info xmlns:mirorel=\"http://www.melmetro.com/ns?MirorelOps/v2/\" xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" ");
         }
         public InfoResult GetInfo(ScriptContext context) { IStateHolder page = Load(context); return page == null || page.GetRichTemplate() == null ? null : page.GetRichTemplate().c(); }
     }
@@ -66,6 +57,8 @@ namespace DataProvider {
         public void SetTarget(string target) { }
         public void Send(ScriptContext context, bool async) {
             if ("info".Equals(context.ResponseOptions.Mode)) { foreach (ElementInfo item in GetInfo(context).ToItems()) context.ProcessWithCurrent(item); return; }
+            ElementInfo input = context.PeekOutput();
+            foreach (ElementInfo i in GetInfo(context).Inputs) { string def = i.d("info:def"); if (def != null && input.d(i.Name) == null) input.SetValue(i.Name, def); }
             command.Execute(new ScriptCall(context));
         }
         public InfoResult GetInfo(ScriptContext context) { InfoResult r = new InfoResult(null); r.SetXml(command.GetDescription()); return r; }
@@ -79,7 +72,7 @@ namespace DataProvider {
             { "getDeleted", typeof(DeletedRowsCommand) }, { "closeConnection", typeof(CloseConnectionCommand) } };
         private static Type Find(string name, ScriptContext context) {
             Type t = null;
-            if (name == null) return null;
+            if (string.IsNullOrEmpty(name)) return null;
             if (ops.TryGetValue(name.Replace("mirorelops.", "").Replace("mirorel.", ""), out t)) return t;
             return Type.GetType(name, false, true) ?? typeof(Resolver).Assembly.GetType(name, false, true);
         }
@@ -346,5 +339,19 @@ namespace DataProvider {
         public void SetMaxRows(int count) { maxRows = count; }
         public IEnumerator<IValueBag> GetEnumerator() { return ((IEnumerable<IValueBag>)Rows()).GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+}
+namespace EvdeFen.Sql.WSDL {
+    using DataProvider;
+    // The document an info-mode request answers with (wsdl, info-j, iqy, gadget, info xml); ResponseWriter writes it.
+    internal static class InfoDocument {
+    internal static string Build(ScriptContext context, InfoResult info) {
+        string f = context.ResponseOptions.Format, url = Helpers.GetBaseUrl();
+        if ("wsdl".Equals(f)) return new WsdlGenerator().BuildWsdl(info, context.PeekOutput());
+        if ("info-j".Equals(f)) return JsonFormatter.ToJson(info.ToItems());
+        if ("iqy".Equals(f)) return "WEB\r\n1\r\n" + url + "?@html\r\n";
+        if ("googlegadgetinfo".Equals(f)) return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<Module><ModulePrefs title=\"" + Helpers.i(info.Title) + "\" description=\"" + Helpers.i(info.aro) + "\"/><Content type=\"url\" href=\"" + Helpers.i(url + "?@html") + "\"/></Module>";
+        return (info.Xml ?? "").Replace("<mirorel:info ", "<mirorel:info xmlns:mirorel=\"http://www.melmetro.com/ns?MirorelOps/v2/\" xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" ");
+    }
     }
 }

@@ -8,8 +8,8 @@ namespace DataProvider {
             { "script", e => new ResultItem(e) }, { "print", e => new PrintElement(e) }, { "push", e => new PushElement(e) },
             { "render", e => new RenderElement(e) }, { "select", e => new SelectTag(e) }, { "case", e => new CaseTag(e) },
             { "default", e => new DefaultStatement(e) }, { "set", e => new SetTag(e) }, { "setc", e => new SetCTag(e) },
-            { "setm", e => new SetMultipleTag(e) }, { "equals", e => new EqualsNode(e) }, { "notequals", e => new NotEqualsNode(e) },
-            { "null", e => new NullNode(e) }, { "notnull", e => new NotNullNode(e) }, { "first", e => new FirstNode(e) },
+            { "setm", e => new SetMultipleTag(e) }, { "equals", e => new ConditionTag(e, new EqualsNode(e)) }, { "notequals", e => new ConditionTag(e, new NotEqualsNode(e)) },
+            { "null", e => new ConditionTag(e, new NullNode(e)) }, { "notnull", e => new ConditionTag(e, new NotNullNode(e)) }, { "first", e => new FirstNode(e) },
             { "continue", e => new ContinueStatement(e) }, { "finally", e => new FinallyNode(e) }, { "include", e => new IncludeNode(e) },
             { "includec", e => new IncludeCNode(e) }, { "info", e => new InfoDirective(e) }, { "restrict", e => new RestrictKeyword(e) },
             { "call", e => new CallElement(e) }, { "catch", e => new CatchElement(e) }, { "try", e => new TryElement(e) } };
@@ -24,7 +24,9 @@ namespace DataProvider {
             if (!keywords.TryGetValue(element.S(), out create)) throw new MirorelSyntaxException("mirorel:parse", "Unknown keyword " + element.L() + ".", element);
             element.v = create(element);
             ElementNode parent = element.c();
-            if (parent != null && parent.v is IRowPrinter && (element.v is DefaultStatement || element.v is CatchElement || element.v is FinallyNode)) ((IRowPrinter)parent.v).SetOtherwise(element);
+            if (parent == null || !(element.v is DefaultStatement || element.v is CatchElement || element.v is FinallyNode)) return;
+            F(parent);
+            if (parent.v is IRowPrinter) ((IRowPrinter)parent.v).SetOtherwise(element);
         }
         public static void Validate(ElementNode element) { F(element); }
         internal static void ExecuteChildren(ElementNode element, ScriptContext context) {
@@ -69,33 +71,7 @@ namespace DataProvider {
         public string arj { get { return aro; } }
         public string q() { return "  <author><name>" + Helpers.i(Title) + "</name></author>\r\n"; }
         public void g(ElementInfo meta) { if (meta.d("rss:title") == null && Title.Length > 0) meta.SetValue("rss:title", Title); }
-        public void SetXml(string xml) {
-            Xml = xml;
-            XmlDocument doc = new XmlDocument();
-            doc.Load(new XmlTextReader(new System.IO.StringReader(xml)) { Namespaces = false });
-            XmlElement root = doc.DocumentElement;
-            Title = root.GetAttribute("title");
-            aro = root.HasAttribute("description") ? root.GetAttribute("description") : root.GetAttribute("desc");
-            arq = root.GetAttribute("methods");
-            arr = root.GetAttribute("properties");
-            foreach (XmlNode n in root.SelectNodes("//*")) {
-                if (n == root || !(n is XmlElement)) continue;
-                XmlElement x = (XmlElement)n;
-                string local = x.Name.Substring(x.Name.IndexOf(':') + 1);
-                bool input = local == "input";
-                if (!input && local != "attr" && local != "output") continue;
-                ElementInfo c = new ElementInfo(x.GetAttribute("name"));
-                c.SetValue("info:type", input ? "INPUT" : "OUTPUT");
-                foreach (XmlAttribute a in x.Attributes) {
-                    string k = a.Name.Substring(a.Name.IndexOf(':') + 1).ToLowerInvariant();
-                    k = k == "type" ? "datatype" : k == "key" ? "iskey" : k == "desc" ? "description" : k == "req" || k == "required" ? "required" : k == "readonly" ? "isreadonly" : k == "isnullable" ? "isnullable" : k;
-                    c.SetValue("info:" + k, a.Value);
-                }
-                FormatOptions f = new FormatOptions { alias = x.GetAttribute("name"), owner = x.GetAttribute("other:alias"), schema = c.d("info:datatype") ?? "string", showHidden = "true".Equals(c.d("info:iskey"), StringComparison.OrdinalIgnoreCase) };
-                (input ? Inputs : Columns).Add(c);
-                (input ? O : arf).Add(f);
-            }
-        }
+        public void SetXml(string xml) { Xml = xml; EvdeFen.Sql.Xml.InfoXmlReader.Read(xml, this); }
         // the items of an @info request: a SUMMARY item, then one item per column and input
         public List<ElementInfo> ToItems() {
             ElementInfo s = new ElementInfo("info");
@@ -144,11 +120,43 @@ namespace DataProvider {
                         if (w == null || (w is FirstNode && !first)) continue;
                         w.Execute(context);
                     }
-                } catch (BreakException) { break; }
+                } catch (BreakException) { }
                 finally { context.PopOutput(); context.PopLocal(); first = false; }
             }
         }
         public void WriteOutput(CodeWriter writer) { writer.WriteComment("mirorel:call").NewLine(); ScriptRunner.WriteChildren(element, writer); }
+    }
+
+    // mirorel:equals, notequals, null, notnull (checked by their ConditionNode): runs the children when the attribute passes the test
+    internal sealed class ConditionTag : ICacheWriter {
+        private readonly ElementNode element;
+        private readonly string test, action, attr, item, value;
+        private readonly bool ignoreCase;
+        public ConditionTag(ElementNode element, ConditionNode checkedNode) {
+            this.element = element;
+            test = element.S().ToLowerInvariant();
+            attr = element.GetAttribute("attr"); item = element.GetAttribute("item"); value = element.GetAttribute("value"); action = element.GetAttribute("action");
+            string c = element.GetAttribute("case");
+            ignoreCase = c != null && (StringHelper.i(c, "ignore") || StringHelper.i(c, "insensitive"));
+        }
+        private bool Passes(ScriptContext context) {
+            string name = attr == null ? null : AttributeValue.Evaluate(attr, context);
+            ElementInfo target = item != null ? context.FindItem(AttributeValue.Evaluate(item, context)) : null;
+            string v = name == null ? null : target != null ? target.d(name) : AttributeValue.Lookup(name, context);
+            if (name == null) v = target == null ? null : "";
+            if (test == "null") return v == null;
+            if (test == "notnull") return v != null;
+            bool eq = v != null && string.Equals(v, AttributeValue.Evaluate(value ?? "", context), ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+            return test == "equals" ? eq : !eq;
+        }
+        public void Execute(ScriptContext context) {
+            context.Flush();
+            context.SetResultCode(element.r);
+            if (!Passes(context)) return;
+            if (StringHelper.i(action, "break")) throw new BreakException(element);
+            ScriptRunner.ExecuteChildren(element, context);
+        }
+        public void WriteOutput(CodeWriter writer) { writer.WriteComment("mirorel:" + test).NewLine(); ScriptRunner.WriteChildren(element, writer); }
     }
 
     // mirorel:case value="..." inside mirorel:select
@@ -219,5 +227,40 @@ namespace DataProvider {
             finally { if (finallyNode != null) finallyNode.Execute(context); }
         }
         public void WriteOutput(CodeWriter writer) { writer.WriteComment("mirorel:try").NewLine(); ScriptRunner.WriteChildren(element, writer); }
+    }
+}
+namespace EvdeFen.Sql.Xml {
+    using System;
+    using System.Xml;
+    using DataProvider;
+    // Reads a mirorel:info document: title, description, methods, and the attr/input/output elements.
+    internal static class InfoXmlReader {
+        public static void Read(string xml, InfoResult info) {
+            XmlDocument doc = new XmlDocument();
+            xml = System.Text.RegularExpressions.Regex.Replace(xml, @"(\s[\w:\-]+)\s*=\s*([^\s'""<>/][^\s'""<>]*?)(?=\s|/?>)", "$1=\"$2\"");
+            doc.Load(new XmlTextReader(new System.IO.StringReader(xml)) { Namespaces = false });
+            XmlElement root = doc.DocumentElement;
+            info.Title = root.GetAttribute("title");
+            info.aro = root.HasAttribute("description") ? root.GetAttribute("description") : root.GetAttribute("desc");
+            info.arq = root.GetAttribute("methods");
+            info.arr = root.GetAttribute("properties");
+            foreach (XmlNode n in root.SelectNodes("//*")) {
+                if (n == root || !(n is XmlElement)) continue;
+                XmlElement x = (XmlElement)n;
+                string local = x.Name.Substring(x.Name.IndexOf(':') + 1);
+                bool input = local == "input";
+                if (!input && local != "attr" && local != "output") continue;
+                ElementInfo c = new ElementInfo(x.GetAttribute("name"));
+                c.SetValue("info:type", input ? "INPUT" : "OUTPUT");
+                foreach (XmlAttribute a in x.Attributes) {
+                    string k = a.Name.Substring(a.Name.IndexOf(':') + 1).ToLowerInvariant();
+                    k = k == "type" ? "datatype" : k == "key" ? "iskey" : k == "desc" ? "description" : k == "req" ? "required" : k == "readonly" ? "isreadonly" : k;
+                    c.SetValue("info:" + k, a.Value);
+                }
+                FormatOptions f = new FormatOptions { alias = x.GetAttribute("name"), owner = x.GetAttribute("other:alias"), schema = c.d("info:datatype") ?? "string", showHidden = "true".Equals(c.d("info:iskey"), StringComparison.OrdinalIgnoreCase) };
+                (input ? info.Inputs : info.Columns).Add(c);
+                (input ? info.O : info.arf).Add(f);
+            }
+        }
     }
 }

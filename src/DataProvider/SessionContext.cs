@@ -29,20 +29,6 @@ namespace DataProvider {
         public void N(IConnectionInfoProvider[] providers) { plugins = providers; h().SetVariable("plugins", providers); }
     }
 
-    // The connection's properties as seen by scripts and ops.
-    internal sealed class ConnectionPlugin : IConnectionInfoProvider {
-        private readonly BaseConnection connection;
-        public ConnectionPlugin(BaseConnection connection) { this.connection = connection; }
-        public string GetProperty(string name) { return connection.GetConnectionProperty(name); }
-        public string GetProperty(string name, string defaultValue) { return GetProperty(name) ?? defaultValue; }
-        public string[] GetPropertyNames() {
-            List<string> names = new List<string>();
-            foreach (string part in GetConnectionString().Split(';')) { int eq = part.IndexOf('='); if (eq > 0) names.Add(part.Substring(0, eq).Trim()); }
-            return names.ToArray();
-        }
-        public string GetConnectionString() { return connection.GetConnectionString(false); }
-    }
-
     // Scripts shipped inside the assembly for a provider (resources named "<provider>.<file>").
     internal sealed class FileStore {
         private readonly Dictionary<string, string> resources = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -70,4 +56,22 @@ namespace DataProvider {
         public static string q() { return Path.DirectorySeparatorChar.ToString(); }
         public override string ToString() { return path; }
     }
+}
+namespace EvdeFen.Sql.Util {
+    using System.Collections.Generic;
+    using DataProvider;
+    // The connection's properties as seen by scripts and ops.
+    internal sealed class ConnectionPlugin : IConnectionInfoProvider {
+        private readonly BaseConnection connection;
+        public ConnectionPlugin(BaseConnection connection) { this.connection = connection; }
+        public string GetProperty(string name) { return connection.GetConnectionProperty(name); }
+        public string GetProperty(string name, string defaultValue) { return GetProperty(name) ?? defaultValue; }
+        public string[] GetPropertyNames() {
+            List<string> names = new List<string>();
+            foreach (string part in GetConnectionString().Split(';')) { int eq = part.IndexOf('='); if (eq > 0) names.Add(part.Substring(0, eq).Trim()); }
+            return names.ToArray();
+        }
+        public string GetConnectionString() { return connection.GetConnectionString(false); }
+    }
+
 }

@@ -41,6 +41,8 @@ namespace DataProvider {
       OptionBuilder.Config(DbOptions.Dialect, "MySQL");
       OptionBuilder.Config(DbOptions.SourceResolvesFunctions, "UnregisteredFunction");
       OptionBuilder.Config(DbOptions.DateTimeFormats, new string[1] { "yyyy-MM-dd HH:mm:ss" });
+      // REPLICATE: the first of these columns a table has is its last-modified time (otherwise the whole table is copied each run).
+      OptionBuilder.Config(DbOptions.ReplicationTimeCheckColumn, "LastModifiedDate,LastModified,Last_Modified,ModifiedDate,Modified,Modified_At,UpdatedAt,Updated_At,Updated");
       SqlParser.RegisterDialectProcessor(new MySqlDialectProcessor());
     }
 

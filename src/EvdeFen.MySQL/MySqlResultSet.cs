@@ -192,6 +192,8 @@ namespace DataProvider {
           }
           else {
             state = 1;
+            fields = new ColumnDefinition2[0];
+            metadata = null;
             rowsAffected = okPacket.GetAffectedRows();
             int insertId = okPacket.GetInsertId();
             if (insertId > 0) {

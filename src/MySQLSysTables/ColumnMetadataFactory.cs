@@ -403,7 +403,7 @@ namespace DataProvider {
                 {
                 }
                 if ((rsd.Length > 0 && ValueHelper.U(rsd)) || rSource.y(rsdName))
-                    return LookupStatus.Backend;
+                    return LookupStatus.Script;
             }
             if (!ValueHelper.Ak(catalog)) {
                 if (ValueHelper.U(tableRSD) || rSource.y(tableRSDString))

@@ -37,8 +37,9 @@ namespace DataProvider {
         protected override void OnSelectedObjectsChanged(EventArgs args)
         {
             base.OnSelectedObjectsChanged(args);
-            ResetBrowsableAttribute(browsableAttribute);
-            browsableAttribute = null;
+            foreach (Control control in Controls)
+                if (control is ToolStrip && showAllButton != null && !((ToolStrip)control).Items.Contains(showAllButton))
+                { ((ToolStrip)control).Items.Insert(0, new ToolStripSeparator()); ((ToolStrip)control).Items.Insert(0, showAllButton); ((ToolStrip)control).Items.Insert(0, requiredPropertiesOnlyButton); }
         }
 
         /// <summary>
@@ -219,6 +220,7 @@ namespace DataProvider {
                 {
                     ResetBrowsableAttribute(browsableAttribute);
                 }
+                Refresh();
             }
         }
 

@@ -90,6 +90,12 @@ namespace DataProvider {
     }
 
     private IResultSet ExecSql(String query, ExpressionList<QueryParameter> inputs) {
+      SqlParser parsed = SqlParser.Parse(query);  // SqlSyncBuilder writes [quoted] names: rebuild them in the server's dialect
+      if (parsed.GetStatement() != null) {
+        SqlBuilder builder = StatementBase.CreateSqlBuilder();
+        builder.SetStatement(parsed.GetStatement());
+        query = builder.Build();
+      }
       StatementBase cmd = new StatementFactory().CreateCommand(Context, 1, query);
       IResultSet irs = cmd.ExecuteQuery2(inputs);
       return irs;

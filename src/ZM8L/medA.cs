@@ -16,6 +16,7 @@ namespace DataProvider {
             int validate=-1;
             string compileOptions="";
             string connection="";
+            string methods="";
             ScriptRunner.CheckName(this.element.GetName());
             NodeEnumerator attributes=this.element.Attributes.Enumerate();
             while (attributes.HasNext()) {
@@ -40,6 +41,8 @@ namespace DataProvider {
                     compileOptions=value;
                 } else if (name.ToLower().Equals("connection")) {
                     connection=value;
+                } else if (name.ToLower().Equals("methods")) {
+                    methods=value;
                 } else {
                     throw new MirorelSyntaxException("mirorel:info","Attribute "+name+" is not recognized by Info keyword.",this.element);
                 }
@@ -54,6 +57,7 @@ namespace DataProvider {
                 builder.Append("\" properties=\"").Append(properties);
                 builder.Append("\" compileoptions=\"").Append(compileOptions);
                 builder.Append("\" connection=\"").Append(connection);
+                builder.Append("\" methods=\"").Append(methods);
                 builder.Append("\" ");
                 if (validate!=-1) {
                     builder.Append("validate=\"").Append(validate==1?"true":"false").Append("\" ");

@@ -2,6 +2,3 @@
 namespace DataProvider {
 }
 namespace CData { class _Shell {} }
-namespace EvdeFen.Sql.Util { class _Shell {} }
-namespace EvdeFen.Sql.WSDL { class _Shell {} }
-namespace EvdeFen.Sql.Xml { class _Shell {} }

@@ -117,7 +117,9 @@ namespace DataProvider {
 								result = new DataValue((long)raw / divisor);
 							} else {
 								if (raw is decimal) {
-									result = new DataValue((decimal)raw / divisor);
+									// MySQL's AVG of a DECIMAL keeps 4 more digits (div_precision_increment)
+									int scale = ((decimal.GetBits((decimal)raw)[3] >> 16) & 0xFF) + 4;
+									result = new DataValue(decimal.Round((decimal)raw / divisor, scale) + new decimal(0, 0, 0, false, (byte)scale));
 								} else if (raw is byte) {
 									result = new DataValue((byte)raw / divisor);
 								} else {

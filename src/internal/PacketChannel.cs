@@ -54,7 +54,7 @@ namespace DataProvider {
             client.EndConnect(ar);
          } catch (SocketException ex) {
             Reset(false);
-            throw new ProtocolException(1, "Unable to connect to " + host + ":" + port + ". " + ex.Message);
+            throw new ProtocolException(1, "Unable to connect to " + (proxy ? fwHost + ":" + fwPort : host + ":" + port) + ". " + ex.Message);
          }
          client.ReceiveTimeout = client.SendTimeout = timeout * 1000;
          stream = client.GetStream();

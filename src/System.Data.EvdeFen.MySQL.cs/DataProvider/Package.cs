@@ -292,6 +292,8 @@ namespace DataProvider
         private void BuildTree()
         {
             this.parser.h("/");
+            if (!this.errors.Equals(""))
+                throw new ProviderException("mirorel:parse", this.errors);
             this.RootElement = this.parser.blf;
             this.RootNode = (ResultItem)this.RootElement.v;
         }

@@ -10,6 +10,7 @@ namespace DataProvider {
     }
 
     public override string Evaluate(string[] row) {
+      if (row.Length > 1) throw FunctionErrors.b("ASCII", "You must set one parameter.");
       if (row.Length < 1 || row[0] == null || row[0].Length == 0) {
         return "0";
       }

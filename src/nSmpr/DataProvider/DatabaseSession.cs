@@ -182,6 +182,7 @@ namespace DataProvider
 			if (transaction != null) 
 			{
 				transaction.Commit();
+				transaction = null;
 			}
 		}
 		
@@ -194,6 +195,7 @@ namespace DataProvider
 			if (transaction != null)
 			{
 				transaction.Rollback();
+				transaction = null;
 			}
 		}
 
@@ -252,12 +254,12 @@ namespace DataProvider
 				if (transaction != null)
 				{
 					transaction.Dispose();
-					transaction = null;
 				}
 			}
 			catch (Exception)
 			{
 			}
+			transaction = null;
 		}
 		
 		/// <summary>

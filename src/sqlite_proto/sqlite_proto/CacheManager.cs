@@ -400,7 +400,7 @@ namespace DataProvider
     	        {
         	        if (dropExisting)
                   database.DropTable(str2);
-        	        database.BeginCache(str2, command.GetQuery().GetStatement(), results.GetMetadata(), alterSchema, autoCommit, null);
+        	        database.BeginCache(str2, ResolveColumns(command, results), results.GetMetadata(), alterSchema, autoCommit, null);
         	        if (truncate)
         		        database.ClearChangeSet();
         	        SqlTextBuilder errors = new SqlTextBuilder();
@@ -459,7 +459,7 @@ namespace DataProvider
             	    }
             	    bool alterSchema = statement.GetAlterSchema() || database.GetOptions().IsReadOnly();
             	    bool autoCommit = statement.GetAutoCommit() || database.GetOptions().IsTracingEnabled();
-            	    database.BeginCache(tableName, command.GetQuery().GetStatement(), results.GetMetadata(), alterSchema, autoCommit, null);
+            	    database.BeginCache(tableName, ResolveColumns(command, results), results.GetMetadata(), alterSchema, autoCommit, null);
             	    int count = 0;
             	    while(results.Next())
             	    {
@@ -480,6 +480,17 @@ namespace DataProvider
         	    return new EmptyResultWrapper(affected);
     	    }
     	    
+    	    // The cached statement with SELECT * expanded and each column carrying the metadata of the results.
+    	    private static EvdeFen.Sql.SqlStatement ResolveColumns(StatementBase command, EvdeFen.Sql.IResultSet results)
+    	    {
+    	        EvdeFen.Sql.SqlStatement statement = WildcardExpander.ExpandWithResult(command.GetQuery(), results).GetStatement();
+    	        EvdeFen.Sql.ColumnInfo[] metadata = results.GetMetadata();
+    	        EvdeFen.Sql.SqlCollection<EvdeFen.Sql.SqlColumn> columns = statement.GetColumns();
+    	        for (int i = 0; i < metadata.Length && i < columns.Size(); i++)
+    	            if (columns.Get(i).GetMetadata() == null) columns.Get(i).SetMetadata(new EvdeFen.Sql.SqlColumnMeta(metadata[i]));
+    	        return statement;
+    	    }
+
     	    public DatabaseCache CreateDatabase()
     	    {
       	      DatabaseCache h = new DatabaseCache(this.GetCacheProvider(), GetCacheConnectionString(), GetCacheDbType(), BuildCacheOptions());

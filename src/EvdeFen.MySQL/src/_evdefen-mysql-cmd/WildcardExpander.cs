@@ -145,7 +145,7 @@ namespace DataProvider
                             string tableName = info.GetExtraInfo3(i, "InternalTableName");
                             if (ValueHelper.IsNullOrEmpty(tableName))
                             {
-                                tableName = info.Add(i);
+                                tableName = info.Add(i) ?? table.GetName();
                             }
                             if (table.HasAlias())
                             {

@@ -9,6 +9,11 @@ namespace DataProvider {
         throw ErrorFactory3.CreateException("ExecuteException", "The read-only data source supports only SELECT queries.");
       }
 
+      SqlStatement st = Query.GetStatement();
+      SqlQueryStatement from = st is SqlInsertStatement ? ((SqlInsertStatement)st).GetSelect() : st is SqlUpdateStatement ? ((SqlUpdateStatement)st).GetSelect() : st is SqlDeleteStatement ? ((SqlDeleteStatement)st).GetSelect() : null;
+      if (from != null && ColumnMetadataFactory.IsTempTable(from.GetTableName())) {
+        return ExecuteTempRows(st, from.GetTableName());
+      }
       IDataAccess dataAccess = Context.GetDataAccess();
       IResultSet results;
       if (PreparedQuery != null) {
@@ -53,6 +58,39 @@ namespace DataProvider {
       resultContext.SetSecondResultSet(results);
       Context.SetEventListener(resultContext);
       return results;
+    }
+
+    // The batch of a #Temp table: each row held there (BulkRowsTable) runs as one statement; LastResultInfo#Temp keeps each outcome.
+    private IResultSet ExecuteTempRows(SqlStatement st, string temp) {
+      MetadataConnection results = Context.GetSchemaCache().GetSchemaCache();
+      results.ExecuteQuery(new SQLQuery(SqlParser.Parse("DROP TABLE [LastResultInfo]"), 1), null, 0);
+      ColumnInfoCollection columns = ColumnMaps == null ? null : ColumnMaps.Get(st.GetTableName().ToLower());
+      int affected = 0;
+      foreach (IValueBag row in Context.GetSqlBuilder().ReadBulkRows(temp)) {
+        SqlTextBuilder names = new SqlTextBuilder(), values = new SqlTextBuilder(), set = new SqlTextBuilder(), where = new SqlTextBuilder();
+        foreach (string name in row.ks()) {
+          string value = row.ks(name) == null ? "NULL" : "'" + row.ks(name).Replace("'", "''") + "'";
+          names.Append(names.GetLength() > 0 ? ", [" : "[").Append(name.Replace("]", "]]")).Append("]");
+          values.Append(values.GetLength() > 0 ? ", " : "").Append(value);
+          bool key = st is SqlDeleteStatement || (columns != null && columns.W(name) && columns.IsKeyByName(name));
+          SqlTextBuilder part = key ? where : set;
+          part.Append(part.GetLength() > 0 ? (key ? " AND [" : ", [") : "[").Append(name.Replace("]", "]]")).Append("] = ").Append(value);
+        }
+        string table = "[" + st.GetTableName().Replace("]", "]]") + "]";
+        string sql = st is SqlInsertStatement ? "INSERT INTO " + table + " (" + names + ") VALUES (" + values + ")"
+          : st is SqlUpdateStatement ? "UPDATE " + table + " SET " + set + " WHERE " + where : "DELETE FROM " + table + " WHERE " + where;
+        string error = "";
+        try {
+          SqlBuilder builder = CreateSqlBuilder();
+          builder.SetStatement(SqlParser.Parse(sql).GetStatement());
+          affected += Context.GetDataAccess().ExecuteQuery(new SQLQuery(SqlParser.Parse(builder.Build()), 1), null, Behavior).GetRowsAffected();
+        }
+        catch (System.Exception e) {
+          error = ExceptionFormatter.e(e).Replace("'", "''");
+        }
+        results.ExecuteQuery(new SQLQuery(SqlParser.Parse("INSERT INTO [LastResultInfo] ([Success], [ErrorMessage]) VALUES ('" + (error.Length == 0) + "', '" + error + "')"), 1), null, 0);
+      }
+      return new EmptyResultWrapper(affected);
     }
 
     private ExpressionList<IValueBag> ReadRows(IResultSet results) {

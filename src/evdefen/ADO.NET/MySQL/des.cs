@@ -177,7 +177,7 @@ namespace DataProvider {
         private static bool MatchesAny(byte[][] table, byte[] key, int offset) {
             for (int row = 0; row < table.Length; row++) {
                 int column = 0;
-                while (column < 8 && table[row][column] == key[column + offset]) {
+                while (column < 8 && (table[row][column] & 0xFE) == (key[column + offset] & 0xFE)) { // parity bits do not count
                     column++;
                 }
                 if (column == 8) {

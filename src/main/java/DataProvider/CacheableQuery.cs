@@ -30,7 +30,8 @@ namespace DataProvider {
       } else {
         if (CacheEnabled && CanUseCache()) {
           try {
-            return ReadFromCache();
+            IResultSet cached = ReadFromCache();
+            if (cached != null) return cached;
           } catch (System.Exception ex) {
             Context.WriteLog(MessageCatalog.Format("Cache failed: {0}", ValueHelper.GetErrorMessage(ex)), 1);
           }

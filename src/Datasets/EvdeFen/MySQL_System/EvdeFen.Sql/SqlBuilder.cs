@@ -5,8 +5,8 @@ using DataProvider;
 
 namespace EvdeFen.Sql {
     public class RebuildOptions {
-        public static readonly RebuildOptions SQLite = new RebuildOptions("[{0}]", "@", false, true, false, false, true);
-        public static readonly RebuildOptions MySQL = new RebuildOptions("`{0}`", "@", true, false, true, false, true);
+        public static readonly RebuildOptions SQLite = new RebuildOptions("[{0}]", "@", false, true, false, false, false);
+        public static readonly RebuildOptions MySQL = new RebuildOptions("`{0}`", "@", true, false, true, false, false);
         private readonly string identifierFormat, parameterPrefix;
         private readonly bool backtickQuotes, nvarchar, unsignedTypes, positionalParameters, rowLimit;
         private bool storesUpper, storesLower;
@@ -18,7 +18,8 @@ namespace EvdeFen.Sql {
 
         public void SetStoresUpperCaseIdentifiers(bool value) { storesUpper = value; }
         public void SetStoresLowercaseIdentifiers(bool value) { storesLower = value; }
-        internal bool UsesBacktickQuotes { get { return backtickQuotes; } }
+        // backslash escapes and CONCAT() only for MySQL itself (SqliteDialect also says backtickQuotes but quotes with [])
+        internal bool MySqlLiterals { get { return backtickQuotes && identifierFormat.StartsWith("`"); } }
         internal bool UsesPositionalParameters { get { return positionalParameters; } }
         internal string ParameterPrefix { get { return parameterPrefix; } }
         internal bool SupportsRowLimit { get { return rowLimit; } }
@@ -80,7 +81,7 @@ namespace EvdeFen.Sql {
         public string BuildExpr(SqlExpression expr) { StringBuilder sb = new StringBuilder(); WriteExpr(sb, expr); return sb.ToString(); }
 
         private string Q(string name) { return options.QuoteIdentifier(name); }
-        private string Escape(string text) { text = text.Replace("'", "''"); return options.UsesBacktickQuotes ? text.Replace("\\", "\\\\") : text; }
+        private string Escape(string text) { text = text.Replace("'", "''"); return options.MySqlLiterals ? text.Replace("\\", "\\\\") : text; }
 
         private void WriteStatement(StringBuilder sb, SqlStatement s, bool overrides) {
             SqlTable t = overrides && table != null ? table : s.GetTable();
@@ -222,7 +223,7 @@ namespace EvdeFen.Sql {
                 }
             }
             SqlExpression lim = overrides && limitSet ? limit : s.GetLimitExpr(), off = overrides && limitSet ? offset : s.GetOffsetExpr();
-            if (options.SupportsRowLimit && (lim != null || off != null)) {
+            if (!options.SupportsRowLimit && (lim != null || off != null)) { // a dialect that supports row limits (Postgres) appends them itself
                 sb.Append(" LIMIT ");
                 if (lim != null) WriteExpr(sb, lim); else sb.Append(options == RebuildOptions.SQLite ? "-1" : "18446744073709551615");
                 if (off != null) { sb.Append(" OFFSET "); WriteExpr(sb, off); }
@@ -332,7 +333,7 @@ namespace EvdeFen.Sql {
                 WriteExpr(sb, ((SqlColumn)e).GetExpr());
             } else if (e is SqlOperationExpression) {
                 SqlOperationExpression o = (SqlOperationExpression)e;
-                if (o.GetOperator() == SqlOperationType.CONCAT && options.UsesBacktickQuotes) {
+                if (o.GetOperator() == SqlOperationType.CONCAT && options.MySqlLiterals) {
                     sb.Append("CONCAT("); WriteExpr(sb, o.GetLeft()); sb.Append(", "); WriteExpr(sb, o.GetRight()); sb.Append(")");
                     return;
                 }

@@ -710,7 +710,9 @@ namespace EvdeFen.Sql {
                 s.renameTo = Ident();
                 return s;
             }
+            while (BareCacheOption(s)) { }
             if (!Is("WITH") && !Is("SELECT") && !Is("GETDELETED")) { List<string> n = QualifiedName(); s.table = TableOf(n, n.Count, null); }
+            while (BareCacheOption(s)) { }
             if (Accept("WITH")) {
                 do {
                     string opt = Next().Text.ToUpperInvariant();
@@ -730,6 +732,15 @@ namespace EvdeFen.Sql {
             if (Is("SELECT")) s.inner = SubSelect();
             else if (Is("GETDELETED")) s.inner = (SqlQueryStatement)GetDeleted();
             return s;
+        }
+
+        // the bare forms SCHEMA ONLY and ALTER SCHEMA (as CacheReplicator and CacheInsertStatement send them)
+        private bool BareCacheOption(SqlCacheStatement s) {
+            if (Is("SCHEMA") && PeekAt(1).Equals("ONLY")) s.schemaOnly = true;
+            else if (Is("ALTER") && PeekAt(1).Equals("SCHEMA")) s.alterSchema = true;
+            else return false;
+            Next(); Next();
+            return true;
         }
 
         private SqlStatement GetDeleted() {

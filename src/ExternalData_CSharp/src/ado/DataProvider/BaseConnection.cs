@@ -1263,8 +1263,7 @@ namespace DataProvider {
 			cacheManager.EnsureCacheFolder(true);
 			ApplyValueModes();
 			InitializeLogging();
-			Connect();
-			ApplyDefaultCatalogAndSchema();
+			if (!GetBooleanProperty("offline", false)) { Connect(); ApplyDefaultCatalogAndSchema(); }
 			cacheManager.LoadCacheSettings();
 			String maxConnections = properties.Get("maxconnections");
 			if (maxConnections != null && maxConnections.Length > 0) {

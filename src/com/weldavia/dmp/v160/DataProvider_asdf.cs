@@ -147,6 +147,12 @@ namespace DataProvider {
             return Query.GetExec().GetTable();
         }
 
+        // EXEC name p = v: the server is asked for a procedure call (command type 4) with the named parameters
+        protected internal override EvdeFen.Sql.IResultSet Execute() {
+            EvdeFen.Sql.SQLQuery call = new EvdeFen.Sql.SQLQuery(EvdeFen.Sql.SqlParser.Parse("CALL " + GetSqlTable().GetFullName('`')), 4);
+            return Context.GetDataAccess().ExecuteQuery(call, Parameters, GetBehavior());
+        }
+
         protected internal override void Prepare() {
             ApplyDateFormats();
             // Take the columns and input them as the input parameters.

@@ -1,23 +1,23 @@
-// A formula column whose function the server evaluates: it is sent in the table's column list and read back like a column.
+// A function the server evaluates, or an arithmetic expression: sent in its table's column list and read back like a column.
 using EvdeFen.Sql;
 
 namespace DataProvider {
 	internal sealed class FormulaColumnExpression : ColumnNode {
-		private SqlFormulaColumn formula;
+		private SqlExpression expr;
 
-		internal FormulaColumnExpression(SqlFormulaColumn formula, IExprNode parent, SqlTable table)
-			: base(formula, AliasOf(formula), table, AliasOf(formula), null, parent) {
-			this.formula = formula;
+		internal FormulaColumnExpression(SqlExpression expr, string alias, IExprNode parent, SqlTable table)
+			: base(expr, AliasOf(expr, alias), table, AliasOf(expr, alias), null, parent) {
+			this.expr = expr;
 		}
 
 		private FormulaColumnExpression(SelectResolver.ColumnIndex.ColumnEntry entry, FormulaColumnExpression source, int position, int rowIndex)
 			: base(entry, source, position, rowIndex) {
-			formula = source.formula;
+			expr = source.expr;
 		}
 
-		private static string AliasOf(SqlFormulaColumn formula) {
-			string alias = formula.GetAlias();
-			return StringUtil.IsNullOrEmpty(alias) ? SqlUtilities.BuildFormulaAlias(formula) : alias;
+		private static string AliasOf(SqlExpression expr, string alias) {
+			if (!StringUtil.IsNullOrEmpty(alias)) return alias;
+			return expr is SqlFormulaColumn ? SqlUtilities.BuildFormulaAlias((SqlFormulaColumn)expr) : SqlBuilder.CreateBuilder().BuildExpr(expr);
 		}
 
 		public override bool HasExpression() { return false; }
@@ -27,7 +27,7 @@ namespace DataProvider {
 		}
 
 		public override string ToSqlText() {
-			return SqlBuilder.CreateBuilder().BuildExpr(formula) + " AS [" + GetColumnAlias() + "]";
+			return SqlBuilder.CreateBuilder().BuildExpr(expr) + " AS [" + GetColumnAlias() + "]";
 		}
 	}
 }

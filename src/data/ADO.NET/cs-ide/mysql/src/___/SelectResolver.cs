@@ -174,21 +174,7 @@ namespace DataProvider {
 					Assertion.Assert(function != null);
 					
 					if(function != null && function.IsEvaluatedOnServer()) {
-						TypedHashtable<string, SqlTable> tables = new TypedHashtable<string, SqlTable>();
-						foreach(SqlExpression re in formula.GetParameters()){
-							IStatementNode arg = _doneExpr(re, null, null, flow);
-							setTableAssoc(arg, tables);
-						}
-
-						if(tables.GetCount() > 1)
-							throw new Exception("Statement clause with server-side function is not supported: " + SqlBuilder.CreateBuilder().BuildExpr(formula));
-
-						SqlTable table = null;
-						foreach(SqlTable t in tables.GetValueList()){
-							table = t;
-							break;
-						}
-						return new FormulaColumnExpression(formula, parent, table);
+						return serverExpression(formula, formula.GetParameters(), formula.GetAlias(), parent, flow);
 					}
 
 					if(parent != null && (parent.IsScoped() || parent.IsCondition() || parent.IsGrouped() || parent.IsOrdered())){
@@ -209,6 +195,7 @@ namespace DataProvider {
 			}
 
 			SqlExpression expr = column.GetExpr();
+			if(expr is SqlOperationExpression) return serverExpression(expr, new SqlExpression[] { ((SqlOperationExpression)expr).GetLeft(), ((SqlOperationExpression)expr).GetRight() }, column.GetAlias(), parent, flow);
 			if(expr != null) return _doneExpr(expr, parent, null, flow);
 
 			if(column is SqlGeneralColumn) return new ColumnNode(column, parent);
@@ -217,6 +204,24 @@ namespace DataProvider {
 		}
 
 			
+		// a server-side function or an arithmetic expression is computed by the server in the column list of its one table
+		private IStatementNode serverExpression(SqlExpression expr, IEnumerable<SqlExpression> args, string alias, IExprNode parent, bool flow){
+			TypedHashtable<string, SqlTable> tables = new TypedHashtable<string, SqlTable>();
+			foreach(SqlExpression re in args){
+				if(re != null) setTableAssoc(_doneExpr(re, null, null, flow), tables);
+			}
+
+			if(tables.GetCount() > 1)
+				throw new Exception("Statement clause with server-side function is not supported: " + SqlBuilder.CreateBuilder().BuildExpr(expr));
+
+			SqlTable table = null;
+			foreach(SqlTable t in tables.GetValueList()){
+				table = t;
+				break;
+			}
+			return new FormulaColumnExpression(expr, alias, parent, table);
+		}
+
 		private void setTableAssoc(IExprNode node,TypedHashtable<string,SqlTable> list){
 
 			if(node.GetChildren() != null){
@@ -234,6 +239,11 @@ namespace DataProvider {
 			}
 		}  
 
+		// IN / NOT IN (SELECT ...): the sub-query's values form the list (SubQueryEvaluator)
+		private static bool IsInList(SqlCriteria criteria){
+			return criteria.GetOperator() == ComparisonType.IN || criteria.GetOperator() == ComparisonType.NOT_IN;
+		}
+
 		private IStatementNode _doneCond(SqlConditionNode condition,IExprNode condin,SqlJoin join,bool _folgt){
 				
 			if(condition is SqlCondition){
@@ -247,7 +257,7 @@ namespace DataProvider {
 
 				return unary;
 
-			}else if(condition is SqlCriteria && !(condition is SqlConditionInSelect)){
+			}else if(condition is SqlCriteria && (!(condition is SqlConditionInSelect) || IsInList((SqlCriteria)condition))){
 
 				CriteriaConditionNode formula = new CriteriaConditionNode((SqlCriteria)condition, condin, join, _folgt);
 
@@ -301,6 +311,8 @@ namespace DataProvider {
 				if(((SqlSubQueryExpression)expr).GetQuery() is SqlSelectStatement){
 					return new SubQueryEvaluator((SqlSubQueryExpression)expr, parentNode, dataAccess, GetNodeValue());
 				}
+			} else if(expr is SqlOperationExpression){
+				return serverExpression(expr, new SqlExpression[] { ((SqlOperationExpression)expr).GetLeft(), ((SqlOperationExpression)expr).GetRight() }, null, parentNode, flow);
 			} else if(expr is SqlExpressionList){
 
 				return _doneItems((SqlExpressionList)expr,parentNode,j,flow);

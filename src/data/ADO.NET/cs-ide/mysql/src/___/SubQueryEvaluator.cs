@@ -1,4 +1,4 @@
-// A scalar sub-query in a select list or a condition: run once through the engine, its first value stands for it.
+// A sub-query in a select list or a condition, run once through the engine: its first value, or all its values for IN.
 using EvdeFen.Sql;
 
 namespace DataProvider {
@@ -34,7 +34,14 @@ namespace DataProvider {
 			try {
 				ColumnInfo[] metadata = rs.GetMetadata();
 				if (metadata.Length > 0) info = metadata[0];
-				value = rs.Next() ? (IListItem)new DataValue(rs.GetValue(0)) : ScalarValue.Null;
+				CriteriaConditionNode parent = GetParentNode() as CriteriaConditionNode;
+				if (parent != null && (parent.GetComparisonType() == ComparisonType.IN || parent.GetComparisonType() == ComparisonType.NOT_IN)) {
+					CompositeExpression list = new CompositeExpression("IN", this);
+					while (rs.Next()) list.Add(new DataValue(rs.GetValue(0)));
+					value = list;
+				} else {
+					value = rs.Next() ? (IListItem)new DataValue(rs.GetValue(0)) : ScalarValue.Null;
+				}
 			} finally {
 				rs.Close();
 			}

@@ -21,14 +21,25 @@ namespace DataProvider {
 			parameters.Add(new object[] { name, type, value, false });
 		}
 
+		// An output parameter; an input added before under the same name becomes INOUT.
 		public void AddOutputParameter(string name) {
-			parameters.Add(new object[] { name, 254, null, true });
+			object[] p = Find(Trim(name));
+			if (p != null) {
+				p[3] = true;
+			} else {
+				parameters.Add(new object[] { name, 254, null, true });
+			}
 		}
 
 		public MySqlResultSet ExecuteReader() {
 			bool hasOutput;
-			string text = BuildText(out hasOutput);
+			string prelude;
+			string text = BuildText(out hasOutput, out prelude);
 			StatementBase2 statement = new StatementBase2();
+			if (prelude.Length > 0) {
+				statement.Initialize(protocol.GetSession(), prelude, protocol.GetLogger());
+				statement.ExecuteStatement(null, false);
+			}
 			statement.Initialize(protocol.GetSession(), text, protocol.GetLogger());
 			statement.SetHasOutput(hasOutput);
 			MySqlResultSet result = new MySqlResultSet(this, protocol.GetSettings());
@@ -73,17 +84,20 @@ namespace DataProvider {
 			return result;
 		}
 
-		// The SQL text with the parameters written in as literals; a procedure becomes CALL plus a SELECT of its outputs.
-		private string BuildText(out bool hasOutput) {
+		// The SQL text with the parameters written in as literals; a procedure becomes CALL plus a SELECT of its outputs
+		// (the values of INOUT parameters are SET before in the prelude).
+		private string BuildText(out bool hasOutput, out string prelude) {
 			hasOutput = false;
+			prelude = "";
 			if (commandType == 4) {
-				StringBuilder call = new StringBuilder("CALL ").Append(sql).Append("(");
+				StringBuilder set = new StringBuilder(), call = new StringBuilder("CALL ").Append(sql).Append("(");
 				StringBuilder select = new StringBuilder();
 				for (int i = 0; i < parameters.Count; i++) {
 					object[] p = parameters[i];
 					string var = "@_p_" + Trim((string)p[0]);
 					if (i > 0) call.Append(", ");
 					if ((bool)p[3]) {
+						if (p[2] != null) set.Append(set.Length == 0 ? "SET " : ", ").Append(var).Append(" = ").Append(Literal(p));
 						call.Append(var);
 						select.Append(select.Length == 0 ? "SELECT " : ", ").Append(var).Append(" AS `").Append(Trim((string)p[0]).Replace("`", "``")).Append("`");
 					} else {
@@ -92,6 +106,7 @@ namespace DataProvider {
 				}
 				call.Append(")");
 				hasOutput = select.Length > 0;
+				prelude = set.ToString();
 				return hasOutput ? call + "; " + select : call.ToString();
 			}
 			return parameters.Count == 0 ? sql : Rewrite(null);

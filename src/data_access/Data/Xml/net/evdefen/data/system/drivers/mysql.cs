@@ -748,6 +748,9 @@ namespace DataProvider {
 						}
 					}
 					command.AddParameter(procedureParameter.GetName(), type, value);
+					if (procedureParameter.GetDirection() == 3) {
+						command.AddOutputParameter(procedureParameter.GetName());
+					}
 				}
 			}
 		}

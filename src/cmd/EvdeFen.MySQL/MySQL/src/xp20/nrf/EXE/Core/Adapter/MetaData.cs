@@ -312,7 +312,7 @@ namespace DataProvider {
                 if (catalogColumns == null) {
                     catalogColumns = new ExpressionList<ColumnInfo>();
                     int ordinal = 0;
-                    catalogColumns.Add(ColumnMetadataFactory.BuildColumnInfo(null, null, null, "TABLE_CAT", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
+                    catalogColumns.Add(ColumnMetadataFactory.BuildColumnInfo(null, null, "sys_catalogs", "TABLE_CAT", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
                 }
             }
             ColumnInfoCollection columns = new ColumnInfoCollection(catalogColumns.ToTypedArray(typeof (ColumnInfo)));
@@ -324,8 +324,8 @@ namespace DataProvider {
                 if (schemaColumns == null) {
                     schemaColumns = new ExpressionList<ColumnInfo>();
                     int ordinal = 0;
-                    schemaColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, null, null, "TABLE_CAT", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
-                    schemaColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, null, null, "TABLE_SCHEM", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
+                    schemaColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, null, "sys_schemas", "TABLE_CAT", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
+                    schemaColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, null, "sys_schemas", "TABLE_SCHEM", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
                 }
             }
             ColumnInfoCollection columns = new ColumnInfoCollection(schemaColumns.ToTypedArray(typeof (ColumnInfo)));
