@@ -193,12 +193,12 @@ namespace System.Data.CData.MySQL
 			EvdeFen.Sql.IResultSet rs = Run();
 			try
 			{
-				int affected = 0;
+				int affected = -1;
 				do
 				{
-					if (!ReadOutputs(rs))
+					if (!ReadOutputs(rs) && rs.GetRowsAffected() >= 0)
 					{
-						affected += Math.Max(rs.GetRowsAffected(), 0);
+						affected = Math.Max(affected, 0) + rs.GetRowsAffected();
 					}
 				}
 				while (rs is EvdeFen.Sql.IMultipleResultSet && ((EvdeFen.Sql.IMultipleResultSet)rs).NextResult());

@@ -314,6 +314,19 @@ namespace System.Data.CData.MySQL
 				}
 				return table;
 			}
+			if (Is(collectionName, "Tables") && t().GetBooleanProperty("cachemetadata", false))
+			{
+				// Cache Metadata: the table list comes from sys_tables, which the engine answers from the cache database
+				string name = restrictions != null && restrictions.Length > 2 ? restrictions[2] : null;
+				using (MySQLCommand cmd = new MySQLCommand("SELECT TABLE_CAT, TABLE_SCHEM, TABLE_NAME, TABLE_TYPE FROM sys_tables" + (name == null ? "" : " WHERE TABLE_NAME = '" + name.Replace("'", "''") + "'"), this))
+				using (DbDataReader reader = cmd.ExecuteReader())
+				{
+					table.Load(reader);
+				}
+				table.Columns[0].ColumnName = "TABLE_CATALOG";
+				table.Columns[1].ColumnName = "TABLE_SCHEMA";
+				return table;
+			}
 			foreach (string[] q in SchemaQueries)
 			{
 				if (Is(collectionName, q[0]))

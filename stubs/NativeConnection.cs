@@ -26,6 +26,7 @@ namespace DataProvider
 		private FirewallTypes firewallType = FirewallTypes.None;
 		private X509Certificate2 clientCert;
 		private HttpWebRequest current;
+		private Uri lastUri;
 
 		public NativeConnection(IWriteSink sink) { this.sink = sink; }
 		public void d(IWriteSink value) { sink = value; }
@@ -69,7 +70,8 @@ namespace DataProvider
 		public void U(bool graceful)
 		{
 			HttpWebRequest r = current;
-			if (r != null) { r.Abort(); ServicePointManager.FindServicePoint(r.RequestUri).CloseConnectionGroup(group); }
+			if (r != null) r.Abort();
+			if (lastUri != null) ServicePointManager.FindServicePoint(lastUri).CloseConnectionGroup(group);
 			connected = false;
 		}
 		private static WebProxy Proxy(string host, int port, string proxyUserName, string proxyPass)
@@ -137,6 +139,7 @@ namespace DataProvider
 			if (headers != null) foreach (KeyValuePair<string, string> h in headers) SetHeader(r, h.Key, h.Value);
 			if (!string.IsNullOrEmpty(contentType)) r.ContentType = contentType;
 			current = r;
+			lastUri = uri;
 			HttpWebResponse response;
 			try
 			{

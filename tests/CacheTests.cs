@@ -8,7 +8,6 @@ using Xunit;
 // Issue 7: caching server tables into a local cache database (SQLite files in a temporary folder, or MariaDB).
 public class CacheTests
 {
-
     static string NewDir()
     {
         string d = Path.Combine(Path.GetTempPath(), "cache_" + Guid.NewGuid().ToString("N"));
@@ -99,16 +98,22 @@ public class CacheTests
         }
     }
 
-    [Fact]
-    public void SchemaOnlyCreatesEmptyTableAndAlterSchemaAddsNewColumns()
+    [Theory]
+    [InlineData("CACHE cache_people ALTER SCHEMA SELECT * FROM cache_people", true)]
+    [InlineData("CACHE cache_people SELECT * FROM cache_people", false)]
+    public void AlterSchemaAddsAColumnTheServerTableGained(string sql, bool altered)
     {
         using (var conn = TestDatabase.Open("Cache Location=" + NewDir()))
         {
             Reset(conn);
-            TestDatabase.Execute(conn, "CACHE cache_people SCHEMA ONLY SELECT * FROM cache_people");
-            Assert.Empty(Rows(conn, "SELECT * FROM cache_people#Cache"));
+            TestDatabase.Execute(conn, "CACHE cache_people SELECT * FROM cache_people");
             TestDatabase.Execute(conn, "ALTER TABLE cache_people ADD COLUMN city VARCHAR(20) DEFAULT 'rome'");
-            TestDatabase.Execute(conn, "CACHE cache_people ALTER SCHEMA SELECT * FROM cache_people");
+            if (!altered)
+            {
+                Assert.Contains("schema has been modified", Assert.ThrowsAny<Exception>(() => TestDatabase.Execute(conn, sql)).Message);
+                return;
+            }
+            TestDatabase.Execute(conn, sql);
             Assert.Equal(ServerRows("id, name, city"), Rows(conn, "SELECT id, name, city FROM cache_people#Cache ORDER BY id"));
         }
     }
@@ -122,9 +127,9 @@ public class CacheTests
         {
             Reset(conn);
             TestDatabase.Execute(conn, "CACHE cache_people SCHEMA ONLY SELECT * FROM cache_people");
-            TestDatabase.Execute(conn, "CACHE OPEN TRANSACTION 'tx1'");
-            TestDatabase.Execute(conn, "CACHE cache_people WITH TRANSACTIONID = 'tx1' SELECT * FROM cache_people");
-            TestDatabase.Execute(conn, "CACHE " + end + " TRANSACTION 'tx1'");
+            TestDatabase.Execute(conn, "CACHE OPEN TRANSACTION 'cache_tx'");
+            TestDatabase.Execute(conn, "CACHE cache_people WITH TRANSACTIONID = 'cache_tx' SELECT * FROM cache_people");
+            TestDatabase.Execute(conn, "CACHE " + end + " TRANSACTION 'cache_tx'");
             Assert.Equal(expected, Rows(conn, "SELECT * FROM cache_people#Cache").Count);
         }
     }
@@ -152,13 +157,23 @@ public class CacheTests
             Assert.Equal(ServerRows(), Rows(offline, "SELECT id, name FROM cache_people ORDER BY id"));
     }
 
-    [Fact]
-    public void AutoCacheFillsTheCacheWhileReading()
+    // a projection is auto-cached only with CachePartial
+    [Theory]
+    [InlineData("", "*", true)]
+    [InlineData("CachePartial=true;", "id, name", true)]
+    [InlineData("", "id, name", false)]
+    public void AutoCacheFillsTheCacheWhileReading(string extra, string columns, bool allowed)
     {
-        using (var conn = TestDatabase.Open("Auto Cache=true;Cache Location=" + NewDir()))
+        using (var conn = TestDatabase.Open("Auto Cache=true;" + extra + "Cache Location=" + NewDir()))
         {
             Reset(conn);
-            Assert.Equal(3, Rows(conn, "SELECT * FROM cache_people").Count);
+            string sql = "SELECT " + columns + " FROM cache_people";
+            if (!allowed)
+            {
+                Assert.Contains("CachePartial", Assert.ThrowsAny<Exception>(() => Rows(conn, sql)).Message);
+                return;
+            }
+            Assert.Equal(3, Rows(conn, sql).Count);
             Assert.Equal(ServerRows(), Rows(conn, "SELECT id, name FROM cache_people#Cache ORDER BY id"));
         }
     }
@@ -205,7 +220,10 @@ public class CacheTests
             Assert.Single(Rows(conn, sql));
         }
         using (var offline = TestDatabase.Open("Server=127.0.0.1;Port=1;Offline=true;Cache Metadata=true;Cache Location=" + dir))
+        {
             Assert.Single(Rows(offline, sql));
+            Assert.Single(offline.GetSchema("Tables", new[] { null, null, "cache_people" }).Rows);
+        }
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using DataProvider;
 using Xunit;
@@ -50,6 +52,29 @@ public class FunctionTests
     [InlineData("SQUARE", "3", "9")] [InlineData("SQUARE", "-1.5", "2.25")]
     [InlineData("TAN", "0", "0")] [InlineData("TAN", "0.7853981633974483", "1")]
     public void MathFunctions(string name, string args, string expected) { Check(name, args, expected); }
+
+    class Sink : IValueConsumer { public List<IValueBag> Items = new List<IValueBag>(); public void AddItem(IValueBag item) { Items.Add(item); } }
+
+    // The same functions reached from a script's [value | name(args)] expressions, chained.
+    [Fact]
+    public void FormattersResolvedInScript()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "functiontests.rsd");
+        File.WriteAllText(path, "<mirorel:script xmlns:mirorel=\"http://www.vendor.example/mirorel/\">"
+            + "<mirorel:set item=\"out\" attr=\"a\" value=\"[_input.v | asin | degrees]\"/><mirorel:set item=\"out\" attr=\"b\" value=\"[_input.s | left(2) | quotename]\"/>"
+            + "<mirorel:set item=\"out\" attr=\"c\" value=\"[_input.d | eomonth(1)]\"/><mirorel:set item=\"out\" attr=\"e\" value=\"[_input.s | stuff(2, 1, 'XY')]\"/>"
+            + "<mirorel:set item=\"out\" attr=\"p\" value=\"['' | pi | round2(4)]\"/><mirorel:push item=\"out\"/></mirorel:script>");
+        SessionContext session = new SessionContext(null, null, TypeResolver.GetInstance());
+        Sink sink = new Sink();
+        session.p(sink);
+        HeaderCollection input = new HeaderCollection();
+        input.Put("v", "0.5"); input.Put("s", "abc"); input.Put("d", "2020-01-31");
+        session.U(input);
+        session.h().Invoke(path);
+        IValueBag row = sink.Items.Single();
+        Assert.Equal(30, double.Parse(row.GetValue("a"), CultureInfo.InvariantCulture), 9);
+        Assert.Equal("[ab]|2020-02-29|aXYc|3.1416", row.GetValue("b") + "|" + row.GetValue("c") + "|" + row.GetValue("e") + "|" + row.GetValue("p"));
+    }
 
     [Fact]
     public void RandIsRepeatableWithSeed()

@@ -37,7 +37,7 @@ namespace DataProvider {
             Write(type).Write(" ").Write(name).Write(" = ").WriteCall(type, args);
             return name;
         }
-        public string MakeUnique(string prefix) { string n; do n = prefix + (++counter); while (!used.Add(n)); return n; }
+        public string MakeUnique(string prefix) { string n; do n = (string.IsNullOrEmpty(prefix) ? "v" : prefix) + (++counter); while (!used.Add(n)); return n; }
         public string NextVarName() { string n = MakeUnique("context"); names.Push(n); return n; }
         public string PopName() { return names.Count > 1 ? names.Pop() : names.Peek(); }
         private static string Quote(string s) { return s == null ? "null" : "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\0", "\\0") + "\""; }

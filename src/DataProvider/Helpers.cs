@@ -20,7 +20,7 @@ namespace DataProvider {
             return name.Length == 1 && (name == "?" || name == "@") ? null : name;
         }
         public static string GetName(INamedNode command) { return command.GetType().Name; }
-        public static string GetTitle(ElementInfo output) { return output.d("rss:title") ?? output.Name ?? ""; }
+        public static string GetTitle(ElementInfo output) { return output.d("rss:title") ?? ""; }
         public static string GetBaseUrl() { IDocumentSource d = HttpContextAccessor.c(); return d == null ? "" : d.GetPath(); }
         public static string e() { return GetBaseUrl(); }
         public static string W() { return DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"); }

@@ -30,6 +30,7 @@ namespace DataProvider {
             return page;
         }
         public void Send(ScriptContext context, bool async) {
+            if (string.IsNullOrEmpty(name)) return; // no script configured (the restrict login/rule scripts)
             IStateHolder page = Load(context);
             if (page == null) {
                 INamedNode op = context.ResolveCommand(name);
@@ -109,9 +110,11 @@ namespace DataProvider {
         private string Run(string evt, ElementInfo item) {
             ResponseStream buffer = new ResponseStream();
             ScriptContext sub = context.Clone(context.PeekProcessor(), null, buffer);
-            ElementInfo input = item == null ? new ElementInfo() : ElementInfo.B(item, false);
+            sub.ResponseOptions = context.ResponseOptions;
+            ElementInfo input = sub.EnsureItem("_input");
+            if (item != null) input.SetAll(item, false);
             input.SetValue("mirorel:event", evt);
-            sub.RunScript(name, input, null, null, null);
+            sub.RunScript(name, null, null, null, null);
             return System.Text.Encoding.UTF8.GetString(((MemoryStream)buffer.Inner).ToArray());
         }
         public string Build(IValueBag values, string[] args) { return Run("item", ((CacheRowWriter)values).GetElement()); }
@@ -271,9 +274,6 @@ namespace DataProvider {
     public sealed class FileEntry {
         public readonly string Path;
         public FileEntry(string path) { Path = path; }
-        public string Name { get { return System.IO.Path.GetFileName(Path); } }
-        public bool IsDirectory { get { return Directory.Exists(Path); } }
-        public long Length { get { return IsDirectory ? 0 : new FileInfo(Path).Length; } }
     }
 
     // Hands each item a script pushes to a consumer (mirorel:call with a callback).

@@ -146,12 +146,13 @@ namespace DataProvider {
 
     // System.Web's current request (HttpContext.Current); null outside a request.
     internal static class HttpContextAccessor {
-        public static IDocumentSource GetCurrent() { System.Web.HttpContext h = System.Web.HttpContext.Current; return h == null ? null : new HttpDocumentSource(h); }
+        public static IDocumentSource GetCurrent() { System.Web.HttpContext h = System.Web.HttpContext.Current; return h == null ? null : new CData.HttpDocumentSource(h); }
         public static IDocumentSource c() { return GetCurrent(); }
     }
 }
-namespace DataProvider {
+namespace CData {
     using System.Web;
+    using DataProvider;
     // The request and response of System.Web's HttpContext seen through the engine's interfaces.
     internal sealed class HttpDocumentSource : IDocumentSource, IValueReader, IDocumentWriter, IKeyValueSource {
         private readonly HttpContext ctx;

@@ -35,7 +35,6 @@ namespace DataProvider {
                             attributes.Clear();
                             if (r.MoveToFirstAttribute()) {
                                 do {
-                                    if (r.Name == "xmlns" || r.Name.StartsWith("xmlns:")) OnNamespace(r.Name.Length > 6 ? r.Name.Substring(6) : "", r.Value);
                                     attributes.Add(new string[] { r.Name, r.Value });
                                 } while (r.MoveToNextAttribute());
                                 r.MoveToElement();
@@ -52,7 +51,6 @@ namespace DataProvider {
                 }
             }
         }
-        protected virtual void OnNamespace(string prefix, string uri) { }
         protected virtual void OnStart(string ns, string local, string qname, string prefix, bool empty) { writer.MarkIgnoredElement(ns, qname, local, empty); }
         protected virtual void OnEnd(string ns, string local, string qname, bool empty) { writer.RecordElementContent(ns, qname, local, empty); }
         protected virtual void OnText(string text) { writer.AppendText(null, text); }
@@ -65,7 +63,6 @@ namespace DataProvider {
     public class MirorelParser : XmlReaderSession {
         private readonly IStringWriter handler;
         private readonly StringBuilder pending = new StringBuilder();
-        private readonly List<string[]> nsDecls = new List<string[]>();
         public ElementNode blf;
         public int blr, bls;
         public string blt = "", blu;
@@ -80,7 +77,6 @@ namespace DataProvider {
         public void q(bool value) { }
         public void o(bool value) { }
         public void Mq(string keywordPrefix) { prefix = keywordPrefix; }
-        public string KeywordPrefix { get { return prefix; } }
         public void U(string xml) { Parse(xml); }
         public void W(string text) { pending.Append(text); }
         public void h(string end) { string xml = System.Text.RegularExpressions.Regex.Replace(pending.ToString(), @"<\?xml[^>]*\?>", ""); pending.Length = 0; Parse(xml); }
@@ -93,22 +89,17 @@ namespace DataProvider {
         public string V(int i) { return GetAttributeName(i); }
         public string p(int i) { return GetAttributeValue(i); }
         public NodeList d() { NodeList l = new NodeList(); foreach (string[] a in attributes) l.Add(new AttributeNode(a[0], a[1])); return l; }
-        protected override void OnNamespace(string p, string uri) { nsDecls.Add(new string[] { p, uri }); }
         protected override void OnStart(string ns, string local, string qname, string pfx, bool empty) {
             keyword.Push(IsKeyword(qname));
             if (!keyword.Peek()) {
                 StringBuilder t = new StringBuilder("<").Append(qname);
                 foreach (string[] a in attributes) t.Append(' ').Append(a[0]).Append("=\"").Append(a[1].Replace("&", "&amp;").Replace("<", "&lt;").Replace("\"", "&quot;")).Append('"');
-                nsDecls.Clear();
                 OnText(t.Append(empty ? "/>" : ">").ToString());
                 return;
             }
             for (int k = attributes.Count - 1; k >= 0; k--) if (attributes[k][0] == "xmlns" || attributes[k][0].StartsWith("xmlns:")) attributes.RemoveAt(k);
-            NodeList nss = new NodeList();
-            foreach (string[] n in nsDecls) nss.Add(new NamespaceInfo(n[0], n[1]));
-            nsDecls.Clear();
             handler.OnElementStart(ns, local, qname, empty);
-            ElementNode e = new ElementNode(blf, ns, qname, pfx, local, d(), nss, Line, Column, this, blq);
+            ElementNode e = new ElementNode(blf, ns, qname, pfx, local, d(), new NodeList(), Line, Column, this, blq);
             if (blf != null) blf.i(e);
             blf = e;
         }
@@ -135,7 +126,6 @@ namespace DataProvider {
     public sealed class NamespaceInfo {
         public string Prefix, Uri;
         public NamespaceInfo() { }
-        public NamespaceInfo(string prefix, string uri) { Prefix = prefix; Uri = uri; }
         public NamespaceInfo(string declaration) { Parse(declaration); }
         public string O { get { return Prefix; } }
         public string f { get { return Uri; } }
@@ -153,24 +143,21 @@ namespace DataProvider {
     public sealed class ElementNode {
         private ElementNode parent;
         private readonly NodeList children = new NodeList();
-        private readonly string qname, prefix, local, ns;
+        private readonly string qname, local;
         public NodeList E;
-        public NodeList Namespaces;
         public int r;
         public object v;
         public MirorelParser q;
         public SqlTextBuilder bkn = new SqlTextBuilder();
         public ElementNode(ElementNode parent, string ns, string qname, string prefix, string local, NodeList attributes, NodeList namespaces, int line, int column, MirorelParser parser, int resultLine) {
-            this.parent = parent; this.ns = ns; this.qname = qname; this.prefix = prefix; this.local = local;
-            E = attributes; Namespaces = namespaces; q = parser; r = resultLine;
+            this.parent = parent; this.qname = qname; this.local = local;
+            E = attributes; q = parser; r = resultLine;
         }
         public NodeList Attributes { get { return E; } }
         public int Line { get { return r; } }
         public int ResultCode { get { return r; } }
         public object Handler { get { return v; } set { v = value; } }
         public MirorelParser Document { get { return q; } }
-        public string Prefix { get { return prefix; } }
-        public string NamespaceUri { get { return ns; } }
         public ElementNode c() { return parent; }
         public ElementNode GetParent() { return parent; }
         public void S(ElementNode p) { parent = p; }
@@ -191,12 +178,10 @@ namespace DataProvider {
     // An attribute or text template; [name], [item.name], [name | formatter(args)] are evaluated against the context.
     public sealed class AttributeValue {
         private readonly string text;
-        private readonly ElementNode element;
-        private readonly bool evaluate;
-        public AttributeValue(string text, ElementNode element) : this(text, element, true) { }
-        public AttributeValue(string text, ElementNode element, bool escape) { this.text = text ?? ""; this.element = element; this.evaluate = true; }
+        public AttributeValue(string text, ElementNode element) { this.text = text ?? ""; }
+        public AttributeValue(string text, ElementNode element, bool attribute) : this(text, element) { }
         public override string ToString() { return text; }
-        internal string S(ScriptContext context) { return evaluate ? Evaluate(text, context) : text; }
+        internal string S(ScriptContext context) { return Evaluate(text, context); }
         internal static string Evaluate(string s, ScriptContext context) {
             StringBuilder b = new StringBuilder();
             for (int i = 0; i < s.Length; i++) {

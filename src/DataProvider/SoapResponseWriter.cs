@@ -130,7 +130,7 @@ namespace DataProvider
             {
                 faultCode = "soap:Client";
             }
-            buffer.rY("<soap:Fault>").rY("<faultcode>").rY(faultCode).rY("</faultcode>").rY("<faultstring>").rY(Helpers.i(ExceptionFormatter.e(error))).rY("</faultstring>").rY("<detail>").rY(error.ToString()).rY("</detail>").rY("</soap:Fault>");
+            buffer.rY("<soap:Fault>").rY("<faultcode>").rY(faultCode).rY("</faultcode>").rY("<faultstring>").rY(Helpers.i(ExceptionFormatter.e(error))).rY("</faultstring>").rY("<detail>").rY(Helpers.i(error.ToString())).rY("</detail>").rY("</soap:Fault>");
         }
         /// <summary>
         ///  Find the operation whose results are written

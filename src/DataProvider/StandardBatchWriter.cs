@@ -400,7 +400,7 @@ namespace DataProvider
 
                 if (col.IsValueParameter())
                 {
-                    pars.rY("?");
+                    pars.rY(col.GetValueParameterName());
                 }
                 else
                 {
@@ -427,12 +427,14 @@ namespace DataProvider
                 // We need to split the criteria.
                 string name = null;
                 bool hasParam = false;
+                string param = null;
 
                 SqlValue hasVal = null;
 
                 if (criteria.IsLeftParameter())
                 {
                     hasParam = true;
+                    param = ((SqlValueExpression)criteria.GetLeft()).GetParameterName();
                 }
                 else
                 {
@@ -453,6 +455,7 @@ namespace DataProvider
                 if (criteria.IsRightParameter())
                 {
                     hasParam = true;
+                    param = ((SqlValueExpression)criteria.GetRight()).GetParameterName();
                 }
                 else
                 {
@@ -483,7 +486,7 @@ namespace DataProvider
 
                 if (hasParam)
                 {
-                    pars.rY("?");
+                    pars.rY(param);
                 }
                 else
                 {

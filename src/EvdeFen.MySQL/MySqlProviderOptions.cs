@@ -38,6 +38,7 @@ namespace DataProvider {
       }
       OptionBuilder.Config(DbOptions.SortTables, true);
       OptionBuilder.Config(DbOptions.SortProcedures, true);
+      OptionBuilder.Config(DbOptions.UseOAuth, "*");
       OptionBuilder.Config(DbOptions.Dialect, "MySQL");
       OptionBuilder.Config(DbOptions.SourceResolvesFunctions, "UnregisteredFunction");
       OptionBuilder.Config(DbOptions.DateTimeFormats, new string[1] { "yyyy-MM-dd HH:mm:ss" });

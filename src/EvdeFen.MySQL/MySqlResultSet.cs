@@ -93,7 +93,7 @@ namespace DataProvider {
     }
 
     public object GetValue(int ordinal) {
-      int infoDataType = metadata[ordinal].GetDataType();
+      int infoDataType = GetMetadata()[ordinal].GetDataType();
       return GetValue(ordinal, infoDataType);
     }
 
@@ -236,6 +236,7 @@ namespace DataProvider {
         rowBuffer.Reset();
         metadata = null;
         state = 3;
+        rowsAffected = -1;
       }
       else {
         throw ResourceMessages.CreateException("QueryResult", "Invalid column count.", new object[0]);

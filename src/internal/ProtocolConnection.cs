@@ -321,7 +321,7 @@ namespace DataProvider {
                                                  prv_connectionContext.GetEncoding(), error);
                String detail = error.GetDetail();
                prv_traceLogger.Log(3, "Error", detail);
-               throw new ProviderException("Handshake", "[" + error.GetMessage() + "] " + detail);
+               throw new ProviderException("Handshake", error.FormatError());
             } else {
                String detail = "Response: Unexpected packet from server.";
                prv_traceLogger.Log(3, "Error", detail);

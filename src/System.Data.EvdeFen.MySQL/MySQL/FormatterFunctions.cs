@@ -23,6 +23,7 @@ namespace DataProvider {
 
     public override string Evaluate(string[] row) {
       int min = function.GetMinArgs(), max = function.GetMaxArgs();
+      if (max == 0 && row.Length == 1 && string.IsNullOrEmpty(row[0])) row = new string[0]; // ['' | getdate]: no value piped
       if (row.Length < min || row.Length > max) {
         throw FunctionErrors.b(function.GetName(), min == max
           ? "You must set " + (min < Words.Length ? Words[min] : min.ToString()) + (min == 1 ? " parameter." : " parameters.")

@@ -403,8 +403,11 @@ namespace DataProvider
 
 	internal class ServiceDocumentWriter : ODataWriterBase
 	{
+		private bool failed;
+		public override void WriteError(ScriptContext f, ProviderException j) { failed = true; base.WriteError(f, j); }
 		public override void Flush(ScriptContext f)
 		{
+			if (failed) return;
 			bool j = IsStarted;
 			if (!j)
 			{

@@ -249,10 +249,6 @@ namespace DataProvider
         public override void Connect()
         {
             PrepareConnection();
-            if (InnerAccess != null)
-            {
-                InnerAccess.Connect();
-            }
         }
 
         /// <summary>
@@ -271,7 +267,7 @@ namespace DataProvider
         /// </summary> 
         public void PrepareConnection()
         {
-            if (UsesOAuth() && MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(EvdeFen.Sql.DbOptions.UseOAuthForSchemaQuery))
+            if (MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(EvdeFen.Sql.DbOptions.UseOAuthForSchemaQuery) && UsesOAuth())
             {
                 EnsureAccessToken();
                 Connection.WriteLog("_persist_oauthaccesstoken: [*****], _persist_oauthaccesstokensecret: [*****], _persist_token_timestamp: [" + GetProperty("_persist_token_timestamp") +

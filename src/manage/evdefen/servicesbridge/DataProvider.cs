@@ -217,7 +217,7 @@ namespace DataProvider {
                 input.XE(ConnectionKeys.ScriptProperty, script);
                 input.XE(ConnectionKeys.AuthTokenProperty, authToken);
 
-                IValueBag[] users = ValueHelper.Ak(ScriptEngine.SuffixText) ? null : miroRelParser.QueryItems(ScriptEngine.SuffixText, input);
+                IValueBag[] users = miroRelParser.QueryItems(ScriptEngine.SuffixText, input);
                 IValueBag userRule;
                 string allow;
 

@@ -28,11 +28,18 @@ namespace EvdeFen.Sql {
             SqlLexer lx;
             try { lx = new SqlLexer(text); } catch (Exception) { return new SqlParser[] { Parse(text) }; }
             List<SqlParser> list = new List<SqlParser>();
-            int first = 0;
+            int first = 0, depth = 0;
             for (int i = 0; ; i++) {
                 SqlToken t = lx.At(i);
                 if (i == 0 && t.Equals("<")) return new SqlParser[] { Parse(text) };
-                if (t.Kind != SqlToken.End && !t.Equals(";")) continue;
+                // a BEGIN ... END block (routine body) and the CASE ... END inside it keep their ';'
+                if ((t.Equals("BEGIN") && i > first) || (t.Equals("CASE") && depth > 0)) depth++;
+                else if (t.Equals("END") && depth > 0) {
+                    SqlToken n = lx.At(i + 1);
+                    if (n.Equals("IF") || n.Equals("LOOP") || n.Equals("WHILE") || n.Equals("REPEAT")) i++;
+                    else { depth--; if (n.Equals("CASE")) i++; }
+                }
+                if (t.Kind != SqlToken.End && (!t.Equals(";") || depth > 0)) continue;
                 if (i > first) list.Add(Parse(text.Substring(lx.At(first).Start, lx.At(i - 1).Stop - lx.At(first).Start)));
                 if (t.Kind == SqlToken.End) break;
                 first = i + 1;
@@ -210,7 +217,10 @@ namespace EvdeFen.Sql {
                 case "DELETE": {
                     Next(); Accept("FROM");
                     SqlDeleteStatement d = new SqlDeleteStatement { table = TablePrimary() };
-                    if (Accept("WHERE")) d.criteria = Condition();
+                    if (Accept("WHERE")) {
+                        if (Is("EXISTS") && PeekAt(1).Equals("SELECT")) { Next(); d.select = SubSelect(); }  // the #Temp batch form
+                        else d.criteria = Condition();
+                    }
                     return d;
                 }
                 case "EXEC": case "EXECUTE": case "CALL": return Exec();
@@ -617,7 +627,14 @@ namespace EvdeFen.Sql {
 
         private SqlStatement Update() {
             Next();
-            SqlUpdateStatement s = new SqlUpdateStatement { table = TablePrimary() };
+            List<string> tn = QualifiedName();
+            SqlUpdateStatement s = new SqlUpdateStatement { table = TableOf(tn, tn.Count, Is("(") ? null : Alias()) };
+            if (Accept("(")) {  // the #Temp batch form: UPDATE t (cols) SELECT cols FROM t#Temp
+                do { List<string> c = QualifiedName(); s.columns.Add(new SqlGeneralColumn(c[c.Count - 1])); } while (Accept(","));
+                Expect(")");
+                s.select = SubSelect();
+                return s;
+            }
             Expect("SET");
             do {
                 List<string> n = QualifiedName();

@@ -867,12 +867,16 @@ namespace DataProvider {
             if(dataAccess == null)
             {
                 MySqlConnectionContext mode;
-                if(this.GetBooleanProperty("supportenhancedsql", false)) {
+                if(this.GetBooleanProperty("supportenhancedsql", false) && !UsesQueryPassthrough()) {
                     mode = MySqlConnectionContext.qF;
                 } else {
                     mode = MySqlConnectionContext.qB;
                 }
                 dataAccess = MySqlProviderOptions.CreateDataAccess(mode);
+                // tables, views and procedures of the .rsd/.mirorel scripts under Location; sys_*.rsd scripts answer catalogs, schemas and transactions
+                if (!ValueHelper.Ak(GetLocation())) dataAccess = ValueHelper.U(ValueHelper.W(GetDataPath(), "sys_catalogs.rsd")) ? new ScriptDataAccess(new MirorelDataAccess(dataAccess)) : (IDataAccess)new MirorelDataAccess(dataAccess);
+                String initiateOAuth = GetConnectionProperty("initiateoauth");
+                if (!ValueHelper.Ak(initiateOAuth) && !StringHelper.i(initiateOAuth, "OFF")) dataAccess = new OAuthConnection(dataAccess);
                 dataAccess.SetConnection(this);
             }
             return dataAccess;
