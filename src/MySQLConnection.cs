@@ -160,7 +160,9 @@ namespace System.Data.CData.MySQL
 
 		internal ProtocolConnection GetProtocol()
 		{
-			return ((MySqlDataContext)GetOpenConnection().GetDataAccess()).GetProtocol();
+			global::EvdeFen.Sql.IDataAccess access = GetOpenConnection().GetDataAccess();
+			while (access is SqlDataAccessBase) access = ((SqlDataAccessBase)access).InnerAccess; // script and OAuth layers
+			return ((MySqlDataContext)access).GetProtocol();
 		}
 
 		public override void ChangeDatabase(string databaseName)

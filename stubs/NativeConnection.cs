@@ -100,6 +100,7 @@ namespace DataProvider
 			Uri uri = new Uri(url);
 			HttpWebRequest r = (HttpWebRequest)WebRequest.Create(uri);
 			r.Method = string.IsNullOrEmpty(method) ? (body == null ? "GET" : "POST") : method.ToUpperInvariant();
+			if (body == null && (r.Method == "POST" || r.Method == "PUT")) body = new byte[0];
 			r.Timeout = r.ReadWriteTimeout = timeout > 0 ? timeout * 1000 : System.Threading.Timeout.Infinite;
 			r.AllowAutoRedirect = followRedirects != 0;
 			r.ConnectionGroupName = group;

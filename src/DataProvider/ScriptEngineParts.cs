@@ -74,7 +74,7 @@ namespace DataProvider {
         private static Type Find(string name, ScriptContext context) {
             Type t = null;
             if (string.IsNullOrEmpty(name)) return null;
-            if (ops.TryGetValue(name.Replace("mirorelops.", "").Replace("mirorel.", ""), out t)) return t;
+            if (ops.TryGetValue(name, out t)) return t;
             return Type.GetType(name, false, true) ?? typeof(Resolver).Assembly.GetType(name, false, true);
         }
         public INamedNode ResolveCommand(string name, ScriptContext context) { Type t = Find(name, context); return t != null && typeof(INamedNode).IsAssignableFrom(t) ? (INamedNode)Activator.CreateInstance(t) : null; }

@@ -54,7 +54,10 @@ namespace DataProvider {
             }
             return null;
         }
+        // method="GET,POST": runs only for those request methods
         public void Execute(ScriptContext context) {
+            string methods = element.GetAttribute("method");
+            if (methods != null && Array.IndexOf(methods.ToUpperInvariant().Replace(" ", "").Split(','), (AttributeValue.Lookup("_input.@x-http-method", context) ?? "GET").ToUpperInvariant()) < 0) return;
             try { ScriptRunner.ExecuteChildren(element, context); }
             catch (TagEvaluationException) { }
         }

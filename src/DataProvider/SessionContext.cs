@@ -11,7 +11,7 @@ namespace DataProvider {
         private ISchemaWriter call;
         private IConnectionInfoProvider[] plugins = new IConnectionInfoProvider[0];
         public SessionContext(string connection, string binPath, ITypeResolver resolver) {
-            engine = new ScriptEngine(connection, binPath);
+            engine = new ScriptEngine(connection, null);
             engine.SetPool(resolver);
         }
         public ISchemaWriter h() { if (call == null) p(null); return call; }

@@ -455,20 +455,25 @@ namespace DataProvider {
         /// <returns></returns>
         public static bool HasPseudoColumnRule(ExpressionList<PseudoColumnRule> rsdColumns, string columnName)
         {
+            bool listed = false;  // 'col' lists the column, '-col' lists every other one, '*' all
             using (Enumerator<PseudoColumnRule> rules = rsdColumns.GetEnumerator2())
             {
                 while (rules.MoveNext())
                 {
                     PseudoColumnRule s = rules.Current;
-                    if (ValueHelper.g(s.ColumnName, columnName) || s.Mode != PseudoColumnMode.Exclude ||
-                      s.Mode == PseudoColumnMode.All)
+                    if (ValueHelper.g(s.ColumnName, columnName))
                     {
-                        return true;
+                        if (s.Mode == PseudoColumnMode.Exclude) return false;
+                        listed = true;
+                    }
+                    else if (s.Mode != PseudoColumnMode.Include)
+                    {
+                        listed = true;
                     }
                 }
             }
 
-            return false;
+            return listed;
         }
 
         internal static ColumnInfo[] CloneColumns(ColumnInfo[] columns)
