@@ -161,7 +161,8 @@ namespace System.Data.CData.MySQL
 		internal ProtocolConnection GetProtocol()
 		{
 			global::EvdeFen.Sql.IDataAccess access = GetOpenConnection().GetDataAccess();
-			while (access is SqlDataAccessBase) access = ((SqlDataAccessBase)access).InnerAccess; // script and OAuth layers
+			while (access is SqlDataAccessBase || access is DataAccessNode) // script, OAuth and enhanced-SQL layers
+				access = access is DataAccessNode ? ((DataAccessNode)access).InnerAccess : ((SqlDataAccessBase)access).InnerAccess;
 			return ((MySqlDataContext)access).GetProtocol();
 		}
 

@@ -60,7 +60,9 @@ namespace DataProvider {
             if ("info".Equals(context.ResponseOptions.Mode)) { foreach (ElementInfo item in GetInfo(context).ToItems()) context.ProcessWithCurrent(item); return; }
             ElementInfo input = context.PeekOutput();
             foreach (ElementInfo i in GetInfo(context).Inputs) { string def = i.d("info:def"); if (def != null && input.d(i.Name) == null) input.SetValue(i.Name, def); }
-            command.Execute(new ScriptCall(context));
+            ScriptCall call = new ScriptCall(context);
+            command.Execute(call);
+            if (call.GetResultItem().GetNames().Length > 0) call.Flush(); // outputs an op set without pushing (testConnection's result)
         }
         public InfoResult GetInfo(ScriptContext context) { InfoResult r = new InfoResult(null); r.SetXml(command.GetDescription()); return r; }
     }

@@ -134,6 +134,7 @@ namespace DataProvider
         }
         internal static void WriteRows(IResultSet resultSet, ISchemaWriter writer)
         {
+            WriteRows(resultSet, writer, null);
         }
         public static IResultSet ExecuteQuery(BaseConnection connection, string query, ExpressionList<QueryParameter> parameters, int commandType)
         {

@@ -7,6 +7,7 @@ namespace DataProvider
 	internal class DataAccessNode : IDataAccessNode, IDataAccess, IDataNode
 	{
 		private IDataAccess wps;
+		internal IDataAccess InnerAccess { get { return wps; } }
 		private IDataConnection conn;
 		private bool isNodeSourceChild;
 		private IDataNode parent;
