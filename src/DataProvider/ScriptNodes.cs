@@ -109,6 +109,7 @@ namespace DataProvider {
             context.PushOutput(input);
             try { call.Execute(context); } finally { context.PopOutput(); }
             NodeList results = call.GetResults();
+            if (results.Count() > 0) context.PeekMeta().SetAll((ElementInfo)results.ItemAt(0), false);
             bool first = true;
             for (int i = 1; i < results.Count(); i++) {
                 ElementInfo row = (ElementInfo)results.ItemAt(i);
