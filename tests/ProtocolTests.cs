@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Data.CData.MySQL;
 using DataProvider;
 using EvdeFen.Sql;
 using Xunit;
@@ -205,5 +206,40 @@ public class ProtocolTests
         d.SetIsolationLevel(1048576);
         Assert.Equal("SERIALIZABLE", Scalar(c, "SELECT @@session.tx_isolation"));
         c.Close();
+    }
+
+    // zero dates (sql_mode=''): DateTime.MinValue, or NULL when ReplaceInvalidDatesWithNull is on
+    [Theory]
+    [InlineData("", false)]
+    [InlineData("ReplaceInvalidDatesWithNull=true", true)]
+    public void ZeroDatesReadAsMinValueOrNull(string extra, bool toNull)
+    {
+        using (var conn = TestDatabase.Open(extra))
+        {
+            foreach (var sql in new[] { "SET SESSION sql_mode=''", "DROP TABLE IF EXISTS fix_zero", "CREATE TABLE fix_zero (d DATE, t DATETIME)",
+                "INSERT INTO fix_zero VALUES ('0000-00-00', '0000-00-00 00:00:00')" })
+                TestDatabase.Execute(conn, sql);
+            using (var r = new MySQLCommand("SELECT d, t FROM fix_zero", conn).ExecuteReader())
+            {
+                Assert.True(r.Read());
+                object expected = toNull ? (object)DBNull.Value : DateTime.MinValue;
+                Assert.Equal(expected, r.GetValue(0));
+                Assert.Equal(expected, r.GetValue(1));
+            }
+        }
+    }
+
+    // procedure calls written in the command text (CommandType.Text); named EXEC arguments in another order
+    [Theory]
+    [InlineData("{call fix_mul(21, 2)}")]
+    [InlineData("EXEC fix_mul @b = 2, @a = 21")]
+    public void ProcedureCallsInCommandText(string sql)
+    {
+        using (var conn = TestDatabase.Open())
+        {
+            TestDatabase.Execute(conn, "DROP PROCEDURE IF EXISTS fix_mul");
+            TestDatabase.Execute(conn, "CREATE PROCEDURE fix_mul(IN a INT, IN b INT) SELECT a * 10 + b AS r");
+            Assert.Equal(212L, Convert.ToInt64(new MySQLCommand(sql, conn).ExecuteScalar()));
+        }
     }
 }

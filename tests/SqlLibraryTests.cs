@@ -109,6 +109,7 @@ public class SqlLibraryTests
         "SELECT DISTINCT `k`.*, COUNT(DISTINCT `k`.`x`) AS `n` FROM `s`.`t` AS `k` LEFT OUTER JOIN `u` ON `u`.`id` = `k`.`id` WHERE `k`.`x` IN (1, @p) AND NOT (`k`.`y` LIKE 'a%' OR `k`.`z` IS NOT NULL) AND EXISTS (SELECT 1 FROM `v`) GROUP BY `k`.`x` HAVING COUNT(*) > 1 ORDER BY `n` DESC LIMIT 5 OFFSET 10",
         "SELECT DISTINCT [k].*, COUNT(DISTINCT [k].[x]) AS [n] FROM [s].[t] AS [k] LEFT OUTER JOIN [u] ON [u].[id] = [k].[id] WHERE [k].[x] IN (1, @p) AND NOT ([k].[y] LIKE 'a%' OR [k].[z] IS NOT NULL) AND EXISTS (SELECT 1 FROM [v]) GROUP BY [k].[x] HAVING COUNT(*) > 1 ORDER BY [n] DESC LIMIT 5 OFFSET 10")]
     [InlineData("INSERT INTO t (a, `b]c`) VALUES (@a, 'x\\\\y''z')", "INSERT INTO `t` (`a`, `b]c`) VALUES (@a, 'x\\\\y''z')", "INSERT INTO [t] ([a], [b]]c]) VALUES (@a, 'x\\y''z')")]
+    [InlineData("INSERT INTO t (a, d) VALUES (1, DATE_ADD(@d, INTERVAL -1 DAY)), (2, d + INTERVAL (1 + 1) HOUR)", "INSERT INTO `t` (`a`, `d`) VALUES (1, DATE_ADD(@d, INTERVAL -1 DAY)), (2, `d` + INTERVAL (1 + 1) HOUR)", "INSERT INTO [t] ([a], [d]) VALUES (1, DATE_ADD(@d, INTERVAL -1 DAY)), (2, [d] + INTERVAL (1 + 1) HOUR)")]
     [InlineData("UPDATE t SET a = @a WHERE id = @id", "UPDATE `t` SET `a` = @a WHERE `id` = @id", "UPDATE [t] SET [a] = @a WHERE [id] = @id")]
     [InlineData("CREATE TABLE IF NOT EXISTS t (id INT NOT NULL PRIMARY KEY, name VARCHAR(20))", "CREATE TABLE IF NOT EXISTS `t` (`id` INT NOT NULL, `name` VARCHAR(20), PRIMARY KEY (`id`))", "CREATE TABLE IF NOT EXISTS [t] ([id] INT NOT NULL, [name] VARCHAR(20), PRIMARY KEY ([id]))")]
     public void BuilderWritesServerAndCacheDialects(string sql, string mysql, string sqlite)
@@ -132,6 +133,19 @@ public class SqlLibraryTests
         {
             Assert.Equal(message, Assert.ThrowsAny<DbException>(() => Run(conn, sql)).Message);
             Assert.Equal("id,order|1,10|2,20|3,30", Rows(conn, "SELECT id, `order` FROM sql_a ORDER BY id"));
+        }
+    }
+
+    // everyday MySQL the parser must accept: several VALUES rows, DATE_ADD with INTERVAL
+    [Fact]
+    public void MultiRowInsertAndIntervalRunOnTheServer()
+    {
+        using (var conn = TestDatabase.Open())
+        {
+            TestDatabase.Execute(conn, "DROP TABLE IF EXISTS fix_rows");
+            TestDatabase.Execute(conn, "CREATE TABLE fix_rows (a INT, d DATE)");
+            Assert.Equal(2, TestDatabase.Execute(conn, "INSERT INTO fix_rows (a, d) VALUES (1, '2024-02-28'), (2, '2024-12-31')"));
+            Assert.Equal("a,n|1,2024-02-29|2,2025-01-01", Rows(conn, "SELECT a, DATE_FORMAT(DATE_ADD(d, INTERVAL 1 DAY), '%Y-%m-%d') AS n FROM fix_rows ORDER BY a"));
         }
     }
 }

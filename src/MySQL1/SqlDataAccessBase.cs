@@ -577,11 +577,11 @@ namespace DataProvider {
 				session.d();
 			}
 
+			ItemCollection bindDelegate = new ItemCollection();
+			session.p( bindDelegate ); // before the settings: p starts a new execution
+
 			// Settings
 			ApplySettings( Connection, handle, parameters, behavior );
-
-			ItemCollection bindDelegate = new ItemCollection();
-			session.p( bindDelegate );
 			switch (requestMethod) {
 			case 0:
 				headers.e("@x-http-method", "GET");

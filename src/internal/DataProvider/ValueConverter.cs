@@ -91,7 +91,7 @@ internal class ValueConverter {
           break;
         case 6:
           retVal =  ParseDateTime(strValue, this.__reportsGMTTime, this.__dateFormats);
-					if(this.__reportsLocalTimeWithoutTimeZone) {
+					if(this.__reportsLocalTimeWithoutTimeZone && retVal != null) {
 						retVal = ((DateTimeValue)retVal).s();
 					}
           break;
@@ -283,6 +283,9 @@ internal class ValueConverter {
     DateTimeValue retVal;
     if(strValue == null || strValue.Equals("")) {
        retVal = new DateTimeValue(1, 1, 1, 0, 0, 0, 0);
+    }
+    else if(strValue.StartsWith("0000-00-00")) {
+       retVal = this.__isZeroDateSetToNull ? null : new DateTimeValue(1, 1, 1, 0, 0, 0, 0);
     }
     else {
       retVal = ParseWithFormats(strValue.ToString(), reportsGMTTime2, dateFormats2);

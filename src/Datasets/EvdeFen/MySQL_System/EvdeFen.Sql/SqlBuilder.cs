@@ -110,6 +110,7 @@ namespace EvdeFen.Sql {
                 sb.Append(" VALUES (");
                 for (int i = 0; i < vals.Size(); i++) { if (i > 0) sb.Append(", "); WriteExpr(sb, vals.Get(i).GetValueExpr()); }
                 sb.Append(")");
+                if (vals == s.GetColumns()) foreach (SqlExpressionList row in ins.rows) { sb.Append(", "); WriteExpr(sb, row); }
             } else if (s is SqlUpdateStatement) {
                 sb.Append("UPDATE ");
                 WriteTable(sb, t);
@@ -328,6 +329,8 @@ namespace EvdeFen.Sql {
                 } else if (name.Equals("COUNT_DISTINCT", StringComparison.OrdinalIgnoreCase)) { sb.Append("COUNT(DISTINCT "); WriteExpr(sb, f.GetParameters().Get(0)); sb.Append(")"); }
                 else if (name.Equals("CAST", StringComparison.OrdinalIgnoreCase) && f.GetParameters().Size() == 2 && f.GetParameters().Get(1) is SqlValueExpression) {
                     sb.Append("CAST("); WriteExpr(sb, f.GetParameters().Get(0)); sb.Append(" AS ").Append(((SqlValueExpression)f.GetParameters().Get(1)).text).Append(")");
+                } else if (name == "INTERVAL" && f.GetParameters().Size() == 2 && f.GetParameters().Get(1) is SqlValueExpression && ((SqlValueExpression)f.GetParameters().Get(1)).type == SqlValueType.UNKNOWN) {
+                    sb.Append("INTERVAL "); WriteOperand(sb, f.GetParameters().Get(0)); sb.Append(" ").Append(((SqlValueExpression)f.GetParameters().Get(1)).text);
                 } else { sb.Append(name); WriteArguments(sb, f); }
             } else if (e is SqlConstantColumn || e is SqlOperationColumn || e is SqlSubQueryColumn) {
                 WriteExpr(sb, ((SqlColumn)e).GetExpr());

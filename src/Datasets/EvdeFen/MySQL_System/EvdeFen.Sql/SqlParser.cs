@@ -493,6 +493,15 @@ namespace EvdeFen.Sql {
             if (Accept("CASE")) return Case();
             if (Is("TRUE") || Is("FALSE")) return new SqlValueExpression(SqlValueType.BOOLEAN, Next().Text.ToLowerInvariant());
             if ((t.Equals("LEFT") || t.Equals("RIGHT")) && PeekAt(1).Equals("(")) return Function(Next().Text);
+            if (t.Equals("INTERVAL")) {  // INTERVAL expr unit (DATE_ADD, d + INTERVAL ...); else a column or the INTERVAL() function
+                int p = lx.GetPosition();
+                try {
+                    Next();
+                    SqlExpression n = Expr();
+                    if (IsName(Peek) && Peek.Kind == SqlToken.Word) return new SqlFormulaColumn("INTERVAL", new SqlCollection<SqlExpression>(new SqlExpression[] { n, new SqlValueExpression(SqlValueType.UNKNOWN, Next().Text.ToUpperInvariant()) }));
+                } catch (ProviderException) { }
+                lx.SetPosition(p);
+            }
             if (!IsName(t)) throw Error("Expected an expression");
             List<string> parts = QualifiedName();
             if (Is("(")) return Function(parts[parts.Count - 1]);
@@ -609,13 +618,16 @@ namespace EvdeFen.Sql {
                 Expect(")");
             }
             if (Accept("VALUES")) {
-                Expect("(");
-                List<SqlExpression> values = new List<SqlExpression>();
-                do values.Add(Expr()); while (Accept(","));
-                Expect(")");
-                if (names.Count == 0) foreach (SqlExpression v in values) names.Add(null);
-                if (names.Count != values.Count) throw new ProviderException("SqlParser", "Malformed SQL Statement: The number of columns (" + names.Count + ") does not match the number of values (" + values.Count + ").");
-                for (int i = 0; i < names.Count; i++) s.columns.Add(new SqlGeneralColumn(names[i], values[i]));
+                do {  // the first row fills the columns, each further row goes to rows
+                    Expect("(");
+                    List<SqlExpression> values = new List<SqlExpression>();
+                    do values.Add(Expr()); while (Accept(","));
+                    Expect(")");
+                    if (names.Count == 0) foreach (SqlExpression v in values) names.Add(null);
+                    if (names.Count != values.Count) throw new ProviderException("SqlParser", "Malformed SQL Statement: The number of columns (" + names.Count + ") does not match the number of values (" + values.Count + ").");
+                    if (s.columns.Size() > 0) s.rows.Add(new SqlExpressionList(values.ToArray()));
+                    else for (int i = 0; i < names.Count; i++) s.columns.Add(new SqlGeneralColumn(names[i], values[i]));
+                } while (Accept(","));
             } else if (Is("SELECT") || Is("(")) {
                 bool paren = Accept("(");
                 s.select = SubSelect();

@@ -159,6 +159,7 @@ namespace EvdeFen.Sql {
 
     public class SqlInsertStatement : SqlStatement {
         internal SqlQueryStatement select;
+        internal System.Collections.Generic.List<SqlExpressionList> rows = new System.Collections.Generic.List<SqlExpressionList>();
         public SqlInsertStatement(SqlTable table) { this.table = table; }
         public SqlQueryStatement GetSelect() { return select; }
     }

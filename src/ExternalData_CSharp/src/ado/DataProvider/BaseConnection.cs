@@ -874,7 +874,11 @@ namespace DataProvider {
                 }
                 dataAccess = MySqlProviderOptions.CreateDataAccess(mode);
                 // tables, views and procedures of the .rsd/.mirorel scripts under Location; sys_*.rsd scripts answer catalogs, schemas and transactions
-                if (!ValueHelper.Ak(GetLocation())) dataAccess = ValueHelper.U(ValueHelper.W(GetDataPath(), "sys_catalogs.rsd")) ? new ScriptDataAccess(new MirorelDataAccess(dataAccess)) : (IDataAccess)new MirorelDataAccess(dataAccess);
+                if (!ValueHelper.Ak(GetLocation())) {
+                    IDataAccess inner = dataAccess is DataAccessNode ? ((DataAccessNode)dataAccess).InnerAccess : dataAccess; // the client-side engine goes on top of the scripts
+                    dataAccess = ValueHelper.U(ValueHelper.W(GetDataPath(), "sys_catalogs.rsd")) ? new ScriptDataAccess(new MirorelDataAccess(inner)) : (IDataAccess)new MirorelDataAccess(inner);
+                    if (mode == MySqlConnectionContext.qF) dataAccess = new DataAccessNode(dataAccess);
+                }
                 String initiateOAuth = GetConnectionProperty("initiateoauth");
                 if (!ValueHelper.Ak(initiateOAuth) && !StringHelper.i(initiateOAuth, "OFF")) dataAccess = new OAuthConnection(dataAccess);
                 dataAccess.SetConnection(this);

@@ -539,6 +539,9 @@ namespace DataProvider {
 				}
 			}
 			string sql = query.GetQuery().GetOriginal();
+			if (query.GetQuery().GetStatementType() == EvdeFen.Sql.StatementType.CALL && sql.TrimStart().StartsWith("{")) {
+				sql = sql.Trim().Substring(1).TrimEnd('}');
+			}
 			if (mode == 2) {
 				EvdeFen.Sql.SqlBuilder builder = EvdeFen.Sql.SqlBuilder.CreateBuilder("MySQL");
 				builder.SetStatement(query.GetQuery().GetStatement());
