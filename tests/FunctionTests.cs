@@ -153,4 +153,24 @@ public class FunctionTests
     {
         Assert.Contains(message, Assert.ThrowsAny<Exception>(() => Call(name, args)).Message);
     }
+
+    // A TestStub function the server lacks (CHARINDEX) is evaluated client-side from SQL under Support Enhanced SQL, in the
+    // select list and WHERE, beside a MySQL function (ABS) that stays the server's; checked against MariaDB's LOCATE.
+    [Fact]
+    public void StubFunctionEvaluatedByTheEngine()
+    {
+        Func<string, string, List<string>> rows = (extra, sql) => {
+            var list = new List<string>();
+            using (var c = TestDatabase.Open(extra))
+            using (var r = new System.Data.CData.MySQL.MySQLCommand(sql, c).ExecuteReader())
+                while (r.Read()) list.Add(r.GetName(1) + "=" + string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture))));
+            return list;
+        };
+        using (var c = TestDatabase.Open())
+            foreach (string sql in new[] { "DROP TABLE IF EXISTS efn_t", "CREATE TABLE efn_t (id INT PRIMARY KEY, name VARCHAR(20), v INT)", "INSERT INTO efn_t VALUES (1,'abc',-3),(2,'xyzb',4),(3,'qq',-1)" })
+                TestDatabase.Execute(c, sql);
+        List<string> expected = rows("", "SELECT id, LOCATE('b', name) AS p, ABS(v) FROM efn_t WHERE LOCATE('b', name) > 1 ORDER BY id");
+        Assert.Equal(expected, rows("Support Enhanced SQL=true", "SELECT id, CHARINDEX('b', name) AS p, ABS(v) FROM efn_t WHERE CHARINDEX('b', name) > 1 ORDER BY id"));
+        Assert.Equal(2, expected.Count);
+    }
 }

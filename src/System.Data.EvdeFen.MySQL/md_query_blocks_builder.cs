@@ -178,6 +178,7 @@ namespace DataProvider {
 			return result;
 		}
 		private bool IsBoundToTable( IExprNode node, SqlTable table, bool requirePseudoColumn ) {
+			if( node is ServerFunctionNode && !((ServerFunctionNode)node).IsPseudoColumn() ) return false; // evaluated in memory
 			ExpressionList<IStatementNode> children = node.GetChildren();
 			if( children != null ) {
 				Enumerator<IStatementNode> childEnum = children.GetEnumerator2();
@@ -474,8 +475,10 @@ namespace DataProvider {
 		private IFunction function;
 		private IListItem lastValue;
 		private bool evaluatedOnServer;
-		internal ServerFunctionNode( string name, IExprNode parent, IFunction function ) : base( name, parent ) {
+		private string alias;
+		internal ServerFunctionNode( string name, IExprNode parent, IFunction function, string alias = null ) : base( name, parent ) {
 			this.function = function;
+			this.alias = alias;
 			evaluatedOnServer = function.IsEvaluatedOnServer();
 		}
 		protected override ColumnInfo CreateColumnInfo() {
@@ -564,6 +567,11 @@ namespace DataProvider {
 		public override bool IsPseudoColumn() {
 			return evaluatedOnServer;
 		}
+		// in the select list: placed where its argument columns are (as AggregateColumn)
+		private int rowIndex = int.MaxValue;
+		public override int GetRowIndex() { return rowIndex; }
+		public override void SetRowIndex( int index ) { rowIndex = index; if( GetParentNode() != null ) GetParentNode().SetRowIndex( index ); }
+		public override string GetColumnAlias() { return alias ?? base.GetColumnAlias(); }
 	}
 	internal class ParameterCollector : IQueryContext {
 		private ExpressionList<QueryParameter> parameters;

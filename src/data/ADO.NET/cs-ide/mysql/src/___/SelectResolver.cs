@@ -177,12 +177,7 @@ namespace DataProvider {
 						return serverExpression(formula, formula.GetParameters(), formula.GetAlias(), parent, flow);
 					}
 
-					if(parent != null && (parent.IsScoped() || parent.IsCondition() || parent.IsGrouped() || parent.IsOrdered())){
-						_target = new ServerFunctionNode(nam, parent, function);
-					}else{
-						_target = new CompositeExpression(nam, parent);
-						detached = true;
-					}
+					_target = new ServerFunctionNode(nam, parent, function, formula.GetAlias());
 				}
 
 				// function parameters
