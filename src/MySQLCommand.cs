@@ -388,11 +388,6 @@ namespace System.Data.CData.MySQL
 			return Add(new MySQLParameter(name, value));
 		}
 
-		public MySQLParameter AddWithValue(string name, object value)
-		{
-			return Add(new MySQLParameter(name, value));
-		}
-
 		public MySQLParameter Add(string name, DbType dbType)
 		{
 			return Add(new MySQLParameter(name, dbType));

@@ -319,7 +319,7 @@ namespace System.Data.CData.MySQL
 			}
 			if (Is(collectionName, "Tables") && (t().GetBooleanProperty("cachemetadata", false) || !string.IsNullOrEmpty(t().GetConnectionProperty("location"))))
 			{
-				// Cache Metadata / Location: the table list comes from sys_tables, which the engine answers from the cache database or the scripts
+				// Cache Metadata / Location: the table list comes from sys_tables
 				string name = restrictions != null && restrictions.Length > 2 ? restrictions[2] : null;
 				using (MySQLCommand cmd = new MySQLCommand("SELECT TABLE_CAT, TABLE_SCHEM, TABLE_NAME, TABLE_TYPE FROM sys_tables" + (name == null ? "" : " WHERE TABLE_NAME = '" + name.Replace("'", "''") + "'"), this))
 				using (DbDataReader reader = cmd.ExecuteReader())

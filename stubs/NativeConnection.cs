@@ -7,7 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace DataProvider
 {
-	internal enum HttpAuthSchemes { Basic, Digest, Proprietary, None, Ntlm, Negotiate }
+	internal enum HttpAuthSchemes { Basic, Digest, None, Ntlm, Negotiate }
 	internal enum ProxyAuthSchemes { Basic, Digest, Proprietary, None, Ntlm, Negotiate }
 	internal enum ProxySslTypes { Automatic, Always, Never, Tunnel }
 	internal enum FirewallTypes { None, Tunnel, Socks4, Socks5 }
@@ -30,7 +30,6 @@ namespace DataProvider
 
 		public NativeConnection(IWriteSink sink) { this.sink = sink; }
 		public void d(IWriteSink value) { sink = value; }
-		// Config("Name=Value") sets a setting, Config("Name") reads it.
 		public string dv(string setting)
 		{
 			int eq = setting.IndexOf('=');
@@ -61,12 +60,10 @@ namespace DataProvider
 		public void i(bool value) { compression = value; }
 		public void y(int value) { followRedirects = value; }
 		public void dp(int seconds) { timeout = seconds; }
-		// Client certificate: a file path or base64 PKCS#12 data (the store type is not used by the stand-in).
 		public void A(int certType, string cert, string certPassword, string subject)
 		{
 			clientCert = File.Exists(cert) ? new X509Certificate2(cert, certPassword) : new X509Certificate2(Convert.FromBase64String(cert), certPassword);
 		}
-		// Interrupt: aborts a running request and closes the kept-alive connections.
 		public void U(bool graceful)
 		{
 			HttpWebRequest r = current;
@@ -94,7 +91,6 @@ namespace DataProvider
 				default: r.Headers[name] = value; break;
 			}
 		}
-		// Sends one request; reports the status line, headers and cookies to the sink and returns the body (also for error statuses).
 		public byte[] Send(string method, string url, IList<KeyValuePair<string, string>> headers, byte[] body, string contentType)
 		{
 			Uri uri = new Uri(url);
@@ -187,13 +183,11 @@ namespace DataProvider
 		}
 	}
 
-	// An X.509 certificate as the HTTP component shows it: encoded bytes, thumbprints and the PEM public key.
 	internal sealed class Certificate
 	{
 		private byte[] encoded = new byte[0];
 		public void U(byte[] value) { encoded = value ?? new byte[0]; }
 		public byte[] d() { return encoded; }
-		// The encoded certificate given as PEM or base64 text.
 		public void d(string value)
 		{
 			string text = value ?? "";
@@ -207,7 +201,6 @@ namespace DataProvider
 		private static string Hex(byte[] data) { return BitConverter.ToString(data).Replace("-", "").ToLowerInvariant(); }
 		public string h() { using (var sha = System.Security.Cryptography.SHA1.Create()) return Hex(sha.ComputeHash(encoded)); }
 		public string m() { using (var sha = System.Security.Cryptography.SHA256.Create()) return Hex(sha.ComputeHash(encoded)); }
-		// The public key in PEM form with CRLF line ends.
 		public string U()
 		{
 			string b64 = Convert.ToBase64String(new X509Certificate2(encoded).GetPublicKey());

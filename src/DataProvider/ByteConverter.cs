@@ -24,7 +24,6 @@ namespace DataProvider
         public static void s(Array source, int sourceOffset, Array target, int targetOffset, int count) { Array.Copy(source, sourceOffset, target, targetOffset, count); }
     }
 
-    // A file reference by path (name of the file).
     internal class ByteSource
     {
         private readonly string path;

@@ -46,8 +46,6 @@ namespace DataProvider
         private static string Quote(string name) { return "\"" + name.Replace("\"", "\"\"") + "\""; }
     }
 
-    // A cursor over the cache file: F prepares, y binds, o runs an insert, C/r/Q/U/L read.
-    // A query prepared while another is being read is stacked and the outer one resumes when it ends.
     internal sealed class CacheStream
     {
         private sealed class Cursor { public DbCommand Command; public DbDataReader Reader; public bool Fresh, HasRow; }

@@ -48,7 +48,6 @@ namespace DataProvider
         public static void U(string function, string value) { R(function, value); }
     }
 
-    // CHARINDEX: 1-based position of args[0] in text, searching from args[1] (1-based); 0 when not found.
     internal class StringSearch
     {
         public string FindIndex(string text, string[] args)
@@ -57,10 +56,5 @@ namespace DataProvider
             if (start > text.Length) return "0";
             return (text.IndexOf(args[0], start, StringComparison.OrdinalIgnoreCase) + 1).ToString(CultureInfo.InvariantCulture);
         }
-    }
-
-    internal static class CollectionFactory
-    {
-        public static TypedHashtable<string, EvdeFen.Sql.IFunction> CreateHashtable() { return new TypedHashtable<string, EvdeFen.Sql.IFunction>(); }
     }
 }

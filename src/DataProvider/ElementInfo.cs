@@ -96,7 +96,6 @@ namespace DataProvider {
         public virtual string GetNodeByName(string name) { string u; return name != null && namespaces.TryGetValue(name, out u) ? u : null; }
         public virtual HeaderCollection Evaluate() { HeaderCollection h = new HeaderCollection(); foreach (KeyValuePair<string, string> p in namespaces) h.Put(p.Key, p.Value); return h; }
 
-        // second vocabulary (dynamic items override these)
         public virtual string GetValue(string attrname, bool eval) { return GetText(attrname, eval); }
         public virtual string GetIndexedValue(string attrname, bool eval, int index) { return GetTextIndexed(attrname, eval, index); }
         public virtual int CountValues(string attrname, bool eval) { return GetInt(attrname, eval); }

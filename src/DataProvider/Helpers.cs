@@ -29,7 +29,6 @@ namespace DataProvider {
             object c = context.GetObject("connection");
             return c is BaseConnection ? ((BaseConnection)c).GetConnectionString(false) : null;
         }
-        // format options are kept tab-separated
         public static void ApplyFormatOptions(string value, ResponseOptions options) {
             if (IsNullOrEmpty(value)) return;
             foreach (string o in value.Split(',', '\t')) if (o.Trim().Length > 0 && !HasOption(o.Trim(), options)) options.Options = (options.Options ?? "") + o.Trim() + "\t";
@@ -60,7 +59,6 @@ namespace DataProvider {
             foreach (string s in list.Split(new string[] { separator ?? "," }, StringSplitOptions.None)) if (s.Trim().Length > 0) r.Add(s.Trim());
             return r;
         }
-        // paths
         public static string T(string path) { return e(path); }
         public static string e(string path) { return path == null ? null : Path.GetDirectoryName(path); }
         public static string S(string path) { return path ?? ""; }
@@ -80,7 +78,6 @@ namespace DataProvider {
             if (path.IndexOf('~') >= 0) return tH(context, path);
             return Path.IsPathRooted(path) || IsNullOrEmpty(directory) ? Path.GetFullPath(path) : Path.GetFullPath(Path.Combine(directory, path));
         }
-        // "file?a=1&b=2": parts[0] the file, parts[1] the query; the query values go into input
         public static void W(string src, ElementInfo input, string[] parts) {
             int q = src.IndexOf('?');
             parts[0] = q < 0 ? src : src.Substring(0, q);
@@ -91,7 +88,6 @@ namespace DataProvider {
                 if (pair.Length > 0) input.SetValue(Uri.UnescapeDataString(eq < 0 ? pair : pair.Substring(0, eq)), eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1)));
             }
         }
-        // files
         public static string L(ISchemaWriter writer, string path) { return File.ReadAllText(path); }
         public static string P(ISchemaWriter writer, string path, string encoding) { return B(writer, path, encoding); }
         public static string B(ISchemaWriter writer, string path, string encoding) {

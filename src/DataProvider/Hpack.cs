@@ -82,7 +82,6 @@ namespace DataProvider
 		public int e() { return this.Count; }
 		public HeaderField c(int index) { return this[index]; }
 	}
-	// The HPACK contexts of the connection: the encoder's table (lookups) and the decoder's table (indexes read).
 	internal sealed class HpackTables
 	{
 		public static readonly HpackTables T = new HpackTables();
@@ -95,7 +94,6 @@ namespace DataProvider
 		public int y(HeaderField field) { return this.encoder.IndexOf(field); }
 		public int g(string name) { return this.encoder.IndexOfName(name); }
 	}
-	// The header table of RFC 7541 section 2.3: indexes 1..61 static, then the dynamic entries, newest first.
 	internal sealed class HeaderTable
 	{
 		private static readonly string[] StaticPairs = {
@@ -169,7 +167,6 @@ namespace DataProvider
 			}
 		}
 	}
-	// The canonical Huffman code of RFC 7541 appendix B, rebuilt from its code lengths (symbol 256 is EOS).
 	internal static class HuffmanCodec
 	{
 		private static readonly byte[] Lengths = {

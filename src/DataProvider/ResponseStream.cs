@@ -25,13 +25,11 @@ namespace DataProvider {
         public int H(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }
     }
 
-    // A response stream written to a file.
     internal sealed class SourceReader : ResponseStream {
         public SourceReader(string path) : base(new FileStream(path, FileMode.Create, FileAccess.Write)) { }
     }
 
     internal sealed class ItemStack {
-        // index 0 is the top
         private readonly List<object> items = new List<object>();
         public void Push(object o) { items.Insert(0, o); }
         public object Pop() { if (items.Count == 0) throw new InvalidOperationException("empty stack"); object o = items[0]; items.RemoveAt(0); return o; }
@@ -64,7 +62,6 @@ namespace DataProvider {
         public string s { get { return ConnectionPath; } set { ConnectionPath = value; } }
     }
 
-    // Column options declared by an op's info (mirorel:info attr elements).
     internal sealed class FormatOptions {
         public string name, alias, owner, schema, type;
         public bool showHidden, key;

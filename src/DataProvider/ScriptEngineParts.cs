@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 namespace DataProvider {
-    // Runs a script file (.rsd/.mirorel) or a registered op by name.
     internal sealed class ScriptRequest : IPageRequest {
         private readonly string directory;
         private string name;
@@ -51,7 +50,6 @@ namespace DataProvider {
         public InfoResult GetInfo(ScriptContext context) { IStateHolder page = Load(context); return page == null || page.GetRichTemplate() == null ? null : page.GetRichTemplate().c(); }
     }
 
-    // Runs an op (INamedNode) with a ScriptCall on the context.
     internal sealed class CommandRequest : IPageRequest {
         private readonly INamedNode command;
         public CommandRequest(INamedNode command) { this.command = command; }
@@ -67,7 +65,6 @@ namespace DataProvider {
         public InfoResult GetInfo(ScriptContext context) { InfoResult r = new InfoResult(null); r.SetXml(command.GetDescription()); return r; }
     }
 
-    // Finds ops, formatters, functions and compiled templates by name.
     internal sealed class Resolver {
         private static readonly Dictionary<string, Type> ops = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase) {
             { "testConnection", typeof(TestConnectionCommand) }, { "selectQuery", typeof(QueryCommand) }, { "executeStatement", typeof(StatementCommand) },
@@ -104,7 +101,6 @@ namespace DataProvider {
         }
     }
 
-    // A format written by a script: run with _input.mirorel:event = prefix, item or suffix; what it prints is the output.
     internal sealed class ScriptFormat : IExpressionBuilder {
         private readonly ScriptContext context;
         private readonly string name;
@@ -125,14 +121,12 @@ namespace DataProvider {
         public string GetSuffix() { return Run("suffix", context.PeekMeta()); }
     }
 
-    // Compiled templates are found by type name; the loader checks the one found.
     internal static class ScriptLoader {
         public static void d(ScriptContext context, IStateHolder page, string directory, string name) {
             if (page == null) throw new ProviderException("mirorel:template", "The compiled template for '" + name + "' could not be found.");
         }
     }
 
-    // Runs scripts for a context in its own execution (mirorel:callasync).
     internal sealed class Session {
         private ScriptEngine engine;
         public Session(ScriptEngine engine) { this.engine = engine; }
@@ -151,7 +145,6 @@ namespace DataProvider {
         public ContextConfig(Session session) { Session = session; }
     }
 
-    // Settings of a connection string "name=value;..." (proxy settings and others).
     internal sealed class SettingsFile {
         private readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public SettingsFile(string connection) {
@@ -160,7 +153,6 @@ namespace DataProvider {
         public string GetValue(string name) { string v; return values.TryGetValue(name ?? "", out v) ? v : null; }
     }
 
-    // Name lookups of an engine: defined names first, then the host chain.
     internal sealed class HostLookup : IChainedLookup {
         private readonly string name;
         private readonly ContextConfig config;
@@ -193,7 +185,6 @@ namespace DataProvider {
         }
     }
 
-    // Built-in items of a context.
     internal class ContextBoundItem : ElementInfo {
         protected readonly ScriptContext Context;
         public ContextBoundItem(ScriptContext context, string name) : base(name) { Context = context; }
@@ -230,10 +221,8 @@ namespace DataProvider {
 
     internal sealed class ScriptListener {
         public string Name;
-        public ScriptListener(string name) { Name = name; }
     }
 
-    // Services a script asks for by name (file.service, language.service, log.service).
     internal sealed class LanguageService {
         private readonly ScriptContext context;
         public LanguageService(ScriptContext context) { this.context = context; }
@@ -278,14 +267,12 @@ namespace DataProvider {
         public FileEntry(string path) { Path = path; }
     }
 
-    // Hands each item a script pushes to a consumer (mirorel:call with a callback).
     internal sealed class ResultHandler : IParameterBinder {
         private readonly IValueConsumer consumer;
         public ResultHandler(IValueConsumer consumer) { this.consumer = consumer; }
         public void ProcessItem(ScriptContext context, ElementInfo item) { if (consumer != null) consumer.AddItem(new CacheRowWriter(ElementInfo.B(item, false))); }
     }
 
-    // Collects the items a script or op pushes (ScriptCall.QueryItems).
     internal sealed class RemoteCall : IParameterBinder {
         public const int QueryMode = 1;
         public int Mode;
@@ -309,7 +296,6 @@ namespace DataProvider {
         public NodeList GetResults() { return results; }
     }
 
-    // Rows of an op or script read one by one (ScriptCall.CreateRowSource).
     internal sealed class RowSource : IRowCollection {
         private readonly ScriptCall call;
         private readonly INamedNode op;
@@ -345,7 +331,6 @@ namespace DataProvider {
 }
 namespace EvdeFen.Sql.WSDL {
     using DataProvider;
-    // The document an info-mode request answers with (wsdl, info-j, iqy, gadget, info xml); ResponseWriter writes it.
     internal static class InfoDocument {
     internal static string Build(ScriptContext context, InfoResult info) {
         string f = context.ResponseOptions.Format, url = Helpers.GetBaseUrl();

@@ -96,7 +96,6 @@ namespace DataProvider {
         protected override void WriteFailure(ScriptContext context, string code, string message) { Out.Append("ERROR [").Append(code).Append("]: ").Append(message).Append("\r\n"); }
     }
 
-    // the entity type of the pushed items, as OData service metadata
     internal sealed class DsMetadataFormatter : ItemFormatter {
         protected override void Write(ScriptContext context) {
             string name = Tag(Title(context).Length > 0 ? Title(context) : "Item");
@@ -117,7 +116,6 @@ namespace DataProvider {
         protected override void WriteFailure(ScriptContext context, string code, string message) { Out.Append("<!DOCTYPE html>\r\n<html><body><p class=\"error\">").Append(X(code)).Append(": ").Append(X(message)).Append("</p></body></html>"); }
     }
 
-    // rows in the SharePoint list (rowset) format
     internal sealed class SharePointFormatter : ItemFormatter {
         protected override void Write(ScriptContext context) {
             Out.Append("<xml xmlns:s=\"uuid:BDC6E3F0-6DA3-11d1-A2A3-00AA00C14882\" xmlns:dt=\"uuid:C2F41010-65B3-11d1-A29F-00AA00C14882\" xmlns:rs=\"urn:schemas-microsoft-com:rowset\" xmlns:z=\"#RowsetSchema\">\r\n<rs:data ItemCount=\"").Append(Items.Count).Append("\">\r\n");
@@ -127,7 +125,6 @@ namespace DataProvider {
         protected override void WriteFailure(ScriptContext context, string code, string message) { Out.Append("<xml><error code=\"").Append(X(code)).Append("\">").Append(X(message)).Append("</error></xml>"); }
     }
 
-    // a Swagger 2.0 description of the op: its inputs and the properties of the items it returns
     internal sealed class SwaggerFormatter : ItemFormatter {
         protected override void Write(ScriptContext context) {
             string op = context.ResponseOptions.ScriptName ?? "op";
@@ -144,7 +141,6 @@ namespace DataProvider {
         protected override void WriteFailure(ScriptContext context, string code, string message) { Out.Append("{\"error\":{\"code\":\"").Append(JsonFormatter.y(code)).Append("\",\"message\":\"").Append(JsonFormatter.y(message)).Append("\"}}"); }
     }
 
-    // System.Web's current request (HttpContext.Current); null outside a request.
     internal static class HttpContextAccessor {
         public static IDocumentSource GetCurrent() { System.Web.HttpContext h = System.Web.HttpContext.Current; return h == null ? null : new CData.HttpDocumentSource(h); }
         public static IDocumentSource c() { return GetCurrent(); }
@@ -153,7 +149,6 @@ namespace DataProvider {
 namespace CData {
     using System.Web;
     using DataProvider;
-    // The request and response of System.Web's HttpContext seen through the engine's interfaces.
     internal sealed class HttpDocumentSource : IDocumentSource, IValueReader, IDocumentWriter, IKeyValueSource {
         private readonly HttpContext ctx;
         public HttpDocumentSource(HttpContext h) { ctx = h; }

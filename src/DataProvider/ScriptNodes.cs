@@ -17,7 +17,6 @@ namespace DataProvider {
             int c = name.IndexOf(':');
             if (!keywords.ContainsKey(name.Substring(c + 1))) throw new ProviderException("mirorel:parse", "Unknown keyword " + name + ".");
         }
-        // creates the handler of an element once and hands default/catch/finally children to their parent
         public static void F(ElementNode element) {
             if (element == null || element.v != null) return;
             Func<ElementNode, object> create;
@@ -39,7 +38,6 @@ namespace DataProvider {
         }
     }
 
-    // mirorel:script, the root of a page
     internal sealed class ResultItem : ICacheWriter {
         private readonly ElementNode element;
         public ResultItem(ElementNode element) { this.element = element; }
@@ -54,7 +52,6 @@ namespace DataProvider {
             }
             return null;
         }
-        // method="GET,POST": runs only for those request methods
         public void Execute(ScriptContext context) {
             string methods = element.GetAttribute("method");
             if (methods != null && Array.IndexOf(methods.ToUpperInvariant().Replace(" ", "").Split(','), (AttributeValue.Lookup("_input.@x-http-method", context) ?? "GET").ToUpperInvariant()) < 0) return;
@@ -64,7 +61,6 @@ namespace DataProvider {
         public void WriteOutput(CodeWriter writer) { ScriptRunner.WriteChildren(element, writer); }
     }
 
-    // What a script's mirorel:info (or an op's description) declares: title, methods, inputs and output columns.
     internal sealed class InfoResult {
         public string Location, Xml, Title = "", aro = "", arq = "", arr = "";
         public NodeList arf = new NodeList(), O = new NodeList();
@@ -75,7 +71,6 @@ namespace DataProvider {
         public string q() { return "  <author><name>" + Helpers.i(Title) + "</name></author>\r\n"; }
         public void g(ElementInfo meta) { if (meta.d("rss:title") == null && Title.Length > 0) meta.SetValue("rss:title", Title); }
         public void SetXml(string xml) { Xml = xml; EvdeFen.Sql.Xml.InfoXmlReader.Read(xml, this); }
-        // the items of an @info request: a SUMMARY item, then one item per column and input
         public List<ElementInfo> ToItems() {
             ElementInfo s = new ElementInfo("info");
             s.SetValue("info:type", "SUMMARY"); s.SetValue("info:title", Title); s.SetValue("info:description", aro);
@@ -86,7 +81,6 @@ namespace DataProvider {
         }
     }
 
-    // mirorel:call op="name" [item=...]: runs an op or script; its children run once per item it returns
     internal sealed class CallElement : ICacheWriter {
         private readonly ElementNode element;
         private AttributeValue op, item, output;
@@ -131,7 +125,6 @@ namespace DataProvider {
         public void WriteOutput(CodeWriter writer) { writer.WriteComment("mirorel:call").NewLine(); ScriptRunner.WriteChildren(element, writer); }
     }
 
-    // mirorel:equals, notequals, null, notnull (checked by their ConditionNode): runs the children when the attribute passes the test
     internal sealed class ConditionTag : ICacheWriter {
         private readonly ElementNode element;
         private readonly string test, action, attr, item, value;
@@ -163,7 +156,6 @@ namespace DataProvider {
         public void WriteOutput(CodeWriter writer) { writer.WriteComment("mirorel:" + test).NewLine(); ScriptRunner.WriteChildren(element, writer); }
     }
 
-    // mirorel:case value="..." inside mirorel:select
     internal sealed class CaseTag : ICacheWriter, ICustomTag {
         private readonly ElementNode element;
         private readonly AttributeValue value;
@@ -186,7 +178,6 @@ namespace DataProvider {
         public void WriteOutput(CodeWriter writer) { writer.WriteComment("mirorel:case").NewLine(); ScriptRunner.WriteChildren(element, writer); }
     }
 
-    // mirorel:catch code="..." inside mirorel:try, mirorel:call or mirorel:render
     internal sealed class CatchElement : ICacheWriter {
         private readonly ElementNode element;
         private readonly string code;
@@ -208,7 +199,6 @@ namespace DataProvider {
         public void WriteOutput(CodeWriter writer) { writer.WriteComment("mirorel:catch " + code).NewLine(); ScriptRunner.WriteChildren(element, writer); }
     }
 
-    // mirorel:try with mirorel:catch and mirorel:finally children
     internal sealed class TryElement : ICacheWriter, IRowPrinter {
         private readonly ElementNode element;
         private readonly List<CatchElement> catches = new List<CatchElement>();
@@ -237,7 +227,6 @@ namespace EvdeFen.Sql.Xml {
     using System;
     using System.Xml;
     using DataProvider;
-    // Reads a mirorel:info document: title, description, methods, and the attr/input/output elements.
     internal static class InfoXmlReader {
         public static void Read(string xml, InfoResult info) {
             XmlDocument doc = new XmlDocument();

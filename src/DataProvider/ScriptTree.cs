@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using System.Xml;
 namespace DataProvider {
-    // Reads an XML text and reports it through IFileWriter events.
     public class XmlReaderSession {
         private readonly IFileWriter writer;
         protected readonly List<string[]> attributes = new List<string[]>();
@@ -59,7 +58,6 @@ namespace DataProvider {
         protected virtual void OnInstruction(string text) { writer.OnXmlDeclaration(text); }
     }
 
-    // XML reader of scripts: reports IStringWriter events and builds the tree of ElementNodes.
     public class MirorelParser : XmlReaderSession {
         private readonly IStringWriter handler;
         private readonly StringBuilder pending = new StringBuilder();
@@ -129,7 +127,6 @@ namespace DataProvider {
         public NamespaceInfo(string declaration) { Parse(declaration); }
         public string O { get { return Prefix; } }
         public string f { get { return Uri; } }
-        // "xmlns:prefix=uri"
         public void Parse(string declaration) {
             int eq = declaration.IndexOf('=');
             if (eq < 0) return;
@@ -175,7 +172,6 @@ namespace DataProvider {
         }
     }
 
-    // An attribute or text template; [name], [item.name], [name | formatter(args)] are evaluated against the context.
     public sealed class AttributeValue {
         private readonly string text;
         public AttributeValue(string text, ElementNode element) { this.text = text ?? ""; }
@@ -262,7 +258,6 @@ namespace DataProvider {
         public TagEvaluationException(string message) : base("mirorel:exit", message) { }
     }
 
-    // mirorel:case inside mirorel:select
     internal interface ICustomTag {
         bool i(string value, ScriptContext context);
         void XM(ScriptContext context);

@@ -16,7 +16,6 @@ namespace DataProvider {
         }
         public ISchemaWriter h() { if (call == null) p(null); return call; }
         public void d() { call = null; }
-        // a new execution whose pushed items go to the consumer
         public void p(IValueConsumer consumer) { call = engine.CreateExecution(new FormatDispatcher(consumer), null, null); }
         public void U(HeaderCollection headers) {
             Hashtable parameters = new Hashtable();
@@ -29,7 +28,6 @@ namespace DataProvider {
         public void N(IConnectionInfoProvider[] providers) { plugins = providers; h().SetVariable("plugins", providers); }
     }
 
-    // Scripts shipped inside the assembly for a provider (resources named "<provider>.<file>").
     internal sealed class FileStore {
         private readonly Dictionary<string, string> resources = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private FileStore(string provider) {
@@ -44,7 +42,6 @@ namespace DataProvider {
         public string[] R() { return new List<string>(resources.Keys).ToArray(); }
     }
 
-    // A file or folder path.
     internal sealed class ScriptFile {
         private readonly string path;
         public ScriptFile(string path) { this.path = path; }
@@ -60,7 +57,6 @@ namespace DataProvider {
 namespace EvdeFen.Sql.Util {
     using System.Collections.Generic;
     using DataProvider;
-    // The connection's properties as seen by scripts and ops.
     internal sealed class ConnectionPlugin : IConnectionInfoProvider {
         private readonly BaseConnection connection;
         public ConnectionPlugin(BaseConnection connection) { this.connection = connection; }

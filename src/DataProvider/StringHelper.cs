@@ -17,7 +17,6 @@ namespace DataProvider
         public static string K(SqlTextBuilder s, int begin) { return Substring(s.ToString(), begin); }
         public static string i(SqlTextBuilder s, int begin, int end) { return Substring(s, begin, end); }
 
-        // Splits like Java's String.split: trailing empty parts are dropped.
         public static string[] m(string s, string separator)
         {
             string[] parts = s.Split(new string[] { separator }, StringSplitOptions.None);

@@ -13,7 +13,6 @@ namespace DataProvider
     {
         public const string TimestampFormat = "yyyy-MM-dd HH:mm:ss.fff";
 
-        // --- empty / compare ---
         public static bool IsNullOrEmpty(string s) { return s == null || s.Length == 0; }
         public static bool IsEmpty(string s) { return IsNullOrEmpty(s); }
         public static bool Ak(string s) { return IsNullOrEmpty(s); }
@@ -26,13 +25,11 @@ namespace DataProvider
         public static bool g(string a, string b) { return EqualsIgnoreCase(a, b); }
         public static bool L(string a, string b) { return EqualsIgnoreCase(a, b); }
 
-        // --- exceptions ---
         public static string GetErrorMessage(Exception ex) { return ex == null ? "" : ex.Message; }
         public static string GetExceptionMessage(Exception ex) { return GetErrorMessage(ex); }
         public static string GetMessage(Exception ex) { return GetErrorMessage(ex); }
         public static string lT(Exception ex) { return GetErrorMessage(ex); }
 
-        // --- parsing ---
         public static bool ToBool(string s, bool defaultValue)
         {
             if (s == null) return defaultValue;
@@ -68,7 +65,6 @@ namespace DataProvider
             return s != null && double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : defaultValue;
         }
 
-        // --- text ---
         public static string ToLower(string s) { return s == null ? null : s.ToLowerInvariant(); }
         public static string Am(string s) { return ToLower(s); }
         public static string AJ(string name) { return name == null ? null : Regex.Replace(name, "\\s+", "").ToLowerInvariant(); }
@@ -103,7 +99,6 @@ namespace DataProvider
         }
         public static string lX(object value) { return value.GetType().FullName; }
 
-        // --- split / join ---
         public static string[] Split(string s, bool trim, params char[] separators)
         {
             if (s == null) return new string[0];
@@ -139,7 +134,6 @@ namespace DataProvider
             return text.ToString();
         }
 
-        // --- encoding ---
         public static string EncodeXml(string s) { return s == null ? null : System.Security.SecurityElement.Escape(s); }
         public static string AY(string s) { return EncodeXml(s); }
         public static string abx(string s) { return s == null ? null : System.Net.WebUtility.HtmlDecode(s); }
@@ -194,11 +188,9 @@ namespace DataProvider
         public static string lk(byte[] data) { return Encoding.ASCII.GetString(data); }
         public static string ll(byte[] data) { return data == null ? "" : Convert.ToBase64String(data); }
 
-        // --- dates ---
         public static DateTime Now() { return DateTime.Now; }
         public static string FormatDate(DateTime value, string format) { return value.ToString(format, CultureInfo.InvariantCulture); }
 
-        // --- files and paths ---
         public static string W(string folder, string name) { return folder == null ? name : Path.Combine(folder, name); }
         public static string i(string path) { return IsNullOrEmpty(path) ? path : Path.GetFullPath(Environment.ExpandEnvironmentVariables(path)); }
         public static bool U(string path) { return !IsNullOrEmpty(path) && (File.Exists(path) || Directory.Exists(path)); }
@@ -211,7 +203,6 @@ namespace DataProvider
         public static long m(string path) { return File.Exists(path) ? (File.GetLastWriteTimeUtc(path).Ticks - 621355968000000000L) / 10000L : 0; }
         public static string N(object call, string path) { string name = Path.GetFileName(path); return Path.HasExtension(name) ? name : name + ".rsd"; }
         public static string M(object call, string path) { return Path.GetFileNameWithoutExtension(path); }
-        // Creates "path.lock" exclusively; returns its name, or "" while another holder has it.
         public static string i(string folder, string path)
         {
             string lockFile = W(folder, path + ".lock");
@@ -219,7 +210,6 @@ namespace DataProvider
             catch (IOException) { return ""; }
         }
 
-        // --- misc ---
         public static void V(object gate, int milliseconds, bool interruptible)
         {
             if (gate == null) { Thread.Sleep(milliseconds); return; }

@@ -21,7 +21,6 @@ namespace DataProvider {
       public PacketChannel GetChannel() { return channel; }
       public void SetChannel(PacketChannel value) { channel = value; }
       public void SetDatabase(string name) { database = name; }
-      public string GetDatabase() { return database; }
       public void SetVariable(string key, string value) { variables[key] = value; }
       public string GetVariable(string key) { string v; return variables.TryGetValue(key, out v) ? v : null; }
       public void AddCharset(int id, string name) { charsets[id] = name; }

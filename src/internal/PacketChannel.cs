@@ -10,7 +10,7 @@ using System.Text;
 
 namespace DataProvider {
    internal class PacketChannel {
-      private string host, sslMode = "NONE", serverCert = "*", clientCert, clientCertPassword, clientCertSubject;
+      private string host, sslMode = "NONE", serverCert = "*", clientCert, clientCertPassword;
       private string fwHost, fwUser, fwPassword;
       private int port, timeout = 30, fwPort, fwType, clientCertType;
       private bool useIPv6;
@@ -32,7 +32,7 @@ namespace DataProvider {
       public void SetTimeout(int seconds) { timeout = seconds; }
       public void SetSslMode(string mode) { sslMode = mode; }
       public void SetClientCertificate(int type, string cert, string password, string subject) {
-         clientCertType = type; clientCert = cert; clientCertPassword = password; clientCertSubject = subject;
+         clientCertType = type; clientCert = cert; clientCertPassword = password;
       }
       public void SetServerCertificate(string cert) { serverCert = cert; }
       public void SetFirewallHost(string value) { fwHost = value; }

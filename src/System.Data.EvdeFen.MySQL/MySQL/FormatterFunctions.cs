@@ -1,5 +1,4 @@
 // The script formatter functions of FunctionFormatterRegistry (MELMETRO.FORMATTERS.*): each wraps one SqlFunction,
-// the same object the SQL engine can register, so a function is written once for both callers.
 using System;
 using System.Globalization;
 using System.Text;
@@ -7,7 +6,6 @@ using System.Text.RegularExpressions;
 using EvdeFen.Sql;
 
 namespace DataProvider {
-  // String-based face (SqlFunction2, IJoinBuilder) of an SqlFunction; checks the argument count as SqlFunction2 functions do.
   abstract class FormatterFunction : SqlFunction2, IJoinBuilder {
     private static readonly string[] Words = { "no", "one", "two", "three", "four", "five", "six", "seven", "eight" };
     private readonly SqlFunction function;
@@ -18,7 +16,6 @@ namespace DataProvider {
       description = "<mirorel:info title='" + title + "' desc='" + desc + "'><output desc='" + desc + "' xs:type='" + type + "'/></mirorel:info>";
     }
 
-    public SqlFunction GetFunction() { return function; }
     public string GetDescription() { return description; }
 
     public override string Evaluate(string[] row) {
@@ -31,25 +28,14 @@ namespace DataProvider {
       }
       return Fn.Text(function.Evaluate(row));
     }
-
-    // The SqlFunction of every formatter, for the SQL engine to register (FunctionResolver).
-    public static SqlFunction[] GetAllFunctions() {
-      System.Collections.Generic.List<SqlFunction> all = new System.Collections.Generic.List<SqlFunction> { new AbsFunction(), new AcosFunction(), new AsciiFunction() };
-      foreach (Type t in typeof(FormatterFunction).Assembly.GetTypes()) {
-        if (t.IsSubclassOf(typeof(FormatterFunction)) && !t.IsAbstract) all.Add(((FormatterFunction)Activator.CreateInstance(t)).GetFunction());
-      }
-      return all.ToArray();
-    }
   }
 
-  // An SqlFunction whose body is given as a delegate (the functions that TestStub/Function.cs does not hold).
   sealed class DelegateFunction : SqlFunction {
     private readonly Func<object[], object> body;
     public DelegateFunction(string name, int type, int min, int max, Func<object[], object> body) : base(name, type, min, max) { this.body = body; }
     public override object Evaluate(object[] args) { ValidateArguments(args); return body(args); }
   }
 
-  // Argument conversion shared by the functions: a null argument makes the result null where T-SQL does so.
   static class Fn {
     public static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly Random random = new Random();
@@ -160,7 +146,6 @@ namespace DataProvider {
       System.Xml.XmlNode node = doc.SelectSingleNode(xpath);
       return node == null ? null : node is System.Xml.XmlElement && node.HasChildNodes && !(node.FirstChild is System.Xml.XmlText) ? node.InnerXml : node.InnerText;
     }
-    // Date parts as T-SQL names them.
     public static string Part(object o) {
       switch ((S(o) ?? "").Trim().ToLowerInvariant()) {
         case "year": case "yy": case "yyyy": return "year";
@@ -195,7 +180,6 @@ namespace DataProvider {
     public static string DateName(string part, DateTime d) {
       return part == "month" ? d.ToString("MMMM", Inv) : part == "weekday" ? d.DayOfWeek.ToString() : DatePart(part, d).ToString(Inv);
     }
-    // Number of part boundaries crossed from a to b.
     public static long DateDiff(string part, DateTime a, DateTime b) {
       switch (part) {
         case "year": return b.Year - a.Year;
@@ -209,7 +193,6 @@ namespace DataProvider {
         default: return (b.Date - a.Date).Days;
       }
     }
-    // Fractions of a second given with a precision (digits), as DATETIME2FROMPARTS and TIMEFROMPARTS take them.
     public static string Parts(object[] a, int first, string format, string name) {
       if (Null(a)) return null;
       int[] v = new int[a.Length];
@@ -229,7 +212,6 @@ namespace DataProvider {
     }
   }
 
-  // == math ==
   class dM : FormatterFunction { public dM() : base(new AsinFunction(), "ASIN ( float_expression )", "Returns the angle in radians whose sine is the specified float expression.", "double") { } }
   class dy : FormatterFunction { public dy() : base(new AtanFunction(), "ATAN ( float_expression )", "Returns the angle in radians whose tangent is the specified float expression.", "double") { } }
   class dd : FormatterFunction { public dd() : base(new Atan2Function(), "ATN2 ( float_expression , float_expression )", "Returns the angle in radians between the positive x-axis and the ray to the point (y, x).", "double") { } }
@@ -252,7 +234,6 @@ namespace DataProvider {
   class IH : FormatterFunction { public IH() : base(new DelegateFunction("SQUARE", 8, 1, 1, a => Fn.Math1(a, "SQUARE", x => x * x)), "SQUARE ( float_expression )", "Returns the square of the float expression.", "double") { } }
   class Ip : FormatterFunction { public Ip() : base(new DelegateFunction("TAN", 8, 1, 1, a => Fn.Math1(a, "TAN", Math.Tan)), "TAN ( float_expression )", "Returns the tangent of the angle in radians.", "double") { } }
 
-  // == string ==
   class ds : FormatterFunction { public ds() : base(new CharFunction(), "CHAR ( integer_expression )", "Returns the character with the specified ASCII code.", "string") { } }
   class dI : FormatterFunction { public dI() : base(new CharIndexFunction(), "CHARINDEX ( expressionToFind , expressionToSearch [ , start_location ] )", "Returns the 1-based position of an expression in another, or 0 when it is not found.", "int") { } }
   class dl : FormatterFunction { public dl() : base(new ConcatFunction(), "CONCAT ( string_value1 , string_value2 [ , string_valueN ] )", "Returns the concatenation of the string values.", "string") { } }
@@ -287,7 +268,6 @@ namespace DataProvider {
   class Iy : FormatterFunction { public Iy() : base(new DelegateFunction("UPPER", 16, 1, 1, a => a[0] == null ? null : Fn.S(a[0]).ToUpperInvariant()), "UPPER ( character_expression )", "Returns the string with lower case characters converted to upper case.", "string") { } }
   class Id : FormatterFunction { public Id() : base(new DelegateFunction("XML_EXTRACT", 16, 2, 2, a => Fn.Null(a) ? null : Fn.XmlExtract(Fn.S(a[0]), Fn.S(a[1]))), "XML_EXTRACT ( xml , xpath )", "Returns the text of the first node that the XPath selects in the XML document.", "string") { } }
 
-  // == date ==
   class db : FormatterFunction { public db() : base(new CurrentDateFunction(), "CURRENT_DATE ( )", "Returns the current date.", "date") { } }
   class dn : FormatterFunction { public dn() : base(new CurrentTimestampFunction(), "CURRENT_TIMESTAMP ( )", "Returns the current date and time.", "datetime") { } }
   class dZ : FormatterFunction { public dZ() : base(new DateAddFunction(), "DATEADD ( datepart , number , date )", "Returns the date with the number of dateparts added.", "datetime") { } }

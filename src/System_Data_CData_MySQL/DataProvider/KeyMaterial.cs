@@ -5,7 +5,6 @@ namespace DataProvider {
 	internal interface IPrivateBlob { }
 	internal sealed class BigNumber : IComparable<BigNumber> {
 		private readonly uint[] words; // little-endian, no leading zero words
-		public static readonly BigNumber Zero = new BigNumber(new uint[0]);
 		public static readonly BigNumber One = new BigNumber(new uint[] { 1 });
 		private BigNumber(uint[] w) {
 			int n = w.Length;
@@ -106,27 +105,6 @@ namespace DataProvider {
 			return s.Length == 0 ? "0" : s;
 		}
 	}
-	internal sealed class CredentialHandle {
-		private readonly string name;
-		private readonly byte[] data;
-		public CredentialHandle(string name, byte[] data) { this.name = name; this.data = data; }
-		public CredentialHandle(string name, string data) : this(name, System.Text.Encoding.UTF8.GetBytes(data ?? "")) { }
-		public string GetName() { return name; }
-		public byte[] GetData() { return data; }
-	}
-	internal sealed class EndpointInfo {
-		private readonly System.Net.IPAddress address;
-		private readonly int port;
-		public EndpointInfo(System.Net.IPAddress address, int port) { this.address = address; this.port = port; }
-		public static EndpointInfo[] Resolve(string host, int port) {
-			System.Net.IPAddress[] all = System.Net.Dns.GetHostAddresses(host);
-			EndpointInfo[] r = new EndpointInfo[all.Length];
-			for (int i = 0; i < all.Length; i++) r[i] = new EndpointInfo(all[i], port);
-			return r;
-		}
-		public System.Net.IPAddress GetAddress() { return address; }
-		public int GetPort() { return port; }
-		public System.Net.IPEndPoint ToEndPoint() { return new System.Net.IPEndPoint(address, port); }
-		public override string ToString() { return ToEndPoint().ToString(); }
-	}
+	internal sealed class CredentialHandle { }
+	internal sealed class EndpointInfo { }
 }

@@ -3,7 +3,6 @@ namespace DataProvider
 {
 	internal partial class XmlEventWriter
 	{
-		// repeat: the element that makes a row (/root/item), or /root/* for each child of /root.
 		public XmlEventWriter(ISchemaWriter writer, string repeat)
 		{
 			nodeFactory = writer;
@@ -43,13 +42,11 @@ namespace DataProvider
 			valueSource = new MirorelParser(this, null);
 		}
 
-		// A column taken from an element or attribute path (/root/item/name, /root/item@id) instead of the inferred name.
 		public void MapColumn(string column, string path)
 		{
 			MappedPaths.e(path, column);
 		}
 
-		// Reads the document and sends each row, with the values found outside the rows, to the writer.
 		public void Read(string xml)
 		{
 			valueSource.U(xml);

@@ -50,7 +50,6 @@ namespace DataProvider {
             IVValue = (byte[])a.Clone();
         }
     }
-    // One transform over one block cipher; the derived class ciphers 'block' in place.
     internal abstract class BlockTransformBase : ICryptoTransform {
         protected byte[] block;
         protected CipherMode cipherMode;
@@ -182,7 +181,6 @@ namespace DataProvider {
         protected abstract void DecryptBlock();
         protected override void Cipher() { DecryptBlock(); }
     }
-    // FIPS 46-3 DES on one 8-byte block; the key schedule holds 16 round keys of 48 bits as two 24-bit halves.
     internal static class DesCore {
         private static readonly byte[] IP = {58,50,42,34,26,18,10,2,60,52,44,36,28,20,12,4,62,54,46,38,30,22,14,6,64,56,48,40,32,24,16,8,57,49,41,33,25,17,9,1,59,51,43,35,27,19,11,3,61,53,45,37,29,21,13,5,63,55,47,39,31,23,15,7};
         private static readonly byte[] FP = new byte[64];
@@ -201,7 +199,6 @@ namespace DataProvider {
             4,11,2,14,15,0,8,13,3,12,9,7,5,10,6,1, 13,0,11,7,4,9,1,10,14,3,5,12,2,15,8,6, 1,4,11,13,12,3,7,14,10,15,6,8,0,5,9,2, 6,11,13,8,1,4,10,7,9,5,0,15,14,2,3,12,
             13,2,8,4,6,15,11,1,10,9,3,14,5,0,12,7, 1,15,13,8,10,3,7,4,12,5,6,11,0,14,9,2, 7,11,4,1,9,12,14,2,0,6,10,13,15,3,5,8, 2,1,14,7,4,10,8,13,15,12,9,0,3,5,6,11};
         static DesCore() { for (int i = 0; i < 64; i++) FP[IP[i] - 1] = (byte)(i + 1); }
-        // Bits are numbered 1..inBits from the most significant end, as in the standard.
         private static ulong Permute(ulong v, int inBits, byte[] table) {
             ulong r = 0;
             foreach (byte t in table) r = (r << 1) | ((v >> (inBits - t)) & 1);

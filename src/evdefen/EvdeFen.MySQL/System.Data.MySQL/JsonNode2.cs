@@ -2,7 +2,6 @@
 using System;
 namespace DataProvider
 {
-    // One member of the JSON tree: named object members, unnamed array items; A..L is its text range in the document.
     internal sealed class JsonNode2
     {
         private JsonNode2 parent;
@@ -46,7 +45,6 @@ namespace DataProvider
             }
             return -1;
         }
-        // The n-th (0-based) child whose name matches, or the n-th array item when name is empty.
         private JsonNode2 Child(string childName, int n, bool fullMatch)
         {
             for (int i = 0; i < children.h(); i++)
@@ -57,7 +55,6 @@ namespace DataProvider
             }
             return null;
         }
-        // One path step: name, name[n] (n-th item of the array 'name', or n-th member of that name), [n], or *.
         private JsonNode2 Step(string step, bool fullMatch)
         {
             int index = 0;
@@ -102,7 +99,6 @@ namespace DataProvider
         public string S() { return GetValue(); }
     }
 
-    // A configuration request "Name=value" (set) or "Name" (query) passed to a reader.
     internal sealed class ReadContext
     {
         private readonly string name;
@@ -130,8 +126,6 @@ namespace DataProvider
         protected JsonReaderBase(object settings) { this.settings = settings; }
         public void SetEncoding(string value) { encoding = value; }
         public void q(string value) { SetEncoding(value); }
-        // Applies or reads one "Name=value" setting.
-        public string Config(string setting) { return ReadContent(new ReadContext(setting)); }
         protected internal virtual string ReadContent(ReadContext context)
         {
             if (!context.Is("Encoding")) throw new ArgumentException("Unknown configuration setting: " + context.GetName());
@@ -142,7 +136,6 @@ namespace DataProvider
         public virtual void NotifyNumber(int code, string message) { }
     }
 
-    // Splits a path on a separator, skipping empty parts.
     internal sealed class PathSplitter
     {
         private readonly string[] parts;
@@ -161,9 +154,7 @@ namespace DataProvider
 {
     internal sealed partial class JsonMarkupReader
     {
-        // Array mode reports "{" and "[" as tokens, with item counts, as JsonFlattener reads them.
         public void SetArrayMode(bool value) { arrayMode = value; }
-        // Reports a document that ended before its last container was closed.
         public void EndOfInput()
         {
             if (state != StateDone) throw new ExceptionFormatter(10232, "Invalid JSON markup.");

@@ -18,7 +18,7 @@ namespace EvdeFen.Sql {
 
         public void SetStoresUpperCaseIdentifiers(bool value) { storesUpper = value; }
         public void SetStoresLowercaseIdentifiers(bool value) { storesLower = value; }
-        // backslash escapes and CONCAT() only for MySQL itself (SqliteDialect also says backtickQuotes but quotes with [])
+        // backslash escapes and CONCAT() only for MySQL itself
         internal bool MySqlLiterals { get { return backtickQuotes && identifierFormat.StartsWith("`"); } }
         internal bool UsesPositionalParameters { get { return positionalParameters; } }
         internal string ParameterPrefix { get { return parameterPrefix; } }

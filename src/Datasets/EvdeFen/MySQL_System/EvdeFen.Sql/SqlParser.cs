@@ -763,7 +763,7 @@ namespace EvdeFen.Sql {
             return s;
         }
 
-        // the bare forms SCHEMA ONLY and ALTER SCHEMA (as CacheReplicator and CacheInsertStatement send them)
+        // the bare forms SCHEMA ONLY and ALTER SCHEMA
         private bool BareCacheOption(SqlCacheStatement s) {
             if (Is("SCHEMA") && PeekAt(1).Equals("ONLY")) s.schemaOnly = true;
             else if (Is("ALTER") && PeekAt(1).Equals("SCHEMA")) s.alterSchema = true;

@@ -4,8 +4,6 @@ namespace DataProvider
 {
 	internal partial class JsonFlattener
 	{
-		// repeatPath: the element whose items are rows (/json/items, or /json/* for each member); pushMode: pusheachentry,
-		// pushasdelimited or pushwithindex for arrays of values inside a row.
 		public JsonFlattener(ISchemaWriter writer, string repeatPath, string mode)
 		{
 			recordWriter = writer;
@@ -52,13 +50,11 @@ namespace DataProvider
 			pathTracker.SetArrayMode(true);
 		}
 
-		// A column taken from a path (/json/items/name) instead of the inferred name.
 		public void MapColumn(string column, string path)
 		{
 			namePaths.e(path.TrimEnd('/'), column);
 		}
 
-		// A column that keeps the raw JSON (or XML) text of the element at the path.
 		public void MapRaw(string column, string path, string format)
 		{
 			rawPaths.e(path.TrimEnd('/'), column);

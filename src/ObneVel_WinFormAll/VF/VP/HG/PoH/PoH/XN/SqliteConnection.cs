@@ -16,7 +16,6 @@ namespace DataProvider
             set { connectionString = value; inner.ConnectionString = Translate(value); }
         }
 
-        // "data source=file:x" / "uri=file://x" (CsharpSqlite forms) become "Data Source=x".
         private static string Translate(string value)
         {
             DbConnectionStringBuilder b = new DbConnectionStringBuilder();

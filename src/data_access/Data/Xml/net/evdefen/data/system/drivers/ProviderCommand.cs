@@ -84,8 +84,7 @@ namespace DataProvider {
 			return result;
 		}
 
-		// The SQL text with the parameters written in as literals; a procedure becomes CALL plus a SELECT of its outputs
-		// (the values of INOUT parameters are SET before in the prelude).
+		// The SQL text with parameters as literals; a procedure becomes CALL plus a SELECT of its outputs.
 		private string BuildText(out bool hasOutput, out string prelude) {
 			hasOutput = false;
 			prelude = "";

@@ -23,7 +23,7 @@ namespace DataProvider {
         public static string[] o(SqlLexer lexer) { return SplitIdentifier(lexer); }
     }
 
-    // Matches text against a pattern where '*' stands for any run of characters and '?' for one character (case-insensitive).
+    // Case-insensitive match where '*' is any run of characters and '?' one character.
     internal static class LikePatternMatcher {
         public static bool Matches(string text, string pattern) {
             return Match(text.ToLowerInvariant(), 0, pattern.ToLowerInvariant(), 0);
