@@ -25,7 +25,6 @@ namespace DataProvider {
         public CodeWriter WriteComment(string comment) { return Write("/* " + (comment ?? "").Replace("*/", "* /") + " */"); }
         public CodeWriter WriteMember(ElementNode element) { return WriteComment(element.L() + " (line " + element.r + ")"); }
         public CodeWriter WriteName() { return Write(names.Peek()); }
-        public CodeWriter WriteString(string value, object unused) { return Write(Quote(value)); }
         public CodeWriter WriteString(string value) { return Write(Quote(value)); }
         public CodeWriter WriteCall(string type, params object[] args) {
             Write("new ").Write(type).Write("(");
