@@ -500,10 +500,13 @@ namespace DataProvider
                     src = ValueHelper.W(Connection.GetDataPath(), "sys_call.rsd");
                 }
 
-                HeaderCollection vars = new CommandBuilder(Connection).BuildParameters(statement, cType, parameters);
-                vars.e("Table", tableName);
+                if ((ValueHelper.U(src)) || (this.GetSqlDialect().y(System.IO.Path.GetFileName(src))))
+                {
+                    HeaderCollection vars = new CommandBuilder(Connection).BuildParameters(statement, cType, parameters);
+                    vars.e("Table", tableName);
 
-                rs = ExecuteStatement(query, parameters, queryOptions, src, vars);
+                    rs = ExecuteStatement(query, parameters, queryOptions, src, vars);
+                }
             }
 
             if (rs == null)

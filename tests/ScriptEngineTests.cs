@@ -14,13 +14,13 @@ public class ScriptEngineTests
 {
     static readonly string Scripts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scripts");
 
-    // A Location folder holding the scripts of scripts/<sub>; with Database= set they sit in Location/<database>/.
+    // A Location folder holding the scripts of scripts/ and scripts/<sub>; with Database= set they sit in Location/<database>/.
     static string Location(string sub = "")
     {
         string loc = Path.Combine(Path.GetTempPath(), "scr_" + Guid.NewGuid().ToString("N"));
         string dir = Path.Combine(loc, new MySQLConnectionStringBuilder(TestDatabase.ConnectionString).Database ?? "");
         Directory.CreateDirectory(dir);
-        foreach (string f in Directory.GetFiles(Path.Combine(Scripts, sub)))
+        foreach (string f in Directory.GetFiles(Scripts).Union(Directory.GetFiles(Path.Combine(Scripts, sub))))
             File.WriteAllText(Path.Combine(dir, Path.GetFileName(f)), File.ReadAllText(f).Replace("{conn}", TestDatabase.ConnectionString));
         return loc;
     }
@@ -139,6 +139,38 @@ public class ScriptEngineTests
         }
     }
 
+    [Fact]
+    public void MultiRowInsertRunsThePostPartOncePerRow()
+    {
+        using (var conn = Open())
+        using (var server = TestDatabase.Open())
+        {
+            Assert.Equal(2, TestDatabase.Execute(conn, "INSERT INTO scr_people (id, name) VALUES (3, 'cy'), (4, 'dee')"));
+            Assert.Equal(new[] { "3|cy", "4|dee" }, Rows(server, "SELECT id, name FROM scr_src WHERE id > 2 ORDER BY id"));
+        }
+    }
+
+    [Fact]
+    public void ListValueReachesTheScriptAsAList()
+    {
+        using (var conn = Open())
+        using (var server = TestDatabase.Open())
+        {
+            TestDatabase.Execute(conn, "INSERT INTO scr_tags (id, tag, tag) VALUES (5, 'red', 'blue')");
+            Assert.Equal(new[] { "red blue" }, Rows(server, "SELECT name FROM scr_src WHERE id = 5"));
+        }
+    }
+
+    [Fact]
+    public void TopLevelRestrictRefusesAnotherUser()
+    {
+        using (var conn = Open())
+        {
+            Assert.DoesNotContain("admin@", Rows(conn, "SELECT CURRENT_USER()")[0]);
+            Assert.Contains("Unauthorized", Assert.ThrowsAny<Exception>(() => Rows(conn, "SELECT * FROM scr_secret")).Message);
+        }
+    }
+
     [Theory]
     [InlineData("INSERT INTO scr_view (x) VALUES ('a')")]
     [InlineData("UPDATE scr_view SET x = 'b' WHERE n = 1")]
@@ -177,6 +209,8 @@ public class ScriptEngineTests
         {
             Assert.Contains("scr_cat", Rows(conn, "SELECT TABLE_CAT FROM sys_catalogs"));
             Assert.Contains("scr_cat|scr_schema", Rows(conn, "SELECT TABLE_CAT, TABLE_SCHEM FROM sys_schemas"));
+            Assert.Equal(new[] { "1|ann", "2|bob" }, Rows(conn, "SELECT id, name FROM scr_src ORDER BY id"));
+            Assert.Equal(new[] { "one|1", "two|2" }, Rows(conn, "SELECT * FROM scr_view"));
             using (var tx = conn.BeginTransaction()) tx.Commit();
             using (var tx = conn.BeginTransaction()) tx.Rollback();
             using (var server = TestDatabase.Open())

@@ -55,6 +55,11 @@ namespace DataProvider {
         public void Execute(ScriptContext context) {
             string methods = element.GetAttribute("method");
             if (methods != null && Array.IndexOf(methods.ToUpperInvariant().Replace(" ", "").Split(','), (AttributeValue.Lookup("_input.@x-http-method", context) ?? "GET").ToUpperInvariant()) < 0) return;
+            NodeList children = element.e();
+            for (int i = 0; i < children.Count(); i++) {
+                RestrictKeyword restrict = ((ElementNode)children.ItemAt(i)).v as RestrictKeyword;
+                if (restrict != null && restrict.CompilePhase == 0 && !restrict.IsAuthorized(context)) throw new ProviderException("mirorel:restrict", ValueHelper.Ak(restrict.GetAuthorizedUser()) ? "Unauthorized." : restrict.GetAuthorizedUser());
+            }
             try { ScriptRunner.ExecuteChildren(element, context); }
             catch (TagEvaluationException) { }
         }

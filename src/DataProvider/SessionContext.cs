@@ -20,7 +20,7 @@ namespace DataProvider {
         public void U(HeaderCollection headers) {
             Hashtable parameters = new Hashtable();
             NodeEnumerator keys = headers.GetKeys();
-            while (keys.HasNext()) { string k = (string)keys.Next(); parameters[k] = headers.Get(k) == null ? null : headers.Get(k).ToString(); }
+            while (keys.HasNext()) { string k = (string)keys.Next(); parameters[k] = headers.Get(k) == null || headers.Get(k) is ExpressionList<string> ? headers.Get(k) : headers.Get(k).ToString(); }
             engine.ApplyParameters(h(), parameters);
         }
         public IValueBag m() { return new CacheRowWriter(((ScriptCall)h()).GetContext().EnsureItem("_input")); }

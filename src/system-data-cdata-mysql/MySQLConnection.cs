@@ -196,7 +196,21 @@ namespace DataProvider {
 			if (hasScript) {
 				CommandBuilder builder = new CommandBuilder(Connection);
 				HeaderCollection parameterMap = builder.BuildParameters(parser, commandType, parameters);
-				return ExecuteStatement(query, parameters, flags, path, parameterMap);
+				EvdeFen.Sql.SqlInsertStatement insert = parser.GetStatement() as EvdeFen.Sql.SqlInsertStatement;
+				if (insert == null || insert.rows.Count == 0) {
+					return ExecuteStatement(query, parameters, flags, path, parameterMap);
+				}
+				int affectedRows = ExecuteStatement(query, parameters, flags, path, parameterMap).GetRowsAffected();
+				foreach (EvdeFen.Sql.SqlExpressionList row in insert.rows) {
+					EvdeFen.Sql.SqlInsertStatement rowInsert = new EvdeFen.Sql.SqlInsertStatement(insert.GetTable());
+					for (int index = 0; index < row.GetExprList().Length; index++) {
+						rowInsert.GetColumns().Add(new EvdeFen.Sql.SqlGeneralColumn(insert.GetColumns().Get(index).GetColumnName(), row.GetExprList()[index]));
+					}
+					EvdeFen.Sql.SqlParser rowParser = (EvdeFen.Sql.SqlParser)parser.Clone();
+					rowParser.SetStatement(rowInsert);
+					affectedRows += ExecuteStatement(query, parameters, flags, path, builder.BuildParameters(rowParser, commandType, parameters)).GetRowsAffected();
+				}
+				return new EmptyResultWrapper(affectedRows);
 			}
 			if (InnerAccess != null) {
 				return InnerAccess.ExecuteQuery(query, parameters, flags);
