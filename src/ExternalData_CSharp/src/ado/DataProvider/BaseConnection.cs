@@ -1591,7 +1591,7 @@ namespace DataProvider {
 		internal SchemaInfo[] D(String a) { return GetSchemas2(a); }
 		internal TableInfoList e(String a, String f, String k) { return ListTables(a, f, k); }
 		internal TableInfoList v(String a, String f, String k) { return ListViews(a, f, k); }
-		internal ColumnInfoCollection o(String a, String f, String k) { return FilterColumns(a, f, k, true, true); }
+		internal ColumnInfoCollection o(String a, String f, String k) { return GetKeyColumns(a, f, k); }
 		internal ColumnInfoCollection d(String a, String f, String k) { return FindColumns(a, f, k); }
 		internal ProcedureInfoList w(String a, String f, String k) { return FindProcedures(a, f, k); }
 		internal StoredProcedureParameterList l(String a, String f, String k) { return FindProcedureParameters(a, f, k); }

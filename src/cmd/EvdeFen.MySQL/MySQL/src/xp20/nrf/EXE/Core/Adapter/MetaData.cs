@@ -92,7 +92,9 @@ namespace DataProvider {
                 } else if (ValueHelper.g("sys_keycolumns", query.GetTableName())) {
                     var isForeignKeyValue = GetCriteriaValue(query, "IS_FOREIGNKEY", Parameters);
                     var isForeignKey = ValueHelper.c(isForeignKeyValue, false);
-                    rows = ReadColumns(catalog, schema, table, isForeignKey ? 4 : 2);
+                    var isKeyValue = GetCriteriaValue(query, "IS_KEY", Parameters);
+                    var isKey = ValueHelper.c(isKeyValue, false);
+                    rows = ReadColumns(catalog, schema, table, isForeignKey ? 4 : isKey ? 3 : 2);
                 } else if (ValueHelper.g("sys_connection_props", query.GetTableName())) {
                     var metadata = ProviderCapabilities.GetConnectionStringMetadata();
                     metadata.Sort();
