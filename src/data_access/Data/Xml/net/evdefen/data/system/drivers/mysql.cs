@@ -257,6 +257,7 @@ namespace DataProvider {
 			int columnSizeIndex = 7;
 			int precisionIndex = 8;
 			int scaleIndex = 9;
+			int extraIndex = 10;
 			int refSchemaIndex = 11;
 			int refTableIndex = 12;
 			int refColumnIndex = 13;
@@ -274,6 +275,7 @@ namespace DataProvider {
 					string columnName = (string)result.GetValue(columnIndex, 16);
 					bool nullable = ValueHelper.EqualsIgnoreCase("YES", (string)result.GetValue(nullableIndex, 16));
 					bool isKey = ValueHelper.EqualsIgnoreCase("PRI", (string)result.GetValue(keyIndex, 16));
+					bool autoIncrement = ValueHelper.EqualsIgnoreCase("auto_increment", (string)result.GetValue(extraIndex, 16));
 					string tableName = (string)result.GetValue(tableIndex, 16);
 					string catalogName = (string)result.GetValue(catalogIndex, 16);
 					string columnCatalog;
@@ -363,6 +365,7 @@ namespace DataProvider {
 					case 254:
 					case 253:
 					case 249:
+					case 15:
 						dataType = isText[0] ? 1 : 16;
 						precision = columnSize = ValueHelper.ParseInt((string)result.GetValue(columnSizeIndex, 16), -1);
 						scale = -1;
@@ -411,7 +414,7 @@ namespace DataProvider {
 						reference.Append('`').Append(refColumn).Append('`');
 					}
 					string description = (string)result.GetValue(descriptionIndex, 16);
-					EvdeFen.Sql.ColumnInfo column = new EvdeFen.Sql.ColumnInfo(ordinal++, tableName + "." + columnName, columnCatalog, columnSchema, tableName, tableName, columnName, columnName, dataType, columnSize, precision, scale, typeName, false, false, false, nullable, false, isKey, false, description, reference.Length() > 0 ? reference.ToString() : null, (HeaderCollection)null);
+					EvdeFen.Sql.ColumnInfo column = new EvdeFen.Sql.ColumnInfo(ordinal++, tableName + "." + columnName, columnCatalog, columnSchema, tableName, tableName, columnName, columnName, dataType, columnSize, precision, scale, typeName, false, false, false, nullable, false, isKey, autoIncrement, description, reference.Length() > 0 ? reference.ToString() : null, (HeaderCollection)null);
 					columns.Add(column);
 				}
 				return columns.ToTypedArray(typeof(EvdeFen.Sql.ColumnInfo));
