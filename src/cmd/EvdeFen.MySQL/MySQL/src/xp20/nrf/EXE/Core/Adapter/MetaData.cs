@@ -343,7 +343,7 @@ namespace DataProvider {
                     tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "TABLE_SCHEM", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
                     tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "TABLE_NAME", "512", ordinal++, "string", false, true, null, "", "", "", false, null, false));
                     tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "TABLE_TYPE", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
-                    tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "REMARKS", "512", ordinal++, "string", false, true, null, "", "", "", false, null, false));
+                    tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "REMARKS", "512", ordinal++, "string", false, true, "true", "", "", "", false, null, false));
                 }
             }
             ColumnInfoCollection columns = new ColumnInfoCollection(tableColumns.ToTypedArray(typeof (ColumnInfo)));
