@@ -94,6 +94,10 @@ namespace EvdeFen.Sql {
                 sb.Append("GETDELETED FROM ");
                 WriteTable(sb, t);
                 WriteWhere(sb, crit);
+            } else if (s is SqlUnionStatement) {
+                WriteStatement(sb, ((SqlUnionStatement)s).first, false);
+                sb.Append(((SqlUnionStatement)s).type == UnionType.UNION_ALL ? " UNION ALL " : " UNION ");
+                WriteStatement(sb, ((SqlUnionStatement)s).second, false);
             } else if (s is SqlQueryStatement) {
                 WriteSelect(sb, (SqlQueryStatement)s, t, cols, crit, overrides, null);
             } else if (s is SqlInsertStatement) {

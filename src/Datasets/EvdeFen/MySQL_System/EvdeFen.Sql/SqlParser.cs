@@ -207,7 +207,7 @@ namespace EvdeFen.Sql {
                     SqlSelectStatement sel = new SqlSelectStatement();
                     SqlSelectIntoStatement into = new SqlSelectIntoStatement();
                     Select(sel, into);
-                    if (into.into == null) return sel;
+                    if (into.into == null) return Is("UNION") ? Union(sel) : sel;
                     into.select = sel;
                     return into;
                 }
@@ -304,6 +304,15 @@ namespace EvdeFen.Sql {
         }
 
         private SqlQueryStatement SubSelect() { return Select(new SqlSelectStatement(), null); }
+
+        // SELECT ... UNION [ALL] SELECT ...: each further UNION nests in the second part
+        private SqlUnionStatement Union(SqlQueryStatement first) {
+            Expect("UNION");
+            SqlUnionStatement u = new SqlUnionStatement { first = first, type = Accept("ALL") ? UnionType.UNION_ALL : UnionType.UNION, columns = first.columns };
+            SqlQueryStatement second = SubSelect();
+            u.second = Is("UNION") ? Union(second) : second;
+            return u;
+        }
 
         private SqlOrderSpec OrderSpec() {
             SqlExpression e = Expr();

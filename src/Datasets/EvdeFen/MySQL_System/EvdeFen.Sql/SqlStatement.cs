@@ -157,6 +157,12 @@ namespace EvdeFen.Sql {
 
     public class SqlGetDeletedStatement : SqlQueryStatement { }
 
+    // a union has no table of its own: the client-side engine has no code for it and hands it to the server
+    public class SqlUnionStatement : SqlQueryStatement {
+        internal SqlQueryStatement first, second;
+        internal UnionType type;
+    }
+
     public class SqlInsertStatement : SqlStatement {
         internal SqlQueryStatement select;
         internal System.Collections.Generic.List<SqlExpressionList> rows = new System.Collections.Generic.List<SqlExpressionList>();
