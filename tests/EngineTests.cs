@@ -65,6 +65,9 @@ public class EngineTests : IDisposable
     [InlineData("SELECT name FROM eng_dept WHERE id IN (SELECT dept_id FROM eng_emp)", false)]
     [InlineData("SELECT x.name FROM (SELECT name, salary FROM eng_emp WHERE salary > 150) x ORDER BY x.name", true)]
     [InlineData("SELECT e.name, d.name FROM eng_emp e INNER JOIN eng_dept d ON e.dept_id = d.id WHERE e.id = @id", false)]
+    [InlineData("SELECT name AS x FROM eng_emp ORDER BY x", true)]
+    [InlineData("SELECT dept_id, COUNT(*) AS c FROM eng_emp GROUP BY dept_id ORDER BY c DESC, dept_id", true)]
+    [InlineData("SELECT LENGTH(name) AS y, COUNT(*) FROM eng_dept GROUP BY LENGTH(name) ORDER BY y", true)]
     public void EnhancedSqlGivesWhatMariaDbGives(string sql, bool ordered)
     {
         List<string> expected, actual;
@@ -73,6 +76,21 @@ public class EngineTests : IDisposable
         if (!ordered) { expected.Sort(StringComparer.Ordinal); actual.Sort(StringComparer.Ordinal); }
         Assert.Equal(expected, actual);
         Assert.NotEmpty(actual);
+    }
+
+    // UNION is parsed into the syntax tree and run; MariaDB's own answer comes through Query Passthrough
+    [Theory]
+    [InlineData("SELECT id FROM eng_dept UNION SELECT dept_id FROM eng_emp", "")]
+    [InlineData("SELECT id FROM eng_dept UNION ALL SELECT dept_id FROM eng_emp WHERE salary > 150", "")]
+    [InlineData("SELECT id FROM eng_dept UNION SELECT dept_id FROM eng_emp", "Support Enhanced SQL=true")]
+    [InlineData("SELECT id FROM eng_dept UNION ALL SELECT dept_id FROM eng_emp WHERE salary > 150", "Support Enhanced SQL=true")]
+    public void UnionGivesWhatMariaDbGives(string sql, string options)
+    {
+        List<string> expected, actual;
+        using (var c = TestDatabase.Open("QueryPassthrough=true")) expected = Rows(c, sql);
+        using (var c = TestDatabase.Open(options)) actual = Rows(c, sql);
+        expected.Sort(StringComparer.Ordinal); actual.Sort(StringComparer.Ordinal);
+        Assert.Equal(expected, actual);
     }
 
     [Fact]

@@ -283,7 +283,7 @@ namespace EvdeFen.Sql {
             if (Accept("WHERE")) s.criteria = Condition();
             if (Accept("GROUP")) { Expect("BY"); do s.groupBy.Add(Expr()); while (Accept(",")); }
             if (Accept("HAVING")) s.having = Condition();
-            if (Accept("ORDER")) { Expect("BY"); do s.orderBy.Add(OrderSpec()); while (Accept(",")); }
+            if (Accept("ORDER")) { Expect("BY"); do s.orderBy.Add(OrderSpec(s)); while (Accept(",")); }
             if (Accept("LIMIT")) {
                 SqlExpression a = Expr();
                 if (Accept(",")) { s.offset = a; s.limit = Expr(); }
@@ -314,8 +314,11 @@ namespace EvdeFen.Sql {
             return u;
         }
 
-        private SqlOrderSpec OrderSpec() {
+        private SqlOrderSpec OrderSpec(SqlQueryStatement s) {
             SqlExpression e = Expr();
+            // a select-list alias stands for its column
+            SqlColumn named = e as SqlGeneralColumn, aliased = named == null || named.GetTable() != null ? null : s.GetResolvedColumn(null, named.GetColumnName());
+            if (aliased != null && aliased.HasAlias()) e = aliased;
             SortOrder order = Accept("DESC") ? SortOrder.Desc : SortOrder.Asc;
             if (order == SortOrder.Asc) Accept("ASC");
             bool hasNulls = false, first = false;

@@ -267,6 +267,8 @@ namespace DataProvider
 			{
 				bool result;
 				bool isSelect = ((Enum) query.GetQuery().GetStatementType()).CompareTo(EvdeFen.Sql.StatementType.SELECT) == 0 && query.GetQuery().GetSelect().GetTable() != null;
+				// ORDER BY the alias of a select-list formula (an aggregate above all): the engine sorts by columns and group keys only, the server sorts it
+				if (isSelect) foreach (SqlOrderSpec spec in query.GetQuery().GetSelect().GetOrderBy()) isSelect = isSelect && !(spec.GetExpr() is SqlFormulaColumn && query.GetQuery().GetSelect().GetColumns().IndexOf((SqlColumn)spec.GetExpr()) >= 0);
 				if (!isSelect)
 				{
 					result = false;
