@@ -210,6 +210,19 @@ public class CacheTests
         }
     }
 
+    // a column list names the columns copied: the time column and the key must be among them
+    [Fact]
+    public void ReplicateCopiesTheSelectedColumns()
+    {
+        using (var conn = TestDatabase.Open("Cache Location=" + NewDir()))
+        {
+            Reset(conn);
+            TestDatabase.Execute(conn, "REPLICATE cache_copy SELECT id, updated FROM cache_people");
+            Assert.Equal(ServerRows("id, updated"), Rows(conn, "SELECT * FROM cache_copy#Cache ORDER BY id"));
+            Assert.Contains("You must SELECT the 'Updated' column", Assert.ThrowsAny<Exception>(() => TestDatabase.Execute(conn, "REPLICATE cache_copy2 SELECT id, name FROM cache_people")).Message);
+        }
+    }
+
     [Fact]
     public void CacheMetadataAnswersFromTheCacheDatabase()
     {

@@ -116,7 +116,8 @@ public class SqlLibraryTests
     public void BuilderWritesServerAndCacheDialects(string sql, string mysql, string sqlite)
     {
         SqlStatement statement = SqlParser.Parse(sql).GetStatement();
-        Assert.Equal(mysql, SqlBuilder.CreateBuilder().Build(statement));
+        Assert.Equal(mysql, SqlBuilder.CreateBuilder("MySQL").Build(statement));
+        Assert.Equal(sqlite, SqlBuilder.CreateBuilder().Build(statement));
         Assert.Equal(sqlite, SqlBuilder.CreateBuilder("Sqlite").Build(statement));
     }
 

@@ -47,7 +47,7 @@ namespace EvdeFen.Sql {
 
         private SqlBuilder(RebuildOptions options) { this.options = options; }
 
-        public static SqlBuilder CreateBuilder() { return new SqlBuilder(RebuildOptions.MySQL); }
+        public static SqlBuilder CreateBuilder() { return new SqlBuilder(RebuildOptions.SQLite); }
         public static SqlBuilder CreateBuilder(string dialectName) {
             return new SqlBuilder(dialectName != null && dialectName.Equals("Sqlite", StringComparison.OrdinalIgnoreCase) ? RebuildOptions.SQLite : RebuildOptions.MySQL);
         }
@@ -222,7 +222,8 @@ namespace EvdeFen.Sql {
                 for (int i = 0; i < s.GetOrderBy().Size(); i++) {
                     SqlOrderSpec o = s.GetOrderBy().Get(i);
                     if (i > 0) sb.Append(", ");
-                    WriteExpr(sb, o.GetExpr());
+                    SqlColumn aliased = o.GetExpr() as SqlColumn;  // a select-list column the ORDER BY named by its alias
+                    if (aliased != null && aliased.HasAlias() && s.GetColumns().IndexOf(aliased) >= 0) sb.Append(Q(aliased.GetAlias())); else WriteExpr(sb, o.GetExpr());
                     sb.Append(o.GetOrder() == SortOrder.Desc ? " DESC" : " ASC");
                     if (o.HasNulls()) sb.Append(o.IsNullsFirst() ? " NULLS FIRST" : " NULLS LAST");
                 }

@@ -104,7 +104,7 @@ namespace DataProvider
                 string joins = planner.GetJoinSql(table);
                 sql.Append(" ").Append(joins);
                 ExpressionList<QueryParameter> queryParameters = planner.GetParameters(table);
-                SqlBuilder rebuilt = SqlBuilder.CreateBuilder();  // the [quoted] text in the server's dialect
+                SqlBuilder rebuilt = SqlBuilder.CreateBuilder("MySQL");  // the [quoted] text in the server's dialect
                 rebuilt.SetStatement(SqlParser.Parse(sql.ToString()).GetStatement());
                 resultSet = dataAccess.ExecuteQuery(new SQLQuery(SqlParser.Parse(rebuilt.Build()), 1), queryParameters, flags);
             }

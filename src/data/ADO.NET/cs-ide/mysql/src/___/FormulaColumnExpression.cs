@@ -27,7 +27,7 @@ namespace DataProvider {
 		}
 
 		public override string ToSqlText() {
-			return SqlBuilder.CreateBuilder().BuildExpr(expr) + " AS [" + GetColumnAlias() + "]";
+			return SqlBuilder.CreateBuilder().BuildExpr(expr) + " AS [" + GetColumnAlias().Replace("]", "]]") + "]";
 		}
 	}
 }

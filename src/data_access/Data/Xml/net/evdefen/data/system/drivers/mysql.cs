@@ -552,6 +552,8 @@ namespace DataProvider {
 				builder.SetStatement(query.GetQuery().GetStatement());
 				builder.SetLimitOrTop(new EvdeFen.Sql.SqlValueExpression(EvdeFen.Sql.SqlValueType.NUMBER, "1"), null);
 				sql = builder.Build();
+			} else if (query.GetQuery().GetStatement() != null && IsBracketQuoted(sql)) {
+				sql = EvdeFen.Sql.SqlBuilder.CreateBuilder("MySQL").Build(query.GetQuery().GetStatement());
 			}
 			try {
 				ProviderCommand command;
@@ -631,6 +633,16 @@ namespace DataProvider {
 
 		private BaseConnection GetConnection() {
 			return connection;
+		}
+
+		// text in the generic [quoted] form of SqlBuilder.CreateBuilder() is written in MySQL's dialect: MySQL has no [quoted] names
+		private static bool IsBracketQuoted(string sql) {
+			SqlLexer lexer = new SqlLexer(sql);
+			while (!lexer.IsAtEnd()) {
+				SqlToken token = lexer.NextToken();
+				if (token.Kind == SqlToken.Quoted && token.Text.StartsWith("[")) return true;
+			}
+			return false;
 		}
 
 		private static string EscapeLiteral(string value) {
