@@ -110,12 +110,14 @@ public class SqlLibraryTests
         "SELECT DISTINCT [k].*, COUNT(DISTINCT [k].[x]) AS [n] FROM [s].[t] AS [k] LEFT OUTER JOIN [u] ON [u].[id] = [k].[id] WHERE [k].[x] IN (1, @p) AND NOT ([k].[y] LIKE 'a%' OR [k].[z] IS NOT NULL) AND EXISTS (SELECT 1 FROM [v]) GROUP BY [k].[x] HAVING COUNT(*) > 1 ORDER BY [n] DESC LIMIT 5 OFFSET 10")]
     [InlineData("INSERT INTO t (a, `b]c`) VALUES (@a, 'x\\\\y''z')", "INSERT INTO `t` (`a`, `b]c`) VALUES (@a, 'x\\\\y''z')", "INSERT INTO [t] ([a], [b]]c]) VALUES (@a, 'x\\y''z')")]
     [InlineData("INSERT INTO t (a, d) VALUES (1, DATE_ADD(@d, INTERVAL -1 DAY)), (2, d + INTERVAL (1 + 1) HOUR)", "INSERT INTO `t` (`a`, `d`) VALUES (1, DATE_ADD(@d, INTERVAL -1 DAY)), (2, `d` + INTERVAL (1 + 1) HOUR)", "INSERT INTO [t] ([a], [d]) VALUES (1, DATE_ADD(@d, INTERVAL -1 DAY)), (2, [d] + INTERVAL (1 + 1) HOUR)")]
+    [InlineData("SELECT a FROM t UNION SELECT b FROM u UNION ALL SELECT c FROM v ORDER BY 1", "SELECT `a` FROM `t` UNION SELECT `b` FROM `u` UNION ALL SELECT `c` FROM `v` ORDER BY 1 ASC", "SELECT [a] FROM [t] UNION SELECT [b] FROM [u] UNION ALL SELECT [c] FROM [v] ORDER BY 1 ASC")]
     [InlineData("UPDATE t SET a = @a WHERE id = @id", "UPDATE `t` SET `a` = @a WHERE `id` = @id", "UPDATE [t] SET [a] = @a WHERE [id] = @id")]
     [InlineData("CREATE TABLE IF NOT EXISTS t (id INT NOT NULL PRIMARY KEY, name VARCHAR(20))", "CREATE TABLE IF NOT EXISTS `t` (`id` INT NOT NULL, `name` VARCHAR(20), PRIMARY KEY (`id`))", "CREATE TABLE IF NOT EXISTS [t] ([id] INT NOT NULL, [name] VARCHAR(20), PRIMARY KEY ([id]))")]
     public void BuilderWritesServerAndCacheDialects(string sql, string mysql, string sqlite)
     {
         SqlStatement statement = SqlParser.Parse(sql).GetStatement();
-        Assert.Equal(mysql, SqlBuilder.CreateBuilder().Build(statement));
+        Assert.Equal(mysql, SqlBuilder.CreateBuilder("MySQL").Build(statement));
+        Assert.Equal(sqlite, SqlBuilder.CreateBuilder().Build(statement));
         Assert.Equal(sqlite, SqlBuilder.CreateBuilder("Sqlite").Build(statement));
     }
 

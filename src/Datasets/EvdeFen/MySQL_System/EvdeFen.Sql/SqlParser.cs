@@ -207,7 +207,7 @@ namespace EvdeFen.Sql {
                     SqlSelectStatement sel = new SqlSelectStatement();
                     SqlSelectIntoStatement into = new SqlSelectIntoStatement();
                     Select(sel, into);
-                    if (into.into == null) return sel;
+                    if (into.into == null) return Is("UNION") ? Union(sel) : sel;
                     into.select = sel;
                     return into;
                 }
@@ -283,7 +283,7 @@ namespace EvdeFen.Sql {
             if (Accept("WHERE")) s.criteria = Condition();
             if (Accept("GROUP")) { Expect("BY"); do s.groupBy.Add(Expr()); while (Accept(",")); }
             if (Accept("HAVING")) s.having = Condition();
-            if (Accept("ORDER")) { Expect("BY"); do s.orderBy.Add(OrderSpec()); while (Accept(",")); }
+            if (Accept("ORDER")) { Expect("BY"); do s.orderBy.Add(OrderSpec(s)); while (Accept(",")); }
             if (Accept("LIMIT")) {
                 SqlExpression a = Expr();
                 if (Accept(",")) { s.offset = a; s.limit = Expr(); }
@@ -305,8 +305,20 @@ namespace EvdeFen.Sql {
 
         private SqlQueryStatement SubSelect() { return Select(new SqlSelectStatement(), null); }
 
-        private SqlOrderSpec OrderSpec() {
+        // SELECT ... UNION [ALL] SELECT ...: each further UNION nests in the second part
+        private SqlUnionStatement Union(SqlQueryStatement first) {
+            Expect("UNION");
+            SqlUnionStatement u = new SqlUnionStatement { first = first, type = Accept("ALL") ? UnionType.UNION_ALL : UnionType.UNION, columns = first.columns };
+            SqlQueryStatement second = SubSelect();
+            u.second = Is("UNION") ? Union(second) : second;
+            return u;
+        }
+
+        private SqlOrderSpec OrderSpec(SqlQueryStatement s) {
             SqlExpression e = Expr();
+            // a select-list alias stands for its column
+            SqlColumn named = e as SqlGeneralColumn, aliased = named == null || named.GetTable() != null ? null : s.GetResolvedColumn(null, named.GetColumnName());
+            if (aliased != null && aliased.HasAlias()) e = aliased;
             SortOrder order = Accept("DESC") ? SortOrder.Desc : SortOrder.Asc;
             if (order == SortOrder.Asc) Accept("ASC");
             bool hasNulls = false, first = false;
