@@ -19,6 +19,9 @@ namespace DataProvider {
 			base.Prepare();
 			Table2 = GetTable2();
 			ColumnMaps = BuildTableMap( "", "", Table2.GetName(), null );
+			if ((Query.GetSelect() != null)) {
+				SqlNormalizer.AssignColumnAliases( Query.GetSelect().GetColumns() );
+			}
 			this.formulas = new FormulaRegistry( Context );
 			this.formulas.Register( Query, ColumnMaps );
 			if ((!ValueHelper.Ak(Table2.GetName()) && Query.GetSelect() != null)) {
@@ -31,6 +34,11 @@ namespace DataProvider {
 		protected internal override EvdeFen.Sql.IResultSet Execute () {
 			EvdeFen.Sql.SqlQueryStatement handle = Query.GetSelect();
 			Context.TestConnection();
+			foreach (SqlColumn column in handle.GetColumns()) {
+				if ((column.GetMetadata() != null && column.GetMetadata().Formula != null && !column.GetMetadata().EvaluateFormula)) {
+					return Context.GetDataAccess().ExecuteQuery( new SQLQuery( Query, GetCommandType() ), Parameters, GetBehavior() );
+				}
+			}
 
 			ExpressionList<IValueBag> dataList = new ExpressionList<IValueBag>();
 			IValueBag blankRow = OptionsFactory.CreateDefaultRow();

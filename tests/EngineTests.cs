@@ -103,6 +103,18 @@ public class EngineTests : IDisposable
         }
     }
 
+    // A DUAL select under IncludeDualTable answers constants, server functions and operations as MariaDB does (issue 19).
+    [Theory]
+    [InlineData("SELECT 1 FROM DUAL")]
+    [InlineData("SELECT UPPER('abc') AS u FROM DUAL")]
+    [InlineData("SELECT 1+2 AS three FROM DUAL")]
+    public void DualSelectGivesWhatMariaDbGives(string sql)
+    {
+        List<string> expected;
+        using (var c = TestDatabase.Open()) expected = Rows(c, sql);
+        using (var c = TestDatabase.Open("IncludeDualTable=true")) Assert.Equal(expected, Rows(c, sql));
+    }
+
     [Fact]
     public void SelectIntoCsvWritesTheRows()
     {
