@@ -383,9 +383,9 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                         }
 
 
-                        SqlColumn curcolumn = (SqlColumn)f.GetColumn().GetParameters().Get(0);
+                        SqlColumn curcolumn = f.GetColumn().GetParameters().Get(0) as SqlColumn;
 
-                        if (columns != null && columns.ContainsName(curcolumn.GetColumnName())) {
+                        if (curcolumn != null && columns != null && columns.ContainsName(curcolumn.GetColumnName())) {
                             isNumeric = columns.IsKeyByName(curcolumn.GetColumnName());
                         }
                     } else if (function is ConcatFunction) {

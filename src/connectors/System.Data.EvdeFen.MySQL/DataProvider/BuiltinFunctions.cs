@@ -36,9 +36,6 @@ namespace DataProvider {
 	internal sealed class CaseFunction : SqlFunction {
 		public CaseFunction() : base("CASE", -1, 2, 255) { }
 
-		// MySQL evaluates CASE itself; Evaluate serves rows held by the provider (FROM LAST, sys_ tables).
-		public override bool IsEvaluatedOnServer() { return true; }
-
 		public override object Evaluate(object[] args) {
 			int i = 0;
 			for (; i + 1 < args.Length; i += 2) {
@@ -54,8 +51,6 @@ namespace DataProvider {
 		private static readonly int[] TypeCodes = { 12, 1, 3, 2, 5, 7, 8, 11, 15, 10, 17, 6, 16 };
 
 		public CastFunction() : base("CAST", -1, 2, 4) { }
-
-		public override bool IsEvaluatedOnServer() { return true; }
 
 		public static int GetDataType(object[] args) {
 			string name = args.Length > 1 && args[1] != null ? args[1].ToString().Trim().ToLower() : "";
