@@ -156,6 +156,7 @@ public class FunctionTests
 
     // A TestStub function the server lacks (CHARINDEX) is evaluated client-side from SQL under Support Enhanced SQL, in the
     // select list and WHERE, beside a MySQL function (ABS) that stays the server's; checked against MariaDB's LOCATE.
+    // Its column reports the type of the values it returns, in GetFieldType and GetSchemaTable.
     [Fact]
     public void StubFunctionEvaluatedByTheEngine()
     {
@@ -163,7 +164,11 @@ public class FunctionTests
             var list = new List<string>();
             using (var c = TestDatabase.Open(extra))
             using (var r = new System.Data.CData.MySQL.MySQLCommand(sql, c).ExecuteReader())
-                while (r.Read()) list.Add(r.GetName(1) + "=" + string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture))));
+            {
+                Type schemaType = (Type)r.GetSchemaTable().Rows[1]["DataType"];
+                while (r.Read()) list.Add(r.GetName(1) + "=" + string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture)))
+                    + "|" + (r.GetValue(1).GetType() == r.GetFieldType(1) && schemaType == r.GetFieldType(1)));
+            }
             return list;
         };
         using (var c = TestDatabase.Open())

@@ -63,7 +63,7 @@ namespace EvdeFen.Sql
 		}
 
 		public ColumnInfo(string columnName, string columnAlias, int dataType, int columnSize)
-			: this(-1, null, null, null, null, null, columnName, columnAlias, dataType, columnSize, columnSize, 0, SchemaDefinitions.GetSqlTypeName(dataType, null), false, false, false, true, false, false, false, null, null, null)
+			: this(-1, columnAlias, null, null, null, null, columnName, columnAlias, dataType, columnSize, columnSize, 0, SchemaDefinitions.GetSqlTypeName(dataType, null), false, false, false, true, false, false, false, null, null, null)
 		{
 		}
 

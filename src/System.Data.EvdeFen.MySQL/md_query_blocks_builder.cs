@@ -482,7 +482,7 @@ namespace DataProvider {
 			evaluatedOnServer = function.IsEvaluatedOnServer();
 		}
 		protected override ColumnInfo CreateColumnInfo() {
-			ColumnInfo info = new ColumnInfo( GetDisplayName(), GetColumnAlias() );
+			ColumnInfo info = new ColumnInfo( GetDisplayName(), GetColumnAlias(), function.GetReturnDataType(), 255 );
 			return info;
 		}
 		public override void ReplaceChild( IStatementNode oldChild, IStatementNode newChild ) {
