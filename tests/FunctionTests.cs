@@ -149,6 +149,8 @@ public class FunctionTests
     [InlineData("PI", "1", "You must set no parameters.")]
     [InlineData("LOG", "1|2|3", "You must set from 1 to 2 parameters.")]
     [InlineData("DATEADD2", "day|1", "You must set three parameters.")]
+    [InlineData("CONTAINS2", "hello", "You must set two parameters.")]
+    [InlineData("CEILING2", "1.2|2", "You must set one parameter.")]
     public void WrongArgumentCountIsReported(string name, string args, string message)
     {
         Assert.Contains(message, Assert.ThrowsAny<Exception>(() => Call(name, args)).Message);
