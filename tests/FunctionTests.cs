@@ -149,6 +149,8 @@ public class FunctionTests
     [InlineData("PI", "1", "You must set no parameters.")]
     [InlineData("LOG", "1|2|3", "You must set from 1 to 2 parameters.")]
     [InlineData("DATEADD2", "day|1", "You must set three parameters.")]
+    [InlineData("CONTAINS2", "hello", "You must set two parameters.")]
+    [InlineData("CEILING2", "1.2|2", "You must set one parameter.")]
     public void WrongArgumentCountIsReported(string name, string args, string message)
     {
         Assert.Contains(message, Assert.ThrowsAny<Exception>(() => Call(name, args)).Message);
@@ -156,6 +158,7 @@ public class FunctionTests
 
     // A TestStub function the server lacks (CHARINDEX) is evaluated client-side from SQL under Support Enhanced SQL, in the
     // select list and WHERE, beside a MySQL function (ABS) that stays the server's; checked against MariaDB's LOCATE.
+    // Its column reports the type of the values it returns, in GetFieldType and GetSchemaTable.
     [Fact]
     public void StubFunctionEvaluatedByTheEngine()
     {
@@ -163,7 +166,11 @@ public class FunctionTests
             var list = new List<string>();
             using (var c = TestDatabase.Open(extra))
             using (var r = new System.Data.CData.MySQL.MySQLCommand(sql, c).ExecuteReader())
-                while (r.Read()) list.Add(r.GetName(1) + "=" + string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture))));
+            {
+                Type schemaType = (Type)r.GetSchemaTable().Rows[1]["DataType"];
+                while (r.Read()) list.Add(r.GetName(1) + "=" + string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture)))
+                    + "|" + (r.GetValue(1).GetType() == r.GetFieldType(1) && schemaType == r.GetFieldType(1)));
+            }
             return list;
         };
         using (var c = TestDatabase.Open())
