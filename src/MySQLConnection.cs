@@ -34,16 +34,17 @@ namespace System.Data.CData.MySQL
 {
 	public sealed class MySQLConnection : ProviderConnection, ICloneable
 	{
-		private static readonly string[][] SchemaQueries = {
-			new[] { "Tables", "SELECT TABLE_CATALOG, TABLE_SCHEMA, TABLE_NAME, TABLE_TYPE FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE <> 'VIEW'", "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "TABLE_TYPE" },
-			new[] { "Columns", "SELECT TABLE_CATALOG, TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME, ORDINAL_POSITION, COLUMN_DEFAULT, IS_NULLABLE, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, DATETIME_PRECISION, CHARACTER_SET_NAME, COLUMN_TYPE, COLUMN_KEY, EXTRA, COLUMN_COMMENT FROM INFORMATION_SCHEMA.COLUMNS WHERE 1=1", "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "COLUMN_NAME" },
-			new[] { "Views", "SELECT TABLE_CATALOG, TABLE_SCHEMA, TABLE_NAME, CHECK_OPTION, IS_UPDATABLE, VIEW_DEFINITION FROM INFORMATION_SCHEMA.VIEWS WHERE 1=1", "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME" },
-			new[] { "ViewColumns", "SELECT c.TABLE_CATALOG, c.TABLE_SCHEMA, c.TABLE_NAME, c.TABLE_NAME AS VIEW_NAME, c.COLUMN_NAME, c.ORDINAL_POSITION, c.IS_NULLABLE, c.DATA_TYPE, c.CHARACTER_MAXIMUM_LENGTH, c.NUMERIC_PRECISION, c.NUMERIC_SCALE FROM INFORMATION_SCHEMA.COLUMNS c JOIN INFORMATION_SCHEMA.VIEWS v ON v.TABLE_SCHEMA = c.TABLE_SCHEMA AND v.TABLE_NAME = c.TABLE_NAME WHERE 1=1", "c.TABLE_CATALOG", "c.TABLE_SCHEMA", "c.TABLE_NAME", "c.COLUMN_NAME" },
-			new[] { "Procedures", "SELECT SPECIFIC_NAME, ROUTINE_CATALOG, ROUTINE_SCHEMA, ROUTINE_NAME, ROUTINE_TYPE, DTD_IDENTIFIER, ROUTINE_DEFINITION, CREATED, LAST_ALTERED FROM INFORMATION_SCHEMA.ROUTINES WHERE 1=1", "ROUTINE_CATALOG", "ROUTINE_SCHEMA", "ROUTINE_NAME", "ROUTINE_TYPE" },
-			new[] { "ProcedureParameters", "SELECT SPECIFIC_CATALOG, SPECIFIC_SCHEMA, SPECIFIC_NAME, ORDINAL_POSITION, PARAMETER_MODE, PARAMETER_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, DTD_IDENTIFIER FROM INFORMATION_SCHEMA.PARAMETERS WHERE 1=1", "SPECIFIC_CATALOG", "SPECIFIC_SCHEMA", "SPECIFIC_NAME", "PARAMETER_NAME" },
-			new[] { "Indexes", "SELECT DISTINCT TABLE_CATALOG, TABLE_SCHEMA, TABLE_NAME, INDEX_NAME, NON_UNIQUE = 0 AS IS_UNIQUE, INDEX_NAME = 'PRIMARY' AS IS_PRIMARY, INDEX_TYPE FROM INFORMATION_SCHEMA.STATISTICS WHERE 1=1", "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "INDEX_NAME" },
-			new[] { "IndexColumns", "SELECT TABLE_CATALOG, TABLE_SCHEMA, TABLE_NAME, INDEX_NAME, COLUMN_NAME, SEQ_IN_INDEX AS ORDINAL_POSITION, COLLATION AS SORT_ORDER FROM INFORMATION_SCHEMA.STATISTICS WHERE 1=1", "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "INDEX_NAME", "COLUMN_NAME" },
-			new[] { "ForeignKeys", "SELECT CONSTRAINT_CATALOG, CONSTRAINT_SCHEMA, CONSTRAINT_NAME, TABLE_CATALOG, TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME, ORDINAL_POSITION, REFERENCED_TABLE_SCHEMA, REFERENCED_TABLE_NAME, REFERENCED_COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE WHERE REFERENCED_TABLE_NAME IS NOT NULL", "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "CONSTRAINT_NAME" }
+		// Each collection answered by a sys_* table: name, sys_* table, its ColumnDescriptors, the sys_* filter, the restriction columns.
+		private static readonly object[][] SchemaCollections = {
+			new object[] { "Tables", "sys_tables", SchemaDefinitions.tableSchemaColumns, null, "TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME" },
+			new object[] { "Columns", "sys_tablecolumns", SchemaDefinitions.columnSchemaMappedColumns, null, "TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME", "COLUMN_NAME" },
+			new object[] { "Views", "sys_views", SchemaDefinitions.viewSchemaColumns, null, "TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME" },
+			new object[] { "ViewColumns", "sys_viewcolumns", SchemaDefinitions.viewColumnSchemaColumns, null, "TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME", "COLUMN_NAME" },
+			new object[] { "Procedures", "sys_procedures", SchemaDefinitions.procedureSchemaColumns, null, "PROCEDURE_CAT", "PROCEDURE_SCHEM", "PROCEDURE_NAME" },
+			new object[] { "ProcedureParameters", "sys_procedureparameters", SchemaDefinitions.procedureParameterColumns, null, "PROCEDURE_CAT", "PROCEDURE_SCHEM", "PROCEDURE_NAME", "COLUMN_NAME" },
+			new object[] { "Indexes", "sys_keycolumns", SchemaDefinitions.primaryKeyColumns, "IS_KEY = true", "TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME" },
+			new object[] { "IndexColumns", "sys_keycolumns", SchemaDefinitions.primaryKeyIndexColumns, "IS_KEY = true", "TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME", "COLUMN_NAME" },
+			new object[] { "ForeignKeys", "sys_keycolumns", SchemaDefinitions.foreignKeyColumns, "IS_FOREIGNKEY = true", "TABLE_CAT", "TABLE_SCHEM", "TABLE_NAME" }
 		};
 
 		private static readonly string[] ReservedWordList = ("ADD ALL ALTER ANALYZE AND AS ASC BETWEEN BIGINT BINARY BLOB BOTH BY CALL CASCADE CASE CHANGE CHAR CHARACTER CHECK COLLATE COLUMN CONDITION CONSTRAINT CONTINUE CONVERT CREATE CROSS CURRENT_DATE CURRENT_TIME CURRENT_TIMESTAMP CURRENT_USER CURSOR DATABASE DATABASES DECIMAL DECLARE DEFAULT DELETE DESC DESCRIBE DISTINCT DIV DOUBLE DROP ELSE ELSEIF EXISTS EXIT EXPLAIN FALSE FETCH FLOAT FOR FOREIGN FROM FULLTEXT GRANT GROUP HAVING IF IGNORE IN INDEX INNER INSERT INT INTEGER INTERVAL INTO IS JOIN KEY KEYS KILL LEADING LEAVE LEFT LIKE LIMIT LOCK LONG LOOP MATCH MOD NATURAL NOT NULL NUMERIC ON OPTION OR ORDER OUT OUTER PRECISION PRIMARY PROCEDURE READ REAL REFERENCES RENAME REPEAT REPLACE REQUIRE RESTRICT RETURN REVOKE RIGHT SCHEMA SELECT SET SHOW SMALLINT SQL TABLE THEN TO TRAILING TRIGGER TRUE UNION UNIQUE UNLOCK UNSIGNED UPDATE USAGE USE USING VALUES VARCHAR WHEN WHERE WHILE WITH WRITE XOR").Split(' ');
@@ -237,51 +238,40 @@ namespace System.Data.CData.MySQL
 
 		public override DataTable GetSchema(string collectionName, string[] restrictions)
 		{
-			DataTable table = new DataTable(collectionName);
+			DataTable table;
 			if (Is(collectionName, MetaDataCollectionNames.MetaDataCollections))
 			{
-				table.Columns.Add("CollectionName", typeof(string));
-				table.Columns.Add("NumberOfRestrictions", typeof(int));
-				table.Columns.Add("NumberOfIdentifierParts", typeof(int));
+				table = NewTable(collectionName, SchemaDefinitions.dataSourceInfoColumns);
 				foreach (string name in new[] { "MetaDataCollections", "DataSourceInformation", "DataTypes", "ReservedWords", "Restrictions", "ConnectionProperties" })
 				{
 					table.Rows.Add(name, 0, 0);
 				}
-				foreach (string[] q in SchemaQueries)
+				foreach (object[] q in SchemaCollections)
 				{
-					table.Rows.Add(q[0], q.Length - 2, q.Length - 2);
+					table.Rows.Add(q[0], q.Length - 4, q.Length - 4);
 				}
 				return table;
 			}
 			if (Is(collectionName, MetaDataCollectionNames.Restrictions))
 			{
-				table.Columns.Add("CollectionName", typeof(string));
-				table.Columns.Add("RestrictionName", typeof(string));
-				table.Columns.Add("RestrictionDefault", typeof(string));
-				table.Columns.Add("RestrictionNumber", typeof(int));
-				foreach (string[] q in SchemaQueries)
+				table = NewTable(collectionName, SchemaDefinitions.restrictionColumns);
+				foreach (object[] q in SchemaCollections)
 				{
-					for (int i = 2; i < q.Length; i++)
+					for (int i = 4; i < q.Length; i++)
 					{
-						string name = q[i].Substring(q[i].IndexOf('.') + 1);
-						table.Rows.Add(q[0], name, name, i - 1);
+						string name = Array.Find((ColumnDescriptor[])q[2], d => d.Alias == (string)q[i]).Name;
+						table.Rows.Add(q[0], name, name, i - 3);
 					}
 				}
 				return table;
 			}
 			if (Is(collectionName, MetaDataCollectionNames.ConnectionProperties))
 			{
-				table.Columns.Add("Name", typeof(string));
-				table.Columns.Add("Value", typeof(string));
-				foreach (string name in t().ListConnectionPropertyNames())
-				{
-					table.Rows.Add(name, Is(name, "password") ? "" : t().GetConnectionProperty(name));
-				}
-				return table;
+				return QuerySchema(new object[] { collectionName, "sys_connection_props", SchemaDefinitions.metaCollectionColumns, null }, null);
 			}
 			if (Is(collectionName, MetaDataCollectionNames.ReservedWords))
 			{
-				table.Columns.Add("ReservedWord", typeof(string));
+				table = NewTable(collectionName, SchemaDefinitions.reservedWordColumns);
 				foreach (string word in ReservedWordList)
 				{
 					table.Rows.Add(word);
@@ -290,6 +280,7 @@ namespace System.Data.CData.MySQL
 			}
 			if (Is(collectionName, MetaDataCollectionNames.DataSourceInformation))
 			{
+				table = new DataTable(collectionName);
 				string[] names = { "CompositeIdentifierSeparatorPattern", "DataSourceProductName", "DataSourceProductVersion", "DataSourceProductVersionNormalized", "GroupByBehavior", "IdentifierPattern", "IdentifierCase", "OrderByColumnsInSelect", "ParameterMarkerFormat", "ParameterMarkerPattern", "ParameterNameMaxLength", "ParameterNamePattern", "QuotedIdentifierPattern", "QuotedIdentifierCase", "StatementSeparatorPattern", "StringLiteralPattern", "SupportedJoinOperators", "IdentifierOpenQuote", "IdentifierCloseQuote" };
 				object[] values = { "\\.", "MySQL", ServerVersion, ServerVersion, GroupByBehavior.Unrelated, "(^\\[\\p{Lo}\\p{Lu}\\p{Ll}_@#][\\p{Lo}\\p{Lu}\\p{Ll}\\p{Nd}@$#_]*$)|(^\\[[^\\]\\0]|\\]\\]+\\]$)|(^\\\"[^\\\"\\0]|\\\"\\\"+\\\"$)", IdentifierCase.Insensitive, false, "{0}", "@[\\p{Lo}\\p{Lu}\\p{Ll}\\p{Lm}_@#][\\p{Lo}\\p{Lu}\\p{Ll}\\p{Lm}\\p{Nd}\\uff3f_@#\\$]*(?=\\s+|$)", 128, "^[\\p{Lo}\\p{Lu}\\p{Ll}\\p{Lm}_@#][\\p{Lo}\\p{Lu}\\p{Ll}\\p{Lm}\\p{Nd}\\uff3f_@#\\$]*(?=\\s+|$)", "(([^`]|``)*)", IdentifierCase.Insensitive, ";", "'(([^']|'')*)'", (int)(SupportedJoinOperators.Inner | SupportedJoinOperators.LeftOuter | SupportedJoinOperators.RightOuter), "`", "`" };
 				for (int i = 0; i < names.Length; i++)
@@ -301,38 +292,22 @@ namespace System.Data.CData.MySQL
 			}
 			if (Is(collectionName, MetaDataCollectionNames.DataTypes))
 			{
-				table.Columns.Add("TypeName", typeof(string));
-				table.Columns.Add("ProviderDbType", typeof(int));
-				table.Columns.Add("ColumnSize", typeof(long));
-				table.Columns.Add("DataType", typeof(string));
-				table.Columns.Add("IsAutoIncrementable", typeof(bool));
-				table.Columns.Add("IsFixedLength", typeof(bool));
-				table.Columns.Add("IsNullable", typeof(bool));
-				table.Columns.Add("IsUnsigned", typeof(bool));
+				table = NewTable(collectionName, SchemaDefinitions.dataTypeColumns);
 				foreach (int code in new[] { 1, 2, 3, 5, 6, 7, 8, 10, 11, 12, 15, 16, 17 })
 				{
-					int[] size = SchemaDefinitions.GetColumnDimensions(code, "0", "0");
+					int[] size = SchemaDefinitions.GetColumnDimensions(code, null, null);
+					string name = SchemaDefinitions.GetSqlTypeName(code, "");
 					bool integer = code == 2 || code == 10 || code == 11 || code == 12;
-					table.Rows.Add(SchemaDefinitions.GetSqlTypeName(code, ""), code, (long)size[0], SchemaDefinitions.GetClrType(code).FullName, integer, code != 16 && code != 1, true, code == 2);
+					bool sized = code == 16 || code == 1;
+					bool quoted = code == 16 || code == 5 || code == 6 || code == 17;
+					table.Rows.Add(name, code, size[0], sized ? name + "({0})" : code == 7 ? name + "({0},{1})" : name, sized ? "length" : code == 7 ? "precision,scale" : null, SchemaDefinitions.GetClrType(code).FullName,
+						integer, true, false, false, !sized, false, true, false, true, true, code == 16, code == 2, quoted ? "'" : null, quoted ? "'" : null, code == 7 ? (object)size[0] : null, code == 7 ? (object)0 : null);
 				}
 				return table;
 			}
-			if (Is(collectionName, "Tables") && (t().GetBooleanProperty("cachemetadata", false) || !string.IsNullOrEmpty(t().GetConnectionProperty("location"))))
+			foreach (object[] q in SchemaCollections)
 			{
-				// Cache Metadata / Location: the table list comes from sys_tables
-				string name = restrictions != null && restrictions.Length > 2 ? restrictions[2] : null;
-				using (MySQLCommand cmd = new MySQLCommand("SELECT TABLE_CAT, TABLE_SCHEM, TABLE_NAME, TABLE_TYPE FROM sys_tables" + (name == null ? "" : " WHERE TABLE_NAME = '" + name.Replace("'", "''") + "'"), this))
-				using (DbDataReader reader = cmd.ExecuteReader())
-				{
-					table.Load(reader);
-				}
-				table.Columns[0].ColumnName = "TABLE_CATALOG";
-				table.Columns[1].ColumnName = "TABLE_SCHEMA";
-				return table;
-			}
-			foreach (string[] q in SchemaQueries)
-			{
-				if (Is(collectionName, q[0]))
+				if (Is(collectionName, (string)q[0]))
 				{
 					return QuerySchema(q, restrictions);
 				}
@@ -345,25 +320,36 @@ namespace System.Data.CData.MySQL
 			return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 		}
 
-		private DataTable QuerySchema(string[] q, string[] restrictions)
+		private static DataTable NewTable(string name, ColumnDescriptor[] columns)
 		{
-			System.Text.StringBuilder sql = new System.Text.StringBuilder(q[1]);
-			bool schemaGiven = false;
-			for (int i = 2; i < q.Length; i++)
+			DataTable table = new DataTable(name);
+			foreach (ColumnDescriptor d in columns)
 			{
-				string value = restrictions != null && restrictions.Length > i - 2 ? restrictions[i - 2] : null;
+				table.Columns.Add(d.Name, SchemaDefinitions.GetClrType(d.Precision));
+			}
+			return table;
+		}
+
+		// Reads the collection's sys_* table through the engine (server, scripts, Cache Metadata, Offline) and maps its rows by the ColumnDescriptors.
+		private DataTable QuerySchema(object[] q, string[] restrictions)
+		{
+			ColumnDescriptor[] columns = (ColumnDescriptor[])q[2];
+			System.Text.StringBuilder where = new System.Text.StringBuilder((string)q[3]);
+			for (int i = 4; i < q.Length; i++)
+			{
+				string value = restrictions != null && restrictions.Length > i - 4 ? restrictions[i - 4] : null;
 				if (value != null)
 				{
-					sql.Append(" AND ").Append(q[i]).Append(" = '").Append(value.Replace("\\", "\\\\").Replace("'", "''")).Append("'");
-					schemaGiven |= i == 3;
+					where.Append(where.Length == 0 ? "" : " AND ").Append(q[i]).Append(" = '").Append(value.Replace("'", "''")).Append("'");
 				}
 			}
-			if (!schemaGiven)
-			{
-				sql.Append(" AND ").Append(q[3]).Append(" = COALESCE(DATABASE(), ").Append(q[3]).Append(")");
-			}
-			MySqlResultSet rs = new ProviderCommand(sql.ToString(), 1, GetProtocol()).ExecuteReader();
-			return SchemaDefinitions.ReadDataTable(rs, q[0]);
+			// sys_* column names are quoted (sys_connection_props has VALUES and DEFAULT); constants and formulas stay as written
+			string[] select = Array.ConvertAll(columns, d => Text.RegularExpressions.Regex.IsMatch(d.Alias, "^[A-Za-z_]\\w*$") && !Is(d.Alias, "TRUE") && !Is(d.Alias, "FALSE") ? "`" + d.Alias + "`" : d.Alias);
+			BaseConnection conn = GetOpenConnection();
+			global::EvdeFen.Sql.IResultSet rs = ProviderHelpers.ExecuteQuery(conn, "SELECT * FROM " + q[1] + (where.Length == 0 ? "" : " WHERE " + where), new ExpressionList<global::EvdeFen.Sql.QueryParameter>(), 1);
+			global::EvdeFen.Sql.SqlParser parser = global::EvdeFen.Sql.SqlParser.Parse("SELECT " + string.Join(", ", select) + " FROM " + q[1]);
+			parser.GetStatement().Accept(new ColumnMetadataVisitor(conn, columns));
+			return SchemaDefinitions.ReadDataTable(new ResultSetWrapper(rs, parser.GetStatement(), conn), (string)q[0]);
 		}
 	}
 }

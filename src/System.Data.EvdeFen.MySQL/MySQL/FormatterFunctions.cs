@@ -18,6 +18,8 @@ namespace DataProvider {
 
     public string GetDescription() { return description; }
 
+    internal SqlFunction GetFunction() { return function; }
+
     public override string Evaluate(string[] row) {
       int min = function.GetMinArgs(), max = function.GetMaxArgs();
       if (max == 0 && row.Length == 1 && string.IsNullOrEmpty(row[0])) row = new string[0]; // ['' | getdate]: no value piped

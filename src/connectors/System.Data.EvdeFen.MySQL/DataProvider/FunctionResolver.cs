@@ -48,6 +48,9 @@ namespace DataProvider {
 			if (!builtinFunctions.ContainsKey("SCOPE_IDENTITY")) {
 				builtinFunctions.Put("SCOPE_IDENTITY", new ScopeIdentityFunction());
 			}
+			if (!builtinFunctions.ContainsKey("EXPR")) {
+				builtinFunctions.Put("EXPR", new GJ().GetFunction());
+			}
 			return;
 		}
 
