@@ -92,7 +92,9 @@ namespace DataProvider {
                 } else if (ValueHelper.g("sys_keycolumns", query.GetTableName())) {
                     var isForeignKeyValue = GetCriteriaValue(query, "IS_FOREIGNKEY", Parameters);
                     var isForeignKey = ValueHelper.c(isForeignKeyValue, false);
-                    rows = ReadColumns(catalog, schema, table, isForeignKey ? 4 : 2);
+                    var isKeyValue = GetCriteriaValue(query, "IS_KEY", Parameters);
+                    var isKey = ValueHelper.c(isKeyValue, false);
+                    rows = ReadColumns(catalog, schema, table, isForeignKey ? 4 : isKey ? 3 : 2);
                 } else if (ValueHelper.g("sys_connection_props", query.GetTableName())) {
                     var metadata = ProviderCapabilities.GetConnectionStringMetadata();
                     metadata.Sort();
@@ -341,7 +343,7 @@ namespace DataProvider {
                     tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "TABLE_SCHEM", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
                     tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "TABLE_NAME", "512", ordinal++, "string", false, true, null, "", "", "", false, null, false));
                     tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "TABLE_TYPE", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
-                    tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "REMARKS", "512", ordinal++, "string", false, true, null, "", "", "", false, null, false));
+                    tableColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "REMARKS", "512", ordinal++, "string", false, true, "true", "", "", "", false, null, false));
                 }
             }
             ColumnInfoCollection columns = new ColumnInfoCollection(tableColumns.ToTypedArray(typeof (ColumnInfo)));
