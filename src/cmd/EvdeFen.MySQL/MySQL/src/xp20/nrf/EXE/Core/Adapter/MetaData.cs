@@ -80,7 +80,11 @@ namespace DataProvider {
                 } else if (ValueHelper.g("sys_viewcolumns", query.GetTableName())) {
                     var isKeyValue = GetCriteriaValue(query, "IS_KEY", Parameters);
                     var isKey = ValueHelper.c(isKeyValue, false);
-                    rows = ReadColumns(catalog, schema, table, isKey ? 3 : 1);
+                    // no view named: the columns of each view (not of every table)
+                    TableInfoList views = table == null ? Context.v(catalog, schema, null) : null;
+                    rows = views == null ? ReadColumns(catalog, schema, table, isKey ? 3 : 1) : new ExpressionList<IValueBag>();
+                    for (int index = 0; views != null && index < views.F(); index++)
+                        rows.AddRange(ReadColumns(catalog, schema, views.GetTableInfo(index).GetTableName(), isKey ? 3 : 1));
                 } else if (ValueHelper.g("sys_procedures", query.GetTableName())) {
                     schema = GetCriteriaValue(query, "PROCEDURE_SCHEM", Parameters);
                     var procedureName = GetCriteriaValue(query, "PROCEDURE_NAME", Parameters);
@@ -250,7 +254,7 @@ namespace DataProvider {
                     }
                     int position = parts.Length - 1;
                     if (position-- > -1)
-                        row.XE("REFERENCED_COLUMN_NNAME", parts[position + 1]);
+                        row.XE("REFERENCED_COLUMN_NAME", parts[position + 1]);
                     if (position-- > -1)
                         row.XE("REFERENCED_TABLE_NAME", parts[position + 1]);
                     if (position-- > -1)
@@ -485,7 +489,7 @@ namespace DataProvider {
                     keyColumnColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "REFERENCED_CATALOG_NAME", "512", ordinal++, "string", false, true, null, "", "", "", false, null, false));
                     keyColumnColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "REFERENCED_SCHEMA_NAME", "512", ordinal++, "string", false, true, null, "", "", "", false, null, false));
                     keyColumnColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "REFERENCED_TABLE_NAME", "512", ordinal++, "string", false, true, null, "", "", "", false, null, false));
-                    keyColumnColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "REFERENCED_COLUMN_NNAME", "512", ordinal++, "string", false, true, null, "", "", "", false, null, false));
+                    keyColumnColumns.Add(ColumnMetadataFactory.BuildColumnInfo(catalog, schema, table, "REFERENCED_COLUMN_NAME", "512", ordinal++, "string", false, true, null, "", "", "", false, null, false));
                 }
             }
             ColumnInfoCollection columns = new ColumnInfoCollection(keyColumnColumns.ToTypedArray(typeof (ColumnInfo)));
