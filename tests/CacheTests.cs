@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.CData.MySQL;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // Issue 7: caching server tables into a local cache database (SQLite files in a temporary folder, or MariaDB).
@@ -214,15 +216,26 @@ public class CacheTests
     public void CacheMetadataAnswersFromTheCacheDatabase()
     {
         string dir = NewDir(), sql = "SELECT TABLE_NAME FROM sys_tables WHERE TABLE_NAME = 'cache_people'";
+        Func<MySQLConnection, string, string, string> schema = (c, collection, column) => string.Join(",", c.GetSchema(collection, new[] { null, null, collection == "Columns" ? "cache_people" : "cache_proc" })
+            .Rows.Cast<DataRow>().Select(r => (string)r[column]));
         using (var conn = TestDatabase.Open("Cache Metadata=true;Cache Location=" + dir))
         {
             Reset(conn);
+            TestDatabase.Execute(conn, "CREATE OR REPLACE PROCEDURE cache_proc(IN pid INT) SELECT pid");
+            Assert.Equal("id,name,updated", schema(conn, "Columns", "COLUMN_NAME"));
+            using (var server = TestDatabase.Open()) TestDatabase.Execute(server, "ALTER TABLE cache_people ADD extra INT");
+            Assert.Equal("id,name,updated", schema(conn, "Columns", "COLUMN_NAME"));
+            TestDatabase.Execute(conn, "RESET SCHEMA CACHE");
+            Assert.Equal("id,name,updated,extra", schema(conn, "Columns", "COLUMN_NAME"));
             Assert.Single(Rows(conn, sql));
+            Assert.Equal("cache_proc", schema(conn, "Procedures", "ROUTINE_NAME"));
         }
         using (var offline = TestDatabase.Open("Server=127.0.0.1;Port=1;Offline=true;Cache Metadata=true;Cache Location=" + dir))
         {
             Assert.Single(Rows(offline, sql));
             Assert.Single(offline.GetSchema("Tables", new[] { null, null, "cache_people" }).Rows);
+            Assert.Equal("id,name,updated,extra", schema(offline, "Columns", "COLUMN_NAME"));
+            Assert.Equal("cache_proc", schema(offline, "Procedures", "ROUTINE_NAME"));
         }
     }
 

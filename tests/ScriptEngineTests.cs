@@ -115,6 +115,21 @@ public class ScriptEngineTests
         }
     }
 
+    [Fact]
+    public void GetSchemaListsScriptTablesViewsAndProceduresWithTheirInfo()
+    {
+        using (var conn = Open())
+        {
+            Func<string, string, string, string> schema = (collection, name, columns) => string.Join(" ", conn.GetSchema(collection, new[] { null, null, name }).Rows.Cast<DataRow>()
+                .Select(row => string.Join(":", columns.Split(',').Select(c => Convert.ToString(row[c])))).OrderBy(r => r));
+            Assert.Equal("id:1:int:NO:True name:2:varchar:YES:False", schema("Columns", "scr_people", "COLUMN_NAME,ORDINAL_POSITION,DATA_TYPE,IS_NULLABLE,IsKey"));
+            Assert.Equal("scr_view", schema("Views", "scr_view", "TABLE_NAME"));
+            Assert.Equal("n:2:int x:1:varchar", schema("ViewColumns", "scr_view", "COLUMN_NAME,ORDINAL_POSITION,DATA_TYPE"));
+            Assert.Equal("scr_greet:PROCEDURE", schema("Procedures", "scr_greet", "ROUTINE_NAME,ROUTINE_TYPE"));
+            Assert.Equal("message:OUT:varchar who:IN:varchar", schema("ProcedureParameters", "scr_greet", "PARAMETER_NAME,PARAMETER_MODE,DATA_TYPE"));
+        }
+    }
+
     [Theory]
     [InlineData("SELECT * FROM scr_view WHERE n = 2", "two|2")]
     [InlineData("SELECT x FROM scr_view WHERE x = 'one'", "one")]
