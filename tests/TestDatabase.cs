@@ -1,6 +1,9 @@
 using System;
 using System.Data.CData.MySQL;
 
+// GetSchema and the sys_* tables list every table of the test database: test classes run one after another so none drops a table while another lists them.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 static class TestDatabase
 {
     // The connection string of the test server comes from the environment (.ci/run sets it to this machine).
