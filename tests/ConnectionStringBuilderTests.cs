@@ -36,4 +36,32 @@ public class ConnectionStringBuilderTests
         Assert.Throws<ArgumentException>(() => builder["NoSuchProperty"] = "x");
         Assert.Throws<ArgumentException>(() => { var unused = builder["NoSuchProperty"]; });
     }
+
+    [Theory]
+    [InlineData("it's")]
+    [InlineData("say \"hi\"")]
+    [InlineData("a;b")]
+    [InlineData("it's \"both\";")]
+    public void QuotedValueRoundTripsAndLogsIn(string password)
+    {
+        var given = new MySQLConnectionStringBuilder(TestDatabase.ConnectionString);
+        string user = "csb_" + given.Database;
+        using (var c = TestDatabase.Open())
+            TestDatabase.Execute(c, "CREATE OR REPLACE USER '" + user + "'@'%' IDENTIFIED BY '" + password.Replace("'", "''") + "'");
+        try
+        {
+            var built = new MySQLConnectionStringBuilder { Server = given.Server, Port = given.Port, User = user, Password = password };
+            var copy = new MySQLConnectionStringBuilder(built.ConnectionString);
+            Assert.Equal(password, copy.Password);
+            using (var conn = new MySQLConnection(copy.ConnectionString))
+            {
+                conn.Open();
+                Assert.StartsWith(user + "@", (string)new MySQLCommand("SELECT CURRENT_USER()", conn).ExecuteScalar());
+            }
+        }
+        finally
+        {
+            using (var c = TestDatabase.Open()) TestDatabase.Execute(c, "DROP USER '" + user + "'@'%'");
+        }
+    }
 }

@@ -44,7 +44,7 @@ namespace System.Data.CData.MySQL {
           string connString = "";
 
           while ((csp_el = csp.NextPair()) != null) {
-            connString = connString + csp_el.NormalizedKey + "=" + (csp_el.Value == null ? "''" : "'" + csp_el.Value + "'") + ";";
+            connString = connString + csp_el.NormalizedKey + "=" + (csp_el.Value == null ? "''" : "'" + csp_el.Value.Replace("'", "''") + "'") + ";";
           }
 
           base.ConnectionString = connString;
