@@ -185,6 +185,9 @@ namespace DataProvider {
 			if (type == 16) {
 				return (value == "1" || StringHelper.EqualsIgnoreCase(value, "true")) ? "1" : "0";
 			}
+			if (type == 252) {
+				return "X'" + value + "'";
+			}
 			decimal d;
 			if ((type == 1 || type == 2 || type == 3 || type == 8) && decimal.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) {
 				return value;

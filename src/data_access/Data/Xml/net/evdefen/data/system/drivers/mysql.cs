@@ -707,6 +707,9 @@ namespace DataProvider {
 								type = 8;
 							} else if (dataType == 6) {
 								value = DateTimeValue.Parse(value).Format("yyyy-MM-dd HH:mm:ss");
+							} else if (parameter.GetOriginalValue() is byte[]) {
+								type = 252;
+								value = BitConverter.ToString((byte[])parameter.GetOriginalValue()).Replace("-", "");
 							}
 						}
 						command.AddParameter(parameter.GetName(), type, value);
