@@ -145,6 +145,11 @@ namespace System.Data.CData.MySQL
 		private EvdeFen.Sql.IResultSet Run()
 		{
 			StatementBase statement = prepared ?? CreateStatement();
+			ProtocolConnection protocol = connection.GetProtocol();
+			if (protocol != null)
+			{
+				protocol.GetSession().GetChannel().SetTimeout(commandTimeout);
+			}
 			return statement.ExecuteQuery2(ToQueryParameters());
 		}
 

@@ -29,7 +29,7 @@ namespace DataProvider {
          }
       }
       public void SetLogger(Logger value) { logger = value; }
-      public void SetTimeout(int seconds) { timeout = seconds; }
+      public void SetTimeout(int seconds) { timeout = seconds; if (client != null) client.ReceiveTimeout = timeout * 1000; }
       public void SetSslMode(string mode) { sslMode = mode; }
       public void SetClientCertificate(int type, string cert, string password, string subject) {
          clientCertType = type; clientCert = cert; clientCertPassword = password;
