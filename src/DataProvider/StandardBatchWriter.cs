@@ -224,6 +224,15 @@ namespace DataProvider
             // Marks the batch as executed.
             added = true;
 
+            // A failed row fails the batch, as a failed command does; each row keeps its own error (GetError).
+            for (int i = 0;i < length;i++)
+            {
+                if (queries.GetItem(i).GetError() != null)
+                {
+                    throw queries.GetItem(i).GetError();
+                }
+            }
+
             return results;
         }
 
@@ -330,6 +339,8 @@ namespace DataProvider
 
                     int ret = 0;
 
+                    Exception error = connerror;
+
                     if(i < results.Length)
                     {
                         IValueBag map = results[i];
@@ -338,10 +349,15 @@ namespace DataProvider
                         {
                             ret = 1;
                         }
+                        else if(map != null && !ValueHelper.Ak(map.ks("ErrorMessage")))
+                        {
+                            // the server's error on this row
+                            error = new ProviderException("Statement", map.ks("ErrorMessage"));
+                        }
                     }
 
                     Query.SetRowsAffected(ret);
-                    Query.SetError(connerror);
+                    Query.SetError(error);
                 }
             }
         }

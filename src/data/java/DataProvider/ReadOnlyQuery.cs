@@ -80,15 +80,17 @@ namespace DataProvider {
         string sql = st is SqlInsertStatement ? "INSERT INTO " + table + " (" + names + ") VALUES (" + values + ")"
           : st is SqlUpdateStatement ? "UPDATE " + table + " SET " + set + " WHERE " + where : "DELETE FROM " + table + " WHERE " + where;
         string error = "";
+        int count = 0;
         try {
           SqlBuilder builder = CreateSqlBuilder();
           builder.SetStatement(SqlParser.Parse(sql).GetStatement());
-          affected += Context.GetDataAccess().ExecuteQuery(new SQLQuery(SqlParser.Parse(builder.Build()), 1), null, Behavior).GetRowsAffected();
+          count = Context.GetDataAccess().ExecuteQuery(new SQLQuery(SqlParser.Parse(builder.Build()), 1), null, Behavior).GetRowsAffected();
+          affected += count;
         }
         catch (System.Exception e) {
           error = ExceptionFormatter.e(e).Replace("'", "''");
         }
-        results.ExecuteQuery(new SQLQuery(SqlParser.Parse("INSERT INTO [LastResultInfo] ([Success], [ErrorMessage]) VALUES ('" + (error.Length == 0) + "', '" + error + "')"), 1), null, 0);
+        results.ExecuteQuery(new SQLQuery(SqlParser.Parse("INSERT INTO [LastResultInfo] ([Success], [ErrorMessage]) VALUES ('" + (error.Length == 0 && count > 0) + "', '" + error + "')"), 1), null, 0);
       }
       return new EmptyResultWrapper(affected);
     }
