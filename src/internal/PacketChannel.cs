@@ -185,11 +185,21 @@ namespace DataProvider {
          if (stream == null) throw new ProtocolException(1, "The connection is not open.");
          byte[] b = new byte[n];
          for (int off = 0; off < n;) {
+            WaitReadable();
             int r = stream.Read(b, off, n - off);
             if (r <= 0) throw new ProtocolException(1, "Cannot read bytes from the stream.");
             off += r;
          }
          return b;
+      }
+
+      // Waits for data up to the timeout by the clock: a socket wait cut short by a signal (Mono's GC) waits again for the rest.
+      private void WaitReadable() {
+         if (timeout <= 0 || !(stream is NetworkStream)) return;
+         int end = Environment.TickCount + timeout * 1000;
+         while (!client.Client.Poll(Math.Min(Math.Max(end - Environment.TickCount, 0), 2000000) * 1000, SelectMode.SelectRead)) {
+            if (end - Environment.TickCount <= 0) throw new ProtocolException(1, ResourceMessages.GetMessage("The operation is timeout.", new object[0]));
+         }
       }
 
       public Packet ReadPacket() {
