@@ -193,7 +193,7 @@ namespace DataProvider {
          return b;
       }
 
-      // Waits for data up to the timeout by the clock: a socket wait cut short by a signal (Mono's GC) waits again for the rest.
+      // Waits for data up to the timeout by the clock (a socket wait interrupted by a signal restarts its own timeout).
       private void WaitReadable() {
          if (timeout <= 0 || !(stream is NetworkStream)) return;
          int end = Environment.TickCount + timeout * 1000;
