@@ -29,7 +29,7 @@ namespace DataProvider {
          }
       }
       public void SetLogger(Logger value) { logger = value; }
-      public void SetTimeout(int seconds) { timeout = seconds; }
+      public void SetTimeout(int seconds) { timeout = seconds; if (client != null) client.ReceiveTimeout = timeout * 1000; }
       public void SetSslMode(string mode) { sslMode = mode; }
       public void SetClientCertificate(int type, string cert, string password, string subject) {
          clientCertType = type; clientCert = cert; clientCertPassword = password;
@@ -185,11 +185,21 @@ namespace DataProvider {
          if (stream == null) throw new ProtocolException(1, "The connection is not open.");
          byte[] b = new byte[n];
          for (int off = 0; off < n;) {
+            WaitReadable();
             int r = stream.Read(b, off, n - off);
             if (r <= 0) throw new ProtocolException(1, "Cannot read bytes from the stream.");
             off += r;
          }
          return b;
+      }
+
+      // Waits for data up to the timeout by the clock (a socket wait interrupted by a signal restarts its own timeout).
+      private void WaitReadable() {
+         if (timeout <= 0 || !(stream is NetworkStream)) return;
+         int end = Environment.TickCount + timeout * 1000;
+         while (!client.Client.Poll(Math.Min(Math.Max(end - Environment.TickCount, 0), 2000000) * 1000, SelectMode.SelectRead)) {
+            if (end - Environment.TickCount <= 0) throw new ProtocolException(1, ResourceMessages.GetMessage("The operation is timeout.", new object[0]));
+         }
       }
 
       public Packet ReadPacket() {
