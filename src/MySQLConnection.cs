@@ -349,7 +349,9 @@ namespace System.Data.CData.MySQL
 			global::EvdeFen.Sql.IResultSet rs = ProviderHelpers.ExecuteQuery(conn, "SELECT * FROM " + q[1] + (where.Length == 0 ? "" : " WHERE " + where), new ExpressionList<global::EvdeFen.Sql.QueryParameter>(), 1);
 			global::EvdeFen.Sql.SqlParser parser = global::EvdeFen.Sql.SqlParser.Parse("SELECT " + string.Join(", ", select) + " FROM " + q[1]);
 			parser.GetStatement().Accept(new ColumnMetadataVisitor(conn, columns));
-			return SchemaDefinitions.ReadDataTable(new ResultSetWrapper(rs, parser.GetStatement(), conn), (string)q[0]);
+			DataTable table = SchemaDefinitions.ReadDataTable(new ResultSetWrapper(rs, parser.GetStatement(), conn), (string)q[0]);
+			// sys_keycolumns has a row per key column: Indexes lists each index once
+			return Is((string)q[0], "Indexes") ? table.DefaultView.ToTable(true, Array.ConvertAll(columns, d => d.Name)) : table;
 		}
 	}
 }
