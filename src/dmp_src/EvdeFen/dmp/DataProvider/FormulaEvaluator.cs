@@ -247,6 +247,12 @@ namespace DataProvider {
 			{
 				return ((SqlToken)expr).p;
 			}
+			if (expr is SqlConditionNode)
+			{
+				// a condition (CASE WHEN ...) over the row: its columns take the row's values
+				SqlValue condition = BindCondition((SqlExpression)expr, f, data, _realCols).Evaluate();
+				return condition.GetValueType() == SqlValueType.NULL ? null : (object)condition.GetValueAsBool(false);
+			}
 			if (expr is SqlOperationExpression)
 			{
 				SqlOperationExpression operation = (SqlOperationExpression)expr;
@@ -322,6 +328,25 @@ namespace DataProvider {
 				}
 			}
             return null;
+        }
+
+        private static SqlExpression BindCondition(SqlExpression expr, FormulaEvaluator f, object data, ColumnInfoCollection _realCols) {
+            if (expr is SqlCriteria) {
+                SqlCriteria c = (SqlCriteria)expr;
+                return new SqlCriteria(BindCondition(c.GetLeft(), f, data, _realCols), c.GetOperator(), c.GetCustomOp(), BindCondition(c.GetRight(), f, data, _realCols), c.GetEscape());
+            }
+            if (expr is SqlCondition) {
+                SqlCondition c = (SqlCondition)expr;
+                return new SqlCondition(BindCondition(c.GetLeft(), f, data, _realCols), c.GetLogicOp(), BindCondition(c.GetRight(), f, data, _realCols));
+            }
+            if (expr is SqlConditionNot) {
+                return new SqlConditionNot(BindCondition(((SqlConditionNot)expr).GetCondition(), f, data, _realCols));
+            }
+            if (!(expr is SqlColumn) && !(expr is SqlOperationExpression)) {
+                return expr;
+            }
+            object v = ResolveArgument(expr, f, data, _realCols);
+            return new SqlValueExpression(v is string ? SqlValueType.STRING : v is bool ? SqlValueType.BOOLEAN : SqlValueType.NUMBER, v == null ? null : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         /// <summary>
