@@ -196,11 +196,12 @@ namespace DataProvider {
 			if (hasScript) {
 				CommandBuilder builder = new CommandBuilder(Connection);
 				HeaderCollection parameterMap = builder.BuildParameters(parser, commandType, parameters);
+				EvdeFen.Sql.IResultSet result = ExecuteStatement(query, parameters, flags, path, parameterMap);
 				EvdeFen.Sql.SqlInsertStatement insert = parser.GetStatement() as EvdeFen.Sql.SqlInsertStatement;
 				if (insert == null || insert.rows.Count == 0) {
-					return ExecuteStatement(query, parameters, flags, path, parameterMap);
+					return result;
 				}
-				int affectedRows = ExecuteStatement(query, parameters, flags, path, parameterMap).GetRowsAffected();
+				int affectedRows = result.GetRowsAffected();
 				foreach (EvdeFen.Sql.SqlExpressionList row in insert.rows) {
 					EvdeFen.Sql.SqlInsertStatement rowInsert = new EvdeFen.Sql.SqlInsertStatement(insert.GetTable());
 					for (int index = 0; index < row.GetExprList().Length; index++) {
