@@ -322,7 +322,7 @@ namespace DataProvider
 
             // Filters.
 
-            table = this.FilterRows(table, selectStmt.GetCriteria());
+            table = FilterRows(table, selectStmt.GetCriteria());
 
             TypedHashtable<string, ColumnInfoCollection> tables = new TypedHashtable<string, ColumnInfoCollection>();
             tables.Put(tName.ToLower(), new ColumnInfoCollection(colset));
@@ -403,7 +403,7 @@ namespace DataProvider
         /// <summary>
         /// Filters the data as given in the condition.
         /// </summary>
-        private ExpressionList<IValueBag> FilterRows(ExpressionList<IValueBag> rows, SqlConditionNode condition)
+        internal static ExpressionList<IValueBag> FilterRows(ExpressionList<IValueBag> rows, SqlConditionNode condition)
         {
             ExpressionList<IValueBag> newTable = new ExpressionList<IValueBag>();
 
@@ -421,7 +421,7 @@ namespace DataProvider
         /// <summary>
         /// Filters the record based on the condition.
         /// </summary>
-        private bool MatchesCondition(IValueBag record, SqlExpression condition)
+        private static bool MatchesCondition(IValueBag record, SqlExpression condition)
         {
             if (condition is SqlCondition)
             {
@@ -465,6 +465,12 @@ namespace DataProvider
                 catch (ProviderException)
                 {
                     // Invalid column. Neglect it.
+                }
+
+                if (crit.GetOperator() != ComparisonType.EQUAL)
+                {
+                    // LIKE, <>, IN, IS NULL ...: the row's value against the criteria's operator
+                    return new SqlCriteria(new SqlValueExpression(SqlValueType.STRING, val_table), crit.GetOperator(), crit.GetCustomOp(), crit.GetRight(), crit.GetEscape()).Evaluate().GetValueAsBool(false);
                 }
 
                 if (val == null)

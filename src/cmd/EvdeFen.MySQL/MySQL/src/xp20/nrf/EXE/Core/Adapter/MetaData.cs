@@ -108,7 +108,12 @@ namespace DataProvider {
                 }
             }
 
-            IResultSet result = new QueryResultSet(rows == null ? new ExpressionList<IValueBag>() : rows, query, Context, this);
+            // a TableName criterion (read as TABLE_NAME above) is matched by the row's TABLE_NAME
+            if (rows != null && GetCriteriaValue(query, "TableName", Parameters) != null)
+                foreach (IValueBag row in rows)
+                    row.XE("TableName", row.ks("TABLE_NAME"));
+            // the rows read satisfy the criteria handed on; the whole WHERE narrows them
+            IResultSet result = new QueryResultSet(rows == null ? new ExpressionList<IValueBag>() : MetadataConnection.FilterRows(rows, query.GetCriteria()), query, Context, this);
             return result;
         }
 
