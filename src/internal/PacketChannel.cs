@@ -17,6 +17,7 @@ namespace DataProvider {
       private Logger logger;
       private TcpClient client;
       private Stream stream;
+      private string closedBy;
 
       public PacketChannel(string host, int port) { this.host = host; this.port = port; }
 
@@ -43,6 +44,7 @@ namespace DataProvider {
 
       public void Open() {
          bool proxy = fwType != 0 && !ValueHelper.IsNullOrEmpty(fwHost);
+         closedBy = null;
          client = new TcpClient(useIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork);
          client.NoDelay = true;
          IAsyncResult ar = client.BeginConnect(proxy ? fwHost : host, proxy ? fwPort : port, null, null);
@@ -157,7 +159,7 @@ namespace DataProvider {
       }
 
       private void Write(byte[] data) {
-         if (stream == null) throw new ProtocolException(3, "The connection is not open.");
+         if (stream == null) throw new ProtocolException(3, closedBy ?? "The connection is not open.");
          stream.Write(data, 0, data.Length);
       }
 
@@ -198,7 +200,12 @@ namespace DataProvider {
          if (timeout <= 0 || !(stream is NetworkStream)) return;
          int end = Environment.TickCount + timeout * 1000;
          while (!client.Client.Poll(Math.Min(Math.Max(end - Environment.TickCount, 0), 2000000) * 1000, SelectMode.SelectRead)) {
-            if (end - Environment.TickCount <= 0) throw new ProtocolException(1, ResourceMessages.GetMessage("The operation is timeout.", new object[0]));
+            if (end - Environment.TickCount <= 0) {
+               // the late answer would be read by the next command: the connection is closed
+               Reset(false);
+               closedBy = "The connection was closed by the timeout.";
+               throw new ProtocolException(1, ResourceMessages.GetMessage("The operation is timeout.", new object[0]));
+            }
          }
       }
 

@@ -138,6 +138,10 @@ namespace DataProvider
 		/// </summary>
 		protected override void TerminateBatching()
 		{
+			if (batch != null)
+			{
+				batch.Reset();
+			}
 			batch = null;
 			batchCommands = null;
 		}

@@ -766,6 +766,9 @@ namespace DataProvider {
 							type = 16;
 						} else if (StringHelper.EqualsIgnoreCase(typeName, "DATETIME")) {
 							value = DateTimeValue.Parse(value).Format("yyyy-MM-dd HH:mm:ss");
+						} else if (parameter.GetOriginalValue() is byte[]) {
+							type = 252;
+							value = BitConverter.ToString((byte[])parameter.GetOriginalValue()).Replace("-", "");
 						}
 					}
 					command.AddParameter(procedureParameter.GetName(), type, value);
