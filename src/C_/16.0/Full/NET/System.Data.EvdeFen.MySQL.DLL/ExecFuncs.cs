@@ -118,6 +118,7 @@ namespace DataProvider
 		public override void ReplaceChild(IStatementNode f1, IStatementNode f2)
 		{
 			this.child = f2;
+			this.children = null;
 		}
 		public override ExpressionList<IStatementNode> GetChildren()
 		{
