@@ -296,6 +296,7 @@ namespace DataProvider {
       string parameter = session.GetParameterPrefix();
 
       builder.rY("INSERT INTO ").rY(session.QuoteIdentifier2(cache.GetChangeSetName())).rY(" (");
+      bool isFirstParameter = true;
 
       for (int i = 0; i < fieldCount; i++) {
         // first skip any blob columns.
@@ -304,11 +305,12 @@ namespace DataProvider {
           continue;
         }
 
-        if (i > 0) {
+        if (!isFirstParameter) {
           builder.rY(", ");
         }
 
         builder.rY(session.QuoteIdentifier2(ResultSetHelper.GetColumnName2(schema, i)));
+        isFirstParameter = false;
       }
 
       builder.rY(") VALUES (");
@@ -319,7 +321,7 @@ namespace DataProvider {
           continue;
         }
 
-        if (i > 0) {
+        if (p.GetCount() > 0) {
           builder.rY(", ");
         }
 
