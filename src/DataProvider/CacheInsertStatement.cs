@@ -67,7 +67,7 @@ namespace DataProvider {
                             if (v == SqlValueType.NUMBER) {
                                 y = m.GetSqlTypeName(8, -1, -1, -1);
                             }
-                            else if (v == SqlValueType.NUMBER) {
+                            else if (v == SqlValueType.DATETIME) {
                                 y = m.GetSqlTypeName(6, -1, -1, -1);
                             }
                             else {
