@@ -6,7 +6,7 @@ namespace DataProvider
     {
         private string value;
 
-        public override int GetHashCode() { return base.GetHashCode(); }
+        public override int GetHashCode() { return value == null ? 0 : value.GetHashCode(); }
 
         public override bool Equals(object obj)
         {
