@@ -53,7 +53,7 @@ namespace DataProvider
 			{
 				this.padLength = buffer.h();
 				dataLength = dataLength - 1 - this.padLength;
-				if (this.GetPadLength() >= dataLength)
+				if (this.GetPadLength() >= base.GetLength())
 				{
 					throw new ExceptionText(1, "PROTOCOL_ERROR: Receive Data Frame with PadLength " + this.GetPadLength() + " more than dataLen " + dataLength + ".");
 				}
