@@ -53,7 +53,7 @@ namespace DataProvider
                 }
                 else
                 {
-                    statement = new StoredProcedureStatement();
+                    statement = this.CreateFromParser(connection, parser);
                 }
             }
             if (statement == null)
