@@ -359,7 +359,7 @@ namespace DataProvider
 			2000,
 			2000
 		};
-		private IndexList<IValueBag> rows;
+		private IndexList<IValueBag> rows = new IndexList<IValueBag>();
 		public void AddRow(ISchemaWriter a) {
 			IValueBag row = a.CreateItem();
 			ValueHelper.K(a.GetResultItem(), row, false);
@@ -374,6 +374,7 @@ namespace DataProvider
 	internal class ProcedureExecutor {
 		public static void ExecuteStoredProcedure(SessionInitializer session, ISchemaWriter writer, string connectionString) {
 			BaseConnection connection = null;
+			EvdeFen.Sql.IResultSet iResultSet = null;
 			bool ownsConnection = false;
 			System.Exception exception = null;
 			try {
@@ -387,11 +388,17 @@ namespace DataProvider
 				}
 				string text = writer.GetString("procedure");
 				ExpressionList<EvdeFen.Sql.QueryParameter> parameters = ProviderHelpers.ReadParameters(writer);
-				EvdeFen.Sql.IResultSet iResultSet = ProviderHelpers.ExecuteQuery(connection, text, parameters, 4);
+				iResultSet = ProviderHelpers.ExecuteQuery(connection, text, parameters, 4);
 				ProviderHelpers.WriteRows(iResultSet, writer);
 			} catch (System.Exception exceptionLocal) {
 				throw new ProviderException("executesp", exceptionLocal.Message);
 			} finally {
+				try {
+					if (iResultSet != null)
+						iResultSet.Close();
+				} catch (System.Exception exceptionLocal) {
+					exception = exceptionLocal;
+				}
 				if (connection != null)
 					writer.GetReturnItem().XE("data:connection", connection.GetConnectionString(false));
 
