@@ -227,6 +227,11 @@ namespace DataProvider
 					}
 					else
 					{
+						if ((first & 224) == 32)
+						{
+							HeadersFrame.DecodeInteger(buffer, first, 32);
+							continue;
+						}
 						if ((first & 16) == 16)
 						{
 							if (first != 16)
