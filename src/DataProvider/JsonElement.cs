@@ -102,12 +102,12 @@ internal class JsonElement {
 
 			if(!hasChildren && ValueHelper.Ak(this.GetName())) {
 				builder.rY(indent);
-				if(this.GetElementType() == ElementString) {
+				if(this.GetElementType() == ElementString && ValueHelper.Ak(this.GetValue())) {
 					builder.rY("\"");
 				}
 
-				builder.rY(this.GetValue());
-				if(this.GetElementType() == ElementString) {
+				builder.rY(this.GetElementType() == ElementString && !ValueHelper.Ak(this.GetValue()) ? this.GetValueText() : this.GetValue());
+				if(this.GetElementType() == ElementString && ValueHelper.Ak(this.GetValue())) {
 					builder.rY("\"");
 				}
 			} else {
