@@ -261,6 +261,8 @@ namespace DataProvider
                 {
                     throw ErrorFactory3.A("ExecuteException", "The table [{0}] already exists.", table.GetName());
                 }
+
+                return;
             }
 
             ExpressionList<ColumnInfo> cols = new ExpressionList<ColumnInfo>();
