@@ -30,9 +30,13 @@ namespace DataProvider {
                     return k;
                 }
 
-                var g = a.ExecuteNonQuery(b, this.Parameters);
-                a.ReleaseConnection();
-                return new EmptyResultWrapper(g);
+                try {
+                    var g = a.ExecuteNonQuery(b, this.Parameters);
+                    return new EmptyResultWrapper(g);
+                }
+                finally {
+                    a.ReleaseConnection();
+                }
             }
 
             if (this.Context.GetBooleanProperty("offline", false)) {
