@@ -151,6 +151,7 @@ namespace DataProvider {
                         handled = a.ExecuteCatches(origEx, b);
                     } catch (ProviderException newEx) {
                         a.pendingException = newEx;
+                        handled = true;
                     }
                     if (!handled) {
                         a.pendingException = origEx;
