@@ -205,7 +205,7 @@ namespace CData {
         public void SetHeader(string name, string value) { Rs.Headers[name] = value; }
         public void Reset() { Rs.Clear(); }
         public void SetStatus(int code, string description) { Rs.StatusCode = code; Rs.StatusDescription = description; }
-        public bool IsCommitted() { return !Rs.IsClientConnected; }
+        public bool IsCommitted() { return Rs.HeadersWritten || !Rs.IsClientConnected; }
         public void SetStatusCode(int code) { Rs.StatusCode = code; }
         public int GetStatusCode() { return Rs.StatusCode; }
         public void SetContentType(string contentType) { Rs.ContentType = contentType; }
