@@ -196,10 +196,13 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                 } else if (x is SqlSubQueryColumn) {
                     SqlSubQueryExpression subquery = (SqlSubQueryExpression)((SqlSubQueryColumn)x).GetExpr();
                     if (subquery != null) {
+                        SqlStatement outerStatement = statement;
                         try {
                             subquery.GetQuery().Accept(this);
                         } catch (Exception e) {
                             throw new ProviderException("", ExceptionFormatter.e(e));
+                        } finally {
+                            statement = outerStatement;
                         }
                     }
                     // just set a default column here in case the subquery had no rows
