@@ -318,6 +318,7 @@ namespace DataProvider
                 {
                     // neglect this channel.
                     connection.WriteLog(ExceptionFormatter.e(e), 0);
+                    connerror = e;
                 }
                 finally
                 {
@@ -329,7 +330,7 @@ namespace DataProvider
 
                 BulkRowsTable qm = connection.GetSqlBuilder();
 
-                IValueBag[] results = qm.ReadBulkRows("LastResultInfo");
+                IValueBag[] results = connerror == null ? qm.ReadBulkRows("LastResultInfo") : new IValueBag[0];
 
                 BatchEntry[] Queries = channel.GetQueries();
 
