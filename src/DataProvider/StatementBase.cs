@@ -340,7 +340,7 @@ namespace DataProvider {
                     a = this.Query.GetSelect().GetJoins();
                 }
 
-                this.ColumnMaps = this.Context.GetTableMap(this.Query.GetSelect().GetTable(), a);
+                this.ColumnMaps = this.Context.GetTableMap(this.Table, a);
             }
 
             var l = this.ColumnMaps;
