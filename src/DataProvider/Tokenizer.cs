@@ -132,7 +132,7 @@ namespace DataProvider
         private bool MatchKeyword(string t)
         {
             int l = t.Length;
-            if (text.Length >= position + l)
+            if (text.Length >= position + l && (text.Length == position + l || !char.IsLetterOrDigit(text[position + l])))
             {
                 if (StringHelper.N(text, position, position + l).ToLower().Equals(t.ToLower()))
                 {
