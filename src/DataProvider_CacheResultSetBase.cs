@@ -205,7 +205,7 @@ namespace DataProvider { using EvdeFen.Sql;
 
 		public override CacheResultSetBase Clone () {
 			CacheResultSet copy = new CacheResultSet ();
-			base.CopyTo (copy);
+			CopyTo (copy);
 			CacheResultSetBase result = copy;
 			return result;
 		}
