@@ -375,7 +375,7 @@ namespace DataProvider {
         case 1:
           return ByteWriter.GetStringBytes(text, MySqlCharset.Latin1Encoding);
         case 17: {
-            metadata[ordinal].GetPrecision();
+            GetMetadata()[ordinal].GetPrecision();
             return ParseTime(text);
           }
         case 5:
@@ -419,7 +419,7 @@ namespace DataProvider {
         int minutes = 0;
         int hours = 0;
         if (dotIndex > 0 && dotIndex < length - 1) {
-          milliseconds = int.Parse(StringHelper.y(text, dotIndex + 1));
+          milliseconds = int.Parse((StringHelper.y(text, dotIndex + 1) + "00").Substring(0, 3));
           seconds = int.Parse(StringHelper.N(text, dotIndex - 2, dotIndex));
           minutes = int.Parse(StringHelper.N(text, dotIndex - 5, dotIndex - 3));
           hours = int.Parse(StringHelper.N(text, 0, dotIndex - 6));
