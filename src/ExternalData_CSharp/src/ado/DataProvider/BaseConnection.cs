@@ -99,7 +99,7 @@ namespace DataProvider {
 					schema = GetConnectionProperty(prop);
 				}
 			}
-			if (IsUpperCaseIdentifiers()) {
+			if (IsUpperCaseIdentifiers() && schema != null) {
 				schema = schema.ToUpper();
 			}
 			return schema;
@@ -361,7 +361,7 @@ namespace DataProvider {
                             int cnt = 0;
                             foreach (ColumnInfo cur in cols) {
                                 string tableName = cur.GetTableName();
-                                if (ValueHelper.Ak(tableNamePattern)) {
+                                if (ValueHelper.Ak(tableName)) {
                                     tableName = tableNamePattern;
                                 }
                                 string tableNameKey = tableName.ToLower();
