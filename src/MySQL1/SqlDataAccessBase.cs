@@ -191,7 +191,7 @@ namespace DataProvider {
 				}
 			}
 			if ((this.ignoredTypes.GetCount() > 0)) {
-				if ((this.ignoredTypes.Contains( strDataType.ToLower() )))
+				if (((strDataType != null) && this.ignoredTypes.Contains( strDataType.ToLower() )))
 					dsDataType = "string";
 			}
 			if ((dsDataType == null))
