@@ -684,13 +684,13 @@ namespace DataProvider
 		/// <returns>The value at the associated column ordinal as an instance of <see cref="System.Char"/>.</returns>
 		public override char GetChar(int ordinal)
 		{
-			object obj = resultSet.GetValue(ordinal, 2);
+			object obj = resultSet.GetValue(ordinal, 16);
 			bool res2 = !(obj == null);
 			if (!(res2))
 			{
 				this.InvokeInvalidCastException();
 			}
-			char res = (char)obj;
+			char res = ((string)obj)[0];
 			return res;
 		}
 
