@@ -737,7 +737,7 @@ namespace System.Data.CData.MySQL {
     }
     
     private bool TrySetValue(string key, object value) {
-      key = Regex.Replace(key, @"\s+", string.Empty);
+      key = Regex.Replace(key.ToLower(), @"\s+", string.Empty);
 
       if (this._comparer.Compare(key, "autocache") == 0) {
         this.AutoCache = Convert.ToBoolean(value);
