@@ -413,7 +413,7 @@ namespace DataProvider
             switch (pType)
             {
                 case CacheDbType.SQLite:
-                    return new MySqlProvider();
+                    return new SqliteDialect();
                 case CacheDbType.ORACLE:
                     return new OracleProvider();
                 case CacheDbType.PostgreSQL:
@@ -835,7 +835,7 @@ namespace DataProvider
 
         public override string GetRenameSql(string pTable, string pNewTable)
         {
-            return BuildRenameSql(pTable, pNewTable, GetRebuildOptions());
+            return "ALTER TABLE " + GetRebuildOptions().QuoteIdentifier(pTable) + " RENAME TO " + GetRebuildOptions().QuoteIdentifier(pNewTable);
         }
 
         internal static string BuildRenameSql(string pTable, string pNewTable, RebuildOptions pOptions)
