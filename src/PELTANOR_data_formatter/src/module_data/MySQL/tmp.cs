@@ -389,7 +389,9 @@ namespace DataProvider {
         private static SqlTable AppendJoin(SqlTable table, SqlTable joined, JoinType type, SqlConditionNode condition) {
             SqlTable result = table;
             if (table.GetJoin() != null) {
-                result = AppendJoin(table.GetJoin().GetTable(), joined, type, condition);
+                SqlJoin existing = table.GetJoin();
+                SqlTable tail = AppendJoin(existing.GetTable(), joined, type, condition);
+                result = new SqlTable(table.GetCatalog(), table.GetSchema(), table.GetName(), table.GetAlias(), new SqlJoin(existing.GetJoinType(), tail, existing.GetCondition(), existing.IsEach(), existing.HasOuter()), table.GetNestedJoin(), table.GetQuery(), table.GetTableValueFunction());
             } else {
                 SqlJoin join = new SqlJoin(type, joined, condition);
                 result = new SqlTable(result.GetCatalog(), result.GetSchema(), result.GetName(), result.GetAlias(), join, result.GetNestedJoin(), result.GetQuery(), result.GetTableValueFunction());
@@ -811,7 +813,7 @@ namespace DataProvider {
                         result = new SqlConditionNot(criteria);
                         break;
                     case ComparisonType.CUSTOM:
-                        result = new SqlCriteria(criteria.GetLeft(), criteria.GetCustomOp(), criteria.GetRight());
+                        result = new SqlConditionNot(criteria);
                         break;
                 }
             }
@@ -1182,6 +1184,7 @@ namespace DataProvider {
                 SqlJoin newJoin = new SqlJoin(join.GetJoinType(), tableRef[0], join.GetCondition());
                 current = new SqlTable(current.GetCatalog(), current.GetSchema(), current.GetName(), current.GetAlias(), newJoin);
                 rebuilt.Add(current);
+                current = tableRef[0];
                 join = joined.GetJoin();
             }
             SqlTable last = rebuilt.GetSize() > 0 ? rebuilt.GetAt(rebuilt.GetSize() - 1) : table;
