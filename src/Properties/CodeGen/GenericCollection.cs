@@ -23,7 +23,7 @@ namespace DataProvider {
     /// <summary>
     /// Sorts the collection using Compare.
     /// </summary>
-    public void Sort() { Items.Sort(new Comparison<T>(Compare)); }
+    public void Sort() { Items.Sort(new Comparison<T>(Compare)); ClearIndex(); }
 
     /// <summary>
     /// Keeps only the elements whose name matches the search expression.
@@ -73,8 +73,8 @@ namespace DataProvider {
 
     public void AppendFrom(NamedCollection<T> value, String key) {
       if (key != null) {
-        if (ContainsName(key)) {
-          this.Items.Add(GetByName(key));
+        if (value.ContainsName(key)) {
+          this.Items.Add(value.GetByName(key));
           lookup = null;
         }
       }
@@ -84,7 +84,7 @@ namespace DataProvider {
       }
     }
 
-    public void Add(T value) { Items.Add(value); }
+    public void Add(T value) { Items.Add(value); ClearIndex(); }
 
     public virtual String GetExtraInfo3(int index, String name) {
       throw new ProviderException("ColumnCollection", "Not Implemented.");
