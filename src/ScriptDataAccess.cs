@@ -234,7 +234,7 @@ namespace DataProvider
                 }
 
             }
-            else
+            else if (InnerAccess == null)
             {
                 throw ErrorFactory3.A("ConnectionException", "Invalid object name '{0}'.", b);
             }
@@ -283,7 +283,7 @@ namespace DataProvider
                 }
 
             }
-            else
+            else if (InnerAccess == null)
             {
                 throw ErrorFactory3.A("ConnectionException", "Invalid object name '{0}'.", b);
             }
@@ -675,11 +675,11 @@ namespace DataProvider
                   }
               }
 
-              if (entry.ks("TableName") != null)
+              if (currentTable == null && entry.ks("TableName") != null)
               {
-                  aTable = entry.ks("TableName");
+                  currentTable = entry.ks("TableName");
               }
-              if (entry.ks("ColumnName") != null)
+              if (columnName == null && entry.ks("ColumnName") != null)
               {
                   columnName = entry.ks("ColumnName");
               }
@@ -693,7 +693,7 @@ namespace DataProvider
 
               var props = ToValueMap(entry);
 
-              EvdeFen.Sql.ColumnInfo col = ColumnMetadataFactory.BuildColumnInfo(catalog, schema, aTable, columnName, size, j++, schemaDataType, isKey, isReadOnly, nullable, desc, spec, tempScale, isGenerated, ownedBy, isHidden, isAutoIncrement, refs, props);
+              EvdeFen.Sql.ColumnInfo col = ColumnMetadataFactory.BuildColumnInfo(catalog, schema, currentTable, columnName, size, j++, schemaDataType, isKey, isReadOnly, nullable, desc, spec, tempScale, isGenerated, ownedBy, isHidden, isAutoIncrement, refs, props);
 
               list.Add(col);
           }
@@ -791,7 +791,7 @@ namespace DataProvider
                         if ((IsCatalog) && (IsSchema))
                         {
                             HeaderCollection tmap = ToValueMap(entry);
-                            list.Add(new TableInfo(GetCatalogOrDefault(catalogEntry), GetSchemaOrDefault(schemaEntry), entryName, "TABLE", null, entryDescription, isHidden, tmap));
+                            list.Add(new TableInfo(GetCatalogOrDefault(catalogEntry), GetSchemaOrDefault(schemaEntry), entryName, (type == CacheKind.View) ? "VIEW" : "TABLE", null, entryDescription, isHidden, tmap));
                         }
                     }
                 }
