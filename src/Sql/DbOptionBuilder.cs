@@ -91,8 +91,7 @@ namespace EvdeFen.Sql
 
 		private void SetOption(DbOptions configName, object configValue)
 		{
-			if (!_options.ContainsKey(configName))
-				_options.Put(configName, configValue);
+			_options.Put(configName, configValue);
 		}
 
 		private object GetOption(DbOptions configName)
