@@ -13,7 +13,7 @@ namespace DataProvider {
 
     protected FormatterFunction(SqlFunction function, string title, string desc, string type) {
       this.function = function;
-      description = "<mirorel:info title='" + title + "' desc='" + desc + "'><output desc='" + desc + "' xs:type='" + type + "'/></mirorel:info>";
+      description = "<mirorel:info title='" + System.Security.SecurityElement.Escape(title) + "' desc='" + System.Security.SecurityElement.Escape(desc) + "'><output desc='" + System.Security.SecurityElement.Escape(desc) + "' xs:type='" + type + "'/></mirorel:info>";
     }
 
     public string GetDescription() { return description; }
