@@ -637,6 +637,11 @@ namespace DataProvider
                     int columnSize = (int)schema.Rows[row]["ColumnSize"];
                     foreach (SqlColumn column in query.GetColumns())
                     {
+                        if (column.GetMetadata() == null)
+                        {
+                            continue;
+                        }
+
                         ColumnInfo info
                             = column.GetMetadata().GetInfo();
 
@@ -873,7 +878,9 @@ namespace DataProvider
 
             ExpressionList<QueryParameter2> parameters = this.commandBuilder.GetCachedRows();
             this.RunCommand(command, this.commandBuilder.GetSelectSql(), CommandBehavior.Default, parameters, 5);
-            return this.session.Read();
+            bool exists = this.session.Read();
+            this.session.CloseReader();
+            return exists;
         }
 
         private int UpdateRow(IResultSet row)
@@ -1357,7 +1364,7 @@ namespace DataProvider
 
                 ExpressionList<QueryParameter2> values = new ExpressionList<QueryParameter2>();
                 values.Add(new QueryParameter2(DatabaseSession.StringType, parameters.GetParameterId(index)));
-                values.Add(new QueryParameter2(DatabaseSession.StringType, parameters.Add(index)));
+                values.Add(new QueryParameter2(DatabaseSession.StringType, procedureName));
                 values.Add(new QueryParameter2(DatabaseSession.StringType, parameters.GetParameterName2(index)));
                 values.Add(new QueryParameter2(DatabaseSession.IntType, string.Concat(parameters.GetOrdinal3(index))));
                 values.Add(new QueryParameter2(DatabaseSession.StringType, (parameters.GetParamType2(index) == 1 ? "IN" : "INOUT")));
