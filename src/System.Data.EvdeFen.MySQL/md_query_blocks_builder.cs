@@ -14,6 +14,7 @@ namespace DataProvider {
 		private TypedHashtable<SqlTable, string> orderClauses = new TypedHashtable<SqlTable, string>();
 		private bool groupsCollected = false;
 		private bool clausesBuilt = false;
+		private bool criteriaPartial = false;
 		private TypedHashtable<string, ExpressionList<QueryParameter>> parametersByTable = new TypedHashtable<string, ExpressionList<QueryParameter>>();
 		public WhereClauseBuilder( TypedHashtable<int, ExpressionList<SqlTable>> tables, ExpressionList<IExprNode> nodes, int limit, int offset ) {
 			tablesByLevel = tables;
@@ -65,9 +66,13 @@ namespace DataProvider {
 						try {
 							while( tableEnum.MoveNext() ) {
 								SqlTable table = tableEnum.get_Current();
+								criteriaPartial = false;
 								string criteria = BuildCriteria( node, table, builder );
 								if( criteria != null ) {
 									whereClauses.Put( table, criteria );
+								}
+								if( criteria == null || criteriaPartial ) {
+									canPushLimit = false;
 								}
 							}
 						}
@@ -162,16 +167,20 @@ namespace DataProvider {
 				if( leftCriteria == null && rightCriteria == null ) {
 					result = null;
 				} else if( leftCriteria != null && rightCriteria != null ) {
-					result = builder.BuildCriteria( logical.GetConditionNode() );
+					result = "(" + leftCriteria + ")" + (IsAndOperator( logical.GetLogicOperator() ) ? " AND " : " OR ") + "(" + rightCriteria + ")";
 				} else if( !logical.GetLogicOperator().Equals( (SqlLogicalOperator.And) ) ) {
 					result = null;
 				} else {
+					criteriaPartial = true;
 					result = leftCriteria != null ? leftCriteria : rightCriteria;
 				}
 			} else if( node is NotConditionNode ) {
 				NotConditionNode negation = (NotConditionNode)node;
+				bool outerPartial = criteriaPartial;
+				criteriaPartial = false;
 				string inner = BuildCriteria( negation.GetChildren().GetItem( 0 ), table, builder );
-				result = inner == null ? null : builder.BuildCriteria( negation.GetConditionNode() );
+				result = inner == null || criteriaPartial ? null : builder.BuildCriteria( negation.GetConditionNode() );
+				criteriaPartial = outerPartial || criteriaPartial;
 			} else {
 				result = null;
 			}
@@ -678,6 +687,8 @@ namespace DataProvider {
 		}
 		private sealed class SortKey : ValueSet, IExpressionList, IExprList, IList<IListItem>, ICollection<IListItem>, IEnumerable<IListItem>, IEnumerable {
 			private IExpressionList next;
+			private static int nextId;
+			private readonly int id = System.Threading.Interlocked.Increment( ref nextId );
 			public SortKey( int size ) : base( size ) {}
 			public int CompareKeys( IExpressionList other ) {
 				if( other == null ) {
@@ -704,7 +715,9 @@ namespace DataProvider {
 						((IDisposable)itemEnum).Dispose();
 					}
 				}
-				return GetSize() - other.GetSize();
+				int sizeComparison = GetSize() - other.GetSize();
+				SortKey otherKey = other as SortKey;
+				return sizeComparison != 0 || otherKey == null ? sizeComparison : id.CompareTo( otherKey.id );
 			}
 			public IExpressionList GetParent() {
 				return next;
