@@ -170,7 +170,8 @@ namespace DataProvider
 						if (b2 != 0)
 						{
 							isTerminator = false;
-							buf.kG(new byte[] { (byte)b });
+							buf.kG(new byte[i]);
+							b = b2;
 							break;
 						}
 					}
