@@ -44,6 +44,9 @@ namespace DataProvider {
 
 		public void Reset() {
 			entries.Clear();
+			insertParser = null;
+			updateParser = null;
+			deleteParser = null;
 			executed = false;
 		}
 
@@ -71,12 +74,16 @@ namespace DataProvider {
 					while (enumerator.MoveNext()) {
 						BatchEntry entry = enumerator.Current;
 						StatementBase statement = null;
-						if (entry.GetParser().GetInsert() != null) {
+						string sqlText = entry.GetParser().GetOriginal();
+						if (insertParser != null && sqlText == insertParser.GetOriginal()) {
 							statement = insertStatement;
-						} else if (entry.GetParser().GetUpdate() != null) {
+						} else if (updateParser != null && sqlText == updateParser.GetOriginal()) {
 							statement = updateStatement;
-						} else if (entry.GetParser().GetDelete() != null) {
+						} else if (deleteParser != null && sqlText == deleteParser.GetOriginal()) {
 							statement = deleteStatement;
+						}
+						if (statement == null) {
+							statement = factory.CreateFromParser(connection, entry.GetParser());
 						}
 						if (statement != null) {
 							EvdeFen.Sql.IResultSet result = statement.ExecuteQuery2(entry.GetParameters());
