@@ -108,7 +108,7 @@ namespace DataProvider {
 					if (ExpressionEvaluator.IsParameter(item)) {
 						EvdeFen.Sql.QueryParameter parameter = FindParameter(parameters, ((EvdeFen.Sql.SqlValueExpression)item).GetParameterName());
 						if (parameter != null && parameter.GetOriginalValue() != null && !map.ContainsKey(columnName)) {
-							valueType = SqlUtilities.ToSqlValueType(parameter.GetName());
+							valueType = EvdeFen.Sql.SqlValue.TypeOf(parameter.GetOriginalValue());
 							valueText = parameter.GetValueAsString(connection.GetSettings().GetValueFormat());
 						}
 					} else {
@@ -117,7 +117,7 @@ namespace DataProvider {
 						valueText = value.GetValueAsString("");
 					}
 					if (valueType == EvdeFen.Sql.SqlValueType.STRING || valueType == EvdeFen.Sql.SqlValueType.DATETIME) {
-						text.Append("'").Append(valueText).Append("'");
+						text.Append("'").Append(valueText.Replace("'", "''")).Append("'");
 					} else {
 						text.Append(valueText);
 					}
