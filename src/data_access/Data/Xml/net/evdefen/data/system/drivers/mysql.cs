@@ -615,11 +615,17 @@ namespace DataProvider {
 			if (protocol != null) {
 				throw new ProviderException("DataContext", "The connection is already open.");
 			}
+			bool connected = false;
 			try {
 				protocol = CreateConnection(this);
 				protocol.Connect();
+				connected = true;
 			} catch (ProviderException ex) {
 				throw new ProviderException("DataContext", ExceptionFormatter.GetMessage(ex));
+			} finally {
+				if (!connected) {
+					Disconnect();
+				}
 			}
 		}
 
