@@ -164,6 +164,8 @@ namespace DataProvider {
                                 results.Add((P)(object) newSpec);
                             }
                             tF = true;
+                        } else {
+                            results.Add(entry);
                         }
                     } else {
                         results.Add(entry);
