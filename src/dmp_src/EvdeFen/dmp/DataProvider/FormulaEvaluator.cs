@@ -293,7 +293,7 @@ namespace DataProvider {
 					}
 					else
 					{
-						right = new SqlValueExpression(SqlValueType.STRING, v + "");
+						right = new SqlValueExpression(v is string ? SqlValueType.STRING : v is bool ? SqlValueType.BOOLEAN : SqlValueType.NUMBER, v + "");
 					}
 				}
 				try {
