@@ -17,6 +17,8 @@ namespace DataProvider {
 
         private TypedHashtable<string, SqlValue> constantMap = new TypedHashtable<string, SqlValue>();
 
+        private bool nestedRegistration;
+
         public FormulaRegistry( BaseConnection ftConn) {
             connection = ftConn;
             option = ftConn.GetValueConverter();
@@ -71,8 +73,10 @@ namespace DataProvider {
             if (mappedColumns == null) {
                 mappedColumns = new TypedHashtable<string, ColumnInfoCollection>();
             }
-            formulaMap.Clear();
-            constantMap.Clear();
+            if (!nestedRegistration) {
+                formulaMap.Clear();
+                constantMap.Clear();
+            }
 
             SqlCollection<SqlColumn> columns = null;
             SqlTable tableInfo = null;
@@ -135,7 +139,13 @@ namespace DataProvider {
                     } else if (colInfo is SqlSubQueryColumn) {
                         SqlSubQueryExpression subQueryExpr = (SqlSubQueryExpression) ((SqlSubQueryColumn)colInfo).GetExpr();
                         if (subQueryExpr != null) {
-                            RegisterColumns(subQueryExpr.GetQuery(), mappedColumns);
+                            bool wasNested = nestedRegistration;
+                            nestedRegistration = true;
+                            try {
+                                RegisterColumns(subQueryExpr.GetQuery(), mappedColumns);
+                            } finally {
+                                nestedRegistration = wasNested;
+                            }
                         }
                     }
                 }
