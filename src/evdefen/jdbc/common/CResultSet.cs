@@ -40,7 +40,7 @@ namespace DataProvider {
         }
 
         public override CacheResultSetBase Clone() {
-            EmptyResultWrapper rc = new EmptyResultWrapper(rowCount);
+            EmptyResultWrapper rc = new EmptyResultWrapper(memoryResultSet, rowCount);
             this.CopyTo(rc);
             return rc;
         }
