@@ -115,6 +115,14 @@ namespace DataProvider {
                 parameterMap.Put(
                     "_" + count_paraml, Unquote(afterValues.Get(key)));
             }
+            if (b.T() == 0) {
+                iterator = afterValues.GetKeys();
+                if (iterator.rI()) {
+                    string key = (string) iterator.rj();
+                    b.rY("[").rY(EscapeIdentifier(Unquote(key))).rY("]");
+                    b.rY("=").rY("[").rY(EscapeIdentifier(Unquote(key))).rY("]");
+                }
+            }
             SqlTextBuilder b2 = new SqlTextBuilder();
             b2.rY("UPDATE ").rY("[").rY(EscapeIdentifier(tableName)).rY("]");
             b2.rY(" SET ").rY(b).rY(" WHERE ").rY(parml);
