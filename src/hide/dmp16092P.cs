@@ -412,8 +412,8 @@ namespace DataProvider {
 			public override int Compare(IListItem left, IListItem right) {
 				var leftFlag = StringUtil.EqualsIgnoreCase((string)left.GetValue(), "true") || StringUtil.EqualsIgnoreCase((string)left.GetValue(), "1");
 				if (leftFlag == false) {
-					leftFlag = StringUtil.EqualsIgnoreCase((string)left.GetValue(), "false") || StringUtil.EqualsIgnoreCase((string)left.GetValue(), "0");
-					if (leftFlag == false) {
+					var falseFlag = StringUtil.EqualsIgnoreCase((string)left.GetValue(), "false") || StringUtil.EqualsIgnoreCase((string)left.GetValue(), "0");
+					if (falseFlag == false) {
 						base.Subtract(left, right);
 					}
 				}
