@@ -82,7 +82,7 @@ namespace DataProvider {
                throw new ProtocolException(1, "Firewall: " + status.Trim());
             }
          } else if (fwType == 2) {
-            byte[] ip = System.Net.Dns.GetHostAddresses(host)[0].GetAddressBytes();
+            byte[] ip = Array.Find(System.Net.Dns.GetHostAddresses(host), a => a.AddressFamily == AddressFamily.InterNetwork).GetAddressBytes();
             byte[] user = Encoding.ASCII.GetBytes(fwUser ?? "");
             MemoryStream m = new MemoryStream();
             m.Write(new byte[] { 4, 1, (byte)(port >> 8), (byte)port }, 0, 4);
