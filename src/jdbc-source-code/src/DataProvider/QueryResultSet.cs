@@ -108,6 +108,7 @@ namespace DataProvider
                     flag = (this.pages != null && this.pageIndex < this.pages.GetCount());
                     if (flag)
                     {
+                        this.offset += this.rows.GetCount();
                         this.mappings = this.pages.GetItem(this.pageIndex).mappings;
                         this.rows = this.pages.GetItem(this.pageIndex).rows;
                         this.rowIndex = 0;
