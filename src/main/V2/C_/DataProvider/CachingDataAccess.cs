@@ -138,7 +138,7 @@ namespace DataProvider
 			try
 			{
 				RecordMapper mapper = new TableInfoMapper();
-				if (LoadFromCache(session, "sys_tables", null))
+				if (LoadFromCache(session, "sys_tables", SchemaFilter(catalog, schema)))
 				{
 					result = ReadTables(session, mapper);
 				}
@@ -165,7 +165,7 @@ namespace DataProvider
 			try
 			{
 				RecordMapper mapper = new TableInfoMapper();
-				if (LoadFromCache(session, "sys_views", null))
+				if (LoadFromCache(session, "sys_views", SchemaFilter(catalog, schema)))
 				{
 					result = ReadTables(session, mapper);
 				}
@@ -219,7 +219,7 @@ namespace DataProvider
 			try
 			{
 				RecordMapper mapper = new SpInfoMapper();
-				if (LoadFromCache(session, "sys_sps", null))
+				if (LoadFromCache(session, "sys_sps", SchemaFilter(catalog, schema)))
 				{
 					result = ReadProcedures(session, mapper);
 				}
@@ -316,6 +316,13 @@ namespace DataProvider
 				innerAccess.Disconnect();
 			}
 			
+		}
+		private static String SchemaFilter(String catalog, String schema)
+		{
+			String filter = catalog == null ? "" : "catalogname='" + catalog.Replace("'", "''") + "'";
+			if (schema != null)
+				filter += (filter.Length > 0 ? " AND " : "") + "schemaname='" + schema.Replace("'", "''") + "'";
+			return filter;
 		}
 		private DatabaseSession OpenCacheSession(String provider, String connectionString)
 		{
