@@ -126,7 +126,7 @@ namespace DataProvider {
     protected internal bool CanUseCache() {
       bool offline = Context.GetBooleanProperty("offline", false);
       CacheManager cacheManager = Context.GetSchemaCache();
-      bool usable = cacheManager.QueryCache != null && !offline && !CacheFlags.HasFlagTwo(Behavior) && !(Query.GetSelect().GetJoins().Size() > 0);
+      bool usable = cacheManager.QueryCache != null && !offline && !CacheFlags.HasFlagTwo(Behavior) && Query.GetSelect() != null && !(Query.GetSelect().GetJoins().Size() > 0);
       return usable;
     }
 
