@@ -200,6 +200,7 @@ namespace DataProvider
 				//Reset current
 				this.current = null;
 			}catch (ProviderException ex){
+				this.current = null;
 				throw new ConnectionException("Error adding XPath: " + ex.X());
 			}
 
