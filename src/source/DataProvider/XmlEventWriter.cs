@@ -324,7 +324,9 @@ namespace DataProvider
 						wrapperLengths.Clear();
 						wrapperLengths.Add((object)encapsulationPath.T());
 						encapsulationPath.rY("/").rY(useNamespaces ? namespacePrefix + ":" : "").rY(name);
-						UpdateOccurrence(name);
+						if (!emitIndices){
+							UpdateOccurrence(name);
+						}
 
 						if (encapsulationFormat.Equals(XmlFormatName)){
 							xmlBuilder = new XPathDocumentBuilder();
