@@ -449,7 +449,7 @@ namespace DataProvider
 
         	    string tableName = statement.GetTable().GetName();
         	    StatementBase command = new StatementFactory().CreateCommand(connection, 1, sql);
-        	    EvdeFen.Sql.IResultSet results;
+        	    EvdeFen.Sql.IResultSet results = null;
         	    try
         	    {
             	    results = command.ExecuteQuery2(parameters);
@@ -476,6 +476,10 @@ namespace DataProvider
         	    {
             	    database.FinishCache(false);
             	    throw error;
+        	    }
+        	    finally
+        	    {
+            	    if (results != null) results.Close();
         	    }
         	    return new EmptyResultWrapper(affected);
     	    }
