@@ -125,6 +125,7 @@ internal class JsonWriter {
 
 				this.current = null;
 			} catch (ProviderException ex) {
+				this.current = null;
 				throw new ConnectionException("Error adding XPath: " + ex.X());
 			}
 		}
