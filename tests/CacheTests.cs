@@ -192,6 +192,8 @@ public class CacheTests
             using (var other = TestDatabase.Open()) TestDatabase.Execute(other, "UPDATE cache_people SET name = 'zed' WHERE id = 2");
             System.Threading.Thread.Sleep(wait);
             Assert.Equal(expected, string.Join(",", Rows(conn, "SELECT id, name FROM cache_people ORDER BY id")));
+            TestDatabase.Execute(conn, "CREATE OR REPLACE PROCEDURE cache_proc(IN pid INT) SELECT pid");
+            Assert.Equal(new[] { "7" }, Rows(conn, "CALL cache_proc(7)"));
         }
     }
 
@@ -241,6 +243,7 @@ public class CacheTests
             TestDatabase.Execute(conn, "RESET SCHEMA CACHE");
             Assert.Equal("id,name,updated,extra", schema(conn, "Columns", "COLUMN_NAME"));
             Assert.Single(Rows(conn, sql));
+            Assert.Single(conn.GetSchema("Tables", new[] { null, "mysql", "db" }).Rows);
             Assert.Equal("cache_proc", schema(conn, "Procedures", "ROUTINE_NAME"));
         }
         using (var offline = TestDatabase.Open("Server=127.0.0.1;Port=1;Offline=true;Cache Metadata=true;Cache Location=" + dir))
