@@ -56,7 +56,7 @@ namespace DataProvider { using EvdeFen.Sql;
 					}
 				}
 
-				if (ValueHelper.Ak (schemaTable)) {
+				if (ValueHelper.IsNullOrEmpty (schemaTable)) {
 					schemaTable = table;
 				}
 				ScriptDataAccess access = new ScriptDataAccess (null);

@@ -70,11 +70,11 @@ namespace DataProvider
 		{
 			eventForwarder = new EventForwarder(this);
 			string key = null;
-			if (!ValueHelper.Ak(connectionName) && suffix != null)
+			if (!ValueHelper.IsNullOrEmpty(connectionName) && suffix != null)
 			{
 				key = ValueHelper.NA("{0}:{1}", connectionName, suffix);
 			}
-			if (ValueHelper.Ak(key))
+			if (ValueHelper.IsNullOrEmpty(key))
 			{
 				isPooled = false;
 				poolKey = null;
@@ -133,9 +133,9 @@ namespace DataProvider
 			responseCookies.Clear();
 			var headers = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
 			NodeEnumerator names = requestHeaders.GetKeys();
-			while (names.rI())
+			while (names.MoveNext())
 			{
-				string name = (string)names.rj();
+				string name = (string)names.GetCurrent();
 				headers.Add(new System.Collections.Generic.KeyValuePair<string, string>(name, (string)requestHeaders.U(name)));
 			}
 			responseData = connection.Send(method, url, headers, postData, contentType);
@@ -159,9 +159,9 @@ namespace DataProvider
 			{
 				NodeEnumerator keys = connectionPool.GetKeys();
 				string prefix = connectionName + ":";
-				while (keys.rI())
+				while (keys.MoveNext())
 				{
-					string key = (string)keys.rj();
+					string key = (string)keys.GetCurrent();
 					PooledConnection pooled = connectionPool.Get(key);
 					if (key.StartsWith(prefix) || pooled.IsExpired())
 					{
@@ -196,7 +196,7 @@ namespace DataProvider
 			string kerberosRealm = settings.ks("kerberosrealm");
 			string kerberosKdc = settings.ks("kerberoskdc");
 			string kerberosToken = settings.ks("kerberostoken");
-			if (!ValueHelper.Ak(authScheme))
+			if (!ValueHelper.IsNullOrEmpty(authScheme))
 			{
 				if (StringHelper.i(authScheme, "basic"))
 				{
@@ -219,19 +219,19 @@ namespace DataProvider
 					connection.p(HttpAuthSchemes.Negotiate);
 				}
 			}
-			if (!ValueHelper.Ak(kerberosSpn))
+			if (!ValueHelper.IsNullOrEmpty(kerberosSpn))
 			{
 				connection.dv("KerberosSPN=\"" + kerberosSpn + "\"");
 			}
-			if (!ValueHelper.Ak(kerberosToken))
+			if (!ValueHelper.IsNullOrEmpty(kerberosToken))
 			{
 				connection.dv("KerberosToken=\"" + kerberosToken + "\"");
 			}
-			if (!ValueHelper.Ak(user))
+			if (!ValueHelper.IsNullOrEmpty(user))
 			{
 				connection.dU(user);
 			}
-			if (!ValueHelper.Ak(password))
+			if (!ValueHelper.IsNullOrEmpty(password))
 			{
 				connection.S(password);
 			}
@@ -248,7 +248,7 @@ namespace DataProvider
 				}
 			}
 			string recordFile = settings.ks("recordtofile");
-			if (!ValueHelper.Ak(recordFile))
+			if (!ValueHelper.IsNullOrEmpty(recordFile))
 			{
 				connection.dv("RecordToFile=\"" + recordFile + "\"");
 			}
@@ -261,7 +261,7 @@ namespace DataProvider
 				connection.dv("UsePlatformHTTPClient=true");
 				connection.dv("KeepAlive=True");
 			}
-			if (!ValueHelper.Ak(settings.ks("SSLEnabledProtocols")))
+			if (!ValueHelper.IsNullOrEmpty(settings.ks("SSLEnabledProtocols")))
 			{
 				connection.dv("SSLEnabledProtocols=" + settings.ks("SSLEnabledProtocols"));
 			}
@@ -298,7 +298,7 @@ namespace DataProvider
 			string proxySslType = "auto";
 			proxyServer = settings.ks("proxy_server");
 			proxyAuto = settings.ks("proxy_auto");
-			if (ValueHelper.Ak(proxyAuto))
+			if (ValueHelper.IsNullOrEmpty(proxyAuto))
 			{
 				proxyAuto = "false";
 			}
@@ -306,7 +306,7 @@ namespace DataProvider
 			{
 				proxyAuto = proxyAuto.ToLower();
 			}
-			if (!ValueHelper.Ak(proxyServer) && !proxyAuto.Equals("true"))
+			if (!ValueHelper.IsNullOrEmpty(proxyServer) && !proxyAuto.Equals("true"))
 			{
 				proxyPort = ValueHelper.A(settings.ks("proxy_port"), 0);
 				proxyUser = settings.ks("proxy_user");
@@ -319,10 +319,10 @@ namespace DataProvider
 					proxySslType = sslType;
 				}
 			}
-			if (!ValueHelper.Ak(proxyServer) && !proxyAuto.Equals("true"))
+			if (!ValueHelper.IsNullOrEmpty(proxyServer) && !proxyAuto.Equals("true"))
 			{
 				connection.a(proxyServer, proxyPort);
-				if (!ValueHelper.Ak(proxyAuthScheme))
+				if (!ValueHelper.IsNullOrEmpty(proxyAuthScheme))
 				{
 					if (StringHelper.i(proxyAuthScheme, "basic"))
 					{
@@ -349,15 +349,15 @@ namespace DataProvider
 						connection.Z(ProxyAuthSchemes.Negotiate);
 					}
 				}
-				if (!ValueHelper.Ak(proxyUser))
+				if (!ValueHelper.IsNullOrEmpty(proxyUser))
 				{
 					connection.dG(proxyUser);
 				}
-				if (!ValueHelper.Ak(proxyPassword))
+				if (!ValueHelper.IsNullOrEmpty(proxyPassword))
 				{
 					connection.dd(proxyPassword);
 				}
-				if (!ValueHelper.Ak(proxyAuthToken))
+				if (!ValueHelper.IsNullOrEmpty(proxyAuthToken))
 				{
 					connection.dv("ProxyAuthorization=" + proxyAuthToken);
 				}
@@ -388,7 +388,7 @@ namespace DataProvider
 		private void ConfigureFirewall(IValueBag settings)
 		{
 			string firewallServer = settings.ks("firewall_server");
-			if (!ValueHelper.Ak(firewallServer))
+			if (!ValueHelper.IsNullOrEmpty(firewallServer))
 			{
 				int firewallPort = ValueHelper.A(settings.ks("firewall_port"), 0);
 				string firewallUser = settings.ks("firewall_user");
@@ -397,7 +397,7 @@ namespace DataProvider
 				connection.W();
 				connection.L(firewallServer);
 				connection.a(firewallPort);
-				if (!ValueHelper.Ak(firewallUser))
+				if (!ValueHelper.IsNullOrEmpty(firewallUser))
 				{
 					connection.K(firewallUser);
 					connection.J(firewallPassword);
@@ -424,11 +424,11 @@ namespace DataProvider
 		private void ConfigureSession(IValueBag settings)
 		{
 			string charsetValue = settings.ks("charset");
-			if (!ValueHelper.Ak(charsetValue))
+			if (!ValueHelper.IsNullOrEmpty(charsetValue))
 			{
 				charset = charsetValue;
 			}
-			if (!ValueHelper.Ak(settings.ks("verbosity")))
+			if (!ValueHelper.IsNullOrEmpty(settings.ks("verbosity")))
 			{
 				logFile = settings.ks("logfile");
 				verbosity = ValueHelper.A(settings.ks("verbosity"), 1);
@@ -437,16 +437,16 @@ namespace DataProvider
 			}
 			extraSetting = settings.ks("");
 			sslCert = settings.ks("sslcert");
-			if (!ValueHelper.Ak(settings.ks("localhost")))
+			if (!ValueHelper.IsNullOrEmpty(settings.ks("localhost")))
 			{
 				connection.F(settings.ks("localhost"));
 			}
-			if (!ValueHelper.Ak(settings.ks("SSLClientCert")))
+			if (!ValueHelper.IsNullOrEmpty(settings.ks("SSLClientCert")))
 			{
 				int certType = ValueHelper.lV(settings.ks("SSLClientCertType"));
 				string clientCert = settings.ks("SSLClientCert");
-				string certPassword = ValueHelper.Ak(settings.ks("SSLClientCertPassword")) ? "" : settings.ks("SSLClientCertPassword");
-				string certSubject = ValueHelper.Ak(settings.ks("SSLClientCertSubject")) ? "*" : settings.ks("SSLClientCertSubject");
+				string certPassword = ValueHelper.IsNullOrEmpty(settings.ks("SSLClientCertPassword")) ? "" : settings.ks("SSLClientCertPassword");
+				string certSubject = ValueHelper.IsNullOrEmpty(settings.ks("SSLClientCertSubject")) ? "*" : settings.ks("SSLClientCertSubject");
 				if (certType == -1)
 				{
 					throw new ConnectionException("The OAuthJWTCertType value '" + settings.ks("SSLClientCertType") + "' is invalid.");
@@ -620,15 +620,15 @@ namespace DataProvider
 					owner.writeSink.ReportCookie(name, value, expires, domain, path, secure);
 				}
 				string cookie = value;
-				if (!ValueHelper.Ak(expires))
+				if (!ValueHelper.IsNullOrEmpty(expires))
 				{
 					cookie = cookie + "; expires=" + expires;
 				}
-				if (!ValueHelper.Ak(domain))
+				if (!ValueHelper.IsNullOrEmpty(domain))
 				{
 					cookie = cookie + "; domain=" + domain;
 				}
-				if (!ValueHelper.Ak(path))
+				if (!ValueHelper.IsNullOrEmpty(path))
 				{
 					cookie = cookie + "; path=" + path;
 				}
@@ -794,7 +794,7 @@ namespace DataProvider
 		{
 			try
 			{
-				if (!ValueHelper.Ak(logFile))
+				if (!ValueHelper.IsNullOrEmpty(logFile))
 				{
 					Logger2 logger = Logger2.d(logFile);
 					if (logger != null)

@@ -24,7 +24,7 @@ namespace DataProvider {
 			}
 			this.formulas = new FormulaRegistry( Context );
 			this.formulas.Register( Query, ColumnMaps );
-			if ((!ValueHelper.Ak(Table2.GetName()) && Query.GetSelect() != null)) {
+			if ((!ValueHelper.IsNullOrEmpty(Table2.GetName()) && Query.GetSelect() != null)) {
 				SetQuery( WildcardExpander.ExpandParser( Query, this ) );
 			}
 			SqlColumnMetadataResolver sqlBinder = new SqlColumnMetadataResolver( Context, (IFormulaResolver)this.formulas, Table2.GetCatalog(), Table2.GetSchema(), Table2.GetName(), ColumnMaps );

@@ -40,8 +40,8 @@ namespace DataProvider { using EvdeFen.Sql;
 		public string[] GetEntryNames () {
 			ExpressionList<string> names = new ExpressionList<string> ();
 			NodeEnumerator keys = entries.GetKeys ();
-			while (keys.rI ()) {
-				names.Add ((string) keys.rj ());
+			while (keys.MoveNext ()) {
+				names.Add ((string) keys.GetCurrent ());
 			}
 			return names.ToTypedArray (typeof (string));
 		}

@@ -374,7 +374,7 @@ namespace DataProvider
                         string schema = entry.ks("BaseSchemaName");
                         string entryName = entry.ks("ProcedureName");
                         string entryType = entry.ks("ProcedureType");
-                        if (ValueHelper.Ak(entryType))
+                        if (ValueHelper.IsNullOrEmpty(entryType))
                             entryType = "PROCEDURE";
                         string entryDescription = entry.ks("Description");
 
@@ -432,13 +432,13 @@ namespace DataProvider
                         string schema = entry.ks("BaseSchemaName");
                         string entryName = entry.ks("ProcedureName");
 
-                        if (!ValueHelper.Ak(entryName))
+                        if (!ValueHelper.IsNullOrEmpty(entryName))
                         {
                             string paramName = entry.ks("ParameterName");
                             string paramDir = entry.ks("Direction");
                             string paramType = entry.ks("SystemDataType");
                             string paramLen = entry.ks("ColumnSize");
-                            if (ValueHelper.Ak(paramLen))
+                            if (ValueHelper.IsNullOrEmpty(paramLen))
                                 paramLen = "2000";
                             string precision = entry.ks("NumericScale");
                             string paramDescription = entry.ks("Description");
@@ -624,7 +624,7 @@ namespace DataProvider
               if (mIsMultischema)
               {
                   currentTable = entry.ks("TableName");
-                  if (ValueHelper.Ak(currentTable))
+                  if (ValueHelper.IsNullOrEmpty(currentTable))
                       currentTable = aTable;
               }
               else
@@ -636,7 +636,7 @@ namespace DataProvider
               if (!isHidden && normalizeSchema)
               {
                   var normalized = entry.ks("Normalized");
-                  if (!(ValueHelper.Ak(normalized) || ValueHelper.c(normalized, true)))
+                  if (!(ValueHelper.IsNullOrEmpty(normalized) || ValueHelper.c(normalized, true)))
                   {
                       isHidden = true;
                   }

@@ -39,16 +39,16 @@ namespace DataProvider
 		}
 		protected internal void WriteXmlHeader()
 		{
-			this.Output.rY("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
-			this.Output.rY("<" + this.EntitySetName + " xmlns=\"http://www.w3.org/2005/Atom\" ");
-			this.Output.rY("xmlns:m=\"" + this.GetMetadataNamespace() + "\" >\r\n");
+			this.Output.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
+			this.Output.Append("<" + this.EntitySetName + " xmlns=\"http://www.w3.org/2005/Atom\" ");
+			this.Output.Append("xmlns:m=\"" + this.GetMetadataNamespace() + "\" >\r\n");
 		}
 		protected internal void WriteEntryProperties(ElementInfo f)
 		{
 			checked
 			{
 				string text = "\"Internal" + this.ContainerName + "Schema." + this.EntitySetName + "Output\"";
-				this.Output.rY(ODataWriterBase.Indent1 + "<element m:type=" + text + ">\r\n");
+				this.Output.Append(ODataWriterBase.Indent1 + "<element m:type=" + text + ">\r\n");
 				bool flag = this.Operation.arf.h() != 1 || !((FormatOptions)this.Operation.arf.B(0)).alias.Equals("*");
 				if (!flag)
 				{
@@ -68,13 +68,13 @@ namespace DataProvider
 							flag = (text3 != null);
 							if (flag)
 							{
-								this.Output.rY(ODataWriterBase.Indent2 + "<" + text2 + ">");
-								this.Output.rY(Helpers.i(text3));
-								this.Output.rY("</" + text2 + ">\r\n");
+								this.Output.Append(ODataWriterBase.Indent2 + "<" + text2 + ">");
+								this.Output.Append(Helpers.i(text3));
+								this.Output.Append("</" + text2 + ">\r\n");
 							}
 							else
 							{
-								this.Output.rY(ODataWriterBase.Indent2 + "<" + text2 + " m:null=\"true\"/>\r\n");
+								this.Output.Append(ODataWriterBase.Indent2 + "<" + text2 + " m:null=\"true\"/>\r\n");
 							}
 						}
 						num2++;
@@ -91,23 +91,23 @@ namespace DataProvider
 						flag = text3 != null;
 						if (flag)
 						{
-							this.Output.rY(ODataWriterBase.Indent2 + "<" + k + ">");
-							this.Output.rY(Helpers.i(text3));
-							this.Output.rY("</" + k + ">\r\n");
+							this.Output.Append(ODataWriterBase.Indent2 + "<" + k + ">");
+							this.Output.Append(Helpers.i(text3));
+							this.Output.Append("</" + k + ">\r\n");
 						}
 						else
 						{
-							this.Output.rY(ODataWriterBase.Indent2 + "<" + k + " m:null=\"true\"/>\r\n");
+							this.Output.Append(ODataWriterBase.Indent2 + "<" + k + " m:null=\"true\"/>\r\n");
 						}
 						num2++;
 					}
 				}
-				this.Output.rY(ODataWriterBase.Indent1 + "</element>\r\n");
+				this.Output.Append(ODataWriterBase.Indent1 + "</element>\r\n");
 			}
 		}
 		protected internal void WriteFeedFooter()
 		{
-			this.Output.rY("</" + this.EntitySetName + ">");
+			this.Output.Append("</" + this.EntitySetName + ">");
 		}
 		protected internal void SetStatusCode(int f)
 		{

@@ -71,14 +71,14 @@ namespace DataProvider {
 		public String ResolveCatalog() {
 			String catalog;
 			String prop = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.CatalogProperty);
-			if (ValueHelper.Ak(prop)) {
+			if (ValueHelper.IsNullOrEmpty(prop)) {
 				// default
 				catalog = GetConnectionProperty("catalog");
 			} else {
 				// from provider.xml
 				catalog = GetConnectionProperty(prop);
 			}
-			if (ValueHelper.Ak(catalog)) {
+			if (ValueHelper.IsNullOrEmpty(catalog)) {
 				catalog = "";
 			}
 			if (IsUpperCaseIdentifiers()) {
@@ -91,7 +91,7 @@ namespace DataProvider {
 			String schema = GetMultiSchemaName();
 			if ((schema == null) || (schema.Length == 0)) {
 				String prop = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.SchemaProperty);
-				if (ValueHelper.Ak(prop)) {
+				if (ValueHelper.IsNullOrEmpty(prop)) {
 					// default
 					schema = GetConnectionProperty("schema");
 				} else {
@@ -120,17 +120,17 @@ namespace DataProvider {
 			try {
 				OpenInternal();
 			} catch (Exception e) {
-				str.rY("Failed to open MySQL connection. Version: [16.0.6012.0].");
-				if (!ValueHelper.Ak(edition)) {
-					str.rY(" Edition: [" + edition + "].");
+				str.Append("Failed to open MySQL connection. Version: [16.0.6012.0].");
+				if (!ValueHelper.IsNullOrEmpty(edition)) {
+					str.Append(" Edition: [" + edition + "].");
 				}
 				WriteLog(str.ToString(), 0);
 				WriteLog("Connection String: " + BuildConnectionString(false, true), 0);
 				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
 			}
-			str.rY(MessageCatalog.Format("Opened {0} connection. Version: {1}.", "MySQL", "16.0.6012.0"));
-			if (!ValueHelper.Ak(edition)) {
-			    str.rY(MessageCatalog.Format("Edition: [{0}].", edition));
+			str.Append(MessageCatalog.Format("Opened {0} connection. Version: {1}.", "MySQL", "16.0.6012.0"));
+			if (!ValueHelper.IsNullOrEmpty(edition)) {
+			    str.Append(MessageCatalog.Format("Edition: [{0}].", edition));
 			}
 			WriteLog(str.ToString(), 1);
 
@@ -148,7 +148,7 @@ namespace DataProvider {
 					ResetConnection();
 				}
 			} catch (Exception e) {
-				WriteLog("Failed to close MySQL connection. " + ValueHelper.lT(e), 1);
+				WriteLog("Failed to close MySQL connection. " + ValueHelper.GetErrorMessage(e), 1);
 				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
 			}
 			WriteLog(MessageCatalog.Format("Closed {0} connection.", "MySQL"), 1);
@@ -255,11 +255,11 @@ namespace DataProvider {
                         cacheManager.StoreTableInfo(t.GetTableName(), t, CacheKind.qr);
                     }
                     long end = SystemUtil.UnixTimeMillis();
-                    buf.rY(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
+                    buf.Append(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
                     WriteLog(buf.ToString(), 1);
                 }
 			} catch (Exception e) {
-				buf.rY(MessageCatalog.Format("Error: {0}", ValueHelper.lT(e)));
+				buf.Append(MessageCatalog.Format("Error: {0}", ValueHelper.GetErrorMessage(e)));
 				WriteLog(buf.ToString(), 1);
 				throw e;
 			}
@@ -310,11 +310,11 @@ namespace DataProvider {
                         cacheManager.StoreTableInfo(t.GetTableName(), t, CacheKind.qs);
                     }
                     long end = SystemUtil.UnixTimeMillis();
-                    buf.rY(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
+                    buf.Append(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
                     WriteLog(buf.ToString(), 1);
                 }
 			} catch (Exception e) {
-				buf.rY(MessageCatalog.Format("Error: {0}", ValueHelper.lT(e)));
+				buf.Append(MessageCatalog.Format("Error: {0}", ValueHelper.GetErrorMessage(e)));
 				WriteLog(buf.ToString(), 1);
 				throw e;
 			}
@@ -337,7 +337,7 @@ namespace DataProvider {
 		public virtual ColumnInfo[] GetColumns(String catalog, String schemaPattern, String tableNamePattern) {
 			SqlTextBuilder buf = new SqlTextBuilder();
 
-			buf.rY(MessageCatalog.Format("Executed column schema query: [{0}], ", tableNamePattern));
+			buf.Append(MessageCatalog.Format("Executed column schema query: [{0}], ", tableNamePattern));
 
 			long start = SystemUtil.UnixTimeMillis();
 			int lvl = 1;
@@ -361,7 +361,7 @@ namespace DataProvider {
                             int cnt = 0;
                             foreach (ColumnInfo cur in cols) {
                                 string tableName = cur.GetTableName();
-                                if (ValueHelper.Ak(tableName)) {
+                                if (ValueHelper.IsNullOrEmpty(tableName)) {
                                     tableName = tableNamePattern;
                                 }
                                 string tableNameKey = tableName.ToLower();
@@ -376,8 +376,8 @@ namespace DataProvider {
                                 ordinalPositionKey.Add(new ColumnInfo(cnt++, cur));
                             }
                             NodeEnumerator keys = nRows.GetKeys();
-                            while(keys.rI()) {
-                                ExpressionList<ColumnInfo> cur = nRows.Get((string)keys.rj());
+                            while(keys.MoveNext()) {
+                                ExpressionList<ColumnInfo> cur = nRows.Get((string)keys.GetCurrent());
                                 rows.Add(cur.ToArray());
                             }
                         } else {
@@ -400,7 +400,7 @@ namespace DataProvider {
                                 if (info.Length > 0) {
                                     name = info[0].GetTableName();
                                 }
-                                if (ValueHelper.Ak(name)) {
+                                if (ValueHelper.IsNullOrEmpty(name)) {
                                     name = tableNamePattern;
                                 }
                                 if (ti == null && name != null && ValueHelper.g(name, tableNamePattern)) {
@@ -425,12 +425,12 @@ namespace DataProvider {
                     }
 
                     long end = SystemUtil.UnixTimeMillis();
-                    buf.rY(MessageCatalog.Format("Success: {0} results ({1} ms).", cols.Length, (end - start)));
+                    buf.Append(MessageCatalog.Format("Success: {0} results ({1} ms).", cols.Length, (end - start)));
                     WriteLog(buf.ToString(), lvl);
                     return ti;
                 }
 			} catch (Exception ee) {
-				buf.rY(MessageCatalog.Format("Error: {0}", ValueHelper.lT(ee)));
+				buf.Append(MessageCatalog.Format("Error: {0}", ValueHelper.GetErrorMessage(ee)));
 				WriteLog(buf.ToString(), 1);
 				throw ee;
 			}
@@ -473,11 +473,11 @@ namespace DataProvider {
                         @out = rows.ToTypedArray(typeof(SpInfo));
                     }
                     long end = SystemUtil.UnixTimeMillis();
-                    buf.rY(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
+                    buf.Append(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
                     WriteLog(buf.ToString(), 1);
                 }
 			} catch (Exception e) {
-				buf.rY(MessageCatalog.Format("Error: {0}", ValueHelper.lT(e)));
+				buf.Append(MessageCatalog.Format("Error: {0}", ValueHelper.GetErrorMessage(e)));
 				WriteLog(buf.ToString(), 1);
 				throw e;
 			}
@@ -501,7 +501,7 @@ namespace DataProvider {
 		public virtual SpParameterInfo[] GetProcedureParameters(String catalog, String schemaPattern, String tableNamePattern) {
 			Object mutex = BaseConnection.LockObject;
 			SqlTextBuilder buf = new SqlTextBuilder();
-			buf.rY(MessageCatalog.Format("Executed procedure parameters schema query: [{0}]. ", tableNamePattern));
+			buf.Append(MessageCatalog.Format("Executed procedure parameters schema query: [{0}]. ", tableNamePattern));
 			long start = SystemUtil.UnixTimeMillis();
 			try {
                 lock(mutex)
@@ -522,12 +522,12 @@ namespace DataProvider {
                         @out = rows.ToTypedArray(typeof(SpParameterInfo));
                     }
                     long end = SystemUtil.UnixTimeMillis();
-                    buf.rY(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
+                    buf.Append(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
                     WriteLog(buf.ToString(), 1);
                     return @out;
                 }
 			} catch (Exception e) {
-				buf.rY(MessageCatalog.Format("Error: {0}", ValueHelper.lT(e)));
+				buf.Append(MessageCatalog.Format("Error: {0}", ValueHelper.GetErrorMessage(e)));
 				WriteLog(buf.ToString(), 1);
 				throw e;
 			}
@@ -574,7 +574,7 @@ namespace DataProvider {
 		 * @exception ProviderException if error occurs.
 		 */
 		public StoredProcedureParameterList FindProcedureParameters(String wd, String wf, String name) {
-			if (ValueHelper.Ak(name)) {
+			if (ValueHelper.IsNullOrEmpty(name)) {
 				ProcedureInfoList sps = FindProcedures(wd, wf, null);
 				StoredProcedureParameterList rows = new StoredProcedureParameterList();
 				for (int i = 0; i < sps.Count(); i++) {
@@ -605,7 +605,7 @@ namespace DataProvider {
 	    public ColumnInfoCollection FindColumns(String name1, String name2, String name3) {
 			name3 = name3 != null ? name3 : "";
 			String tableName = ColumnMetadataFactory.StripTableSuffix(name3);
-			if(!ValueHelper.Ak(tableName)) {
+			if(!ValueHelper.IsNullOrEmpty(tableName)) {
 			    try {
 				    return FilterColumns(name1, name2, tableName, false, true);
 			    } catch (Exception e) {
@@ -642,7 +642,7 @@ namespace DataProvider {
 				ColumnInfo column = allCols.GetColumnAt(i);
 				bool defaultValue = column.GetIsKey();
 				String reference = column.GetReference();
-				bool defaultValue1 = ValueHelper.Ak(reference);
+				bool defaultValue1 = ValueHelper.IsNullOrEmpty(reference);
 				if (!defaultValue1 && reference.IndexOf('.') == -1) {
 					throw ErrorFactory3.A("ConnectionException", "Reference [{0}] does not contain table name and column name.", reference);
 				}
@@ -677,8 +677,8 @@ namespace DataProvider {
 		public ExpressionList<string> ListConnectionPropertyNames() {
 			ExpressionList<string> a = new ExpressionList<string>();
 			NodeEnumerator names = properties.GetKeys();
-			while (names.rI()) {
-				string key = (string)names.rj();
+			while (names.MoveNext()) {
+				string key = (string)names.GetCurrent();
 				a.Add(key);
 			}
 			return a;
@@ -874,13 +874,13 @@ namespace DataProvider {
                 }
                 dataAccess = MySqlProviderOptions.CreateDataAccess(mode);
                 // tables, views and procedures of the .rsd/.mirorel scripts under Location; sys_*.rsd scripts answer catalogs, schemas and transactions
-                if (!ValueHelper.Ak(GetLocation())) {
+                if (!ValueHelper.IsNullOrEmpty(GetLocation())) {
                     IDataAccess inner = dataAccess is DataAccessNode ? ((DataAccessNode)dataAccess).InnerAccess : dataAccess; // the client-side engine goes on top of the scripts
                     dataAccess = ValueHelper.U(ValueHelper.W(GetDataPath(), "sys_catalogs.rsd")) ? new ScriptDataAccess(new MirorelDataAccess(inner)) : (IDataAccess)new MirorelDataAccess(inner);
                     if (mode == MySqlConnectionContext.qF) dataAccess = new DataAccessNode(dataAccess);
                 }
                 String initiateOAuth = GetConnectionProperty("initiateoauth");
-                if (!ValueHelper.Ak(initiateOAuth) && !StringHelper.i(initiateOAuth, "OFF")) dataAccess = new OAuthConnection(dataAccess);
+                if (!ValueHelper.IsNullOrEmpty(initiateOAuth) && !StringHelper.i(initiateOAuth, "OFF")) dataAccess = new OAuthConnection(dataAccess);
                 dataAccess.SetConnection(this);
             }
             return dataAccess;
@@ -949,7 +949,7 @@ namespace DataProvider {
 
 	    internal string ResolveFilePath(string sub, bool exists) {
 	        try {
-		        if (ValueHelper.Ak(sub)) {
+		        if (ValueHelper.IsNullOrEmpty(sub)) {
 		            return sub;
 		        }
 		        if (ValueHelper.z(sub)) {
@@ -1048,8 +1048,8 @@ namespace DataProvider {
 		internal void ApplySettingsSection(String c) {
 		    HeaderCollection t = SqlUtilities.ParseKeyValues(c);
 		    NodeEnumerator names = t.S();
-			while (names.rI()) {
-				String key = (String)names.rj();
+			while (names.MoveNext()) {
+				String key = (String)names.GetCurrent();
 				StoreConnectionProperty(key, (String)t.U(key));
 			}
 		}
@@ -1066,8 +1066,8 @@ namespace DataProvider {
 			SqlTextBuilder b = new SqlTextBuilder();
 			NodeList keys = new NodeList();
 			NodeEnumerator names = properties.GetKeys();
-			while (names.rI()) {
-				String key = (String)names.rj();
+			while (names.MoveNext()) {
+				String key = (String)names.GetCurrent();
 				keys.Add(key);
 			}
 			keys.Sort();
@@ -1091,9 +1091,9 @@ namespace DataProvider {
 				}
 				val = "\"" + val.Replace("\"", "\"\"") + "\"";
 				if (b.T() > 0) {
-					b.rY(";");
+					b.Append(";");
 				}
-				b.rY(ValueHelper.NA("{0}={1}", key, val));
+				b.Append(ValueHelper.NA("{0}={1}", key, val));
 			}
 			return b.ToString();
 		}
@@ -1111,7 +1111,7 @@ namespace DataProvider {
 	      */
 		internal TableInfoList FilterTables(String a, String f, String k, CacheKind toExclude, bool excludeHidden, bool sort) {
 			TableInfo[] tihArr = null;
-			if (!ValueHelper.Ak(k)) {
+			if (!ValueHelper.IsNullOrEmpty(k)) {
 				TableInfo ti = cacheManager.RetrieveTableInfo(k, toExclude);
 				if (ti != null) {
 					tihArr = new TableInfo[] { ti };
@@ -1209,7 +1209,7 @@ namespace DataProvider {
 		/** Get list of available stored procedure parameters. */
 		internal StoredProcedureParameterList GetProcedureParams(String a, String f, String k, bool n) {
 			SqlTextBuilder buf = new SqlTextBuilder();
-			buf.rY(MessageCatalog.Format("Executed procedure parameters schema query: [{0}]. ", k));
+			buf.Append(MessageCatalog.Format("Executed procedure parameters schema query: [{0}]. ", k));
 			long start = SystemUtil.UnixTimeMillis();
 			SpParameterInfo[] info;
 			try {
@@ -1251,7 +1251,7 @@ namespace DataProvider {
 
         internal void ValidateLocation() {
 			String location = GetLocation();
-			if (!ValueHelper.Ak(location)) {
+			if (!ValueHelper.IsNullOrEmpty(location)) {
 				String path = ValueHelper.i(location);
 				if (!ValueHelper.U(path)) {
 					throw ErrorFactory3.A("ConnectionException", "The file or the folder provided in the connection string does not exist. Location: {0}", location);
@@ -1297,9 +1297,9 @@ namespace DataProvider {
 		        // handle the catalog, schema properties
 		        String cat = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.CatalogProperty);
 		        String sch = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.SchemaProperty);
-		        if(!ValueHelper.Ak(cat) && ValueHelper.g(property, cat)) {
+		        if(!ValueHelper.IsNullOrEmpty(cat) && ValueHelper.g(property, cat)) {
 		            properties.Put("catalog",f);
-		        } else if(!ValueHelper.Ak(sch) && ValueHelper.g(property, sch)) {
+		        } else if(!ValueHelper.IsNullOrEmpty(sch) && ValueHelper.g(property, sch)) {
 		            properties.Put("schema",f);
 		        }
 		        properties.Put(property, f);
@@ -1363,7 +1363,7 @@ namespace DataProvider {
 			try {
 				String logfile = ResolveLogFilePath();
 				int verbosity = GetVerbosity();
-				if (ValueHelper.Ak(logfile) && progressSink != null) {
+				if (ValueHelper.IsNullOrEmpty(logfile) && progressSink != null) {
 					logfile = "sinkevent://" + GetInstanceName();
 				}
 				if (logfile != null && logfile.Length > 0) {
@@ -1437,8 +1437,8 @@ namespace DataProvider {
 			value = StringHelper.N(value, idx, lastIdx + 1).Replace("\r\n", "\n").Replace("\n", ";");
 			HeaderCollection p = SqlUtilities.ParseKeyValues(value);
 		    NodeEnumerator names = p.S();
-			while (names.rI()) {
-				String key = (String) names.rj();
+			while (names.MoveNext()) {
+				String key = (String) names.GetCurrent();
 				StoreConnectionProperty(key, (String)p.U(key));
 			}
 		}
@@ -1486,42 +1486,42 @@ namespace DataProvider {
 
 		private void Connect() {
 			SqlTextBuilder buf = new SqlTextBuilder();
-			buf.rY("Executed connect: ");
+			buf.Append("Executed connect: ");
 			long start = SystemUtil.UnixTimeMillis();
 		    IDataAccess conn;
 			try {
 				conn = GetDataAccess();
 				conn.Connect();
 			} catch (Exception e) {
-				buf.rY(" Error: " + ValueHelper.lT(e));
+				buf.Append(" Error: " + ValueHelper.GetErrorMessage(e));
 				WriteLog(buf.ToString(), 0);
 				throw new ProviderException("", ExceptionFormatter.e(e));
 			}
 			long end = SystemUtil.UnixTimeMillis();
-			buf.rY("Success: (" + (end - start) + " ms)");
+			buf.Append("Success: (" + (end - start) + " ms)");
 			WriteLog(buf.ToString(), 4);
 		}
 
 		private void Disconnect() {
 			SqlTextBuilder buf = new SqlTextBuilder();
-			buf.rY("Executed sys_disconnect: ");
+			buf.Append("Executed sys_disconnect: ");
 			long start = SystemUtil.UnixTimeMillis();
 		    IDataAccess conn;
 			try {
 				conn = GetDataAccess();
 				conn.Disconnect();
 			} catch (Exception e) {
-				buf.rY(" Error: " + ValueHelper.lT(e));
+				buf.Append(" Error: " + ValueHelper.GetErrorMessage(e));
 				WriteLog(buf.ToString(), 0);
 				return;
 			}
 			long end = SystemUtil.UnixTimeMillis();
-			buf.rY("Success: (" + (end - start) + " ms)");
+			buf.Append("Success: (" + (end - start) + " ms)");
 			WriteLog(buf.ToString(), 4);
 		}
 
 		private string ApplyIdentifierCase(string t) {
-			if (IsUpperCaseIdentifiers() && !ValueHelper.Ak(t)) {
+			if (IsUpperCaseIdentifiers() && !ValueHelper.IsNullOrEmpty(t)) {
 				return t.ToUpper();
 			}
 			return t;
@@ -1544,7 +1544,7 @@ namespace DataProvider {
 		private bool IsCacheKeyProperty(String token) {
 			bool result = false;
 			String ds = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.CacheKeyProperties);
-			if (!ValueHelper.Ak(ds)) {
+			if (!ValueHelper.IsNullOrEmpty(ds)) {
 				if (ds.IndexOf(token.ToLower()) != -1) {
 					result = true;
 				}
@@ -1564,7 +1564,7 @@ namespace DataProvider {
 				} else if (prod.IsNestedJoinTable()) {
 					CollectTables(tables, prod.GetNestedJoin(), null);
 				} else if (prod.GetTableValueFunction() != null) {
-				} else if (!ValueHelper.Ak(prod.GetName())) {
+				} else if (!ValueHelper.IsNullOrEmpty(prod.GetName())) {
 					String name = prod.GetName().ToLower();
 					if (!tables.ContainsKey(name)) {
 						ColumnInfoCollection targets = FindColumns(prod.GetCatalog(), prod.GetSchema(), prod.GetName());
@@ -1598,7 +1598,7 @@ namespace DataProvider {
 
 		private static System.Globalization.CultureInfo ParseCulture(String culture){
 			System.Globalization.CultureInfo cultureInfo = System.Globalization.CultureInfo.InvariantCulture;
-			if (!ValueHelper.Ak(culture)) {
+			if (!ValueHelper.IsNullOrEmpty(culture)) {
 				if(culture.ToLowerInvariant().Equals("invariant")) {
 					return cultureInfo;
 				}

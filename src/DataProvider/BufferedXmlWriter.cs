@@ -32,7 +32,7 @@ namespace DataProvider
 		public virtual void MarkIgnoredElement(string source, string name, string qualifiedName, bool isEmpty)
 		{
 			name = this.StripPrefix(name);
-			this.path.rY("/").rY(name);
+			this.path.Append("/").Append(name);
 
 			string currentPath = this.path.ToString();
 			foreach (string element in ignoredElements){
@@ -77,9 +77,9 @@ namespace DataProvider
 		{
 			if (this.isRecording){
 				try{
-					this.content.rY(ValueHelper.abx(ValueHelper.Nc(data, this.encoding)));
+					this.content.Append(ValueHelper.abx(ValueHelper.Nc(data, this.encoding)));
 				}catch (ConnectionException ex){
-					this.errors.rY(ValueHelper.lT(ex));
+					this.errors.Append(ValueHelper.GetErrorMessage(ex));
 				}
 			}
 
@@ -126,7 +126,7 @@ namespace DataProvider
 		public void AppendText(string source, string text)
 		{
 			if (this.isRecording){
-				this.content.rY(text);
+				this.content.Append(text);
 			}
 
 			return;

@@ -203,18 +203,18 @@ namespace DataProvider {
 
       string parameter = session.GetParameterPrefix();
 
-      primaryKeys.rY("SELECT * FROM ").rY(session.QuoteIdentifier2(cache.GetChangeSetName())).rY(" WHERE ");
+      primaryKeys.Append("SELECT * FROM ").Append(session.QuoteIdentifier2(cache.GetChangeSetName())).Append(" WHERE ");
 
       int b = 0;
       for (int i = 0; i < columns.GetCount(); i++) {
         if (b > 0) {
-          primaryKeys.rY(" AND ");
+          primaryKeys.Append(" AND ");
         }
 
         int tableColumn = columns.GetItem(i);
         string columnName = ResultSetHelper.GetColumnName2(schema, tableColumn);
         // append the column name, and add the primary key parameter.
-        primaryKeys.rY(session.QuoteIdentifier2(columnName)).rY("=").rY(parameter + "p" + b++);
+        primaryKeys.Append(session.QuoteIdentifier2(columnName)).Append("=").Append(parameter + "p" + b++);
       }
 
       return primaryKeys.ToString();
@@ -227,7 +227,7 @@ namespace DataProvider {
 
       string parameter = session.GetParameterPrefix();
       int pos = 0;
-      builder.rY("UPDATE ").rY(session.QuoteIdentifier2(cache.GetChangeSetName())).rY(" SET ");
+      builder.Append("UPDATE ").Append(session.QuoteIdentifier2(cache.GetChangeSetName())).Append(" SET ");
       bool isFirstParameter = true;
 
       // store temporary primary keys, so we can validate they exist, and then use them for sql.
@@ -247,10 +247,10 @@ namespace DataProvider {
         }
         else {
           if (!isFirstParameter) {
-            builder.rY(", ");
+            builder.Append(", ");
           }
 
-          builder.rY(session.QuoteIdentifier2(ResultSetHelper.GetColumnName2(schema, i))).rY(" = " + parameter + "p" + pos++);
+          builder.Append(session.QuoteIdentifier2(ResultSetHelper.GetColumnName2(schema, i))).Append(" = " + parameter + "p" + pos++);
           p.Add(i);
 
           isFirstParameter = false;
@@ -266,20 +266,20 @@ namespace DataProvider {
       if (isFirstParameter) {
         SchemaOnly[0] = true;
         builder.e(0);
-        builder.rY("SELECT * FROM ");
-        builder.rY(session.QuoteIdentifier2(cache.GetChangeSetName()));
+        builder.Append("SELECT * FROM ");
+        builder.Append(session.QuoteIdentifier2(cache.GetChangeSetName()));
       }
 
       isFirstParameter = true;
 
       // form the where clause from the primary keys
-      builder.rY(" WHERE ");
+      builder.Append(" WHERE ");
       for (int i = 0; i < primaryKeys.GetCount(); i++) {
         if (!isFirstParameter) {
-          builder.rY(" AND ");
+          builder.Append(" AND ");
         }
         int colPos = primaryKeys.GetItem(i);
-        builder.rY(session.QuoteIdentifier2(ResultSetHelper.GetColumnName2(schema, colPos))).rY(" = " + parameter + "p" + pos++);
+        builder.Append(session.QuoteIdentifier2(ResultSetHelper.GetColumnName2(schema, colPos))).Append(" = " + parameter + "p" + pos++);
         p.Add(colPos);
 
         isFirstParameter = false;
@@ -295,7 +295,7 @@ namespace DataProvider {
 
       string parameter = session.GetParameterPrefix();
 
-      builder.rY("INSERT INTO ").rY(session.QuoteIdentifier2(cache.GetChangeSetName())).rY(" (");
+      builder.Append("INSERT INTO ").Append(session.QuoteIdentifier2(cache.GetChangeSetName())).Append(" (");
       bool isFirstParameter = true;
 
       for (int i = 0; i < fieldCount; i++) {
@@ -306,14 +306,14 @@ namespace DataProvider {
         }
 
         if (!isFirstParameter) {
-          builder.rY(", ");
+          builder.Append(", ");
         }
 
-        builder.rY(session.QuoteIdentifier2(ResultSetHelper.GetColumnName2(schema, i)));
+        builder.Append(session.QuoteIdentifier2(ResultSetHelper.GetColumnName2(schema, i)));
         isFirstParameter = false;
       }
 
-      builder.rY(") VALUES (");
+      builder.Append(") VALUES (");
 
       for (int i = 0; i < fieldCount; i++) {
         // first skip any blob columns.
@@ -322,13 +322,13 @@ namespace DataProvider {
         }
 
         if (p.GetCount() > 0) {
-          builder.rY(", ");
+          builder.Append(", ");
         }
 
-        builder.rY(parameter + "p" + i);
+        builder.Append(parameter + "p" + i);
         p.Add(i);
       }
-      builder.rY(")");
+      builder.Append(")");
 
       return builder.ToString();
     }
@@ -340,7 +340,7 @@ namespace DataProvider {
 
       string parameter = session.GetParameterPrefix();
 
-      builder.rY("DELETE FROM ").rY(session.QuoteIdentifier2(cache.GetChangeSetName())).rY(" WHERE ");
+      builder.Append("DELETE FROM ").Append(session.QuoteIdentifier2(cache.GetChangeSetName())).Append(" WHERE ");
 
       int param = 1;
       bool isFirstParameter = true;
@@ -353,9 +353,9 @@ namespace DataProvider {
           continue;
         }
         if (!isFirstParameter) {
-          builder.rY(" AND ");
+          builder.Append(" AND ");
         }
-        builder.rY(session.QuoteIdentifier2(ResultSetHelper.GetColumnName2(schema, i))).rY(" = ").rY(parameter + "p" + param++);
+        builder.Append(session.QuoteIdentifier2(ResultSetHelper.GetColumnName2(schema, i))).Append(" = ").Append(parameter + "p" + param++);
         p.Add(i);
         isFirstParameter = false;
       }

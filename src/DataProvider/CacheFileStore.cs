@@ -190,9 +190,9 @@ namespace DataProvider
                 stream.F(stmt);
                 HeaderCollection prefixes = record.kP();
                 NodeEnumerator prefixEnum = Helpers.Xe(prefixes);
-                while (prefixEnum.rI())
+                while (prefixEnum.MoveNext())
                 {
-                    string prefix = (string)prefixEnum.rj();
+                    string prefix = (string)prefixEnum.GetCurrent();
                     string xnamespace = (string)prefixes.U(prefix);
                     stream.y((string)type);
                     stream.y((string)prefix);

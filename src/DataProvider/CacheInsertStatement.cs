@@ -40,7 +40,7 @@ namespace DataProvider {
                 }
                 catch (Exception e) {
                     this.Context.WriteLog("Executed query: " + this.Query.GetOriginal() + ". ", 0);
-                    this.Context.WriteLog("Cache failed: " + ValueHelper.lT(e) + ".", 0);
+                    this.Context.WriteLog("Cache failed: " + ValueHelper.GetErrorMessage(e) + ".", 0);
                     throw ErrorFactory.K(e);
                 }
                 finally {
@@ -75,15 +75,15 @@ namespace DataProvider {
                             }
 
                             if (q.T() > 0) {
-                                q.rY(", ");
+                                q.Append(", ");
                             }
 
-                            q.rY(m.QuoteIdentifier2(t.GetColumnName())).rY(" ").rY(y);
+                            q.Append(m.QuoteIdentifier2(t.GetColumnName())).Append(" ").Append(y);
                         }
                     }
 
                     var x = new SqlTextBuilder();
-                    x.rY("CREATE TABLE ").rY(m.QuoteIdentifier2(g)).rY(" (").rY(q).rY(")");
+                    x.Append("CREATE TABLE ").Append(m.QuoteIdentifier2(g)).Append(" (").Append(q).Append(")");
                     b.ExecuteNonQuery(x.ToString(), new ExpressionList<QueryParameter>());
                 }
                 else {

@@ -56,7 +56,7 @@ namespace DataProvider
             	        for (x = 0; x < names.Length; x++)
             	        { 
                 	        tableName = schemaTable.Rows[x]["BaseTableName"] as string;
-                	        if (!ValueHelper.Ak(tableName) && !ValueHelper.Ak(names[x]))
+                	        if (!ValueHelper.IsNullOrEmpty(tableName) && !ValueHelper.IsNullOrEmpty(names[x]))
                 	        {
                     	        tableName = tableName.ToLower();
                     	        if (!internalNames.ContainsKey(tableName))
@@ -67,7 +67,7 @@ namespace DataProvider
                         	        { 
                             	        string name = table.GetColumnName3(index);
                             	        string internalName = table.GetExtraInfo3(index, "internalcolumnname");
-                            	        if (!ValueHelper.Ak(name) && !ValueHelper.Ak(internalName))
+                            	        if (!ValueHelper.IsNullOrEmpty(name) && !ValueHelper.IsNullOrEmpty(internalName))
                             	        {
                                 	        columnMap.Put(name, internalName);
                             	        }
@@ -120,9 +120,9 @@ namespace DataProvider
     	    {
         	    string providerName = this.GetCacheProvider();
         	    string cacheConnection = GetCacheConnectionString();
-        	    if (!StringHelper.i(providerName, "Community.CsharpSqlite.SQLiteClient.SqliteConnection") && ValueHelper.Ak(cacheConnection))
+        	    if (!StringHelper.i(providerName, "Community.CsharpSqlite.SQLiteClient.SqliteConnection") && ValueHelper.IsNullOrEmpty(cacheConnection))
                 throw ErrorFactory3.A("ConnectionException", "The Cache Connection property was not set.", new object[0]);
-        	    if (!ValueHelper.Ak(cacheConnection))
+        	    if (!ValueHelper.IsNullOrEmpty(cacheConnection))
         	    {
             	    ActiveDatabase = this.CreateDatabase();
         	    }
@@ -151,9 +151,9 @@ namespace DataProvider
         	          {
         	              TempDatabase.Disconnect(); } catch (System.Exception error)
             	          {
-                	          string message = "Temp database failed to close. Error: " + ValueHelper.lT(error);
+                	          string message = "Temp database failed to close. Error: " + ValueHelper.GetErrorMessage(error);
                 		        connection.WriteLog(message, 3);
-                		        throw new System.Exception(ErrorFactory3.W("Temp database creation failed. Error: {0}", new object[] { ValueHelper.lT(error) }));
+                		        throw new System.Exception(ErrorFactory3.W("Temp database creation failed. Error: {0}", new object[] { ValueHelper.GetErrorMessage(error) }));
                     	  }
         	          connection.WriteLog("Temp database closed successfully.", 3);
         	      }
@@ -214,9 +214,9 @@ namespace DataProvider
     	        MetadataDatabase.CreateSystemTables();
       	      ExpressionList<string> tableNames = new ExpressionList<string>();
     	        string catalog = connection.ResolveCatalog();
-      	      if (ValueHelper.Ak(catalog)) catalog = null;
+      	      if (ValueHelper.IsNullOrEmpty(catalog)) catalog = null;
     	        string schema = connection.ResolveSchema();
-      	      if (ValueHelper.Ak(schema)) schema = null;
+      	      if (ValueHelper.IsNullOrEmpty(schema)) schema = null;
     	        TableInfoList tables = connection.ListTables(null, null, null);
     		      for (int x = 0; x < tables.Count(); x++)
             {
@@ -267,7 +267,7 @@ namespace DataProvider
     	    
     	    public void EnsureCacheFolder(bool force)
     	    {
-      	      if (force || !ValueHelper.Ak(cacheKey))
+      	      if (force || !ValueHelper.IsNullOrEmpty(cacheKey))
       	      {
                 cacheKey = connection.GetConnectionString(true);
       	      }
@@ -415,7 +415,7 @@ namespace DataProvider
                 	        catch (System.Exception ex)
                 	        {
                     	        if (continueOnError)
-                        	        errors.rY("Failed to cache row [").rY((object)(rowCount+1)).rY("] ").rY(ValueHelper.lT(ex)).rY(System.Environment.NewLine);
+                        	        errors.Append("Failed to cache row [").Append((object)(rowCount+1)).Append("] ").Append(ValueHelper.GetErrorMessage(ex)).Append(System.Environment.NewLine);
                     	        else
                         	        throw ex;
             	        }
@@ -428,8 +428,8 @@ namespace DataProvider
     	        catch (System.Exception e)
     	        {
         	        if (rowCount > 0 && statement.GetAutoCommit())
-        		        e = new System.Exception((ValueHelper.lT(e) + " Cache update affected: " + rowCount + "."));
-        	        connection.WriteLog("Cache failed: " + ValueHelper.lT(e), 0);
+        		        e = new System.Exception((ValueHelper.GetErrorMessage(e) + " Cache update affected: " + rowCount + "."));
+        	        connection.WriteLog("Cache failed: " + ValueHelper.GetErrorMessage(e), 0);
         	        success = true;
         	       throw e;
     	        }
@@ -566,7 +566,7 @@ namespace DataProvider
       	      string conf = ValueHelper.i(text1);
       	      string fileName = connection.ResolveFilePath(connection.GetLocation(), false);
       	      string cache_file = "cache.db";
-      	      if (!ValueHelper.Ak(conf))
+      	      if (!ValueHelper.IsNullOrEmpty(conf))
       	      {
     		        return ValueHelper.W(conf, (CacheFileName));
       	      }
@@ -634,10 +634,10 @@ namespace DataProvider
     	    public string GetCacheConnectionString()
     	    {
       	      string c = connection.GetConnectionProperty("cacheconnection");
-      	      if (ValueHelper.Ak(c) && this.GetCacheProvider().ToLower().Equals("Community.CsharpSqlite.SQLiteClient.SqliteConnection".ToLower()))
+      	      if (ValueHelper.IsNullOrEmpty(c) && this.GetCacheProvider().ToLower().Equals("Community.CsharpSqlite.SQLiteClient.SqliteConnection".ToLower()))
       	      {
           		    c = this.GetCacheLocation();
-          		    if (ValueHelper.Ak(c))
+          		    if (ValueHelper.IsNullOrEmpty(c))
           		    {
               		    c = this.ResolveCacheFilePath();
               		    connection.StoreConnectionProperty("cachelocation", c);

@@ -77,7 +77,7 @@ namespace DataProvider {
 
         // tables that we know are not populated
         string tables = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.ReplicationSkipGetDeleted);
-        if (!ValueHelper.Ak(tables)) {
+        if (!ValueHelper.IsNullOrEmpty(tables)) {
           string[] unsupportedTables = ValueHelper.NF(tables, ',');
           foreach (string unsupportedTable in unsupportedTables) {
             SkipGetDeletedTables.Add(unsupportedTable);
@@ -92,11 +92,11 @@ namespace DataProvider {
 
       this.SelectColumns = new SqlTextBuilder();
       if (query.GetReplicate().GetCacheStatement() == null) {
-        SelectColumns.rY("*");
+        SelectColumns.Append("*");
       }
       else {
         SqlBuilder builder = SqlBuilder.CreateBuilder();
-        SelectColumns.rY(builder.BuildColumns(query.GetReplicate().GetCacheStatement().GetColumns()));
+        SelectColumns.Append(builder.BuildColumns(query.GetReplicate().GetCacheStatement().GetColumns()));
       }
     }
 
@@ -125,7 +125,7 @@ namespace DataProvider {
         DbProvider provider = Context.GetDriver().GetDialect();
         string cacheQuery = provider.BuildSelectSql(SqlParser.Parse("SELECT COUNT(" + TimeColumn + ") AS Count FROM [" + SourceTableName + "]"));
 
-        log.rY("Executed cache query: " + cacheQuery);
+        log.Append("Executed cache query: " + cacheQuery);
 
         reader = Context.ExecuteReaderRaw(cacheQuery, System.Data.CommandBehavior.Default, null, 3);
         while (reader.Read()) {
@@ -137,7 +137,7 @@ namespace DataProvider {
         }
       }
       catch (System.Exception ex) {
-        log.rY("Error: " + ValueHelper.lT(ex));
+        log.Append("Error: " + ValueHelper.GetErrorMessage(ex));
         this.Connection.WriteLog(log.ToString(), 0);
       }
       finally {
@@ -156,8 +156,8 @@ namespace DataProvider {
 
       long endTime = SystemUtil.UnixTimeMillis();
 
-      log.rY(" Success: ");
-      log.rY("(").rY(endTime - startTime).rY(" ms)");
+      log.Append(" Success: ");
+      log.Append("(").Append(endTime - startTime).Append(" ms)");
       this.Connection.WriteLog(log.ToString(), 1);
 
       return count;
@@ -181,7 +181,7 @@ namespace DataProvider {
         DbProvider provider = Context.GetDriver().GetDialect();
         string cacheQuery = provider.BuildSelectSql(SqlParser.Parse("SELECT MAX(" + TimeColumn + ") AS Max FROM [" + SourceTableName + "]"));
 
-        log.rY(MessageCatalog.Format("Executing cache query: [{0}] ", new object[] { cacheQuery }));
+        log.Append(MessageCatalog.Format("Executing cache query: [{0}] ", new object[] { cacheQuery }));
 
         reader = Context.ExecuteReaderRaw(cacheQuery, System.Data.CommandBehavior.Default, null, 3);
         while (reader.Read()) {
@@ -193,7 +193,7 @@ namespace DataProvider {
         }
       }
       catch (System.Exception ex) {
-        log.rY(MessageCatalog.Format("Error: {0}", new object[] { ValueHelper.lT(ex) }));
+        log.Append(MessageCatalog.Format("Error: {0}", new object[] { ValueHelper.GetErrorMessage(ex) }));
         this.Connection.WriteLog(log.ToString(), 0);
       }
       finally {
@@ -212,7 +212,7 @@ namespace DataProvider {
 
       long endTime = SystemUtil.UnixTimeMillis();
 
-      log.rY(MessageCatalog.Format("Success: ({0} ms).", new object[] { endTime - startTime }));
+      log.Append(MessageCatalog.Format("Success: ({0} ms).", new object[] { endTime - startTime }));
       this.Connection.WriteLog(log.ToString(), 1);
 
       return maximum;
@@ -395,7 +395,7 @@ namespace DataProvider {
 
           if (minimumTime == null) {
             string starting = connection.GetConnectionProperty("ReplicateStartDate");
-            if (!ValueHelper.Ak(starting)) {
+            if (!ValueHelper.IsNullOrEmpty(starting)) {
               try {
                 minimumTime = DateTimeValue.q(starting);
               }
@@ -406,7 +406,7 @@ namespace DataProvider {
           }
 
           // fall back to the minimum value in the source table
-          if (minimumTime == null && !ValueHelper.Ak(MinFunction)) {
+          if (minimumTime == null && !ValueHelper.IsNullOrEmpty(MinFunction)) {
             minimumTime = GetMinCacheDate();
             firstRun = true;
           }
@@ -458,7 +458,7 @@ namespace DataProvider {
       long endTime = SystemUtil.UnixTimeMillis();
 
       SqlTextBuilder log = new SqlTextBuilder();
-      log.rY(MessageCatalog.Format("Executed query: [{0}].  Success: {1} rows deleted {2}  rows inserted/updated ({3} ms).", new object[] { Parser.GetOriginal(), deleted, totalCached, endTime - startTime }));
+      log.Append(MessageCatalog.Format("Executed query: [{0}].  Success: {1} rows deleted {2}  rows inserted/updated ({3} ms).", new object[] { Parser.GetOriginal(), deleted, totalCached, endTime - startTime }));
       this.Connection.WriteLog(log.ToString(), 1);
 
       return results;
@@ -480,7 +480,7 @@ namespace DataProvider {
     // processes the given config value and splits it if it needs to.
     // null either means this option is not supported, or the datastore directly is not configured correctly.
     private string[] ParseColumns(string cacheCol) {
-      if (ValueHelper.Ak(cacheCol)) {
+      if (ValueHelper.IsNullOrEmpty(cacheCol)) {
         return null;
       }
 

@@ -186,7 +186,7 @@ internal class CsvDataAccess : IDataAccess, IDataNode {
 
   public void Connect() {
     string file = this.__iConnection.GetConnectionProperty("filename");
-	  if(ValueHelper.Ak(file)) {
+	  if(ValueHelper.IsNullOrEmpty(file)) {
       file = this.__iConnection.GetConnectionProperty("_connection");
 	  }
 
@@ -200,7 +200,7 @@ internal class CsvDataAccess : IDataAccess, IDataNode {
     OpenWriter(file);
 
 	  string delimiter = this.__iConnection.GetConnectionProperty("delimiter");
-	  if(ValueHelper.Ak(delimiter)) {
+	  if(ValueHelper.IsNullOrEmpty(delimiter)) {
 		  delimiter = ",";
 	  }
     if(StringHelper.i(delimiter, "tab")) {

@@ -11,14 +11,14 @@ namespace DataProvider {
             sd.e(false);
             string outdata = builder.Build(sd);
             if (outdata != null && !outdata.Equals("")) {
-                buffer.rY(outdata);
+                buffer.Append(outdata);
                 WriteBuffer(pool);
             }
         }
         public void Flush(ScriptContext pool) {
             string outdata = builder.GetSuffix();
             if (outdata != null && !outdata.Equals("")) {
-                buffer.rY(outdata);
+                buffer.Append(outdata);
                 WriteBuffer(pool);
             }
         }
@@ -40,7 +40,7 @@ namespace DataProvider {
         public void Initialize(ScriptContext rt) {
             string outdata = builder.GetPrefix();
             if (outdata != null && !outdata.Equals("")) {
-                buffer.rY(outdata);
+                buffer.Append(outdata);
                 WriteBuffer(rt);
             }
         }

@@ -54,9 +54,9 @@ namespace DataProvider {
 
             NodeEnumerator attributes = the.E.R();
 
-            while ( attributes.rI() )
+            while ( attributes.MoveNext() )
             {
-                AttributeNode node = (AttributeNode)attributes.rj();
+                AttributeNode node = (AttributeNode)attributes.GetCurrent();
 
                 string key = node.d();
                 string val = node.h();
@@ -93,9 +93,9 @@ namespace DataProvider {
             {
                 NodeEnumerator children = this.theParser.e().R();
 
-                while ( children.rI() )
+                while ( children.MoveNext() )
                 {
-                    ElementNode n = (ElementNode)children.rj();
+                    ElementNode n = (ElementNode)children.GetCurrent();
                     ICacheWriter handler = (ICacheWriter)n.v;
                     if ( handler != null )
                         handler.Execute( the );
@@ -435,9 +435,9 @@ namespace DataProvider {
 
             NodeEnumerator children = theParser.e().R();
 
-            while ( children.rI() )
+            while ( children.MoveNext() )
             {
-                ElementNode n = (ElementNode)children.rj();
+                ElementNode n = (ElementNode)children.GetCurrent();
                 ICacheWriter handler = (ICacheWriter)n.v;
                 if ( handler != null )
                     handler.WriteOutput(cc);

@@ -445,12 +445,12 @@ namespace DataProvider
 		public override string ToSqlText()
 		{
 			var sb = new SqlTextBuilder();
-			sb.rY("[").rY(this.GetName2()).rY("]");
+			sb.Append("[").Append(this.GetName2()).Append("]");
 			string result;
 			bool brueckentrakt = StringUtil.IsNullOrEmpty(this.GetColumnAlias());
 			if (!brueckentrakt)
 			{
-				sb.rY(" AS [").rY(this.GetColumnAlias()).rY("]");
+				sb.Append(" AS [").Append(this.GetColumnAlias()).Append("]");
 			}
 			result = sb.ToString();
 			return result;

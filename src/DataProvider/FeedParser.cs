@@ -17,7 +17,7 @@ namespace DataProvider
 					}
 					JsonNode2 node = (JsonNode2)nodes.L(num);
 					string text = node.T();
-					bool flag = c || ValueHelper.Ak(text);
+					bool flag = c || ValueHelper.IsNullOrEmpty(text);
 					if (!flag)
 					{
 						text = text.ToLower();

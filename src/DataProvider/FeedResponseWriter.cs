@@ -64,7 +64,7 @@ namespace DataProvider
 						this.BaseUrl = StringHelper.N(this.BaseUrl, 0, num + 4) + "/";
 					}
 					string text2 = RestrictKeyword.ExtractTargetName(HttpContextAccessor.c());
-					flag = !ValueHelper.Ak(text2);
+					flag = !ValueHelper.IsNullOrEmpty(text2);
 					if (flag)
 					{
 						this.BaseUrl = this.BaseUrl + "@" + text2 + "/";
@@ -73,11 +73,11 @@ namespace DataProvider
 				flag = (this.FormatAsEntry && this.entryNamespaces != null);
 				if (flag)
 				{
-					this.entryNamespaces.rY(" xmlns:d=\"").rY(this.GetDataNamespace()).rY("\"");
-					this.entryNamespaces.rY(" xmlns=\"").rY("http://www.w3.org/2005/Atom").rY("\"");
-					this.entryNamespaces.rY(" xmlns:m=\"").rY(this.GetMetadataNamespace()).rY("\"");
-					this.entryNamespaces.rY(" xmlns:info=\"").rY("http://www.melmetro.com/ns?MirorelOps/v2/").rY("\"");
-					this.entryNamespaces.rY(" xml:base=\"").rY(this.BaseUrl).rY("\"");
+					this.entryNamespaces.Append(" xmlns:d=\"").Append(this.GetDataNamespace()).Append("\"");
+					this.entryNamespaces.Append(" xmlns=\"").Append("http://www.w3.org/2005/Atom").Append("\"");
+					this.entryNamespaces.Append(" xmlns:m=\"").Append(this.GetMetadataNamespace()).Append("\"");
+					this.entryNamespaces.Append(" xmlns:info=\"").Append("http://www.melmetro.com/ns?MirorelOps/v2/").Append("\"");
+					this.entryNamespaces.Append(" xml:base=\"").Append(this.BaseUrl).Append("\"");
 				}
 				string text3 = this.FeedNode.XX("odata:select", true);
 				flag = !Helpers.m(text3);
@@ -99,7 +99,7 @@ namespace DataProvider
 						{
 							FormatOptions options = (FormatOptions)this.Operation.arh.B(i);
 							string text4 = options.owner;
-							flag = ValueHelper.Ak(text4);
+							flag = ValueHelper.IsNullOrEmpty(text4);
 							if (flag)
 							{
 								text4 = options.alias;
@@ -150,12 +150,12 @@ namespace DataProvider
 			}
 			bool flag2 = true;
 			string text = f.GetMetaItem().d("odata:top");
-			flag = (ValueHelper.Ak(text) || !text.Equals("0"));
+			flag = (ValueHelper.IsNullOrEmpty(text) || !text.Equals("0"));
 			if (!flag)
 			{
 				flag2 = false;
 			}
-			flag = ValueHelper.Ak(k.d("odata:return_count"));
+			flag = ValueHelper.IsNullOrEmpty(k.d("odata:return_count"));
 			if (!flag)
 			{
 				flag2 = false;
@@ -171,7 +171,7 @@ namespace DataProvider
 			checked
 			{
 				this.KeyPredicate.x(0);
-				this.KeyPredicate.rY("(");
+				this.KeyPredicate.Append("(");
 				this.KeyString = "";
 				int num = 0;
 				for (int i = 0; i < this.keyColumns.U(); i++)
@@ -201,7 +201,7 @@ namespace DataProvider
 							if (flag)
 							{
 								this.KeyString += ",";
-								this.KeyPredicate.rY(",");
+								this.KeyPredicate.Append(",");
 							}
 							this.KeyString += text2;
 							string text3 = this.GetPropertyType(text.ToLower());
@@ -211,13 +211,13 @@ namespace DataProvider
 								flag = (num > 1);
 								if (flag)
 								{
-									this.KeyPredicate.rY(text).rY("=");
+									this.KeyPredicate.Append(text).Append("=");
 								}
-								this.KeyPredicate.rY("'" + Helpers.i(text2) + "'");
+								this.KeyPredicate.Append("'" + Helpers.i(text2) + "'");
 							}
 							else
 							{
-								this.KeyPredicate.rY(text2);
+								this.KeyPredicate.Append(text2);
 							}
 						}
 					}
@@ -225,9 +225,9 @@ namespace DataProvider
 				else
 				{
 					this.KeyString = this.ItemCount.ToString();
-					this.KeyPredicate.rY(this.KeyString);
+					this.KeyPredicate.Append(this.KeyString);
 				}
-				this.KeyPredicate.rY(")");
+				this.KeyPredicate.Append(")");
 			}
 		}
 		protected internal string GetEdmType(string f)
@@ -361,16 +361,16 @@ namespace DataProvider
 		{
 			checked
 			{
-				base.Output.rY("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
-				base.Output.rY("<feed xmlns=\"http://www.w3.org/2005/Atom\" ");
-				base.Output.rY("xml:base=\"" + this.BaseUrl + "\" ");
-				base.Output.rY("xmlns:m=\"" + this.GetMetadataNamespace() + "\" ");
-				base.Output.rY("xmlns:info=\"http://www.melmetro.com/ns?MirorelOps/v2/\" ");
-				base.Output.rY("xmlns:d=\"").rY(this.GetDataNamespace()).rY("\"");
-				base.Output.rY(">\r\n");
-				base.Output.rY(ODataWriterBase.Indent1 + "<title type=\"text\">");
-				base.Output.rY(this.FeedTitle);
-				base.Output.rY("</title>\r\n");
+				base.Output.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
+				base.Output.Append("<feed xmlns=\"http://www.w3.org/2005/Atom\" ");
+				base.Output.Append("xml:base=\"" + this.BaseUrl + "\" ");
+				base.Output.Append("xmlns:m=\"" + this.GetMetadataNamespace() + "\" ");
+				base.Output.Append("xmlns:info=\"http://www.melmetro.com/ns?MirorelOps/v2/\" ");
+				base.Output.Append("xmlns:d=\"").Append(this.GetDataNamespace()).Append("\"");
+				base.Output.Append(">\r\n");
+				base.Output.Append(ODataWriterBase.Indent1 + "<title type=\"text\">");
+				base.Output.Append(this.FeedTitle);
+				base.Output.Append("</title>\r\n");
 				SqlTextBuilder idOutput = base.Output;
 				string[] idParts = new string[5];
 				idParts[0] = ODataWriterBase.Indent1;
@@ -378,22 +378,22 @@ namespace DataProvider
 				idParts[2] = this.BaseUrl;
 				idParts[3] = this.FeedTitle;
 				idParts[4] = "/</id>\r\n";
-				idOutput.rY(string.Concat(idParts));
-				base.Output.rY(ODataWriterBase.Indent1 + "<updated>");
+				idOutput.Append(string.Concat(idParts));
+				base.Output.Append(ODataWriterBase.Indent1 + "<updated>");
 				bool flag = this.FeedNode.XX("atom:updated", true) == null;
 				if (flag)
 				{
-					base.Output.rY(Helpers.W());
+					base.Output.Append(Helpers.W());
 				}
 				else
 				{
-					base.Output.rY(this.FeedNode.XX("atom:updated", true));
+					base.Output.Append(this.FeedNode.XX("atom:updated", true));
 				}
-				base.Output.rY("</updated>\r\n");
+				base.Output.Append("</updated>\r\n");
 				flag = (this.Operation != null);
 				if (flag)
 				{
-					base.Output.rY(this.Operation.q());
+					base.Output.Append(this.Operation.q());
 				}
 				SqlTextBuilder linkOutput = base.Output;
 				string[] linkParts = new string[6];
@@ -403,12 +403,12 @@ namespace DataProvider
 				linkParts[3] = "\" href=\"";
 				linkParts[4] = this.FeedTitle;
 				linkParts[5] = "\" />\r\n";
-				linkOutput.rY(string.Concat(linkParts));
+				linkOutput.Append(string.Concat(linkParts));
 				string text = this.FeedNode.XX("odata:return_count", true);
 				flag = !Helpers.m(text);
 				if (flag)
 				{
-					base.Output.rY(ODataWriterBase.Indent1 + "<m:count>" + text + "</m:count>");
+					base.Output.Append(ODataWriterBase.Indent1 + "<m:count>" + text + "</m:count>");
 				}
 			}
 		}
@@ -432,7 +432,7 @@ namespace DataProvider
 				}
 				else
 				{
-					base.Output.rY(this.BuildEntry(f, k));
+					base.Output.Append(this.BuildEntry(f, k));
 					this.EntriesWritten++;
 					flag = (this.EntriesWritten > 150);
 					if (flag)
@@ -452,9 +452,9 @@ namespace DataProvider
 				flag = (text != null);
 				if (flag)
 				{
-					base.Output.rY("<link rel=\"next\" href=\"").rY(text.Replace("&", "&amp;")).rY("\" />\r\n");
+					base.Output.Append("<link rel=\"next\" href=\"").Append(text.Replace("&", "&amp;")).Append("\" />\r\n");
 				}
-				base.Output.rY("</feed>\r\n");
+				base.Output.Append("</feed>\r\n");
 				this.FlushResponse(f);
 			}
 			else
@@ -462,7 +462,7 @@ namespace DataProvider
 				flag = this.singleEntryWritten;
 				if (flag)
 				{
-					base.Output.rY(this.singleEntryXml);
+					base.Output.Append(this.singleEntryXml);
 					this.FlushResponse(f);
 				}
 			}
@@ -540,27 +540,27 @@ namespace DataProvider
 			if (flag)
 			{
 				int num2 = text.IndexOf("&;", checked(num + 1));
-				builder.rY(StringHelper.N(text, 0, num - 1));
+				builder.Append(StringHelper.N(text, 0, num - 1));
 				flag = (num2 > num);
 				if (flag)
 				{
-					builder.rY(StringHelper.y(text, num2));
+					builder.Append(StringHelper.y(text, num2));
 				}
 			}
 			else
 			{
-				builder.rY(text);
+				builder.Append(text);
 			}
 			flag = (builder.ToString().IndexOf('?') > -1);
 			if (flag)
 			{
-				builder.rY("&;");
+				builder.Append("&;");
 			}
 			else
 			{
-				builder.rY("?");
+				builder.Append("?");
 			}
-			builder.rY(f).rY("=").rY(k);
+			builder.Append(f).Append("=").Append(k);
 			return builder.ToString();
 		}
 		private string BuildEntry(ScriptContext f, ElementInfo k)
@@ -572,20 +572,20 @@ namespace DataProvider
 			{
 				if (flag)
 				{
-					this.entryBuilder.rY("<entry");
-					this.entryBuilder.rY(this.entryNamespaces.ToString());
-					this.entryBuilder.rY(">\n");
+					this.entryBuilder.Append("<entry");
+					this.entryBuilder.Append(this.entryNamespaces.ToString());
+					this.entryBuilder.Append(">\n");
 				}
 				else
 				{
-					this.entryBuilder.rY("<entry>\n");
+					this.entryBuilder.Append("<entry>\n");
 				}
-				this.entryBuilder.rY("<title>").rY(this.KeyString).rY("</title>");
-				this.entryBuilder.rY("<id>").rY(Helpers.i(this.BaseUrl) + Helpers.i(this.FeedTitle) + this.KeyPredicate.ToString()).rY("</id>");
+				this.entryBuilder.Append("<title>").Append(this.KeyString).Append("</title>");
+				this.entryBuilder.Append("<id>").Append(Helpers.i(this.BaseUrl) + Helpers.i(this.FeedTitle) + this.KeyPredicate.ToString()).Append("</id>");
 				flag = (this.ContainerName != null && this.ContainerName.Length > 0);
 				if (flag)
 				{
-					this.entryBuilder.rY("<category term=\"").rY(this.ContainerName + "." + this.FeedTitle).rY("\" scheme=\"").rY(this.GetSchemeNamespace()).rY("\" />");
+					this.entryBuilder.Append("<category term=\"").Append(this.ContainerName + "." + this.FeedTitle).Append("\" scheme=\"").Append(this.GetSchemeNamespace()).Append("\" />");
 				}
 				bool flag2 = false;
 				int num = 0;
@@ -609,9 +609,9 @@ namespace DataProvider
 				flag = flag2;
 				if (flag)
 				{
-					this.entryBuilder.rY("<link rel=\"edit\" title=\"").rY(this.FeedTitle).rY("\" href=\"").rY(this.FeedTitle).rY(this.KeyPredicate.ToString()).rY("\"/>");
+					this.entryBuilder.Append("<link rel=\"edit\" title=\"").Append(this.FeedTitle).Append("\" href=\"").Append(this.FeedTitle).Append(this.KeyPredicate.ToString()).Append("\"/>");
 				}
-				this.entryBuilder.rY("<content type=\"application/xml\">\n").rY("\t\t<m:properties>\n");
+				this.entryBuilder.Append("<content type=\"application/xml\">\n").Append("\t\t<m:properties>\n");
 				flag = this.SelectAll;
 			}
 			NodeEnumerator enumerator;
@@ -623,11 +623,11 @@ namespace DataProvider
 			{
 				enumerator = this.PropertyMap.S();
 			}
-			while (enumerator.rI())
+			while (enumerator.MoveNext())
 			{
 				checked
 				{
-					string text = (string)enumerator.rj();
+					string text = (string)enumerator.GetCurrent();
 					flag = (this.SelectedProperties.J() > 0 && !this.SelectedProperties.ContainsKey("*") && !this.SelectedProperties.ContainsKey(text));
 					if (flag)
 					{
@@ -640,7 +640,7 @@ namespace DataProvider
 					{
 						text = this.GetPropertyName(text);
 					}
-					this.entryBuilder.rY("<d:").rY(text);
+					this.entryBuilder.Append("<d:").Append(text);
 					flag = Helpers.m(text3);
 					if (!flag)
 					{
@@ -649,11 +649,11 @@ namespace DataProvider
 						{
 							text2 = null;
 						}
-						this.entryBuilder.rY(" m:type=\"").rY(text3).rY("\"");
+						this.entryBuilder.Append(" m:type=\"").Append(text3).Append("\"");
 						flag = (text2 == null);
 						if (flag)
 						{
-							this.entryBuilder.rY(" m:null=\"true\"");
+							this.entryBuilder.Append(" m:null=\"true\"");
 						}
 						else
 						{
@@ -676,17 +676,17 @@ namespace DataProvider
 					flag = (text2 == null);
 					if (flag)
 					{
-						this.entryBuilder.rY("/>");
+						this.entryBuilder.Append("/>");
 					}
 					else
 					{
-						this.entryBuilder.rY(">").rY(Helpers.i(text2)).rY("</d:").rY(text).rY(">");
+						this.entryBuilder.Append(">").Append(Helpers.i(text2)).Append("</d:").Append(text).Append(">");
 					}
 				}
 			}
-			this.entryBuilder.rY("\t\t</m:properties>\n");
-			this.entryBuilder.rY("</content>\n");
-			this.entryBuilder.rY("</entry>");
+			this.entryBuilder.Append("\t\t</m:properties>\n");
+			this.entryBuilder.Append("</content>\n");
+			this.entryBuilder.Append("</entry>");
 			return this.entryBuilder.ToString();
 		}
 		private bool singleEntryWritten = false;

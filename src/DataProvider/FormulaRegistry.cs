@@ -102,7 +102,7 @@ namespace DataProvider {
                     // and create a new metadata for this.
 
                     if (colInfo is SqlFormulaColumn || colInfo is SqlOperationColumn) {
-                        if (!ValueHelper.Ak(table)) {
+                        if (!ValueHelper.IsNullOrEmpty(table)) {
                             string lowerTable = table.ToLower();
                             if (mappedColumns.ContainsKey(lowerTable)) {
                                 ci = mappedColumns.Get(lowerTable);
@@ -122,7 +122,7 @@ namespace DataProvider {
                             if (colInfo.HasAlias()) {
                                 alias = colInfo.GetAlias();
                             }
-                            if (!ValueHelper.Ak(alias)) {
+                            if (!ValueHelper.IsNullOrEmpty(alias)) {
                                 newCol = new SqlFormulaColumn("EXPR", alias, parameterList);
                             }
                             else {

@@ -197,7 +197,7 @@ namespace DataProvider {
                 for (int i = 0; i < columns.Length; i++) {
                     ColumnInfo col = columns[i];
                     string tableName = col.GetTableName();
-                    if (ValueHelper.Ak(tableName)) {
+                    if (ValueHelper.IsNullOrEmpty(tableName)) {
                         tableName = tableInfo.GetName();
                     } else {
                         SqlTable local_table = stmt.GetResolvedTable(tableName);
@@ -213,7 +213,7 @@ namespace DataProvider {
                         list = new ColumnInfoCollection();
                         colItems.Put(lowerTableName, list);
                         string l = col.GetExtraInfo("InternalTableName");
-                        if (!ValueHelper.Ak(l)) {
+                        if (!ValueHelper.IsNullOrEmpty(l)) {
                             string lowerName = l.ToLower();
                             colItems.Put(lowerName, list);
                         }
@@ -274,7 +274,7 @@ namespace DataProvider {
                     result = s;
                 }
             } catch (Exception e) {
-                throw new ProviderException("FuncAliasContext", ValueHelper.lT(e));
+                throw new ProviderException("FuncAliasContext", ValueHelper.GetErrorMessage(e));
             }
             return result;
         }

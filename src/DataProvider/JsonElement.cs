@@ -18,7 +18,7 @@ internal class JsonElement {
 			if (childList == null) {
 				this.children = new NodeList();
 			} else {
-				if(ValueHelper.Ak(name) && childList.h() > 0) {
+				if(ValueHelper.IsNullOrEmpty(name) && childList.h() > 0) {
 					throw new ProviderException("JsonElement Error", "You must specify an element name.");
 				}
 
@@ -31,10 +31,10 @@ internal class JsonElement {
 		}
 
 		public void SetName(string name) {
-			if(this.children != null && ValueHelper.Ak(name)) {
+			if(this.children != null && ValueHelper.IsNullOrEmpty(name)) {
 				throw new ProviderException("JsonElement Error", "You must specify an element name.");
 			} else {
-				if(ValueHelper.Ak(name)) {
+				if(ValueHelper.IsNullOrEmpty(name)) {
 					this.elementName = "";
 				} else {
 					this.elementName = name;
@@ -51,7 +51,7 @@ internal class JsonElement {
 			string result;
 			int type = this.elementType;
 			string current = this.elementValue;
-			if(type == ElementString && !ValueHelper.Ak(current)) {
+			if(type == ElementString && !ValueHelper.IsNullOrEmpty(current)) {
 				result = ValueHelper.AX(this.elementValue);
 			} else if(type != ElementString && type != ElementNull || !"".Equals(current)) {
 				result = current;
@@ -97,65 +97,65 @@ internal class JsonElement {
 
 			int index;
 			if(builder.T() > 0) {
-				builder.rY(newLine);
+				builder.Append(newLine);
 			}
 
-			if(!hasChildren && ValueHelper.Ak(this.GetName())) {
-				builder.rY(indent);
-				if(this.GetElementType() == ElementString && ValueHelper.Ak(this.GetValue())) {
-					builder.rY("\"");
+			if(!hasChildren && ValueHelper.IsNullOrEmpty(this.GetName())) {
+				builder.Append(indent);
+				if(this.GetElementType() == ElementString && ValueHelper.IsNullOrEmpty(this.GetValue())) {
+					builder.Append("\"");
 				}
 
-				builder.rY(this.GetElementType() == ElementString && !ValueHelper.Ak(this.GetValue()) ? this.GetValueText() : this.GetValue());
-				if(this.GetElementType() == ElementString && ValueHelper.Ak(this.GetValue())) {
-					builder.rY("\"");
+				builder.Append(this.GetElementType() == ElementString && !ValueHelper.IsNullOrEmpty(this.GetValue()) ? this.GetValueText() : this.GetValue());
+				if(this.GetElementType() == ElementString && ValueHelper.IsNullOrEmpty(this.GetValue())) {
+					builder.Append("\"");
 				}
 			} else {
 				if(this.GetName().Equals("Row")) {
 					if(hasChildren && this.GetChild(0).GetName().Equals("Row")) {
-						builder.rY(indent).rY("[");
+						builder.Append(indent).Append("[");
 					} else if(this.GetElementType() == ElementObject) {
-						builder.rY(indent).rY("{");
+						builder.Append(indent).Append("{");
 					} else if(indented) {
 						indent = StringHelper.y(indent, 2);
 						builder.x(builder.T() - 2);
 					}
 				} else {
 					if(builder.T() > 0) {
-						builder.rY(indent).rY("\"");
+						builder.Append(indent).Append("\"");
 						if(!this.GetName().Equals("~empty~")) {
-							builder.rY(this.GetName());
+							builder.Append(this.GetName());
 						}
 
-						builder.rY("\":");
+						builder.Append("\":");
 						if(indented) {
-							builder.rY(" ");
+							builder.Append(" ");
 						}
 					}
 
 					string text = this.GetValue();
-					if(this.GetElementType() == ElementArray && ValueHelper.Ak(this.elementValue) || this.GetElementType() != ElementObject && hasChildren && this.GetChild(0).GetName().Equals("Row")) {
-						builder.rY("[");
-					} else if(this.GetElementType() == ElementObject && (ValueHelper.Ak(text) || text.IndexOf('{') != 0) || hasChildren) {
-						builder.rY("{");
+					if(this.GetElementType() == ElementArray && ValueHelper.IsNullOrEmpty(this.elementValue) || this.GetElementType() != ElementObject && hasChildren && this.GetChild(0).GetName().Equals("Row")) {
+						builder.Append("[");
+					} else if(this.GetElementType() == ElementObject && (ValueHelper.IsNullOrEmpty(text) || text.IndexOf('{') != 0) || hasChildren) {
+						builder.Append("{");
 					}
 				}
 
 				if(!hasChildren) {
 					if(this.elementValue != null) {
-						builder.rY(this.GetValueText());
+						builder.Append(this.GetValueText());
 					}
 
 					string closingText = this.GetValue();
-					if(this.GetElementType() == ElementArray && ValueHelper.Ak(this.elementValue)) {
-						builder.rY("]");
-					} else if(this.GetElementType() == ElementObject && (ValueHelper.Ak(closingText) || closingText.LastIndexOf('}') != closingText.Length - 1)) {
-						builder.rY("}");
+					if(this.GetElementType() == ElementArray && ValueHelper.IsNullOrEmpty(this.elementValue)) {
+						builder.Append("]");
+					} else if(this.GetElementType() == ElementObject && (ValueHelper.IsNullOrEmpty(closingText) || closingText.LastIndexOf('}') != closingText.Length - 1)) {
+						builder.Append("}");
 					}
 				} else {
 					for(index = 0; index < this.GetChildren().h(); ++index) {
 						if(index > 0) {
-							builder.rY(",");
+							builder.Append(",");
 						}
 
 						if(!indented) {
@@ -167,14 +167,14 @@ internal class JsonElement {
 
 					if(this.GetName().Equals("Row")) {
 						if(hasChildren && this.GetChild(0).GetName().Equals("Row")) {
-							builder.rY(newLine).rY(indent).rY("]");
+							builder.Append(newLine).Append(indent).Append("]");
 						} else if(this.GetElementType() == ElementObject) {
-							builder.rY(newLine).rY(indent).rY("}");
+							builder.Append(newLine).Append(indent).Append("}");
 						}
-					} else if(this.GetElementType() == ElementArray && ValueHelper.Ak(this.elementValue) || this.GetElementType() != ElementObject && hasChildren && this.GetChild(0).GetName().Equals("Row")) {
-						builder.rY(newLine).rY(indent).rY("]");
+					} else if(this.GetElementType() == ElementArray && ValueHelper.IsNullOrEmpty(this.elementValue) || this.GetElementType() != ElementObject && hasChildren && this.GetChild(0).GetName().Equals("Row")) {
+						builder.Append(newLine).Append(indent).Append("]");
 					} else if(this.GetElementType() == ElementObject || hasChildren) {
-						builder.rY(newLine).rY(indent).rY("}");
+						builder.Append(newLine).Append(indent).Append("}");
 					}
 				}
 

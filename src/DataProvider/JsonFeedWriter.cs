@@ -39,7 +39,7 @@ namespace DataProvider
 			bool z = Helpers.m(t) || !IsCallbackName(t);
 			if (!z)
 			{
-				this.Output.rY(t).rY("(");
+				this.Output.Append(t).Append("(");
 			}
 			z = !(ProtocolVersion >= ODataWriterBase.Version3);
 			if (!z)
@@ -47,13 +47,13 @@ namespace DataProvider
 				z = !(ProtocolVersion >= ODataWriterBase.Version4);
 				if (!z)
 				{
-					this.Output.rY("{\"@odata.context\":\"");
+					this.Output.Append("{\"@odata.context\":\"");
 				}
 				else
 				{
-					this.Output.rY("{\"odata.metadata\":\"");
+					this.Output.Append("{\"odata.metadata\":\"");
 				}
-				this.Output.rY(BaseUrl).rY("$metadata#").rY(FeedTitle).rY("\",");
+				this.Output.Append(BaseUrl).Append("$metadata#").Append(FeedTitle).Append("\",");
 				x = FeedNode.XX("odata:return_count", true);
 				z = Helpers.m(x);
 				if (!z)
@@ -61,30 +61,30 @@ namespace DataProvider
 					z = !(ProtocolVersion >= ODataWriterBase.Version4);
 					if (!z)
 					{
-						this.Output.rY("\"@odata.count\":" + x + ",");
+						this.Output.Append("\"@odata.count\":" + x + ",");
 					}
 					else
 					{
-						this.Output.rY("\"odata.count\":" + x + ",");
+						this.Output.Append("\"odata.count\":" + x + ",");
 					}
 				}
-				this.Output.rY("\"value\":[");
+				this.Output.Append("\"value\":[");
 			}
 			else
 			{
 				z = !(ProtocolVersion == ODataWriterBase.Version1);
 				if (!z)
 				{
-					this.Output.rY("{\r\n");
-					this.Output.rY("");
+					this.Output.Append("{\r\n");
+					this.Output.Append("");
 				}
 				else
 				{
-					this.Output.rY("{\r\n");
-					this.Output.rY("");
-					this.Output.rY("\"results\": ");
+					this.Output.Append("{\r\n");
+					this.Output.Append("");
+					this.Output.Append("\"results\": ");
 				}
-				this.Output.rY("[");
+				this.Output.Append("[");
 			}
 		}
 
@@ -104,15 +104,15 @@ namespace DataProvider
 				af = Helpers.m(t) || !IsCallbackName(t);
 				if (!af)
 				{
-					this.Output.rY(t).rY("(");
+					this.Output.Append(t).Append("(");
 				}
 			}
 			af = entryCount <= 0;
 			if (!af)
 			{
-				this.Output.rY(", ");
+				this.Output.Append(", ");
 			}
-			this.Output.rY("{");
+			this.Output.Append("{");
 			af = !FormatAsEntry;
 			if (!af)
 			{
@@ -122,17 +122,17 @@ namespace DataProvider
 					af = !(ProtocolVersion >= ODataWriterBase.Version4);
 					if (!af)
 					{
-						this.Output.rY("\"@odata.context\":\"").rY(BaseUrl).rY("$metadata#").rY(FeedTitle).rY("/$entity\"");
+						this.Output.Append("\"@odata.context\":\"").Append(BaseUrl).Append("$metadata#").Append(FeedTitle).Append("/$entity\"");
 					}
 					else
 					{
-						this.Output.rY("\"odata.metadata\":\"").rY(BaseUrl).rY("$metadata#").rY(FeedTitle).rY("/@Element\"");
+						this.Output.Append("\"odata.metadata\":\"").Append(BaseUrl).Append("$metadata#").Append(FeedTitle).Append("/@Element\"");
 					}
 					WriteSeparator();
 				}
 				else
 				{
-					this.Output.rY("");
+					this.Output.Append("");
 				}
 			}
 			af = !(ProtocolVersion < ODataWriterBase.Version3);
@@ -153,9 +153,9 @@ namespace DataProvider
 				z = PropertyMap.S();
 			}
 
-			while (z.rI())
+			while (z.MoveNext())
 			{
-				aa = (string)z.rj();
+				aa = (string)z.GetCurrent();
 				af = SelectedProperties.J() <= 0 || SelectedProperties.ContainsKey("*") || SelectedProperties.ContainsKey(aa);
 				if (af)
 				{
@@ -178,10 +178,10 @@ namespace DataProvider
 			af = !FormatAsEntry || !(ProtocolVersion <= ODataWriterBase.Version2);
 			if (!af)
 			{
-				this.Output.rY("}");
+				this.Output.Append("}");
 			}
 
-			this.Output.rY("}");
+			this.Output.Append("}");
 
 			EntriesWritten++;
 			af = EntriesWritten <= 150;
@@ -210,30 +210,30 @@ namespace DataProvider
 						z = !Helpers.m(k);
 						if (!z)
 						{
-							this.Output.rY("]}");
+							this.Output.Append("]}");
 						}
 						else
 						{
-							this.Output.rY("],\r\n");
+							this.Output.Append("],\r\n");
 							z = !(ProtocolVersion >= ODataWriterBase.Version4);
 							if (!z)
 							{
-								this.Output.rY("\"@odata.nextLink\":\"");
+								this.Output.Append("\"@odata.nextLink\":\"");
 							}
 							else
 							{
-								this.Output.rY("\"odata.nextLink\":\"");
+								this.Output.Append("\"odata.nextLink\":\"");
 							}
-							this.Output.rY(k).rY("\"\r\n}");
+							this.Output.Append(k).Append("\"\r\n}");
 						}
 					}
 					else
 					{
-						this.Output.rY("\r\n]");
+						this.Output.Append("\r\n]");
 						z = !(ProtocolVersion == ODataWriterBase.Version1);
 						if (!z)
 						{
-							this.Output.rY("}");
+							this.Output.Append("}");
 						}
 						else
 						{
@@ -246,7 +246,7 @@ namespace DataProvider
 							z = Helpers.m(k);
 							if (!z)
 							{
-								this.Output.rY(",\r\n\"__next\": \"").rY(k).rY("\"");
+								this.Output.Append(",\r\n\"__next\": \"").Append(k).Append("\"");
 							}
 							t = FeedNode.XX("odata:count", true);
 							z = !Helpers.m(t);
@@ -257,10 +257,10 @@ namespace DataProvider
 							z = Helpers.m(t);
 							if (!z)
 							{
-								this.Output.rY(",\r\n\"__count\": \"").rY(t).rY("\"");
+								this.Output.Append(",\r\n\"__count\": \"").Append(t).Append("\"");
 							}
-							this.Output.rY("\r\n}\r\n");
-							this.Output.rY("}");
+							this.Output.Append("\r\n}\r\n");
+							this.Output.Append("}");
 						}
 					}
 				}
@@ -268,7 +268,7 @@ namespace DataProvider
 				z = Helpers.m(x) || !IsCallbackName(x);
 				if (!z)
 				{
-					this.Output.rY(");");
+					this.Output.Append(");");
 				}
 
 				FlushResponse(f);
@@ -293,11 +293,11 @@ namespace DataProvider
 
 		private void WriteMetadata(string f, string k)
 		{
-			this.Output.rY("\r\n\"").rY(JsonFeedWriter.MetadataPropertyName).rY("\": {\r\n");
+			this.Output.Append("\r\n\"").Append(JsonFeedWriter.MetadataPropertyName).Append("\": {\r\n");
 			bool t = f == null;
 			if (!t)
 			{
-				this.Output.rY("\"").rY(JsonFeedWriter.UriPropertyName).rY("\": \"").rY(f).rY(this.KeyPredicate.ToString()).rY("\"");
+				this.Output.Append("\"").Append(JsonFeedWriter.UriPropertyName).Append("\": \"").Append(f).Append(this.KeyPredicate.ToString()).Append("\"");
 			}
 			t = k == null;
 			if (!t)
@@ -307,9 +307,9 @@ namespace DataProvider
 				{
 					WriteSeparator();
 				}
-				this.Output.rY("\"").rY(JsonFeedWriter.TypePropertyName).rY("\": \"").rY(k).rY("\"\r\n");
+				this.Output.Append("\"").Append(JsonFeedWriter.TypePropertyName).Append("\": \"").Append(k).Append("\"\r\n");
 			}
-			this.Output.rY("}");
+			this.Output.Append("}");
 		}
 
 		private int entryCount = 0;
@@ -426,14 +426,14 @@ namespace DataProvider
 				InitializeBaseUrl(f);
 			}
 
-			k = j == null || ValueHelper.Ak(j.d("odata:kind")) || ValueHelper.Ak(j.d("odata:name")) || !j.d("odata:kind").ToLower().Equals("entityset");
+			k = j == null || ValueHelper.IsNullOrEmpty(j.d("odata:kind")) || ValueHelper.IsNullOrEmpty(j.d("odata:name")) || !j.d("odata:kind").ToLower().Equals("entityset");
 			if (!k)
 			{
 				WriteCollection(j.d("odata:name"));
 			}
 			else
 			{
-				k = j == null || ValueHelper.Ak(j.d("odata:kind")) || ValueHelper.Ak(j.d("odata:name")) || !j.d("odata:kind").ToLower().Equals("singleton") || !(ProtocolVersion >= ODataWriterBase.Version4);
+				k = j == null || ValueHelper.IsNullOrEmpty(j.d("odata:kind")) || ValueHelper.IsNullOrEmpty(j.d("odata:name")) || !j.d("odata:kind").ToLower().Equals("singleton") || !(ProtocolVersion >= ODataWriterBase.Version4);
 				if (!k)
 				{
 					WriteElement("metadata:singleton", j.d("odata:name"));
@@ -446,26 +446,26 @@ namespace DataProvider
 
 		protected internal virtual void WriteServiceHeader(string f)
 		{
-			this.Output.rY("<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"yes\"?>\r\n");
-			this.Output.rY("<service xml:base=\"");
+			this.Output.Append("<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"yes\"?>\r\n");
+			this.Output.Append("<service xml:base=\"");
 			bool j = !(f == null);
 			if (!j)
 			{
 				f = "Default";
 			}
-			this.Output.rY(this.BaseUrl);
-			this.Output.rY("\" ");
-			this.Output.rY("xmlns:atom=\"http://www.w3.org/2005/Atom\" ");
-			this.Output.rY("xmlns:app=\"http://www.w3.org/2007/app\" ");
+			this.Output.Append(this.BaseUrl);
+			this.Output.Append("\" ");
+			this.Output.Append("xmlns:atom=\"http://www.w3.org/2005/Atom\" ");
+			this.Output.Append("xmlns:app=\"http://www.w3.org/2007/app\" ");
 			j = !(ProtocolVersion >= ODataWriterBase.Version4);
 			if (!j)
 			{
-				this.Output.rY("xmlns:metadata=\"").rY("http://docs.oasis-open.org/odata/ns/metadata").rY("\" ");
-				this.Output.rY("metadata:context=\"$metadata\" ");
+				this.Output.Append("xmlns:metadata=\"").Append("http://docs.oasis-open.org/odata/ns/metadata").Append("\" ");
+				this.Output.Append("metadata:context=\"$metadata\" ");
 			}
-			this.Output.rY("xmlns=\"http://www.w3.org/2007/app\">\r\n");
-			this.Output.rY(ODataWriterBase.Indent1 + "<workspace>\r\n");
-			this.Output.rY(ODataWriterBase.Indent2 + "<atom:title>" + f + "</atom:title>\r\n");
+			this.Output.Append("xmlns=\"http://www.w3.org/2007/app\">\r\n");
+			this.Output.Append(ODataWriterBase.Indent1 + "<workspace>\r\n");
+			this.Output.Append(ODataWriterBase.Indent2 + "<atom:title>" + f + "</atom:title>\r\n");
 		}
 
 		protected internal virtual void WriteCollection(string f)
@@ -475,18 +475,18 @@ namespace DataProvider
 
 		protected internal virtual void WriteElement(string f, string j)
 		{
-			this.Output.rY(ODataWriterBase.Indent2 + "<" + f + " href=\"");
-			this.Output.rY(Helpers.i(j));
-			this.Output.rY("\">\r\n");
-			this.Output.rY(ODataWriterBase.Indent3 + "<atom:title>");
-			this.Output.rY(Helpers.i(j));
-			this.Output.rY("</atom:title>\r\n");
-			this.Output.rY(ODataWriterBase.Indent2 + "</" + f + ">\r\n");
+			this.Output.Append(ODataWriterBase.Indent2 + "<" + f + " href=\"");
+			this.Output.Append(Helpers.i(j));
+			this.Output.Append("\">\r\n");
+			this.Output.Append(ODataWriterBase.Indent3 + "<atom:title>");
+			this.Output.Append(Helpers.i(j));
+			this.Output.Append("</atom:title>\r\n");
+			this.Output.Append(ODataWriterBase.Indent2 + "</" + f + ">\r\n");
 		}
 
 		protected internal virtual void WriteServiceFooter()
 		{
-			this.Output.rY(ODataWriterBase.Indent1 + "</workspace>\r\n</service>\r\n");
+			this.Output.Append(ODataWriterBase.Indent1 + "</workspace>\r\n</service>\r\n");
 		}
 
 		protected internal void InitializeBaseUrl(ScriptContext f)
@@ -513,7 +513,7 @@ namespace DataProvider
 					BaseUrl = StringHelper.N(BaseUrl, 0, k + 4) + "/";
 				}
 				n = RestrictKeyword.ExtractTargetName(HttpContextAccessor.c());
-				r = ValueHelper.Ak(n);
+				r = ValueHelper.IsNullOrEmpty(n);
 				if (!r)
 				{
 					BaseUrl = BaseUrl + "@" + n + "/";
@@ -587,29 +587,29 @@ namespace DataProvider
 				InitializeBaseUrl(f);
 			}
 
-			k = j == null || ValueHelper.Ak(j.d("odata:name")) || Helpers.F(j.d("odata:kind"), "FunctionImport");
+			k = j == null || ValueHelper.IsNullOrEmpty(j.d("odata:name")) || Helpers.F(j.d("odata:kind"), "FunctionImport");
 			if (!k)
 			{
 				k = itemsWritten <= 0;
 				if (!k)
 				{
-					this.Output.rY(",");
+					this.Output.Append(",");
 				}
 				k = !(ProtocolVersion > ODataWriterBase.Version3);
 				if (!k)
 				{
-					this.Output.rY("{\"name\":\"" + JsonFormatter.y(j.d("odata:name")) + "\",\"kind\":\"" + JsonFormatter.y(j.d("odata:kind")) + "\",\"url\":\"" + JsonFormatter.y(j.d("odata:name")) + "\"}");
+					this.Output.Append("{\"name\":\"" + JsonFormatter.y(j.d("odata:name")) + "\",\"kind\":\"" + JsonFormatter.y(j.d("odata:kind")) + "\",\"url\":\"" + JsonFormatter.y(j.d("odata:name")) + "\"}");
 				}
 				else
 				{
 					k = !(ProtocolVersion > ODataWriterBase.Version2);
 					if (!k)
 					{
-						this.Output.rY("{\"name\":\"" + JsonFormatter.y(j.d("odata:name")) + "\",\"url\":\"" + JsonFormatter.y(j.d("odata:name")) + "\"}");
+						this.Output.Append("{\"name\":\"" + JsonFormatter.y(j.d("odata:name")) + "\",\"url\":\"" + JsonFormatter.y(j.d("odata:name")) + "\"}");
 					}
 					else
 					{
-						this.Output.rY("\"" + JsonFormatter.y(j.d("odata:name")) + "\"");
+						this.Output.Append("\"" + JsonFormatter.y(j.d("odata:name")) + "\"");
 					}
 				}
 				itemsWritten++;
@@ -634,20 +634,20 @@ namespace DataProvider
 			bool j = !(ProtocolVersion >= ODataWriterBase.Version4);
 			if (!j)
 			{
-				this.Output.rY("{\"@odata.context\":\"" + this.BaseUrl + "$metadata\",\"value\":[");
+				this.Output.Append("{\"@odata.context\":\"" + this.BaseUrl + "$metadata\",\"value\":[");
 			}
 			else
 			{
 				j = !(ProtocolVersion > ODataWriterBase.Version2);
 				if (!j)
 				{
-					this.Output.rY("{\"odata.metadata\":\"" + this.BaseUrl + "$metadata\",\"value\":[");
+					this.Output.Append("{\"odata.metadata\":\"" + this.BaseUrl + "$metadata\",\"value\":[");
 				}
 				else
 				{
-					this.Output.rY("{\r\n");
-					this.Output.rY("\"d\" : {\r\n");
-					this.Output.rY("\"EntitySets\" : [\r\n");
+					this.Output.Append("{\r\n");
+					this.Output.Append("\"d\" : {\r\n");
+					this.Output.Append("\"EntitySets\" : [\r\n");
 				}
 			}
 		}
@@ -657,13 +657,13 @@ namespace DataProvider
 			bool f = !(ProtocolVersion > ODataWriterBase.Version2);
 			if (!f)
 			{
-				this.Output.rY("]}");
+				this.Output.Append("]}");
 			}
 			else
 			{
-				this.Output.rY("\r\n]");
-				this.Output.rY("\r\n}");
-				this.Output.rY("\r\n}");
+				this.Output.Append("\r\n]");
+				this.Output.Append("\r\n}");
+				this.Output.Append("\r\n}");
 			}
 		}
 	}

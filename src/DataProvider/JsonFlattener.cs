@@ -192,9 +192,9 @@ namespace DataProvider
 					row.kD(this.rootWriters.GetItem(i));
 				}
 				NodeEnumerator enumerator = this.pendingValues.GetKeys();
-				while (enumerator.rI())
+				while (enumerator.MoveNext())
 				{
-					string text = (string)enumerator.rj();
+					string text = (string)enumerator.GetCurrent();
 					foreach (string text2 in this.pendingValues.Get(text))
 					{
 						flag2 = !flag;
@@ -209,9 +209,9 @@ namespace DataProvider
 					}
 				}
 				NodeEnumerator enumerator2 = this.textByPath.GetKeys();
-				while (enumerator2.rI())
+				while (enumerator2.MoveNext())
 				{
-					string text3 = (string)enumerator2.rj();
+					string text3 = (string)enumerator2.GetCurrent();
 					flag2 = !flag;
 					if (!flag2)
 					{
@@ -363,12 +363,12 @@ namespace DataProvider
 					flag = this.currentValue.T() <= 0;
 					if (!flag)
 					{
-						this.currentValue.rY(this.delimiter);
+						this.currentValue.Append(this.delimiter);
 					}
 					flag = text == null;
 					if (!flag)
 					{
-						this.currentValue.rY(text);
+						this.currentValue.Append(text);
 					}
 				}
 				catch (Exception ex)
@@ -403,13 +403,13 @@ namespace DataProvider
 								flag = !this.IsInNestedArray(num);
 								if (!flag)
 								{
-									this.currentPath.rY("/");
-									this.currentKeyPath.rY("/");
-									this.currentIndexPath.rY("/");
+									this.currentPath.Append("/");
+									this.currentKeyPath.Append("/");
+									this.currentIndexPath.Append("/");
 								}
-								this.currentPath.rY("[").rY(num2).rY("]");
-								this.currentKeyPath.rY("[i]");
-								this.currentIndexPath.rY("[i]");
+								this.currentPath.Append("[").Append(num2).Append("]");
+								this.currentKeyPath.Append("[i]");
+								this.currentIndexPath.Append("[i]");
 							}
 							else
 							{
@@ -417,11 +417,11 @@ namespace DataProvider
 								if (!flag)
 								{
 									this.pathLengths.Add(this.currentPath.T());
-									this.currentPath.rY("/").rY("[").rY(num2).rY("]");
+									this.currentPath.Append("/").Append("[").Append(num2).Append("]");
 									this.keyLengths.Add(this.currentKeyPath.T());
-									this.currentKeyPath.rY("/[i]");
+									this.currentKeyPath.Append("/[i]");
 									this.indexLengths.Add(this.currentIndexPath.T());
-									this.currentIndexPath.rY("/[i]");
+									this.currentIndexPath.Append("/[i]");
 								}
 								else
 								{
@@ -432,7 +432,7 @@ namespace DataProvider
 										flag = this.currentPath.ToString().Equals(this.arrayPath);
 										if (!flag)
 										{
-											this.currentPath.rY("[").rY(num2).rY("]");
+											this.currentPath.Append("[").Append(num2).Append("]");
 										}
 										this.keyLengths.Add(this.currentKeyPath.T());
 										this.indexLengths.Add(this.currentIndexPath.T());
@@ -463,11 +463,11 @@ namespace DataProvider
 						{
 							text = this.currentPath + "/*";
 							this.pathLengths.Add(this.currentPath.T());
-							this.currentPath.rY("/").rY(token);
+							this.currentPath.Append("/").Append(token);
 							this.keyLengths.Add(this.currentKeyPath.T());
-							this.currentKeyPath.rY("/").rY(token);
+							this.currentKeyPath.Append("/").Append(token);
 							this.indexLengths.Add(this.currentIndexPath.T());
-							this.currentIndexPath.rY("/").rY(token);
+							this.currentIndexPath.Append("/").Append(token);
 						}
 						else
 						{
@@ -516,7 +516,7 @@ namespace DataProvider
 							this.indexLengths.Clear();
 							this.indexLengths.c(this.pathLengths);
 							this.indexLengths.Add(this.currentPath.T());
-							this.currentIndexPath.rY(text);
+							this.currentIndexPath.Append(text);
 							this.rootPath = this.currentKeyPath.ToString();
 							this.inRepeatedScope = true;
 							this.repeatToken = token;
@@ -532,7 +532,7 @@ namespace DataProvider
 								this.repeatDepth = 0;
 								this.rootPath = this.currentKeyPath.ToString();
 								this.currentPath.x(0);
-								this.currentPath.rY(this.currentKeyPath);
+								this.currentPath.Append(this.currentKeyPath);
 								this.pathLengths.Clear();
 								this.pathLengths.c(this.keyLengths);
 							}
@@ -673,7 +673,7 @@ namespace DataProvider
 							flag = !token.Equals("]");
 							if (!flag)
 							{
-								flag = (this.pushMode != JsonFlattener.DelimitedPush || !ValueHelper.Ak(this.previousToken));
+								flag = (this.pushMode != JsonFlattener.DelimitedPush || !ValueHelper.IsNullOrEmpty(this.previousToken));
 								if (!flag)
 								{
 									try
@@ -756,7 +756,7 @@ namespace DataProvider
 							flag = !this.arrayTextByPath.ContainsKey(text2);
 							if (!flag)
 							{
-								this.arrayTextByPath.Get(text2).rY(this.delimiter).rY(this.currentValue.ToString());
+								this.arrayTextByPath.Get(text2).Append(this.delimiter).Append(this.currentValue.ToString());
 							}
 							else
 							{
@@ -771,7 +771,7 @@ namespace DataProvider
 								flag = !this.attrByPath.ContainsKey(text2);
 								if (!flag)
 								{
-									this.attrByPath.Get(text2).rY(this.delimiter).rY(this.currentValue.ToString());
+									this.attrByPath.Get(text2).Append(this.delimiter).Append(this.currentValue.ToString());
 								}
 								else
 								{
@@ -783,7 +783,7 @@ namespace DataProvider
 								flag = !this.textByPath.ContainsKey(text2);
 								if (!flag)
 								{
-									this.textByPath.Get(text2).rY(this.delimiter).rY(this.currentValue.ToString());
+									this.textByPath.Get(text2).Append(this.delimiter).Append(this.currentValue.ToString());
 								}
 								else
 								{
@@ -819,8 +819,8 @@ namespace DataProvider
 				}
 				else
 				{
-					string text3 = ValueHelper.Ak(token) ? this.pathTracker.GetNameStack().L(num) : token;
-					bool flag3 = ValueHelper.Ak(token) && text3.Equals("[");
+					string text3 = ValueHelper.IsNullOrEmpty(token) ? this.pathTracker.GetNameStack().L(num) : token;
+					bool flag3 = ValueHelper.IsNullOrEmpty(token) && text3.Equals("[");
 					string text4 = this.currentPath.ToString();
 					string text5 = this.currentKeyPath.ToString();
 					flag = !flag2;
@@ -896,7 +896,7 @@ namespace DataProvider
 													flag = !this.arrayTextByPath.ContainsKey(text6);
 													if (!flag)
 													{
-														this.arrayTextByPath.Get(text6).rY(this.delimiter).rY(this.currentValue.ToString());
+														this.arrayTextByPath.Get(text6).Append(this.delimiter).Append(this.currentValue.ToString());
 													}
 													else
 													{
@@ -915,7 +915,7 @@ namespace DataProvider
 														flag = !this.attrByPath.ContainsKey(text6);
 														if (!flag)
 														{
-															this.attrByPath.Get(text6).rY(this.delimiter).rY(this.currentValue.ToString());
+															this.attrByPath.Get(text6).Append(this.delimiter).Append(this.currentValue.ToString());
 														}
 														else
 														{
@@ -931,7 +931,7 @@ namespace DataProvider
 														flag = !this.textByPath.ContainsKey(text6);
 														if (!flag)
 														{
-															this.textByPath.Get(text6).rY(this.delimiter).rY(this.currentValue.ToString());
+															this.textByPath.Get(text6).Append(this.delimiter).Append(this.currentValue.ToString());
 														}
 														else
 														{
@@ -1020,7 +1020,7 @@ namespace DataProvider
 															if (!flag)
 															{
 																this.indexBuffer.x(0);
-																this.indexBuffer.rY(this.separator).rY(num4);
+																this.indexBuffer.Append(this.separator).Append(num4);
 																text6 = StringHelper.N(text6, 0, text6.Length - this.indexBuffer.T());
 															}
 														}
@@ -1038,13 +1038,13 @@ namespace DataProvider
 							}
 							else
 							{
-								flag = ValueHelper.Ak(text6);
+								flag = ValueHelper.IsNullOrEmpty(text6);
 								if (!flag)
 								{
 									flag = this.pushMode != JsonFlattener.DelimitedPush;
 									if (!flag)
 									{
-										flag = ValueHelper.Ak(token);
+										flag = ValueHelper.IsNullOrEmpty(token);
 										if (!flag)
 										{
 											flag = (this.previousContainer.Equals(token) && this.valueIsNull);
@@ -1205,7 +1205,7 @@ namespace DataProvider
 			{
 				name = ValueHelper.AT(name);
 			}
-			flag = (ValueHelper.Ak(this.rootName) || name.Contains(":"));
+			flag = (ValueHelper.IsNullOrEmpty(this.rootName) || name.Contains(":"));
 			if (!flag)
 			{
 				flag = !this.keepElementOrder;
@@ -1290,13 +1290,13 @@ namespace DataProvider
 					this.attrByPath = NodeHelper.A(this.attrByPath);
 				}
 				NodeEnumerator enumerator = this.attrByPath.GetKeys();
-				while (enumerator.rI())
+				while (enumerator.MoveNext())
 				{
-					string text2 = (string)enumerator.rj();
+					string text2 = (string)enumerator.GetCurrent();
 					this.WriteColumn(text2, this.attrByPath.Get(text2).ToString());
 				}
 				this.attrByPath.Clear();
-				flag = (!this.currentPath.ToString().EndsWith(token) || ValueHelper.Ak(token));
+				flag = (!this.currentPath.ToString().EndsWith(token) || ValueHelper.IsNullOrEmpty(token));
 				if (!flag)
 				{
 					this.inRepeatedScope = false;
@@ -1326,7 +1326,7 @@ namespace DataProvider
 				}
 				else
 				{
-					flag = ((!this.inRepeatedScope && !NodeHelper.F(this.currentWriter, this.IsTopLevel())) || (!ValueHelper.Ak(this.repeatedPath) && (this.rootPath + "/*").Equals(this.repeatedPath)));
+					flag = ((!this.inRepeatedScope && !NodeHelper.F(this.currentWriter, this.IsTopLevel())) || (!ValueHelper.IsNullOrEmpty(this.repeatedPath) && (this.rootPath + "/*").Equals(this.repeatedPath)));
 					if (!flag)
 					{
 						this.rootWriters.Add(this.currentWriter);
@@ -1351,9 +1351,9 @@ namespace DataProvider
 						this.arrayTextByPath = NodeHelper.A(this.arrayTextByPath);
 					}
 					NodeEnumerator enumerator = this.arrayTextByPath.GetKeys();
-					while (enumerator.rI())
+					while (enumerator.MoveNext())
 					{
-						string text2 = (string)enumerator.rj();
+						string text2 = (string)enumerator.GetCurrent();
 						this.WriteColumn(text2, this.arrayTextByPath.Get(text2).ToString());
 					}
 					this.arrayTextByPath.Clear();
@@ -1397,26 +1397,26 @@ namespace DataProvider
 							flag = (i == num && !this.pathTracker.GetNameStack().L(i - 1).Equals("["));
 							if (!flag)
 							{
-								this.rowPathBuffer.rY("/Row");
+								this.rowPathBuffer.Append("/Row");
 							}
 						}
 						else
 						{
-							this.rowPathBuffer.rY("/");
-							flag = !ValueHelper.Ak(this.pathTracker.GetNameStack().L(i));
+							this.rowPathBuffer.Append("/");
+							flag = !ValueHelper.IsNullOrEmpty(this.pathTracker.GetNameStack().L(i));
 							if (!flag)
 							{
-								this.rowPathBuffer.rY("~empty~");
+								this.rowPathBuffer.Append("~empty~");
 							}
 							else
 							{
-								this.rowPathBuffer.rY(this.pathTracker.GetNameStack().L(i));
+								this.rowPathBuffer.Append(this.pathTracker.GetNameStack().L(i));
 							}
 						}
 						flag = (this.pathTracker.GetCountStack().L(i) <= 0);
 						if (!flag)
 						{
-							this.rowPathBuffer.rY("[").rY(this.pathTracker.GetCountStack().L(i)).rY("]");
+							this.rowPathBuffer.Append("[").Append(this.pathTracker.GetCountStack().L(i)).Append("]");
 						}
 					}
 				}
@@ -1436,7 +1436,7 @@ namespace DataProvider
 							flag = this.rowPathBuffer.ToString().EndsWith("]");
 							if (!flag)
 							{
-								this.rowPathBuffer.rY("[0]");
+								this.rowPathBuffer.Append("[0]");
 							}
 							this.rawJsonWriter.AddXPathValue(this.rowPathBuffer.ToString(), this.currentValue.ToString());
 						}

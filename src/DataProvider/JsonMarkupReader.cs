@@ -856,7 +856,7 @@ namespace DataProvider
 
                         if (current != null)
                         {
-                            current.X.rY(value);
+                            current.X.Append(value);
                         }
                     }
                     break;

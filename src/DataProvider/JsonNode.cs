@@ -60,7 +60,7 @@ internal class JsonNode {
 		}
 
 		public void SetName(string name) {
-			if(ValueHelper.Ak(name)) {
+			if(ValueHelper.IsNullOrEmpty(name)) {
 				this.nodeName = "";
 			} else {
 				this.nodeName = name;
@@ -77,7 +77,7 @@ internal class JsonNode {
 			string current = this.nodeValue;
 			if(type == ValueNull && this.nodeValue == null) {
 				result = "null";
-			} else if(type == ValueString && !ValueHelper.Ak(current)) {
+			} else if(type == ValueString && !ValueHelper.IsNullOrEmpty(current)) {
 				result = ValueHelper.AX(this.nodeValue);
 			} else if(type != ValueString && this.nodeType != NodeLeaf || !"".Equals(current)) {
 				result = current;
@@ -131,48 +131,48 @@ internal class JsonNode {
 
 			int index;
 			if(builder.T() > 0) {
-				builder.rY(newLine);
+				builder.Append(newLine);
 			}
 
-			if(this.GetNodeType() == NodeLeaf && ValueHelper.Ak(this.GetName())) {
-				builder.rY(indent);
-				builder.rY(this.GetValueText());
+			if(this.GetNodeType() == NodeLeaf && ValueHelper.IsNullOrEmpty(this.GetName())) {
+				builder.Append(indent);
+				builder.Append(this.GetValueText());
 			} else {
 				if(builder.T() > 0 && (this.GetNodeType() == NodeObject || this.GetNodeType() == NodeArray) && this.GetName().Length == 0) {
-					builder.rY(indent);
+					builder.Append(indent);
 				} else if(builder.T() > 0) {
-					builder.rY(indent).rY("\"");
+					builder.Append(indent).Append("\"");
 					if(!this.GetName().Equals("~empty~")) {
-						builder.rY(this.GetName());
+						builder.Append(this.GetName());
 					}
 
-					builder.rY("\":");
+					builder.Append("\":");
 					if(indented) {
-						builder.rY(" ");
+						builder.Append(" ");
 					}
 				}
 
 				if(this.GetNodeType() == NodeArray) {
-					builder.rY("[");
+					builder.Append("[");
 				} else if(this.GetNodeType() == NodeObject) {
-					builder.rY("{");
+					builder.Append("{");
 				}
 
 				if(!hasChildren) {
 					if(this.GetNodeType() == NodeLeaf || this.nodeValue != null) {
-						builder.rY(this.GetValueText());
+						builder.Append(this.GetValueText());
 					}
 
 					string text = this.GetValue();
-					if(this.GetNodeType() == NodeArray && ValueHelper.Ak(this.nodeValue)) {
-						builder.rY("]");
-					} else if(this.GetNodeType() == NodeObject && (ValueHelper.Ak(text) || text.LastIndexOf('}') != text.Length - 1)) {
-						builder.rY("}");
+					if(this.GetNodeType() == NodeArray && ValueHelper.IsNullOrEmpty(this.nodeValue)) {
+						builder.Append("]");
+					} else if(this.GetNodeType() == NodeObject && (ValueHelper.IsNullOrEmpty(text) || text.LastIndexOf('}') != text.Length - 1)) {
+						builder.Append("}");
 					}
 				} else {
 					for(index = 0; index < this.GetChildren().h(); ++index) {
 						if(index > 0) {
-							builder.rY(",");
+							builder.Append(",");
 						}
 
 						if(!indented) {
@@ -183,9 +183,9 @@ internal class JsonNode {
 					}
 
 					if(this.GetNodeType() == NodeArray) {
-						builder.rY(newLine).rY(indent).rY("]");
+						builder.Append(newLine).Append(indent).Append("]");
 					} else if(this.GetNodeType() == NodeObject || hasChildren) {
-						builder.rY(newLine).rY(indent).rY("}");
+						builder.Append(newLine).Append(indent).Append("}");
 					}
 				}
 

@@ -55,7 +55,7 @@ internal class JsonWriter {
 
 						string nodeValue = "";
 						if(isLast) {
-							if(!ValueHelper.Ak(value) && (value.Trim()[0] == 91 || value.Trim()[0] == 123)) {
+							if(!ValueHelper.IsNullOrEmpty(value) && (value.Trim()[0] == 91 || value.Trim()[0] == 123)) {
 								nodeValue = value.Trim();
 							} else {
 								nodeValue = value;
@@ -140,17 +140,17 @@ internal class JsonWriter {
 				for(int index = 0; index < path.Length; ++index) {
 					if(path[index] == '.') {
 						if(quoted) {
-							builder.rY(".");
+							builder.Append(".");
 						} else if(builder.a(builder.T() - 1) != '/') {
-							builder.rY("/");
+							builder.Append("/");
 						}
 					} else if(path[index] == '[') {
 						if(path[index + 1] == '\'') {
 							if(builder.a(builder.T() - 1) != '/') {
-								builder.rY("/");
+								builder.Append("/");
 							}
 						} else {
-							builder.rY("[");
+							builder.Append("[");
 						}
 					} else if(path[index] == '\'') {
 						if(quoted) {
@@ -160,10 +160,10 @@ internal class JsonWriter {
 						}
 					} else if(path[index] == ']') {
 						if(previous != '\'') {
-							builder.rY(']');
+							builder.Append(']');
 						}
 					} else {
-						builder.rY(path[index]);
+						builder.Append(path[index]);
 					}
 
 					previous = path[index];

@@ -64,7 +64,7 @@ namespace DataProvider {
             var l = a.GetTable();
             var m = new SqlTextBuilder();
             var o = new SqlCollection<SqlColumn>();
-            m.rY("SELECT ");
+            m.Append("SELECT ");
             if ((a.GetColumns().Size() == 1 && a.GetColumns().Get(0) is SqlWildcardColumn) || g != 0) {
                 var q = this.Context.GetColumns(l.GetCatalog(), l.GetSchema(), l.GetName());
                 var d = q;
@@ -92,14 +92,14 @@ namespace DataProvider {
                 }
             }
 
-            m.rY(j.BuildColumns(o));
-            m.rY(" FROM ");
-            m.rY(l.GetName());
+            m.Append(j.BuildColumns(o));
+            m.Append(" FROM ");
+            m.Append(l.GetName());
             if (b) {
                 var v = j.BuildCriteria(a.GetCriteria());
                 if (v.Length > 0) {
-                    m.rY(" WHERE ");
-                    m.rY(v);
+                    m.Append(" WHERE ");
+                    m.Append(v);
                 }
             }
 

@@ -72,9 +72,9 @@ namespace DataProvider
     	    private void PurgeExpired(TypedHashtable<string, CacheEntry> entries, int maxAge)
     	    {
       	      NodeEnumerator keys = entries.GetKeys();
-      	      while (keys.rI())
+      	      while (keys.MoveNext())
       	      {
-          		    string text = (string)keys.rj();
+          		    string text = (string)keys.GetCurrent();
           		    CacheEntry entry = entries.Get(text);
           		    if (entry.IsExpired(maxAge))
           		    {

@@ -249,7 +249,7 @@ namespace DataProvider {
                     row.XE("NUMERICSCALE", string.Concat(col.GetScale()));
                 row.XE("IS_HIDDEN", string.Concat(col.GetIsHidden()));
                 string reference = col.GetReference();
-                if (!ValueHelper.Ak(reference)) {
+                if (!ValueHelper.IsNullOrEmpty(reference)) {
                     row.XE("IS_FOREIGNKEY", "true");
                     var parts = new string[0];
                     try {
@@ -566,14 +566,14 @@ namespace DataProvider {
                 }
                 escaped = false;
                 if (!wasEscaped && current == '%') {
-                    builder.rY("*");
+                    builder.Append("*");
                     continue;
                 }
                 if (!wasEscaped && current == '_') {
-                    builder.rY("?");
+                    builder.Append("?");
                     continue;
                 }
-                builder.rY(current);
+                builder.Append(current);
             }
             string result = builder.ToString();
             return result;
@@ -614,8 +614,8 @@ namespace DataProvider {
                         string[] array = ProviderCapabilities.GetOperators();
                         foreach (string op in array) {
                             if (operators.T() > 0)
-                                operators.rY(", ");
-                            operators.rY(op);
+                                operators.Append(", ");
+                            operators.Append(op);
                         }
                     }
                     sqlInfoRows.Add(CreateInfoRow("SUPPORTED_OPERATORS", operators.ToString()));
@@ -665,16 +665,16 @@ namespace DataProvider {
             string text = MySqlProviderOptions.OptionBuilder.GetConfigAsString(EvdeFen.Sql.DbOptions.StringFunctions);
             string result;
 
-            if (!ValueHelper.Ak(text)) {
+            if (!ValueHelper.IsNullOrEmpty(text)) {
                 SqlTextBuilder builder = new SqlTextBuilder();
                 string[] array = ValueHelper.NF(text, ',');
                 foreach (string text2 in array) {
                     string name = text2.Trim();
 
                     if (builder.T() > 0)
-                        builder.rY(",");
+                        builder.Append(",");
 
-                    builder.rY(name.ToUpper());
+                    builder.Append(name.ToUpper());
                 }
                 result = builder.ToString();
             } else {
@@ -688,16 +688,16 @@ namespace DataProvider {
             string text = MySqlProviderOptions.OptionBuilder.GetConfigAsString(EvdeFen.Sql.DbOptions.NumericFunctions);
             string result;
 
-            if (!ValueHelper.Ak(text)) {
+            if (!ValueHelper.IsNullOrEmpty(text)) {
                 SqlTextBuilder builder = new SqlTextBuilder();
                 string[] array = ValueHelper.NF(text, ',');
                 foreach (string text2 in array) {
                     string name = text2.Trim();
 
                     if (builder.T() > 0)
-                        builder.rY(",");
+                        builder.Append(",");
 
-                    builder.rY(name.ToUpper());
+                    builder.Append(name.ToUpper());
                 }
                 result = builder.ToString();
             } else {
@@ -711,16 +711,16 @@ namespace DataProvider {
             string text = MySqlProviderOptions.OptionBuilder.GetConfigAsString(EvdeFen.Sql.DbOptions.TimeDateFunctions);
             string result;
 
-            if (!ValueHelper.Ak(text)) {
+            if (!ValueHelper.IsNullOrEmpty(text)) {
                 SqlTextBuilder builder = new SqlTextBuilder();
                 string[] array = ValueHelper.NF(text, ',');
                 foreach (string text2 in array) {
                     string name = text2.Trim();
 
                     if (builder.T() > 0)
-                        builder.rY(",");
+                        builder.Append(",");
 
-                    builder.rY(name.ToUpper());
+                    builder.Append(name.ToUpper());
                 }
                 result = builder.ToString();
             } else {

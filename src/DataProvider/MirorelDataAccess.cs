@@ -120,7 +120,7 @@ namespace DataProvider {
 			using (Enumerator<IValueBag> enumerator = items.GetEnumerator2()) {
 				while (enumerator.MoveNext()) {
 					string name = enumerator.Current.ks("TableName");
-					if (!ValueHelper.Ak(name)) {
+					if (!ValueHelper.IsNullOrEmpty(name)) {
 						names.Add(name.ToUpper());
 					}
 				}
@@ -322,7 +322,7 @@ namespace DataProvider {
 				bool isHidden = ValueHelper.c(field.ks("IsHidden"), false);
 				if (!isHidden && normalizeSchema) {
 					string normalized = field.ks("info:normalized");
-					if (!ValueHelper.Ak(normalized) && !ValueHelper.c(normalized, true)) {
+					if (!ValueHelper.IsNullOrEmpty(normalized) && !ValueHelper.c(normalized, true)) {
 						isHidden = true;
 					}
 				}
@@ -358,9 +358,9 @@ namespace DataProvider {
 						SqlTextBuilder builder = new SqlTextBuilder();
 						for (int valueIndex = 0; valueIndex < valueCount; valueIndex++) {
 							if (builder.T() > 0) {
-								builder.rY(",");
+								builder.Append(",");
 							}
-							builder.rY(field.Xv(infoKeys[keyIndex], valueIndex));
+							builder.Append(field.Xv(infoKeys[keyIndex], valueIndex));
 						}
 						value = builder.ToString();
 					} else {
@@ -382,7 +382,7 @@ namespace DataProvider {
 		private ExpressionList<IValueBag> LoadScriptFiles() {
 			string location = Connection.Ni();
 			string folder;
-			if (!ValueHelper.Ak(location)) {
+			if (!ValueHelper.IsNullOrEmpty(location)) {
 				folder = ValueHelper.i(Connection.NN());
 			} else {
 				folder = ValueHelper.i(Connection.Nb());
@@ -506,7 +506,7 @@ namespace DataProvider {
 			ExpressionList<IValueBag> result = new ExpressionList<IValueBag>();
 			string[] files = store.R();
 			options.e("@info", "1");
-			bool filtered = !ValueHelper.Ak(name);
+			bool filtered = !ValueHelper.IsNullOrEmpty(name);
 			foreach (string file in files) {
 				string baseName = GetBaseName(file);
 				if (filtered && !baseName.ToLower().Equals(name.ToLower())) {
@@ -547,11 +547,11 @@ namespace DataProvider {
 			ExpressionList<string> seen = new ExpressionList<string>();
 			ExpressionList<IValueBag> result = new ExpressionList<IValueBag>();
 			ExpressionList<IValueBag> files = new ExpressionList<IValueBag>();
-			if (!ValueHelper.Ak(Connection.Nb())) {
+			if (!ValueHelper.IsNullOrEmpty(Connection.Nb())) {
 				files = LoadScriptFiles();
 			}
 			bool found = false;
-			bool filtered = !ValueHelper.Ak(name);
+			bool filtered = !ValueHelper.IsNullOrEmpty(name);
 			for (int index = 0; index < files.GetCount(); index++) {
 				IValueBag file = files.GetItem(index);
 				string tableName = GetBaseName(file.ks("mirorel:filename"));

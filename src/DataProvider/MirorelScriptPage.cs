@@ -98,7 +98,7 @@ namespace DataProvider
                 {
                     ElementNode print = new ElementNode(parent, "http://www.melmetro.com/ns?MirorelOps/v2/", "mirorel:print", "mirorel", "print", new NodeList(),
                             new NodeList(), -1, -1, this.parser, this.parser.blq);
-                    print.bkn.rY(text);
+                    print.bkn.Append(text);
                     ScriptRunner.F(print);
                     parent.i(print);
                     this.lastParent = parent;
@@ -118,7 +118,7 @@ namespace DataProvider
         {
             if (text == null || text.Length == 0)
                 return;
-            this.textBuffer.rY(text);
+            this.textBuffer.Append(text);
             this.AppendPrint(this.textBuffer.ToString());
             this.hasText = true;
             this.textBuffer.x(0);
@@ -163,7 +163,7 @@ namespace DataProvider
 
         public void OnCommentNode(string text)
         {
-            this.textBuffer.rY(text);
+            this.textBuffer.Append(text);
         }
 
         public void OnProcessingNode(string text)
@@ -177,7 +177,7 @@ namespace DataProvider
             {
                 ElementNode print = new ElementNode(parent, "http://www.melmetro.com/ns?MirorelOps/v2/", "mirorel:print", "mirorel", "print", new NodeList(),
                         new NodeList(), -1, -1, this.parser, this.parser.blq);
-                print.bkn.rY(new StringBuilder().Append("<!").Append(text).Append(">").ToString());
+                print.bkn.Append(new StringBuilder().Append("<!").Append(text).Append(">").ToString());
                 ScriptRunner.F(print);
                 parent.i(print);
             }
@@ -200,7 +200,7 @@ namespace DataProvider
             {
                 ElementNode print = new ElementNode(parent, "http://www.melmetro.com/ns?MirorelOps/v2/", "mirorel:print", "mirorel", "print", new NodeList(),
                         new NodeList(), -1, -1, this.parser, this.parser.blq);
-                print.bkn.rY(new StringBuilder().Append("<?").Append(text).Append("?>").ToString());
+                print.bkn.Append(new StringBuilder().Append("<?").Append(text).Append("?>").ToString());
                 ScriptRunner.F(print);
                 parent.i(print);
             }
@@ -322,9 +322,9 @@ namespace DataProvider
             context.SetResultCode(this.element.r);
             NodeList children = this.element.e();
             NodeEnumerator enumerator = children.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                ElementNode child = (ElementNode)enumerator.rj();
+                ElementNode child = (ElementNode)enumerator.GetCurrent();
                 ICacheWriter node = (ICacheWriter)child.v;
                 if (node != null)
                     node.Execute(context);
@@ -336,9 +336,9 @@ namespace DataProvider
             writer.WriteComment("mirorel:finally").NewLine();
             NodeList children = this.element.e();
             NodeEnumerator enumerator = children.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                ElementNode child = (ElementNode)enumerator.rj();
+                ElementNode child = (ElementNode)enumerator.GetCurrent();
                 ICacheWriter node = (ICacheWriter)child.v;
                 if (node != null)
                     node.WriteOutput(writer);
@@ -368,9 +368,9 @@ namespace DataProvider
             context.SetResultCode(this.element.r);
             NodeList children = this.element.e();
             NodeEnumerator enumerator = children.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                ElementNode child = (ElementNode)enumerator.rj();
+                ElementNode child = (ElementNode)enumerator.GetCurrent();
                 ICacheWriter node = (ICacheWriter)child.v;
                 if (node != null)
                     node.Execute(context);
@@ -382,9 +382,9 @@ namespace DataProvider
             writer.WriteComment("mirorel:first").NewLine();
             NodeList children = this.element.e();
             NodeEnumerator enumerator = children.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                ElementNode child = (ElementNode)enumerator.rj();
+                ElementNode child = (ElementNode)enumerator.GetCurrent();
                 ICacheWriter node = (ICacheWriter)child.v;
                 if (node != null)
                     node.WriteOutput(writer);
@@ -438,8 +438,8 @@ namespace DataProvider
         private void WriteHeader(ScriptContext context)
         {
             string styleSheet = (string)null;
-            this.output.rY("<html>\n");
-            this.output.rY(
+            this.output.Append("<html>\n");
+            this.output.Append(
                 "<head>\n<meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf8\" />");
             bool useDefaultStyle = true;
             if (context != null)
@@ -453,7 +453,7 @@ namespace DataProvider
                         if (styleSheet != null)
                         {
                             useDefaultStyle = false;
-                            this.output.rY("<link href=\"" + styleSheet +
+                            this.output.Append("<link href=\"" + styleSheet +
                                 "\" rel=\"stylesheet\" type=\"text/css\"></link>");
                         }
                     }
@@ -463,10 +463,10 @@ namespace DataProvider
                 }
             }
             if (useDefaultStyle)
-                this.output.rY(
+                this.output.Append(
                     "<style>table, td, th { font-family:verdana, arial; font-size:.85em; padding: 3; border:1px solid gainsboro; border-collapse: collapse} </style>\n");
-            this.output.rY("</head>\n");
-            this.output.rY("<body>\n");
+            this.output.Append("</head>\n");
+            this.output.Append("<body>\n");
         }
 
         public void ProcessItem(ScriptContext context, ElementInfo item)
@@ -486,12 +486,12 @@ namespace DataProvider
             if (this.rowCount == 1)
             {
                 if (this.tableOpen)
-                    this.output.rY("</table>");
-                this.output.rY("<table>");
-                this.output.rY(this.headerRow);
+                    this.output.Append("</table>");
+                this.output.Append("<table>");
+                this.output.Append(this.headerRow);
                 this.tableOpen = true;
             }
-            this.output.rY(this.dataRow);
+            this.output.Append(this.dataRow);
             this.Send(context);
         }
 
@@ -503,10 +503,10 @@ namespace DataProvider
                 this.headerWritten = true;
             }
             if (this.tableOpen)
-                this.output.rY("</table>");
+                this.output.Append("</table>");
             this.tableOpen = false;
-            this.output.rY("</body>\n");
-            this.output.rY("</html>\n");
+            this.output.Append("</body>\n");
+            this.output.Append("</html>\n");
             this.Send(context);
         }
 
@@ -567,13 +567,13 @@ namespace DataProvider
             }
             if (!this.tableOpen)
             {
-                this.output.rY("<table>\n");
+                this.output.Append("<table>\n");
                 this.tableOpen = true;
             }
-            this.output.rY("<tr><td>Error Code</td><td>Error Description</td></tr>\n");
-            this.output.rY("<tr><td>" + Helpers.i(
+            this.output.Append("<tr><td>Error Code</td><td>Error Description</td></tr>\n");
+            this.output.Append("<tr><td>" + Helpers.i(
                 error.k()) + "</td>");
-            this.output.rY("<td>" + Helpers.i(message) + "</td></tr>");
+            this.output.Append("<td>" + Helpers.i(message) + "</td></tr>");
             this.Send(context);
         }
 
@@ -593,9 +593,9 @@ namespace DataProvider
             this.app = null;
             string caseMode = null;
             NodeEnumerator enumerator = this.T.E.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                AttributeNode attribute = (AttributeNode)enumerator.rj();
+                AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
                 if (StringHelper.i(name, "attr"))
@@ -631,9 +631,9 @@ namespace DataProvider
             this.T = element;
             this.app = null;
             NodeEnumerator enumerator = this.T.E.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                AttributeNode attribute = (AttributeNode)enumerator.rj();
+                AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
                 if (StringHelper.i(name, "attr"))
@@ -659,9 +659,9 @@ namespace DataProvider
             this.T = element;
             this.app = null;
             NodeEnumerator enumerator = this.T.E.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                AttributeNode attribute = (AttributeNode)enumerator.rj();
+                AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
                 if (StringHelper.i(name, "attr"))
@@ -689,9 +689,9 @@ namespace DataProvider
             this.T = element;
             this.app = null;
             NodeEnumerator enumerator = this.T.E.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                AttributeNode attribute = (AttributeNode)enumerator.rj();
+                AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
                 if (StringHelper.i(name, "attr"))
@@ -720,9 +720,9 @@ namespace DataProvider
             this.element = element;
             this.workingDirectory = this.element.q.blu;
             NodeEnumerator enumerator = this.element.E.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                AttributeNode attribute = (AttributeNode)enumerator.rj();
+                AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
                 if (name.ToLower().StartsWith("file") || name.ToLower().StartsWith(
@@ -810,9 +810,9 @@ namespace DataProvider
             this.element = element;
             this.workingDirectory = this.element.q.blu;
             NodeEnumerator enumerator = this.element.E.R();
-            while (enumerator.rI())
+            while (enumerator.MoveNext())
             {
-                AttributeNode attribute = (AttributeNode)enumerator.rj();
+                AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
                 if (name.ToLower().StartsWith("file") || name.ToLower().StartsWith(

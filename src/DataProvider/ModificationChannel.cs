@@ -111,10 +111,10 @@ namespace DataProvider
             {
                 if (cols.T() > 0)
                 {
-                    cols.rY(", ");
+                    cols.Append(", ");
                 }
 
-                cols.rY("[").rY(columns.GetItem(i)).rY("]");
+                cols.Append("[").Append(columns.GetItem(i)).Append("]");
 
                 i++;
             }
@@ -126,8 +126,8 @@ namespace DataProvider
                 // Inserts into the real_table all the rows of the temp table.
                 SqlTextBuilder q = new SqlTextBuilder();
 
-                q.rY("INSERT INTO [").rY(tableName).rY("] (").rY(cols.ToString()).rY(") ");
-                q.rY("SELECT ").rY(cols.ToString()).rY(" FROM [").rY(tempTableName).rY("]");
+                q.Append("INSERT INTO [").Append(tableName).Append("] (").Append(cols.ToString()).Append(") ");
+                q.Append("SELECT ").Append(cols.ToString()).Append(" FROM [").Append(tempTableName).Append("]");
 
                 query = q.ToString();
             }
@@ -136,8 +136,8 @@ namespace DataProvider
                 // Updates the real_table with the rows of the temp table.
                 SqlTextBuilder q = new SqlTextBuilder();
 
-                q.rY("UPDATE [").rY(tableName).rY("] (").rY(cols.ToString()).rY(") ");
-                q.rY("SELECT ").rY(cols.ToString()).rY(" FROM [").rY(tempTableName).rY("]");
+                q.Append("UPDATE [").Append(tableName).Append("] (").Append(cols.ToString()).Append(") ");
+                q.Append("SELECT ").Append(cols.ToString()).Append(" FROM [").Append(tempTableName).Append("]");
 
                 query = q.ToString();
             }
@@ -146,8 +146,8 @@ namespace DataProvider
                 // Deletes the data in the temp table from the real table.
                 SqlTextBuilder q = new SqlTextBuilder();
 
-                q.rY("DELETE FROM [").rY(tableName).rY("] ");
-                q.rY("WHERE EXISTS SELECT ").rY(cols.ToString()).rY(" FROM [").rY(tempTableName).rY("]");
+                q.Append("DELETE FROM [").Append(tableName).Append("] ");
+                q.Append("WHERE EXISTS SELECT ").Append(cols.ToString()).Append(" FROM [").Append(tempTableName).Append("]");
 
                 query = q.ToString();
             }

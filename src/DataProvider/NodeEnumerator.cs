@@ -20,10 +20,8 @@ namespace DataProvider
             return index < items.Length;
         }
         public bool HasNext() { return MoveNext(); }
-        public bool rI() { return MoveNext(); }
 
         public object GetCurrent() { return items[index]; }
         public object Next() { return GetCurrent(); }
-        public object rj() { return GetCurrent(); }
     }
 }

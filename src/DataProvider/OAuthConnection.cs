@@ -420,7 +420,7 @@ namespace DataProvider
                     {
                         if (suppressErrors)
                         {
-                            throw ErrorFactory3.A("OauthException", "An error was encountered when reading the OAuthSettings: [{0}]", new object[] { ValueHelper.lT(e) });
+                            throw ErrorFactory3.A("OauthException", "An error was encountered when reading the OAuthSettings: [{0}]", new object[] { ValueHelper.GetErrorMessage(e) });
                         }
                     }
                     finally
@@ -451,7 +451,7 @@ namespace DataProvider
         /// </summary> 
         private void SaveSettingsFile()
         {
-            if (ValueHelper.Ak(settingsPath))
+            if (ValueHelper.IsNullOrEmpty(settingsPath))
             {
                 return;
             }
@@ -470,29 +470,29 @@ namespace DataProvider
             {
                 SqlTextBuilder outputFileStrBuff = new SqlTextBuilder();
                 string newLine = Environment.NewLine;
-                if (!ValueHelper.Ak(GetProperty("_persist_token_timestamp")))
+                if (!ValueHelper.IsNullOrEmpty(GetProperty("_persist_token_timestamp")))
                 {
-                    outputFileStrBuff.rY("_persist_token_timestamp").rY("=").rY(GetProperty("_persist_token_timestamp")).rY(newLine);
+                    outputFileStrBuff.Append("_persist_token_timestamp").Append("=").Append(GetProperty("_persist_token_timestamp")).Append(newLine);
                 }
-                if (!ValueHelper.Ak(GetProperty("_persist_oauthexpiresin")))
+                if (!ValueHelper.IsNullOrEmpty(GetProperty("_persist_oauthexpiresin")))
                 {
-                    outputFileStrBuff.rY("_persist_oauthexpiresin").rY("=").rY(GetProperty("_persist_oauthexpiresin")).rY(newLine);
+                    outputFileStrBuff.Append("_persist_oauthexpiresin").Append("=").Append(GetProperty("_persist_oauthexpiresin")).Append(newLine);
                 }
-                if (!ValueHelper.Ak(GetProperty("_persist_oauthaccesstoken")))
+                if (!ValueHelper.IsNullOrEmpty(GetProperty("_persist_oauthaccesstoken")))
                 {
-                    outputFileStrBuff.rY("_persist_oauthaccesstoken").rY("=").rY(GetProperty("_persist_oauthaccesstoken")).rY(newLine);
+                    outputFileStrBuff.Append("_persist_oauthaccesstoken").Append("=").Append(GetProperty("_persist_oauthaccesstoken")).Append(newLine);
                 }
-                if (!ValueHelper.Ak(GetProperty("_persist_oauthrefreshtoken")))
+                if (!ValueHelper.IsNullOrEmpty(GetProperty("_persist_oauthrefreshtoken")))
                 {
-                    outputFileStrBuff.rY("_persist_oauthrefreshtoken").rY("=").rY(GetProperty("_persist_oauthrefreshtoken")).rY(newLine);
+                    outputFileStrBuff.Append("_persist_oauthrefreshtoken").Append("=").Append(GetProperty("_persist_oauthrefreshtoken")).Append(newLine);
                 }
-                if (!ValueHelper.Ak(GetProperty("_persist_oauthaccesstokensecret")))
+                if (!ValueHelper.IsNullOrEmpty(GetProperty("_persist_oauthaccesstokensecret")))
                 {
-                    outputFileStrBuff.rY("_persist_oauthaccesstokensecret").rY("=").rY(GetProperty("_persist_oauthaccesstokensecret")).rY(newLine);
+                    outputFileStrBuff.Append("_persist_oauthaccesstokensecret").Append("=").Append(GetProperty("_persist_oauthaccesstokensecret")).Append(newLine);
                 }
-                if (!ValueHelper.Ak(GetProperty("_persist_oauthserverurl")))
+                if (!ValueHelper.IsNullOrEmpty(GetProperty("_persist_oauthserverurl")))
                 {
-                    outputFileStrBuff.rY("_persist_oauthserverurl").rY("=").rY(GetProperty("_persist_oauthserverurl"));
+                    outputFileStrBuff.Append("_persist_oauthserverurl").Append("=").Append(GetProperty("_persist_oauthserverurl"));
                 }
                 ValueHelper.F(outputFileStrBuff.ToString(), settingsPath);
             }
@@ -500,7 +500,7 @@ namespace DataProvider
             {
                 if (suppressErrors)
                 {
-                    throw ErrorFactory3.A("OauthException", "An error was encountered when writing the OAuthSettings to disk: [{0}]", new object[] { ValueHelper.lT(e) });
+                    throw ErrorFactory3.A("OauthException", "An error was encountered when writing the OAuthSettings to disk: [{0}]", new object[] { ValueHelper.GetErrorMessage(e) });
                 }
             }
         }
@@ -527,7 +527,7 @@ namespace DataProvider
 
                 string oAuthClientId = GetProperty("oauthclientid");
                 string oAuthClientSecret = GetProperty("oauthclientsecret");
-                bool connStringAccessToken = !ValueHelper.Ak(GetProperty(""));
+                bool connStringAccessToken = !ValueHelper.IsNullOrEmpty(GetProperty(""));
                 bool hasEmbeddedOAuthToken = MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(EvdeFen.Sql.DbOptions.HasEmbeddedOAuthToken);
                 if (!((oAuthClientId.Length > 0 && oAuthClientSecret.Length > 0) ||
                     (hasEmbeddedOAuthToken) || (connStringAccessToken)))
@@ -723,7 +723,7 @@ namespace DataProvider
         private int GetInitiateOAuthMode()
         {
             string initiateOAuthVal = GetProperty("initiateoauth");
-            if (ValueHelper.Ak(initiateOAuthVal) ||
+            if (ValueHelper.IsNullOrEmpty(initiateOAuthVal) ||
                     StringHelper.i(initiateOAuthVal, ("OFF")))
             {
                 return 0;
@@ -763,7 +763,7 @@ namespace DataProvider
         private bool HasXAuthProperties()
         {
             string XAuthProps = MySqlProviderOptions.OptionBuilder.GetConfigAsString(EvdeFen.Sql.DbOptions.XAuthProperties);
-            if (!ValueHelper.Ak(XAuthProps))
+            if (!ValueHelper.IsNullOrEmpty(XAuthProps))
             {
                 return true;
             }
@@ -780,7 +780,7 @@ namespace DataProvider
         private bool HasXAuthValues()
         {
             string OAuthProps = MySqlProviderOptions.OptionBuilder.GetConfigAsString(EvdeFen.Sql.DbOptions.XAuthProperties);
-            if (!ValueHelper.Ak(OAuthProps))
+            if (!ValueHelper.IsNullOrEmpty(OAuthProps))
             {
                 string[] OAuthPropsArr = ValueHelper.X(OAuthProps, true, ',');
                 for (int i = 0; i < OAuthPropsArr.Length; i++)
@@ -845,25 +845,25 @@ namespace DataProvider
             {
                 IValueBag rs = spRs.GetItem(0);
                 string tempValue = rs.ks(("oauthaccesstoken"));
-                if (!ValueHelper.Ak(tempValue))
+                if (!ValueHelper.IsNullOrEmpty(tempValue))
                 {
                     Connection.StoreConnectionProperty("oauthaccesstoken", tempValue);
                     Connection.StoreConnectionProperty(("_persist_oauthaccesstoken"), tempValue);
                 }
                 tempValue = rs.ks(("oauthaccesstokensecret"));
-                if (!ValueHelper.Ak(tempValue))
+                if (!ValueHelper.IsNullOrEmpty(tempValue))
                 {
                     Connection.StoreConnectionProperty("oauthaccesstokensecret", tempValue);
                     Connection.StoreConnectionProperty(("_persist_oauthaccesstokensecret"), tempValue);
                 }
                 tempValue = rs.ks(("oauthrefreshtoken"));
-                if (!ValueHelper.Ak(tempValue))
+                if (!ValueHelper.IsNullOrEmpty(tempValue))
                 {
                     Connection.StoreConnectionProperty("oauthrefreshtoken", tempValue);
                     Connection.StoreConnectionProperty(("_persist_oauthrefreshtoken"), tempValue);
                 }
                 tempValue = rs.ks(("expiresin"));
-                if (!ValueHelper.Ak(tempValue))
+                if (!ValueHelper.IsNullOrEmpty(tempValue))
                 {
                     Connection.StoreConnectionProperty("expiresin", tempValue);
                     Connection.StoreConnectionProperty(("_persist_oauthexpiresin"), tempValue);

@@ -15,7 +15,7 @@ namespace DataProvider
 				if (flag)
 				{
 					f.FindItem("").Xb("Content-Type", this.GetContentType(f));
-					flag = (!ValueHelper.Ak(this.VersionString) && !this.VersionString.Equals("4.0"));
+					flag = (!ValueHelper.IsNullOrEmpty(this.VersionString) && !this.VersionString.Equals("4.0"));
 					if (flag)
 					{
 						f.FindItem("").Xb("DataServiceVersion", this.VersionString + ";");
@@ -153,15 +153,15 @@ namespace DataProvider
 					{
 						text = JsonFormatter.y(j.k());
 						string text2 = JsonFormatter.y(j.f());
-						this.Output.rY("{\r\n");
+						this.Output.Append("{\r\n");
 						flag = (this.ProtocolVersion == ODataWriterBase.Version3);
 						if (flag)
 						{
-							this.Output.rY("\"odata.error\": {\r\n");
+							this.Output.Append("\"odata.error\": {\r\n");
 						}
 						else
 						{
-							this.Output.rY("\"error\": {\r\n");
+							this.Output.Append("\"error\": {\r\n");
 						}
 						this.WriteStringProperty("code", text);
 						this.WriteSeparator();
@@ -172,29 +172,29 @@ namespace DataProvider
 						}
 						else
 						{
-							this.Output.rY("\"message\": {\r\n");
+							this.Output.Append("\"message\": {\r\n");
 							this.WriteStringProperty("lang", "en-US");
 							this.WriteSeparator();
 							this.WriteStringProperty("value", text2);
-							this.Output.rY("\r\n}");
+							this.Output.Append("\r\n}");
 						}
-						this.Output.rY("\r\n}");
-						this.Output.rY("\r\n}");
+						this.Output.Append("\r\n}");
+						this.Output.Append("\r\n}");
 					}
 					else
 					{
 						f.FindItem("").Xb("Content-Type", "application/xml");
-						this.Output.rY("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
-						this.Output.rY("<error xmlns=\"" + this.GetMetadataNamespace() + "\">\r\n");
-						this.Output.rY("<code>").rY(Helpers.i(j.k())).rY("</code>\r\n");
-						this.Output.rY("<message");
+						this.Output.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
+						this.Output.Append("<error xmlns=\"" + this.GetMetadataNamespace() + "\">\r\n");
+						this.Output.Append("<code>").Append(Helpers.i(j.k())).Append("</code>\r\n");
+						this.Output.Append("<message");
 						flag = (this.ProtocolVersion <= ODataWriterBase.Version3);
 						if (flag)
 						{
-							this.Output.rY(" xml:lang=\"en-US\"");
+							this.Output.Append(" xml:lang=\"en-US\"");
 						}
-						this.Output.rY(">").rY(Helpers.i(j.f())).rY("</message>\r\n");
-						this.Output.rY("</error>");
+						this.Output.Append(">").Append(Helpers.i(j.f())).Append("</message>\r\n");
+						this.Output.Append("</error>");
 					}
 					this.FlushResponse(f);
 				}
@@ -205,7 +205,7 @@ namespace DataProvider
 		}
 		protected internal void WriteSeparator()
 		{
-			this.Output.rY(", ");
+			this.Output.Append(", ");
 		}
 		protected internal void WriteStringProperty(string f, string j)
 		{
@@ -224,46 +224,46 @@ namespace DataProvider
 				flag = (f != null);
 				if (flag)
 				{
-					this.Output.rY("\"").rY(f).rY("\": ");
+					this.Output.Append("\"").Append(f).Append("\": ");
 					flag = (k == null);
 					if (flag)
 					{
-						this.Output.rY("null");
+						this.Output.Append("null");
 					}
 					else
 					{
 						flag = (j.Equals("string") || j.Equals("double"));
 						if (flag)
 						{
-							this.Output.rY("\"").rY(JsonFormatter.y(k)).rY("\"");
+							this.Output.Append("\"").Append(JsonFormatter.y(k)).Append("\"");
 						}
 						else
 						{
 							flag = (j.Equals("datetime") || j.Equals("date"));
 							if (flag)
 							{
-								this.Output.rY("\"").rY(ODataWriterBase.FormatValue(k, this.ProtocolVersion)).rY("\"");
+								this.Output.Append("\"").Append(ODataWriterBase.FormatValue(k, this.ProtocolVersion)).Append("\"");
 							}
 							else
 							{
 								flag = (j.Equals("int") || j.Equals("int16") || j.Equals("int32") || j.Equals("int64") || j.Equals("integer") || j.Equals("long"));
 								if (flag)
 								{
-									this.Output.rY(k);
+									this.Output.Append(k);
 								}
 								else
 								{
 									flag = (j.Equals("bool") || j.Equals("boolean"));
 									if (flag)
 									{
-										this.Output.rY(JsonFormatter.F(k));
+										this.Output.Append(JsonFormatter.F(k));
 									}
 									else
 									{
 										flag = j.Equals("decimal");
 										if (flag)
 										{
-											this.Output.rY(JsonFormatter.y(k));
+											this.Output.Append(JsonFormatter.y(k));
 										}
 									}
 								}
@@ -278,7 +278,7 @@ namespace DataProvider
 			checked
 			{
 				ElementInfo t = f.FindItem("");
-				bool flag = ValueHelper.Ak(f.GetMetaItem().XX("odata:defaultversion", true));
+				bool flag = ValueHelper.IsNullOrEmpty(f.GetMetaItem().XX("odata:defaultversion", true));
 				if (!flag)
 				{
 					this.ProtocolVersion = this.ParseVersion(f.GetMetaItem().XX("odata:defaultversion", true), ODataWriterBase.Version4);
@@ -286,16 +286,16 @@ namespace DataProvider
 				flag = (t != null);
 				if (flag)
 				{
-					flag = ValueHelper.Ak(t.d("OData-MaxVersion"));
+					flag = ValueHelper.IsNullOrEmpty(t.d("OData-MaxVersion"));
 					if (flag)
 					{
-						flag = ValueHelper.Ak(t.d("MaxDataServiceVersion"));
+						flag = ValueHelper.IsNullOrEmpty(t.d("MaxDataServiceVersion"));
 						if (flag)
 						{
-							flag = ValueHelper.Ak(t.d("OData-Version"));
+							flag = ValueHelper.IsNullOrEmpty(t.d("OData-Version"));
 							if (flag)
 							{
-								flag = ValueHelper.Ak(t.d("DataServiceVersion"));
+								flag = ValueHelper.IsNullOrEmpty(t.d("DataServiceVersion"));
 								if (!flag)
 								{
 									this.ProtocolVersion = this.ParseVersion(t.d("DataServiceVersion"), this.ProtocolVersion);

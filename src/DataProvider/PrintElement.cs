@@ -8,10 +8,10 @@ namespace DataProvider {
         internal bool printToFeed = false;
         public PrintElement(ElementNode options) {
             element = options;
-            this.content.rY(element.bkn);
+            this.content.Append(element.bkn);
             NodeEnumerator ot = element.E.R();
-            while (ot.rI()) {
-                AttributeNode ps = (AttributeNode)ot.rj();
+            while (ot.MoveNext()) {
+                AttributeNode ps = (AttributeNode)ot.GetCurrent();
                 string vE = ps.d();
                 string vC = ps.h();
                 if (StringHelper.i(vE, "printtofeed") && vC.ToLower().Equals("true")) {
@@ -24,7 +24,7 @@ namespace DataProvider {
             }
         }
         internal void AppendContent(string stmt) {
-            this.content.rY(stmt);
+            this.content.Append(stmt);
         }
         public void Execute(ScriptContext pool) {
             pool.Flush();

@@ -35,12 +35,12 @@ namespace DataProvider
                     }
                 }
                 connection.ApplyStoredSettings();
-                bool flag2 = !ValueHelper.Ak(connection.GetConnectionProperty("Normalizeschema"));
+                bool flag2 = !ValueHelper.IsNullOrEmpty(connection.GetConnectionProperty("Normalizeschema"));
                 if (flag2)
                 {
                     connection.SetConnectionProperty("NormalizeSchema", "true");
                 }
-                flag2 = !ValueHelper.Ak(connection.GetConnectionProperty("NormalizeQuery"));
+                flag2 = !ValueHelper.IsNullOrEmpty(connection.GetConnectionProperty("NormalizeQuery"));
                 if (flag2)
                 {
                     connection.SetConnectionProperty("NormalizeQuery", "true");
@@ -62,7 +62,7 @@ namespace DataProvider
                 string name = writer.GetStringAt("paramname", i);
                 object value = writer.GetStringAt("paramvalue", i);
                 QueryParameter queryParameter = new QueryParameter(name, 16, value);
-                bool flag = num2 >= i && !ValueHelper.Ak(writer.GetStringAt("paramtype", i));
+                bool flag = num2 >= i && !ValueHelper.IsNullOrEmpty(writer.GetStringAt("paramtype", i));
                 if (flag)
                 {
                     int dataType = ColumnMetadataFactory.GetTypeCode(writer.GetStringAt("paramtype", i));
@@ -105,9 +105,9 @@ namespace DataProvider
                     bool flag2 = builder.T() > 0;
                     if (flag2)
                     {
-                        builder.rY(",");
+                        builder.Append(",");
                     }
-                    builder.rY(text);
+                    builder.Append(text);
                     bag.XE("prov:" + text + "@type", "" + dataTypeName);
                     bag.XE("prov:" + text + "@iskey", "" + isKey);
                     bag.XE("prov:" + text + "@hidden", "" + flag);
@@ -128,7 +128,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("provider", ValueHelper.lT(ex));
+                throw new ProviderException("provider", ValueHelper.GetErrorMessage(ex));
             }
             bag.XE("prov:count", "" + num);
         }

@@ -13,8 +13,8 @@ namespace DataProvider {
         public PushElement(ElementNode options) {
             element = options;
             NodeEnumerator ot = element.E.R();
-            while (ot.rI()) {
-                AttributeNode ps = (AttributeNode)ot.rj();
+            while (ot.MoveNext()) {
+                AttributeNode ps = (AttributeNode)ot.GetCurrent();
                 string vE = ps.d();
                 string vC = ps.h();
                 if (StringHelper.i(vE, "item")) {
@@ -124,8 +124,8 @@ namespace DataProvider {
             }
             NodeList ns = element.e();
             NodeEnumerator ot = ns.R();
-            while (ot.rI()) {
-                ElementNode vI = (ElementNode)ot.rj();
+            while (ot.MoveNext()) {
+                ElementNode vI = (ElementNode)ot.GetCurrent();
                 ICacheWriter rB = (ICacheWriter)vI.v;
                 if (rB != null) {
                     rB.Execute(c);
@@ -142,8 +142,8 @@ namespace DataProvider {
                 fm.Truncate(1).Write("/*@*/) {/*@*/").NewLine().Indent();
                 fm.Write("/*@*/protected void execChildren/*@*//*#, delegate#*/(MIRORELIntContext ").Write(fm.NextVarName()).Write(") throws MIRORELException {").NewLine().Indent();
                 NodeEnumerator ot = k_.R();
-                while (ot.rI()) {
-                    ElementNode vI = (ElementNode)ot.rj();
+                while (ot.MoveNext()) {
+                    ElementNode vI = (ElementNode)ot.GetCurrent();
                     ICacheWriter rB = (ICacheWriter)vI.v;
                     if (rB != null) {
                         rB.WriteOutput(fm);

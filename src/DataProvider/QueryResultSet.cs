@@ -450,7 +450,7 @@ namespace DataProvider
                 }
                 catch (System.Exception ex)
                 {
-                    base.Connection.WriteLog("Error: " + ValueHelper.lT(ex), 0);
+                    base.Connection.WriteLog("Error: " + ValueHelper.GetErrorMessage(ex), 0);
                     throw new ProviderException("", ExceptionFormatter.e(ex));
                 }
             }

@@ -24,8 +24,8 @@ namespace DataProvider {
             element = options;
             catches = new NodeList();
             NodeEnumerator ot = element.E.R();
-            while (ot.rI()) {
-                AttributeNode ps = (AttributeNode)ot.rj();
+            while (ot.MoveNext()) {
+                AttributeNode ps = (AttributeNode)ot.GetCurrent();
                 string vE = ps.d();
                 string vC = ps.h();
                 if (StringHelper.i(vE, "templatedata")) {

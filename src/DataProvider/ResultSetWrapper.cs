@@ -190,17 +190,17 @@ namespace DataProvider {
                                 string tableName = meta.GetExtraInfo("InternalTableName");
                                 string key;
 
-                                if (!ValueHelper.Ak(tableName)) {
+                                if (!ValueHelper.IsNullOrEmpty(tableName)) {
                                     key = tableName;
                                 }
                                 else {
                                     key = meta.GetTableAlias();
-                                    if (ValueHelper.Ak(key)) {
+                                    if (ValueHelper.IsNullOrEmpty(key)) {
                                         SqlTable table = this.Statement.GetTable();
                                         key = (table != null)?table.GetAlias():null;
                                     }
                                 }
-                                if (!ValueHelper.Ak(key)) {
+                                if (!ValueHelper.IsNullOrEmpty(key)) {
                                     name = key.ToLower() + "." + name;
                                 }
                                 if (!dictionary.ContainsKey(name)) {
@@ -236,14 +236,14 @@ namespace DataProvider {
                         if (meta == null || !meta.EvaluateFormula || meta.Formula == null) {
                             String ckey = this.useAliases ? column.GetAlias() : column.GetColumnName();
                             if (isJoinQuery) {
-                                if (ValueHelper.Ak(tableName)) {
+                                if (ValueHelper.IsNullOrEmpty(tableName)) {
                                     SqlTable table = column.GetTable();
                                     if (table == null) {
                                         table = statementTable;
                                     }
                                     if (table != null) {
                                         String prefTableName = table.GetAlias();
-                                        if (!ValueHelper.Ak(prefTableName))
+                                        if (!ValueHelper.IsNullOrEmpty(prefTableName))
                                         {
                                             ckey = prefTableName.ToLower() + "." + ckey;
                                         }
@@ -268,10 +268,10 @@ namespace DataProvider {
                         } else {
                             String ckey = column.GetAlias();
                             if (isJoinQuery) {
-                                if (ValueHelper.Ak(tableName)) {
+                                if (ValueHelper.IsNullOrEmpty(tableName)) {
                                     if (statementTable != null) {
                                         String prefTableName = statementTable.GetAlias();
-                                        if (!ValueHelper.Ak(prefTableName))
+                                        if (!ValueHelper.IsNullOrEmpty(prefTableName))
                                         {
                                             ckey = prefTableName.ToLower() + "." + ckey;
                                         }

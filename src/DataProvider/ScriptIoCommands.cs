@@ -14,16 +14,16 @@ namespace DataProvider
 		{
 			IValueBag input = writer.GetInputItem();
 			string id = writer.GetString("connectionid");
-			HttpConnection http = new HttpConnection(input, ValueHelper.Ak(id) ? null : id, "http");
+			HttpConnection http = new HttpConnection(input, ValueHelper.IsNullOrEmpty(id) ? null : id, "http");
 			string data = writer.GetString("data");
 			string text = http.Send(writer.GetString("method"), writer.GetString("url"), data == null ? null : Encoding.UTF8.GetBytes(data), writer.GetString("contenttype"));
 			IValueBag result = writer.GetResultItem();
 			result.XE("http:statuscode", "" + http.GetStatusCode());
 			result.XE("http:content", text);
 			NodeEnumerator names = http.GetResponseHeaders().GetKeys();
-			while (names.rI())
+			while (names.MoveNext())
 			{
-				string name = (string)names.rj();
+				string name = (string)names.GetCurrent();
 				result.XE("header:" + name.ToLowerInvariant(), "" + http.GetResponseHeaders().U(name));
 			}
 			writer.Flush();

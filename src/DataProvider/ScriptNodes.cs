@@ -58,7 +58,7 @@ namespace DataProvider {
             NodeList children = element.e();
             for (int i = 0; i < children.Count(); i++) {
                 RestrictKeyword restrict = ((ElementNode)children.ItemAt(i)).v as RestrictKeyword;
-                if (restrict != null && restrict.CompilePhase == 0 && !restrict.IsAuthorized(context)) throw new ProviderException("mirorel:restrict", ValueHelper.Ak(restrict.GetAuthorizedUser()) ? "Unauthorized." : restrict.GetAuthorizedUser());
+                if (restrict != null && restrict.CompilePhase == 0 && !restrict.IsAuthorized(context)) throw new ProviderException("mirorel:restrict", ValueHelper.IsNullOrEmpty(restrict.GetAuthorizedUser()) ? "Unauthorized." : restrict.GetAuthorizedUser());
             }
             try { ScriptRunner.ExecuteChildren(element, context); }
             catch (TagEvaluationException) { }

@@ -14,9 +14,9 @@ namespace DataProvider
 		public SelectTag(ElementNode ele)
 		{
 			node = ele;
-			for (NodeEnumerator en = node.E.R(); en.rI();)
+			for (NodeEnumerator en = node.E.R(); en.MoveNext();)
 			{
-				AttributeNode attr = (AttributeNode) en.rj();
+				AttributeNode attr = (AttributeNode) en.GetCurrent();
 				string name = attr.d();
 				string val = attr.h();
 
@@ -58,9 +58,9 @@ namespace DataProvider
 				if (nameWorked != null)
 				{
 					NodeList subeles = node.e();
-					for (NodeEnumerator eni = subeles.R(); eni.rI();)
+					for (NodeEnumerator eni = subeles.R(); eni.MoveNext();)
 					{
-						ElementNode sube = (ElementNode) eni.rj();
+						ElementNode sube = (ElementNode) eni.GetCurrent();
 						if (sube.v is ICustomTag)
 						{
 							ICustomTag subele = (ICustomTag) sube.v;
@@ -151,9 +151,9 @@ namespace DataProvider
 			mtw.WriteFormat("if ({0} != null) ", namewName).Write("{").NewLine().Indent();
 
 			NodeList subeles = node.e();
-			for (NodeEnumerator eni = subeles.R(); eni.rI();)
+			for (NodeEnumerator eni = subeles.R(); eni.MoveNext();)
 			{
-				ElementNode sube = (ElementNode) eni.rj();
+				ElementNode sube = (ElementNode) eni.GetCurrent();
 				if (sube.v is ICustomTag)
 				{
 					ICustomTag subele = (ICustomTag) sube.v;

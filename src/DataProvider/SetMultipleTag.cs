@@ -24,9 +24,9 @@ namespace DataProvider
 			string setItem = node.N();
 			string ns = null;
 
-			for (NodeEnumerator en = node.E.R(); en.rI();)
+			for (NodeEnumerator en = node.E.R(); en.MoveNext();)
 			{
-				AttributeNode attr = (AttributeNode) en.rj();
+				AttributeNode attr = (AttributeNode) en.GetCurrent();
 				string name = attr.d();
 				string val = attr.h();
 				if (name.Equals("item"))
@@ -73,7 +73,7 @@ namespace DataProvider
 			}
 			catch (ProviderException ibre)
 			{
-				throw new MirorelSyntaxException("mirorel:setm", "Failed to execute set code: \"" + setm.code + "\". Error: " + ValueHelper.lT(ibre), setm.node);
+				throw new MirorelSyntaxException("mirorel:setm", "Failed to execute set code: \"" + setm.code + "\". Error: " + ValueHelper.GetErrorMessage(ibre), setm.node);
 			}
 		}
 
@@ -88,7 +88,7 @@ namespace DataProvider
 				for (int i = 0; i < lines.Length; i++)
 				{
 					string line = lines[i];
-					if (ValueHelper.Ak(line))
+					if (ValueHelper.IsNullOrEmpty(line))
 					{
 						continue;
 					}

@@ -22,9 +22,9 @@ namespace DataProvider
 			string copyFrom = null;
 			string ns = null;
 
-			for (NodeEnumerator en = node.E.R(); en.rI();)
+			for (NodeEnumerator en = node.E.R(); en.MoveNext();)
 			{
-				AttributeNode attrs = (AttributeNode) en.rj();
+				AttributeNode attrs = (AttributeNode) en.GetCurrent();
 				string name = attrs.d();
 				string value = attrs.h();
 				if (name.Equals("item"))
@@ -186,9 +186,9 @@ namespace DataProvider
 					baos = context.GetCallerInternal();
 					context.SetCallerContext(sos);
 					// Calling all sub mirorel-tags
-					for (NodeEnumerator eni = node.e().R(); eni.rI();)
+					for (NodeEnumerator eni = node.e().R(); eni.MoveNext();)
 					{
-						ElementNode sube = (ElementNode) eni.rj();
+						ElementNode sube = (ElementNode) eni.GetCurrent();
 						if (sube.v != null)
 						{
 							((ICacheWriter) sube.v).Execute(context);
@@ -235,9 +235,9 @@ namespace DataProvider
 				mtw.WriteName().Write(".setTemplateStream(memStream)").EndStatement();
 				
 				// ...execute the children...
-				for (NodeEnumerator eni = node.e().R(); eni.rI();)
+				for (NodeEnumerator eni = node.e().R(); eni.MoveNext();)
 				{
-					ElementNode sube = (ElementNode) eni.rj();
+					ElementNode sube = (ElementNode) eni.GetCurrent();
 					if (sube.v != null)
 					{
 						((ICacheWriter) sube.v).WriteOutput(mtw);

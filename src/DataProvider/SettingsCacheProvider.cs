@@ -39,7 +39,7 @@ namespace DataProvider
         public override string GetValue(string attrname, bool eval)
         {
             int index = 1;
-            bool invalidChange = ValueHelper.Ak(attrname);
+            bool invalidChange = ValueHelper.IsNullOrEmpty(attrname);
             if (!invalidChange)
             {
                 string[] parts = ValueHelper.X(attrname, true, '#');
@@ -104,7 +104,7 @@ namespace DataProvider
             NodeList names = new NodeList();
             try
             {
-                if (ValueHelper.Ak(attrname))
+                if (ValueHelper.IsNullOrEmpty(attrname))
                     attrname = "*";
                 NodeList res = LoadSettings(context, this).B("settings:" + attrname);
                 object el;

@@ -12,20 +12,20 @@ namespace DataProvider
         private ProviderException error = null;
         private void WriteStart(string name)
         {
-            buffer.rY('<').rY(name).rY(" xmlns='").rY("http://ns.provider.example/ops/v2/anonymous/").rY("'>");
+            buffer.Append('<').Append(name).Append(" xmlns='").Append("http://ns.provider.example/ops/v2/anonymous/").Append("'>");
         }
         private void WriteEnvelopeStart(ScriptContext context)
         {
-            buffer.rY("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
-            buffer.rY("<soap:Envelope xmlns:soap='").rY("http://schemas.xmlsoap.org/soap/envelope/").rY("'>").rY("<soap:Body>");
+            buffer.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+            buffer.Append("<soap:Envelope xmlns:soap='").Append("http://schemas.xmlsoap.org/soap/envelope/").Append("'>").Append("<soap:Body>");
         }
         private void WriteEnd(string name)
         {
-            buffer.rY("</").rY(name).rY(">");
+            buffer.Append("</").Append(name).Append(">");
         }
         private void WriteEnvelopeEnd()
         {
-            buffer.rY("</soap:Body></soap:Envelope>");
+            buffer.Append("</soap:Body></soap:Envelope>");
         }
         public void ProcessItem(ScriptContext context, ElementInfo item)
         {
@@ -73,7 +73,7 @@ namespace DataProvider
         }
         private void WriteItem(ElementInfo item)
         {
-            buffer.rY("<Item>");
+            buffer.Append("<Item>");
             NodeList attrs = item.B("*");
             if (attrs.h() > 0)
                 attrs.Sort();
@@ -82,7 +82,7 @@ namespace DataProvider
             {
                 for (int j = 0; j < attrs.h(); j++)
                 {
-                    buffer.rY("<Attr>").rY("<Name");
+                    buffer.Append("<Attr>").Append("<Name");
                     string key = (string)attrs.B(j);
                     int bIdx = key.IndexOf(':');
                     if (bIdx > 0)
@@ -93,15 +93,15 @@ namespace DataProvider
                         {
                             xnamespace = "http://backend.userland.com/rss2";
                         }
-                        buffer.rY(" xmlns:").rY(prefix).rY("='").rY(xnamespace).rY("'");
+                        buffer.Append(" xmlns:").Append(prefix).Append("='").Append(xnamespace).Append("'");
                     }
-                    buffer.rY(">").rY(key).rY("</Name>");
+                    buffer.Append(">").Append(key).Append("</Name>");
                     for (int i = 1; i <= item.m(key); i++)
                     {
                         String value = Helpers.i(item.g(key, i));
-                        buffer.rY("<Value>").rY(value).rY("</Value>");
+                        buffer.Append("<Value>").Append(value).Append("</Value>");
                     }
-                    buffer.rY("</Attr>");
+                    buffer.Append("</Attr>");
                 }
             }
             else
@@ -117,11 +117,11 @@ namespace DataProvider
                     for (int j = 1; j <= item.m(key.ToLower()); j++)
                     {
                         String value = Helpers.i(item.g(key.ToLower(), j));
-                        buffer.rY("<").rY(key).rY(">").rY(value).rY("</").rY(key).rY(">");
+                        buffer.Append("<").Append(key).Append(">").Append(value).Append("</").Append(key).Append(">");
                     }
                 }
             }
-            buffer.rY("</Item>");
+            buffer.Append("</Item>");
         }
         private void WriteFault()
         {
@@ -130,7 +130,7 @@ namespace DataProvider
             {
                 faultCode = "soap:Client";
             }
-            buffer.rY("<soap:Fault>").rY("<faultcode>").rY(faultCode).rY("</faultcode>").rY("<faultstring>").rY(Helpers.i(ExceptionFormatter.e(error))).rY("</faultstring>").rY("<detail>").rY(Helpers.i(error.ToString())).rY("</detail>").rY("</soap:Fault>");
+            buffer.Append("<soap:Fault>").Append("<faultcode>").Append(faultCode).Append("</faultcode>").Append("<faultstring>").Append(Helpers.i(ExceptionFormatter.e(error))).Append("</faultstring>").Append("<detail>").Append(Helpers.i(error.ToString())).Append("</detail>").Append("</soap:Fault>");
         }
         /// <summary>
         ///  Find the operation whose results are written

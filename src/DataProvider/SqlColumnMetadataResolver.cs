@@ -49,7 +49,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                 String tableFromCols;
                 if (rsdCols.Count() > 0) {
                     try {
-                        if (!ValueHelper.Ak(tableFromCols = rsdCols.Add(0)))
+                        if (!ValueHelper.IsNullOrEmpty(tableFromCols = rsdCols.Add(0)))
                             objectName = tableFromCols;
                     } catch (ProviderException) {
                     }
@@ -151,7 +151,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                    ? null
                    : x.GetTableName();
 
-                if (ValueHelper.Ak(tableName))
+                if (ValueHelper.IsNullOrEmpty(tableName))
                     tableName = objectName;
 
                 // Get Column Index
@@ -159,7 +159,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
 
                 // Get the definition of the table, if we are able to
                 ColumnInfoCollection temp = null;
-                if (!ValueHelper.Ak(tableName)) {
+                if (!ValueHelper.IsNullOrEmpty(tableName)) {
                     tableName = statement.GetResolvedTableName(tableName);
                     string temptableName = tableName.ToLower();
                     if (tables != null && tables.ContainsKey(temptableName)) {
@@ -226,10 +226,10 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                 // Assign the column name here
                 cMd.OriginalName = cMd.GetInfo().GetColumnName();
                 var colAlias = x.GetAlias();
-                if (ValueHelper.Ak(cMd.OriginalName))
+                if (ValueHelper.IsNullOrEmpty(cMd.OriginalName))
                     cMd.OriginalName = ""; // We need to set with empty string or else the original name would get set to null
 
-                if (ValueHelper.Ak(colAlias))
+                if (ValueHelper.IsNullOrEmpty(colAlias))
                     colAlias = "";
 
                 colAlias = colAlias.ToLower();
@@ -239,14 +239,14 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
 
 
                 string tableName = cMd.GetInfo().GetTableName();
-                if (ValueHelper.Ak(tableName))
+                if (ValueHelper.IsNullOrEmpty(tableName))
                     tableName = statement.GetTableName();
-                if (connection != null && !ValueHelper.Ak(tableName) &&
+                if (connection != null && !ValueHelper.IsNullOrEmpty(tableName) &&
                          MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.UseInternalName)) {
                     if (!tableName.ToLower().StartsWith("sys_")) {
                         if (columns.ContainsName(cMd.OriginalName)) {
                             String originalColumnName = columns.GetExtraInfo2(cMd.OriginalName, "internalcolumnname");
-                            if (!ValueHelper.Ak(originalColumnName))
+                            if (!ValueHelper.IsNullOrEmpty(originalColumnName))
                                 cMd.OriginalName = originalColumnName;
                         }
                     }
@@ -346,7 +346,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                         columnSize = "" + info.GetColumnSize();
 
                         String internalTableName = info.GetExtraInfo("InternalTableName");
-                        if (!ValueHelper.Ak(internalTableName))
+                        if (!ValueHelper.IsNullOrEmpty(internalTableName))
                             extraInfo.e("InternalTableName", internalTableName);
                     }
                     String scale = "" + 6;

@@ -204,7 +204,7 @@ namespace DataProvider {
 			string strProviderName;
 			if ((dialect == null)) {
 				strProviderName = Connection.ResolveSchema();
-				if ((ValueHelper.Ak( strProviderName )))
+				if ((ValueHelper.IsNullOrEmpty( strProviderName )))
 					strProviderName = "MySQL";
 				dialect = FileStore.g( strProviderName );
 			}
@@ -426,13 +426,13 @@ namespace DataProvider {
 				SqlParser boundHandle;
 
 				String strResultsIncludeSchema = GetDbOption().GetResultsIncludeSchema();
-				if (!ValueHelper.Ak(strResultsIncludeSchema))
+				if (!ValueHelper.IsNullOrEmpty(strResultsIncludeSchema))
 				{
 					if (!this.ShouldIncludeSchema(dataList))
 						strResultsIncludeSchema = null;
 				}
 
-				if (ValueHelper.Ak(strResultsIncludeSchema)) {
+				if (ValueHelper.IsNullOrEmpty(strResultsIncludeSchema)) {
 					TypedHashtable<string, ColumnInfoCollection> mapSchemas;
 					if ((bCallable)) {
 						ColumnInfoCollection arrColumns = BuildProcedureSchema( sqlTable.GetCatalog(), sqlTable.GetSchema(), sqlTable.GetName(), dataList );
@@ -520,7 +520,7 @@ namespace DataProvider {
 				basePath = StringHelper.N( basePath, 0, (basePath.Length - "db.rsc".Length) );
 			if ( (name.StartsWith( "/" )) )
 				fileName = basePath + name;
-			else if (( !ValueHelper.Ak( basePath ) ))
+			else if (( !ValueHelper.IsNullOrEmpty( basePath ) ))
 				fileName = basePath + "/" + name;
 			else
 				fileName = name;
@@ -642,7 +642,7 @@ namespace DataProvider {
 					}
 					else {
 						string schema = GetSqlDialect().F( schemaName );
-						if ((ValueHelper.Ak( schema ))) {
+						if ((ValueHelper.IsNullOrEmpty( schema ))) {
 							String tblFullName = tableName;
 							string tblPrefix = Connection.GetMultiSchemaName();
 							if (((tblPrefix != null) && (tblPrefix.Length > 0)))
@@ -666,7 +666,7 @@ namespace DataProvider {
 			try
 			{
 				String strExecPath = ValueHelper.i(Connection.GetLocation());
-				if ((!ValueHelper.Ak(strExecPath)))
+				if ((!ValueHelper.IsNullOrEmpty(strExecPath)))
 				{
 					String strCurrentBinPath = ValueHelper.W(strExecPath,"bin");
 					if (ValueHelper.p(strExecPath, "*.dll").Length > 0)

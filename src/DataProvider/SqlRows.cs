@@ -73,24 +73,24 @@ namespace DataProvider {
                 iterator = afterValues.GetKeys();
             }
             SqlTextBuilder b2 = new SqlTextBuilder();
-            while (iterator.rI()) {
+            while (iterator.MoveNext()) {
                 if (b2.T() > 0) {
-                    b2.rY(",");
+                    b2.Append(",");
                 }
-                string key = (string) iterator.rj();
-                b2.rY("[").rY(EscapeIdentifier(Unquote(key))).rY("]");
+                string key = (string) iterator.GetCurrent();
+                b2.Append("[").Append(EscapeIdentifier(Unquote(key))).Append("]");
             }
             if (afterValues.GetCount() == 0) {
-                b.rY("DELETE FROM ").rY(tableName).rY(" WHERE EXISTS SELECT ");
-                b.rY(b2.ToString()).rY(" FROM ").rY(tableName).rY("#Temp");
+                b.Append("DELETE FROM ").Append(tableName).Append(" WHERE EXISTS SELECT ");
+                b.Append(b2.ToString()).Append(" FROM ").Append(tableName).Append("#Temp");
             }
             else if (beforeValues.GetCount() == 0) {
-                b.rY("INSERT INTO ").rY(tableName).rY(" (").rY(b2.ToString()).rY(" ) SELECT ");
-                b.rY(b2.ToString()).rY(" FROM ").rY(tableName).rY("#Temp");
+                b.Append("INSERT INTO ").Append(tableName).Append(" (").Append(b2.ToString()).Append(" ) SELECT ");
+                b.Append(b2.ToString()).Append(" FROM ").Append(tableName).Append("#Temp");
             }
             else {
-                b.rY("UPDATE ").rY(tableName).rY(" (").rY(b2.ToString()).rY(" ) SELECT ");
-                b.rY(b2.ToString()).rY(" FROM ").rY(tableName).rY("#Temp");
+                b.Append("UPDATE ").Append(tableName).Append(" (").Append(b2.ToString()).Append(" ) SELECT ");
+                b.Append(b2.ToString()).Append(" FROM ").Append(tableName).Append("#Temp");
             }
             return b.ToString();
         }
@@ -99,33 +99,33 @@ namespace DataProvider {
             string parml = BuildWhereClause();
             SqlTextBuilder b = new SqlTextBuilder();
             NodeEnumerator iterator = afterValues.GetKeys();
-            while (iterator.rI()) {
-                string key = (string) iterator.rj();
+            while (iterator.MoveNext()) {
+                string key = (string) iterator.GetCurrent();
                 if (beforeValues.ContainsKey(key)) {
                     if (beforeValues.Get(key).Equals(afterValues.Get(key))) {
                         continue;
                     }
                 }
                 if (b.T() > 0) {
-                    b.rY(",");
+                    b.Append(",");
                 }
                 int count_paraml = parameterMap.GetCount();
-                b.rY("[").rY(EscapeIdentifier(Unquote(key))).rY("]");
-                b.rY("=").rY("@_").rY(count_paraml);
+                b.Append("[").Append(EscapeIdentifier(Unquote(key))).Append("]");
+                b.Append("=").Append("@_").Append(count_paraml);
                 parameterMap.Put(
                     "_" + count_paraml, Unquote(afterValues.Get(key)));
             }
             if (b.T() == 0) {
                 iterator = afterValues.GetKeys();
-                if (iterator.rI()) {
-                    string key = (string) iterator.rj();
-                    b.rY("[").rY(EscapeIdentifier(Unquote(key))).rY("]");
-                    b.rY("=").rY("[").rY(EscapeIdentifier(Unquote(key))).rY("]");
+                if (iterator.MoveNext()) {
+                    string key = (string) iterator.GetCurrent();
+                    b.Append("[").Append(EscapeIdentifier(Unquote(key))).Append("]");
+                    b.Append("=").Append("[").Append(EscapeIdentifier(Unquote(key))).Append("]");
                 }
             }
             SqlTextBuilder b2 = new SqlTextBuilder();
-            b2.rY("UPDATE ").rY("[").rY(EscapeIdentifier(tableName)).rY("]");
-            b2.rY(" SET ").rY(b).rY(" WHERE ").rY(parml);
+            b2.Append("UPDATE ").Append("[").Append(EscapeIdentifier(tableName)).Append("]");
+            b2.Append(" SET ").Append(b).Append(" WHERE ").Append(parml);
             return b2.ToString();
         }
 
@@ -134,22 +134,22 @@ namespace DataProvider {
             SqlTextBuilder values = new SqlTextBuilder();
             NodeEnumerator iterator;
             iterator = afterValues.GetKeys();
-            while (iterator.rI()) {
+            while (iterator.MoveNext()) {
                 if (fields.T() > 0) {
-                    fields.rY(",");
-                    values.rY(",");
+                    fields.Append(",");
+                    values.Append(",");
                 }
-                string key = (string) iterator.rj();
+                string key = (string) iterator.GetCurrent();
                 int count_paraml = parameterMap.GetCount();
-                fields.rY("[").rY(EscapeIdentifier(Unquote(key))).rY("]");
-                values.rY("@_").rY(count_paraml);
+                fields.Append("[").Append(EscapeIdentifier(Unquote(key))).Append("]");
+                values.Append("@_").Append(count_paraml);
                 parameterMap.Put(
                     "_" + count_paraml, Unquote(afterValues.Get(key)));
             }
             SqlTextBuilder b2 = new SqlTextBuilder();
-            b2.rY("INSERT INTO [").rY(EscapeIdentifier(tableName)).rY("] ")
-                .rY("(").rY(fields.ToString()).rY(") ")
-                .rY("VALUES(").rY(values.ToString()).rY(")");
+            b2.Append("INSERT INTO [").Append(EscapeIdentifier(tableName)).Append("] ")
+                .Append("(").Append(fields.ToString()).Append(") ")
+                .Append("VALUES(").Append(values.ToString()).Append(")");
             return b2.ToString();
         }
 
@@ -178,43 +178,43 @@ namespace DataProvider {
                 iterator = beforeValues.GetKeys();
                 map = beforeValues;
             }
-            while (iterator.rI()) {
+            while (iterator.MoveNext()) {
                 if (b1.T() > 0) {
-                    b1.rY(",");
-                    values.rY(",");
+                    b1.Append(",");
+                    values.Append(",");
                 }
-                string key = (string) iterator.rj();
+                string key = (string) iterator.GetCurrent();
                 int count_paraml = parameterMap.GetCount();
-                b1.rY("[").rY(EscapeIdentifier(Unquote(key))).rY("]");
-                values.rY("@_").rY(count_paraml);
+                b1.Append("[").Append(EscapeIdentifier(Unquote(key))).Append("]");
+                values.Append("@_").Append(count_paraml);
                 parameterMap.Put(
                     "_" + count_paraml, Unquote(map.Get(key)));
             }
-            b2.rY("INSERT INTO [").rY(EscapeIdentifier(tableName)).rY("#Temp").rY("] ")
-                .rY("(").rY(b1.ToString()).rY(") ")
-                .rY("VALUES(").rY(values.ToString()).rY(")");
+            b2.Append("INSERT INTO [").Append(EscapeIdentifier(tableName)).Append("#Temp").Append("] ")
+                .Append("(").Append(b1.ToString()).Append(") ")
+                .Append("VALUES(").Append(values.ToString()).Append(")");
             return b2.ToString();
         }
 
         private string BuildDelete() {
             string param = BuildWhereClause();
             SqlTextBuilder b = new SqlTextBuilder();
-            b.rY("DELETE FROM [").rY(EscapeIdentifier(tableName)).rY("] ")
-                .rY("WHERE ").rY(param);
+            b.Append("DELETE FROM [").Append(EscapeIdentifier(tableName)).Append("] ")
+                .Append("WHERE ").Append(param);
             return b.ToString();
         }
 
         private string BuildWhereClause() {
             SqlTextBuilder b = new SqlTextBuilder();
             NodeEnumerator iterator = beforeValues.GetKeys();
-            while (iterator.rI()) {
+            while (iterator.MoveNext()) {
                 if (b.T() > 0) {
-                    b.rY(" AND ");
+                    b.Append(" AND ");
                 }
-                string key = (string) iterator.rj();
+                string key = (string) iterator.GetCurrent();
                 int count_paraml = parameterMap.GetCount();
-                b.rY("[").rY(EscapeIdentifier(Unquote(key))).rY("]");
-                b.rY("=").rY("@_").rY(count_paraml);
+                b.Append("[").Append(EscapeIdentifier(Unquote(key))).Append("]");
+                b.Append("=").Append("@_").Append(count_paraml);
                 parameterMap.Put(
                     "_" + count_paraml, Unquote(beforeValues.Get(key)));
             }

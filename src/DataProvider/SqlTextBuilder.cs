@@ -21,9 +21,6 @@ namespace DataProvider
         }
         public SqlTextBuilder Append(char value) { text.Append(value); return this; }
         public SqlTextBuilder Append(string value) { text.Append(value); return this; }
-        public SqlTextBuilder rY(object value) { return Append(value); }
-        public SqlTextBuilder rY(char value) { return Append(value); }
-        public SqlTextBuilder rY(string value) { return Append(value); }
 
         public int GetLength() { return text.Length; }
         public int Length() { return text.Length; }

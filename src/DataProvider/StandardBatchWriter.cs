@@ -93,7 +93,7 @@ namespace DataProvider
 
                 SqlTextBuilder temp_query = new SqlTextBuilder();
 
-                temp_query.rY("INSERT INTO [").rY(temptable).rY("] (").rY(cols.ToString()).rY(") VALUES (").rY(pars.ToString()).rY(")");
+                temp_query.Append("INSERT INTO [").Append(temptable).Append("] (").Append(cols.ToString()).Append(") VALUES (").Append(pars.ToString()).Append(")");
 
                 insert = SqlParser.Parse(temp_query.ToString());
             }
@@ -167,9 +167,9 @@ namespace DataProvider
                     // Gets the table holding the temporary rows.
                     BulkRowsTable info = connection.GetSqlBuilder();
 
-                    while (em.rI())
+                    while (em.MoveNext())
                     {
-                        string key = (string)em.rj();
+                        string key = (string)em.GetCurrent();
                         ModificationChannel channel = names.Get(key);
 
                         if (channel != null)
@@ -350,7 +350,7 @@ namespace DataProvider
                         {
                             ret = 1;
                         }
-                        else if(map != null && !ValueHelper.Ak(map.ks("ErrorMessage")))
+                        else if(map != null && !ValueHelper.IsNullOrEmpty(map.ks("ErrorMessage")))
                         {
                             // the server's error on this row
                             error = new ProviderException("Statement", map.ks("ErrorMessage"));
@@ -374,9 +374,9 @@ namespace DataProvider
             {
                 NodeEnumerator em = names.GetKeys();
 
-                while (em.rI())
+                while (em.MoveNext())
                 {
-                    string key = (string)em.rj();
+                    string key = (string)em.GetCurrent();
                     ModificationChannel channel = names.Get(key);
 
                     if (channel.GetQueryType() == type)
@@ -409,15 +409,15 @@ namespace DataProvider
             {
                 if (cols.T() > 0)
                 {
-                    cols.rY(", ");
-                    pars.rY(", ");
+                    cols.Append(", ");
+                    pars.Append(", ");
                 }
 
-                cols.rY("[").rY(col.GetColumnName()).rY("]");
+                cols.Append("[").Append(col.GetColumnName()).Append("]");
 
                 if (col.IsValueParameter())
                 {
-                    pars.rY(col.GetValueParameterName());
+                    pars.Append(col.GetValueParameterName());
                 }
                 else
                 {
@@ -425,11 +425,11 @@ namespace DataProvider
 
                     if (val.GetValueType() == SqlValueType.NULL)
                     {
-                        pars.rY("NULL");
+                        pars.Append("NULL");
                     }
                     else
                     {
-                        pars.rY("'").rY(val.GetValueAsString("").Replace("'", "''")).rY("'");
+                        pars.Append("'").Append(val.GetValueAsString("").Replace("'", "''")).Append("'");
                     }
                 }
             }
@@ -490,30 +490,30 @@ namespace DataProvider
                     }
                 }
 
-                if (!ValueHelper.Ak(name))
+                if (!ValueHelper.IsNullOrEmpty(name))
                 {
                     if (cols.T() > 0)
                     {
-                        cols.rY(", ");
-                        pars.rY(", ");
+                        cols.Append(", ");
+                        pars.Append(", ");
                     }
 
-                    cols.rY("[").rY(name).rY("]");
+                    cols.Append("[").Append(name).Append("]");
                 }
 
                 if (hasParam)
                 {
-                    pars.rY(param);
+                    pars.Append(param);
                 }
                 else
                 {
                     if (hasVal.GetValueType() == SqlValueType.NULL)
                     {
-                        pars.rY("NULL");
+                        pars.Append("NULL");
                     }
                     else
                     {
-                        pars.rY("'").rY(hasVal.GetValueAsString("").Replace("'", "''")).rY("'");
+                        pars.Append("'").Append(hasVal.GetValueAsString("").Replace("'", "''")).Append("'");
                     }
                 }
             }

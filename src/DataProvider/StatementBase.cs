@@ -41,12 +41,12 @@ namespace DataProvider {
                     for (int d = 0; d < this.Parameters.GetCount(); d++) {
                         QueryParameter e = this.Parameters.GetItem(d);
                         if (d != 0) {
-                            c.rY(", ");
+                            c.Append(", ");
                         }
 
-                        c.rY(e.GetName() == null ? d.ToString() : e.GetName());
-                        c.rY(" = ");
-                        c.rY(e.GetOriginalValue() == null ? "null" : e.GetOriginalValue());
+                        c.Append(e.GetName() == null ? d.ToString() : e.GetName());
+                        c.Append(" = ");
+                        c.Append(e.GetOriginalValue() == null ? "null" : e.GetOriginalValue());
                     }
 
                     this.Context.WriteLog(MessageCatalog.Format("Error: {0}", new object [1] {(object) c.ToString()}), 2);
@@ -100,8 +100,8 @@ namespace DataProvider {
                     if (this.ColumnMaps != null) {
                         var h = this.ColumnMaps.GetKeys();
                         {
-                            while (h.rI()) {
-                                string f = (string) h.rj();
+                            while (h.MoveNext()) {
+                                string f = (string) h.GetCurrent();
                                 ColumnInfoCollection i = this.ColumnMaps.Get(f);
                                 e.Put(f, i.L());
                             }

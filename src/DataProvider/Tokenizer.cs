@@ -19,7 +19,7 @@ namespace DataProvider
 
         public string NextToken()
         {
-            if (ValueHelper.Ak(text)) return text;
+            if (ValueHelper.IsNullOrEmpty(text)) return text;
             tokenType = -1;
             SqlTextBuilder sb = new SqlTextBuilder();
             int quoteState = 0;
@@ -58,7 +58,7 @@ namespace DataProvider
                         {
                             if (quoteState == 3) quoteState = 1;
                             if (quoteState == 4) quoteState = 2;
-                            sb.rY(c);
+                            sb.Append(c);
                         }
                         continue;
                     }
@@ -71,8 +71,8 @@ namespace DataProvider
                     if (tokenType == -1) tokenType = 2;
                     if (tokenType == 2)
                     {
-                        if (c == '.' && sb.T() == 0) sb.rY('0');
-                        sb.rY(c);
+                        if (c == '.' && sb.T() == 0) sb.Append('0');
+                        sb.Append(c);
                     }
                     else if (tokenType == 1)
                     {
@@ -84,13 +84,13 @@ namespace DataProvider
                     if (tokenType == -1) tokenType = 2;
                     if (sb.T() > 0)
                     {
-                        sb.rY(c);
+                        sb.Append(c);
                     }
                     else
                     {
                         if (MatchKeyword("true")) return "1";
                         if (MatchKeyword("false")) return "0";
-                        sb.rY(c);
+                        sb.Append(c);
                     }
                 }
                 else
@@ -98,7 +98,7 @@ namespace DataProvider
                     if (tokenType == -1) tokenType = 1;
                     if (tokenType == 1)
                     {
-                        sb.rY(c);
+                        sb.Append(c);
                         switch (c)
                         {
                             case '*': AppendIfNext(sb, '*'); break;
@@ -147,7 +147,7 @@ namespace DataProvider
         {
             if (position + 1 < text.Length && text[position + 1] == c)
             {
-                sb.rY(c);
+                sb.Append(c);
                 position++;
                 return true;
             }

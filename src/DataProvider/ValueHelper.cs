@@ -15,7 +15,6 @@ namespace DataProvider
 
         public static bool IsNullOrEmpty(string s) { return s == null || s.Length == 0; }
         public static bool IsEmpty(string s) { return IsNullOrEmpty(s); }
-        public static bool Ak(string s) { return IsNullOrEmpty(s); }
 
         public static bool EqualsIgnoreCase(string a, string b) { return a == null ? b == null : b != null && string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
         public static bool EqualsIgnorechar(string a, string b) { return EqualsIgnoreCase(a, b); }
@@ -28,7 +27,6 @@ namespace DataProvider
         public static string GetErrorMessage(Exception ex) { return ex == null ? "" : ex.Message; }
         public static string GetExceptionMessage(Exception ex) { return GetErrorMessage(ex); }
         public static string GetMessage(Exception ex) { return GetErrorMessage(ex); }
-        public static string lT(Exception ex) { return GetErrorMessage(ex); }
 
         public static bool ToBool(string s, bool defaultValue)
         {

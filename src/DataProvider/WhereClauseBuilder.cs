@@ -131,18 +131,18 @@ namespace DataProvider {
 			if( specs == null || specs.Size() == 0 ) {
 				return null;
 			}
-			text.rY( " ORDER BY " );
+			text.Append( " ORDER BY " );
 			bool hasPrevious = false;
 			SqlCollectionEnum<SqlOrderSpec> specEnum = specs.GetEnumerator();
 			try {
 				while( specEnum.MoveNext() ) {
 					SqlOrderSpec spec = specEnum.Current;
 					if( hasPrevious ) {
-						text.rY( "," );
+						text.Append( "," );
 					}
-					text.rY( builder.BuildExpr( spec.GetExpr() ) );
+					text.Append( builder.BuildExpr( spec.GetExpr() ) );
 					if( spec.GetOrder().Equals( (SortOrder.Desc) ) ) {
-						text.rY( " DESC" );
+						text.Append( " DESC" );
 					}
 					hasPrevious = true;
 				}
@@ -337,14 +337,14 @@ namespace DataProvider {
 			SqlTextBuilder text = new SqlTextBuilder();
 			string where = whereClauses.ContainsKey( table ) ? whereClauses.Get( table ) : "";
 			if( where.Length > 0 ) {
-				text.rY( "WHERE " ).rY( where );
+				text.Append( "WHERE " ).Append( where );
 			}
 			string orderBy = orderClauses.ContainsKey( table ) ? orderClauses.Get( table ) : "";
 			if( orderBy.Length > 0 ) {
-				text.rY( orderBy );
+				text.Append( orderBy );
 			}
 			if( limit >= 0 ) {
-				text.rY( " LIMIT " ).rY( (offset > 0 ? limit + offset : limit).ToString() );
+				text.Append( " LIMIT " ).Append( (offset > 0 ? limit + offset : limit).ToString() );
 			}
 			return text.ToString();
 		}

@@ -52,16 +52,16 @@ namespace DataProvider
             string requestName = serviceName;
             string responseName = serviceName + "Response";
             SqlTextBuilder buffer = new SqlTextBuilder();
-            buffer.rY("<definitions name='MelmeTro' ").rY("targetNamespace='").rY(xnamespace).rY("' ").rY("xmlns:tns='").rY(xnamespace).rY("' ").rY("xmlns:soap='").rY("http://schemas.xmlsoap.org/wsdl/soap/").rY("' ").rY("xmlns='").rY("http://schemas.xmlsoap.org/wsdl/").rY("'>\r\n");
-            buffer.rY("<types>\r\n");
+            buffer.Append("<definitions name='MelmeTro' ").Append("targetNamespace='").Append(xnamespace).Append("' ").Append("xmlns:tns='").Append(xnamespace).Append("' ").Append("xmlns:soap='").Append("http://schemas.xmlsoap.org/wsdl/soap/").Append("' ").Append("xmlns='").Append("http://schemas.xmlsoap.org/wsdl/").Append("'>\r\n");
+            buffer.Append("<types>\r\n");
             this.WriteSchema(buffer, requestName, responseName, operation.O, operation.arf, sample);
-            buffer.rY("</types>\r\n");
+            buffer.Append("</types>\r\n");
             this.WriteMessage(buffer, "soapReq", "tns:" + requestName);
             this.WriteMessage(buffer, "soapResp", "tns:" + responseName);
             this.WritePortType(buffer, serviceName, "soapReq", "soapResp");
             this.WriteBinding(buffer, serviceName);
             this.WriteService(buffer, serviceName, operation.arj, template_path + "?@soap=");
-            buffer.rY("</definitions>");
+            buffer.Append("</definitions>");
             return buffer.ToString();
         }
         /// <summary>
@@ -90,7 +90,7 @@ namespace DataProvider
         /// <param name="serviceName"></param>
         private void WriteBinding(SqlTextBuilder buffer, string serviceName)
         {
-            buffer.rY("<binding name='").rY(serviceName).rY("Binding' ").rY("type='").rY("tns").rY(':').rY(serviceName).rY("PortType'>\r\n").rY("<soap:binding transport='").rY("http://schemas.xmlsoap.org/soap/http").rY("'/>\r\n").rY("<operation name='").rY(serviceName).rY("'>\r\n").rY("<soap:operation style='document' soapAction='").rY("http://ns.provider.example/ops/v2/anonymous/").rY('#').rY(serviceName).rY("'/>\r\n").rY("<input>").rY("<soap:body use='literal'/>").rY("</input>\r\n").rY("<output>").rY("<soap:body use='literal'/>").rY("</output>\r\n").rY("</operation>\r\n").rY("</binding>\r\n");
+            buffer.Append("<binding name='").Append(serviceName).Append("Binding' ").Append("type='").Append("tns").Append(':').Append(serviceName).Append("PortType'>\r\n").Append("<soap:binding transport='").Append("http://schemas.xmlsoap.org/soap/http").Append("'/>\r\n").Append("<operation name='").Append(serviceName).Append("'>\r\n").Append("<soap:operation style='document' soapAction='").Append("http://ns.provider.example/ops/v2/anonymous/").Append('#').Append(serviceName).Append("'/>\r\n").Append("<input>").Append("<soap:body use='literal'/>").Append("</input>\r\n").Append("<output>").Append("<soap:body use='literal'/>").Append("</output>\r\n").Append("</operation>\r\n").Append("</binding>\r\n");
         }
         /// <summary>
         ///  produces the messages for the request and response
@@ -100,7 +100,7 @@ namespace DataProvider
         /// <param name="element"></param>
         private void WriteMessage(SqlTextBuilder buffer, string name, string element)
         {
-            buffer.rY("<message name='").rY(name).rY("'>\r\n").rY("<part name='parameters' element='").rY(element).rY("'/>\r\n").rY("</message>\r\n");
+            buffer.Append("<message name='").Append(name).Append("'>\r\n").Append("<part name='parameters' element='").Append(element).Append("'/>\r\n").Append("</message>\r\n");
         }
         /// <summary>
         ///  Produces the input and output portions of the WSDL
@@ -111,7 +111,7 @@ namespace DataProvider
         /// <param name="outputMessage"></param>
         private void WritePortType(SqlTextBuilder buffer, string serviceName, string inputMessage, string outputMessage)
         {
-            buffer.rY("<portType name='").rY(serviceName).rY("PortType'>\r\n").rY("<operation name='").rY(serviceName).rY("'>\r\n").rY("<input message='").rY("tns").rY(':').rY(inputMessage).rY("'/>\r\n").rY("<output message='").rY("tns").rY(':').rY(outputMessage).rY("'/>\r\n").rY("</operation>\r\n").rY("</portType>\r\n");
+            buffer.Append("<portType name='").Append(serviceName).Append("PortType'>\r\n").Append("<operation name='").Append(serviceName).Append("'>\r\n").Append("<input message='").Append("tns").Append(':').Append(inputMessage).Append("'/>\r\n").Append("<output message='").Append("tns").Append(':').Append(outputMessage).Append("'/>\r\n").Append("</operation>\r\n").Append("</portType>\r\n");
         }
         /// <summary>
         ///  Create an XSD for the schemas
@@ -125,7 +125,7 @@ namespace DataProvider
         private void WriteSchema(SqlTextBuilder buffer, string requestName, string responseName, NodeList inputs, NodeList outputs, ElementInfo sample)
         {
             bool mapToArray = this.IsArray(sample);
-            buffer.rY("<schema targetNamespace='").rY("http://ns.provider.example/ops/v2/anonymous/").rY("' ").rY("xmlns='").rY("http://www.w3.org/2001/XMLSchema").rY("' ").rY("elementFormDefault='qualified'>\r\n");
+            buffer.Append("<schema targetNamespace='").Append("http://ns.provider.example/ops/v2/anonymous/").Append("' ").Append("xmlns='").Append("http://www.w3.org/2001/XMLSchema").Append("' ").Append("elementFormDefault='qualified'>\r\n");
             bool genericOutput = false;
             for (int i = 0; i < outputs.h(); i++)
             {
@@ -137,11 +137,11 @@ namespace DataProvider
             }
             if (genericOutput)
             {
-                buffer.rY("<complexType name='MIRORELAttr'>\r\n").rY("<sequence>\r\n").rY("<element name='Name' type='string' />\r\n").rY("<element name='Value' type='string' minOccurs='0' maxOccurs='unbounded' />\r\n").rY("</sequence>\r\n").rY("</complexType>\r\n").rY("<complexType name='MIRORELItem'>\r\n").rY("<sequence>\r\n").rY("<element name='Attr' type='tns:MIRORELAttr' minOccurs='0' maxOccurs='unbounded' />\r\n").rY("</sequence>\r\n").rY("</complexType>\r\n");
+                buffer.Append("<complexType name='MIRORELAttr'>\r\n").Append("<sequence>\r\n").Append("<element name='Name' type='string' />\r\n").Append("<element name='Value' type='string' minOccurs='0' maxOccurs='unbounded' />\r\n").Append("</sequence>\r\n").Append("</complexType>\r\n").Append("<complexType name='MIRORELItem'>\r\n").Append("<sequence>\r\n").Append("<element name='Attr' type='tns:MIRORELAttr' minOccurs='0' maxOccurs='unbounded' />\r\n").Append("</sequence>\r\n").Append("</complexType>\r\n");
             }
             else
             {
-                buffer.rY("<complexType name='" + responseName + "Item'>\r\n").rY("<sequence>\r\n");
+                buffer.Append("<complexType name='" + responseName + "Item'>\r\n").Append("<sequence>\r\n");
                 for (int i = 0; i < outputs.h(); i++)
                 {
                     FormatOptions outNode = (FormatOptions)outputs.B(i);
@@ -162,11 +162,11 @@ namespace DataProvider
                         comp = StringHelper.N(comp, 0, comp.Length - 1);
                         maxOccurs = "unbounded";
                     }
-                    buffer.rY("<element name='" + comp + "' type='" + this.GetTypeName(outNode) + "' minOccurs='0' maxOccurs='" + maxOccurs + "' />\r\n");
+                    buffer.Append("<element name='" + comp + "' type='" + this.GetTypeName(outNode) + "' minOccurs='0' maxOccurs='" + maxOccurs + "' />\r\n");
                 }
-                buffer.rY("</sequence>\r\n").rY("</complexType>\r\n");
+                buffer.Append("</sequence>\r\n").Append("</complexType>\r\n");
             }
-            buffer.rY("<element name='").rY(requestName).rY("'>\r\n").rY("<complexType><sequence>\r\n");
+            buffer.Append("<element name='").Append(requestName).Append("'>\r\n").Append("<complexType><sequence>\r\n");
             for (int i = 0; i < inputs.h(); i++)
             {
                 FormatOptions outNode = (FormatOptions)inputs.B(i);
@@ -187,18 +187,18 @@ namespace DataProvider
                     comp = StringHelper.N(comp, 0, comp.Length - 1);
                     maxOccurs = "unbounded";
                 }
-                buffer.rY("<element name='" + comp + "' type='" + this.GetTypeName(outNode) + "' minOccurs='0' maxOccurs='" + maxOccurs + "' />\r\n");
+                buffer.Append("<element name='" + comp + "' type='" + this.GetTypeName(outNode) + "' minOccurs='0' maxOccurs='" + maxOccurs + "' />\r\n");
             }
-            buffer.rY("</sequence></complexType>\r\n").rY("</element>\r\n").rY("<complexType name='").rY(responseName).rY("'><sequence>\r\n");
+            buffer.Append("</sequence></complexType>\r\n").Append("</element>\r\n").Append("<complexType name='").Append(responseName).Append("'><sequence>\r\n");
             if (genericOutput)
             {
-                buffer.rY("<element name='Item' type='tns:MIRORELItem' minOccurs='0' maxOccurs='unbounded'/>");
+                buffer.Append("<element name='Item' type='tns:MIRORELItem' minOccurs='0' maxOccurs='unbounded'/>");
             }
             else
             {
-                buffer.rY("<element name='Item' type='tns:" + responseName + "Item' minOccurs='0' maxOccurs='unbounded'/>");
+                buffer.Append("<element name='Item' type='tns:" + responseName + "Item' minOccurs='0' maxOccurs='unbounded'/>");
             }
-            buffer.rY("</sequence></complexType>\r\n").rY("<element name='").rY(responseName).rY("' type='tns:").rY(responseName).rY("' />\r\n").rY("</schema>\r\n");
+            buffer.Append("</sequence></complexType>\r\n").Append("<element name='").Append(responseName).Append("' type='tns:").Append(responseName).Append("' />\r\n").Append("</schema>\r\n");
         }
         /// <summary>
         ///  Produces the service section in the WSDL
@@ -209,7 +209,7 @@ namespace DataProvider
         /// <param name="path"></param>
         private void WriteService(SqlTextBuilder buffer, string serviceName, string opdescription, string path)
         {
-            buffer.rY("<service name='").rY(serviceName).rY("Service'>\r\n").rY("<documentation>").rY(opdescription).rY("</documentation>\r\n").rY("<port name='").rY(serviceName).rY("Port' binding='").rY("tns").rY(':').rY(serviceName).rY("Binding'>\r\n").rY("<soap:address location='").rY(path).rY("'/>\r\n").rY("</port>\r\n").rY("</service>\r\n");
+            buffer.Append("<service name='").Append(serviceName).Append("Service'>\r\n").Append("<documentation>").Append(opdescription).Append("</documentation>\r\n").Append("<port name='").Append(serviceName).Append("Port' binding='").Append("tns").Append(':').Append(serviceName).Append("Binding'>\r\n").Append("<soap:address location='").Append(path).Append("'/>\r\n").Append("</port>\r\n").Append("</service>\r\n");
         }
         private string GetTypeName(FormatOptions node)
         {

@@ -88,7 +88,7 @@ namespace DataProvider
 							roots.Add((object)this.current);
 						}else{
 							//Otherwise, we will create an element at index of root
-							if (!ValueHelper.Ak(attributeName)){
+							if (!ValueHelper.IsNullOrEmpty(attributeName)){
 								this.current.AddAttribute(attributeName, value);
 							}else{
 								if (this.collapseRows && index > 0 && this.current.GetChild(0).GetElementName().Equals("Row")){
@@ -138,8 +138,8 @@ namespace DataProvider
 								count++;
 							}
 
-							XmlElementNode child = new XmlElementNode(elementName, ValueHelper.Ak(attributeName) ? value : "", null, null, escapeText);
-							child.AddAttribute(attributeName, !ValueHelper.Ak(attributeName) ? value : "");
+							XmlElementNode child = new XmlElementNode(elementName, ValueHelper.IsNullOrEmpty(attributeName) ? value : "", null, null, escapeText);
+							child.AddAttribute(attributeName, !ValueHelper.IsNullOrEmpty(attributeName) ? value : "");
 
 							this.current.AddChild(child);
 							this.current = child;
@@ -150,7 +150,7 @@ namespace DataProvider
 								if (step == steps.Length - 1){
 									//overwrite the attribute or the text
 									this.current = this.current.GetChild(position);
-									if (!ValueHelper.Ak(attributeName)){
+									if (!ValueHelper.IsNullOrEmpty(attributeName)){
 										this.current.AddAttribute(attributeName, value);
 									}else{
 										this.current.SetText(value);
@@ -287,7 +287,7 @@ namespace DataProvider
 		{
 			SqlTextBuilder output = new SqlTextBuilder();
 			if (this.writeDeclaration){
-				output.rY("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
+				output.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
 			}
 			for (int index = 0; index < roots.h(); index++){
 				((XmlElementNode)roots.B(index)).WriteTo("", output);

@@ -38,7 +38,7 @@ namespace DataProvider
 				attributeValues = new NodeList();
 			}
 
-			if (!ValueHelper.Ak(attributeName)){
+			if (!ValueHelper.IsNullOrEmpty(attributeName)){
 				attributeNames.Add((object)attributeName);
 				attributeValues.Add((object)text);
 				SetText("");
@@ -63,7 +63,7 @@ namespace DataProvider
 
 		public void SetName(string value)
 		{
-			if (ValueHelper.Ak(value)){
+			if (ValueHelper.IsNullOrEmpty(value)){
 				throw new ProviderException("XmlNode Error", "You must specify an element name.");
 			}
 			name = value;
@@ -81,7 +81,7 @@ namespace DataProvider
 		public string GetEscapedText()
 		{
 			string result;
-			if (ValueHelper.Ak(text)){
+			if (ValueHelper.IsNullOrEmpty(text)){
 				result = text;
 			}else{
 				result = ValueHelper.AY(text);
@@ -94,7 +94,7 @@ namespace DataProvider
 
 		public void SetText(string value)
 		{
-			if (ValueHelper.Ak(value)){
+			if (ValueHelper.IsNullOrEmpty(value)){
 				text = "";
 			}else{
 				text = value;
@@ -145,7 +145,7 @@ namespace DataProvider
 
 		public void AddAttribute(string attributeName, string value)
 		{
-			if (!ValueHelper.Ak(attributeName)){
+			if (!ValueHelper.IsNullOrEmpty(attributeName)){
 				attributeNames.Add((object)attributeName);
 				attributeValues.Add((object)value);
 			}
@@ -157,45 +157,45 @@ namespace DataProvider
 		public void WriteTo(string indent, SqlTextBuilder output)
 		{
 			if (output.T() > 0){
-				output.rY("\r\n");
+				output.Append("\r\n");
 			}
 
-			output.rY(indent).rY("<");
+			output.Append(indent).Append("<");
 			if (!GetElementName().Equals("~empty~")){
-				output.rY(GetElementName());
+				output.Append(GetElementName());
 			}
 
 			for (int index = 0; index < GetAttributeNames().h(); index++){
 				string attributeName = (string)attributeNames.B(index);
 				string value = (string)attributeValues.B(index);
-				if (!ValueHelper.Ak(value)){
+				if (!ValueHelper.IsNullOrEmpty(value)){
 					value = ValueHelper.AY(value);
 				}
-				output.rY(" ").rY(attributeName).rY("=");
-				output.rY("\"").rY(value).rY("\"");
+				output.Append(" ").Append(attributeName).Append("=");
+				output.Append("\"").Append(value).Append("\"");
 			}
 
-			output.rY(">");
+			output.Append(">");
 			if (GetChildren().h() > 0){
 				for (int index = 0; index < GetChildren().h(); index++){
 					GetChild(index).WriteTo(indent + "  ", output);
 				}
-				output.rY("\r\n").rY(indent).rY("</");
+				output.Append("\r\n").Append(indent).Append("</");
 				if (!GetElementName().Equals("~empty~")){
-					output.rY(GetElementName());
+					output.Append(GetElementName());
 				}
-				output.rY(">");
+				output.Append(">");
 			}else{
 				if (escapeText){
-					output.rY(GetEscapedText());
+					output.Append(GetEscapedText());
 				}else{
-					output.rY(GetText());
+					output.Append(GetText());
 				}
-				output.rY("</");
+				output.Append("</");
 				if (!GetElementName().Equals("~empty~")){
-					output.rY(GetElementName());
+					output.Append(GetElementName());
 				}
-				output.rY(">");
+				output.Append(">");
 			}
 			return;
 		}

@@ -56,9 +56,9 @@ namespace DataProvider
 				IValueBag row = nodeFactory.GetResultItem();
 				ValueHelper.K(Nodes.GetItem(i), row, false);
 				NodeEnumerator keys = PendingValues.GetKeys();
-				while (keys.rI())
+				while (keys.MoveNext())
 				{
-					string key = (string)keys.rj();
+					string key = (string)keys.GetCurrent();
 					foreach (string value in PendingValues.Get(key)) row.XQ(key, value);
 				}
 				nodeFactory.Flush();

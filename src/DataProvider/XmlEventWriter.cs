@@ -155,10 +155,10 @@ namespace DataProvider
 				occurrence = count;
 				if (occurrence >= 1){
 					if (emitIndices){
-						currentPath.rY("[").rY((object)occurrence).rY("]");
+						currentPath.Append("[").Append((object)occurrence).Append("]");
 					}
 					if (inEncapsulation){
-						encapsulationPath.rY("[").rY((object)occurrence).rY("]");
+						encapsulationPath.Append("[").Append((object)occurrence).Append("]");
 					}
 				}
 			}
@@ -215,7 +215,7 @@ namespace DataProvider
 		private string ApplyDefaultNamespace(string name)
 		{
 			string result = name;
-			if (!(defaultNamespace == null || ValueHelper.Ak(defaultNamespace) || name.IndexOf(':') != -1)){
+			if (!(defaultNamespace == null || ValueHelper.IsNullOrEmpty(defaultNamespace) || name.IndexOf(':') != -1)){
 				result = defaultNamespace + ":" + name;
 			}
 
@@ -229,7 +229,7 @@ namespace DataProvider
 			}
 
 			try{
-				textBuffer.rY(ValueHelper.abx(text));
+				textBuffer.Append(ValueHelper.abx(text));
 			}catch (Exception ex){
 				PendingError = ex;
 			}
@@ -260,17 +260,17 @@ namespace DataProvider
 				string wildcardPath = currentPath.ToString() + "/*";
 				
 				pathLengths.Add((object)currentPath.T());
-				currentPath.rY("/").rY(name);
+				currentPath.Append("/").Append(name);
 				
 				contentLengths.Add((object)contentPath.T());
-				contentPath.rY("/").rY(name);
+				contentPath.Append("/").Append(name);
 				
 				repeatLengths.Add((object)repeatPath.T());
-				repeatPath.rY("/").rY(name);
+				repeatPath.Append("/").Append(name);
 
 				if (inEncapsulation){
 					wrapperLengths.Add((object)encapsulationPath.T());
-					encapsulationPath.rY("/").rY(useNamespaces ? namespacePrefix + ":" : "").rY(name);
+					encapsulationPath.Append("/").Append(useNamespaces ? namespacePrefix + ":" : "").Append(name);
 				}
 
 				string sourcePath = currentPath.ToString();
@@ -290,7 +290,7 @@ namespace DataProvider
 						repeatLengths.Clear();
 						repeatLengths.c(pathLengths);
 						repeatLengths.Add((object)currentPath.T());
-						repeatPath.rY(wildcardPath);
+						repeatPath.Append(wildcardPath);
 
 						//push it up so subsequent events in this schema object will use
 						//it as a starting place
@@ -303,7 +303,7 @@ namespace DataProvider
 							inRepeat = true;
 							contentMarker = destinationPath;
 							currentPath.x(0);
-							currentPath.rY(destinationPath);
+							currentPath.Append(destinationPath);
 							occurrence = 0;
 						}
 					}
@@ -323,7 +323,7 @@ namespace DataProvider
 						encapsulationPath.x(0);
 						wrapperLengths.Clear();
 						wrapperLengths.Add((object)encapsulationPath.T());
-						encapsulationPath.rY("/").rY(useNamespaces ? namespacePrefix + ":" : "").rY(name);
+						encapsulationPath.Append("/").Append(useNamespaces ? namespacePrefix + ":" : "").Append(name);
 						if (!emitIndices){
 							UpdateOccurrence(name);
 						}
@@ -371,7 +371,7 @@ namespace DataProvider
 								if (inContent){
 									//Repeatable row special cased by the item inferred
 									if (rowText.ContainsKey((object)column)){
-										rowText.Get(column).rY(valueSeparator).rY(ValueHelper.abx(valueSource.p(index)));
+										rowText.Get(column).Append(valueSeparator).Append(ValueHelper.abx(valueSource.p(index)));
 									}else{
 										rowText.Put(column, new SqlTextBuilder(ValueHelper.abx(valueSource.p(index))));
 									}
@@ -379,13 +379,13 @@ namespace DataProvider
 									if (inRepeat){
 										//Inferred
 										if (contentText.ContainsKey((object)column)){
-											contentText.Get(column).rY(valueSeparator).rY(ValueHelper.abx(valueSource.p(index)));
+											contentText.Get(column).Append(valueSeparator).Append(ValueHelper.abx(valueSource.p(index)));
 										}else{
 											contentText.Put(column, new SqlTextBuilder(ValueHelper.abx(valueSource.p(index))));
 										}
 									}else{
 										if (elementText.ContainsKey((object)column)){
-											elementText.Get(column).rY(valueSeparator).rY(ValueHelper.abx(valueSource.p(index)));
+											elementText.Get(column).Append(valueSeparator).Append(ValueHelper.abx(valueSource.p(index)));
 										}else{
 											elementText.Put(column, new SqlTextBuilder(ValueHelper.abx(valueSource.p(index))));
 										}
@@ -397,7 +397,7 @@ namespace DataProvider
 							}else{
 								if (wrapRepeats && inRepeat){
 									column = BuildColumnName("/") + "@" + valueSource.V(index);
-									if (useNamespaces && !ValueHelper.Ak(namespacePrefix)){
+									if (useNamespaces && !ValueHelper.IsNullOrEmpty(namespacePrefix)){
 										column = namespacePrefix + ":" + column;
 									}
 								}
@@ -477,7 +477,7 @@ namespace DataProvider
 							if (inContent){
 								//Repeatable row
 								if (rowText.ContainsKey((object)column)){
-									rowText.Get(column).rY(valueSeparator).rY(textBuffer.ToString());
+									rowText.Get(column).Append(valueSeparator).Append(textBuffer.ToString());
 								}else{
 									rowText.Put(column, new SqlTextBuilder(textBuffer.ToString()));
 								}
@@ -485,13 +485,13 @@ namespace DataProvider
 								if (inRepeat){
 									//Inferred
 									if (contentText.ContainsKey((object)column)){
-										contentText.Get(column).rY(valueSeparator).rY(textBuffer.ToString());
+										contentText.Get(column).Append(valueSeparator).Append(textBuffer.ToString());
 									}else{
 										contentText.Put(column, new SqlTextBuilder(textBuffer.ToString()));
 									}
 								}else{
 									if (elementText.ContainsKey((object)column)){
-										elementText.Get(column).rY(valueSeparator).rY(textBuffer.ToString());
+										elementText.Get(column).Append(valueSeparator).Append(textBuffer.ToString());
 									}else{
 										elementText.Put(column, new SqlTextBuilder(textBuffer.ToString()));
 									}
@@ -515,7 +515,7 @@ namespace DataProvider
 											column = StringHelper.N(column, 0, column.Length - suffix.Length);
 										}
 									}
-									if (useNamespaces && !ValueHelper.Ak(namespacePrefix)){
+									if (useNamespaces && !ValueHelper.IsNullOrEmpty(namespacePrefix)){
 										column = string.Concat(namespacePrefix, ":", column);
 									}
 								}
@@ -546,8 +546,8 @@ namespace DataProvider
 					}
 
 					NodeEnumerator keys = contentText.GetKeys();
-					while (keys.rI()){
-						string key = (string)keys.rj();
+					while (keys.MoveNext()){
+						string key = (string)keys.GetCurrent();
 						SetNodeValue(key, contentText.Get(key).ToString());
 					}
 
@@ -566,7 +566,7 @@ namespace DataProvider
 						}
 						PendingNodes = new ExpressionList<IValueBag>();
 					}else{
-						if (ValueHelper.Ak(repeatMarker) || !(contentMarker + "/*").Equals(repeatMarker)){
+						if (ValueHelper.IsNullOrEmpty(repeatMarker) || !(contentMarker + "/*").Equals(repeatMarker)){
 							Nodes.Add(CurrentNode);
 						}
 					}
@@ -576,7 +576,7 @@ namespace DataProvider
 					}else{
 						CurrentNode = NodeHelper.X(nodeFactory, CurrentNode, IsCompatible());
 					}
-					if (!ValueHelper.Ak(repeatMarker)){
+					if (!ValueHelper.IsNullOrEmpty(repeatMarker)){
 						contentMarker = StringHelper.N(repeatMarker, 0, repeatMarker.Length - 2);
 					}
 				}else{
@@ -588,8 +588,8 @@ namespace DataProvider
 						}
 
 						NodeEnumerator keys = rowText.GetKeys();
-						while (keys.rI()){
-							string key = (string)keys.rj();
+						while (keys.MoveNext()){
+							string key = (string)keys.GetCurrent();
 							SetNodeValue(key, rowText.Get(key).ToString());
 						}
 
@@ -643,7 +643,7 @@ namespace DataProvider
 				return;
 			}
 
-			textBuffer.rY(text);
+			textBuffer.Append(text);
 			return;
 		}
 
@@ -702,9 +702,9 @@ namespace DataProvider
 					string[] parts = ValueHelper.Ni(name, "@");
 					SqlTextBuilder escaped = new SqlTextBuilder();
 					for (int index = 0; index < parts.Length; index++){
-						escaped.rY(ValueHelper.AT(parts[index]));
+						escaped.Append(ValueHelper.AT(parts[index]));
 						if (index < parts.Length - 1){
-							escaped.rY("@");
+							escaped.Append("@");
 						}
 					}
 					name = escaped.ToString();

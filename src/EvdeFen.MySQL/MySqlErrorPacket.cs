@@ -30,10 +30,10 @@ namespace DataProvider {
     public string FormatError() {
       SqlTextBuilder builder = new SqlTextBuilder();
       if (GetMessage() != null) {
-        builder.rY("[").rY(GetMessage()).rY("] ");
+        builder.Append("[").Append(GetMessage()).Append("] ");
       }
       if (GetDetail() != null) {
-        builder.rY(GetDetail()).rY(" (").rY(GetErrorNumber()).rY(")");
+        builder.Append(GetDetail()).Append(" (").Append(GetErrorNumber()).Append(")");
       }
       string result = builder.ToString();
       return result;

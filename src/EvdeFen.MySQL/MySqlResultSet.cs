@@ -267,10 +267,10 @@ namespace DataProvider {
       string table = field.Table;
       string orgName = field.OrgName;
       string name = field.Name;
-      if (ValueHelper.Ak(orgName)) {
+      if (ValueHelper.IsNullOrEmpty(orgName)) {
         orgName = name;
       }
-      string fullName = (!ValueHelper.Ak(orgTable)) ? (orgTable + "." + name) : name;
+      string fullName = (!ValueHelper.IsNullOrEmpty(orgTable)) ? (orgTable + "." + name) : name;
       MySqlTableInfo charset = field.GetOwner();
       int dbType = ProtocolHelper.GetParameterDbType(field);
       int columnSize = field.ColumnLength;

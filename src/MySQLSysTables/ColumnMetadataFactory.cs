@@ -122,7 +122,7 @@ namespace DataProvider {
                     colType = 0;
                 }
             }
-            if (ValueHelper.Ak(typeName))
+            if (ValueHelper.IsNullOrEmpty(typeName))
                 typeName = "string";
             int sqlDataType = GetTypeCode(typeName);
             int[] sizes = SchemaDefinitions.GetColumnDimensions(sqlDataType, columnSize, scale);
@@ -298,7 +298,7 @@ namespace DataProvider {
          */
         public static ExpressionList<PseudoColumnRule> ParsePseudoColumns(String value) {
             ExpressionList<PseudoColumnRule> Results = new ExpressionList<PseudoColumnRule>();
-            if (ValueHelper.Ak(value))
+            if (ValueHelper.IsNullOrEmpty(value))
                 return Results;
 
             string[] columns = ValueHelper.D(value, true, new string(ConnectionStringSeparators));
@@ -349,7 +349,7 @@ namespace DataProvider {
             int columnsSize = columns.Length;
             int cacheColumns = 0;
             SqlTable table = query.GetTable();
-            if (table != null && !ValueHelper.Ak(table.GetName())){
+            if (table != null && !ValueHelper.IsNullOrEmpty(table.GetName())){
                 try{
                     ColumnInfoCollection cacheCols = con.FindColumns(table.GetCatalog(), table.GetSchema(), table.GetName());
                     for (int i = 0; i < columnsSize; i++) {
@@ -405,7 +405,7 @@ namespace DataProvider {
                 if ((rsd.Length > 0 && ValueHelper.U(rsd)) || rSource.y(rsdName))
                     return LookupStatus.Script;
             }
-            if (!ValueHelper.Ak(catalog)) {
+            if (!ValueHelper.IsNullOrEmpty(catalog)) {
                 if (ValueHelper.U(tableRSD) || rSource.y(tableRSDString))
                 {
                     return LookupStatus.Metadata;
@@ -439,7 +439,7 @@ namespace DataProvider {
         {
             string datarequest = "sys_data.rsd";
             var src = ValueHelper.W(catalog, datarequest);
-            if (!ValueHelper.Ak(catalog))
+            if (!ValueHelper.IsNullOrEmpty(catalog))
             {
                 if (ValueHelper.U(src))
                     return true;
