@@ -157,7 +157,7 @@ namespace DataProvider { using EvdeFen.Sql;
 				}
 				return found;
 			} catch (Exception e) {
-				throw new ProviderException ("CacheResultSet", ExceptionFormatter.e (e));
+				throw new ProviderException ("CacheResultSet", ExceptionFormatter.GetMessage (e));
 			}
 		}
 
@@ -170,7 +170,7 @@ namespace DataProvider { using EvdeFen.Sql;
 			try {
 				return position;
 			} catch (Exception e) {
-				throw new ProviderException ("CacheResultSet", ExceptionFormatter.e (e));
+				throw new ProviderException ("CacheResultSet", ExceptionFormatter.GetMessage (e));
 			}
 		}
 
@@ -215,7 +215,7 @@ namespace DataProvider { using EvdeFen.Sql;
 			try {
 				this.database.ReleaseConnection ();
 			} catch (Exception e) {
-				throw new ProviderException ("CacheResultSet", ExceptionFormatter.e (e));
+				throw new ProviderException ("CacheResultSet", ExceptionFormatter.GetMessage (e));
 			}
 			base.Close ();
 		}
@@ -288,7 +288,7 @@ namespace DataProvider { using EvdeFen.Sql;
 	                }
 				}
 		    } catch (Exception e) {
-    		    throw new ProviderException ("CacheResultSet", ExceptionFormatter.e (e));
+    		    throw new ProviderException ("CacheResultSet", ExceptionFormatter.GetMessage (e));
     		}
 
 			return value;

@@ -72,7 +72,7 @@ namespace DataProvider
 			string key = null;
 			if (!ValueHelper.IsNullOrEmpty(connectionName) && suffix != null)
 			{
-				key = ValueHelper.NA("{0}:{1}", connectionName, suffix);
+				key = ValueHelper.Format("{0}:{1}", connectionName, suffix);
 			}
 			if (ValueHelper.IsNullOrEmpty(key))
 			{
@@ -252,11 +252,11 @@ namespace DataProvider
 			{
 				connection.dv("RecordToFile=\"" + recordFile + "\"");
 			}
-			if (ValueHelper.c(settings.ks("UseManagedSecurityAPI"), false))
+			if (ValueHelper.ToBool(settings.ks("UseManagedSecurityAPI"), false))
 			{
 				connection.dv("UseManagedSecurityAPI=true");
 			}
-			if (ValueHelper.c(settings.ks("UsePlatformHTTP"), false))
+			if (ValueHelper.ToBool(settings.ks("UsePlatformHTTP"), false))
 			{
 				connection.dv("UsePlatformHTTPClient=true");
 				connection.dv("KeepAlive=True");
@@ -432,7 +432,7 @@ namespace DataProvider
 			{
 				logFile = settings.ks("logfile");
 				verbosity = ValueHelper.A(settings.ks("verbosity"), 1);
-				hideRequestFromLog = ValueHelper.c(settings.ks("hiderequestfromlogfile"), false);
+				hideRequestFromLog = ValueHelper.ToBool(settings.ks("hiderequestfromlogfile"), false);
 				connectionId = settings.ks("connectionid");
 			}
 			extraSetting = settings.ks("");

@@ -9,7 +9,7 @@ namespace DataProvider
         {
             ElementInfo element = new ElementInfo();
             CacheRowWriter writer = new CacheRowWriter(element);
-            writer.T(true);
+            writer.SetWritable(true);
             IValueBag row = writer;
             return row;
         }

@@ -187,7 +187,7 @@ namespace DataProvider
 
 			try
 			{
-				reStr = TextEncoding.GetString2(buf.W(), strEnc);
+				reStr = TextEncoding.GetString2(buf.ToArray(), strEnc);
 			}
 			catch (System.Exception e1)
 			{

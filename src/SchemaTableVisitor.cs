@@ -16,7 +16,7 @@ namespace DataProvider { using EvdeFen.Sql;
 			try {
 				columns = BuildColumns(reader.GetSchemaTable());
 			} catch (Exception e) {
-    		    throw new ProviderException ("CacheSchemaMgr", ExceptionFormatter.e (e));
+    		    throw new ProviderException ("CacheSchemaMgr", ExceptionFormatter.GetMessage (e));
     		}
 			Schema = new ColumnInfoCollection (columns.ToTypedArray (typeof (ColumnInfo)));
 		}
@@ -78,7 +78,7 @@ namespace DataProvider { using EvdeFen.Sql;
 					string baseTableName = schemaTableRow[b.Columns.Contains("TableName") ? "TableName" : "BaseTableName"] as String;
 					string baseColumnName = schemaTableRow["ColumnName"] as String;
 					
-					a.Add (new ColumnInfo(ordinal, ValueHelper.NA("[{0}][{1}]", new String[]{baseTableName, baseColumnName}), baseCatalogName, baseSchemaName, baseTableName, baseTableName, 
+					a.Add (new ColumnInfo(ordinal, ValueHelper.Format("[{0}][{1}]", new String[]{baseTableName, baseColumnName}), baseCatalogName, baseSchemaName, baseTableName, baseTableName, 
 										  baseColumnName, baseColumnName, dataTypeOrdinal, columnSize, numericPrecision, numericScale, dataTypeName, 
 						  				  false, false, false, isNullable, isReadOnly, isKeyField, isAutoIncrement, null, null, null));
 					

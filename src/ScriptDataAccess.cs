@@ -31,7 +31,7 @@ namespace DataProvider
 
                 if (x3 != null && x3.GetCount() > 0)
                 {
-                    b = ValueHelper.c(x3.GetItem(0).ks("autocommit"), true);
+                    b = ValueHelper.ToBool(x3.GetItem(0).ks("autocommit"), true);
                 }
                 else
                 {
@@ -578,7 +578,7 @@ namespace DataProvider
             }
             catch (Exception e)
             {
-                Connection.WriteLog(ExceptionFormatter.e(e), 0);
+                Connection.WriteLog(ExceptionFormatter.GetMessage(e), 0);
             }
         }
         internal ColumnInfo[] BuildColumnInfos(string aTable, ExpressionList<IValueBag> entries, bool full)
@@ -632,11 +632,11 @@ namespace DataProvider
 
               string ownedBy = entry.ks("IS_OWNED_BY_DB");
 
-              var isHidden = ValueHelper.c(entry.ks("IsHidden"), false);
+              var isHidden = ValueHelper.ToBool(entry.ks("IsHidden"), false);
               if (!isHidden && normalizeSchema)
               {
                   var normalized = entry.ks("Normalized");
-                  if (!(ValueHelper.IsNullOrEmpty(normalized) || ValueHelper.c(normalized, true)))
+                  if (!(ValueHelper.IsNullOrEmpty(normalized) || ValueHelper.ToBool(normalized, true)))
                   {
                       isHidden = true;
                   }
@@ -683,10 +683,10 @@ namespace DataProvider
               {
                   columnName = entry.ks("ColumnName");
               }
-              bool isKey = ValueHelper.c(entry.ks("IsKey"), false);
-              bool isReadOnly = ValueHelper.c(entry.ks("IsReadOnly"), false);
-              bool isGenerated = ValueHelper.c(entry.ks("IsDBGenerated"), false);
-              bool isAutoIncrement = ValueHelper.c(entry.ks("IsAutoIncrement"),false);
+              bool isKey = ValueHelper.ToBool(entry.ks("IsKey"), false);
+              bool isReadOnly = ValueHelper.ToBool(entry.ks("IsReadOnly"), false);
+              bool isGenerated = ValueHelper.ToBool(entry.ks("IsDBGenerated"), false);
+              bool isAutoIncrement = ValueHelper.ToBool(entry.ks("IsAutoIncrement"),false);
               string desc = entry.ks("Description");
               string spec = entry.ks("PROPERTIES");
               string refs = entry.ks("REFERENCES");
@@ -783,7 +783,7 @@ namespace DataProvider
                         string schemaEntry = entry.ks("BaseSchemaName");
                         string entryName = entry.ks("TableName");
                         string entryDescription = entry.ks("Description");
-                        bool isHidden = ValueHelper.c(entry.ks("IsHidden"),false);
+                        bool isHidden = ValueHelper.ToBool(entry.ks("IsHidden"),false);
 
                         bool IsCatalog = (catalog == null) || (catalogEntry == null) || StringHelper.i(catalog, catalogEntry);
                         bool IsSchema = (schema == null) || (schemaEntry == null) || StringHelper.i(schema, schemaEntry);

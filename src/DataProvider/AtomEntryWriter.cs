@@ -111,7 +111,7 @@ namespace DataProvider
 		}
 		protected internal void SetStatusCode(int f)
 		{
-			IDocumentSource document = HttpContextAccessor.c();
+			IDocumentSource document = HttpContextAccessor.GetCurrent();
 			bool flag = document != null;
 			if (flag)
 			{

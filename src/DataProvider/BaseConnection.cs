@@ -126,7 +126,7 @@ namespace DataProvider {
 				}
 				WriteLog(str.ToString(), 0);
 				WriteLog("Connection String: " + BuildConnectionString(false, true), 0);
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 			str.Append(MessageCatalog.Format("Opened {0} connection. Version: {1}.", "MySQL", "16.0.6012.0"));
 			if (!ValueHelper.IsNullOrEmpty(edition)) {
@@ -149,7 +149,7 @@ namespace DataProvider {
 				}
 			} catch (Exception e) {
 				WriteLog("Failed to close MySQL connection. " + ValueHelper.GetErrorMessage(e), 1);
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 			WriteLog(MessageCatalog.Format("Closed {0} connection.", "MySQL"), 1);
 			Logger2.A(logFile);
@@ -166,7 +166,7 @@ namespace DataProvider {
 			try {
 				sysAd.TestConnection();
 			} catch (Exception e) {
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 		}
 
@@ -589,7 +589,7 @@ namespace DataProvider {
 				try {
 					return GetProcedureParams(wd, wf, name, true);
 				} catch (Exception e) {
-					throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+					throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 				}
 			}
 		}
@@ -609,7 +609,7 @@ namespace DataProvider {
 			    try {
 				    return FilterColumns(name1, name2, tableName, false, true);
 			    } catch (Exception e) {
-				    throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				    throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			    }
 			} else {
 				TableInfoList tables = new TableInfoList();
@@ -704,9 +704,9 @@ namespace DataProvider {
 			String property = ValueHelper.AJ(a);
 			if (properties.ContainsKey(property)) {
 				return properties.Get(property);
-			} else if (ValueHelper.L("_userconnection", a)) {
+			} else if (ValueHelper.EqualsIgnoreCase("_userconnection", a)) {
 			    return connectionId;
-			} else if (ValueHelper.L("_defaultlocation", a)) {
+			} else if (ValueHelper.EqualsIgnoreCase("_defaultlocation", a)) {
 				String retval = GetConnectionProperty("Location");
 				if (retval == null || retval.Length <= 0) {
 				    try {
@@ -728,7 +728,7 @@ namespace DataProvider {
 		 */
 		public bool GetBooleanProperty(String a, bool f) {
 		    try {
-		        return ValueHelper.c(GetConnectionProperty(a), f);
+		        return ValueHelper.ToBool(GetConnectionProperty(a), f);
 		    } catch(ProviderException) {
 		        return f;
 		    }
@@ -793,7 +793,7 @@ namespace DataProvider {
 			try {
 				conn.BeginTransaction();
 			} catch (Exception e) {
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 		}
 
@@ -807,7 +807,7 @@ namespace DataProvider {
 			try {
 				conn.CommitTransaction();
 			} catch (Exception e) {
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 		}
 
@@ -823,7 +823,7 @@ namespace DataProvider {
 			try {
 				conn.RollbackTransaction();
 			} catch (Exception e) {
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 		}
 
@@ -840,7 +840,7 @@ namespace DataProvider {
 			try {
 				conn.SetIsolationLevel(a);
 			} catch (Exception e) {
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 		}
 
@@ -1084,7 +1084,7 @@ namespace DataProvider {
 					continue;
 				}
 				if (evaluate) {
-					if (ValueHelper.L(key, "RTK")) {
+					if (ValueHelper.EqualsIgnoreCase(key, "RTK")) {
 						continue;
 					}
 					val = ValueHelper.NH(key, val);
@@ -1093,7 +1093,7 @@ namespace DataProvider {
 				if (b.T() > 0) {
 					b.Append(";");
 				}
-				b.Append(ValueHelper.NA("{0}={1}", key, val));
+				b.Append(ValueHelper.Format("{0}={1}", key, val));
 			}
 			return b.ToString();
 		}
@@ -1127,7 +1127,7 @@ namespace DataProvider {
 				        tihArr = GetTables(a, f);
 				    }
 				} catch (Exception e) {
-				    throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				    throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 				}
 			}
 			if (!excludeHidden || k != null) {
@@ -1172,7 +1172,7 @@ namespace DataProvider {
 					cols = rows.ToTypedArray(typeof(ColumnInfo));
 				}
 			} catch (Exception e) {
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 			return new ColumnInfoCollection(cols);
 		}
@@ -1183,7 +1183,7 @@ namespace DataProvider {
 			try {
 				info = GetProcedures(a, f);
 			} catch (Exception e) {
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 			if (info != null && k != null) {
 				ExpressionList<SpInfo> rows = new ExpressionList<SpInfo>();
@@ -1215,7 +1215,7 @@ namespace DataProvider {
 			try {
 				info = GetProcedureParameters(a, f, k);
 			} catch (Exception e) {
-				throw new ProviderException("ConnectionException", ExceptionFormatter.e(e));
+				throw new ProviderException("ConnectionException", ExceptionFormatter.GetMessage(e));
 			}
 			StoredProcedureParameterList toReturn = new StoredProcedureParameterList(info);
 			return toReturn;
@@ -1335,7 +1335,7 @@ namespace DataProvider {
 				}
 			}
 			if (k != null) {
-				k = ValueHelper.Am(k);
+				k = ValueHelper.ToLower(k);
 			}
 			TableInfoList tables = FilterTables(sr, ps, postName, toExclude, e, t);
 			if (flag != 0) {
@@ -1495,7 +1495,7 @@ namespace DataProvider {
 			} catch (Exception e) {
 				buf.Append(" Error: " + ValueHelper.GetErrorMessage(e));
 				WriteLog(buf.ToString(), 0);
-				throw new ProviderException("", ExceptionFormatter.e(e));
+				throw new ProviderException("", ExceptionFormatter.GetMessage(e));
 			}
 			long end = SystemUtil.UnixTimeMillis();
 			buf.Append("Success: (" + (end - start) + " ms)");
@@ -1580,21 +1580,7 @@ namespace DataProvider {
 		}
 
 		// Short names used by MirorelDataAccess and MetaData.
-		internal String NN() { return GetDataPath(); }
 		internal String Nb() { return GetBaseDirectory(); }
-		internal String Ni() { return GetLocation(); }
-		internal bool NM() { return IsUpperCaseIdentifiers(); }
-		internal String N() { return ResolveCatalog(); }
-		internal String i() { return ResolveSchema(); }
-		internal bool A(String a, bool f) { return GetBooleanProperty(a, f); }
-		internal String[] U() { return GetCatalogs2(); }
-		internal SchemaInfo[] D(String a) { return GetSchemas2(a); }
-		internal TableInfoList e(String a, String f, String k) { return ListTables(a, f, k); }
-		internal TableInfoList v(String a, String f, String k) { return ListViews(a, f, k); }
-		internal ColumnInfoCollection o(String a, String f, String k) { return GetKeyColumns(a, f, k); }
-		internal ColumnInfoCollection d(String a, String f, String k) { return FindColumns(a, f, k); }
-		internal ProcedureInfoList w(String a, String f, String k) { return FindProcedures(a, f, k); }
-		internal StoredProcedureParameterList l(String a, String f, String k) { return FindProcedureParameters(a, f, k); }
 
 		private static System.Globalization.CultureInfo ParseCulture(String culture){
 			System.Globalization.CultureInfo cultureInfo = System.Globalization.CultureInfo.InvariantCulture;

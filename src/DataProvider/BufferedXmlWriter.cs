@@ -67,7 +67,7 @@ namespace DataProvider
 			}
 
 			int length = this.path.T() - (name.Length + 1);
-			this.path.e(length);
+			this.path.SetLength(length);
 
 			return;
 		}

@@ -77,9 +77,6 @@ namespace DataProvider {
 			return args.Length > index && args[index] != null ? Convert.ToInt32(args[index], CultureInfo.InvariantCulture) : -1;
 		}
 
-		public static int N(object[] args) { return GetDataType(args); }
-		public static int i(object[] args) { return GetPrecision(args); }
-		public static int F(object[] args) { return GetScale(args); }
 
 		public override object Evaluate(object[] args) {
 			if (args.Length == 0 || args[0] == null) return null;

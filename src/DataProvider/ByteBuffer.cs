@@ -10,9 +10,7 @@ namespace DataProvider
         public void Append(byte[] data, int offset, int count) { Write(data, offset, count); }
         public void n(byte[] data, int offset, int count) { Write(data, offset, count); }
         public long GetLength() { return bytes.GetLength(); }
-        public long L() { return GetLength(); }
         public byte[] ToArray() { return bytes.ToArray(); }
-        public byte[] W() { return ToArray(); }
         public void h() { bytes.Clear(); }
     }
 }

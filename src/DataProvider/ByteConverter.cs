@@ -10,8 +10,6 @@ namespace DataProvider
         public static byte[] GetBytes(string s) { return Encoding.UTF8.GetBytes(s); }
         public static byte[] U(string s) { return GetBytes(s); }
         public static string GetString(byte[] data) { return Encoding.UTF8.GetString(data); }
-        public static string i(byte[] data) { return GetString(data); }
-        public static string R(byte[] data) { return GetString(data); }
         public static byte[] L(string base64) { return Convert.FromBase64String(base64); }
         public static byte[] N(byte[] data, int offset, int count) { byte[] part = new byte[count]; Array.Copy(data, offset, part, 0, count); return part; }
         public static string U(string s, int begin, int end) { return StringHelper.Substring(s, begin, end); }
@@ -29,6 +27,5 @@ namespace DataProvider
         private readonly string path;
         public ByteSource(string path) { this.path = path; }
         public string GetName() { return System.IO.Path.GetFileName(path); }
-        public string h() { return GetName(); }
     }
 }

@@ -265,7 +265,7 @@ namespace DataProvider {
       // no columns to set, so only select the row.
       if (isFirstParameter) {
         SchemaOnly[0] = true;
-        builder.e(0);
+        builder.SetLength(0);
         builder.Append("SELECT * FROM ");
         builder.Append(session.QuoteIdentifier2(cache.GetChangeSetName()));
       }

@@ -94,7 +94,7 @@ namespace DataProvider
                             xnamespace = stream.L(i);
                         }
                     }
-                    record.XI(prefix, xnamespace);
+                    record.SetAttribute(prefix, xnamespace);
                 }
             }
             catch (Exception e)
@@ -188,7 +188,7 @@ namespace DataProvider
                 }
                 string stmt = CacheFileFormat.L("namespace", (NodeList)fieldNames);
                 stream.F(stmt);
-                HeaderCollection prefixes = record.kP();
+                HeaderCollection prefixes = record.Evaluate();
                 NodeEnumerator prefixEnum = Helpers.Xe(prefixes);
                 while (prefixEnum.MoveNext())
                 {

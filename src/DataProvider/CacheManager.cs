@@ -85,7 +85,7 @@ namespace DataProvider
         	        {
             	        element = new ElementInfo();
             	        writer = new CacheRowWriter(element);
-            	        writer.T(true);
+            	        writer.SetWritable(true);
                     row = writer;
             	        for (x=0; x < names.Length; x++)
             	        {
@@ -142,7 +142,7 @@ namespace DataProvider
 
       	      if (Schema != null)
       	      {
-                Schema.d();
+                Schema.Disconnect();
       	      }
 
                 if (TempDatabase != null)
@@ -337,7 +337,7 @@ namespace DataProvider
                       transactions.Put(statement.GetTransactionId().ToUpper(), transactionDatabase);
                       transactionDatabase.IsPassThrough = true;
                       transactionDatabase.OpenConnection();
-                      transactionDatabase.GetDriver().W(false);
+                      transactionDatabase.GetDriver().SetAutoCommit(false);
                       return new EmptyResultWrapper(r);
           	      }
           	      else
@@ -349,14 +349,14 @@ namespace DataProvider
               	      }
               	      if (statement.GetCommitTransaction())
               	      {
-              		        database.GetDriver().q();
+              		        database.GetDriver().Commit();
               		        database.Disconnect();
               		        transactions.Remove(statement.GetTransactionId().ToUpper());
               		        return new EmptyResultWrapper(r);
               	      }
               	      if (statement.GetRollbackTransaction())
               	      {
-              		        database.GetDriver().c();
+              		        database.GetDriver().Rollback();
               		        database.Disconnect();
               		        transactions.Remove(statement.GetTransactionId().ToUpper());
               		        return new EmptyResultWrapper(r);

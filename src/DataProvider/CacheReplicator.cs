@@ -268,12 +268,12 @@ namespace DataProvider {
       // never look further back than the oldest allowed date
       DateTimeValue start = new DateTimeValue(checkForMinimum.V());
       DateTimeValue oldest = DateTimeValue.k();
-      oldest.D(-28);
+      oldest.AddDays(-28);
       if (start.z(oldest) < 0) {
         start = oldest;
       }
       else if (BufferDeleted) {
-        start.D(-1);
+        start.AddDays(-1);
       }
 
       string cachedQuery = "CACHE [" + SourceTableName + "] GETDELETED FROM [" + CacheTableName + "] WHERE " + TimeColumn + " >= '" + start.ToString() + "'";
@@ -284,7 +284,7 @@ namespace DataProvider {
         affected = results.GetRowsAffected();
       }
       catch (System.Exception ex) {
-        if (!ValueHelper.c(this.Connection.GetConnectionProperty("ReplicateIgnoreDeletedErrors"), false)) {
+        if (!ValueHelper.ToBool(this.Connection.GetConnectionProperty("ReplicateIgnoreDeletedErrors"), false)) {
           throw ex;
         }
         this.Connection.WriteLog(MessageCatalog.Format("Warning: ReplicateIgnoreDeletedErrors is set to true, an error occured in GETDELETED but was ignored.", new object[0]), 1);
@@ -468,7 +468,7 @@ namespace DataProvider {
     private DateTimeValue CalculateBuffer(int bufferSeconds, DateTimeValue lastModified) {
       if (bufferSeconds > 0 && lastModified != null) {
         DateTimeValue start = new DateTimeValue(lastModified.V());
-        start.D(bufferSeconds);
+        start.AddDays(bufferSeconds);
 
         if (start.z(DateTimeValue.k()) < 0) {
           return start;

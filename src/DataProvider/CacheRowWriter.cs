@@ -18,8 +18,6 @@ namespace DataProvider
         public ElementInfo o() { return element; }
 
         public void SetWritable(bool writable) { readOnly = !writable; }
-        public void T(bool writable) { SetWritable(writable); }
-        public void e(bool writable) { SetWritable(writable); }
         public void kA(bool writable) { SetWritable(writable); }
         public bool IsWritable() { return !readOnly; }
         public void SetReadOnly(bool readOnly) { this.readOnly = readOnly; }

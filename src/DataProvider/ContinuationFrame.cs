@@ -17,7 +17,7 @@ namespace DataProvider
 			FrameBuffer buffer = new FrameBuffer();
 			buffer.i(this.headerBlock ?? HeadersFrame.EncodeHeaders(this.headers, true));
 			base.SetType(9);
-			base.SetPayload(buffer.U());
+			base.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}

@@ -8,7 +8,7 @@ namespace DataProvider {
         }
         public void ProcessItem(ScriptContext pool, ElementInfo ds) {
             CacheRowWriter sd = new CacheRowWriter(ds);
-            sd.e(false);
+            sd.SetWritable(false);
             string outdata = builder.Build(sd);
             if (outdata != null && !outdata.Equals("")) {
                 buffer.Append(outdata);
@@ -31,7 +31,7 @@ namespace DataProvider {
                 }
                 buffer = new SqlTextBuilder();
             } catch (Exception e) {
-                throw new ProviderException("mirorel:repsonse", "Unable to write to the response." + "The write failed because of the following error." + ExceptionFormatter.e(e));
+                throw new ProviderException("mirorel:repsonse", "Unable to write to the response." + "The write failed because of the following error." + ExceptionFormatter.GetMessage(e));
             }
         }
         public void WriteError(ScriptContext pool, ProviderException ex) {

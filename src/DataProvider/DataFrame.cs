@@ -40,7 +40,7 @@ namespace DataProvider
 				buffer.i(new byte[this.padLength]);
 			}
 			base.SetType(0);
-			base.SetPayload(buffer.U());
+			base.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}
@@ -58,7 +58,7 @@ namespace DataProvider
 					throw new ExceptionText(1, "PROTOCOL_ERROR: Receive Data Frame with PadLength " + this.GetPadLength() + " more than dataLen " + dataLength + ".");
 				}
 			}
-			this.data = buffer.SX(dataLength);
+			this.data = buffer.ReadBytes(dataLength);
 		}
 		private int padLength = 0;
 		private byte[] data = null;

@@ -52,7 +52,7 @@ namespace DataProvider {
                     throw new MirorelSyntaxException("mirorel:restrict", "mirorel:restrict can only appear at the top of the script.",the);
             }
 
-            NodeEnumerator attributes = the.E.R();
+            NodeEnumerator attributes = the.E.Iterate();
 
             while ( attributes.MoveNext() )
             {
@@ -91,7 +91,7 @@ namespace DataProvider {
 
             if ( IsAuthorized( the ) )
             {
-                NodeEnumerator children = this.theParser.e().R();
+                NodeEnumerator children = this.theParser.e().Iterate();
 
                 while ( children.MoveNext() )
                 {
@@ -126,7 +126,7 @@ namespace DataProvider {
             if ( reqAuthTokenScriptletNode != null )
                 this.reqAuthtokenArray = Helpers.tp( reqAuthTokenScriptletNode.S( the ), "," );
 
-            IDocumentSource wu = HttpContextAccessor.c();
+            IDocumentSource wu = HttpContextAccessor.GetCurrent();
             string currUserName = null;
             string authToken = null;
             bool tokenFromUrl = false;
@@ -328,11 +328,11 @@ namespace DataProvider {
             if ( ! authorized && wu != null)
             {
                 ElementInfo newKV = the.FindItem("");
-                newKV.Xb("WWW-Authenticate","Basic realm=\"EvdeFen Web Server\"");
+                newKV.SetValue("WWW-Authenticate","Basic realm=\"EvdeFen Web Server\"");
 
                 ElementInfo httpKV = the.FindItem("_response");
-                httpKV.Xb("statuscode","401");
-                httpKV.Xb("statusdescription","Unauthorized.");
+                httpKV.SetValue("statuscode","401");
+                httpKV.SetValue("statusdescription","Unauthorized.");
 
                 wu.Y().H(401,"Unauthorized.");
             }
@@ -433,7 +433,7 @@ namespace DataProvider {
             cc.Write("if (").WriteCall("MIRORELRestrictKeyWord", new object[] { CompilePhase, reqUserScriptletNode, reqRoleScriptletNode,
                     reqAuthTokenScriptletNode, IsGlobalVisibility, "getFileBeingParsed()" }).Write(".isAuthorized(").WriteName().Write(")) {").NewLine().Indent();
 
-            NodeEnumerator children = theParser.e().R();
+            NodeEnumerator children = theParser.e().Iterate();
 
             while ( children.MoveNext() )
             {

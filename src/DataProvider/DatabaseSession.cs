@@ -682,10 +682,6 @@ namespace DataProvider
 			return ret;
 		}
 		
-		public void W(bool a) { SetAutoCommit(a); }
-		public void q() { Commit(); }
-		public void c() { Rollback(); }
-		public string F(string a) { return QuoteIdentifier2(a); }
 		public void ExecuteReader() { ExecuteQuery(); }
 
 		public bool SupportsNestedTransactions()

@@ -54,7 +54,6 @@ namespace DataProvider
         public void AddYears(int n) { value = value.AddYears(n); }
         public void AddMonths(int n) { value = value.AddMonths(n); }
         public void AddDays(int n) { value = value.AddDays(n); }
-        public void D(int days) { AddDays(days); }
         public void AddHours(int n) { value = value.AddHours(n); }
         public void AddMinutes(int n) { value = value.AddMinutes(n); }
         public void AddSeconds(int n) { value = value.AddSeconds(n); }
@@ -65,7 +64,6 @@ namespace DataProvider
             return value.ToString(string.IsNullOrEmpty(format) ? "yyyy-MM-ddTHH:mm:ss.FFFFFFFK" : format, CultureInfo.InvariantCulture);
         }
 
-        public string wE(string format) { return Format(format); }
         public string n(string format, bool utc) { return new DateTimeValue(utc ? value.ToUniversalTime() : value).Format(format); }
         public override string ToString() { return Format("yyyy-MM-dd HH:mm:ss.FFFFFFF"); }
     }

@@ -867,7 +867,7 @@ namespace DataProvider
                     // [offset < row_number <= offset+limit]						
                     string vRange = "> " + vSqlStatement.GetOffset() + " and row_number <= " + (vSqlStatement.GetLimit() + vSqlStatement.GetOffset());
 
-                    return ValueHelper.NA(vScheme, vBuilder.Build(pQueryObj.GetStatement()), vRange);
+                    return ValueHelper.Format(vScheme, vBuilder.Build(pQueryObj.GetStatement()), vRange);
                 }
                 else if (vSqlStatement.GetLimit() > 0 || vSqlStatement.GetOffset() > 0)
                 {
@@ -876,14 +876,14 @@ namespace DataProvider
                         // [offset < row_number]						
                         string vRange = "> " + vSqlStatement.GetOffset();
 
-                        return ValueHelper.NA(vScheme, vBuilder.Build(pQueryObj.GetStatement()), vRange);
+                        return ValueHelper.Format(vScheme, vBuilder.Build(pQueryObj.GetStatement()), vRange);
                     }
                     else if (vSqlStatement.GetLimit() > 0)
                     {
                         // [row_number <= limit]						
                         string vRange = "<= " + vSqlStatement.GetLimit();
 
-                        return ValueHelper.NA(vScheme, vBuilder.Build(pQueryObj.GetStatement()), vRange);
+                        return ValueHelper.Format(vScheme, vBuilder.Build(pQueryObj.GetStatement()), vRange);
                     }
                 }
             }

@@ -111,18 +111,10 @@ namespace DataProvider {
         public string g(string name, int index) { return GetIndexedValue(name, true, index); }
         public int m(string name) { return CountValues(name, true); }
         public NodeList B(string pattern) { return ListNames(pattern, true); }
-        public NodeList Xk(string pattern, bool eval) { return ListNames(pattern, eval); }
         public NodeList GetNames(string pattern, bool eval) { return ListNames(pattern, eval); }
         public NodeList GetKeys(string pattern) { return ListNames(pattern, true); }
-        public NodeList Xf(string name, bool eval) { return TryGetEntry(name, eval); }
         public NodeList GetValues(string name, bool eval) { return TryGetEntry(name, eval); }
-        public void Xb(string name, string value) { SetValue(name, value); }
-        public void fA(string name, string value) { SetValue(name, value); }
         public void SetHeader(string name, string value) { SetValue(name, value); }
-        public void XI(string prefix, string uri) { SetAttribute(prefix, uri); }
-        public string kn(string prefix) { return GetNodeByName(prefix); }
-        public HeaderCollection kP() { return Evaluate(); }
-        public void fz(ElementInfo item, bool eval) { SetAll(item, eval); }
         public string XO(ColumnInfo2 name, bool eval) { return GetValue(name.Prefix == null ? name.Name : name.Prefix + ":" + name.Name, eval); }
 
         public static ElementInfo B(ElementInfo item, bool eval) { ElementInfo c = new ElementInfo(item.Name); c.SetAll(item, eval); return c; }

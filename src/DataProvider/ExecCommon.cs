@@ -45,7 +45,7 @@ namespace DataProvider
 		}
 		public bool IsConstantExpression()
 		{
-			bool result = ExpressionEvaluator.B(expr);
+			bool result = ExpressionEvaluator.IsParameter(expr);
 			return result;
 		}
 		protected void SetName(string name)

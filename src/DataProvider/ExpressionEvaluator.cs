@@ -8,7 +8,6 @@ namespace DataProvider {
             return expr is SqlValueExpression && ((SqlValueExpression)expr).IsParameter();
         }
 
-        public static bool B(SqlExpression expr) { return IsParameter(expr); }
 
         // The parts of a dotted name such as catalog.schema.table.column.
         public static string[] SplitIdentifier(SqlLexer lexer) {
@@ -20,7 +19,6 @@ namespace DataProvider {
             return parts.ToTypedArray(typeof(string));
         }
 
-        public static string[] o(SqlLexer lexer) { return SplitIdentifier(lexer); }
     }
 
     // Case-insensitive match where '*' is any run of characters and '?' one character.
@@ -40,6 +38,5 @@ namespace DataProvider {
             return i == s.Length;
         }
 
-        public static bool d(string text, string pattern) { return Matches(text, pattern); }
     }
 }

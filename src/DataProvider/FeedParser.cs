@@ -25,10 +25,10 @@ namespace DataProvider
 					flag = StringHelper.i(text, FeedParser.MetadataKey);
 					if (!flag)
 					{
-						flag = node.a() > 0;
+						flag = node.GetValueLength() > 0;
 						if (flag)
 						{
-							string text2 = FeedParser.NormalizeValue(node.S());
+							string text2 = FeedParser.NormalizeValue(node.GetValue());
 							flag = text.Equals("@odata.type");
 							if (flag)
 							{
@@ -42,7 +42,7 @@ namespace DataProvider
 									text = "odata:context";
 								}
 							}
-							a.fA(text, text2);
+							a.SetValue(text, text2);
 						}
 					}
 					num++;

@@ -17,7 +17,7 @@ namespace DataProvider
 			base.Initialize(f);
 			checked
 			{
-				bool flag = Helpers.d("FormatAsEntry", f.ResponseOptions);
+				bool flag = Helpers.HasOption("FormatAsEntry", f.ResponseOptions);
 				if (flag)
 				{
 					this.FormatAsEntry = true;
@@ -31,7 +31,7 @@ namespace DataProvider
 				flag = f.ResponseOptions.G.N() > 0;
 				if (flag)
 				{
-					ResultItem resultItem = (ResultItem)f.ResponseOptions.G.m();
+					ResultItem resultItem = (ResultItem)f.ResponseOptions.G.Peek();
 					flag = (resultItem != null);
 					if (flag)
 					{
@@ -63,7 +63,7 @@ namespace DataProvider
 					{
 						this.BaseUrl = StringHelper.N(this.BaseUrl, 0, num + 4) + "/";
 					}
-					string text2 = RestrictKeyword.ExtractTargetName(HttpContextAccessor.c());
+					string text2 = RestrictKeyword.ExtractTargetName(HttpContextAccessor.GetCurrent());
 					flag = !ValueHelper.IsNullOrEmpty(text2);
 					if (flag)
 					{
@@ -80,7 +80,7 @@ namespace DataProvider
 					this.entryNamespaces.Append(" xml:base=\"").Append(this.BaseUrl).Append("\"");
 				}
 				string text3 = this.FeedNode.XX("odata:select", true);
-				flag = !Helpers.m(text3);
+				flag = !Helpers.IsNullOrEmpty(text3);
 				if (flag)
 				{
 					string[] array = ValueHelper.NW(text3, true);
@@ -170,7 +170,7 @@ namespace DataProvider
 		{
 			checked
 			{
-				this.KeyPredicate.x(0);
+				this.KeyPredicate.SetLength(0);
 				this.KeyPredicate.Append("(");
 				this.KeyString = "";
 				int num = 0;
@@ -197,7 +197,7 @@ namespace DataProvider
 							{
 								text2 = this.ItemCount.ToString();
 							}
-							flag = !Helpers.m(this.KeyString);
+							flag = !Helpers.IsNullOrEmpty(this.KeyString);
 							if (flag)
 							{
 								this.KeyString += ",";
@@ -205,7 +205,7 @@ namespace DataProvider
 							}
 							this.KeyString += text2;
 							string text3 = this.GetPropertyType(text.ToLower());
-							flag = (!Helpers.m(text3) && !text3.ToLower().Equals("string"));
+							flag = (!Helpers.IsNullOrEmpty(text3) && !text3.ToLower().Equals("string"));
 							if (!flag)
 							{
 								flag = (num > 1);
@@ -308,7 +308,7 @@ namespace DataProvider
 			bool flag = k;
 			if (flag)
 			{
-				f.FindItem("_response").Xb("statuscode", "400");
+				f.FindItem("_response").SetValue("statuscode", "400");
 			}
 			else
 			{
@@ -321,9 +321,9 @@ namespace DataProvider
 						flag = (this.KeyPredicate != null && this.KeyPredicate.T() > 0);
 						if (flag)
 						{
-							f.FindItem("").Xb("Location", this.BaseUrl + this.FeedTitle + this.KeyPredicate);
+							f.FindItem("").SetValue("Location", this.BaseUrl + this.FeedTitle + this.KeyPredicate);
 						}
-						f.FindItem("_response").Xb("statuscode", "201");
+						f.FindItem("_response").SetValue("statuscode", "201");
 					}
 				}
 				else
@@ -334,7 +334,7 @@ namespace DataProvider
 						flag = (f.FindItem("") != null);
 						if (flag)
 						{
-							f.FindItem("_response").Xb("statuscode", "204");
+							f.FindItem("_response").SetValue("statuscode", "204");
 						}
 					}
 				}
@@ -405,7 +405,7 @@ namespace DataProvider
 				linkParts[5] = "\" />\r\n";
 				linkOutput.Append(string.Concat(linkParts));
 				string text = this.FeedNode.XX("odata:return_count", true);
-				flag = !Helpers.m(text);
+				flag = !Helpers.IsNullOrEmpty(text);
 				if (flag)
 				{
 					base.Output.Append(ODataWriterBase.Indent1 + "<m:count>" + text + "</m:count>");
@@ -491,7 +491,7 @@ namespace DataProvider
 		}
 		protected internal string GetPropertyName(string f)
 		{
-			bool flag = !Helpers.m(f) && this.PropertyMap.ContainsKey(f);
+			bool flag = !Helpers.IsNullOrEmpty(f) && this.PropertyMap.ContainsKey(f);
 			string x;
 			if (flag)
 			{
@@ -506,7 +506,7 @@ namespace DataProvider
 		}
 		protected internal string GetPropertyType(string f)
 		{
-			bool flag = !Helpers.m(f) && this.PropertyMap.ContainsKey(f);
+			bool flag = !Helpers.IsNullOrEmpty(f) && this.PropertyMap.ContainsKey(f);
 			string v;
 			if (flag)
 			{
@@ -565,7 +565,7 @@ namespace DataProvider
 		}
 		private string BuildEntry(ScriptContext f, ElementInfo k)
 		{
-			this.entryBuilder.x(0);
+			this.entryBuilder.SetLength(0);
 			this.BuildKeyPredicate(k);
 			bool flag = this.FormatAsEntry;
 			checked
@@ -598,7 +598,7 @@ namespace DataProvider
 					{
 						break;
 					}
-					flag2 = (!Helpers.m(this.keyColumns.L(num)) && !Helpers.m(k.d(this.keyColumns.L(num))));
+					flag2 = (!Helpers.IsNullOrEmpty(this.keyColumns.L(num)) && !Helpers.IsNullOrEmpty(k.d(this.keyColumns.L(num))));
 					flag = flag2;
 					if (flag)
 					{
@@ -617,7 +617,7 @@ namespace DataProvider
 			NodeEnumerator enumerator;
 			if (flag)
 			{
-				enumerator = k.B(null).R();
+				enumerator = k.B(null).Iterate();
 			}
 			else
 			{
@@ -641,7 +641,7 @@ namespace DataProvider
 						text = this.GetPropertyName(text);
 					}
 					this.entryBuilder.Append("<d:").Append(text);
-					flag = Helpers.m(text3);
+					flag = Helpers.IsNullOrEmpty(text3);
 					if (!flag)
 					{
 						flag = (!"".Equals(text2) || text3.Equals((this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmString : ODataWriterBase.TypeString));
@@ -661,14 +661,14 @@ namespace DataProvider
 							if (flag)
 							{
 								DateTimeValue dateValue = DateTimeValue.J(text2, false, System.Globalization.CultureInfo.InvariantCulture);
-								text2 = dateValue.wE("");
+								text2 = dateValue.Format("");
 							}
 							else
 							{
 								flag = text3.Equals((this.ProtocolVersion < ODataWriterBase.Version4) ? ODataWriterBase.EdmBoolean : ODataWriterBase.TypeBoolean);
 								if (flag)
 								{
-									text2 = (ValueHelper.c(text2, false) ? "true" : "false");
+									text2 = (ValueHelper.ToBool(text2, false) ? "true" : "false");
 								}
 							}
 						}

@@ -25,7 +25,6 @@ internal class FormatOptions2 {
     this.__nfi = nfi;
   }
 
-  public int l() { return GetFormatVersion(); }
   public CultureInfo GetValueFormat() { return GetCulture(); }
 
   private int __index = 2;

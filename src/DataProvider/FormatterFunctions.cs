@@ -138,7 +138,7 @@ namespace DataProvider {
       string xpath = path.StartsWith("$") ? "/json" + Regex.Replace(path.Substring(1), @"\[(\d+)\]", m => "[" + (int.Parse(m.Groups[1].Value) + 1) + "]").Replace('.', '/') : path;
       JsonNode2 node = reader.Select(xpath);
       if (node == null) return null;
-      string v = node.S().Trim();
+      string v = node.GetValue().Trim();
       if (v.Length > 1 && v[0] == '"' && v[v.Length - 1] == '"') v = Regex.Unescape(v.Substring(1, v.Length - 2));
       return v == "null" ? null : v;
     }

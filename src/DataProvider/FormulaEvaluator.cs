@@ -199,7 +199,7 @@ namespace DataProvider {
                             
                         }
                         catch (Exception e) {
-                            throw new ProviderException("", ExceptionFormatter.e(e));
+                            throw new ProviderException("", ExceptionFormatter.GetMessage(e));
                         }
                     } else {
                         m1 = null;
@@ -310,7 +310,7 @@ namespace DataProvider {
                     }
                     return sqlValue.GetValueAsString(null);
                 } catch (Exception e) {
-                    throw new ProviderException("", ExceptionFormatter.e(e));
+                    throw new ProviderException("", ExceptionFormatter.GetMessage(e));
                 }
 			}
 			else
@@ -323,7 +323,7 @@ namespace DataProvider {
 					}
 					catch (Exception ex)
 					{
-						throw new ProviderException("", ExceptionFormatter.e(ex));
+						throw new ProviderException("", ExceptionFormatter.GetMessage(ex));
 					}
 				}
 			}

@@ -50,7 +50,7 @@ namespace DataProvider
 				buffer.i(this.payload);
 			}
 			buffer.B(0, (this.payload == null) ? 0 : this.payload.Length);
-			byte[] result = buffer.U();
+			byte[] result = buffer.ToArray();
 			return result;
 		}
 		public virtual void Parse(byte[] data)
@@ -60,7 +60,7 @@ namespace DataProvider
 			this.type = buffer.h();
 			this.flags = buffer.h();
 			this.streamId = buffer.F();
-			this.payload = buffer.SX(this.length);
+			this.payload = buffer.ReadBytes(this.length);
 		}
 		private int length = 0;
 		private int type = 0;

@@ -12,7 +12,7 @@ namespace DataProvider
 				buffer.i(this.debugData);
 			}
 			base.SetType(7);
-			base.SetPayload(buffer.U());
+			base.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}
@@ -22,7 +22,7 @@ namespace DataProvider
 			FrameBuffer buffer = new FrameBuffer(base.GetPayload());
 			this.lastStreamId = buffer.F();
 			this.errorCode = buffer.F();
-			if (buffer.L() > 0)
+			if (buffer.Remaining() > 0)
 			{
 				this.debugData = buffer.i();
 			}

@@ -40,7 +40,7 @@ namespace DataProvider
 		{
 			for (int i = 0; i < HeadersFrame.connectionHeaders.Length; i++)
 			{
-				if (AsciiStrings.jE(name, HeadersFrame.connectionHeaders[i]))
+				if (AsciiStrings.EqualsIgnoreCase(name, HeadersFrame.connectionHeaders[i]))
 				{
 					return true;
 				}
@@ -66,7 +66,7 @@ namespace DataProvider
 				buffer.i(new byte[this.padLength]);
 			}
 			this.SetType(1);
-			this.SetPayload(buffer.U());
+			this.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}
@@ -114,7 +114,7 @@ namespace DataProvider
 						buffer.R(64);
 						if (huffman)
 						{
-							byte[] encoded = HuffmanCodec.q(name);
+							byte[] encoded = HuffmanCodec.Encode(name);
 							int encodedLength = encoded.Length;
 							HeadersFrame.EncodeInteger(buffer, encodedLength, 128, 128);
 							buffer.S(encoded, 0, encodedLength);
@@ -122,13 +122,13 @@ namespace DataProvider
 						else
 						{
 							HeadersFrame.EncodeInteger(buffer, name.Length, 128, 0);
-							buffer.i(AsciiStrings.sP(name));
+							buffer.i(AsciiStrings.GetBytes(name));
 						}
 					}
 					HpackTables.T.GetEncoderTable().Add(name, value);
 					if (huffman)
 					{
-						byte[] encoded = HuffmanCodec.q(value);
+						byte[] encoded = HuffmanCodec.Encode(value);
 						int encodedLength = encoded.Length;
 						HeadersFrame.EncodeInteger(buffer, encodedLength, 128, 128);
 						buffer.S(encoded, 0, encodedLength);
@@ -136,11 +136,11 @@ namespace DataProvider
 					else
 					{
 						HeadersFrame.EncodeInteger(buffer, value.Length, 128, 0);
-						buffer.i(AsciiStrings.sP(value));
+						buffer.i(AsciiStrings.GetBytes(value));
 					}
 				}
 			}
-			byte[] result = buffer.U();
+			byte[] result = buffer.ToArray();
 			return result;
 		}
 		// RFC 7541 section 5.1 integers; prefix is 2^N for an N-bit prefix.
@@ -185,11 +185,11 @@ namespace DataProvider
 			string result;
 			if (huffman)
 			{
-				result = HuffmanCodec.o(buffer.SX(length));
+				result = HuffmanCodec.Decode(buffer.ReadBytes(length));
 			}
 			else
 			{
-				result = AsciiStrings.sD(buffer.SX(length));
+				result = AsciiStrings.GetString(buffer.ReadBytes(length));
 			}
 			return result;
 		}

@@ -5,7 +5,6 @@ using System.Text;
 namespace DataProvider {
     internal static class Helpers {
         public static bool IsNullOrEmpty(string s) { return s == null || s.Length == 0; }
-        public static bool m(string s) { return IsNullOrEmpty(s); }
         public static bool p(string a, string b) { return a != null && b != null && a.Equals(b, StringComparison.OrdinalIgnoreCase); }
         public static bool F(string a, string b) { return p(a, b); }
         public static string NormalizeKey(string name) { return name == null ? null : name.Trim().ToLowerInvariant(); }
@@ -21,7 +20,7 @@ namespace DataProvider {
         }
         public static string GetName(INamedNode command) { return command.GetType().Name; }
         public static string GetTitle(ElementInfo output) { return output.d("rss:title") ?? ""; }
-        public static string GetBaseUrl() { IDocumentSource d = HttpContextAccessor.c(); return d == null ? "" : d.GetPath(); }
+        public static string GetBaseUrl() { IDocumentSource d = HttpContextAccessor.GetCurrent(); return d == null ? "" : d.GetPath(); }
         public static string e() { return GetBaseUrl(); }
         public static string W() { return DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"); }
         public static IPageRequest CreateRequest(ScriptContext context, string directory, string name) { return new ScriptRequest(context, directory, name); }
@@ -34,7 +33,6 @@ namespace DataProvider {
             foreach (string o in value.Split(',', '\t')) if (o.Trim().Length > 0 && !HasOption(o.Trim(), options)) options.Options = (options.Options ?? "") + o.Trim() + "\t";
         }
         public static bool HasOption(string option, ResponseOptions options) { return options.Options != null && options.Options.IndexOf(option, StringComparison.OrdinalIgnoreCase) >= 0; }
-        public static bool d(string option, ResponseOptions options) { return HasOption(option, options); }
         public static void Xi(ScriptContext context) { }
         public static ColumnInfo2 ParseName(string name) { return XK(name); }
         public static ColumnInfo2 XK(string name) {

@@ -60,10 +60,7 @@ namespace DataProvider
 		public int R() { return this.Get(2); }
 		public int q() { return this.Get(3); }
 		public int F() { return this.Get(4); }
-		public byte[] SX(int count) { return this.ReadBytes(count); }
 		public byte[] i() { return this.ReadBytes(this.Remaining()); }
-		public byte[] U() { return this.ToArray(); }
-		public int L() { return this.Remaining(); }
 		public int S() { return this.Position(); }
 	}
 	internal sealed class HeaderField
@@ -192,7 +189,7 @@ namespace DataProvider
 		}
 		public static byte[] Encode(string text)
 		{
-			byte[] input = AsciiStrings.sP(text);
+			byte[] input = AsciiStrings.GetBytes(text);
 			FrameBuffer output = new FrameBuffer();
 			ulong bits = 0;
 			int count = 0;
@@ -203,7 +200,7 @@ namespace DataProvider
 				while (count >= 8) { count -= 8; output.h((int)(bits >> count) & 0xFF); }
 			}
 			if (count > 0) output.h((int)((bits << (8 - count)) | (0xFFu >> count)) & 0xFF);
-			return output.U();
+			return output.ToArray();
 		}
 		public static string Decode(byte[] input)
 		{
@@ -228,10 +225,8 @@ namespace DataProvider
 				}
 			}
 			if (length > 7 || code != (1u << length) - 1) throw new ExceptionText(1, "COMPRESSION_ERROR: invalid Huffman padding.");
-			return AsciiStrings.sD(output.U());
+			return AsciiStrings.GetString(output.ToArray());
 		}
-		public static byte[] q(string text) { return Encode(text); }
-		public static string o(byte[] input) { return Decode(input); }
 	}
 	internal static class AsciiStrings
 	{
@@ -239,8 +234,5 @@ namespace DataProvider
 		public static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
 		public static byte[] GetBytes(string text) { return Latin1.GetBytes(text ?? ""); }
 		public static string GetString(byte[] data) { return Latin1.GetString(data); }
-		public static bool jE(string a, string b) { return EqualsIgnoreCase(a, b); }
-		public static byte[] sP(string text) { return GetBytes(text); }
-		public static string sD(byte[] data) { return GetString(data); }
 	}
 }

@@ -19,8 +19,6 @@ namespace DataProvider
         public T K(int index) { return GetItem(index); }
 
         public T TakeAt(int index) { T item = GetItem(index); RemoveAt(index); return item; }
-        public T h(int index) { return TakeAt(index); }
-        public T i(int index) { return TakeAt(index); }
 
         public void V(T value, int index) { SetItem(index, value); }
         public void p(T value, int index) { Insert(index, value); }

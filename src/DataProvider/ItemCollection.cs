@@ -1,7 +1,7 @@
 namespace DataProvider {
 internal class ItemCollection : IValueConsumer {
 	public void AddItem(IValueBag progressListener) {
-		((CacheRowWriter) progressListener).T(true);
+		((CacheRowWriter) progressListener).SetWritable(true);
 		this.listeners.Add(progressListener);
 
 		__count++;

@@ -118,7 +118,7 @@ internal class JsonElement {
 						builder.Append(indent).Append("{");
 					} else if(indented) {
 						indent = StringHelper.y(indent, 2);
-						builder.x(builder.T() - 2);
+						builder.SetLength(builder.T() - 2);
 					}
 				} else {
 					if(builder.T() > 0) {

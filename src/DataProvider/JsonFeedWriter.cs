@@ -36,7 +36,7 @@ namespace DataProvider
 			string t = FeedNode.XX("odata:callback", true);
 			string x;
 
-			bool z = Helpers.m(t) || !IsCallbackName(t);
+			bool z = Helpers.IsNullOrEmpty(t) || !IsCallbackName(t);
 			if (!z)
 			{
 				this.Output.Append(t).Append("(");
@@ -55,7 +55,7 @@ namespace DataProvider
 				}
 				this.Output.Append(BaseUrl).Append("$metadata#").Append(FeedTitle).Append("\",");
 				x = FeedNode.XX("odata:return_count", true);
-				z = Helpers.m(x);
+				z = Helpers.IsNullOrEmpty(x);
 				if (!z)
 				{
 					z = !(ProtocolVersion >= ODataWriterBase.Version4);
@@ -101,7 +101,7 @@ namespace DataProvider
 			if (!af)
 			{
 				t = FeedNode.XX("odata:callback", true);
-				af = Helpers.m(t) || !IsCallbackName(t);
+				af = Helpers.IsNullOrEmpty(t) || !IsCallbackName(t);
 				if (!af)
 				{
 					this.Output.Append(t).Append("(");
@@ -146,7 +146,7 @@ namespace DataProvider
 			af = !SelectAll;
 			if (!af)
 			{
-				z = k.B((string)null).R();
+				z = k.B((string)null).Iterate();
 			}
 			else
 			{
@@ -207,7 +207,7 @@ namespace DataProvider
 					if (!z)
 					{
 						k = GetNextLink(f);
-						z = !Helpers.m(k);
+						z = !Helpers.IsNullOrEmpty(k);
 						if (!z)
 						{
 							this.Output.Append("]}");
@@ -238,23 +238,23 @@ namespace DataProvider
 						else
 						{
 							k = f.GetMetaItem().d("odata:nexturl");
-							z = !Helpers.m(k);
+							z = !Helpers.IsNullOrEmpty(k);
 							if (!z)
 							{
 								k = GetNextLink(f);
 							}
-							z = Helpers.m(k);
+							z = Helpers.IsNullOrEmpty(k);
 							if (!z)
 							{
 								this.Output.Append(",\r\n\"__next\": \"").Append(k).Append("\"");
 							}
 							t = FeedNode.XX("odata:count", true);
-							z = !Helpers.m(t);
+							z = !Helpers.IsNullOrEmpty(t);
 							if (!z)
 							{
 								t = FeedNode.XX("odata:return_count", true);
 							}
-							z = Helpers.m(t);
+							z = Helpers.IsNullOrEmpty(t);
 							if (!z)
 							{
 								this.Output.Append(",\r\n\"__count\": \"").Append(t).Append("\"");
@@ -265,7 +265,7 @@ namespace DataProvider
 					}
 				}
 				x = FeedNode.XX("odata:callback", true);
-				z = Helpers.m(x) || !IsCallbackName(x);
+				z = Helpers.IsNullOrEmpty(x) || !IsCallbackName(x);
 				if (!z)
 				{
 					this.Output.Append(");");
@@ -369,7 +369,7 @@ namespace DataProvider
 				t = k == null;
 				if (!t)
 				{
-					k.Xb("statuscode", "" + 204);
+					k.SetValue("statuscode", "" + 204);
 				}
 			}
 			else
@@ -387,11 +387,11 @@ namespace DataProvider
 				x = !k;
 				if (!x)
 				{
-					t.Xb("statuscode", "400");
+					t.SetValue("statuscode", "400");
 				}
 				else
 				{
-					t.Xb("statuscode", "200");
+					t.SetValue("statuscode", "200");
 				}
 			}
 		}
@@ -512,7 +512,7 @@ namespace DataProvider
 				{
 					BaseUrl = StringHelper.N(BaseUrl, 0, k + 4) + "/";
 				}
-				n = RestrictKeyword.ExtractTargetName(HttpContextAccessor.c());
+				n = RestrictKeyword.ExtractTargetName(HttpContextAccessor.GetCurrent());
 				r = ValueHelper.IsNullOrEmpty(n);
 				if (!r)
 				{
@@ -529,11 +529,11 @@ namespace DataProvider
 			string k = j.d("odata:format");
 			string n, r;
 
-			bool t = !Helpers.m(k);
+			bool t = !Helpers.IsNullOrEmpty(k);
 			if (!t)
 			{
 				n = f.FindItem("").d("Accept");
-				t = Helpers.m(n);
+				t = Helpers.IsNullOrEmpty(n);
 				if (!t)
 				{
 					t = n.IndexOf("application/xml") <= -1 && !(n.IndexOf("application/atom+xml") > -1);

@@ -512,7 +512,7 @@ namespace DataProvider
 						if (!flag)
 						{
 							this.repeatedPath = text;
-							this.currentIndexPath.x(0);
+							this.currentIndexPath.SetLength(0);
 							this.indexLengths.Clear();
 							this.indexLengths.c(this.pathLengths);
 							this.indexLengths.Add(this.currentPath.T());
@@ -531,7 +531,7 @@ namespace DataProvider
 								this.repeatToken = token;
 								this.repeatDepth = 0;
 								this.rootPath = this.currentKeyPath.ToString();
-								this.currentPath.x(0);
+								this.currentPath.SetLength(0);
 								this.currentPath.Append(this.currentKeyPath);
 								this.pathLengths.Clear();
 								this.pathLengths.c(this.keyLengths);
@@ -589,7 +589,7 @@ namespace DataProvider
 					if (!flag)
 					{
 						string text4 = this.BuildColumnName();
-						flag = (!this.isCollapsed || this.currentPath.a(this.currentPath.T() - 1) != ']');
+						flag = (!this.isCollapsed || this.currentPath.CharAt(this.currentPath.T() - 1) != ']');
 						if (!flag)
 						{
 							text4 = StringHelper.N(text4, 0, text4.LastIndexOf(this.separator));
@@ -619,7 +619,7 @@ namespace DataProvider
 					if (!flag)
 					{
 						flag2 = true;
-						this.currentValue.x(0);
+						this.currentValue.SetLength(0);
 						this.valueIsNull = true;
 					}
 					flag = (!token.Equals("]") || num != this.limitDepth);
@@ -1019,7 +1019,7 @@ namespace DataProvider
 															flag = (num4 <= 0);
 															if (!flag)
 															{
-																this.indexBuffer.x(0);
+																this.indexBuffer.SetLength(0);
 																this.indexBuffer.Append(this.separator).Append(num4);
 																text6 = StringHelper.N(text6, 0, text6.Length - this.indexBuffer.T());
 															}
@@ -1097,7 +1097,7 @@ namespace DataProvider
 						flag = (token.Equals("") && !this.capturingRaw && this.pushMode != JsonFlattener.EachEntryPush);
 						if (!flag)
 						{
-							this.currentValue.x(0);
+							this.currentValue.SetLength(0);
 							this.valueIsNull = true;
 						}
 						flag = flag3;
@@ -1224,7 +1224,7 @@ namespace DataProvider
 				}
 				writer.XQ(name, value);
 			}
-			this.currentValue.x(0);
+			this.currentValue.SetLength(0);
 			this.valueIsNull = true;
 		}
 
@@ -1385,7 +1385,7 @@ namespace DataProvider
 			bool flag = token == null || (this.previousContainer.Equals(token) && this.previousCount >= 0);
 			if (!flag)
 			{
-				this.rowPathBuffer.x(0);
+				this.rowPathBuffer.SetLength(0);
 				for (int i = this.rawStartDepth; i <= num; i++)
 				{
 					flag = !this.pathTracker.GetNameStack().L(i).Equals("{");
@@ -1504,14 +1504,14 @@ namespace DataProvider
 		private void PopScope()
 		{
 			int index = this.pathLengths.U() - 1;
-			this.currentPath.x(this.pathLengths.L(index));
-			this.pathLengths.h(index);
+			this.currentPath.SetLength(this.pathLengths.L(index));
+			this.pathLengths.TakeAt(index);
 			index = this.keyLengths.U() - 1;
-			this.currentKeyPath.x(this.keyLengths.L(index));
-			this.keyLengths.h(index);
+			this.currentKeyPath.SetLength(this.keyLengths.L(index));
+			this.keyLengths.TakeAt(index);
 			index = this.indexLengths.U() - 1;
-			this.currentIndexPath.x(this.indexLengths.L(index));
-			this.indexLengths.h(index);
+			this.currentIndexPath.SetLength(this.indexLengths.L(index));
+			this.indexLengths.TakeAt(index);
 		}
 
 		public void OnIndexValue(int index, string value)

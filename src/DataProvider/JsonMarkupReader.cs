@@ -80,7 +80,7 @@ namespace DataProvider
             current = null;
             lastMatch = null;
             
-            q("utf-8");     
+            SetEncoding("utf-8");     
         }
         protected internal override string ReadContent(ReadContext context)
         {
@@ -89,12 +89,12 @@ namespace DataProvider
                 return base.ReadContent(context);
             }
 
-            if (context.S())
+            if (context.IsQuery())
             {
                 return string.Concat(HasBuffer());
             }
 
-            SetBuffering(context.m());
+            SetBuffering(context.GetBool());
             return "";
         }
         /// <summary>
@@ -173,7 +173,7 @@ namespace DataProvider
 
                 if (resolveNodePath)
                 {
-                    lastPath = node.R();
+                    lastPath = node.GetPath();
                 }
                 else
                 {
@@ -194,7 +194,7 @@ namespace DataProvider
                 node = current;
             }
 
-            if (parts.F() && node != null)
+            if (parts.HasMore() && node != null)
             {
                 node = node.o(parts, absolute, fullMatch);
             }
@@ -429,7 +429,7 @@ namespace DataProvider
                             {
                                 if (buildDom)
                                 {
-                                    current = current.c();
+                                    current = current.GetParent();
                                 }
                             }
                             else if (arrayMode)
@@ -480,7 +480,7 @@ namespace DataProvider
 
                                 if (buildDom)
                                 {
-                                    current = current.c();
+                                    current = current.GetParent();
                                 }
                             }
 
@@ -537,7 +537,7 @@ namespace DataProvider
                         {
                             if (current != null)
                             {
-                                current.i(Unescape(pending.ToString()));
+                                current.SetName(Unescape(pending.ToString()));
                             }
 
                             FlushPending(FlushKey);
@@ -831,10 +831,10 @@ namespace DataProvider
             {
                 current.L = position;
 
-                if (current.c() != null)
+                if (current.GetParent() != null)
                 {
-                    current.c().T(current);
-                    current = current.c();
+                    current.GetParent().T(current);
+                    current = current.GetParent();
                 }
             }
         }
@@ -918,8 +918,8 @@ namespace DataProvider
 
                     if (last.Equals(name) || (name.Equals("]") && last.Equals("[")) || (name.Equals("}") && (last.Equals("{") || !last.Equals("["))))
                     {
-                        nameStack.i(nameStack.U() - 1);
-                        countStack.i(countStack.U() - 1);
+                        nameStack.TakeAt(nameStack.U() - 1);
+                        countStack.TakeAt(countStack.U() - 1);
                     }
                 }
                 else
@@ -927,8 +927,8 @@ namespace DataProvider
                     name = nameStack.K(nameStack.U() - 1);
                     NotifyKey(name);
 
-                    nameStack.i(nameStack.U() - 1);
-                    countStack.i(countStack.U() - 1);
+                    nameStack.TakeAt(nameStack.U() - 1);
+                    countStack.TakeAt(countStack.U() - 1);
                 }
             }
             else

@@ -72,14 +72,14 @@ namespace DataProvider
         public JsonNode2 Select(PathSplitter parts, bool absolute, bool fullMatch)
         {
             JsonNode2 node = this;
-            if (absolute && parts.F())
+            if (absolute && parts.HasMore())
             {
                 string first = parts.Next();
                 int open = first.IndexOf('[');
                 string rootName = open >= 0 ? first.Substring(0, open) : first;
                 if (rootName != "*" && !string.Equals(rootName, name, StringComparison.OrdinalIgnoreCase)) return null;
             }
-            while (node != null && parts.F())
+            while (node != null && parts.HasMore())
             {
                 string step = parts.Next();
                 if (step == ".") continue;
@@ -88,15 +88,10 @@ namespace DataProvider
             return node;
         }
 
-        public JsonNode2 c() { return GetParent(); }
         public string T() { return GetName(); }
         public void T(JsonNode2 child) { AddChild(child); }
-        public void i(string value) { SetName(value); }
-        public string R() { return GetPath(); }
         public NodeList o() { return GetChildren(); }
         public JsonNode2 o(PathSplitter parts, bool absolute, bool fullMatch) { return Select(parts, absolute, fullMatch); }
-        public int a() { return GetValueLength(); }
-        public string S() { return GetValue(); }
     }
 
     internal sealed class ReadContext
@@ -115,8 +110,6 @@ namespace DataProvider
         public bool Is(string setting) { return string.Equals(name, setting, StringComparison.OrdinalIgnoreCase); }
         public bool GetBool() { return value != null && (value.Equals("true", StringComparison.OrdinalIgnoreCase) || value == "1"); }
         public bool e(string setting) { return Is(setting); }
-        public bool S() { return IsQuery(); }
-        public bool m() { return GetBool(); }
     }
 
     internal abstract class JsonReaderBase
@@ -125,7 +118,6 @@ namespace DataProvider
         private string encoding = "utf-8";
         protected JsonReaderBase(object settings) { this.settings = settings; }
         public void SetEncoding(string value) { encoding = value; }
-        public void q(string value) { SetEncoding(value); }
         protected internal virtual string ReadContent(ReadContext context)
         {
             if (!context.Is("Encoding")) throw new ArgumentException("Unknown configuration setting: " + context.GetName());
@@ -146,7 +138,6 @@ namespace DataProvider
         }
         public bool HasMore() { return position < parts.Length; }
         public string Next() { return parts[position++]; }
-        public bool F() { return HasMore(); }
     }
 }
 

@@ -126,7 +126,7 @@ internal class JsonWriter {
 				this.current = null;
 			} catch (ProviderException ex) {
 				this.current = null;
-				throw new ConnectionException("Error adding XPath: " + ex.X());
+				throw new ConnectionException("Error adding XPath: " + ex.GetMessage());
 			}
 		}
 
@@ -141,12 +141,12 @@ internal class JsonWriter {
 					if(path[index] == '.') {
 						if(quoted) {
 							builder.Append(".");
-						} else if(builder.a(builder.T() - 1) != '/') {
+						} else if(builder.CharAt(builder.T() - 1) != '/') {
 							builder.Append("/");
 						}
 					} else if(path[index] == '[') {
 						if(path[index + 1] == '\'') {
-							if(builder.a(builder.T() - 1) != '/') {
+							if(builder.CharAt(builder.T() - 1) != '/') {
 								builder.Append("/");
 							}
 						} else {

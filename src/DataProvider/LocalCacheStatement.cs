@@ -70,7 +70,7 @@ namespace DataProvider {
                 var d = q;
                 for (var r = 0; r < d.Length; r++) {
                     var e = d [r];
-                    if (ValueHelper.c(e.GetExtraInfo("IsPseudoColumn"), false) == false) {
+                    if (ValueHelper.ToBool(e.GetExtraInfo("IsPseudoColumn"), false) == false) {
                         var h = new SqlGeneralColumn(e.GetColumnName());
                         o.Add(h);
                     }

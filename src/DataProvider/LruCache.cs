@@ -45,8 +45,8 @@ namespace DataProvider
                     throw new ProviderException("LRUCache", "Invalid key.");
 
                 TValue value = values.L(index);
-                keys.h(index);
-                values.h(index);
+                keys.TakeAt(index);
+                values.TakeAt(index);
                 keys.p(key, 0);
                 values.p(value, 0);
 
@@ -69,13 +69,13 @@ namespace DataProvider
 
                 if (index >= 0)
                 {
-                    keys.h(index);
-                    values.h(index);
+                    keys.TakeAt(index);
+                    values.TakeAt(index);
                 }
                 else if (keys.U() == capacity)
                 {
-                    keys.h(keys.U() - 1);
-                    values.h(values.U() - 1);
+                    keys.TakeAt(keys.U() - 1);
+                    values.TakeAt(values.U() - 1);
                 }
 
                 keys.p(key, 0);

@@ -230,7 +230,6 @@ namespace DataProvider
         {
         }
 
-        public void d() { Disconnect(); }
 
         #endregion
 

@@ -75,15 +75,15 @@ namespace DataProvider {
                     rows = ReadViews(catalog, schema, table);
                 } else if (ValueHelper.g("sys_tablecolumns", query.GetTableName())) {
                     var isKeyValue = GetCriteriaValue(query, "IS_KEY", Parameters);
-                    var isKey = ValueHelper.c(isKeyValue, false);
+                    var isKey = ValueHelper.ToBool(isKeyValue, false);
                     rows = ReadColumns(catalog, schema, table, isKey ? 3 : 1);
                 } else if (ValueHelper.g("sys_viewcolumns", query.GetTableName())) {
                     var isKeyValue = GetCriteriaValue(query, "IS_KEY", Parameters);
-                    var isKey = ValueHelper.c(isKeyValue, false);
+                    var isKey = ValueHelper.ToBool(isKeyValue, false);
                     // no view named: the columns of each view (not of every table)
-                    TableInfoList views = table == null ? Context.v(catalog, schema, null) : null;
+                    TableInfoList views = table == null ? Context.ListViews(catalog, schema, null) : null;
                     rows = views == null ? ReadColumns(catalog, schema, table, isKey ? 3 : 1) : new ExpressionList<IValueBag>();
-                    for (int index = 0; views != null && index < views.F(); index++)
+                    for (int index = 0; views != null && index < views.Count(); index++)
                         rows.AddRange(ReadColumns(catalog, schema, views.GetTableInfo(index).GetTableName(), isKey ? 3 : 1));
                 } else if (ValueHelper.g("sys_procedures", query.GetTableName())) {
                     schema = GetCriteriaValue(query, "PROCEDURE_SCHEM", Parameters);
@@ -95,9 +95,9 @@ namespace DataProvider {
                     rows = ReadProcedureParameters(catalog, schema, procedureName);
                 } else if (ValueHelper.g("sys_keycolumns", query.GetTableName())) {
                     var isForeignKeyValue = GetCriteriaValue(query, "IS_FOREIGNKEY", Parameters);
-                    var isForeignKey = ValueHelper.c(isForeignKeyValue, false);
+                    var isForeignKey = ValueHelper.ToBool(isForeignKeyValue, false);
                     var isKeyValue = GetCriteriaValue(query, "IS_KEY", Parameters);
-                    var isKey = ValueHelper.c(isKeyValue, false);
+                    var isKey = ValueHelper.ToBool(isKeyValue, false);
                     rows = ReadColumns(catalog, schema, table, isForeignKey ? 4 : isKey ? 3 : 2);
                 } else if (ValueHelper.g("sys_connection_props", query.GetTableName())) {
                     var metadata = ProviderCapabilities.GetConnectionStringMetadata();
@@ -118,7 +118,7 @@ namespace DataProvider {
         }
 
         private ExpressionList<IValueBag> ReadCatalogs() {
-            string[] catalogs = Context.U();
+            string[] catalogs = Context.GetCatalogs2();
             ExpressionList<IValueBag> rows = new ExpressionList<IValueBag>();
             if (catalogs != null) {
                 foreach (string catalog in catalogs) {
@@ -131,7 +131,7 @@ namespace DataProvider {
         }
 
         private ExpressionList<IValueBag> ReadSchemas(string catalog) {
-            EvdeFen.Sql.SchemaInfo[] schemas = Context.D(catalog);
+            EvdeFen.Sql.SchemaInfo[] schemas = Context.GetSchemas2(catalog);
             ExpressionList<IValueBag> rows = new ExpressionList<IValueBag>();
             if (schemas != null) {
                 EvdeFen.Sql.SchemaInfo[] items = schemas;
@@ -146,9 +146,9 @@ namespace DataProvider {
         }
 
         private ExpressionList<IValueBag> ReadTables(string catalog, string schema, string table) {
-            TableInfoList tables = Context.e(catalog, schema, table);
+            TableInfoList tables = Context.ListTables(catalog, schema, table);
             ExpressionList<IValueBag> rows = new ExpressionList<IValueBag>();
-            for (int index = 0; index < tables.F(); index++) {
+            for (int index = 0; index < tables.Count(); index++) {
                 IValueBag row = OptionsFactory.CreateDefaultRow();
                 EvdeFen.Sql.TableInfo tableInfo = tables.GetTableInfo(index);
                 row.XE("TABLE_CAT", tableInfo.GetCatalogName());
@@ -162,9 +162,9 @@ namespace DataProvider {
         }
 
         private ExpressionList<IValueBag> ReadViews(string catalog, string schema, string table) {
-            TableInfoList views = Context.v(catalog, schema, table);
+            TableInfoList views = Context.ListViews(catalog, schema, table);
             ExpressionList<IValueBag> rows = new ExpressionList<IValueBag>();
-            for (int index = 0; index < views.F(); index++) {
+            for (int index = 0; index < views.Count(); index++) {
                 IValueBag row = OptionsFactory.CreateDefaultRow();
                 EvdeFen.Sql.TableInfo tableInfo = views.GetTableInfo(index);
                 row.XE("TABLE_CAT", tableInfo.GetCatalogName());
@@ -182,20 +182,20 @@ namespace DataProvider {
             ColumnInfoCollection columns;
 
             if (mode >= 2) {
-                columns = Context.o(catalog, schema, table);
+                columns = Context.GetKeyColumns(catalog, schema, table);
             } else {
-                columns = Context.d(catalog, schema, table);
+                columns = Context.FindColumns(catalog, schema, table);
             }
 
             pseudocolumns = Context.GetConnectionProperty("PseudoColumns");
             ExpressionList<PseudoColumnRule> rules = ColumnMetadataFactory.FilterPseudoColumns(pseudocolumns, table);
 
             ExpressionList<IValueBag> rows = new ExpressionList<IValueBag>();
-            for (int index = 0; index < columns.F(); index++) {
+            for (int index = 0; index < columns.Count(); index++) {
                 IValueBag row = OptionsFactory.CreateDefaultRow();
                 var col = columns.GetColumnAt(index);
 
-                if (ValueHelper.c(col.GetExtraInfo("IsPseudoColumn"), false) && !ColumnMetadataFactory.HasPseudoColumnRule(rules, col.GetColumnName())) {
+                if (ValueHelper.ToBool(col.GetExtraInfo("IsPseudoColumn"), false) && !ColumnMetadataFactory.HasPseudoColumnRule(rules, col.GetColumnName())) {
                     continue;
                 }
 
@@ -253,9 +253,9 @@ namespace DataProvider {
                     row.XE("IS_FOREIGNKEY", "true");
                     var parts = new string[0];
                     try {
-                        parts = ExpressionEvaluator.o(new SqlLexer(reference));
+                        parts = ExpressionEvaluator.SplitIdentifier(new SqlLexer(reference));
                     } catch (System.Exception ex) {
-                        throw new ProviderException("", ExceptionFormatter.e(ex));
+                        throw new ProviderException("", ExceptionFormatter.GetMessage(ex));
                     }
                     int position = parts.Length - 1;
                     if (position-- > -1)
@@ -273,9 +273,9 @@ namespace DataProvider {
         }
 
         private ExpressionList<IValueBag> ReadProcedures(string catalog, string schema, string procedure) {
-            ProcedureInfoList procedures = Context.w(catalog, schema, procedure);
+            ProcedureInfoList procedures = Context.FindProcedures(catalog, schema, procedure);
             ExpressionList<IValueBag> rows = new ExpressionList<IValueBag>();
-            for (int index = 0; index < procedures.F(); index++) {
+            for (int index = 0; index < procedures.Count(); index++) {
                 IValueBag row = OptionsFactory.CreateDefaultRow();
                 EvdeFen.Sql.SpInfo procedureInfo = procedures.GetProcedure(index);
                 row.XE("PROCEDURE_CAT", procedureInfo.GetCatalogName());
@@ -289,9 +289,9 @@ namespace DataProvider {
         }
 
         private ExpressionList<IValueBag> ReadProcedureParameters(string catalog, string schema, string procedure) {
-            StoredProcedureParameterList parameters = Context.l(catalog, schema, procedure);
+            StoredProcedureParameterList parameters = Context.FindProcedureParameters(catalog, schema, procedure);
             ExpressionList<IValueBag> rows = new ExpressionList<IValueBag>();
-            for (int index = 0; index < parameters.F(); index++) {
+            for (int index = 0; index < parameters.Count(); index++) {
                 IValueBag row = OptionsFactory.CreateDefaultRow();
                 EvdeFen.Sql.SpParameterInfo parameter = parameters.GetParameter(index);
                 row.XE("PROCEDURE_CAT", parameter.GetCatalogName());
@@ -541,7 +541,7 @@ namespace DataProvider {
                     if (rowValue != null) {
                         bool matches = false;
                         if (StringHelper.i(op, "LIKE")) {
-                            matches = LikePatternMatcher.d(rowValue, LikeToWildcard(value));
+                            matches = LikePatternMatcher.Matches(rowValue, LikeToWildcard(value));
                         } else if (op.Equals("=")) {
                             matches = StringHelper.i(rowValue, value);
                         }
@@ -587,7 +587,7 @@ namespace DataProvider {
                     try {
                         return FilterRows(condition.GetResolvedLeftName(), condition.GetOperatorAsString(), condition.GetRight().Evaluate().GetValueAsString(null), rows);
                     } catch (System.Exception ex) {
-                        throw new ProviderException("", ExceptionFormatter.e(ex));
+                        throw new ProviderException("", ExceptionFormatter.GetMessage(ex));
                     }
                 }
             }
@@ -766,7 +766,7 @@ namespace DataProvider {
             if (operand == null)
                 return null;
             string result;
-            if (ExpressionEvaluator.B(operand)) {
+            if (ExpressionEvaluator.IsParameter(operand)) {
                 QueryParameter parameter = SqlUtilities.FindParameterByName(parameters, ((SqlValueExpression)operand).GetParameterName());
                 if (parameter == null)
                     throw ErrorFactory.i(400, ErrorFactory3.W("Parameter {0} was not found in the parameter collection.", new object[] {

@@ -73,7 +73,7 @@ namespace DataProvider {
 		}
 
 		public override EvdeFen.Sql.ColumnInfo[] GetColumns(string catalog, string schema, string table) {
-			LookupStatus status = ColumnMetadataFactory.GetTableSourceKind(Connection.NN(), GetSqlDialect(), table);
+			LookupStatus status = ColumnMetadataFactory.GetTableSourceKind(Connection.GetDataPath(), GetSqlDialect(), table);
 			if (status == LookupStatus.Script) {
 				ExpressionList<IValueBag> fields = LoadMetadata(table, true);
 				return BuildColumns(table, fields);
@@ -164,7 +164,7 @@ namespace DataProvider {
 						} else {
 							direction = "OUT";
 						}
-						parameters.Add(ColumnMetadataFactory.CreateSpParameterInfo(Connection.N(), Connection.i(), title, name, direction, dataType, columnSize, null, description, position++));
+						parameters.Add(ColumnMetadataFactory.CreateSpParameterInfo(Connection.ResolveCatalog(), Connection.ResolveSchema(), title, name, direction, dataType, columnSize, null, description, position++));
 					}
 				}
 			}
@@ -191,7 +191,7 @@ namespace DataProvider {
 			}
 			bool isTable = commandType == 1 && parser.GetExec() == null;
 			string fileName = string.Concat(target, ".", isTable ? "rsd" : "mirorel");
-			string path = ValueHelper.W(Connection.NN(), fileName);
+			string path = ValueHelper.W(Connection.GetDataPath(), fileName);
 			bool hasScript = ValueHelper.U(path) || GetSqlDialect().y(fileName);
 			if (hasScript) {
 				CommandBuilder builder = new CommandBuilder(Connection);
@@ -263,7 +263,7 @@ namespace DataProvider {
 			try {
 				string tableName = parser.GetStatement().GetTableName();
 				string fileName = string.Concat(tableName, ".rsd");
-				string path = ValueHelper.W(Connection.NN(), fileName);
+				string path = ValueHelper.W(Connection.GetDataPath(), fileName);
 				if (ValueHelper.U(path) || GetSqlDialect().y(fileName)) {
 					IValueBag info = LoadMetadata(fileName, true).GetItem(0);
 					methods = info.ks("info:methods");
@@ -278,7 +278,7 @@ namespace DataProvider {
 		private EvdeFen.Sql.ColumnInfo[] BuildColumns(string table, ExpressionList<IValueBag> fields) {
 			ExpressionList<EvdeFen.Sql.ColumnInfo> columns = new ExpressionList<EvdeFen.Sql.ColumnInfo>();
 			int ordinal = 0;
-			bool normalizeSchema = Connection.A("Normalizeschema", false);
+			bool normalizeSchema = Connection.GetBooleanProperty("Normalizeschema", false);
 			for (int index = 0; index < fields.GetCount(); index++) {
 				string isList = "false";
 				IValueBag field = fields.GetItem(index);
@@ -306,8 +306,8 @@ namespace DataProvider {
 					dataType = "string";
 				}
 				dataType = base.MapIgnoredType(dataType);
-				bool isKey = ValueHelper.c(field.ks("info:iskey"), false);
-				bool isReadOnly = ValueHelper.c(field.ks("info:isreadonly"), false);
+				bool isKey = ValueHelper.ToBool(field.ks("info:iskey"), false);
+				bool isReadOnly = ValueHelper.ToBool(field.ks("info:isreadonly"), false);
 				string isNullable = field.ks("info:isnullable");
 				string description = field.ks("info:description");
 				if (description == null || description.Length <= 0) {
@@ -319,17 +319,17 @@ namespace DataProvider {
 				string scale = field.ks("info:scale");
 				scale = SqlDataAccessBase.FormatTypeSize(columnSize, scale, dataType);
 				string ownedByDb = field.ks("IsOwnedByDB");
-				bool isHidden = ValueHelper.c(field.ks("IsHidden"), false);
+				bool isHidden = ValueHelper.ToBool(field.ks("IsHidden"), false);
 				if (!isHidden && normalizeSchema) {
 					string normalized = field.ks("info:normalized");
-					if (!ValueHelper.IsNullOrEmpty(normalized) && !ValueHelper.c(normalized, true)) {
+					if (!ValueHelper.IsNullOrEmpty(normalized) && !ValueHelper.ToBool(normalized, true)) {
 						isHidden = true;
 					}
 				}
 				if (isHidden) {
 					continue;
 				}
-				if (Connection.NM()) {
+				if (Connection.IsUpperCaseIdentifiers()) {
 					name = name.ToUpper();
 				}
 				HeaderCollection extra = new HeaderCollection();
@@ -373,17 +373,17 @@ namespace DataProvider {
 					extra.e(otherKeys[keyIndex], field.ks(otherKeys[keyIndex]));
 				}
 				string references = field.ks("info:references");
-				EvdeFen.Sql.ColumnInfo column = ColumnMetadataFactory.BuildColumnInfo(Connection.N(), Connection.i(), table, name, columnSize, ordinal++, dataType, isKey, isReadOnly, isNullable, description, properties, scale, false, ownedByDb, isHidden, false, references, extra);
+				EvdeFen.Sql.ColumnInfo column = ColumnMetadataFactory.BuildColumnInfo(Connection.ResolveCatalog(), Connection.ResolveSchema(), table, name, columnSize, ordinal++, dataType, isKey, isReadOnly, isNullable, description, properties, scale, false, ownedByDb, isHidden, false, references, extra);
 				columns.Add(column);
 			}
 			return columns.ToTypedArray(typeof(EvdeFen.Sql.ColumnInfo));
 		}
 
 		private ExpressionList<IValueBag> LoadScriptFiles() {
-			string location = Connection.Ni();
+			string location = Connection.GetLocation();
 			string folder;
 			if (!ValueHelper.IsNullOrEmpty(location)) {
-				folder = ValueHelper.i(Connection.NN());
+				folder = ValueHelper.i(Connection.GetDataPath());
 			} else {
 				folder = ValueHelper.i(Connection.Nb());
 			}
@@ -431,7 +431,7 @@ namespace DataProvider {
 					string itemSchema = item.ks("BaseSchemaName");
 					string name = item.ks("TableName");
 					string properties = item.ks("Properties");
-					bool isHidden = ValueHelper.c(item.ks("IsHidden"), false);
+					bool isHidden = ValueHelper.ToBool(item.ks("IsHidden"), false);
 					bool catalogMatches = catalog == null || itemCatalog == null || StringHelper.i(catalog, itemCatalog);
 					bool schemaMatches = schema == null || itemSchema == null || StringHelper.i(schema, itemSchema);
 					if (catalogMatches && schemaMatches) {
@@ -558,7 +558,7 @@ namespace DataProvider {
 				if (filtered && !tableName.ToLower().Equals(name.ToLower())) {
 					continue;
 				}
-				if (tableName != null && Connection.NM()) {
+				if (tableName != null && Connection.IsUpperCaseIdentifiers()) {
 					tableName = tableName.ToUpper();
 				}
 				bool isRsd = IsRsdFile(file.ks("mirorel:filename"));
@@ -590,7 +590,7 @@ namespace DataProvider {
 				for (int index = 0; index < embedded.GetCount(); index++) {
 					string embeddedName = embedded.GetItem(index).ks("embeddedname");
 					string tableName = GetBaseName(embeddedName);
-					if (tableName != null && Connection.NM()) {
+					if (tableName != null && Connection.IsUpperCaseIdentifiers()) {
 						tableName = tableName.ToUpper();
 					}
 					if (seen.Contains(GetBaseName(embeddedName.ToUpper()))) {

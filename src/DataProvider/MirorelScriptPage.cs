@@ -50,7 +50,7 @@ namespace DataProvider
             try
             {
                 if (this.workingDirectory != null)
-                    context.ContextStack.V(this.workingDirectory);
+                    context.ContextStack.Push(this.workingDirectory);
                 if (this.RootNode == null)
                     return;
                 this.RootNode.Execute(context);
@@ -65,7 +65,7 @@ namespace DataProvider
         private void LoadFile(string path)
         {
             string text = (string)null;
-            if (Helpers.m(this.encoding))
+            if (Helpers.IsNullOrEmpty(this.encoding))
                 text = Helpers.P(null, path, SessionContext.X);
             else
                 text = Helpers.B((ISchemaWriter)null, path, this.encoding);
@@ -74,11 +74,11 @@ namespace DataProvider
 
         private void FlushPendingLine()
         {
-            int index = this.textBuffer.o("\n");
+            int index = this.textBuffer.IndexOf("\n");
             string line;
             if (index != -1)
             {
-                if (index > 0 && this.textBuffer.a(index - 1) == '\r')
+                if (index > 0 && this.textBuffer.CharAt(index - 1) == '\r')
                     --index;
                 line = StringHelper.i(this.textBuffer, 0, index);
             }
@@ -109,8 +109,8 @@ namespace DataProvider
             }
             catch (ProviderException ex)
             {
-                this.errors = this.errors + "Code: " + ex.k() + "\nMessage: " +
-                        ExceptionFormatter.e(ex) + "\n";
+                this.errors = this.errors + "Code: " + ex.GetCode() + "\nMessage: " +
+                        ExceptionFormatter.GetMessage(ex) + "\n";
             }
         }
 
@@ -121,7 +121,7 @@ namespace DataProvider
             this.textBuffer.Append(text);
             this.AppendPrint(this.textBuffer.ToString());
             this.hasText = true;
-            this.textBuffer.x(0);
+            this.textBuffer.SetLength(0);
         }
 
         public void OnTextNode(string text)
@@ -132,7 +132,7 @@ namespace DataProvider
         {
             if (this.hasText)
                 this.FlushPendingLine();
-            this.textBuffer.x(0);
+            this.textBuffer.SetLength(0);
             this.hasText = false;
             ElementNode element = this.parser.blf;
             try
@@ -144,8 +144,8 @@ namespace DataProvider
             }
             catch (ProviderException ex)
             {
-                this.errors = this.errors + ex.k() + " -- " + ex.X() + " -- " +
-                        ExceptionFormatter.e(ex) + "\n";
+                this.errors = this.errors + ex.GetCode() + " -- " + ex.GetMessage() + " -- " +
+                        ExceptionFormatter.GetMessage(ex) + "\n";
             }
         }
 
@@ -183,8 +183,8 @@ namespace DataProvider
             }
             catch (ProviderException ex)
             {
-                this.errors = this.errors + "Code: " + ex.k() + "\nMessage: " +
-                        ExceptionFormatter.e(ex) + "\n";
+                this.errors = this.errors + "Code: " + ex.GetCode() + "\nMessage: " +
+                        ExceptionFormatter.GetMessage(ex) + "\n";
             }
             this.hasText = true;
         }
@@ -206,8 +206,8 @@ namespace DataProvider
             }
             catch (ProviderException ex)
             {
-                this.errors = this.errors + "Code: " + ex.k() + "\nMessage: " +
-                        ExceptionFormatter.e(ex) + "\n";
+                this.errors = this.errors + "Code: " + ex.GetCode() + "\nMessage: " +
+                        ExceptionFormatter.GetMessage(ex) + "\n";
             }
             this.hasText = true;
         }
@@ -220,7 +220,7 @@ namespace DataProvider
         {
             if (this.hasText)
                 this.FlushPendingLine();
-            this.textBuffer.x(0);
+            this.textBuffer.SetLength(0);
             this.hasText = false;
         }
 
@@ -285,7 +285,7 @@ namespace DataProvider
             {
                 throw new ProviderException("mirorel:parse", new StringBuilder().Append(
                     "\n").Append(this.errors).Append("\n ").Append(
-                    ExceptionFormatter.e(ex)).ToString());
+                    ExceptionFormatter.GetMessage(ex)).ToString());
             }
         }
 
@@ -321,7 +321,7 @@ namespace DataProvider
             context.Flush();
             context.SetResultCode(this.element.r);
             NodeList children = this.element.e();
-            NodeEnumerator enumerator = children.R();
+            NodeEnumerator enumerator = children.Iterate();
             while (enumerator.MoveNext())
             {
                 ElementNode child = (ElementNode)enumerator.GetCurrent();
@@ -335,7 +335,7 @@ namespace DataProvider
         {
             writer.WriteComment("mirorel:finally").NewLine();
             NodeList children = this.element.e();
-            NodeEnumerator enumerator = children.R();
+            NodeEnumerator enumerator = children.Iterate();
             while (enumerator.MoveNext())
             {
                 ElementNode child = (ElementNode)enumerator.GetCurrent();
@@ -367,7 +367,7 @@ namespace DataProvider
             context.Flush();
             context.SetResultCode(this.element.r);
             NodeList children = this.element.e();
-            NodeEnumerator enumerator = children.R();
+            NodeEnumerator enumerator = children.Iterate();
             while (enumerator.MoveNext())
             {
                 ElementNode child = (ElementNode)enumerator.GetCurrent();
@@ -381,7 +381,7 @@ namespace DataProvider
         {
             writer.WriteComment("mirorel:first").NewLine();
             NodeList children = this.element.e();
-            NodeEnumerator enumerator = children.R();
+            NodeEnumerator enumerator = children.Iterate();
             while (enumerator.MoveNext())
             {
                 ElementNode child = (ElementNode)enumerator.GetCurrent();
@@ -409,7 +409,7 @@ namespace DataProvider
             if (this.columns == null)
             {
                 this.columns = new NodeList();
-                NodeList names = item.Xk(null, false);
+                NodeList names = item.ListNames(null, false);
                 if (names.h() > 0)
                     names.Sort();
                 for (int index = 0; index < names.h(); ++index)
@@ -420,7 +420,7 @@ namespace DataProvider
                     {
                         this.columns.Add((object)name);
                         this.headerRow = this.headerRow + "<th>" + column.e + "</th>";
-                        this.dataRow = this.dataRow + "<td>" + this.FormatValues(item.Xf(name, true)) + "</td>";
+                        this.dataRow = this.dataRow + "<td>" + this.FormatValues(item.TryGetEntry(name, true)) + "</td>";
                         ++this.columnCount;
                     }
                 }
@@ -430,7 +430,7 @@ namespace DataProvider
                 for (int index = 0; index < this.columns.h(); ++index)
                 {
                     string name = (string)this.columns.L(index);
-                    this.dataRow = this.dataRow + "<td>" + this.FormatValues(item.Xf(name, true)) + "</td>";
+                    this.dataRow = this.dataRow + "<td>" + this.FormatValues(item.TryGetEntry(name, true)) + "</td>";
                 }
             }
         }
@@ -527,7 +527,7 @@ namespace DataProvider
                 throw new ProviderException("mirorel:html_repsonse",
                     "Unable to write HTML to the response." +
                     "The write failed because of the following error." +
-                    ExceptionFormatter.e(ex));
+                    ExceptionFormatter.GetMessage(ex));
             }
         }
 
@@ -559,7 +559,7 @@ namespace DataProvider
         public void WriteError(ScriptContext context, ProviderException error)
         {
             string message = "";
-            message += error.f();
+            message += error.GetDetail();
             if (!this.headerWritten)
             {
                 this.WriteHeader(context);
@@ -572,14 +572,14 @@ namespace DataProvider
             }
             this.output.Append("<tr><td>Error Code</td><td>Error Description</td></tr>\n");
             this.output.Append("<tr><td>" + Helpers.i(
-                error.k()) + "</td>");
+                error.GetCode()) + "</td>");
             this.output.Append("<td>" + Helpers.i(message) + "</td></tr>");
             this.Send(context);
         }
 
         public void Initialize(ScriptContext context)
         {
-            if (!Helpers.d("ex_non_rss", context.ResponseOptions))
+            if (!Helpers.HasOption("ex_non_rss", context.ResponseOptions))
                 return;
             this.excludeNonRss = true;
         }
@@ -592,7 +592,7 @@ namespace DataProvider
             this.T = element;
             this.app = null;
             string caseMode = null;
-            NodeEnumerator enumerator = this.T.E.R();
+            NodeEnumerator enumerator = this.T.E.Iterate();
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
@@ -630,7 +630,7 @@ namespace DataProvider
         {
             this.T = element;
             this.app = null;
-            NodeEnumerator enumerator = this.T.E.R();
+            NodeEnumerator enumerator = this.T.E.Iterate();
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
@@ -658,7 +658,7 @@ namespace DataProvider
         {
             this.T = element;
             this.app = null;
-            NodeEnumerator enumerator = this.T.E.R();
+            NodeEnumerator enumerator = this.T.E.Iterate();
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
@@ -688,7 +688,7 @@ namespace DataProvider
         {
             this.T = element;
             this.app = null;
-            NodeEnumerator enumerator = this.T.E.R();
+            NodeEnumerator enumerator = this.T.E.Iterate();
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
@@ -719,7 +719,7 @@ namespace DataProvider
         {
             this.element = element;
             this.workingDirectory = this.element.q.blu;
-            NodeEnumerator enumerator = this.element.E.R();
+            NodeEnumerator enumerator = this.element.E.Iterate();
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
@@ -782,7 +782,7 @@ namespace DataProvider
             {
                 throw new MirorelSyntaxException("mirorel:includec",
                     new StringBuilder().Append("Could not include file ").Append(
-                        path).Append(". ").Append(ExceptionFormatter.e(ex)).ToString(), node.element);
+                        path).Append(". ").Append(ExceptionFormatter.GetMessage(ex)).ToString(), node.element);
             }
         }
 
@@ -809,7 +809,7 @@ namespace DataProvider
         {
             this.element = element;
             this.workingDirectory = this.element.q.blu;
-            NodeEnumerator enumerator = this.element.E.R();
+            NodeEnumerator enumerator = this.element.E.Iterate();
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
@@ -856,7 +856,7 @@ namespace DataProvider
             if (context.ResponseOptions.G.N() > 200)
                 throw new MirorelSyntaxException("mirorel:include",
                     "Unable to include file because scripts circular references.", node.element);
-            context.ResponseOptions.G.V(page);
+            context.ResponseOptions.G.Push(page);
             try
             {
                 page.Render(context);
@@ -884,7 +884,7 @@ namespace DataProvider
             }
             catch (ProviderException ex)
             {
-                throw new MirorelSyntaxException("mirorel:include", "Unable to read the file specified in include." + ExceptionFormatter.e(ex), this.element);
+                throw new MirorelSyntaxException("mirorel:include", "Unable to read the file specified in include." + ExceptionFormatter.GetMessage(ex), this.element);
             }
             this.cache.e(path, text);
             return text;
@@ -924,7 +924,7 @@ namespace DataProvider
             catch (Exception ex)
             {
                 throw new MirorelSyntaxException(
-                    "mirorel:include", "Could not include file " + path + ". " + ExceptionFormatter.e(ex), this.element);
+                    "mirorel:include", "Could not include file " + path + ". " + ExceptionFormatter.GetMessage(ex), this.element);
             }
             return (IStateHolder)null;
         }

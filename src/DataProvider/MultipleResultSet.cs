@@ -46,7 +46,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("MultipleResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("MultipleResultSet", ExceptionFormatter.GetMessage(ex));
             }
         }
         public bool IsSPOutputResult()
@@ -66,7 +66,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("MultipleResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("MultipleResultSet", ExceptionFormatter.GetMessage(ex));
             }
             return false;
         }
@@ -82,7 +82,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("MultipleResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("MultipleResultSet", ExceptionFormatter.GetMessage(ex));
             }
             return false;
         }
@@ -98,7 +98,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("MultipleResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("MultipleResultSet", ExceptionFormatter.GetMessage(ex));
             }
             return false;
         }
@@ -114,7 +114,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("MultipleResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("MultipleResultSet", ExceptionFormatter.GetMessage(ex));
             }
         }
         public ColumnInfo[] GetMetadata()
@@ -129,7 +129,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("MultipleResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("MultipleResultSet", ExceptionFormatter.GetMessage(ex));
             }
             return null;
         }
@@ -141,7 +141,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("MultipleResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("MultipleResultSet", ExceptionFormatter.GetMessage(ex));
             }
         }
         public object GetValue(int column, int dataType)
@@ -152,7 +152,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("MultipleResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("MultipleResultSet", ExceptionFormatter.GetMessage(ex));
             }
         }
         public int GetColumnCount()

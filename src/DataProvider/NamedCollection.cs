@@ -11,7 +11,6 @@ namespace DataProvider {
     protected internal NamedCollection() : this(new T[0]) { }
 
     public int GetCount() { return Count(); }
-    public int F() { return Count(); }
 
     /// <summary>
     /// Gets the number of elements contained in the collection.

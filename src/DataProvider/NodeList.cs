@@ -27,7 +27,6 @@ namespace DataProvider
 
         public NodeEnumerator Iterate() { return new NodeEnumerator(this); }
         public NodeEnumerator Enumerate() { return Iterate(); }
-        public NodeEnumerator R() { return Iterate(); }
         public IEnumerator GetEnumerator() { return GetEnumerator2(); }
     }
 }

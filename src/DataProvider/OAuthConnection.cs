@@ -803,7 +803,7 @@ namespace DataProvider
         private void RequestAccessToken(bool hasConnectionToken)
         {
             bool checkPromptMode = Connection.GetBooleanProperty("CheckPromptMode", true);
-            if (checkPromptMode && Connection.GetSettings().l() == 0 && !hasConnectionToken)
+            if (checkPromptMode && Connection.GetSettings().GetFormatVersion() == 0 && !hasConnectionToken)
             {
                 throw ErrorFactory3.A("ConnectionException", "The driver requires a user prompt for OAuth authentication which is not allowed by this application. Please use the DSN manager to authenticate before using the driver in this application.", new object[] { });
             }

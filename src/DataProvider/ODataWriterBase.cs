@@ -14,15 +14,15 @@ namespace DataProvider
 				bool flag = f.FindItem("") != null;
 				if (flag)
 				{
-					f.FindItem("").Xb("Content-Type", this.GetContentType(f));
+					f.FindItem("").SetValue("Content-Type", this.GetContentType(f));
 					flag = (!ValueHelper.IsNullOrEmpty(this.VersionString) && !this.VersionString.Equals("4.0"));
 					if (flag)
 					{
-						f.FindItem("").Xb("DataServiceVersion", this.VersionString + ";");
+						f.FindItem("").SetValue("DataServiceVersion", this.VersionString + ";");
 					}
 					else
 					{
-						f.FindItem("").Xb("OData-Version", this.VersionString + ";");
+						f.FindItem("").SetValue("OData-Version", this.VersionString + ";");
 					}
 				}
 				ElementInfo t = f.GetMetaItem();
@@ -31,7 +31,7 @@ namespace DataProvider
 				flag = (f.ResponseOptions.G.N() > 0);
 				if (flag)
 				{
-					ResultItem resultItem = (ResultItem)f.ResponseOptions.G.m();
+					ResultItem resultItem = (ResultItem)f.ResponseOptions.G.Peek();
 					flag = (resultItem != null);
 					if (flag)
 					{
@@ -51,7 +51,7 @@ namespace DataProvider
 		}
 		public virtual void WriteError(ScriptContext f, ProviderException j)
 		{
-			IDocumentSource document = HttpContextAccessor.c();
+			IDocumentSource document = HttpContextAccessor.GetCurrent();
 			bool flag = document != null;
 			if (flag)
 			{
@@ -133,11 +133,11 @@ namespace DataProvider
 						}
 						stream.kt();
 					}
-					this.Output.x(0);
+					this.Output.SetLength(0);
 				}
 				catch (Exception ex)
 				{
-					throw new ProviderException("mirorel:ds_response", "Unable to write an ATOM feed to the response stream." + "The write failed because of the following error." + ExceptionFormatter.e(ex));
+					throw new ProviderException("mirorel:ds_response", "Unable to write an ATOM feed to the response stream." + "The write failed because of the following error." + ExceptionFormatter.GetMessage(ex));
 				}
 			}
 		}
@@ -151,8 +151,8 @@ namespace DataProvider
 					bool flag = this.IsJson();
 					if (flag)
 					{
-						text = JsonFormatter.y(j.k());
-						string text2 = JsonFormatter.y(j.f());
+						text = JsonFormatter.y(j.GetCode());
+						string text2 = JsonFormatter.y(j.GetDetail());
 						this.Output.Append("{\r\n");
 						flag = (this.ProtocolVersion == ODataWriterBase.Version3);
 						if (flag)
@@ -183,17 +183,17 @@ namespace DataProvider
 					}
 					else
 					{
-						f.FindItem("").Xb("Content-Type", "application/xml");
+						f.FindItem("").SetValue("Content-Type", "application/xml");
 						this.Output.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
 						this.Output.Append("<error xmlns=\"" + this.GetMetadataNamespace() + "\">\r\n");
-						this.Output.Append("<code>").Append(Helpers.i(j.k())).Append("</code>\r\n");
+						this.Output.Append("<code>").Append(Helpers.i(j.GetCode())).Append("</code>\r\n");
 						this.Output.Append("<message");
 						flag = (this.ProtocolVersion <= ODataWriterBase.Version3);
 						if (flag)
 						{
 							this.Output.Append(" xml:lang=\"en-US\"");
 						}
-						this.Output.Append(">").Append(Helpers.i(j.f())).Append("</message>\r\n");
+						this.Output.Append(">").Append(Helpers.i(j.GetDetail())).Append("</message>\r\n");
 						this.Output.Append("</error>");
 					}
 					this.FlushResponse(f);
@@ -215,7 +215,7 @@ namespace DataProvider
 		{
 			checked
 			{
-				bool flag = Helpers.m(j);
+				bool flag = Helpers.IsNullOrEmpty(j);
 				if (flag)
 				{
 					j = "string";
@@ -370,7 +370,7 @@ namespace DataProvider
 						try
 						{
 							DateTimeValue dateValue = DateTimeValue.J(f, false, CultureInfo.InvariantCulture);
-							result = dateValue.wE("");
+							result = dateValue.Format("");
 						}
 						catch (Exception)
 						{

@@ -25,7 +25,7 @@ namespace DataProvider
 			FrameBuffer buffer = new FrameBuffer();
 			buffer.i(this.opaqueData);
 			base.SetType(6);
-			base.SetPayload(buffer.U());
+			base.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}

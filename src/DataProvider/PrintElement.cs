@@ -9,7 +9,7 @@ namespace DataProvider {
         public PrintElement(ElementNode options) {
             element = options;
             this.content.Append(element.bkn);
-            NodeEnumerator ot = element.E.R();
+            NodeEnumerator ot = element.E.Iterate();
             while (ot.MoveNext()) {
                 AttributeNode ps = (AttributeNode)ot.GetCurrent();
                 string vE = ps.d();
@@ -44,7 +44,7 @@ namespace DataProvider {
                     }
                 }
             } catch (Exception e) {
-                throw new MirorelSyntaxException("mirorel:print", ExceptionFormatter.e(e), a.element);
+                throw new MirorelSyntaxException("mirorel:print", ExceptionFormatter.GetMessage(e), a.element);
             }
         }
         internal static byte[] EncodeContent(PrintElement a, ScriptContext c, bool b64) {

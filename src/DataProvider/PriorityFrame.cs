@@ -8,7 +8,7 @@ namespace DataProvider
 			buffer.a(this.streamDependency);
 			buffer.R((byte)this.weight);
 			base.SetType(2);
-			base.SetPayload(buffer.U());
+			base.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}

@@ -20,9 +20,6 @@ namespace DataProvider
         public string GetMessage() { return Message; }
         public string GetErrorMessage() { return Message; }
         public string GetDetail() { return detail ?? Message; }
-        public string k() { return GetCode(); }
-        public string X() { return GetMessage(); }
-        public string f() { return GetDetail(); }
     }
 
     internal class ConnectionException : ProviderException

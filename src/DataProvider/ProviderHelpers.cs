@@ -152,7 +152,7 @@ namespace DataProvider
                 {
                     SqlTable table = parser.GetStatement().GetTable();
                     ColumnInfoCollection tableMetadata = connection.FindColumns(table.GetCatalog(), table.GetSchema(), table.GetName());
-                    for (int i = 0; i < tableMetadata.F(); i++)
+                    for (int i = 0; i < tableMetadata.Count(); i++)
                     {
                         bool flag2 = tableMetadata.IsKey(i);
                         if (flag2)

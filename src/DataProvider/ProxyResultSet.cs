@@ -46,7 +46,7 @@ namespace DataProvider
                 catch (System.Exception)
                 {
                 }
-                throw new ProviderException("ProxyResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("ProxyResultSet", ExceptionFormatter.GetMessage(ex));
             }
             return flag;
         }
@@ -68,7 +68,7 @@ namespace DataProvider
             }
             catch (System.Exception ex)
             {
-                throw new ProviderException("ProxyResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("ProxyResultSet", ExceptionFormatter.GetMessage(ex));
             }
         }
         public ColumnInfo[] GetMetadata()

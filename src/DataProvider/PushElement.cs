@@ -12,7 +12,7 @@ namespace DataProvider {
         private ElementNode element;
         public PushElement(ElementNode options) {
             element = options;
-            NodeEnumerator ot = element.E.R();
+            NodeEnumerator ot = element.E.Iterate();
             while (ot.MoveNext()) {
                 AttributeNode ps = (AttributeNode)ot.GetCurrent();
                 string vE = ps.d();
@@ -66,12 +66,12 @@ namespace DataProvider {
                     xe = b.GetCallerInternal();
                     b.SetCallerContext(rt);
                     a.ExecuteChildren(b);
-                    byte[] bt = rt.W();
+                    byte[] bt = rt.ToArray();
                     if (bt.Length > 0) {
                         if (xe != null) {
                             xe.kG(bt);
                         }
-                        tp1 = ByteConverter.R(bt);
+                        tp1 = ByteConverter.GetString(bt);
                     }
                 } catch (System.IO.IOException) {
                     throw new MirorelSyntaxException("mirorel:push", "Unable to write to the template stream.", a.element);
@@ -123,7 +123,7 @@ namespace DataProvider {
                 return;
             }
             NodeList ns = element.e();
-            NodeEnumerator ot = ns.R();
+            NodeEnumerator ot = ns.Iterate();
             while (ot.MoveNext()) {
                 ElementNode vI = (ElementNode)ot.GetCurrent();
                 ICacheWriter rB = (ICacheWriter)vI.v;
@@ -141,7 +141,7 @@ namespace DataProvider {
             if (k_.h() > 0) {
                 fm.Truncate(1).Write("/*@*/) {/*@*/").NewLine().Indent();
                 fm.Write("/*@*/protected void execChildren/*@*//*#, delegate#*/(MIRORELIntContext ").Write(fm.NextVarName()).Write(") throws MIRORELException {").NewLine().Indent();
-                NodeEnumerator ot = k_.R();
+                NodeEnumerator ot = k_.Iterate();
                 while (ot.MoveNext()) {
                     ElementNode vI = (ElementNode)ot.GetCurrent();
                     ICacheWriter rB = (ICacheWriter)vI.v;

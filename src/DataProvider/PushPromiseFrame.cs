@@ -27,7 +27,7 @@ namespace DataProvider
 				buffer.i(new byte[this.padLength]);
 			}
 			this.SetType(5);
-			this.SetPayload(buffer.U());
+			this.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}
@@ -42,7 +42,7 @@ namespace DataProvider
 				dataLength = dataLength - 1 - this.padLength;
 			}
 			this.promisedStreamId = buffer.F();
-			this.headerBlock = buffer.SX(dataLength - 4);
+			this.headerBlock = buffer.ReadBytes(dataLength - 4);
 			this.headers = HeadersFrame.DecodeHeaderBlock(this.headerBlock, 0, this.headerBlock.Length);
 		}
 		private int padLength = 0;

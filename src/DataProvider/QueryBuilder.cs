@@ -21,8 +21,5 @@ namespace DataProvider
         public bool Matches(string s) { return EqualsIgnoreCase(s); }
         public void Trim() { SetText(buf.ToString().Trim()); }
         public override string ToString() { return buf.ToString(); }
-        public QueryBuilder L(string s) { return Append(s); }
-        public QueryBuilder q(string s) { return Append(s); }
-        public string d() { return GetText(); }
     }
 }

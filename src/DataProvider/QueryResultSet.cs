@@ -280,11 +280,11 @@ namespace DataProvider
                             result = obj;
                             return result;
                         }
-                        text = base.Converter.c(obj);
+                        text = base.Converter.ToText(obj);
                     }
                     catch (System.Exception ex)
                     {
-                        throw new ProviderException("", ExceptionFormatter.e(ex));
+                        throw new ProviderException("", ExceptionFormatter.GetMessage(ex));
                     }
                 }
                 else
@@ -295,7 +295,7 @@ namespace DataProvider
                         text = metadata.SqlConstant.GetValueAsString(null);
                     }
                 }
-                result = base.Converter.J(text, dataType, options);
+                result = base.Converter.ConvertTo(text, dataType, options);
             }
             return result;
         }
@@ -451,7 +451,7 @@ namespace DataProvider
                 catch (System.Exception ex)
                 {
                     base.Connection.WriteLog("Error: " + ValueHelper.GetErrorMessage(ex), 0);
-                    throw new ProviderException("", ExceptionFormatter.e(ex));
+                    throw new ProviderException("", ExceptionFormatter.GetMessage(ex));
                 }
             }
             return result;

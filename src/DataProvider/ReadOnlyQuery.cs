@@ -88,7 +88,7 @@ namespace DataProvider {
           affected += count;
         }
         catch (System.Exception e) {
-          error = ExceptionFormatter.e(e).Replace("'", "''");
+          error = ExceptionFormatter.GetMessage(e).Replace("'", "''");
         }
         results.ExecuteQuery(new SQLQuery(SqlParser.Parse("INSERT INTO [LastResultInfo] ([Success], [ErrorMessage]) VALUES ('" + (error.Length == 0 && count > 0) + "', '" + error + "')"), 1), null, 0);
       }

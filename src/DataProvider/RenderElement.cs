@@ -23,7 +23,7 @@ namespace DataProvider {
         public RenderElement(ElementNode options) {
             element = options;
             catches = new NodeList();
-            NodeEnumerator ot = element.E.R();
+            NodeEnumerator ot = element.E.Iterate();
             while (ot.MoveNext()) {
                 AttributeNode ps = (AttributeNode)ot.GetCurrent();
                 string vE = ps.d();
@@ -67,24 +67,24 @@ namespace DataProvider {
             try {
                 IStateHolder oldScript = a.LoadScript(b);
                 string oldScriptName = null;
-                if (oldScript.GetRichTemplate() != null && !Helpers.m(oldScript.GetRichTemplate().L())) {
+                if (oldScript.GetRichTemplate() != null && !Helpers.IsNullOrEmpty(oldScript.GetRichTemplate().L())) {
                     oldScriptName = Helpers.XB(Helpers.S(oldScript.GetRichTemplate().L()));
                 }
                 for (int d = 0; d < b.ResponseOptions.G.N(); d++) {
                     ResultItem script;
-                    if (b.ResponseOptions.G.K(d) is IStateHolder) {
-                        script = ((IStateHolder)b.ResponseOptions.G.K(d)).GetRichTemplate();
+                    if (b.ResponseOptions.G.GetAt(d) is IStateHolder) {
+                        script = ((IStateHolder)b.ResponseOptions.G.GetAt(d)).GetRichTemplate();
                     } else {
-                        script = (ResultItem)b.ResponseOptions.G.K(d);
+                        script = (ResultItem)b.ResponseOptions.G.GetAt(d);
                     }
                     string scriptName = Helpers.XB(Helpers.S(script.L()));
                     if (scriptName.Equals(oldScriptName)) {
                         throw new MirorelSyntaxException("mirorel:render", "Unable to render template because scripts circular references.", a.element);
                     }
                 }
-                b.ResponseOptions.G.V(oldScript.GetRichTemplate());
+                b.ResponseOptions.G.Push(oldScript.GetRichTemplate());
                 if (a.saveAs != null) {
-                    string path = (string)b.ContextStack.m();
+                    string path = (string)b.ContextStack.Peek();
                     string dest = Helpers.o(b, path, a.saveAs.S(b));
                     try {
                         buff = new SourceReader(dest);
@@ -122,7 +122,7 @@ namespace DataProvider {
                 try {
                     oldScript.Render(subc);
                     if (buff is ByteBuffer) {
-                        byte[] b64 = ((ByteBuffer)buff).W();
+                        byte[] b64 = ((ByteBuffer)buff).ToArray();
                         try {
                             if (b64 != null && b64.Length > 0) {
                                 if (a.destination == null) {
@@ -137,11 +137,11 @@ namespace DataProvider {
                                     } else {
                                         t = b.PeekLocal();
                                     }
-                                    t.SetRawValue(dest, ByteConverter.i(b64));
+                                    t.SetRawValue(dest, ByteConverter.GetString(b64));
                                 }
                             }
                         } catch (Exception e) {
-                            throw new MirorelSyntaxException("mirorel:render", ExceptionFormatter.e(e), a.element);
+                            throw new MirorelSyntaxException("mirorel:render", ExceptionFormatter.GetMessage(e), a.element);
                         }
                     }
                 } catch (TagEvaluationException) {
@@ -204,7 +204,7 @@ namespace DataProvider {
             if (templateData != null) {
                 string data = templateData.S(a);
                 s1 = new MirorelScriptPage((string)null);
-                ((MirorelScriptPage)(object)s1).ParseScript((string)a.ContextStack.m(), null, data, null, null);
+                ((MirorelScriptPage)(object)s1).ParseScript((string)a.ContextStack.Peek(), null, data, null, null);
             } else {
                 string src = template.S(a);
                 bool url = false;
@@ -217,7 +217,7 @@ namespace DataProvider {
                 if (!url && parts[0] != null && parts[0].EndsWith(".xlsx")) {
                     url = true;
                 }
-                string path = (string)a.ContextStack.m();
+                string path = (string)a.ContextStack.Peek();
                 string dest = Helpers.o(a, path, parts[0]);
                 if (!runLocal) {
                     path = Helpers.e(dest);
@@ -270,7 +270,7 @@ namespace DataProvider {
                     fm.Write("/*@*/protected boolean execCatches/*@*//*#, delegate#*/(MIRORELException exr, MIRORELIntContext ").Write(fm.NextVarName()).Write(") throws MIRORELException {").NewLine().Indent();
                     fm.Write("boolean caughtEx = false").EndStatement();
                     for (int d = 0; d < catches.h(); d++) {
-                        ((CatchElement)catches.L(d)).Xl(fm);
+                        ((CatchElement)catches.L(d)).WriteOutput(fm);
                     }
                     fm.Write("return caughtEx").EndStatement();
                     fm.Dedent().Write("}").NewLine();

@@ -37,10 +37,7 @@ namespace DataProvider {
         public object GetAt(int i) { return i < items.Count ? items[i] : null; }
         public void InsertAt(object o, int i) { items.Insert(i, o); }
         public int N() { return items.Count; }
-        public object K(int i) { return GetAt(i); }
-        public void V(object o) { Push(o); }
         public object B() { return Pop(); }
-        public object m() { return Peek(); }
     }
 
     internal sealed class ResponseOptions {

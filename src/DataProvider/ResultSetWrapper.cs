@@ -39,7 +39,7 @@ namespace DataProvider {
                     this.rowIndex--;
                 }
             } catch (Exception ex) {
-                throw new ProviderException("WrapperResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("WrapperResultSet", ExceptionFormatter.GetMessage(ex));
             }
             return rc;
         }
@@ -51,7 +51,7 @@ namespace DataProvider {
                     this.rowIndex++;
                 }
             } catch (Exception ex) {
-                throw new ProviderException("WrapperResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("WrapperResultSet", ExceptionFormatter.GetMessage(ex));
             }
             return rc;
         }
@@ -63,7 +63,7 @@ namespace DataProvider {
                     this.rowIndex = j;
                 }
             } catch (Exception ex) {
-                throw new ProviderException("WrapperResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("WrapperResultSet", ExceptionFormatter.GetMessage(ex));
             }
             return rc;
         }
@@ -71,7 +71,7 @@ namespace DataProvider {
             try {
                 this.resultSet.Close();
             } catch (Exception ex) {
-                throw new ProviderException("WrapperResultSet", ExceptionFormatter.e(ex));
+                throw new ProviderException("WrapperResultSet", ExceptionFormatter.GetMessage(ex));
             }
         }
 
@@ -115,7 +115,7 @@ namespace DataProvider {
                         value = this.resultSet.GetValue(index, jdbcType);
                     }
                 } catch (Exception ex) {
-                    throw new ProviderException("WrapperResultSet", ExceptionFormatter.e(ex));
+                    throw new ProviderException("WrapperResultSet", ExceptionFormatter.GetMessage(ex));
                 }
             }
             else if (mdata.Formula != null && mdata.EvaluateFormula) {
@@ -137,12 +137,12 @@ namespace DataProvider {
 
                     ColumnInfo info = mdata.GetInfo();
                     if (jdbcType != -1 && jdbcType != dataType) {
-                        value = Converter.c(value);
+                        value = Converter.ToText(value);
                         int scale = info.GetScale();
-                        value = Converter.J((string)value, jdbcType, scale);
+                        value = Converter.ConvertTo((string)value, jdbcType, scale);
                     }
                 } catch (Exception ex) {
-                    throw new ProviderException("WrapperResultSet", ExceptionFormatter.e(ex));
+                    throw new ProviderException("WrapperResultSet", ExceptionFormatter.GetMessage(ex));
                 }
             }
             if (mdata.SqlConstant != null && mdata.EvaluateConstant) {
@@ -152,7 +152,7 @@ namespace DataProvider {
                     jdbcType = info.GetDataType();
                 }
                 int scale = info.GetScale();
-                value = Converter.J((string)value, jdbcType, scale);
+                value = Converter.ConvertTo((string)value, jdbcType, scale);
             }
             return value;
         }
@@ -215,7 +215,7 @@ namespace DataProvider {
                         }
                     }
                 } catch (Exception ex) {
-                    throw new ProviderException("WrapperResultSet", ExceptionFormatter.e(ex));
+                    throw new ProviderException("WrapperResultSet", ExceptionFormatter.GetMessage(ex));
                 }
             }
             SqlTable statementTable = this.Statement.GetTable();

@@ -16,7 +16,7 @@ namespace DataProvider
 			FrameBuffer buffer = new FrameBuffer();
 			buffer.a(this.errorCode);
 			base.SetType(3);
-			base.SetPayload(buffer.U());
+			base.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}

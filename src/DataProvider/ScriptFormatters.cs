@@ -10,7 +10,7 @@ namespace DataProvider {
         public void ProcessItem(ScriptContext context, ElementInfo item) { Items.Add(ElementInfo.B(item, false)); }
         private bool failed;
         public void Flush(ScriptContext context) { if (failed) return; Out.Length = 0; Write(context); Send(context); }
-        public void WriteError(ScriptContext context, ProviderException error) { failed = true; Out.Length = 0; WriteFailure(context, error.k(), ExceptionFormatter.e(error)); Send(context); }
+        public void WriteError(ScriptContext context, ProviderException error) { failed = true; Out.Length = 0; WriteFailure(context, error.GetCode(), ExceptionFormatter.GetMessage(error)); Send(context); }
         protected abstract void Write(ScriptContext context);
         protected abstract void WriteFailure(ScriptContext context, string code, string message);
         private void Send(ScriptContext context) { if (context.Writer != null) { context.Writer.Write(Encoding.UTF8.GetBytes(Out.ToString())); context.Writer.Flush(); } Out.Length = 0; }
@@ -143,7 +143,6 @@ namespace DataProvider {
 
     internal static class HttpContextAccessor {
         public static IDocumentSource GetCurrent() { System.Web.HttpContext h = System.Web.HttpContext.Current; return h == null ? null : new CData.HttpDocumentSource(h); }
-        public static IDocumentSource c() { return GetCurrent(); }
     }
 }
 namespace CData {

@@ -192,15 +192,14 @@ namespace DataProvider {
         public void c(ProviderException e) { error = e; handled = false; }
         public bool h() { return handled; }
         public void XM(ScriptContext context) {
-            if (error == null || (code != "*" && !StringHelper.i(code, error.k()))) return;
+            if (error == null || (code != "*" && !StringHelper.i(code, error.GetCode()))) return;
             ElementInfo local = context.PeekLocal();
-            local.SetValue("mirorel:ecode", error.k());
-            local.SetValue("mirorel:emessage", ExceptionFormatter.e(error));
+            local.SetValue("mirorel:ecode", error.GetCode());
+            local.SetValue("mirorel:emessage", ExceptionFormatter.GetMessage(error));
             handled = true;
             ScriptRunner.ExecuteChildren(element, context);
         }
         public void Execute(ScriptContext context) { }
-        public void Xl(CodeWriter writer) { WriteOutput(writer); }
         public void WriteOutput(CodeWriter writer) { writer.WriteComment("mirorel:catch " + code).NewLine(); ScriptRunner.WriteChildren(element, writer); }
     }
 

@@ -14,7 +14,7 @@ namespace DataProvider
 		public SelectTag(ElementNode ele)
 		{
 			node = ele;
-			for (NodeEnumerator en = node.E.R(); en.MoveNext();)
+			for (NodeEnumerator en = node.E.Iterate(); en.MoveNext();)
 			{
 				AttributeNode attr = (AttributeNode) en.GetCurrent();
 				string name = attr.d();
@@ -58,7 +58,7 @@ namespace DataProvider
 				if (nameWorked != null)
 				{
 					NodeList subeles = node.e();
-					for (NodeEnumerator eni = subeles.R(); eni.MoveNext();)
+					for (NodeEnumerator eni = subeles.Iterate(); eni.MoveNext();)
 					{
 						ElementNode sube = (ElementNode) eni.GetCurrent();
 						if (sube.v is ICustomTag)
@@ -151,7 +151,7 @@ namespace DataProvider
 			mtw.WriteFormat("if ({0} != null) ", namewName).Write("{").NewLine().Indent();
 
 			NodeList subeles = node.e();
-			for (NodeEnumerator eni = subeles.R(); eni.MoveNext();)
+			for (NodeEnumerator eni = subeles.Iterate(); eni.MoveNext();)
 			{
 				ElementNode sube = (ElementNode) eni.GetCurrent();
 				if (sube.v is ICustomTag)

@@ -228,7 +228,7 @@ namespace DataProvider
         {
             if (cache != null && cache.GetDriver() != null)
             {
-                return cache.GetDriver().F(pObject);
+                return cache.GetDriver().QuoteIdentifier2(pObject);
             }
             else
             {

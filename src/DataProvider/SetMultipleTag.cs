@@ -24,7 +24,7 @@ namespace DataProvider
 			string setItem = node.N();
 			string ns = null;
 
-			for (NodeEnumerator en = node.E.R(); en.MoveNext();)
+			for (NodeEnumerator en = node.E.Iterate(); en.MoveNext();)
 			{
 				AttributeNode attr = (AttributeNode) en.GetCurrent();
 				string name = attr.d();

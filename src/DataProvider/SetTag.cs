@@ -22,7 +22,7 @@ namespace DataProvider
 			string copyFrom = null;
 			string ns = null;
 
-			for (NodeEnumerator en = node.E.R(); en.MoveNext();)
+			for (NodeEnumerator en = node.E.Iterate(); en.MoveNext();)
 			{
 				AttributeNode attrs = (AttributeNode) en.GetCurrent();
 				string name = attrs.d();
@@ -131,11 +131,11 @@ namespace DataProvider
 				if (linNo != -1)
 				{
 					ElementInfo item = context.GetOrCreateItem(StringHelper.N(attrName, 0, linNo));
-					item.Xb(StringHelper.y(attrName, linNo + 1), rt);
+					item.SetValue(StringHelper.y(attrName, linNo + 1), rt);
 				}
 				else
 				{
-					reqItem.Xb(attrName, rt);
+					reqItem.SetValue(attrName, rt);
 				}
 			}
 
@@ -145,7 +145,7 @@ namespace DataProvider
 
 				if (pair != null)
 				{
-					reqItem.XI(pair.O, pair.f);
+					reqItem.SetAttribute(pair.O, pair.f);
 				}
 				else
 				{
@@ -162,7 +162,7 @@ namespace DataProvider
 						throw new MirorelSyntaxException(set.TagName(), "The item " + (set.copyFromValue.S(context)) + " does not exist.", set.node);
 				}
 				
-				reqItem.fz(copyFromItem, true);
+				reqItem.SetAll(copyFromItem, true);
 						
 			}
 
@@ -186,7 +186,7 @@ namespace DataProvider
 					baos = context.GetCallerInternal();
 					context.SetCallerContext(sos);
 					// Calling all sub mirorel-tags
-					for (NodeEnumerator eni = node.e().R(); eni.MoveNext();)
+					for (NodeEnumerator eni = node.e().Iterate(); eni.MoveNext();)
 					{
 						ElementNode sube = (ElementNode) eni.GetCurrent();
 						if (sube.v != null)
@@ -194,7 +194,7 @@ namespace DataProvider
 							((ICacheWriter) sube.v).Execute(context);
 						}
 					}
-					content = ByteConverter.i(sos.W());
+					content = ByteConverter.GetString(sos.ToArray());
 				}
 				finally
 				{
@@ -235,7 +235,7 @@ namespace DataProvider
 				mtw.WriteName().Write(".setTemplateStream(memStream)").EndStatement();
 				
 				// ...execute the children...
-				for (NodeEnumerator eni = node.e().R(); eni.MoveNext();)
+				for (NodeEnumerator eni = node.e().Iterate(); eni.MoveNext();)
 				{
 					ElementNode sube = (ElementNode) eni.GetCurrent();
 					if (sube.v != null)

@@ -99,7 +99,7 @@ namespace DataProvider
 				buffer.a(this.maxHeaderListSize);
 			}
 			base.SetType(4);
-			base.SetPayload(buffer.U());
+			base.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}
@@ -107,7 +107,7 @@ namespace DataProvider
 		{
 			base.Parse(data);
 			FrameBuffer buffer = new FrameBuffer(base.GetPayload());
-			while (buffer.L() > 0)
+			while (buffer.Remaining() > 0)
 			{
 				int id = buffer.R();
 				switch (id)

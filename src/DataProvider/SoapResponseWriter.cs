@@ -64,7 +64,7 @@ namespace DataProvider
             }
             catch (Exception ex)
             {
-                throw new ProviderException("mirorel:soap_repsonse", "Unable to write SOAP to the response.The write failed because of the following error." + ExceptionFormatter.e(ex));
+                throw new ProviderException("mirorel:soap_repsonse", "Unable to write SOAP to the response.The write failed because of the following error." + ExceptionFormatter.GetMessage(ex));
             }
         }
         public void WriteError(ScriptContext context, ProviderException exception)
@@ -88,7 +88,7 @@ namespace DataProvider
                     if (bIdx > 0)
                     {
                         string prefix = StringHelper.N(key, 0, bIdx);
-                        string xnamespace = item.kn(prefix);
+                        string xnamespace = item.GetNodeByName(prefix);
                         if (xnamespace == null)
                         {
                             xnamespace = "http://backend.userland.com/rss2";
@@ -126,11 +126,11 @@ namespace DataProvider
         private void WriteFault()
         {
             string faultCode = "soap:Server";
-            if (Helpers.p("soap:Client", error.k()) || Helpers.p("Client", error.k()))
+            if (Helpers.p("soap:Client", error.GetCode()) || Helpers.p("Client", error.GetCode()))
             {
                 faultCode = "soap:Client";
             }
-            buffer.Append("<soap:Fault>").Append("<faultcode>").Append(faultCode).Append("</faultcode>").Append("<faultstring>").Append(Helpers.i(ExceptionFormatter.e(error))).Append("</faultstring>").Append("<detail>").Append(Helpers.i(error.ToString())).Append("</detail>").Append("</soap:Fault>");
+            buffer.Append("<soap:Fault>").Append("<faultcode>").Append(faultCode).Append("</faultcode>").Append("<faultstring>").Append(Helpers.i(ExceptionFormatter.GetMessage(error))).Append("</faultstring>").Append("<detail>").Append(Helpers.i(error.ToString())).Append("</detail>").Append("</soap:Fault>");
         }
         /// <summary>
         ///  Find the operation whose results are written
@@ -144,7 +144,7 @@ namespace DataProvider
             }
             if (context.ResponseOptions.G.N() > 0)
             {
-                ResultItem template = (ResultItem)context.ResponseOptions.G.m();
+                ResultItem template = (ResultItem)context.ResponseOptions.G.Peek();
                 if (template != null)
                 {
                     this.operation = template.c();

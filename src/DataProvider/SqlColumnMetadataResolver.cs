@@ -200,7 +200,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                         try {
                             subquery.GetQuery().Accept(this);
                         } catch (Exception e) {
-                            throw new ProviderException("", ExceptionFormatter.e(e));
+                            throw new ProviderException("", ExceptionFormatter.GetMessage(e));
                         } finally {
                             statement = outerStatement;
                         }
@@ -371,18 +371,18 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                                 param[3] = @params.Get(3).Evaluate().GetValueAsInt(-1);
                             }
 
-                            pseudoDataType = CastFunction.N(param);
-                            int precision = CastFunction.i(param);
+                            pseudoDataType = CastFunction.GetDataType(param);
+                            int precision = CastFunction.GetPrecision(param);
                             if (precision > -1) {
                                 columnSize = "" + precision;
                             }
 
-                            int scale_ = CastFunction.F(param);
+                            int scale_ = CastFunction.GetScale(param);
                             if (scale_ > -1) {
                                 scale = "" + scale_;
                             }
                         } catch (Exception t) {
-                            throw new ProviderException("", ExceptionFormatter.e(t));
+                            throw new ProviderException("", ExceptionFormatter.GetMessage(t));
                         }
 
 

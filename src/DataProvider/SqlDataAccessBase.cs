@@ -337,8 +337,8 @@ namespace DataProvider {
 		private ColumnInfoCollection BuildProcedureSchema (string catalogName, string schemaName, string tableName, ExpressionList<IValueBag> rows) {
 			StoredProcedureParameterList schema = Connection.FindProcedureParameters( catalogName, schemaName, tableName );
 			ExpressionList<ColumnInfo> columns = new ExpressionList<ColumnInfo>();
-			if ((schema.F() > 0)) {
-				for ( int iIndex = 0 ; (iIndex < schema.F()) ; iIndex++ )
+			if ((schema.Count() > 0)) {
+				for ( int iIndex = 0 ; (iIndex < schema.Count()) ; iIndex++ )
 				{
 					// Only binary type appears to be appropriate to exclude
 					if ((schema.GetParamType2( iIndex ) == 4)) {
@@ -606,7 +606,7 @@ namespace DataProvider {
 				// If creating a table, add the column definitions
 				if ((handle != null && handle.GetCreateTable() != null)) {
 					IValueBag wtyForm = session.m();
-					((CacheRowWriter) wtyForm).T( true );
+					((CacheRowWriter) wtyForm).SetWritable( true );
 					using (EvdeFen.Sql.SqlCollectionEnum<SqlColumnDefinition> colDefs = handle.GetCreateTable().GetColumnDefinitions().GetEnumerator()) {
 						while (colDefs.MoveNext()) {
 							SqlColumnDefinition col = colDefs.Current;

@@ -99,7 +99,6 @@ namespace DataProvider {
         public SqlToken GetCurrentToken() { return At(Math.Max(0, pos - 1)); }
         public int GetPosition() { return pos; }
         public void SetPosition(int position) { pos = position; }
-        public int B() { return GetPosition(); }
         public string h() { return NextToken().Text; }
         public void h(int position) { SetPosition(position); }
     }

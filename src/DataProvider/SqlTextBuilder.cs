@@ -27,14 +27,10 @@ namespace DataProvider
         public int T() { return text.Length; }
 
         public void SetLength(int length) { text.Length = length; }
-        public void x(int length) { SetLength(length); }
-        public void e(int length) { SetLength(length); }
 
         public char CharAt(int index) { return text[index]; }
-        public char a(int index) { return CharAt(index); }
 
         public int IndexOf(string value) { return text.ToString().IndexOf(value, System.StringComparison.Ordinal); }
-        public int o(string value) { return IndexOf(value); }
 
         public override string ToString() { return text.ToString(); }
     }

@@ -99,7 +99,7 @@ namespace DataProvider
             }
             catch (Exception ex)
             {
-                throw new Exception(ExceptionFormatter.e(ex));
+                throw new Exception(ExceptionFormatter.GetMessage(ex));
             }
 
             // Check whether we already have a command channel for this modification query, for example:
@@ -137,7 +137,7 @@ namespace DataProvider
             }
             catch (Exception e)
             {
-                throw new Exception(ExceptionFormatter.e(e));
+                throw new Exception(ExceptionFormatter.GetMessage(e));
             }
             finally
             {
@@ -317,7 +317,7 @@ namespace DataProvider
                 catch (Exception e)
                 {
                     // neglect this channel.
-                    connection.WriteLog(ExceptionFormatter.e(e), 0);
+                    connection.WriteLog(ExceptionFormatter.GetMessage(e), 0);
                     connerror = e;
                 }
                 finally
@@ -346,7 +346,7 @@ namespace DataProvider
                     {
                         IValueBag map = results[i];
 
-                        if(map != null && ValueHelper.c(map.ks("Success"), false))
+                        if(map != null && ValueHelper.ToBool(map.ks("Success"), false))
                         {
                             ret = 1;
                         }

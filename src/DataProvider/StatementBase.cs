@@ -73,8 +73,8 @@ namespace DataProvider {
             }
             catch (Exception e) {
                 q = this.Query == null ? "<NULL>" : this.Query.GetOriginal();
-                this.Context.WriteLog("Query Failed: [" + q + "]. Error: " + ExceptionFormatter.e(e), 0);
-                throw new ProviderException("EvdeFenStatement", ExceptionFormatter.e(e));
+                this.Context.WriteLog("Query Failed: [" + q + "]. Error: " + ExceptionFormatter.GetMessage(e), 0);
+                throw new ProviderException("EvdeFenStatement", ExceptionFormatter.GetMessage(e));
             }
         }
 
@@ -84,7 +84,7 @@ namespace DataProvider {
                 var a = this.Context.GetDataAccess();
                 var b = new SQLQuery(this.Query, this.CommandType);
                 IResultSet c = (IResultSet) null;
-                var y = ValueHelper.c(this.Context.GetConnectionProperty("AllowPreparedStatement"), false);
+                var y = ValueHelper.ToBool(this.Context.GetConnectionProperty("AllowPreparedStatement"), false);
                 if (y) {
                     c = a.PrepareQuery(b);
                 }
@@ -240,7 +240,7 @@ namespace DataProvider {
                 return SqlBuilder.CreateBuilder(MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.Dialect, "Sqlite"));
             }
             catch (Exception e) {
-                throw new ProviderException("", ExceptionFormatter.e(e));
+                throw new ProviderException("", ExceptionFormatter.GetMessage(e));
             }
         }
 

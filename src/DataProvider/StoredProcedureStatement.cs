@@ -76,7 +76,7 @@ namespace DataProvider {
 
                     this.cachedParameters = Context.FindProcedureParameters(catalog, schema, name);
                 } catch (Exception e) {
-                    throw new ProviderException("StoredProcedureStatement", ExceptionFormatter.e(e));
+                    throw new ProviderException("StoredProcedureStatement", ExceptionFormatter.GetMessage(e));
                 }
             }
             return this.cachedParameters;

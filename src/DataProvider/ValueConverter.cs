@@ -123,7 +123,7 @@ internal class ValueConverter {
       str = null;
     }
     else if(obj is DateTimeValue) {
-      str = ((DateTimeValue)obj).wE(this.__dateFormats.Length > 0 ? this.__dateFormats[0] : "");
+      str = ((DateTimeValue)obj).Format(this.__dateFormats.Length > 0 ? this.__dateFormats[0] : "");
     }
     else {
       str = obj.ToString();
@@ -171,7 +171,7 @@ internal class ValueConverter {
   }
 
   private bool ParseBoolean(string strValue) {
-    bool retVal = ValueHelper.c(strValue, false);
+    bool retVal = ValueHelper.ToBool(strValue, false);
     return retVal;
   }
 
@@ -321,8 +321,6 @@ internal class ValueConverter {
     return retVal;
   }
 
-  public object J(string strValue, int iJDBCType, int iPrecision) { return ConvertTo(strValue, iJDBCType, iPrecision); }
-  public string c(object obj) { return ToText(obj); }
 
   public static ValueConverter Instance;
   private static DateTimeValue LOCK = new DateTimeValue();

@@ -22,7 +22,6 @@ namespace DataProvider
         public static bool AreSame(string a, string b) { return EqualsIgnoreCase(a, b); }
         public static bool IsSameName(string a, string b) { return EqualsIgnoreCase(a, b); }
         public static bool g(string a, string b) { return EqualsIgnoreCase(a, b); }
-        public static bool L(string a, string b) { return EqualsIgnoreCase(a, b); }
 
         public static string GetErrorMessage(Exception ex) { return ex == null ? "" : ex.Message; }
         public static string GetExceptionMessage(Exception ex) { return GetErrorMessage(ex); }
@@ -40,7 +39,6 @@ namespace DataProvider
         }
         public static bool ToBoolean(string s, bool defaultValue) { return ToBool(s, defaultValue); }
         public static bool ParseBool(string s, bool defaultValue) { return ToBool(s, defaultValue); }
-        public static bool c(string s, bool defaultValue) { return ToBool(s, defaultValue); }
 
         public static int ToInt(string s, int defaultValue)
         {
@@ -64,14 +62,12 @@ namespace DataProvider
         }
 
         public static string ToLower(string s) { return s == null ? null : s.ToLowerInvariant(); }
-        public static string Am(string s) { return ToLower(s); }
         public static string AJ(string name) { return name == null ? null : Regex.Replace(name, "\\s+", "").ToLowerInvariant(); }
         public static string Clean(string key) { return AJ(key == null ? null : key.Trim()); }
         public static string H(string s, string defaultValue) { return IsNullOrEmpty(s) ? defaultValue : s; }
         public static string A(string s, string pattern, string replacement) { return s == null ? null : Regex.Replace(s, pattern, replacement); }
         public static string C(string s, string oldValue, string newValue) { return s == null ? null : s.Replace(oldValue, newValue); }
         public static string Format(string format, params object[] args) { return string.Format(CultureInfo.InvariantCulture, format, args); }
-        public static string NA(string format, params object[] args) { return Format(format, args); }
         public static string AR(int value) { return value.ToString(CultureInfo.InvariantCulture); }
         public static string AP(bool value) { return value ? "true" : "false"; }
         public static string Ah(object value)
@@ -133,7 +129,6 @@ namespace DataProvider
         }
 
         public static string EncodeXml(string s) { return s == null ? null : System.Security.SecurityElement.Escape(s); }
-        public static string AY(string s) { return EncodeXml(s); }
         public static string abx(string s) { return s == null ? null : System.Net.WebUtility.HtmlDecode(s); }
         public static string AT(string name) { return name == null ? null : System.Xml.XmlConvert.EncodeName(name); }
         public static string AX(string s)

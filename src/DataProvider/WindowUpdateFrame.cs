@@ -16,7 +16,7 @@ namespace DataProvider
 			FrameBuffer buffer = new FrameBuffer();
 			buffer.a(this.windowSizeIncrement);
 			base.SetType(8);
-			base.SetPayload(buffer.U());
+			base.SetPayload(buffer.ToArray());
 			byte[] result = base.Serialize();
 			return result;
 		}

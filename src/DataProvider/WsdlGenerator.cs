@@ -14,13 +14,13 @@ namespace DataProvider
         internal static string GetServiceName()
         {
             string serviceName = null;
-            if (HttpContextAccessor.c() != null)
+            if (HttpContextAccessor.GetCurrent() != null)
             {
-                IValueReader svc = HttpContextAccessor.c().Q();
+                IValueReader svc = HttpContextAccessor.GetCurrent().Q();
                 try
                 {
                     ByteSource fi = new ByteSource(svc.w());
-                    serviceName = Helpers.a(fi.h());
+                    serviceName = Helpers.a(fi.GetName());
                     int dpos = serviceName.IndexOf('.');
                     if (dpos > 0)
                     {
@@ -213,7 +213,7 @@ namespace DataProvider
         }
         private string GetTypeName(FormatOptions node)
         {
-            string usettype = Helpers.m(node.schema) ? "string" : node.schema;
+            string usettype = Helpers.IsNullOrEmpty(node.schema) ? "string" : node.schema;
             return usettype;
         }
     }

@@ -201,7 +201,7 @@ namespace DataProvider
 				this.current = null;
 			}catch (ProviderException ex){
 				this.current = null;
-				throw new ConnectionException("Error adding XPath: " + ex.X());
+				throw new ConnectionException("Error adding XPath: " + ex.GetMessage());
 			}
 
 			return;

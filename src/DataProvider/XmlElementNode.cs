@@ -84,7 +84,7 @@ namespace DataProvider
 			if (ValueHelper.IsNullOrEmpty(text)){
 				result = text;
 			}else{
-				result = ValueHelper.AY(text);
+				result = ValueHelper.EncodeXml(text);
 			}
 
 			return result;
@@ -169,7 +169,7 @@ namespace DataProvider
 				string attributeName = (string)attributeNames.B(index);
 				string value = (string)attributeValues.B(index);
 				if (!ValueHelper.IsNullOrEmpty(value)){
-					value = ValueHelper.AY(value);
+					value = ValueHelper.EncodeXml(value);
 				}
 				output.Append(" ").Append(attributeName).Append("=");
 				output.Append("\"").Append(value).Append("\"");

@@ -286,7 +286,7 @@ namespace DataProvider
 
 						//Case 1. The xpath defined on the template is something like /row/* e.g. a property bag.
 						//      We must now determine that <x> is what we are current in.
-						repeatPath.x(0);
+						repeatPath.SetLength(0);
 						repeatLengths.Clear();
 						repeatLengths.c(pathLengths);
 						repeatLengths.Add((object)currentPath.T());
@@ -302,7 +302,7 @@ namespace DataProvider
 							//Case 2. The xpath defined matches an inference property. We have to determine what the key value is.
 							inRepeat = true;
 							contentMarker = destinationPath;
-							currentPath.x(0);
+							currentPath.SetLength(0);
 							currentPath.Append(destinationPath);
 							occurrence = 0;
 						}
@@ -320,7 +320,7 @@ namespace DataProvider
 					//Case 4: The json representing the data in a column has a schema.
 					if (encapsulatedColumns.ContainsKey((object)destinationPath) || encapsulatedColumns.ContainsKey((object)repeatPath.ToString())){
 						inEncapsulation = true;
-						encapsulationPath.x(0);
+						encapsulationPath.SetLength(0);
 						wrapperLengths.Clear();
 						wrapperLengths.Add((object)encapsulationPath.T());
 						encapsulationPath.Append("/").Append(useNamespaces ? namespacePrefix + ":" : "").Append(name);
@@ -420,7 +420,7 @@ namespace DataProvider
 				PendingError = ex;
 			}
 
-			textBuffer.x(0);
+			textBuffer.SetLength(0);
 			return;
 		}
 
@@ -613,27 +613,27 @@ namespace DataProvider
 				}
 			}else{
 				last = contentLengths.U() - 1;
-				contentPath.x(contentLengths.L(last));
-				contentLengths.h(last);
+				contentPath.SetLength(contentLengths.L(last));
+				contentLengths.TakeAt(last);
 			}
 			last = pathLengths.U() - 1;
-			currentPath.x(pathLengths.L(last));
-			pathLengths.h(last);
+			currentPath.SetLength(pathLengths.L(last));
+			pathLengths.TakeAt(last);
 
 			last = repeatLengths.U() - 1;
-			repeatPath.x(repeatLengths.L(last));
-			repeatLengths.h(last);
+			repeatPath.SetLength(repeatLengths.L(last));
+			repeatLengths.TakeAt(last);
 
 			if (inEncapsulation){
 				last = wrapperLengths.U() - 1;
 				if (last >= 0){
-					encapsulationPath.x(wrapperLengths.L(last));
-					wrapperLengths.h(last);
+					encapsulationPath.SetLength(wrapperLengths.L(last));
+					wrapperLengths.TakeAt(last);
 				}
 			}
 
 			namespacePrefix = "";
-			textBuffer.x(0);
+			textBuffer.SetLength(0);
 			return;
 		}
 

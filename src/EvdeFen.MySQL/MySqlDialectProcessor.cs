@@ -3,7 +3,7 @@ using EvdeFen.Sql;
 namespace DataProvider {
   internal sealed class MySqlDialectProcessor : BaseDialect {
     public override SqlColumn ReadColumn(SqlLexer reader) {
-      int position = reader.B();
+      int position = reader.GetPosition();
       string name = reader.h();
       if (name.StartsWith("@@")) {
         return new SqlGeneralColumn(name);

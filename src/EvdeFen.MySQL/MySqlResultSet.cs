@@ -44,7 +44,7 @@ namespace DataProvider {
       int fieldCount = fields.Length;
       if (fieldCount > 0) {
         rowBuffer.Bytes = null;
-        byte[] packet = packets.N(true);
+        byte[] packet = packets.GetData(true);
         int length = packet == null ? 0 : packet.Length;
         try {
           int packetType = ProtocolPackets.ReadPacketType(packet, length);
@@ -54,7 +54,7 @@ namespace DataProvider {
             return false;
           }
           if (packetType == 255) {
-            MySqlTableInfo charset = connection.o();
+            MySqlTableInfo charset = connection.GetEncoding();
             int connectionCode = connection.U();
             MySqlErrorPacket errorPacket = new MySqlErrorPacket();
             ProtocolPackets.ReadStmtPrepareOk(packet, length, connectionCode, charset, errorPacket);
@@ -64,9 +64,9 @@ namespace DataProvider {
           ProtocolHelper.ParseRows(rowBuffer, packet, fieldCount);
         } catch (ProtocolException ex) {
           QueryBuilder builder = new QueryBuilder();
-          builder.L(ResourceMessages.GetMessage("Invalid row packet.", new object[0]));
-          builder.q(ExceptionFormatter.e(ex));
-          throw new ProviderException("QueryResult", builder.d());
+          builder.Append(ResourceMessages.GetMessage("Invalid row packet.", new object[0]));
+          builder.Append(ExceptionFormatter.GetMessage(ex));
+          throw new ProviderException("QueryResult", builder.GetText());
         }
       }
       return rowBuffer.Bytes != null;
@@ -155,7 +155,7 @@ namespace DataProvider {
         }
         return ReadResultHeader() == 0;
       } catch (Exception ex) {
-        throw new ProviderException("", ExceptionFormatter.e(ex));
+        throw new ProviderException("", ExceptionFormatter.GetMessage(ex));
       }
     }
 
@@ -166,13 +166,13 @@ namespace DataProvider {
     public int ReadResultHeader() {
       state = 0;
       int connectionCode = connection.U();
-      MySqlTableInfo charset = connection.o();
+      MySqlTableInfo charset = connection.GetEncoding();
 
       if (!hasMoreResults) {
         return -1;
       }
 
-      byte[] packet = packets.N(true);
+      byte[] packet = packets.GetData(true);
       int length = packet == null ? 0 : packet.Length;
       int columnCount = 255;
       try {
@@ -223,7 +223,7 @@ namespace DataProvider {
         throw ResourceMessages.CreateException("QueryResult", "The packet '{0}' is not supported.", new object[1] { "Protocol::LOCAL_INFILE_Data" });
       }
       if (readNext) {
-        packet = packets.N(true);
+        packet = packets.GetData(true);
         length = ((packet == null) ? 0 : packet.Length);
         try {
           columnCount = ProtocolPackets.ReadLengthEncodedInteger(packet, length);
@@ -454,14 +454,14 @@ namespace DataProvider {
     private ColumnDefinition2[] ReadFields(int count) {
       ExpressionList<ColumnDefinition2> list = new ExpressionList<ColumnDefinition2>();
       for (int i = 0; i < count; i++) {
-        byte[] packet = packets.N(true);
+        byte[] packet = packets.GetData(true);
         int length = packet == null ? 0 : packet.Length;
         if (length == 0) {
           throw ResourceMessages.CreateException("QueryResult", "No expected response packet from server.", new object[0]);
         }
         ColumnDefinition2 field;
         try {
-          MySqlTableInfo charset = connection.o();
+          MySqlTableInfo charset = connection.GetEncoding();
           ByteReader buffer = new MemoryByteReader(packet);
           field = ProtocolHelper.ReadColumnDefinition(buffer, charset.GetEncoding(), false);
           int characterSet = field.CharacterSet;
@@ -481,7 +481,7 @@ namespace DataProvider {
       }
       if (count > 0) {
         try {
-          byte[] packet = packets.N(true);
+          byte[] packet = packets.GetData(true);
           int length = ((packet == null) ? 0 : packet.Length);
           MySqlEofPacket eofPacket = new MySqlEofPacket();
           ProtocolPackets.ReadEofPacket(packet, length, eofPacket);
@@ -497,7 +497,7 @@ namespace DataProvider {
       rowBuffer.Bytes = data;
       if (rowBuffer.IsUnset()) {
         rowBuffer.Allocate(fields.Length);
-        MySqlTableInfo defaultCharset = connection.o();
+        MySqlTableInfo defaultCharset = connection.GetEncoding();
         for (int i = 0; i < fields.Length; i++) {
           ColumnDefinition2 field = fields[i];
           MySqlFieldSlot slot = rowBuffer.Items[i];

@@ -37,7 +37,7 @@ namespace DataProvider {
             ColumnInfo info = null;
             ElementInfo columnType = new ElementInfo();
             CacheRowWriter column_type = new CacheRowWriter(columnType);
-            column_type.T(true);
+            column_type.SetWritable(true);
             // type
             int dataType = GetTypeCode(typeName);
             int[] sizes = SchemaDefinitions.GetColumnDimensions(dataType, columnSize, precision);
@@ -60,7 +60,7 @@ namespace DataProvider {
             bool remarkFlag = (remark != null) ? BoolParser.W(remark) : (!isNumeric && !isVisible);
             bool defaultFlag;
             if (defaultValue != null) {
-                defaultFlag = ValueHelper.c(defaultValue, false);
+                defaultFlag = ValueHelper.ToBool(defaultValue, false);
             } else {
                 defaultFlag = isNumeric ? isVisible : false;
             }
@@ -359,7 +359,7 @@ namespace DataProvider {
                     }
                     cacheColumns = cacheCols.Count();
                 } catch (Exception e) {
-                    throw new ProviderException("CBaserResultSetMetadata", ExceptionFormatter.e(e));
+                    throw new ProviderException("CBaserResultSetMetadata", ExceptionFormatter.GetMessage(e));
                 }
             }
             return columnsSize == cacheColumns;

@@ -17,7 +17,6 @@ namespace DataProvider
             return args == null || args.Length == 0 || text == null ? text : string.Format(text, args);
         }
 
-        public static string i(IStringTransform catalog, string format, params object[] args) { return Format(catalog, format, args); }
 
         public static ProviderException H(IStringTransform catalog, string code, string format, params object[] args)
         {
@@ -85,7 +84,7 @@ namespace DataProvider
 
         public static ProviderException K(Exception e)
         {
-            return e as ProviderException ?? new ProviderException("ExecuteException", ExceptionFormatter.e(e));
+            return e as ProviderException ?? new ProviderException("ExecuteException", ExceptionFormatter.GetMessage(e));
         }
     }
 }

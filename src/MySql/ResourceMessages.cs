@@ -168,7 +168,7 @@ namespace DataProvider
 		/// <returns>Message.</returns>
 		public static string GetMessage(string key, params object[] args)
 		{
-			string msg = ResourceHelper.i(Instance, key, args);
+			string msg = ResourceHelper.Format(Instance, key, args);
 			return msg;
 		}
 

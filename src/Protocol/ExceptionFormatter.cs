@@ -9,7 +9,6 @@ namespace DataProvider
 
         public static string GetMessage(Exception ex) { return MySqlErrorInfo.GetExceptionMessage(ex); }
         public static string Format(Exception ex) { return GetMessage(ex); }
-        public static string e(Exception ex) { return GetMessage(ex); }
     }
 
     internal class ExceptionText : ExceptionFormatter

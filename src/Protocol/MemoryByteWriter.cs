@@ -44,7 +44,7 @@ namespace DataProvider
 		/// <returns>Length.</returns>
 		public override int GetLength()
 		{
-			int height = (int)buffer.L();
+			int height = (int)buffer.GetLength();
 			return height;
 		}
 
@@ -54,7 +54,7 @@ namespace DataProvider
 		/// <returns>Bytes.</returns>
 		public override byte[] ToArray()
 		{
-			byte[] bytes = buffer.W();
+			byte[] bytes = buffer.ToArray();
 			return bytes;
 		}
 

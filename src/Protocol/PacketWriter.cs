@@ -185,7 +185,7 @@ namespace DataProvider
 		/// <returns>The MySQL packet.</returns>
 		public virtual byte[] BuildCompressedPacket(byte packetNumber)
 		{
-			int length = (int)buffer.L();
+			int length = (int)buffer.GetLength();
 			byte[] header = new byte[4];
 
 			header[0] = (byte)(255 & length);
@@ -198,13 +198,13 @@ namespace DataProvider
 			try
 			{
 				buf.kG(header);
-				buf.kG(buffer.W());
+				buf.kG(buffer.ToArray());
 			}
 			catch (System.IO.IOException)
 			{
 			}
 
-			byte[] result = buf.W();
+			byte[] result = buf.ToArray();
 			return result;
 		}
 
@@ -214,7 +214,7 @@ namespace DataProvider
 		/// <returns>Bytes.</returns>
 		public byte[] GetBytes()
 		{
-			byte[] bytes = buffer.W();
+			byte[] bytes = buffer.ToArray();
 			return bytes;
 		}
 

@@ -36,7 +36,6 @@ namespace DataProvider {
       }
 
       public MySqlTableInfo GetEncoding() { return GetInfo(clientCharset); }
-      public MySqlTableInfo o() { return GetEncoding(); }
       public Encoding GetResponseEncoding() { return GetInfo(connectionCharset).GetEncoding(); }
 
       // The charset of a column by id; the connection charset when the id is unknown.

@@ -253,7 +253,6 @@ namespace DataProvider {
       public Packet(IEnumerable<byte[]> packets) { pending = new Queue<byte[]>(packets); }
 
       public byte[] GetData(bool next) { return pending.Count > 0 ? pending.Dequeue() : null; }
-      public byte[] N(bool next) { return GetData(next); }
       public byte[] ReadPayload(bool next) { return GetData(next); }
       public Queue<byte[]> m() { return pending; }
       public void SetHasOutput(bool value) { hasOutput = value; }
