@@ -252,7 +252,7 @@ namespace DataProvider {
                     info = @out;
                     for (int i = 0; i < info.Length; i++) {
                         t = info[i];
-                        cacheManager.StoreTableInfo(t.GetTableName(), t, CacheKind.qr);
+                        cacheManager.StoreTableInfo(t.GetTableName(), t, CacheKind.Table);
                     }
                     long end = SystemUtil.UnixTimeMillis();
                     buf.Append(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
@@ -307,7 +307,7 @@ namespace DataProvider {
                     info = @out;
                     for (int i = 0; i < info.Length; i++) {
                         t = info[i];
-                        cacheManager.StoreTableInfo(t.GetTableName(), t, CacheKind.qs);
+                        cacheManager.StoreTableInfo(t.GetTableName(), t, CacheKind.View);
                     }
                     long end = SystemUtil.UnixTimeMillis();
                     buf.Append(MessageCatalog.Format("Success: {0} results ({1} ms).", @out.Length, end - start));
@@ -541,7 +541,7 @@ namespace DataProvider {
 		 * @exception ProviderException if error occurs.
 		 */
 		public TableInfoList ListTables(String sr, String ps, String name) {
-			return MatchTables(sr, ps, name, CacheKind.qr, false, true);
+			return MatchTables(sr, ps, name, CacheKind.Table, false, true);
 		}
 
 		/**
@@ -552,7 +552,7 @@ namespace DataProvider {
 		 * @exception ProviderException if error occurs.
 		 */
 		public TableInfoList ListViews(String xa, String xf, String name) {
-			return MatchTables(xa, xf, name, CacheKind.qs, false, true);
+			return MatchTables(xa, xf, name, CacheKind.View, false, true);
 		}
 
 		/**
@@ -868,16 +868,16 @@ namespace DataProvider {
             {
                 MySqlConnectionContext mode;
                 if(this.GetBooleanProperty("supportenhancedsql", false) && !UsesQueryPassthrough()) {
-                    mode = MySqlConnectionContext.qF;
+                    mode = MySqlConnectionContext.EnhancedSql;
                 } else {
-                    mode = MySqlConnectionContext.qB;
+                    mode = MySqlConnectionContext.ServerOnly;
                 }
                 dataAccess = MySqlProviderOptions.CreateDataAccess(mode);
                 // tables, views and procedures of the .rsd/.mirorel scripts under Location; sys_*.rsd scripts answer catalogs, schemas and transactions
                 if (!ValueHelper.IsNullOrEmpty(GetLocation())) {
                     IDataAccess inner = dataAccess is DataAccessNode ? ((DataAccessNode)dataAccess).InnerAccess : dataAccess; // the client-side engine goes on top of the scripts
                     dataAccess = ValueHelper.U(ValueHelper.W(GetDataPath(), "sys_catalogs.rsd")) ? new ScriptDataAccess(new MirorelDataAccess(inner)) : (IDataAccess)new MirorelDataAccess(inner);
-                    if (mode == MySqlConnectionContext.qF) dataAccess = new DataAccessNode(dataAccess);
+                    if (mode == MySqlConnectionContext.EnhancedSql) dataAccess = new DataAccessNode(dataAccess);
                 }
                 String initiateOAuth = GetConnectionProperty("initiateoauth");
                 if (!ValueHelper.IsNullOrEmpty(initiateOAuth) && !StringHelper.i(initiateOAuth, "OFF")) dataAccess = new OAuthConnection(dataAccess);
@@ -1121,7 +1121,7 @@ namespace DataProvider {
 				// note that if name == null, the entire list will be retrieved, if not
 				// we will get descriptions for just this table
 				try {
-				    if (toExclude == CacheKind.qs) {
+				    if (toExclude == CacheKind.View) {
 				        tihArr = GetViews(a, f);
 				    } else {
 				        tihArr = GetTables(a, f);

@@ -49,7 +49,7 @@ namespace DataProvider {
 				builtinFunctions.Put("SCOPE_IDENTITY", new ScopeIdentityFunction());
 			}
 			if (!builtinFunctions.ContainsKey("EXPR")) {
-				builtinFunctions.Put("EXPR", new GJ().GetFunction());
+				builtinFunctions.Put("EXPR", new ExprFormatterFunction().GetFunction());
 			}
 			return;
 		}

@@ -1,5 +1,5 @@
-// How the data access of a connection runs queries: qF = Support Enhanced SQL (client-side engine), qB = server only.
+// How the data access of a connection runs queries: EnhancedSql = Support Enhanced SQL (client-side engine), ServerOnly = server only.
 namespace DataProvider
 {
-    public enum MySqlConnectionContext { qB, qF }
+    public enum MySqlConnectionContext { ServerOnly, EnhancedSql }
 }

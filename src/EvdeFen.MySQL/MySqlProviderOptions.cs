@@ -49,8 +49,8 @@ namespace DataProvider {
 
     public static IDataAccess CreateDataAccess(MySqlConnectionContext manager) {
       IDataAccess access = new MySqlDataContext();
-      // Support Enhanced SQL (qF): SELECTs run through the client-side engine (DataAccessNode -> CachedResultSet).
-      return manager == MySqlConnectionContext.qF ? new DataAccessNode(access) : access;
+      // Support Enhanced SQL (EnhancedSql): SELECTs run through the client-side engine (DataAccessNode -> CachedResultSet).
+      return manager == MySqlConnectionContext.EnhancedSql ? new DataAccessNode(access) : access;
     }
   }
 }
