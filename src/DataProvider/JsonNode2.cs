@@ -140,15 +140,3 @@ namespace DataProvider
         public string Next() { return parts[position++]; }
     }
 }
-
-namespace DataProvider
-{
-    internal sealed partial class JsonMarkupReader
-    {
-        public void SetArrayMode(bool value) { arrayMode = value; }
-        public void EndOfInput()
-        {
-            if (state != StateDone) throw new ExceptionFormatter(10232, "Invalid JSON markup.");
-        }
-    }
-}
