@@ -36,9 +36,9 @@ namespace DataProvider { using EvdeFen.Sql;
 				try {
 					while (rowEnumerator.MoveNext ()) {
 						row = rowEnumerator.get_Current ();
-						if (inSchema && (row.ks ("@isschema") != null)) {
+						if (inSchema && (row.GetValue ("@isschema") != null)) {
 							if (schemaTable == null) {
-								schemaTable = row.ks ("TableName");
+								schemaTable = row.GetValue ("TableName");
 							}
 
 							schemaRows.Add (row);
@@ -68,7 +68,7 @@ namespace DataProvider { using EvdeFen.Sql;
 				for(int n=0; n<columns.Length; n++)
 				{
 					ColumnInfo column = columns[n];
-					string baseName = (string) schemaRows.GetItem (n).ks ("BaseColumnName");
+					string baseName = (string) schemaRows.GetItem (n).GetValue ("BaseColumnName");
 					if (baseName == null)
 						baseName = column.GetColumnName(); //Fallback to old, possibly erroneous behavior if BaseColumnName was not specified.
 					corrected[n] = new ColumnInfo(n, column.GetTableName(), column.GetTableAlias(), baseName, column.GetColumnAlias(), column); 

@@ -179,7 +179,7 @@ namespace DataProvider
 
 		private void ReadUrl(IValueBag settings)
 		{
-			url = settings.ks("url");
+			url = settings.GetValue("url");
 			bool valid = url == null || url.ToLower().StartsWith("http://") || url.ToLower().StartsWith("https://");
 			if (!valid)
 			{
@@ -189,13 +189,13 @@ namespace DataProvider
 
 		private void ConfigureAuthentication(IValueBag settings)
 		{
-			string user = settings.ks("user");
-			string password = settings.ks("password");
-			string authScheme = settings.ks("authscheme");
-			string kerberosSpn = settings.ks("kerberosspn");
-			string kerberosRealm = settings.ks("kerberosrealm");
-			string kerberosKdc = settings.ks("kerberoskdc");
-			string kerberosToken = settings.ks("kerberostoken");
+			string user = settings.GetValue("user");
+			string password = settings.GetValue("password");
+			string authScheme = settings.GetValue("authscheme");
+			string kerberosSpn = settings.GetValue("kerberosspn");
+			string kerberosRealm = settings.GetValue("kerberosrealm");
+			string kerberosKdc = settings.GetValue("kerberoskdc");
+			string kerberosToken = settings.GetValue("kerberostoken");
 			if (!ValueHelper.IsNullOrEmpty(authScheme))
 			{
 				if (StringHelper.i(authScheme, "basic"))
@@ -239,48 +239,48 @@ namespace DataProvider
 
 		private void ConfigureAdvanced(IValueBag settings)
 		{
-			if (settings.kC("internalconfig") > 0)
+			if (settings.GetCount("internalconfig") > 0)
 			{
-				int count = settings.kC("internalconfig");
+				int count = settings.GetCount("internalconfig");
 				for (int index = 0; index < count; index++)
 				{
-					connection.dv(settings.Xv("internalconfig", index));
+					connection.dv(settings.GetValue("internalconfig", index));
 				}
 			}
-			string recordFile = settings.ks("recordtofile");
+			string recordFile = settings.GetValue("recordtofile");
 			if (!ValueHelper.IsNullOrEmpty(recordFile))
 			{
 				connection.dv("RecordToFile=\"" + recordFile + "\"");
 			}
-			if (ValueHelper.ToBool(settings.ks("UseManagedSecurityAPI"), false))
+			if (ValueHelper.ToBool(settings.GetValue("UseManagedSecurityAPI"), false))
 			{
 				connection.dv("UseManagedSecurityAPI=true");
 			}
-			if (ValueHelper.ToBool(settings.ks("UsePlatformHTTP"), false))
+			if (ValueHelper.ToBool(settings.GetValue("UsePlatformHTTP"), false))
 			{
 				connection.dv("UsePlatformHTTPClient=true");
 				connection.dv("KeepAlive=True");
 			}
-			if (!ValueHelper.IsNullOrEmpty(settings.ks("SSLEnabledProtocols")))
+			if (!ValueHelper.IsNullOrEmpty(settings.GetValue("SSLEnabledProtocols")))
 			{
-				connection.dv("SSLEnabledProtocols=" + settings.ks("SSLEnabledProtocols"));
+				connection.dv("SSLEnabledProtocols=" + settings.GetValue("SSLEnabledProtocols"));
 			}
 		}
 
 		private void ReadHeaders(IValueBag settings)
 		{
-			if (settings.kC("header:name") > 0)
+			if (settings.GetCount("header:name") > 0)
 			{
-				int nameCount = settings.kC("header:name");
-				int valueCount = settings.kC("header:value");
+				int nameCount = settings.GetCount("header:name");
+				int valueCount = settings.GetCount("header:value");
 				if (nameCount != valueCount)
 				{
 					throw new ConnectionException("Mismatch between header:name and header:value parameters");
 				}
 				for (int index = 0; index < nameCount; index++)
 				{
-					string name = settings.Xv("header:name", index);
-					string value = settings.Xv("header:value", index);
+					string name = settings.GetValue("header:name", index);
+					string value = settings.GetValue("header:value", index);
 					requestHeaders.e(name, value);
 				}
 			}
@@ -296,8 +296,8 @@ namespace DataProvider
 			string proxyAuthScheme = null;
 			string proxyAuthToken = null;
 			string proxySslType = "auto";
-			proxyServer = settings.ks("proxy_server");
-			proxyAuto = settings.ks("proxy_auto");
+			proxyServer = settings.GetValue("proxy_server");
+			proxyAuto = settings.GetValue("proxy_auto");
 			if (ValueHelper.IsNullOrEmpty(proxyAuto))
 			{
 				proxyAuto = "false";
@@ -308,12 +308,12 @@ namespace DataProvider
 			}
 			if (!ValueHelper.IsNullOrEmpty(proxyServer) && !proxyAuto.Equals("true"))
 			{
-				proxyPort = ValueHelper.A(settings.ks("proxy_port"), 0);
-				proxyUser = settings.ks("proxy_user");
-				proxyPassword = settings.ks("proxy_password");
-				proxyAuthToken = settings.ks("proxy_authtoken");
-				proxyAuthScheme = settings.ks("proxy_authscheme");
-				string sslType = settings.ks("proxy_ssltype");
+				proxyPort = ValueHelper.A(settings.GetValue("proxy_port"), 0);
+				proxyUser = settings.GetValue("proxy_user");
+				proxyPassword = settings.GetValue("proxy_password");
+				proxyAuthToken = settings.GetValue("proxy_authtoken");
+				proxyAuthScheme = settings.GetValue("proxy_authscheme");
+				string sslType = settings.GetValue("proxy_ssltype");
 				if (sslType != null)
 				{
 					proxySslType = sslType;
@@ -387,13 +387,13 @@ namespace DataProvider
 
 		private void ConfigureFirewall(IValueBag settings)
 		{
-			string firewallServer = settings.ks("firewall_server");
+			string firewallServer = settings.GetValue("firewall_server");
 			if (!ValueHelper.IsNullOrEmpty(firewallServer))
 			{
-				int firewallPort = ValueHelper.A(settings.ks("firewall_port"), 0);
-				string firewallUser = settings.ks("firewall_user");
-				string firewallPassword = settings.ks("firewall_password");
-				string firewallType = ValueHelper.H(settings.ks("firewall_type"), "");
+				int firewallPort = ValueHelper.A(settings.GetValue("firewall_port"), 0);
+				string firewallUser = settings.GetValue("firewall_user");
+				string firewallPassword = settings.GetValue("firewall_password");
+				string firewallType = ValueHelper.H(settings.GetValue("firewall_type"), "");
 				connection.W();
 				connection.L(firewallServer);
 				connection.a(firewallPort);
@@ -423,33 +423,33 @@ namespace DataProvider
 
 		private void ConfigureSession(IValueBag settings)
 		{
-			string charsetValue = settings.ks("charset");
+			string charsetValue = settings.GetValue("charset");
 			if (!ValueHelper.IsNullOrEmpty(charsetValue))
 			{
 				charset = charsetValue;
 			}
-			if (!ValueHelper.IsNullOrEmpty(settings.ks("verbosity")))
+			if (!ValueHelper.IsNullOrEmpty(settings.GetValue("verbosity")))
 			{
-				logFile = settings.ks("logfile");
-				verbosity = ValueHelper.A(settings.ks("verbosity"), 1);
-				hideRequestFromLog = ValueHelper.ToBool(settings.ks("hiderequestfromlogfile"), false);
-				connectionId = settings.ks("connectionid");
+				logFile = settings.GetValue("logfile");
+				verbosity = ValueHelper.A(settings.GetValue("verbosity"), 1);
+				hideRequestFromLog = ValueHelper.ToBool(settings.GetValue("hiderequestfromlogfile"), false);
+				connectionId = settings.GetValue("connectionid");
 			}
-			extraSetting = settings.ks("");
-			sslCert = settings.ks("sslcert");
-			if (!ValueHelper.IsNullOrEmpty(settings.ks("localhost")))
+			extraSetting = settings.GetValue("");
+			sslCert = settings.GetValue("sslcert");
+			if (!ValueHelper.IsNullOrEmpty(settings.GetValue("localhost")))
 			{
-				connection.F(settings.ks("localhost"));
+				connection.F(settings.GetValue("localhost"));
 			}
-			if (!ValueHelper.IsNullOrEmpty(settings.ks("SSLClientCert")))
+			if (!ValueHelper.IsNullOrEmpty(settings.GetValue("SSLClientCert")))
 			{
-				int certType = ValueHelper.lV(settings.ks("SSLClientCertType"));
-				string clientCert = settings.ks("SSLClientCert");
-				string certPassword = ValueHelper.IsNullOrEmpty(settings.ks("SSLClientCertPassword")) ? "" : settings.ks("SSLClientCertPassword");
-				string certSubject = ValueHelper.IsNullOrEmpty(settings.ks("SSLClientCertSubject")) ? "*" : settings.ks("SSLClientCertSubject");
+				int certType = ValueHelper.lV(settings.GetValue("SSLClientCertType"));
+				string clientCert = settings.GetValue("SSLClientCert");
+				string certPassword = ValueHelper.IsNullOrEmpty(settings.GetValue("SSLClientCertPassword")) ? "" : settings.GetValue("SSLClientCertPassword");
+				string certSubject = ValueHelper.IsNullOrEmpty(settings.GetValue("SSLClientCertSubject")) ? "*" : settings.GetValue("SSLClientCertSubject");
 				if (certType == -1)
 				{
-					throw new ConnectionException("The OAuthJWTCertType value '" + settings.ks("SSLClientCertType") + "' is invalid.");
+					throw new ConnectionException("The OAuthJWTCertType value '" + settings.GetValue("SSLClientCertType") + "' is invalid.");
 				}
 				connection.A(certType, clientCert, certPassword, certSubject);
 			}
@@ -479,11 +479,11 @@ namespace DataProvider
 				for (int index = 0; index < cookieKeys.Length; index++)
 				{
 					string cookieKey = cookieKeys[index];
-					connection.e(StringHelper.y(cookieKey, 7), settings.ks(cookieKey));
+					connection.e(StringHelper.y(cookieKey, 7), settings.GetValue(cookieKey));
 				}
 			}
 			ReadHeaders(settings);
-			connection.dp(ValueHelper.A(settings.ks("timeout"), 60));
+			connection.dp(ValueHelper.A(settings.GetValue("timeout"), 60));
 			ConfigureProxy(settings);
 			ConfigureFirewall(settings);
 			ConfigureAdvanced(settings);

@@ -42,7 +42,7 @@ namespace DataProvider {
 
 			ExpressionList<IValueBag> dataList = new ExpressionList<IValueBag>();
 			IValueBag blankRow = OptionsFactory.CreateDefaultRow();
-			blankRow.XE( "DUMMY", "X" );
+			blankRow.Set( "DUMMY", "X" );
 			dataList.Add( blankRow );
 
 			// Run the Sql Query on the schema (Select/Update/Delete/Insert)

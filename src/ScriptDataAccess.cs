@@ -31,7 +31,7 @@ namespace DataProvider
 
                 if (x3 != null && x3.GetCount() > 0)
                 {
-                    b = ValueHelper.ToBool(x3.GetItem(0).ks("autocommit"), true);
+                    b = ValueHelper.ToBool(x3.GetItem(0).GetValue("autocommit"), true);
                 }
                 else
                 {
@@ -228,7 +228,7 @@ namespace DataProvider
                         while (enumerator.MoveNext())
                         {
                             IValueBag entry = enumerator.Current;
-                            list.Add(entry.ks("BaseCatalogName"));
+                            list.Add(entry.GetValue("BaseCatalogName"));
                         }
                     }
                 }
@@ -277,7 +277,7 @@ namespace DataProvider
                         while (enumerator.MoveNext())
                         {
                             IValueBag entry = enumerator.Current;
-                            list.Add(new SchemaInfo(entry.ks("BaseCatalogName"), entry.ks("BaseSchemaName")));
+                            list.Add(new SchemaInfo(entry.GetValue("BaseCatalogName"), entry.GetValue("BaseSchemaName")));
                         }
                     }
                 }
@@ -370,13 +370,13 @@ namespace DataProvider
                     {
                         IValueBag entry = enumerator.Current;
 
-                        string catalog = entry.ks("BaseCatalogName");
-                        string schema = entry.ks("BaseSchemaName");
-                        string entryName = entry.ks("ProcedureName");
-                        string entryType = entry.ks("ProcedureType");
+                        string catalog = entry.GetValue("BaseCatalogName");
+                        string schema = entry.GetValue("BaseSchemaName");
+                        string entryName = entry.GetValue("ProcedureName");
+                        string entryType = entry.GetValue("ProcedureType");
                         if (ValueHelper.IsNullOrEmpty(entryType))
                             entryType = "PROCEDURE";
-                        string entryDescription = entry.ks("Description");
+                        string entryDescription = entry.GetValue("Description");
 
                         bool isCatalog = (aCatalog == null) || (catalog == null) || StringHelper.i(aCatalog, catalog);
                         bool isSchema = (aSchema == null) || (schema == null) || StringHelper.i(aSchema, schema);
@@ -408,7 +408,7 @@ namespace DataProvider
             {
                 HeaderCollection d = new HeaderCollection();
                 IValueBag d1 = OptionsFactory.CreateDefaultRow();
-                d1.XE("description", "Stored procedure listing from sys script.");
+                d1.Set("description", "Stored procedure listing from sys script.");
                 string com= ValueHelper.W(Connection.GetDataPath(), b);
                 d.e("ProcedureName",aSpName);
                 if (aCatalog != null)
@@ -428,20 +428,20 @@ namespace DataProvider
                     while (enumerator.MoveNext())
                     {
                         IValueBag entry = enumerator.Current;
-                        string catalog = entry.ks("BaseCatalogName");
-                        string schema = entry.ks("BaseSchemaName");
-                        string entryName = entry.ks("ProcedureName");
+                        string catalog = entry.GetValue("BaseCatalogName");
+                        string schema = entry.GetValue("BaseSchemaName");
+                        string entryName = entry.GetValue("ProcedureName");
 
                         if (!ValueHelper.IsNullOrEmpty(entryName))
                         {
-                            string paramName = entry.ks("ParameterName");
-                            string paramDir = entry.ks("Direction");
-                            string paramType = entry.ks("SystemDataType");
-                            string paramLen = entry.ks("ColumnSize");
+                            string paramName = entry.GetValue("ParameterName");
+                            string paramDir = entry.GetValue("Direction");
+                            string paramType = entry.GetValue("SystemDataType");
+                            string paramLen = entry.GetValue("ColumnSize");
                             if (ValueHelper.IsNullOrEmpty(paramLen))
                                 paramLen = "2000";
-                            string precision = entry.ks("NumericScale");
-                            string paramDescription = entry.ks("Description");
+                            string precision = entry.GetValue("NumericScale");
+                            string paramDescription = entry.GetValue("Description");
 
                             spInfo.Add(ColumnMetadataFactory.CreateSpParameterInfo(GetCatalogOrDefault(catalog), GetSchemaOrDefault(schema), entryName, paramName, paramDir, paramType, paramLen, precision, paramDescription, z2++));
                         }
@@ -593,49 +593,49 @@ namespace DataProvider
               IValueBag entry = entries.GetItem(i);
 
               // Sys_* tables use different name for DataType.
-              string schemaDataType = entry.ks("SystemDataType");
+              string schemaDataType = entry.GetValue("SystemDataType");
               schemaDataType = MapIgnoredType(schemaDataType);
 
-              string tempScale = entry.ks("DECIMAL_DIGITS");
+              string tempScale = entry.GetValue("DECIMAL_DIGITS");
 
               if (tempScale == null)
               {
-                  tempScale = entry.ks("NumericScale");
+                  tempScale = entry.GetValue("NumericScale");
               }
               if (tempScale == null)
               {
-                  tempScale = entry.ks("scale");
+                  tempScale = entry.GetValue("scale");
               }
 
-              string size = entry.ks("ColumnSize");
+              string size = entry.GetValue("ColumnSize");
 
               // Do not allow the size attribute to exceed what is ordained by the data type.
               size = ApplyMaxPrecision(size, schemaDataType);
               tempScale = SqlDataAccessBase.FormatTypeSize(size, tempScale, schemaDataType);
 
-              string nullable = entry.ks("IsNullable");
+              string nullable = entry.GetValue("IsNullable");
               if (nullable == null)
               {
-                  nullable = entry.ks("IS_NULLABLE");
+                  nullable = entry.GetValue("IS_NULLABLE");
               }
 
               string currentTable = aTable;
 
               if (mIsMultischema)
               {
-                  currentTable = entry.ks("TableName");
+                  currentTable = entry.GetValue("TableName");
                   if (ValueHelper.IsNullOrEmpty(currentTable))
                       currentTable = aTable;
               }
               else
                   currentTable = aTable;
 
-              string ownedBy = entry.ks("IS_OWNED_BY_DB");
+              string ownedBy = entry.GetValue("IS_OWNED_BY_DB");
 
-              var isHidden = ValueHelper.ToBool(entry.ks("IsHidden"), false);
+              var isHidden = ValueHelper.ToBool(entry.GetValue("IsHidden"), false);
               if (!isHidden && normalizeSchema)
               {
-                  var normalized = entry.ks("Normalized");
+                  var normalized = entry.GetValue("Normalized");
                   if (!(ValueHelper.IsNullOrEmpty(normalized) || ValueHelper.ToBool(normalized, true)))
                   {
                       isHidden = true;
@@ -647,7 +647,7 @@ namespace DataProvider
                   continue;
               }
 
-              string columnName = entry.ks("ColumnName");
+              string columnName = entry.GetValue("ColumnName");
               if (this.Connection.IsUpperCaseIdentifiers())
               {
                   if (columnName != null)
@@ -665,31 +665,31 @@ namespace DataProvider
 
               if (mIsMultischema)
               {
-                  if (entry.ks("BaseCatalogName") != null)
+                  if (entry.GetValue("BaseCatalogName") != null)
                   {
-                      catalog = entry.ks("BaseCatalogName");
+                      catalog = entry.GetValue("BaseCatalogName");
                   }
-                  if (entry.ks("BaseSchemaName") != null)
+                  if (entry.GetValue("BaseSchemaName") != null)
                   {
-                      schema = entry.ks("BaseSchemaName");
+                      schema = entry.GetValue("BaseSchemaName");
                   }
               }
 
-              if (currentTable == null && entry.ks("TableName") != null)
+              if (currentTable == null && entry.GetValue("TableName") != null)
               {
-                  currentTable = entry.ks("TableName");
+                  currentTable = entry.GetValue("TableName");
               }
-              if (columnName == null && entry.ks("ColumnName") != null)
+              if (columnName == null && entry.GetValue("ColumnName") != null)
               {
-                  columnName = entry.ks("ColumnName");
+                  columnName = entry.GetValue("ColumnName");
               }
-              bool isKey = ValueHelper.ToBool(entry.ks("IsKey"), false);
-              bool isReadOnly = ValueHelper.ToBool(entry.ks("IsReadOnly"), false);
-              bool isGenerated = ValueHelper.ToBool(entry.ks("IsDBGenerated"), false);
-              bool isAutoIncrement = ValueHelper.ToBool(entry.ks("IsAutoIncrement"),false);
-              string desc = entry.ks("Description");
-              string spec = entry.ks("PROPERTIES");
-              string refs = entry.ks("REFERENCES");
+              bool isKey = ValueHelper.ToBool(entry.GetValue("IsKey"), false);
+              bool isReadOnly = ValueHelper.ToBool(entry.GetValue("IsReadOnly"), false);
+              bool isGenerated = ValueHelper.ToBool(entry.GetValue("IsDBGenerated"), false);
+              bool isAutoIncrement = ValueHelper.ToBool(entry.GetValue("IsAutoIncrement"),false);
+              string desc = entry.GetValue("Description");
+              string spec = entry.GetValue("PROPERTIES");
+              string refs = entry.GetValue("REFERENCES");
 
               var props = ToValueMap(entry);
 
@@ -779,11 +779,11 @@ namespace DataProvider
                     while (enumerator.MoveNext())
                     {
                         IValueBag entry = enumerator.Current;
-                        string catalogEntry = entry.ks("BaseCatalogName");
-                        string schemaEntry = entry.ks("BaseSchemaName");
-                        string entryName = entry.ks("TableName");
-                        string entryDescription = entry.ks("Description");
-                        bool isHidden = ValueHelper.ToBool(entry.ks("IsHidden"),false);
+                        string catalogEntry = entry.GetValue("BaseCatalogName");
+                        string schemaEntry = entry.GetValue("BaseSchemaName");
+                        string entryName = entry.GetValue("TableName");
+                        string entryDescription = entry.GetValue("Description");
+                        bool isHidden = ValueHelper.ToBool(entry.GetValue("IsHidden"),false);
 
                         bool IsCatalog = (catalog == null) || (catalogEntry == null) || StringHelper.i(catalog, catalogEntry);
                         bool IsSchema = (schema == null) || (schemaEntry == null) || StringHelper.i(schema, schemaEntry);
@@ -823,7 +823,7 @@ namespace DataProvider
 
             if (!MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.SupportDDL))
             {
-                string methods = LoadMetadata(file, true).GetItem(0).ks("info:methods");
+                string methods = LoadMetadata(file, true).GetItem(0).GetValue("info:methods");
                 if ((methods == null) || (!methods.ToLower().Contains("post")))
                 {
                     throw ErrorFactory3.A("ExecuteException", "The query cannot be executed: [CREATE TABLE] is not supported.");
@@ -867,7 +867,7 @@ namespace DataProvider
 
             if (!MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.SupportDDL))
             {
-                string methods = LoadMetadata(file, true).GetItem(0).ks("info:methods");
+                string methods = LoadMetadata(file, true).GetItem(0).GetValue("info:methods");
 
                 if ((methods == null) || (!methods.ToLower().Contains("delete")))
                 {
@@ -897,14 +897,14 @@ namespace DataProvider
         {
             HeaderCollection map = new HeaderCollection();
 
-            string[] names = aWhere.ks();
+            string[] names = aWhere.GetNames();
 
             for (int i = 0; i < names.Length; i++)
             {
                 string name = names[i];
-                if (aWhere.Xv(name,0) != null)
+                if (aWhere.GetValue(name,0) != null)
                 {
-                    map.e(name, aWhere.Xv(name, 0));
+                    map.e(name, aWhere.GetValue(name, 0));
                 }
             }
 

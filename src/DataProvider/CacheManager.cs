@@ -104,7 +104,7 @@ namespace DataProvider
                 	                text = dateValue.n("yyyy-MM-dd HH:mm:ss", true);
             	                }
         	                }
-        	                row.XE(key, text);
+        	                row.Set(key, text);
         	            }
     	                k.Add(row);
         	        }

@@ -33,27 +33,20 @@ namespace DataProvider
 
         public string GetValue(string name) { return element.GetValue(name, true); }
         public string GetAttribute(string name) { return GetValue(name); }
-        public string ks(string name) { return GetValue(name); }
         public string GetValue(string name, int index) { return element.GetIndexedValue(name, true, index + 1); }
         public string GetValueAt(string name, int index) { return GetValue(name, index); }
-        public string Xv(string name, int index) { return GetValue(name, index); }
         public int GetCount(string name) { return element.CountValues(name, true); }
-        public int kC(string name) { return GetCount(name); }
         public string[] GetNames() { return ToArray(element.ListNames("*", true)); }
         public string[] GetKeys() { return GetNames(); }
-        public string[] ks() { return GetNames(); }
         public string[] kM(string pattern) { return ToArray(element.ListNames(pattern, true)); }
         public string[] GetValues(string name) { return ToArray(element.TryGetEntry(name, true)); }
 
         public void Set(string name, string value) { element.SetValue(name, value); }
         public void SetValue(string name, string value) { Set(name, value); }
         public void SetAttribute(string name, string value) { Set(name, value); }
-        public void XE(string name, string value) { Set(name, value); }
         public void SetValueAt(string name, string value, int index) { Set(name + "#" + (index + 1), value); }
         public void Add(string name, string value) { Set(name + "#", value); }
-        public void XQ(string name, string value) { Add(name, value); }
         public void Remove(string name) { element.DeleteAttribute(name); }
-        public void kl(string name) { Remove(name); }
 
         public void SetValues(string name, ArrayList values)
         {
@@ -74,18 +67,15 @@ namespace DataProvider
             foreach (string name in other.GetNames()) SetValues(name, new ArrayList(other.GetValues(name)));
         }
 
-        public void kD(IValueBag other) { Merge(other); }
 
         public int IndexOf(string name)
         {
             return Array.FindIndex(GetNames(), n => string.Equals(n, name, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
         }
 
-        public int rG(string name) { return IndexOf(name); }
         public string GetName(int index) { return GetNames()[index]; }
         public string GetValueAt(int index, int valueIndex) { return GetValue(GetName(index), valueIndex); }
         public int GetCountAt(int index) { return GetCount(GetName(index)); }
-        public int kC(int index) { return GetCountAt(index); }
 
         public Hashtable GetTable() { return table; }
         public Hashtable kM() { return table; }

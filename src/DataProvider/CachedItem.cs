@@ -52,7 +52,7 @@ namespace DataProvider
             }
             else if (rows.GetCount() > 0)
             {
-                string[] names = rows.GetItem(0).ks();
+                string[] names = rows.GetItem(0).GetNames();
 
                 foreach (string name in names)
                 {

@@ -203,19 +203,19 @@ namespace DataProvider {
                     script = StringHelper.y(script, root.Length);
 
                 IValueBag input = miroRelParser.CreateItem();
-                input.XE(ConnectionKeys.UserProperty, currUserName);
-                input.XE(ConnectionKeys.RolesProperty, "");
+                input.Set(ConnectionKeys.UserProperty, currUserName);
+                input.Set(ConnectionKeys.RolesProperty, "");
                 if ( wu != null )
                 {
-                    input.XE(ConnectionKeys.MethodProperty, wu.Q().d());
-                    input.XE(ConnectionKeys.IpAddressProperty, wu.Q().X());
+                    input.Set(ConnectionKeys.MethodProperty, wu.Q().d());
+                    input.Set(ConnectionKeys.IpAddressProperty, wu.Q().X());
                 }
                 else
                 {
-                    input.XE(ConnectionKeys.MethodProperty, the.GetMetaItem().d(""));
+                    input.Set(ConnectionKeys.MethodProperty, the.GetMetaItem().d(""));
                 }
-                input.XE(ConnectionKeys.ScriptProperty, script);
-                input.XE(ConnectionKeys.AuthTokenProperty, authToken);
+                input.Set(ConnectionKeys.ScriptProperty, script);
+                input.Set(ConnectionKeys.AuthTokenProperty, authToken);
 
                 IValueBag[] users = miroRelParser.QueryItems(ScriptEngine.SuffixText, input);
                 IValueBag userRule;
@@ -224,9 +224,9 @@ namespace DataProvider {
                 if ( users != null && users.Length > 0 )
                 {
                     userRule = users[0];
-                    allow = userRule.ks(ConnectionKeys.AllowProperty);
-                    topMessage = userRule.ks(ConnectionKeys.ErrorMessageProperty);
-                    bottomMessage = userRule.ks(ConnectionKeys.ErrorCodeProperty);
+                    allow = userRule.GetValue(ConnectionKeys.AllowProperty);
+                    topMessage = userRule.GetValue(ConnectionKeys.ErrorMessageProperty);
+                    bottomMessage = userRule.GetValue(ConnectionKeys.ErrorCodeProperty);
                     if ( allow != null && StringHelper.i(allow, "true") )
                         authorized = true;
                 }
@@ -264,26 +264,26 @@ namespace DataProvider {
                     if ( ( user != null && user.Length > 0 ) || ( authToken != null && authToken.Length > 0 ) )
                     {
                         IValueBag login = miroRelParser.CreateItem();
-                        login.XE(ConnectionKeys.UserProperty, user);
-                        login.XE(ConnectionKeys.PasswordProperty, password);
-                        login.XE(ConnectionKeys.AuthMethodProperty, userType);
-                        login.XE(ConnectionKeys.AuthTokenProperty, authToken);
-                        login.XE(ConnectionKeys.AuthTokenFromUrlProperty, tokenFromUrl.ToString());
+                        login.Set(ConnectionKeys.UserProperty, user);
+                        login.Set(ConnectionKeys.PasswordProperty, password);
+                        login.Set(ConnectionKeys.AuthMethodProperty, userType);
+                        login.Set(ConnectionKeys.AuthTokenProperty, authToken);
+                        login.Set(ConnectionKeys.AuthTokenFromUrlProperty, tokenFromUrl.ToString());
 
                         users = miroRelParser.QueryItems(ScriptEngine.Separator, login);
 
                         if ( users != null && users.Length > 0 )
                         {
                             userRule = users[0];
-                            allow = userRule.ks(ConnectionKeys.AllowProperty);
-                            topMessage = userRule.ks(ConnectionKeys.ErrorMessageProperty);
-                            bottomMessage = userRule.ks(ConnectionKeys.ErrorCodeProperty);
+                            allow = userRule.GetValue(ConnectionKeys.AllowProperty);
+                            topMessage = userRule.GetValue(ConnectionKeys.ErrorMessageProperty);
+                            bottomMessage = userRule.GetValue(ConnectionKeys.ErrorCodeProperty);
                             if ( allow != null && StringHelper.i(allow, "true") )
                             {
                                 if ( wu != null )
                                     currUserName = wu.X();
                                 if ( currUserName == null || currUserName.Length == 0 )
-                                    currUserName = userRule.ks(ConnectionKeys.UserProperty);
+                                    currUserName = userRule.GetValue(ConnectionKeys.UserProperty);
                             }
                         }
                     }
@@ -291,27 +291,27 @@ namespace DataProvider {
                     if ( ( currUserName != null && currUserName.Length > 0 ) || ( authToken != null && authToken.Length > 0 ) )
                     {
                         input = miroRelParser.CreateItem();
-                        input.XE(ConnectionKeys.UserProperty, currUserName);
-                        input.XE(ConnectionKeys.RolesProperty, "");
+                        input.Set(ConnectionKeys.UserProperty, currUserName);
+                        input.Set(ConnectionKeys.RolesProperty, "");
                         if ( wu != null )
                         {
-                            input.XE(ConnectionKeys.MethodProperty, wu.Q().d());
-                            input.XE(ConnectionKeys.IpAddressProperty, wu.Q().X());
+                            input.Set(ConnectionKeys.MethodProperty, wu.Q().d());
+                            input.Set(ConnectionKeys.IpAddressProperty, wu.Q().X());
                         }
                         else
                         {
-                            input.XE(ConnectionKeys.MethodProperty, the.GetMetaItem().d(""));
+                            input.Set(ConnectionKeys.MethodProperty, the.GetMetaItem().d(""));
                         }
-                        input.XE(ConnectionKeys.ScriptProperty, script);
+                        input.Set(ConnectionKeys.ScriptProperty, script);
 
                         users = miroRelParser.QueryItems(ScriptEngine.SuffixText, input);
 
                         if ( users != null && users.Length > 0 )
                         {
                             userRule = users[0];
-                            allow = userRule.ks(ConnectionKeys.AllowProperty);
-                            topMessage = userRule.ks(ConnectionKeys.ErrorMessageProperty);
-                            bottomMessage = userRule.ks(ConnectionKeys.ErrorCodeProperty);
+                            allow = userRule.GetValue(ConnectionKeys.AllowProperty);
+                            topMessage = userRule.GetValue(ConnectionKeys.ErrorMessageProperty);
+                            bottomMessage = userRule.GetValue(ConnectionKeys.ErrorCodeProperty);
                             if ( allow != null && StringHelper.i(allow, "true") )
                                 authorized = true;
                         }

@@ -400,7 +400,7 @@ namespace DataProvider
 					exception = exceptionLocal;
 				}
 				if (connection != null)
-					writer.GetReturnItem().XE("data:connection", connection.GetConnectionString(false));
+					writer.GetReturnItem().Set("data:connection", connection.GetConnectionString(false));
 
 				
 				try {
@@ -441,7 +441,7 @@ namespace DataProvider
 				throw new ProviderException("getdeleted", exceptionLocal.Message);
 			} finally {
 				if (connection != null)
-					writer.GetReturnItem().XE("data:connection", connection.GetConnectionString(false));
+					writer.GetReturnItem().Set("data:connection", connection.GetConnectionString(false));
 				
 
 				try {
@@ -567,7 +567,7 @@ namespace DataProvider
 				throw new ProviderException("gettables", exceptionLocal.Message);
 			} finally {
 				if (connection != null)
-					writer.GetReturnItem().XE("data:connection", connection.GetConnectionString(false));
+					writer.GetReturnItem().Set("data:connection", connection.GetConnectionString(false));
 
 				try {
 					if (ownsConnection && connection != null)
@@ -606,13 +606,13 @@ namespace DataProvider
 				int num=iResultSet.GetRowsAffected();
 				QueryResultContext context=connection.GetListener();
 				IValueBag resultItem =writer.GetResultItem();
-				resultItem.XE("rows", ""+num);
+				resultItem.Set("rows", ""+num);
 				writer.Flush();
 			} catch (System.Exception exceptionLocal) {
 				throw new ProviderException("executestatement", exceptionLocal.Message);
 			} finally {
 				if (connection != null)
-					writer.GetReturnItem().XE("data:connection", connection.GetConnectionString(false));
+					writer.GetReturnItem().Set("data:connection", connection.GetConnectionString(false));
 
 				try {
 					if (iResultSet != null)

@@ -161,7 +161,7 @@ namespace DataProvider {
 								columnName = columnName.ToLower();
 							}
 						}
-						return vdmo.ks(columnName);
+						return vdmo.GetValue(columnName);
 					}
 
 					if (data is IResultSet)

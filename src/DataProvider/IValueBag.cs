@@ -24,7 +24,7 @@ namespace DataProvider {
 		string GetName(int index);
 		string GetValueAt(int index, int valueIndex);
 		int GetCountAt(int index);
-		string ks(string name); string[] ks(); string[] GetKeys(); string[] kM(string pattern); Hashtable kM(); string Xv(string name, int index); int kC(string name); int kC(int index); bool kC(); int rG(string name);
-		void XE(string name, string value); void SetValue(string name, string value); void XQ(string name, string value); void kl(string name); void kD(IValueBag other); void kA(bool writable);
+		string[] GetKeys(); string[] kM(string pattern); Hashtable kM(); bool kC();
+		void SetValue(string name, string value); void kA(bool writable);
 	}
 }

@@ -188,8 +188,8 @@ namespace DataProvider
 					{
 						row.kA(true);
 					}
-					row.kl("*");
-					row.kD(this.rootWriters.GetItem(i));
+					row.Remove("*");
+					row.Merge(this.rootWriters.GetItem(i));
 				}
 				NodeEnumerator enumerator = this.pendingValues.GetKeys();
 				while (enumerator.MoveNext())
@@ -200,11 +200,11 @@ namespace DataProvider
 						flag2 = !flag;
 						if (!flag2)
 						{
-							this.rootWriters.GetItem(i).XQ(text, text2);
+							this.rootWriters.GetItem(i).Add(text, text2);
 						}
 						else
 						{
-							row.XQ(text, text2);
+							row.Add(text, text2);
 						}
 					}
 				}
@@ -215,11 +215,11 @@ namespace DataProvider
 					flag2 = !flag;
 					if (!flag2)
 					{
-						this.rootWriters.GetItem(i).XQ(text3, this.textByPath.Get(text3).ToString());
+						this.rootWriters.GetItem(i).Add(text3, this.textByPath.Get(text3).ToString());
 					}
 					else
 					{
-						row.XQ(text3, this.textByPath.Get(text3).ToString());
+						row.Add(text3, this.textByPath.Get(text3).ToString());
 					}
 				}
 				flag2 = this.emitter == null;
@@ -1213,7 +1213,7 @@ namespace DataProvider
 				{
 					this.PopulateXMLElementOrder(writer, this.rootName + ":" + name);
 				}
-				writer.XQ(this.rootName + ":" + name, value);
+				writer.Add(this.rootName + ":" + name, value);
 			}
 			else
 			{
@@ -1222,7 +1222,7 @@ namespace DataProvider
 				{
 					this.PopulateXMLElementOrder(writer, name);
 				}
-				writer.XQ(name, value);
+				writer.Add(name, value);
 			}
 			this.currentValue.SetLength(0);
 			this.valueIsNull = true;
@@ -1256,22 +1256,22 @@ namespace DataProvider
 				flag2 = !this.IsTopLevel();
 				if (!flag2)
 				{
-					num3 = writer.kC(writer.rG(name));
+					num3 = writer.GetCountAt(writer.IndexOf(name));
 				}
 				else
 				{
-					num3 = writer.kC(name);
+					num3 = writer.GetCount(name);
 				}
 				for (int i = num3; i < num2; i++)
 				{
 					flag2 = !this.IsTopLevel();
 					if (!flag2)
 					{
-						writer.XQ(name, null);
+						writer.Add(name, null);
 					}
 					else
 					{
-						writer.XQ(name, "");
+						writer.Add(name, "");
 					}
 				}
 			}

@@ -355,7 +355,7 @@ namespace DataProvider
                 {
                     string fn = ValueHelper.Nb(col.GetColumnName(), true);
 
-                    row.XE(fn, val);
+                    row.Set(fn, val);
                 }
             }
 
@@ -461,7 +461,7 @@ namespace DataProvider
 
                 try
                 {
-                    val_table = record.ks(strippedName);
+                    val_table = record.GetValue(strippedName);
                 }
                 catch (ProviderException)
                 {

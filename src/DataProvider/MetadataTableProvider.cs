@@ -111,7 +111,7 @@ namespace DataProvider {
             // a TableName criterion (read as TABLE_NAME above) is matched by the row's TABLE_NAME
             if (rows != null && GetCriteriaValue(query, "TableName", Parameters) != null)
                 foreach (IValueBag row in rows)
-                    row.XE("TableName", row.ks("TABLE_NAME"));
+                    row.Set("TableName", row.GetValue("TABLE_NAME"));
             // the rows read satisfy the criteria handed on; the whole WHERE narrows them
             IResultSet result = new QueryResultSet(rows == null ? new ExpressionList<IValueBag>() : MetadataConnection.FilterRows(rows, query.GetCriteria()), query, Context, this);
             return result;
@@ -123,7 +123,7 @@ namespace DataProvider {
             if (catalogs != null) {
                 foreach (string catalog in catalogs) {
                     IValueBag row = OptionsFactory.CreateDefaultRow();
-                    row.XE("TABLE_CAT", catalog);
+                    row.Set("TABLE_CAT", catalog);
                     rows.Add(row);
                 }
             }
@@ -137,8 +137,8 @@ namespace DataProvider {
                 EvdeFen.Sql.SchemaInfo[] items = schemas;
                 foreach (EvdeFen.Sql.SchemaInfo schemaInfo in items) {
                     IValueBag row = OptionsFactory.CreateDefaultRow();
-                    row.XE("TABLE_CAT", schemaInfo.GetCatalogName());
-                    row.XE("TABLE_SCHEM", schemaInfo.GetSchemaName());
+                    row.Set("TABLE_CAT", schemaInfo.GetCatalogName());
+                    row.Set("TABLE_SCHEM", schemaInfo.GetSchemaName());
                     rows.Add(row);
                 }
             }
@@ -151,11 +151,11 @@ namespace DataProvider {
             for (int index = 0; index < tables.Count(); index++) {
                 IValueBag row = OptionsFactory.CreateDefaultRow();
                 EvdeFen.Sql.TableInfo tableInfo = tables.GetTableInfo(index);
-                row.XE("TABLE_CAT", tableInfo.GetCatalogName());
-                row.XE("TABLE_SCHEM", tableInfo.GetSchemaName());
-                row.XE("TABLE_NAME", tableInfo.GetTableName());
-                row.XE("TABLE_TYPE", tableInfo.GetTableType());
-                row.XE("REMARKS", tableInfo.GetRemark());
+                row.Set("TABLE_CAT", tableInfo.GetCatalogName());
+                row.Set("TABLE_SCHEM", tableInfo.GetSchemaName());
+                row.Set("TABLE_NAME", tableInfo.GetTableName());
+                row.Set("TABLE_TYPE", tableInfo.GetTableType());
+                row.Set("REMARKS", tableInfo.GetRemark());
                 rows.Add(row);
             }
             return rows;
@@ -167,11 +167,11 @@ namespace DataProvider {
             for (int index = 0; index < views.Count(); index++) {
                 IValueBag row = OptionsFactory.CreateDefaultRow();
                 EvdeFen.Sql.TableInfo tableInfo = views.GetTableInfo(index);
-                row.XE("TABLE_CAT", tableInfo.GetCatalogName());
-                row.XE("TABLE_SCHEM", tableInfo.GetSchemaName());
-                row.XE("TABLE_NAME", tableInfo.GetTableName());
-                row.XE("TABLE_TYPE", tableInfo.GetTableType());
-                row.XE("REMARKS", tableInfo.GetRemark());
+                row.Set("TABLE_CAT", tableInfo.GetCatalogName());
+                row.Set("TABLE_SCHEM", tableInfo.GetSchemaName());
+                row.Set("TABLE_NAME", tableInfo.GetTableName());
+                row.Set("TABLE_TYPE", tableInfo.GetTableType());
+                row.Set("REMARKS", tableInfo.GetRemark());
                 rows.Add(row);
             }
             return rows;
@@ -206,24 +206,24 @@ namespace DataProvider {
                     if (!((ColumnInfoSet)columns).GetOrdinal2(index))
                         continue;
                 }
-                row.XE("TABLE_CAT", col.GetCatalogName());
-                row.XE("TABLE_SCHEM", col.GetSchemaName());
-                row.XE("TABLE_NAME", col.GetTableName());
-                row.XE("COLUMN_NAME", col.GetColumnName());
-                row.XE("DATA_TYPE", string.Concat(col.GetDataType()));
-                row.XE("TYPE_NAME", col.GetDataTypeName());
+                row.Set("TABLE_CAT", col.GetCatalogName());
+                row.Set("TABLE_SCHEM", col.GetSchemaName());
+                row.Set("TABLE_NAME", col.GetTableName());
+                row.Set("COLUMN_NAME", col.GetColumnName());
+                row.Set("DATA_TYPE", string.Concat(col.GetDataType()));
+                row.Set("TYPE_NAME", col.GetDataTypeName());
                 if (col.GetColumnSize() > -1)
-                    row.XE("COLUMN_SIZE", string.Concat(col.GetColumnSize()));
-                row.XE("BUFFER_LENGTH", "65535");
+                    row.Set("COLUMN_SIZE", string.Concat(col.GetColumnSize()));
+                row.Set("BUFFER_LENGTH", "65535");
                 if (col.GetScale() > -1)
-                    row.XE("DECIMAL_DIGITS", string.Concat(col.GetScale()));
+                    row.Set("DECIMAL_DIGITS", string.Concat(col.GetScale()));
                 if (col.GetPrecision() > -1)
-                    row.XE("NUM_PREC_RADIX", string.Concat(col.GetPrecision()));
-                row.XE("NULLABLE", col.GetIsNullable() ? "1" : "0");
-                row.XE("REMARKS", col.GetDescription());
-                row.XE("COLUMN_DEF", null);
-                row.XE("SQL_DATA_TYPE", null);
-                row.XE("SQL_DATETIME_SUB", null);
+                    row.Set("NUM_PREC_RADIX", string.Concat(col.GetPrecision()));
+                row.Set("NULLABLE", col.GetIsNullable() ? "1" : "0");
+                row.Set("REMARKS", col.GetDescription());
+                row.Set("COLUMN_DEF", null);
+                row.Set("SQL_DATA_TYPE", null);
+                row.Set("SQL_DATETIME_SUB", null);
                 string octetLength = null;
                 switch (col.GetDataType()) {
                     case 16 :
@@ -232,25 +232,25 @@ namespace DataProvider {
                             octetLength = string.Concat(col.GetColumnSize());
                         break;
                 }
-                row.XE("CHAR_OCTET_LENGTH", octetLength);
-                row.XE("ORDINAL_POSITION", string.Concat(col.GetOrdinal()));
-                row.XE("IS_NULLABLE", col.GetIsNullable() ? "YES" : "NO");
-                row.XE("SCOPE_CATALOG", null);
-                row.XE("SCOPE_SCHEMA", null);
-                row.XE("SCOPE_TABLE", null);
-                row.XE("SOURCE_DATA_TYPE", null);
-                row.XE("IS_AUTOINCREMENT", col.GetIsAutoIncrement() ? "YES" : "NO");
-                row.XE("IS_GENERATEDCOLUMN", col.GetIsDbGenerated() ? "YES" : "NO");
-                row.XE("IS_READONLY", string.Concat(col.GetIsReadonly()));
-                row.XE("IS_KEY", string.Concat(col.GetIsKey()));
+                row.Set("CHAR_OCTET_LENGTH", octetLength);
+                row.Set("ORDINAL_POSITION", string.Concat(col.GetOrdinal()));
+                row.Set("IS_NULLABLE", col.GetIsNullable() ? "YES" : "NO");
+                row.Set("SCOPE_CATALOG", null);
+                row.Set("SCOPE_SCHEMA", null);
+                row.Set("SCOPE_TABLE", null);
+                row.Set("SOURCE_DATA_TYPE", null);
+                row.Set("IS_AUTOINCREMENT", col.GetIsAutoIncrement() ? "YES" : "NO");
+                row.Set("IS_GENERATEDCOLUMN", col.GetIsDbGenerated() ? "YES" : "NO");
+                row.Set("IS_READONLY", string.Concat(col.GetIsReadonly()));
+                row.Set("IS_KEY", string.Concat(col.GetIsKey()));
                 if (col.GetPrecision() > -1)
-                    row.XE("NUMERICPRECISION", string.Concat(col.GetPrecision()));
+                    row.Set("NUMERICPRECISION", string.Concat(col.GetPrecision()));
                 if (col.GetScale() > -1)
-                    row.XE("NUMERICSCALE", string.Concat(col.GetScale()));
-                row.XE("IS_HIDDEN", string.Concat(col.GetIsHidden()));
+                    row.Set("NUMERICSCALE", string.Concat(col.GetScale()));
+                row.Set("IS_HIDDEN", string.Concat(col.GetIsHidden()));
                 string reference = col.GetReference();
                 if (!ValueHelper.IsNullOrEmpty(reference)) {
-                    row.XE("IS_FOREIGNKEY", "true");
+                    row.Set("IS_FOREIGNKEY", "true");
                     var parts = new string[0];
                     try {
                         parts = ExpressionEvaluator.SplitIdentifier(new SqlLexer(reference));
@@ -259,13 +259,13 @@ namespace DataProvider {
                     }
                     int position = parts.Length - 1;
                     if (position-- > -1)
-                        row.XE("REFERENCED_COLUMN_NAME", parts[position + 1]);
+                        row.Set("REFERENCED_COLUMN_NAME", parts[position + 1]);
                     if (position-- > -1)
-                        row.XE("REFERENCED_TABLE_NAME", parts[position + 1]);
+                        row.Set("REFERENCED_TABLE_NAME", parts[position + 1]);
                     if (position-- > -1)
-                        row.XE("REFERENCED_SCHEMA_NAME", parts[position + 1]);
+                        row.Set("REFERENCED_SCHEMA_NAME", parts[position + 1]);
                     if (position-- > -1)
-                        row.XE("REFERENCED_CATALOG_NAME", parts[position + 1]);
+                        row.Set("REFERENCED_CATALOG_NAME", parts[position + 1]);
                 }
                 rows.Add(row);
             }
@@ -278,11 +278,11 @@ namespace DataProvider {
             for (int index = 0; index < procedures.Count(); index++) {
                 IValueBag row = OptionsFactory.CreateDefaultRow();
                 EvdeFen.Sql.SpInfo procedureInfo = procedures.GetProcedure(index);
-                row.XE("PROCEDURE_CAT", procedureInfo.GetCatalogName());
-                row.XE("PROCEDURE_SCHEM", procedureInfo.GetSchemaName());
-                row.XE("PROCEDURE_NAME", procedureInfo.GetProcedureName());
-                row.XE("REMARKS", procedureInfo.GetDescription());
-                row.XE("PROCEDURE_TYPE", procedureInfo.GetProcedureType());
+                row.Set("PROCEDURE_CAT", procedureInfo.GetCatalogName());
+                row.Set("PROCEDURE_SCHEM", procedureInfo.GetSchemaName());
+                row.Set("PROCEDURE_NAME", procedureInfo.GetProcedureName());
+                row.Set("REMARKS", procedureInfo.GetDescription());
+                row.Set("PROCEDURE_TYPE", procedureInfo.GetProcedureType());
                 rows.Add(row);
             }
             return rows;
@@ -294,25 +294,25 @@ namespace DataProvider {
             for (int index = 0; index < parameters.Count(); index++) {
                 IValueBag row = OptionsFactory.CreateDefaultRow();
                 EvdeFen.Sql.SpParameterInfo parameter = parameters.GetParameter(index);
-                row.XE("PROCEDURE_CAT", parameter.GetCatalogName());
-                row.XE("PROCEDURE_SCHEM", parameter.GetSchemaName());
-                row.XE("PROCEDURE_NAME", parameter.GetProcedureName());
-                row.XE("COLUMN_NAME", parameter.GetParameterName());
-                row.XE("COLUMN_TYPE", string.Concat(parameter.GetParamType()));
-                row.XE("DATA_TYPE", string.Concat(parameter.GetDataType()));
-                row.XE("TYPE_NAME", parameter.GetDataTypeName());
-                row.XE("PRECISION", string.Concat(parameter.GetPrecision()));
-                row.XE("LENGTH", string.Concat(parameter.GetColumnSize()));
-                row.XE("SCALE", string.Concat(parameter.GetScale()));
-                row.XE("RADIX", "10");
-                row.XE("NULLABLE", parameter.GetIsNullable() ? "1" : "0");
-                row.XE("REMARKS", parameter.GetDescription());
-                row.XE("COLUMN_DEF", null);
-                row.XE("SQL_DATA_TYPE", null);
-                row.XE("CHAR_OCTET_LENGTH", null);
-                row.XE("ORDINAL_POSITION", string.Concat(parameter.GetOrdinal()));
-                row.XE("IS_NULLABLE", parameter.GetIsNullable() ? "YES" : "NO");
-                row.XE("SPECIFIC_NAME", null);
+                row.Set("PROCEDURE_CAT", parameter.GetCatalogName());
+                row.Set("PROCEDURE_SCHEM", parameter.GetSchemaName());
+                row.Set("PROCEDURE_NAME", parameter.GetProcedureName());
+                row.Set("COLUMN_NAME", parameter.GetParameterName());
+                row.Set("COLUMN_TYPE", string.Concat(parameter.GetParamType()));
+                row.Set("DATA_TYPE", string.Concat(parameter.GetDataType()));
+                row.Set("TYPE_NAME", parameter.GetDataTypeName());
+                row.Set("PRECISION", string.Concat(parameter.GetPrecision()));
+                row.Set("LENGTH", string.Concat(parameter.GetColumnSize()));
+                row.Set("SCALE", string.Concat(parameter.GetScale()));
+                row.Set("RADIX", "10");
+                row.Set("NULLABLE", parameter.GetIsNullable() ? "1" : "0");
+                row.Set("REMARKS", parameter.GetDescription());
+                row.Set("COLUMN_DEF", null);
+                row.Set("SQL_DATA_TYPE", null);
+                row.Set("CHAR_OCTET_LENGTH", null);
+                row.Set("ORDINAL_POSITION", string.Concat(parameter.GetOrdinal()));
+                row.Set("IS_NULLABLE", parameter.GetIsNullable() ? "YES" : "NO");
+                row.Set("SPECIFIC_NAME", null);
                 rows.Add(row);
             }
             return rows;
@@ -537,7 +537,7 @@ namespace DataProvider {
             using (Enumerator<IValueBag> enumerator = rows.GetEnumerator2()) {
                 while (enumerator.MoveNext()) {
                     IValueBag row = enumerator.Current;
-                    string rowValue = row.ks(columnName);
+                    string rowValue = row.GetValue(columnName);
                     if (rowValue != null) {
                         bool matches = false;
                         if (StringHelper.i(op, "LIKE")) {
@@ -732,8 +732,8 @@ namespace DataProvider {
 
         private static IValueBag CreateInfoRow(string name, string value) {
             IValueBag row = OptionsFactory.CreateDefaultRow();
-            row.XE("NAME", name);
-            row.XE("VALUE", value);
+            row.Set("NAME", name);
+            row.Set("VALUE", value);
             return row;
         }
 

@@ -90,12 +90,12 @@ namespace DataProvider {
 			using (Enumerator<IValueBag> enumerator = items.GetEnumerator2()) {
 				while (enumerator.MoveNext()) {
 					IValueBag item = enumerator.Current;
-					string itemCatalog = item.ks("BaseCatalogName");
-					string itemSchema = item.ks("BaseSchemaName");
-					string name = item.ks("TableName");
-					string description = item.ks("Description");
+					string itemCatalog = item.GetValue("BaseCatalogName");
+					string itemSchema = item.GetValue("BaseSchemaName");
+					string name = item.GetValue("TableName");
+					string description = item.GetValue("Description");
 					HeaderCollection properties = new HeaderCollection();
-					properties.e("Properties", item.ks("Properties"));
+					properties.e("Properties", item.GetValue("Properties"));
 					bool catalogMatches = catalog == null || itemCatalog == null || StringHelper.i(catalog, itemCatalog);
 					bool schemaMatches = schema == null || itemSchema == null || StringHelper.i(schema, itemSchema);
 					if (catalogMatches && schemaMatches) {
@@ -119,7 +119,7 @@ namespace DataProvider {
 			ExpressionList<string> names = new ExpressionList<string>();
 			using (Enumerator<IValueBag> enumerator = items.GetEnumerator2()) {
 				while (enumerator.MoveNext()) {
-					string name = enumerator.Current.ks("TableName");
+					string name = enumerator.Current.GetValue("TableName");
 					if (!ValueHelper.IsNullOrEmpty(name)) {
 						names.Add(name.ToUpper());
 					}
@@ -141,20 +141,20 @@ namespace DataProvider {
 			using (Enumerator<IValueBag> enumerator = fields.GetEnumerator2()) {
 				while (enumerator.MoveNext()) {
 					IValueBag field = enumerator.Current;
-					string type = field.ks("info:type");
+					string type = field.GetValue("info:type");
 					if (type != null && StringHelper.i(type, "summary")) {
-						title = field.ks("info:title");
+						title = field.GetValue("info:title");
 					} else {
-						string name = field.ks("info:name");
-						string dataType = field.ks("info:datatype");
-						string description = field.ks("info:description");
+						string name = field.GetValue("info:name");
+						string dataType = field.GetValue("info:datatype");
+						string description = field.GetValue("info:description");
 						if (name.Equals("*")) {
 							return new EvdeFen.Sql.SpParameterInfo[0];
 						}
 						if (name.EndsWith("#")) {
 							name = StringHelper.N(name, 0, name.Length - 1);
 						}
-						string columnSize = field.ks("info:columnsize");
+						string columnSize = field.GetValue("info:columnsize");
 						if (columnSize == null || columnSize.Length <= 0) {
 							columnSize = "2000";
 						}
@@ -243,7 +243,7 @@ namespace DataProvider {
 					while (enumerator.MoveNext()) {
 						IValueBag item = enumerator.Current;
 						try {
-							if (item.ks("@isschema") != null) {
+							if (item.GetValue("@isschema") != null) {
 								return true;
 							}
 						} catch (ProviderException) {
@@ -266,7 +266,7 @@ namespace DataProvider {
 				string path = ValueHelper.W(Connection.GetDataPath(), fileName);
 				if (ValueHelper.U(path) || GetSqlDialect().y(fileName)) {
 					IValueBag info = LoadMetadata(fileName, true).GetItem(0);
-					methods = info.ks("info:methods");
+					methods = info.GetValue("info:methods");
 				}
 			} catch (System.Exception) {
 			}
@@ -283,7 +283,7 @@ namespace DataProvider {
 				string isList = "false";
 				IValueBag field = fields.GetItem(index);
 				bool isPseudoColumn = false;
-				string type = field.ks("info:type").ToUpper();
+				string type = field.GetValue("info:type").ToUpper();
 				if (type.Equals("SUMMARY")) {
 					continue;
 				}
@@ -293,7 +293,7 @@ namespace DataProvider {
 					}
 					isPseudoColumn = true;
 				}
-				string name = field.ks("info:name");
+				string name = field.GetValue("info:name");
 				if (StringHelper.i(name, "rows@next")) {
 					continue;
 				}
@@ -301,27 +301,27 @@ namespace DataProvider {
 					name = StringHelper.N(name, 0, name.Length - 1);
 					isList = "true";
 				}
-				string dataType = field.ks("info:datatype");
+				string dataType = field.GetValue("info:datatype");
 				if (dataType == null || dataType.Equals("")) {
 					dataType = "string";
 				}
 				dataType = base.MapIgnoredType(dataType);
-				bool isKey = ValueHelper.ToBool(field.ks("info:iskey"), false);
-				bool isReadOnly = ValueHelper.ToBool(field.ks("info:isreadonly"), false);
-				string isNullable = field.ks("info:isnullable");
-				string description = field.ks("info:description");
+				bool isKey = ValueHelper.ToBool(field.GetValue("info:iskey"), false);
+				bool isReadOnly = ValueHelper.ToBool(field.GetValue("info:isreadonly"), false);
+				string isNullable = field.GetValue("info:isnullable");
+				string description = field.GetValue("info:description");
 				if (description == null || description.Length <= 0) {
 					description = name;
 				}
-				string properties = field.ks("info:properties");
-				string columnSize = field.ks("info:columnsize");
+				string properties = field.GetValue("info:properties");
+				string columnSize = field.GetValue("info:columnsize");
 				columnSize = ApplyMaxPrecision(columnSize, dataType);
-				string scale = field.ks("info:scale");
+				string scale = field.GetValue("info:scale");
 				scale = SqlDataAccessBase.FormatTypeSize(columnSize, scale, dataType);
-				string ownedByDb = field.ks("IsOwnedByDB");
-				bool isHidden = ValueHelper.ToBool(field.ks("IsHidden"), false);
+				string ownedByDb = field.GetValue("IsOwnedByDB");
+				bool isHidden = ValueHelper.ToBool(field.GetValue("IsHidden"), false);
 				if (!isHidden && normalizeSchema) {
-					string normalized = field.ks("info:normalized");
+					string normalized = field.GetValue("info:normalized");
 					if (!ValueHelper.IsNullOrEmpty(normalized) && !ValueHelper.ToBool(normalized, true)) {
 						isHidden = true;
 					}
@@ -338,21 +338,21 @@ namespace DataProvider {
 				if (isPseudoColumn) {
 					extra.e("IsPseudoColumn", "true");
 				}
-				string other = field.ks("info:other");
+				string other = field.GetValue("info:other");
 				if (other != null) {
 					extra.e("other", other);
 				}
-				string alias = field.ks("info:alias");
+				string alias = field.GetValue("info:alias");
 				if (alias != null) {
 					extra.e("alias", alias);
 				}
-				string required = field.ks("info:required");
+				string required = field.GetValue("info:required");
 				if (required != null) {
 					extra.e("required", required);
 				}
 				string[] infoKeys = field.kM("info:*");
 				for (int keyIndex = 0; keyIndex < infoKeys.Length; keyIndex++) {
-					int valueCount = field.kC(infoKeys[keyIndex]);
+					int valueCount = field.GetCount(infoKeys[keyIndex]);
 					string value;
 					if (valueCount > 1) {
 						SqlTextBuilder builder = new SqlTextBuilder();
@@ -360,19 +360,19 @@ namespace DataProvider {
 							if (builder.T() > 0) {
 								builder.Append(",");
 							}
-							builder.Append(field.Xv(infoKeys[keyIndex], valueIndex));
+							builder.Append(field.GetValue(infoKeys[keyIndex], valueIndex));
 						}
 						value = builder.ToString();
 					} else {
-						value = field.ks(infoKeys[keyIndex]);
+						value = field.GetValue(infoKeys[keyIndex]);
 					}
 					extra.e(infoKeys[keyIndex], value);
 				}
 				string[] otherKeys = field.kM("other:*");
 				for (int keyIndex = 0; keyIndex < otherKeys.Length; keyIndex++) {
-					extra.e(otherKeys[keyIndex], field.ks(otherKeys[keyIndex]));
+					extra.e(otherKeys[keyIndex], field.GetValue(otherKeys[keyIndex]));
 				}
-				string references = field.ks("info:references");
+				string references = field.GetValue("info:references");
 				EvdeFen.Sql.ColumnInfo column = ColumnMetadataFactory.BuildColumnInfo(Connection.ResolveCatalog(), Connection.ResolveSchema(), table, name, columnSize, ordinal++, dataType, isKey, isReadOnly, isNullable, description, properties, scale, false, ownedByDb, isHidden, false, references, extra);
 				columns.Add(column);
 			}
@@ -394,22 +394,22 @@ namespace DataProvider {
 					string fileName = file.Name.ToLower();
 					if ((fileName.EndsWith(".mirorel") || fileName.EndsWith(".rsd")) && !fileName.StartsWith("sys_")) {
 						IValueBag entry = OptionsFactory.CreateDefaultRow();
-						entry.XE("mirorel:fullpath", file.FullName);
-						entry.XE("mirorel:filename", file.Name);
+						entry.Set("mirorel:fullpath", file.FullName);
+						entry.Set("mirorel:filename", file.Name);
 						files.Add(entry);
 					}
 				}
 				using (Enumerator<IValueBag> enumerator = files.GetEnumerator2()) {
 					while (enumerator.MoveNext()) {
 						IValueBag entry = enumerator.Current;
-						string fullPath = entry.ks("mirorel:fullpath");
+						string fullPath = entry.GetValue("mirorel:fullpath");
 						MirorelScriptPage page = new MirorelScriptPage(fullPath);
 						page.ParseScriptFile();
 						InfoResult info = page.RootNode.c();
 						if (info != null) {
-							entry.XE("mirorel:methods", info.arq);
-							entry.XE("mirorel:properties", info.arr);
-							entry.XE("mirorel:description", info.aro);
+							entry.Set("mirorel:methods", info.arq);
+							entry.Set("mirorel:properties", info.arr);
+							entry.Set("mirorel:description", info.aro);
 						}
 					}
 				}
@@ -427,11 +427,11 @@ namespace DataProvider {
 			using (Enumerator<IValueBag> enumerator = items.GetEnumerator2()) {
 				while (enumerator.MoveNext()) {
 					IValueBag item = enumerator.Current;
-					string itemCatalog = item.ks("BaseCatalogName");
-					string itemSchema = item.ks("BaseSchemaName");
-					string name = item.ks("TableName");
-					string properties = item.ks("Properties");
-					bool isHidden = ValueHelper.ToBool(item.ks("IsHidden"), false);
+					string itemCatalog = item.GetValue("BaseCatalogName");
+					string itemSchema = item.GetValue("BaseSchemaName");
+					string name = item.GetValue("TableName");
+					string properties = item.GetValue("Properties");
+					bool isHidden = ValueHelper.ToBool(item.GetValue("IsHidden"), false);
 					bool catalogMatches = catalog == null || itemCatalog == null || StringHelper.i(catalog, itemCatalog);
 					bool schemaMatches = schema == null || itemSchema == null || StringHelper.i(schema, itemSchema);
 					if (catalogMatches && schemaMatches) {
@@ -526,14 +526,14 @@ namespace DataProvider {
 					throw ErrorFactory3.A("ConnectionException", "Unable to get the info item.", new object[0]);
 				}
 				IValueBag info = infoItems.GetItem(0);
-				string embeddedName = info.ks("info:name");
+				string embeddedName = info.GetValue("info:name");
 				embeddedName = embeddedName.Replace(" ", "");
 				if (file.EndsWith(".RSD")) {
 					embeddedName += ".RSD";
 				} else {
 					embeddedName += ".MIROREL";
 				}
-				info.XE("embeddedname", embeddedName);
+				info.Set("embeddedname", embeddedName);
 				result.Add(info);
 				if (filtered) {
 					break;
@@ -554,30 +554,30 @@ namespace DataProvider {
 			bool filtered = !ValueHelper.IsNullOrEmpty(name);
 			for (int index = 0; index < files.GetCount(); index++) {
 				IValueBag file = files.GetItem(index);
-				string tableName = GetBaseName(file.ks("mirorel:filename"));
+				string tableName = GetBaseName(file.GetValue("mirorel:filename"));
 				if (filtered && !tableName.ToLower().Equals(name.ToLower())) {
 					continue;
 				}
 				if (tableName != null && Connection.IsUpperCaseIdentifiers()) {
 					tableName = tableName.ToUpper();
 				}
-				bool isRsd = IsRsdFile(file.ks("mirorel:filename"));
+				bool isRsd = IsRsdFile(file.GetValue("mirorel:filename"));
 				if (wantsTables && isRsd) {
-					CacheKind fileKind = ParseMethods(file.ks("mirorel:methods"));
+					CacheKind fileKind = ParseMethods(file.GetValue("mirorel:methods"));
 					IValueBag item = OptionsFactory.CreateDefaultRow();
 					if (kind == fileKind) {
 						seen.Add(tableName.ToUpper());
-						item.XE("TableName", tableName);
-						item.XE("Properties", file.ks("mirorel:properties"));
-						item.XE("Description", file.ks("mirorel:description"));
+						item.Set("TableName", tableName);
+						item.Set("Properties", file.GetValue("mirorel:properties"));
+						item.Set("Description", file.GetValue("mirorel:description"));
 						result.Add(item);
 					}
 				} else if (!wantsTables && !isRsd) {
 					IValueBag item = OptionsFactory.CreateDefaultRow();
 					seen.Add(tableName.ToUpper());
-					item.XE("TableName", tableName);
-					item.XE("Properties", file.ks("mirorel:properties"));
-					item.XE("Description", file.ks("mirorel:description"));
+					item.Set("TableName", tableName);
+					item.Set("Properties", file.GetValue("mirorel:properties"));
+					item.Set("Description", file.GetValue("mirorel:description"));
 					result.Add(item);
 				}
 				if (filtered) {
@@ -588,7 +588,7 @@ namespace DataProvider {
 			if (!found) {
 				ExpressionList<IValueBag> embedded = GetEmbeddedItems(name);
 				for (int index = 0; index < embedded.GetCount(); index++) {
-					string embeddedName = embedded.GetItem(index).ks("embeddedname");
+					string embeddedName = embedded.GetItem(index).GetValue("embeddedname");
 					string tableName = GetBaseName(embeddedName);
 					if (tableName != null && Connection.IsUpperCaseIdentifiers()) {
 						tableName = tableName.ToUpper();
@@ -601,18 +601,18 @@ namespace DataProvider {
 					}
 					if (wantsTables && embeddedName.EndsWith(".RSD")) {
 						IValueBag item = OptionsFactory.CreateDefaultRow();
-						CacheKind embeddedKind = ParseMethods(embedded.GetItem(index).ks("info:methods"));
+						CacheKind embeddedKind = ParseMethods(embedded.GetItem(index).GetValue("info:methods"));
 						if (kind == embeddedKind) {
 							seen.Add(GetBaseName(embeddedName).ToUpper());
-							item.XE("TableName", tableName);
-							item.XE("Properties", embedded.GetItem(index).ks("info:properties"));
+							item.Set("TableName", tableName);
+							item.Set("Properties", embedded.GetItem(index).GetValue("info:properties"));
 							result.Add(item);
 						}
 					} else if (!wantsTables && !embeddedName.EndsWith(".RSD")) {
 						IValueBag item = OptionsFactory.CreateDefaultRow();
 						seen.Add(GetBaseName(embeddedName).ToUpper());
-						item.XE("TableName", tableName);
-						item.XE("Properties", embedded.GetItem(index).ks("info:properties"));
+						item.Set("TableName", tableName);
+						item.Set("Properties", embedded.GetItem(index).GetValue("info:properties"));
 						result.Add(item);
 					}
 				}
@@ -630,8 +630,8 @@ namespace DataProvider {
 			int result = 0;
 			try {
 				for (int index = 0; index < keys.Length; index++) {
-					string left = a.ks(keys[index]);
-					string right = b.ks(keys[index]);
+					string left = a.GetValue(keys[index]);
+					string right = b.GetValue(keys[index]);
 					result = left.CompareTo(right);
 					if (result != 0) {
 						break;
@@ -644,7 +644,7 @@ namespace DataProvider {
 
 		protected internal override string GetName(IValueBag item) {
 			try {
-				return item.ks("COLUMN_NAME");
+				return item.GetValue("COLUMN_NAME");
 			} catch (ProviderException) {
 				return "";
 			}

@@ -844,25 +844,25 @@ namespace DataProvider
             if (spRs.GetCount() > 0)
             {
                 IValueBag rs = spRs.GetItem(0);
-                string tempValue = rs.ks(("oauthaccesstoken"));
+                string tempValue = rs.GetValue(("oauthaccesstoken"));
                 if (!ValueHelper.IsNullOrEmpty(tempValue))
                 {
                     Connection.StoreConnectionProperty("oauthaccesstoken", tempValue);
                     Connection.StoreConnectionProperty(("_persist_oauthaccesstoken"), tempValue);
                 }
-                tempValue = rs.ks(("oauthaccesstokensecret"));
+                tempValue = rs.GetValue(("oauthaccesstokensecret"));
                 if (!ValueHelper.IsNullOrEmpty(tempValue))
                 {
                     Connection.StoreConnectionProperty("oauthaccesstokensecret", tempValue);
                     Connection.StoreConnectionProperty(("_persist_oauthaccesstokensecret"), tempValue);
                 }
-                tempValue = rs.ks(("oauthrefreshtoken"));
+                tempValue = rs.GetValue(("oauthrefreshtoken"));
                 if (!ValueHelper.IsNullOrEmpty(tempValue))
                 {
                     Connection.StoreConnectionProperty("oauthrefreshtoken", tempValue);
                     Connection.StoreConnectionProperty(("_persist_oauthrefreshtoken"), tempValue);
                 }
-                tempValue = rs.ks(("expiresin"));
+                tempValue = rs.GetValue(("expiresin"));
                 if (!ValueHelper.IsNullOrEmpty(tempValue))
                 {
                     Connection.StoreConnectionProperty("expiresin", tempValue);

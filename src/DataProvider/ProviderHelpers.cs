@@ -55,8 +55,8 @@ namespace DataProvider
         public static ExpressionList<QueryParameter> ReadParameters(ISchemaWriter writer)
         {
             ExpressionList<QueryParameter> parameters = new ExpressionList<QueryParameter>();
-            int num = writer.GetInputItem().kC("paramname");
-            int num2 = writer.GetInputItem().kC("paramtype");
+            int num = writer.GetInputItem().GetCount("paramname");
+            int num2 = writer.GetInputItem().GetCount("paramtype");
             for (int i = 0; i < num; i++)
             {
                 string name = writer.GetStringAt("paramname", i);
@@ -108,13 +108,13 @@ namespace DataProvider
                         builder.Append(",");
                     }
                     builder.Append(text);
-                    bag.XE("prov:" + text + "@type", "" + dataTypeName);
-                    bag.XE("prov:" + text + "@iskey", "" + isKey);
-                    bag.XE("prov:" + text + "@hidden", "" + flag);
-                    bag.XE("prov:" + text + "@ordinal", "" + ordinal);
-                    bag.XE("prov:" + text + "@basetable", "" + tableName);
+                    bag.Set("prov:" + text + "@type", "" + dataTypeName);
+                    bag.Set("prov:" + text + "@iskey", "" + isKey);
+                    bag.Set("prov:" + text + "@hidden", "" + flag);
+                    bag.Set("prov:" + text + "@ordinal", "" + ordinal);
+                    bag.Set("prov:" + text + "@basetable", "" + tableName);
                 }
-                bag.XE("prov:columnnames", builder.ToString());
+                bag.Set("prov:columnnames", builder.ToString());
                 while (resultSet.Next())
                 {
                     for (int i = 0; i < names.GetCount(); i++)
@@ -130,7 +130,7 @@ namespace DataProvider
             {
                 throw new ProviderException("provider", ValueHelper.GetErrorMessage(ex));
             }
-            bag.XE("prov:count", "" + num);
+            bag.Set("prov:count", "" + num);
         }
         internal static void WriteRows(IResultSet resultSet, ISchemaWriter writer)
         {

@@ -68,8 +68,8 @@ namespace DataProvider {
       int affected = 0;
       foreach (IValueBag row in Context.GetSqlBuilder().ReadBulkRows(temp)) {
         SqlTextBuilder names = new SqlTextBuilder(), values = new SqlTextBuilder(), set = new SqlTextBuilder(), where = new SqlTextBuilder();
-        foreach (string name in row.ks()) {
-          string value = row.ks(name) == null ? "NULL" : "'" + row.ks(name).Replace("'", "''") + "'";
+        foreach (string name in row.GetNames()) {
+          string value = row.GetValue(name) == null ? "NULL" : "'" + row.GetValue(name).Replace("'", "''") + "'";
           names.Append(names.GetLength() > 0 ? ", [" : "[").Append(name.Replace("]", "]]")).Append("]");
           values.Append(values.GetLength() > 0 ? ", " : "").Append(value);
           bool key = st is SqlDeleteStatement || (columns != null && columns.W(name) && columns.IsKeyByName(name));

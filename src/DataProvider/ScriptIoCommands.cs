@@ -18,13 +18,13 @@ namespace DataProvider
 			string data = writer.GetString("data");
 			string text = http.Send(writer.GetString("method"), writer.GetString("url"), data == null ? null : Encoding.UTF8.GetBytes(data), writer.GetString("contenttype"));
 			IValueBag result = writer.GetResultItem();
-			result.XE("http:statuscode", "" + http.GetStatusCode());
-			result.XE("http:content", text);
+			result.Set("http:statuscode", "" + http.GetStatusCode());
+			result.Set("http:content", text);
 			NodeEnumerator names = http.GetResponseHeaders().GetKeys();
 			while (names.MoveNext())
 			{
 				string name = (string)names.GetCurrent();
-				result.XE("header:" + name.ToLowerInvariant(), "" + http.GetResponseHeaders().U(name));
+				result.Set("header:" + name.ToLowerInvariant(), "" + http.GetResponseHeaders().U(name));
 			}
 			writer.Flush();
 		}
@@ -41,8 +41,8 @@ namespace DataProvider
 		{
 			IValueBag input = writer.GetInputItem();
 			JsonFlattener reader = new JsonFlattener(writer, writer.GetString("repeatelement"), writer.GetString("pushmode"));
-			foreach (string key in input.kM("map:*")) reader.MapColumn(key.Substring(4), input.ks(key));
-			foreach (string key in input.kM("rawmap:*")) reader.MapRaw(key.Substring(7), input.ks(key), JsonFlattener.JsonFormat);
+			foreach (string key in input.kM("map:*")) reader.MapColumn(key.Substring(4), input.GetValue(key));
+			foreach (string key in input.kM("rawmap:*")) reader.MapRaw(key.Substring(7), input.GetValue(key), JsonFlattener.JsonFormat);
 			reader.Read(writer.GetString("text"));
 		}
 	}
@@ -58,7 +58,7 @@ namespace DataProvider
 		{
 			IValueBag input = writer.GetInputItem();
 			XmlEventWriter reader = new XmlEventWriter(writer, writer.GetString("repeatelement"));
-			foreach (string key in input.kM("map:*")) reader.MapColumn(key.Substring(4), input.ks(key));
+			foreach (string key in input.kM("map:*")) reader.MapColumn(key.Substring(4), input.GetValue(key));
 			reader.Read(writer.GetString("text"));
 		}
 	}

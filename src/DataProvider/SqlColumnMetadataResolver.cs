@@ -69,7 +69,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
             public static SqlParser BuildColumnSelect(IValueBag columns, string tableName) {
                 if (columns != null) {
                     StringBuilder sql = new StringBuilder();
-                    foreach (string column in columns.ks()) {
+                    foreach (string column in columns.GetNames()) {
                         if (sql.Length > 0)
                             sql.Append(", ");
 

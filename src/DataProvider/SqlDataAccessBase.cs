@@ -315,7 +315,7 @@ namespace DataProvider {
 		}
 
 		protected internal QueryContext GetNextRowsCursor (IValueBag row, HeaderCollection headers, string path, SQLQuery queryObject, ExpressionList<QueryParameter> parameters, long timestamp) {
-			String nextRows = row.ks( "rows@next" );
+			String nextRows = row.GetValue( "rows@next" );
 			QueryContext xlp;
 			if (((nextRows == null) || nextRows.Equals("") || ((pagingState != null) && nextRows.Equals(pagingState.GetSourceName())))) {
 				pagingState = null;
@@ -366,11 +366,11 @@ namespace DataProvider {
 				using (Enumerator<IValueBag> rdListIterator = rows.GetEnumerator2()) {
 					while (rdListIterator.MoveNext()) {
 						IValueBag jhsFirstRow = rdListIterator.get_Current();
-						string[] arrRowKeys = jhsFirstRow.ks();
+						string[] arrRowKeys = jhsFirstRow.GetNames();
 						for ( int iKeyIndex = 0 ; (iKeyIndex < arrRowKeys.Length) ; iKeyIndex++ )
 						{
 							string key = arrRowKeys[iKeyIndex];
-							int iValues = jhsFirstRow.kC( key );
+							int iValues = jhsFirstRow.GetCount( key );
 							if (Connection.IsLogVerbose())
 								iValues = ((iValues > 0) ? 1 : 0);
 							if ((iValues > 1))
@@ -490,8 +490,8 @@ namespace DataProvider {
 			else {
 				int iAffectedRows = 1;
 				if ((dataList.GetCount() > 0)) {
-					if ((dataList.GetItem( 0 ).ks( "@isnonquery" ) != null)) {
-						iAffectedRows = ValueHelper.A( dataList.GetItem( 0 ).ks("affectedrows"), 1 );
+					if ((dataList.GetItem( 0 ).GetValue( "@isnonquery" ) != null)) {
+						iAffectedRows = ValueHelper.A( dataList.GetItem( 0 ).GetValue("affectedrows"), 1 );
 					}
 
 					SqlParser preParser = SqlColumnMetadataResolver.BuildColumnSelect( dataList.GetItem( 0 ), sqlTable.GetName() );
@@ -610,15 +610,15 @@ namespace DataProvider {
 					using (EvdeFen.Sql.SqlCollectionEnum<SqlColumnDefinition> colDefs = handle.GetCreateTable().GetColumnDefinitions().GetEnumerator()) {
 						while (colDefs.MoveNext()) {
 							SqlColumnDefinition col = colDefs.Current;
-							wtyForm.XE( "columnname#", col.ColumnName );
-							wtyForm.XE( "datatype#", col.DataType );
-							wtyForm.XE( "rsbdatatype#", col.GetDataTypeAsMIRORELType() );
-							wtyForm.XE( "iskey#", string.Concat( col.IsKey ) );
-							wtyForm.XE( "columnsize#", (col.ColumnSize != null) ? col.ColumnSize : "" );
-							wtyForm.XE( "scale#", (col.Scale != null) ? col.Scale : "" );
-							wtyForm.XE( "isnullable#", string.Concat( col.IsNullable ) );
-							wtyForm.XE( "columndefault#", (col.DefaultValue != null) ? col.DefaultValue : "" );
-							wtyForm.XE( "autoincrement#", (col.AutoIncrement != null) ? col.AutoIncrement : "" );
+							wtyForm.Set( "columnname#", col.ColumnName );
+							wtyForm.Set( "datatype#", col.DataType );
+							wtyForm.Set( "rsbdatatype#", col.GetDataTypeAsMIRORELType() );
+							wtyForm.Set( "iskey#", string.Concat( col.IsKey ) );
+							wtyForm.Set( "columnsize#", (col.ColumnSize != null) ? col.ColumnSize : "" );
+							wtyForm.Set( "scale#", (col.Scale != null) ? col.Scale : "" );
+							wtyForm.Set( "isnullable#", string.Concat( col.IsNullable ) );
+							wtyForm.Set( "columndefault#", (col.DefaultValue != null) ? col.DefaultValue : "" );
+							wtyForm.Set( "autoincrement#", (col.AutoIncrement != null) ? col.AutoIncrement : "" );
 						}
 					}
 				}

@@ -346,14 +346,14 @@ namespace DataProvider
                     {
                         IValueBag map = results[i];
 
-                        if(map != null && ValueHelper.ToBool(map.ks("Success"), false))
+                        if(map != null && ValueHelper.ToBool(map.GetValue("Success"), false))
                         {
                             ret = 1;
                         }
-                        else if(map != null && !ValueHelper.IsNullOrEmpty(map.ks("ErrorMessage")))
+                        else if(map != null && !ValueHelper.IsNullOrEmpty(map.GetValue("ErrorMessage")))
                         {
                             // the server's error on this row
-                            error = new ProviderException("Statement", map.ks("ErrorMessage"));
+                            error = new ProviderException("Statement", map.GetValue("ErrorMessage"));
                         }
                     }
 

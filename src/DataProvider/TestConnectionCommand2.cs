@@ -38,7 +38,7 @@ namespace DataProvider {
 
                 // create XML result to return
                 if (st != null) {
-                    writer.GetReturnItem().XE("data:connection", st.GetConnectionString(false));
+                    writer.GetReturnItem().Set("data:connection", st.GetConnectionString(false));
                 }
 
                 // close the connection

@@ -59,7 +59,7 @@ namespace DataProvider
 				while (keys.MoveNext())
 				{
 					string key = (string)keys.GetCurrent();
-					foreach (string value in PendingValues.Get(key)) row.XQ(key, value);
+					foreach (string value in PendingValues.Get(key)) row.Add(key, value);
 				}
 				nodeFactory.Flush();
 			}

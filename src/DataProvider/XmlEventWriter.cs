@@ -713,7 +713,7 @@ namespace DataProvider
 				}
 			}
 
-			node.XQ(name, value);
+			node.Add(name, value);
 		}
 
 		//Only used when we output attribs to a JSON or XML json encapsulation
