@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// Issue 7: caching server tables into a local cache database (SQLite files in a temporary folder, or MariaDB).
+// Caching server tables into a local cache database (SQLite files in a temporary folder, or MariaDB).
 public class CacheTests
 {
     static string NewDir()

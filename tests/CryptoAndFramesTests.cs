@@ -5,7 +5,7 @@ using System.Text;
 using DataProvider;
 using Xunit;
 
-// Issue 14: HTTP/2 frames with HPACK, DES, BigNumber key arithmetic.
+// HTTP/2 frames with HPACK, DES, BigNumber key arithmetic.
 public class CryptoAndFramesTests
 {
     static byte[] Bytes(string hex) { return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray(); }

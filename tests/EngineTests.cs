@@ -121,7 +121,7 @@ public class EngineTests : IDisposable
         }
     }
 
-    // A DUAL select under IncludeDualTable answers constants, server functions and operations as MariaDB does (issue 19).
+    // A DUAL select under IncludeDualTable answers constants, server functions and operations as MariaDB does.
     [Theory]
     [InlineData("SELECT 1 FROM DUAL")]
     [InlineData("SELECT UPPER('abc') AS u FROM DUAL")]

@@ -6,7 +6,7 @@ using System.Linq;
 using DataProvider;
 using Xunit;
 
-// Issue 11: the MELMETRO.FORMATTERS.* functions, looked up by name as the script engine does (TypeResolver ->
+// The MELMETRO.FORMATTERS.* functions, looked up by name as the script engine does (TypeResolver ->
 // FunctionFormatterRegistry) and called with the piped value first. Arguments are '|'-separated, "~" is null.
 public class FunctionTests
 {
@@ -156,11 +156,11 @@ public class FunctionTests
         Assert.Contains(message, Assert.ThrowsAny<Exception>(() => Call(name, args)).Message);
     }
 
-    // A TestStub function the server lacks (CHARINDEX) is evaluated client-side from SQL under Support Enhanced SQL, in the
+    // A client-side function the server lacks (CHARINDEX) is evaluated client-side from SQL under Support Enhanced SQL, in the
     // select list and WHERE, beside a MySQL function (ABS) that stays the server's; checked against MariaDB's LOCATE.
     // Its column reports the type of the values it returns, in GetFieldType and GetSchemaTable.
     [Fact]
-    public void StubFunctionEvaluatedByTheEngine()
+    public void ClientSideFunctionEvaluatedByTheEngine()
     {
         Func<string, string, List<string>> rows = (extra, sql) => {
             var list = new List<string>();

@@ -5,7 +5,7 @@ using System.Linq;
 using DataProvider;
 using Xunit;
 
-// Issue 13: JSON and XML documents read into rows by a script (the ops JsonReadCommand / XmlReadCommand over
+// JSON and XML documents read into rows by a script (the ops JsonReadCommand / XmlReadCommand over
 // JsonFlattener / XmlEventWriter), OData feeds, documents built from path/value pairs, extra-info XML.
 public class JsonXmlTests
 {

@@ -9,7 +9,7 @@ using System.Xml;
 using DataProvider;
 using Xunit;
 
-// Issue 10: a script's pushed items written in each output format (FormatDispatcher and its writers).
+// A script's pushed items written in each output format (FormatDispatcher and its writers).
 public class OutputFormatTests : IDisposable
 {
     const string Ann = "Ann & \"Co\", Ltd", Select = "SELECT id, name FROM fmt_people ORDER BY id";

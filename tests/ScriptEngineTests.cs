@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 using DataProvider;
 using Xunit;
 
-// Issue 9: tables, views and procedures defined by .rsd/.mirorel scripts (tests/scripts), the script keywords and the TalraRa ops.
+// Tables, views and procedures defined by .rsd/.mirorel scripts (tests/scripts), the script keywords and the data-access ops (testConnection, selectQuery, executeStatement, getTables, ...).
 public class ScriptEngineTests
 {
     static readonly string Scripts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scripts");
@@ -90,7 +90,7 @@ public class ScriptEngineTests
     [InlineData("<mirorel:set attr=\"query\" value=\"UPDATE scr_src SET name = 'amy' WHERE id = 1\"/><mirorel:call op=\"executeStatement\">[rows]</mirorel:call>", "1")]
     [InlineData("<mirorel:set attr=\"procedure\" value=\"scr_proc\"/><mirorel:set attr=\"paramname#\" value=\"pid\"/><mirorel:set attr=\"paramvalue#\" value=\"2\"/>"
         + "<mirorel:call op=\"executeProcedure\">[id]=[name]</mirorel:call>", "2=bob")]
-    public void TalraRaOpsRunAgainstTheServer(string script, string expected)
+    public void DataAccessOpsRunAgainstTheServer(string script, string expected)
     {
         Open().Dispose();
         Assert.Equal(expected + " => []", RunScript("<mirorel:set attr=\"connection\" value=\"{conn}\"/>" + script));

@@ -1,4 +1,4 @@
-// Issue 3: the SQL library (EvdeFen.Sql) through the provider's own callers: StatementFactory, MySQLCommand and the cache.
+// The SQL library (EvdeFen.Sql) through the provider's own callers: StatementFactory, MySQLCommand and the cache.
 using System;
 using System.Data.Common;
 using System.Data.CData.MySQL;

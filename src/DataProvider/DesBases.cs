@@ -1,4 +1,4 @@
-// Bases of des.cs: symmetric algorithm, block transforms (ECB/CBC/CFB/OFB with padding), DES core, random bytes, provider.
+// Bases of DesCipher.cs: symmetric algorithm, block transforms (ECB/CBC/CFB/OFB with padding), DES core, random bytes, provider.
 namespace DataProvider {
     using System;
     using System.Security.Cryptography;

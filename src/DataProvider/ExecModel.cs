@@ -50,7 +50,7 @@ namespace DataProvider
 			this.conn.RegisterFunction(new SumFunction());
 			this.conn.RegisterFunction(new MinFunction());
 			this.conn.RegisterFunction(new MaxFunction());
-			// TestStub functions the server lacks (MySQL namesakes stay with the server: see MySqlProviderOptions' function lists)
+			// Client-side functions the server lacks (MySQL namesakes stay with the server: see MySqlProviderOptions' function lists)
 			foreach (IFunction function in new IFunction[] { new Atan2Function(), new CharIndexFunction(), new DateAddFunction() }) this.conn.RegisterFunction(function);
 		}
 		public virtual void Connect()

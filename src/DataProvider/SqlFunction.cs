@@ -1,4 +1,4 @@
-// Base of the functions that SQL statements and scripts call (see TestStub/Function.cs).
+// Base of the functions that SQL statements and scripts call (see Function.cs).
 using EvdeFen.Sql;
 
 namespace DataProvider {
