@@ -127,13 +127,11 @@ namespace DataProvider
 		private QueryParameter GetQueryParameterIgnoreCase(string name, IQueryContext vars)
 		{
 			IList<QueryParameter> pars = vars.GetParameters();
-			bool brueckentrakt = pars == null || pars.Count == 0;
-			if (brueckentrakt)
+			if (pars == null || pars.Count == 0)
 			{
 				throw new Exception("Parameters not assigned");
 			}
-			brueckentrakt = name[0] != '@' && (name[0] != '?' || !(name.Length > 1));
-			if (!brueckentrakt)
+			if (!(name[0] != '@' && (name[0] != '?' || !(name.Length > 1))))
 			{
 				name = StringHelper.y(name, 1);
 			}
@@ -143,13 +141,11 @@ namespace DataProvider
 				{
 					var p = parss.Current;
 					string pn = p.GetName();
-					brueckentrakt = pn[0] != '@' && (pn[0] != '?' || !(pn.Length > 1));
-					if (!brueckentrakt)
+					if (!(pn[0] != '@' && (pn[0] != '?' || !(pn.Length > 1))))
 					{
 						pn = StringHelper.y(pn, 1);
 					}
-					brueckentrakt = !StringUtil.EqualsIgnoreCase(name, pn);
-					if (!brueckentrakt)
+					if (StringUtil.EqualsIgnoreCase(name, pn))
 					{
 						return p;
 					}
@@ -168,14 +164,11 @@ namespace DataProvider
 			string resultAsString;
 			SqlValue parameterValue;
 			string expressionString;
-			bool brueckentrakt = !extraInfoChecked;
-			if (brueckentrakt)
+			if (!extraInfoChecked)
 			{
-				brueckentrakt = !this.HasExpression();
-				if (!brueckentrakt)
+				if (this.HasExpression())
 				{
-					brueckentrakt = !this.IsConstantExpression();
-					if (!brueckentrakt)
+					if (this.IsConstantExpression())
 					{
 						var valueExpr = (SqlValueExpression) this.expr;
 						parameterName = valueExpr.GetParameterName();
@@ -189,36 +182,31 @@ namespace DataProvider
 					{
 						parameterValue = expr.Evaluate();
 						expressionString = parameterValue.GetValueAsString("<null>");
-						brueckentrakt = !(parameterValue.GetValueType() == SqlValueType.BOOLEAN);
-						if (!brueckentrakt)
+						if (parameterValue.GetValueType() == SqlValueType.BOOLEAN)
 						{
 							res = new ScalarValue(parameterValue.GetOriginalValue() == null ? null : (object) parameterValue.GetValueAsBool(false), expressionString);
 						}
 						else
 						{
-							brueckentrakt = !(parameterValue.GetValueType() == SqlValueType.DATETIME);
-							if (!brueckentrakt)
+							if (parameterValue.GetValueType() == SqlValueType.DATETIME)
 							{
 								res = new ScalarValue(parameterValue.GetOriginalValue() == null ? null : parameterValue.GetValueAsDate(null), expressionString);
 							}
 							else
 							{
-								brueckentrakt = !(parameterValue.GetValueType() == SqlValueType.NUMBER);
-								if (!brueckentrakt)
+								if (parameterValue.GetValueType() == SqlValueType.NUMBER)
 								{
 									res = new ScalarValue(parameterValue.GetOriginalValue() == null ? null : (object) parameterValue.GetValueAsDouble(Double.NaN), expressionString);
 								}
 								else
 								{
-									brueckentrakt = !(parameterValue.GetValueType() == SqlValueType.NULL);
-									if (!brueckentrakt)
+									if (parameterValue.GetValueType() == SqlValueType.NULL)
 									{
 										res = ScalarValue.Null;
 									}
 									else
 									{
-										brueckentrakt = !(parameterValue.GetValueType() == SqlValueType.STRING);
-										if (!brueckentrakt)
+										if (parameterValue.GetValueType() == SqlValueType.STRING)
 										{
 											res = new ScalarValue(parameterValue.GetValueAsString(null), expressionString);
 										}
@@ -241,15 +229,13 @@ namespace DataProvider
 		public virtual IListItem ResolveValue(IExprList coln)
 		{
 			IListItem result;
-			bool brueckentrakt = !IsPseudoColumn() || !(this.position < 0);
-			if (!brueckentrakt)
+			if (!(!IsPseudoColumn() || !(this.position < 0)))
 			{
 				result = ScalarValue.Null;
 			}
 			else
 			{
-				brueckentrakt = HasExpression();
-				if (!brueckentrakt)
+				if (!HasExpression())
 				{
 					res = coln.GetItem(this.position);
 				}
@@ -379,12 +365,10 @@ namespace DataProvider
 		public ColumnNode(SqlColumn a, IExprNode parent) : this(a.GetValueExpr(), a.GetColumnName(), a.GetTable(), a.GetAlias(), null, parent)
 		{
 			var metadata = a.GetMetadata();
-			bool brueckentrakt = metadata == null;
-			if (!brueckentrakt)
+			if (metadata != null)
 			{
 				var mi = metadata.GetInfo();
-				brueckentrakt = mi == null;
-				if (!brueckentrakt)
+				if (mi != null)
 				{
 					this.pseudocolumn = StringUtil.EqualsIgnoreCase(mi.GetExtraInfo("ISPSEUDOCOLUMN"), "true");
 				}
@@ -400,11 +384,9 @@ namespace DataProvider
 		}
 		public override void CopyFrom(IColumnNode f)
 		{
-			bool brueckentrakt = !f.IsCondition();
-			if (brueckentrakt)
+			if (!f.IsCondition())
 			{
-				brueckentrakt = !(this.ordinal == f.GetColumnIndex());
-				if (!brueckentrakt)
+				if (this.ordinal == f.GetColumnIndex())
 				{
 					SelectResolver.ThrowDuplicateColumn(this.GetName2(), this.GetTable());
 				}
@@ -447,8 +429,7 @@ namespace DataProvider
 			var sb = new SqlTextBuilder();
 			sb.Append("[").Append(this.GetName2()).Append("]");
 			string result;
-			bool brueckentrakt = StringUtil.IsNullOrEmpty(this.GetColumnAlias());
-			if (!brueckentrakt)
+			if (!StringUtil.IsNullOrEmpty(this.GetColumnAlias()))
 			{
 				sb.Append(" AS [").Append(this.GetColumnAlias()).Append("]");
 			}
@@ -478,8 +459,7 @@ namespace DataProvider
 			isGrouping = field != null && field.Size() > 0;
 			isOrderBy = position != null && position.Size() > 0;
 			orderByFields = position;
-			bool brueckentrakt = position == null || !(position.Size() > 0);
-			if (!brueckentrakt)
+			if (!(position == null || !(position.Size() > 0)))
 			{
 				this.columnSortOrder = new int[position.Size()];
 				int pos = 0;
@@ -510,8 +490,7 @@ namespace DataProvider
 		}
 		public override void ReplaceChild(IStatementNode f1, IStatementNode f2)
 		{
-			bool brueckentrakt = !(P == null);
-			if (!brueckentrakt)
+			if (P == null)
 			{
 				P = new CompositeExpression(GetDisplayName(), (IExprNode) this, isGrouping, this.columnSortOrder);
 			}
@@ -598,8 +577,7 @@ namespace DataProvider
 		}
 		public void Put(TKey key, TValue value)
 		{
-			bool brueckentrakt = base.IndexOfKey(key) < 0;
-			if (!brueckentrakt)
+			if (base.IndexOfKey(key) >= 0)
 			{
 				base.Remove(key);
 			}

@@ -11,13 +11,11 @@ namespace DataProvider
 		}
 		public void AddIfAbsent(CompositeExpression key, ValueSet values)
 		{
-			bool brueckentrakt = !(key == null);
-			if (!brueckentrakt)
+			if (key == null)
 			{
 				key = NullKey;
 			}
-			brueckentrakt = ContainsKey(key);
-			if (!brueckentrakt)
+			if (!ContainsKey(key))
 			{
 				Put(key, values);
 			}
@@ -25,8 +23,7 @@ namespace DataProvider
 		public ValueSet GetRequired(CompositeExpression key)
 		{
 			ValueSet d;
-			bool brueckentrakt = !(key == null);
-			if (!brueckentrakt)
+			if (key == null)
 			{
 				key = NullKey;
 			}

@@ -39,8 +39,7 @@ namespace DataProvider
 		}
 		public virtual void SetConnection(IDataConnection conn)
 		{
-			bool brueckentrakt = this.wps == null;
-			if (!brueckentrakt)
+			if (this.wps != null)
 			{
 				wps.SetConnection(conn);
 			}
