@@ -121,18 +121,18 @@ namespace DataProvider {
     /// Executes an operation using a direct query string and a ResultSet parameter.
     /// </summary>
     /// <param name="operation">The operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
-    public void InvokeWithItem(INamedNode operation, IValueBag newResultSetInphpam) {
-      InvokeCore(null, operation, newResultSetInphpam);
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
+    public void InvokeWithItem(INamedNode operation, IValueBag newResultSetInput) {
+      InvokeCore(null, operation, newResultSetInput);
     }
 
     /// <summary>
     /// Executes a procedure with the specified parameters.
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
-    public void InvokeWithItem(string operationName, IValueBag newResultSetInphpam) {
-      InvokeCore(operationName, null, newResultSetInphpam);
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
+    public void InvokeWithItem(string operationName, IValueBag newResultSetInput) {
+      InvokeCore(operationName, null, newResultSetInput);
     }
 
     /// <summary>
@@ -140,17 +140,17 @@ namespace DataProvider {
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
     /// <param name="query">The operation path.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
-    public void InvokeCore(string operationName, INamedNode query, IValueBag newResultSetInphpam) {
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
+    public void InvokeCore(string operationName, INamedNode query, IValueBag newResultSetInput) {
       CacheRowWriter newResultSet = null;
       if (operationName == null && query == null) throw new ProviderException("mirorel:call", "The operation must be specified.");
 
-      if (newResultSetInphpam == null) {
-        newResultSetInphpam = new CacheRowWriter(new ElementInfo());
+      if (newResultSetInput == null) {
+        newResultSetInput = new CacheRowWriter(new ElementInfo());
       }
 
-      if (newResultSetInphpam is CacheRowWriter) {
-        newResultSet = (CacheRowWriter)newResultSetInphpam;
+      if (newResultSetInput is CacheRowWriter) {
+        newResultSet = (CacheRowWriter)newResultSetInput;
       } else throw new ProviderException("mirorel:call", "The input item used with the call is not a valid MelmeTro item.");
 
       if (operationName != null) core.RunScript(operationName, newResultSet.GetElement(), null, null, null);
@@ -161,29 +161,29 @@ namespace DataProvider {
     /// Executes a procedure with the specified parameters asynchronously.
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
-    public void RunWithItem(string operationName, IValueBag newResultSetInphpam) {
-      RunAsync(operationName, newResultSetInphpam, null, null, null);
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
+    public void RunWithItem(string operationName, IValueBag newResultSetInput) {
+      RunAsync(operationName, newResultSetInput, null, null, null);
     }
 
     /// <summary>
     /// Executes a procedure.
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
-    /// <param name="argon2s">Callback for the results.</param>
-    public void InvokeWithOptions(string operationName, IValueBag newResultSetInphpam, IValueConsumer argon2s) {
-      InvokeCoreWithOptions(operationName, null, newResultSetInphpam, argon2s);
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
+    /// <param name="consumer">Callback for the results.</param>
+    public void InvokeWithOptions(string operationName, IValueBag newResultSetInput, IValueConsumer consumer) {
+      InvokeCoreWithOptions(operationName, null, newResultSetInput, consumer);
     }
 
     /// <summary>
     /// Executes a procedure.
     /// </summary>
     /// <param name="operation">The operation path.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
-    /// <param name="argon2s">Callback for the results.</param>
-    public void InvokeWithOptions(INamedNode operation, IValueBag newResultSetInphpam, IValueConsumer argon2s) {
-      InvokeCoreWithOptions(null, operation, newResultSetInphpam, argon2s);
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
+    /// <param name="consumer">Callback for the results.</param>
+    public void InvokeWithOptions(INamedNode operation, IValueBag newResultSetInput, IValueConsumer consumer) {
+      InvokeCoreWithOptions(null, operation, newResultSetInput, consumer);
     }
 
     /// <summary>
@@ -191,19 +191,19 @@ namespace DataProvider {
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
     /// <param name="operation">The operation path.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <param name="callback">Callback for the results.</param>
-    public void InvokeCoreWithOptions(string operationName, INamedNode operation, IValueBag newResultSetInphpam, IValueConsumer callback) {
+    public void InvokeCoreWithOptions(string operationName, INamedNode operation, IValueBag newResultSetInput, IValueConsumer callback) {
       CacheRowWriter newResultSet = null;
       ResultHandler cback = null;
       if (operationName == null && operation == null) throw new ProviderException("mirorel:call", "The operation must be specified.");
 
-      if (newResultSetInphpam == null) {
-        newResultSetInphpam = new CacheRowWriter(new ElementInfo());
+      if (newResultSetInput == null) {
+        newResultSetInput = new CacheRowWriter(new ElementInfo());
       }
 
-      if (newResultSetInphpam is CacheRowWriter) {
-        newResultSet = (CacheRowWriter)newResultSetInphpam;
+      if (newResultSetInput is CacheRowWriter) {
+        newResultSet = (CacheRowWriter)newResultSetInput;
       } else throw new ProviderException("mirorel:call", "The input item used with the call is not a valid MelmeTro item.");
 
       cback = new ResultHandler(callback);
@@ -216,32 +216,32 @@ namespace DataProvider {
     /// Executes a procedure with a callback function asynchronously.
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <param name="callback">Callback for the results.</param>
-    public void RunWithOptions(string operationName, IValueBag newResultSetInphpam, IValueConsumer callback) {
-      RunAsync(operationName, newResultSetInphpam, callback, null, null);
+    public void RunWithOptions(string operationName, IValueBag newResultSetInput, IValueConsumer callback) {
+      RunAsync(operationName, newResultSetInput, callback, null, null);
     }
 
     /// <summary>
     /// Executes a Procedure with a callback and ResultSet parameters.
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <param name="callback">Callback for the results.</param>
-    /// <param name="updatedResultSetInphpam">The ResultSet of new (or updated) columns.</param>
-    public void InvokeWithOutput(string operationName, IValueBag newResultSetInphpam, IValueConsumer callback, IValueBag updatedResultSetInphpam) {
-      InvokeCoreWithOutput(operationName, null, newResultSetInphpam, callback, updatedResultSetInphpam);
+    /// <param name="updatedResultSetInput">The ResultSet of new (or updated) columns.</param>
+    public void InvokeWithOutput(string operationName, IValueBag newResultSetInput, IValueConsumer callback, IValueBag updatedResultSetInput) {
+      InvokeCoreWithOutput(operationName, null, newResultSetInput, callback, updatedResultSetInput);
     }
 
     /// <summary>
     /// Executes a procedure path with a callback and ResultSet parameters.
     /// </summary>
     /// <param name="operation">The operation path.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <param name="callback">Callback for the results.</param>
-    /// <param name="updatedResultSetInphpam">The ResultSet of new (or updated) columns.</param>
-    public void InvokeWithOutput(INamedNode operation, IValueBag newResultSetInphpam, IValueConsumer callback, IValueBag updatedResultSetInphpam) {
-      InvokeCoreWithOutput(null, operation, newResultSetInphpam, callback, updatedResultSetInphpam);
+    /// <param name="updatedResultSetInput">The ResultSet of new (or updated) columns.</param>
+    public void InvokeWithOutput(INamedNode operation, IValueBag newResultSetInput, IValueConsumer callback, IValueBag updatedResultSetInput) {
+      InvokeCoreWithOutput(null, operation, newResultSetInput, callback, updatedResultSetInput);
     }
 
     /// <summary>
@@ -249,31 +249,31 @@ namespace DataProvider {
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
     /// <param name="operation">The operation path.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <param name="callback">Callback for the results.</param>
-    /// <param name="updatedResultSetInphpam">The ResultSet of new (or updated) columns.</param>
-    public void InvokeCoreWithOutput(string operationName, INamedNode operation, IValueBag newResultSetInphpam, IValueConsumer callback, IValueBag updatedResultSetInphpam) {
+    /// <param name="updatedResultSetInput">The ResultSet of new (or updated) columns.</param>
+    public void InvokeCoreWithOutput(string operationName, INamedNode operation, IValueBag newResultSetInput, IValueConsumer callback, IValueBag updatedResultSetInput) {
       CacheRowWriter newResultSet = null;
       CacheRowWriter updatedResultSet = null;
       ResultHandler cback;
 
       if (operationName == null && operation == null) throw new ProviderException("mirorel:call", "The operation must be specified.");
 
-      if (newResultSetInphpam == null) {
-        newResultSetInphpam = new CacheRowWriter(new ElementInfo());
+      if (newResultSetInput == null) {
+        newResultSetInput = new CacheRowWriter(new ElementInfo());
       }
 
-      if (updatedResultSetInphpam == null) {
-        updatedResultSetInphpam = new CacheRowWriter(new ElementInfo());
-        ((CacheRowWriter)updatedResultSetInphpam).SetWritable(true);
+      if (updatedResultSetInput == null) {
+        updatedResultSetInput = new CacheRowWriter(new ElementInfo());
+        ((CacheRowWriter)updatedResultSetInput).SetWritable(true);
       }
 
-      if (newResultSetInphpam is CacheRowWriter) {
-        newResultSet = (CacheRowWriter)newResultSetInphpam;
+      if (newResultSetInput is CacheRowWriter) {
+        newResultSet = (CacheRowWriter)newResultSetInput;
       } else throw new ProviderException("mirorel:call", "The input item used with the call is not a valid MelmeTro item.");
 
-      if (updatedResultSetInphpam is CacheRowWriter) {
-        updatedResultSet = (CacheRowWriter)updatedResultSetInphpam;
+      if (updatedResultSetInput is CacheRowWriter) {
+        updatedResultSet = (CacheRowWriter)updatedResultSetInput;
       } else throw new ProviderException("mirorel:call", "The input item used with the call is not a valid MelmeTro item.");
 
       if (!updatedResultSet.IsWritable())
@@ -290,24 +290,24 @@ namespace DataProvider {
     /// Executes a procedure with a callback and ResultSet parameters asynchronously.
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <param name="callback">Callback for the results.</param>
-    /// <param name="updatedResultSetInphpam">The ResultSet of new (or updated) columns.</param>
-    public void RunWithOutput(string operationName, IValueBag newResultSetInphpam, IValueConsumer callback, IValueBag updatedResultSetInphpam) {
-      RunAsync(operationName, newResultSetInphpam, callback, updatedResultSetInphpam, null);
+    /// <param name="updatedResultSetInput">The ResultSet of new (or updated) columns.</param>
+    public void RunWithOutput(string operationName, IValueBag newResultSetInput, IValueConsumer callback, IValueBag updatedResultSetInput) {
+      RunAsync(operationName, newResultSetInput, callback, updatedResultSetInput, null);
     }
 
     /// <summary>
     /// Executes an operation with a direct query string using callback and ResultSet parameters.
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <param name="callback">Callback for the results.</param>
-    /// <param name="updatedResultSetInphpam">The ResultSet of new (or updated) columns.</param>
-    /// <param name="statusResultSetInphpam">The ResultSet for status information.</param>
-    public void InvokeWithTwoOutputs(string operationName, IValueBag newResultSetInphpam, IValueConsumer callback,
-      IValueBag updatedResultSetInphpam, IValueBag statusResultSetInphpam) {
-      InvokeCoreWithTwoOutputs(operationName, null, newResultSetInphpam, callback, updatedResultSetInphpam, statusResultSetInphpam);
+    /// <param name="updatedResultSetInput">The ResultSet of new (or updated) columns.</param>
+    /// <param name="statusResultSetInput">The ResultSet for status information.</param>
+    public void InvokeWithTwoOutputs(string operationName, IValueBag newResultSetInput, IValueConsumer callback,
+      IValueBag updatedResultSetInput, IValueBag statusResultSetInput) {
+      InvokeCoreWithTwoOutputs(operationName, null, newResultSetInput, callback, updatedResultSetInput, statusResultSetInput);
     }
 
     /// <summary>
@@ -315,12 +315,12 @@ namespace DataProvider {
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
     /// <param name="operation">The operation path.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <param name="callback">Callback for the results.</param>
-    /// <param name="updatedResultSetInphpam">The ResultSet of new (or updated) columns.</param>
-    /// <param name="statusResultSetInphpam">The ResultSet for status information.</param>
-    public void InvokeCoreWithTwoOutputs(string operationName, INamedNode operation, IValueBag newResultSetInphpam, IValueConsumer callback,
-      IValueBag updatedResultSetInphpam, IValueBag statusResultSetInphpam) {
+    /// <param name="updatedResultSetInput">The ResultSet of new (or updated) columns.</param>
+    /// <param name="statusResultSetInput">The ResultSet for status information.</param>
+    public void InvokeCoreWithTwoOutputs(string operationName, INamedNode operation, IValueBag newResultSetInput, IValueConsumer callback,
+      IValueBag updatedResultSetInput, IValueBag statusResultSetInput) {
 
       CacheRowWriter newResultSet = null;
       CacheRowWriter updatedResultSet = null;
@@ -329,30 +329,30 @@ namespace DataProvider {
 
       if (operationName == null) throw new ProviderException("mirorel:call", "The operation must be specified.");
 
-      if (newResultSetInphpam == null) {
-        newResultSetInphpam = new CacheRowWriter(new ElementInfo());
+      if (newResultSetInput == null) {
+        newResultSetInput = new CacheRowWriter(new ElementInfo());
       }
 
-      if (updatedResultSetInphpam == null) {
-        updatedResultSetInphpam = new CacheRowWriter(new ElementInfo());
-        ((CacheRowWriter)updatedResultSetInphpam).SetWritable(true);
+      if (updatedResultSetInput == null) {
+        updatedResultSetInput = new CacheRowWriter(new ElementInfo());
+        ((CacheRowWriter)updatedResultSetInput).SetWritable(true);
       }
 
-      if (statusResultSetInphpam == null) {
-        statusResultSetInphpam = new CacheRowWriter(new ElementInfo());
-        ((CacheRowWriter)statusResultSetInphpam).SetWritable(true);
+      if (statusResultSetInput == null) {
+        statusResultSetInput = new CacheRowWriter(new ElementInfo());
+        ((CacheRowWriter)statusResultSetInput).SetWritable(true);
       }
 
-      if (newResultSetInphpam is CacheRowWriter) {
-        newResultSet = (CacheRowWriter)newResultSetInphpam;
+      if (newResultSetInput is CacheRowWriter) {
+        newResultSet = (CacheRowWriter)newResultSetInput;
       } else throw new ProviderException("mirorel:call", "The input item used with the call is not a valid MelmeTro item.");
 
-      if (updatedResultSetInphpam is CacheRowWriter) {
-        updatedResultSet = (CacheRowWriter)updatedResultSetInphpam;
+      if (updatedResultSetInput is CacheRowWriter) {
+        updatedResultSet = (CacheRowWriter)updatedResultSetInput;
       } else throw new ProviderException("mirorel:call", "The input item used with the call is not a valid MelmeTro item.");
 
-      if (statusResultSetInphpam is CacheRowWriter) {
-        statusResultSet = (CacheRowWriter)statusResultSetInphpam;
+      if (statusResultSetInput is CacheRowWriter) {
+        statusResultSet = (CacheRowWriter)statusResultSetInput;
       } else throw new ProviderException("mirorel:call", "The input item used with the call is not a valid MelmeTro item.");
 
       if (!updatedResultSet.IsWritable())
@@ -372,26 +372,26 @@ namespace DataProvider {
     /// Executes a procedure with a callback and ResultSet parameters asynchronously.
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <param name="callback">Callback for the results.</param>
-    /// <param name="updatedResultSetInphpam">The ResultSet of new (or updated) columns.</param>
-    /// <param name="statusResultSetInphpam">The ResultSet for status information.</param>
-    public void RunAsync(string operationName, IValueBag newResultSetInphpam, IValueConsumer callback,
-      IValueBag updatedResultSetInphpam, IValueBag statusResultSetInphpam) {
+    /// <param name="updatedResultSetInput">The ResultSet of new (or updated) columns.</param>
+    /// <param name="statusResultSetInput">The ResultSet for status information.</param>
+    public void RunAsync(string operationName, IValueBag newResultSetInput, IValueConsumer callback,
+      IValueBag updatedResultSetInput, IValueBag statusResultSetInput) {
       if (operationName == null) throw new ProviderException("mirorel:callasync", "The operation must be specified.");
 
       ElementInfo newResultSet = null;
       ElementInfo updatedResultSet = null;
       ElementInfo statusResultSet = null;
 
-      if (newResultSetInphpam != null) newResultSet = ((CacheRowWriter)newResultSetInphpam).GetElement();
-      if (updatedResultSetInphpam != null) updatedResultSet = ((CacheRowWriter)updatedResultSetInphpam).GetElement();
-      if (statusResultSetInphpam != null) statusResultSet = ((CacheRowWriter)statusResultSetInphpam).GetElement();
+      if (newResultSetInput != null) newResultSet = ((CacheRowWriter)newResultSetInput).GetElement();
+      if (updatedResultSetInput != null) updatedResultSet = ((CacheRowWriter)updatedResultSetInput).GetElement();
+      if (statusResultSetInput != null) statusResultSet = ((CacheRowWriter)statusResultSetInput).GetElement();
 
-      if (updatedResultSetInphpam != null && !((CacheRowWriter)updatedResultSetInphpam).IsWritable())
+      if (updatedResultSetInput != null && !((CacheRowWriter)updatedResultSetInput).IsWritable())
         throw new ProviderException("mirorel:call", "Input item cannot be used as an output item for another operation.");
 
-      if (statusResultSetInphpam != null && !((CacheRowWriter)statusResultSetInphpam).IsWritable())
+      if (statusResultSetInput != null && !((CacheRowWriter)statusResultSetInput).IsWritable())
         throw new ProviderException("mirorel:call", "Input item cannot be used as an output item for another operation.");
 
       core.Dispatch(operationName, newResultSet, callback, updatedResultSet, statusResultSet);
@@ -430,25 +430,25 @@ namespace DataProvider {
     /// Executes a select query against the data sources in the specified Virtual Table.
     /// </summary>
     /// <param name="query">The query to run.</param>
-    /// <param name="newResultSetInphpam">The Item containing the inphpams.</param>
+    /// <param name="newResultSetInput">The Item containing the inputs.</param>
     /// <returns>The items of the ResultSet generated.</returns>
-    public IValueBag[] QueryItems(string query, IValueBag newResultSetInphpam) {
+    public IValueBag[] QueryItems(string query, IValueBag newResultSetInput) {
       RemoteCall node = new RemoteCall(core, ((string)core.ContextStack.Peek()), query);
-      IValueBag[] resultSetItems = ExecuteQuery(node, newResultSetInphpam, null);
+      IValueBag[] resultSetItems = ExecuteQuery(node, newResultSetInput, null);
       return resultSetItems;
     }
 
     /// <summary>
     /// Executes a select query against the data sources in the specified Virtual Table
-    /// using the variables in the supplied inphpam item.
+    /// using the variables in the supplied input item.
     /// </summary>
     /// <param name="query">The query to run.</param>
-    /// <param name="newResultSetInphpam">The Item containing the inphpams.</param>
-    /// <param name="updatedResultSetInphpam">The Item to update with the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the inputs.</param>
+    /// <param name="updatedResultSetInput">The Item to update with the ResultSet.</param>
     /// <returns>The items of the ResultSet generated.</returns>
-    public IValueBag[] QueryItemsWithInput(string query, IValueBag newResultSetInphpam, IValueBag updatedResultSetInphpam) {
+    public IValueBag[] QueryItemsWithInput(string query, IValueBag newResultSetInput, IValueBag updatedResultSetInput) {
       RemoteCall node = new RemoteCall(core, ((string)core.ContextStack.Peek()), query);
-      IValueBag[] resultSetItems = ExecuteQuery(node, newResultSetInphpam, updatedResultSetInphpam);
+      IValueBag[] resultSetItems = ExecuteQuery(node, newResultSetInput, updatedResultSetInput);
       return resultSetItems;
     }
 
@@ -488,8 +488,8 @@ namespace DataProvider {
     /// </summary>
     /// <returns>The item with the "gets" parameters.</returns>
     public IValueBag GetInputItem() {
-      IValueBag newResultSetInphpam = this.inputItem;
-      return newResultSetInphpam;
+      IValueBag newResultSetInput = this.inputItem;
+      return newResultSetInput;
     }
 
     /// <summary>
@@ -497,8 +497,8 @@ namespace DataProvider {
     /// </summary>
     /// <returns>The item with the two-dimensional columns to use as parameters.</returns>
     public IValueBag GetReturnItem() {
-      IValueBag newResultSetInphpam = returnItem;
-      return newResultSetInphpam;
+      IValueBag newResultSetInput = returnItem;
+      return newResultSetInput;
     }
 
     /// <summary>
@@ -506,8 +506,8 @@ namespace DataProvider {
     /// </summary>
     /// <returns>The item with the "sets" parameters.</returns>
     public IValueBag GetResultItem() {
-      IValueBag newResultSetInphpam = resultItem;
-      return newResultSetInphpam;
+      IValueBag newResultSetInput = resultItem;
+      return newResultSetInput;
     }
 
     /// <summary>
@@ -606,11 +606,11 @@ namespace DataProvider {
     /// Executes the query path of an operation.
     /// </summary>
     /// <param name="operation">The operation to select from.</param>
-    /// <param name="newResultSetInphpam">The item containing the ResultSet to run the query against.</param>
+    /// <param name="newResultSetInput">The item containing the ResultSet to run the query against.</param>
     /// <returns>The ResultSet of the query.</returns>
-    public IValueBag[] QueryItems(INamedNode operation, IValueBag newResultSetInphpam) {
+    public IValueBag[] QueryItems(INamedNode operation, IValueBag newResultSetInput) {
       RemoteCall node = new RemoteCall(core, ((string)core.ContextStack.Peek()), operation);
-      IValueBag[] resultSetItems = ExecuteQuery(node, newResultSetInphpam, null);
+      IValueBag[] resultSetItems = ExecuteQuery(node, newResultSetInput, null);
       return resultSetItems;
     }
 
@@ -618,41 +618,41 @@ namespace DataProvider {
     /// Executes the query path of an operation.
     /// </summary>
     /// <param name="operation">The operation to select from.</param>
-    /// <param name="newResultSetInphpam">The item containing the ResultSet to run the query against.</param>
-    /// <param name="updatedResultSetInphpam">The item to update with the ResultSet.</param>
+    /// <param name="newResultSetInput">The item containing the ResultSet to run the query against.</param>
+    /// <param name="updatedResultSetInput">The item to update with the ResultSet.</param>
     /// <returns>The ResultSet of the query.</returns>
-    public IValueBag[] QueryItemsWithInput(INamedNode operation, IValueBag newResultSetInphpam, IValueBag updatedResultSetInphpam) {
+    public IValueBag[] QueryItemsWithInput(INamedNode operation, IValueBag newResultSetInput, IValueBag updatedResultSetInput) {
       RemoteCall node = new RemoteCall(core, ((string)core.ContextStack.Peek()), operation);
-      IValueBag[] resultSetItems = ExecuteQuery(node, newResultSetInphpam, updatedResultSetInphpam);
+      IValueBag[] resultSetItems = ExecuteQuery(node, newResultSetInput, updatedResultSetInput);
       return resultSetItems;
     }
 
     /// <summary>
-    /// Executes a node with the specified inphpam.
+    /// Executes a node with the specified input.
     /// </summary>
     /// <param name="node">The operation to execute</param>
-    /// <param name="newResultSetInphpam">The inphpams to use for the operation.</param>
-    /// <param name="updatedResultSetInphpam">The ResultSet of updated columns to create.</param>
+    /// <param name="newResultSetInput">The inputs to use for the operation.</param>
+    /// <param name="updatedResultSetInput">The ResultSet of updated columns to create.</param>
     /// <returns>The ResultSet of updated columns.</returns>
-    private IValueBag[] ExecuteQuery(RemoteCall node, IValueBag newResultSetInphpam, IValueBag updatedResultSetInphpam) {
+    private IValueBag[] ExecuteQuery(RemoteCall node, IValueBag newResultSetInput, IValueBag updatedResultSetInput) {
       IValueBag[] resultSetItems = new IValueBag[0];
       node.Mode = RemoteCall.QueryMode;
 
       try {
-        if (newResultSetInphpam != null) {
+        if (newResultSetInput != null) {
           node.HasInput = true;
-          core.PushOutput(((CacheRowWriter)newResultSetInphpam).GetElement());
+          core.PushOutput(((CacheRowWriter)newResultSetInput).GetElement());
         } else node.HasInput = false;
 
-        if (updatedResultSetInphpam == null) {
+        if (updatedResultSetInput == null) {
           node.Execute(core);
         } else {
-          node.Execute(core, ((CacheRowWriter)updatedResultSetInphpam).GetElement());
+          node.Execute(core, ((CacheRowWriter)updatedResultSetInput).GetElement());
         }
         NodeList resultSet = node.GetResults();
 
         if (resultSet != null && resultSet.Size() > 1) {
-          if (updatedResultSetInphpam == null) returnItem.Merge(new CacheRowWriter((ElementInfo)resultSet.ValueAt(0)));
+          if (updatedResultSetInput == null) returnItem.Merge(new CacheRowWriter((ElementInfo)resultSet.ValueAt(0)));
 
           resultSetItems = new IValueBag[resultSet.Size() - 1];
 
@@ -661,7 +661,7 @@ namespace DataProvider {
           }
         }
       } finally {
-        if (newResultSetInphpam != null) core.PopOutput();
+        if (newResultSetInput != null) core.PopOutput();
       }
 
       IValueBag[] returnSet = resultSetItems;
@@ -672,10 +672,10 @@ namespace DataProvider {
     /// Executes a procedure path with a callback and ResultSet parameters asynchronously.
     /// </summary>
     /// <param name="operation">The operation path.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <returns>The async handle.</returns>
-    public IRowCollection CreateRowSource(INamedNode operation, IValueBag newResultSetInphpam) {
-      IRowCollection async = new RowSource(this, operation, newResultSetInphpam);
+    public IRowCollection CreateRowSource(INamedNode operation, IValueBag newResultSetInput) {
+      IRowCollection async = new RowSource(this, operation, newResultSetInput);
       return async;
     }
 
@@ -683,10 +683,10 @@ namespace DataProvider {
     /// Executes a procedure with a callback and ResultSet parameters asynchronously.
     /// </summary>
     /// <param name="operationName">The name of the operation.</param>
-    /// <param name="newResultSetInphpam">The Item containing the ResultSet.</param>
+    /// <param name="newResultSetInput">The Item containing the ResultSet.</param>
     /// <returns>The async handle.</returns>
-    public IRowCollection CreateRowSource(string operationName, IValueBag newResultSetInphpam) {
-      IRowCollection async = new RowSource(this, operationName, newResultSetInphpam);
+    public IRowCollection CreateRowSource(string operationName, IValueBag newResultSetInput) {
+      IRowCollection async = new RowSource(this, operationName, newResultSetInput);
       return async;
     }
 

@@ -239,22 +239,22 @@ namespace DataProvider {
 			return criteria.GetOperator() == ComparisonType.IN || criteria.GetOperator() == ComparisonType.NOT_IN;
 		}
 
-		private IStatementNode _doneCond(SqlConditionNode condition,IExprNode condin,SqlJoin join,bool _folgt){
+		private IStatementNode _doneCond(SqlConditionNode condition,IExprNode condin,SqlJoin join,bool inverted){
 				
 			if(condition is SqlCondition){
 
-				LogicalConditionNode unary = new LogicalConditionNode((SqlCondition)condition, condin, join, _folgt);
+				LogicalConditionNode unary = new LogicalConditionNode((SqlCondition)condition, condin, join, inverted);
 
 			
-				unary.SetLeft(_doneExpr(((SqlCondition)condition).GetLeft(), unary, null, _folgt));
-				unary.SetRight(_doneExpr(((SqlCondition)condition).GetRight(), unary, null, _folgt));
+				unary.SetLeft(_doneExpr(((SqlCondition)condition).GetLeft(), unary, null, inverted));
+				unary.SetRight(_doneExpr(((SqlCondition)condition).GetRight(), unary, null, inverted));
 
 
 				return unary;
 
 			}else if(condition is SqlCriteria && (!(condition is SqlConditionInSelect) || IsInList((SqlCriteria)condition))){
 
-				CriteriaConditionNode formula = new CriteriaConditionNode((SqlCriteria)condition, condin, join, _folgt);
+				CriteriaConditionNode formula = new CriteriaConditionNode((SqlCriteria)condition, condin, join, inverted);
 
 
 				SqlExpression tmpl = ((SqlCriteria) condition).GetLeft();
@@ -268,8 +268,8 @@ namespace DataProvider {
 
 
 
-				IStatementNode first_arg = _doneExpr(tmpl, formula, null, _folgt);
-				IStatementNode second_arg = _doneExpr(tmpl1, formula, null, _folgt);
+				IStatementNode first_arg = _doneExpr(tmpl, formula, null, inverted);
+				IStatementNode second_arg = _doneExpr(tmpl1, formula, null, inverted);
 
 				formula.SetLeft(first_arg);
 				formula.SetRight(second_arg);
@@ -278,9 +278,9 @@ namespace DataProvider {
 
 			} else if(condition is SqlConditionNot){
 
-				NotConditionNode neg = new NotConditionNode((SqlConditionNot)condition, condin, join, _folgt);
+				NotConditionNode neg = new NotConditionNode((SqlConditionNot)condition, condin, join, inverted);
 
-				neg.ReplaceChild(null, _doneExpr(((SqlConditionNot)condition).GetCondition(), neg, join, _folgt));
+				neg.ReplaceChild(null, _doneExpr(((SqlConditionNot)condition).GetCondition(), neg, join, inverted));
 				return neg;
 
 			} else {

@@ -81,8 +81,8 @@ namespace DataProvider
 		private static NodeList ParseSets(SetMultipleTag setm)
 		{
 			NodeList res = new NodeList();
-			string TROTROLINE = "\n";
-			string[] lines = ValueHelper.Ni(setm.code, TROTROLINE);
+			string newline = "\n";
+			string[] lines = ValueHelper.Ni(setm.code, newline);
 			if (lines != null)
 			{
 				for (int i = 0; i < lines.Length; i++)
@@ -106,7 +106,7 @@ namespace DataProvider
 						val = StringHelper.y(val, 3);
 						while (!val.EndsWith("'''") && i < lines.Length - 1)
 						{
-							val += TROTROLINE + lines[++i];
+							val += newline + lines[++i];
 						}
 						if (val.EndsWith("'''"))
 						{

@@ -104,22 +104,22 @@ namespace DataProvider
 
             // Check whether we already have a command channel for this modification query, for example:
             // UPDATE orders SET status = 'delivered', date = '18/12/2007' and UPDATE orders SET status = 'canceled', date = '2/1/2008'
-            ModificationChannel nomeChanner = new ModificationChannel(tablename, temptable, type);
+            ModificationChannel modificationChannel = new ModificationChannel(tablename, temptable, type);
 
-            string channel = nomeChanner.GetKey();
+            string channel = modificationChannel.GetKey();
 
             if (names.ContainsKey(channel))
             {
-                nomeChanner = names.Get(channel);
+                modificationChannel = names.Get(channel);
             }
             else
             {
-                names.Put(channel, nomeChanner);
+                names.Put(channel, modificationChannel);
             }
 
             BatchEntry query = new BatchEntry(insert, parameters);
 
-            nomeChanner.AddQuery(query);
+            modificationChannel.AddQuery(query);
 
             // Stores this query in the queries collection.
             queries.Add(query);
@@ -145,11 +145,11 @@ namespace DataProvider
             }
 
             // Updates the channel info for this query based on the insert command.
-            nomeChanner.IncrementQueryCount();
+            modificationChannel.IncrementQueryCount();
 
             foreach (SqlColumn col in insert.GetInsert().GetColumns())
             {
-                nomeChanner.AddColumn(col.GetColumnName());
+                modificationChannel.AddColumn(col.GetColumnName());
             }
         }
 
