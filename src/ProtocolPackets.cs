@@ -248,7 +248,7 @@ namespace DataProvider {
         response.ReadHeader(packet);
         int receivedFieldCount = packet.ReadByte();
 
-        if (receivedFieldCount == 255) {
+        if (receivedFieldCount == MySqlErrorPacket.ErrorMarker) {
           // this is an error packet
           errorCode = (short)packet.ReadUInt16();
 
@@ -281,7 +281,7 @@ namespace DataProvider {
       try {
         response.ReadHeader(packet);
         int fieldCount = packet.ReadByte();
-        if (fieldCount == 254) {
+        if (fieldCount == MySqlEofPacket.EofMarker) {
           if (packet.HasRemaining()) {
             errorCode = (short)packet.ReadUInt16();
             sqlState = (short)packet.ReadUInt16();

@@ -486,19 +486,19 @@ namespace DataProvider {
 					parameterCatalog = database;
 					parameterSchema = null;
 				}
-				int direction = 1;
+				int direction = EvdeFen.Sql.SpParameterInfo.PROC_PARAM_TYPE_IN;
 				switch (parameter.GetDirection()) {
 				case 1:
-					direction = 1;
+					direction = EvdeFen.Sql.SpParameterInfo.PROC_PARAM_TYPE_IN;
 					break;
 				case 3:
-					direction = 2;
+					direction = EvdeFen.Sql.SpParameterInfo.PROC_PARAM_TYPE_INOUT;
 					break;
 				case 2:
-					direction = 4;
+					direction = EvdeFen.Sql.SpParameterInfo.PROC_PARAM_TYPE_OUT;
 					break;
 				case 6:
-					direction = 5;
+					direction = EvdeFen.Sql.SpParameterInfo.PROC_PARAM_TYPE_RETURN;
 					break;
 				}
 				int dataType = ProtocolHelper.ToParameterType(parameter.GetTypeCode());
@@ -694,7 +694,7 @@ namespace DataProvider {
 				}
 				return new MySqlStaticResultSet(ok.GetAffectedRows());
 			}
-			if (responseType == 255) {
+			if (responseType == MySqlErrorPacket.ErrorMarker) {
 				MySqlErrorPacket error = ProtocolHelper.ReadErrorPacket(new MemoryByteReader(payload), session.GetCapabilities(), session.GetResponseEncoding());
 				throw new ProviderException("Statement", error.FormatError());
 			}
@@ -709,7 +709,7 @@ namespace DataProvider {
 			try {
 				while (enumerator.MoveNext()) {
 					EvdeFen.Sql.QueryParameter parameter = enumerator.Current;
-					if (parameter.GetDirection() == 1) {
+					if (parameter.GetDirection() == EvdeFen.Sql.QueryParameter.DIR_OUT) {
 						command.AddOutputParameter(parameter.GetName());
 					} else {
 						string value = parameter.GetValueAsString();

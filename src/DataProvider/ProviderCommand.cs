@@ -66,7 +66,7 @@ namespace DataProvider {
 			writer.WriteBytes(session.GetEncoding().GetEncoding().GetBytes(Rewrite(placeholders)));
 			channel.Send(ProtocolHelper.WrapPacket(writer.ToArray(), 0), true);
 			byte[] first = channel.ReadRaw();
-			if (ProtocolHelper.ReadResponseType(first) == 255) {
+			if (ProtocolHelper.ReadResponseType(first) == MySqlErrorPacket.ErrorMarker) {
 				MySqlErrorPacket error = ProtocolHelper.ReadErrorPacket(new MemoryByteReader(first), session.GetCapabilities(), session.GetResponseEncoding());
 				throw new ProviderException("Statement", error.FormatError());
 			}

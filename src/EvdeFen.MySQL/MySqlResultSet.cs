@@ -48,12 +48,12 @@ namespace DataProvider {
         int length = packet == null ? 0 : packet.Length;
         try {
           int packetType = ProtocolPackets.ReadPacketType(packet, length);
-          if (packetType == 254) {
+          if (packetType == MySqlEofPacket.EofMarker) {
             hasMoreResults = true;
             endOfRows = true;
             return false;
           }
-          if (packetType == 255) {
+          if (packetType == MySqlErrorPacket.ErrorMarker) {
             MySqlTableInfo charset = connection.GetEncoding();
             int connectionCode = connection.U();
             MySqlErrorPacket errorPacket = new MySqlErrorPacket();
@@ -209,7 +209,7 @@ namespace DataProvider {
           throw new ProviderException("QueryResult", MySqlErrorInfo.GetExceptionMessage(ex));
         }
       }
-      else if (columnCount == 255) {
+      else if (columnCount == MySqlErrorPacket.ErrorMarker) {
         state = 2;
         MySqlErrorPacket errorPacket = new MySqlErrorPacket();
         try {

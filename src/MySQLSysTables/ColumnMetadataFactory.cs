@@ -110,16 +110,16 @@ namespace DataProvider {
                                      System.String paramType, System.String typeName, System.String columnSize, System.String scale,
                                      System.String description, int index)
         {
-            int colType = 0;
+            int colType = SpParameterInfo.PROC_PARAM_TYPE_UNKNOWN;
             if (paramType != null) {
                 if (StringHelper.i(paramType, "IN") || StringHelper.i(paramType, "INPUT")) {
-                    colType = 1;
+                    colType = SpParameterInfo.PROC_PARAM_TYPE_IN;
                 } else if (StringHelper.i(paramType, "OUT") || StringHelper.i(paramType, "OUTPUT")) {
-                    colType = 4;
+                    colType = SpParameterInfo.PROC_PARAM_TYPE_OUT;
                 } else if (StringHelper.i(paramType, "INOUT")) {
-                    colType = 2;
+                    colType = SpParameterInfo.PROC_PARAM_TYPE_INOUT;
                 } else {
-                    colType = 0;
+                    colType = SpParameterInfo.PROC_PARAM_TYPE_UNKNOWN;
                 }
             }
             if (ValueHelper.IsNullOrEmpty(typeName))

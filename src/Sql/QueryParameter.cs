@@ -19,12 +19,12 @@ namespace EvdeFen.Sql
 		private string[] _preferredDateFormats = null;
 
 		public QueryParameter(string name, object value)
-			: this(name, 16, 0, value)
+			: this(name, 16, DIR_IN, value)
 		{
 		}
 
 		public QueryParameter(string name, int dataType, object value)
-			: this(name, dataType, 0, value)
+			: this(name, dataType, DIR_IN, value)
 		{
 		}
 

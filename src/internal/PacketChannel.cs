@@ -222,8 +222,8 @@ namespace DataProvider {
          while (true) {
             byte[] p = ReadRaw();
             list.Add(p);
-            int type = p.Length > 4 ? p[4] : 0xFF;
-            if (type == 0xFF || type == 0xFB) break;
+            int type = p.Length > 4 ? p[4] : MySqlErrorPacket.ErrorMarker;
+            if (type == MySqlErrorPacket.ErrorMarker || type == 0xFB) break;
             if (type == 0) {
                if ((ProtocolHelper.ReadOkStatus(p) & 8) != 0) continue;
                break;
@@ -234,8 +234,8 @@ namespace DataProvider {
             while (true) {
                byte[] r = ReadRaw();
                list.Add(r);
-               if (r[4] == 0xFF) break;
-               if (r[4] == 0xFE && r.Length < 13) {
+               if (r[4] == MySqlErrorPacket.ErrorMarker) break;
+               if (r[4] == MySqlEofPacket.EofMarker && r.Length < 13) {
                   more = r.Length >= 9 && ((r[7] | r[8] << 8) & 8) != 0;
                   break;
                }

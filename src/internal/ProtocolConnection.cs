@@ -275,7 +275,7 @@ namespace DataProvider {
             int initialLength = initialData.Length;
             prv_traceLogger.Log(5, "Handshake", "Initial handshake packet is received.");
 
-            if (initialData.Length > 5 && initialData[4] == 255) {
+            if (initialData.Length > 5 && initialData[4] == MySqlErrorPacket.ErrorMarker) {
                MySqlErrorPacket error = ProtocolHelper.ReadErrorPacket(new MemoryByteReader(initialData),
                                            prv_connectionContext.GetCapabilities(), MySqlCharset.Latin1Encoding);
                prv_traceLogger.Log(5, "Handshake", error.GetDetail());
@@ -315,7 +315,7 @@ namespace DataProvider {
 
             if (responseType == 0) {
                prv_traceLogger.Log(5, "Handshake", "Handshake OK.");
-            } else if (responseType == 255) {
+            } else if (responseType == MySqlErrorPacket.ErrorMarker) {
                MySqlErrorPacket error = new MySqlErrorPacket();
                ProtocolPackets.ReadStmtPrepareOk(responseData, responseLength, prv_connectionContext.GetCapabilities(),
                                                  prv_connectionContext.GetEncoding(), error);
