@@ -145,7 +145,7 @@ namespace DataProvider { using EvdeFen.Sql;
 		public override void AddNextPageWatcher (INextPageWatcher watcher) { }
 
 		public override bool Previous () {
-			ErrorFactory3.A ("CacheResultSet", "Moving previous is not supported by current cursor.", new object [] { });
+			ErrorFactory3.Create ("CacheResultSet", "Moving previous is not supported by current cursor.", new object [] { });
 			return false;
 		}
 
@@ -163,7 +163,7 @@ namespace DataProvider { using EvdeFen.Sql;
 
 		public override bool Absolute (int row) {
 			throw new ProviderException ("CacheResultSet", 
-				ErrorFactory3.W ("Moving absolute is not supported by current cursor.", new object [0]));
+				ErrorFactory3.Format ("Moving absolute is not supported by current cursor.", new object [0]));
 		}
 
 		public override int GetPosition () {

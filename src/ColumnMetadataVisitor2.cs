@@ -13,7 +13,7 @@ namespace DataProvider { using EvdeFen.Sql;
 			ApplyMetadata (colToVisit, Schema);
 
 			if (colToVisit.GetMetadata () == null) {
-				throw ErrorFactory3.A ("MetadataSchemaMgr", "Unrecognized column [{0}] in query for table [{1}].", 
+				throw ErrorFactory3.Create ("MetadataSchemaMgr", "Unrecognized column [{0}] in query for table [{1}].", 
 							new Object [] {colToVisit.GetColumnName (), ""});
 			}
 		}

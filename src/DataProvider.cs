@@ -136,7 +136,7 @@ namespace DataProvider
 			while (names.MoveNext())
 			{
 				string name = (string)names.GetCurrent();
-				headers.Add(new System.Collections.Generic.KeyValuePair<string, string>(name, (string)requestHeaders.U(name)));
+				headers.Add(new System.Collections.Generic.KeyValuePair<string, string>(name, (string)requestHeaders.Get(name)));
 			}
 			responseData = connection.Send(method, url, headers, postData, contentType);
 			responseText = Encoding.GetEncoding(charset).GetString(responseData);
@@ -198,23 +198,23 @@ namespace DataProvider
 			string kerberosToken = settings.GetValue("kerberostoken");
 			if (!ValueHelper.IsNullOrEmpty(authScheme))
 			{
-				if (StringHelper.i(authScheme, "basic"))
+				if (StringHelper.EqualsIgnoreCase(authScheme, "basic"))
 				{
 					connection.p(HttpAuthSchemes.Basic);
 				}
-				else if (StringHelper.i(authScheme, "digest"))
+				else if (StringHelper.EqualsIgnoreCase(authScheme, "digest"))
 				{
 					connection.p(HttpAuthSchemes.Digest);
 				}
-				else if (StringHelper.i(authScheme, "none"))
+				else if (StringHelper.EqualsIgnoreCase(authScheme, "none"))
 				{
 					connection.p(HttpAuthSchemes.None);
 				}
-				else if (StringHelper.i(authScheme, "ntlm"))
+				else if (StringHelper.EqualsIgnoreCase(authScheme, "ntlm"))
 				{
 					connection.p(HttpAuthSchemes.Ntlm);
 				}
-				else if (StringHelper.i(authScheme, "negotiate"))
+				else if (StringHelper.EqualsIgnoreCase(authScheme, "negotiate"))
 				{
 					connection.p(HttpAuthSchemes.Negotiate);
 				}
@@ -281,7 +281,7 @@ namespace DataProvider
 				{
 					string name = settings.GetValue("header:name", index);
 					string value = settings.GetValue("header:value", index);
-					requestHeaders.e(name, value);
+					requestHeaders.Put(name, value);
 				}
 			}
 		}
@@ -308,7 +308,7 @@ namespace DataProvider
 			}
 			if (!ValueHelper.IsNullOrEmpty(proxyServer) && !proxyAuto.Equals("true"))
 			{
-				proxyPort = ValueHelper.A(settings.GetValue("proxy_port"), 0);
+				proxyPort = ValueHelper.ToInt(settings.GetValue("proxy_port"), 0);
 				proxyUser = settings.GetValue("proxy_user");
 				proxyPassword = settings.GetValue("proxy_password");
 				proxyAuthToken = settings.GetValue("proxy_authtoken");
@@ -324,27 +324,27 @@ namespace DataProvider
 				connection.a(proxyServer, proxyPort);
 				if (!ValueHelper.IsNullOrEmpty(proxyAuthScheme))
 				{
-					if (StringHelper.i(proxyAuthScheme, "basic"))
+					if (StringHelper.EqualsIgnoreCase(proxyAuthScheme, "basic"))
 					{
 						connection.Z(ProxyAuthSchemes.Basic);
 					}
-					else if (StringHelper.i(proxyAuthScheme, "digest"))
+					else if (StringHelper.EqualsIgnoreCase(proxyAuthScheme, "digest"))
 					{
 						connection.Z(ProxyAuthSchemes.Digest);
 					}
-					else if (StringHelper.i(proxyAuthScheme, "proprietary"))
+					else if (StringHelper.EqualsIgnoreCase(proxyAuthScheme, "proprietary"))
 					{
 						connection.Z(ProxyAuthSchemes.Proprietary);
 					}
-					else if (StringHelper.i(proxyAuthScheme, "none"))
+					else if (StringHelper.EqualsIgnoreCase(proxyAuthScheme, "none"))
 					{
 						connection.Z(ProxyAuthSchemes.None);
 					}
-					else if (StringHelper.i(proxyAuthScheme, "ntlm"))
+					else if (StringHelper.EqualsIgnoreCase(proxyAuthScheme, "ntlm"))
 					{
 						connection.Z(ProxyAuthSchemes.Ntlm);
 					}
-					else if (StringHelper.i(proxyAuthScheme, "negotiate"))
+					else if (StringHelper.EqualsIgnoreCase(proxyAuthScheme, "negotiate"))
 					{
 						connection.Z(ProxyAuthSchemes.Negotiate);
 					}
@@ -361,19 +361,19 @@ namespace DataProvider
 				{
 					connection.dv("ProxyAuthorization=" + proxyAuthToken);
 				}
-				if (StringHelper.i(proxySslType, "auto"))
+				if (StringHelper.EqualsIgnoreCase(proxySslType, "auto"))
 				{
 					connection.di(ProxySslTypes.Automatic);
 				}
-				else if (StringHelper.i(proxySslType, "always"))
+				else if (StringHelper.EqualsIgnoreCase(proxySslType, "always"))
 				{
 					connection.di(ProxySslTypes.Always);
 				}
-				else if (StringHelper.i(proxySslType, "never"))
+				else if (StringHelper.EqualsIgnoreCase(proxySslType, "never"))
 				{
 					connection.di(ProxySslTypes.Never);
 				}
-				else if (StringHelper.i(proxySslType, "tunnel"))
+				else if (StringHelper.EqualsIgnoreCase(proxySslType, "tunnel"))
 				{
 					connection.di(ProxySslTypes.Tunnel);
 				}
@@ -390,7 +390,7 @@ namespace DataProvider
 			string firewallServer = settings.GetValue("firewall_server");
 			if (!ValueHelper.IsNullOrEmpty(firewallServer))
 			{
-				int firewallPort = ValueHelper.A(settings.GetValue("firewall_port"), 0);
+				int firewallPort = ValueHelper.ToInt(settings.GetValue("firewall_port"), 0);
 				string firewallUser = settings.GetValue("firewall_user");
 				string firewallPassword = settings.GetValue("firewall_password");
 				string firewallType = ValueHelper.H(settings.GetValue("firewall_type"), "");
@@ -402,19 +402,19 @@ namespace DataProvider
 					connection.K(firewallUser);
 					connection.J(firewallPassword);
 				}
-				if (StringHelper.i(firewallType, "none"))
+				if (StringHelper.EqualsIgnoreCase(firewallType, "none"))
 				{
 					connection.q(FirewallTypes.None);
 				}
-				else if (StringHelper.i(firewallType, "tunnel"))
+				else if (StringHelper.EqualsIgnoreCase(firewallType, "tunnel"))
 				{
 					connection.q(FirewallTypes.Tunnel);
 				}
-				else if (StringHelper.i(firewallType, "socks4"))
+				else if (StringHelper.EqualsIgnoreCase(firewallType, "socks4"))
 				{
 					connection.q(FirewallTypes.Socks4);
 				}
-				else if (StringHelper.i(firewallType, "socks5"))
+				else if (StringHelper.EqualsIgnoreCase(firewallType, "socks5"))
 				{
 					connection.q(FirewallTypes.Socks5);
 				}
@@ -431,7 +431,7 @@ namespace DataProvider
 			if (!ValueHelper.IsNullOrEmpty(settings.GetValue("verbosity")))
 			{
 				logFile = settings.GetValue("logfile");
-				verbosity = ValueHelper.A(settings.GetValue("verbosity"), 1);
+				verbosity = ValueHelper.ToInt(settings.GetValue("verbosity"), 1);
 				hideRequestFromLog = ValueHelper.ToBool(settings.GetValue("hiderequestfromlogfile"), false);
 				connectionId = settings.GetValue("connectionid");
 			}
@@ -479,11 +479,11 @@ namespace DataProvider
 				for (int index = 0; index < cookieKeys.Length; index++)
 				{
 					string cookieKey = cookieKeys[index];
-					connection.e(StringHelper.y(cookieKey, 7), settings.GetValue(cookieKey));
+					connection.e(StringHelper.Substring(cookieKey, 7), settings.GetValue(cookieKey));
 				}
 			}
 			ReadHeaders(settings);
-			connection.dp(ValueHelper.A(settings.GetValue("timeout"), 60));
+			connection.dp(ValueHelper.ToInt(settings.GetValue("timeout"), 60));
 			ConfigureProxy(settings);
 			ConfigureFirewall(settings);
 			ConfigureAdvanced(settings);
@@ -549,7 +549,7 @@ namespace DataProvider
 
 			public void ReportHeader(string name, int code, string value)
 			{
-				owner.responseHeaders.e(name, value);
+				owner.responseHeaders.Put(name, value);
 				if (owner.writeSink != null)
 				{
 					owner.writeSink.ReportHeader(name, code, value);
@@ -638,22 +638,22 @@ namespace DataProvider
 				}
 				if (owner.responseCookies.ContainsKey(name))
 				{
-					if (owner.responseCookies.U(name) is NodeList)
+					if (owner.responseCookies.Get(name) is NodeList)
 					{
-						((NodeList)owner.responseCookies.U(name)).Add(cookie);
+						((NodeList)owner.responseCookies.Get(name)).Add(cookie);
 					}
 					else
 					{
 						NodeList cookies = new NodeList();
-						cookies.Add((string)owner.responseCookies.U(name));
+						cookies.Add((string)owner.responseCookies.Get(name));
 						cookies.Add(cookie);
 						owner.responseCookies.p(name);
-						owner.responseCookies.e(name, cookies);
+						owner.responseCookies.Put(name, cookies);
 					}
 				}
 				else
 				{
-					owner.responseCookies.e(name, cookie);
+					owner.responseCookies.Put(name, cookie);
 				}
 				TouchPool();
 			}
@@ -827,11 +827,11 @@ namespace DataProvider
 				}
 				Certificate certificate = new Certificate();
 				certificate.U(serverCert);
-				if (StringHelper.i(expected, certificate.h()))
+				if (StringHelper.EqualsIgnoreCase(expected, certificate.h()))
 				{
 					accepted = true;
 				}
-				else if (StringHelper.i(expected, certificate.m()))
+				else if (StringHelper.EqualsIgnoreCase(expected, certificate.m()))
 				{
 					accepted = true;
 				}
@@ -841,11 +841,11 @@ namespace DataProvider
 					publicKey = publicKey.Replace("\r\nRSA\r\nPUBLIC\r\n", " RSA PUBLIC ");
 					if (publicKey.StartsWith("\r"))
 					{
-						publicKey = StringHelper.y(publicKey, 1);
+						publicKey = StringHelper.Substring(publicKey, 1);
 					}
 					if (publicKey.StartsWith("\n"))
 					{
-						publicKey = StringHelper.y(publicKey, 1);
+						publicKey = StringHelper.Substring(publicKey, 1);
 					}
 					if (!publicKey.EndsWith("\r\n"))
 					{
@@ -862,11 +862,11 @@ namespace DataProvider
 					pem = pem.Replace("\r\nCERTIFICATE", " CERTIFICATE");
 					if (pem.StartsWith("\r"))
 					{
-						pem = StringHelper.y(pem, 1);
+						pem = StringHelper.Substring(pem, 1);
 					}
 					if (pem.StartsWith("\n"))
 					{
-						pem = StringHelper.y(pem, 1);
+						pem = StringHelper.Substring(pem, 1);
 					}
 					if (!pem.EndsWith("\r\n"))
 					{

@@ -52,7 +52,7 @@ namespace DataProvider {
 
 		protected internal virtual TypedHashtable<string, ColumnInfoCollection> BuildTableMap (string catalogName, string schemaName, string tableName, ExpressionList<EvdeFen.Sql.SqlJoin> sqlJoins) {
 			TypedHashtable<string, ColumnInfoCollection> schemas = new TypedHashtable<string, ColumnInfoCollection>();
-			if ((StringHelper.i(tableName, "DUAL"))) {
+			if ((StringHelper.EqualsIgnoreCase(tableName, "DUAL"))) {
 				schemas.Put( tableName.ToLower(), GetDummyColumns( catalogName, schemaName, tableName.ToLower() ) );
 			}
 

@@ -32,7 +32,7 @@ namespace System.Data.CData.MySQL
 		{
 			if (!open)
 			{
-				throw new InvalidOperationException(ErrorFactory3.W ("Transaction has already been committed or is not pending"));
+				throw new InvalidOperationException(ErrorFactory3.Format ("Transaction has already been committed or is not pending"));
 			}
 
 			if (connection != null)
@@ -47,7 +47,7 @@ namespace System.Data.CData.MySQL
 		{
 			if (!open)
 			{
-				throw new InvalidOperationException(ErrorFactory3.W ("Transaction has already been committed or is not pending"));
+				throw new InvalidOperationException(ErrorFactory3.Format ("Transaction has already been committed or is not pending"));
 			}
 
 			if (connection != null)

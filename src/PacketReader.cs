@@ -170,7 +170,7 @@ namespace DataProvider
 						if (b2 != 0)
 						{
 							isTerminator = false;
-							buf.kG(new byte[i]);
+							buf.Write(new byte[i]);
 							b = b2;
 							break;
 						}
@@ -182,7 +182,7 @@ namespace DataProvider
 					}
 				}
 
-				buf.kG(new byte[] { (byte)b });
+				buf.Write(new byte[] { (byte)b });
 			}
 
 			try

@@ -279,7 +279,7 @@ namespace DataProvider { using EvdeFen.Sql;
 			} catch (Exception) {
 				Reset ();
 
-				throw ErrorFactory3.A ("ConnectionException",
+				throw ErrorFactory3.Create ("ConnectionException",
 					"Unable to establish a connection. The following drivers are supported with QueryCache: [{0}].",
 					new Object [] {"Community.CsharpSqlite.SQLiteClient.SqliteConnection"});
 			}

@@ -25,7 +25,7 @@ namespace DataProvider
             if ((z1) || (z2))
             {
                 HeaderCollection x1 = new HeaderCollection();
-                x1.e("Verb","GETAUTOCOMMIT");
+                x1.Put("Verb","GETAUTOCOMMIT");
                 string x2 = ValueHelper.W(Connection.GetDataPath(), a);
                 ExpressionList<IValueBag> x3=RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
 
@@ -62,8 +62,8 @@ namespace DataProvider
             if ((z1) || (z2))
             {
                 HeaderCollection x1 = new HeaderCollection();
-                x1.e("Verb","SETAUTOCOMMIT");
-                x1.e("AutoCommit", aCommit ? "true" : "false");
+                x1.Put("Verb","SETAUTOCOMMIT");
+                x1.Put("AutoCommit", aCommit ? "true" : "false");
                 string x2 = ValueHelper.W(Connection.GetDataPath(), a);
                 RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
             }
@@ -86,7 +86,7 @@ namespace DataProvider
             if ((z1) || (z2))
             {
                 HeaderCollection x1 = new HeaderCollection();
-                x1.e("Verb","BEGIN");
+                x1.Put("Verb","BEGIN");
                 string x2 = ValueHelper.W(Connection.GetDataPath(), a);
                 RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
             }
@@ -109,7 +109,7 @@ namespace DataProvider
             if ((z1) || (z2))
             {
                 HeaderCollection x1 = new HeaderCollection();
-                x1.e("Verb","COMMIT");
+                x1.Put("Verb","COMMIT");
                 string x2 = ValueHelper.W(Connection.GetDataPath(), a);
                 RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
             }
@@ -132,7 +132,7 @@ namespace DataProvider
             if ((z1) || (z2))
             {
                 HeaderCollection x1 = new HeaderCollection();
-                x1.e("Verb","ROLLBACK");
+                x1.Put("Verb","ROLLBACK");
                 string x2 = ValueHelper.W(Connection.GetDataPath(), a);
                 RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
             }
@@ -168,26 +168,26 @@ namespace DataProvider
             if ((z1) || (z2))
             {
                 HeaderCollection x1 = new HeaderCollection();
-                x1.e("Verb","SETISOLATIONLEVEL");
+                x1.Put("Verb","SETISOLATIONLEVEL");
                 switch (aIsoLevel)
                 {
                     case 4096:
-                        x1.e("IsolationLevel", "READ COMMITTED");
+                        x1.Put("IsolationLevel", "READ COMMITTED");
                         break;
                     case 256:
-                        x1.e("IsolationLevel", "READ UNCOMMITTED");
+                        x1.Put("IsolationLevel", "READ UNCOMMITTED");
                         break;
                     case 65536:
-                        x1.e("IsolationLevel", "REPEATABLE READ");
+                        x1.Put("IsolationLevel", "REPEATABLE READ");
                         break;
                     case 1048576:
-                        x1.e("IsolationLevel", "SERIALIZABLE");
+                        x1.Put("IsolationLevel", "SERIALIZABLE");
                         break;
                     case -1:
-                        x1.e("IsolationLevel", "REPEATABLE READ");
+                        x1.Put("IsolationLevel", "REPEATABLE READ");
                         break;
                     default:        
-                        throw new ProviderException("ConnectionException", ErrorFactory3.W("Feature is not supported.", ""));
+                        throw new ProviderException("ConnectionException", ErrorFactory3.Format("Feature is not supported.", ""));
                 }
                 string x2 = ValueHelper.W(Connection.GetDataPath(), a);
                 RunQuery(null, null, 0, x2, x1, 0, AuthTrigger.Metadata);
@@ -236,7 +236,7 @@ namespace DataProvider
             }
             else if (InnerAccess == null)
             {
-                throw ErrorFactory3.A("ConnectionException", "Invalid object name '{0}'.", b);
+                throw ErrorFactory3.Create("ConnectionException", "Invalid object name '{0}'.", b);
             }
 
             return list.ToTypedArray(typeof(string));
@@ -265,7 +265,7 @@ namespace DataProvider
                 HeaderCollection d = new HeaderCollection();
                 if (aCatalog != null)
                 {
-                    d.e("BaseCatalogName", aCatalog);
+                    d.Put("BaseCatalogName", aCatalog);
                 }
 
                 ExpressionList<IValueBag> e = RunQuery(null, null, 0, c, d, 0, AuthTrigger.Scripted);
@@ -285,7 +285,7 @@ namespace DataProvider
             }
             else if (InnerAccess == null)
             {
-                throw ErrorFactory3.A("ConnectionException", "Invalid object name '{0}'.", b);
+                throw ErrorFactory3.Create("ConnectionException", "Invalid object name '{0}'.", b);
             }
 
             return list.ToTypedArray(typeof(SchemaInfo));
@@ -356,11 +356,11 @@ namespace DataProvider
 
                 if (aCatalog != null)
                 {
-                    f.e("BaseCatalogName", aCatalog);
+                    f.Put("BaseCatalogName", aCatalog);
                 }
                 if (aSchema != null)
                 {
-                    f.e("BaseSchemaName", aSchema);
+                    f.Put("BaseSchemaName", aSchema);
                 }
                 d = RunQuery(null, null, 0, c, f, 0, AuthTrigger.Metadata);
 
@@ -378,8 +378,8 @@ namespace DataProvider
                             entryType = "PROCEDURE";
                         string entryDescription = entry.GetValue("Description");
 
-                        bool isCatalog = (aCatalog == null) || (catalog == null) || StringHelper.i(aCatalog, catalog);
-                        bool isSchema = (aSchema == null) || (schema == null) || StringHelper.i(aSchema, schema);
+                        bool isCatalog = (aCatalog == null) || (catalog == null) || StringHelper.EqualsIgnoreCase(aCatalog, catalog);
+                        bool isSchema = (aSchema == null) || (schema == null) || StringHelper.EqualsIgnoreCase(aSchema, schema);
                         if ((isCatalog) && (isSchema))
                         {
                             list.Add(new SpInfo(GetCatalogOrDefault(catalog), GetSchemaOrDefault(schema), entryName, entryType, entryDescription, null));
@@ -410,14 +410,14 @@ namespace DataProvider
                 IValueBag d1 = OptionsFactory.CreateDefaultRow();
                 d1.Set("description", "Stored procedure listing from sys script.");
                 string com= ValueHelper.W(Connection.GetDataPath(), b);
-                d.e("ProcedureName",aSpName);
+                d.Put("ProcedureName",aSpName);
                 if (aCatalog != null)
                 {
-                    d.e("BaseCatalogName", aCatalog);
+                    d.Put("BaseCatalogName", aCatalog);
                 }
                 if (aSchema != null)
                 {
-                    d.e("BaseSchemaName", aSchema);
+                    d.Put("BaseSchemaName", aSchema);
                 }
                 ExpressionList<IValueBag> ol = RunQuery(null, null, 0, com, d, 0, AuthTrigger.Metadata);
                 int z2=0;
@@ -503,7 +503,7 @@ namespace DataProvider
                 if ((ValueHelper.U(src)) || (this.GetSqlDialect().y(System.IO.Path.GetFileName(src))))
                 {
                     HeaderCollection vars = new CommandBuilder(Connection).BuildParameters(statement, cType, parameters);
-                    vars.e("Table", tableName);
+                    vars.Put("Table", tableName);
 
                     rs = ExecuteStatement(query, parameters, queryOptions, src, vars);
                 }
@@ -536,7 +536,7 @@ namespace DataProvider
             }
             else
             {
-                throw ErrorFactory3.A("600", "This provider does not support testing connections.");
+                throw ErrorFactory3.Create("600", "This provider does not support testing connections.");
             }
             
         }
@@ -717,15 +717,15 @@ namespace DataProvider
             {
                 string c = ValueHelper.W(Connection.GetDataPath(), b);
                 HeaderCollection d = new HeaderCollection();
-                d.e("TableName",table);
+                d.Put("TableName",table);
 
                 if (catalog != null)
                 {
-                    d.e("BaseCatalogName", catalog);
+                    d.Put("BaseCatalogName", catalog);
                 }
                 if (schema != null)
                 {
-                    d.e("BaseSchemaName", schema);
+                    d.Put("BaseSchemaName", schema);
                 }
 
                 if (entries.GetCount() == 0)
@@ -759,11 +759,11 @@ namespace DataProvider
                 HeaderCollection d = new HeaderCollection();
                 if (catalog != null)
                 {
-                    d.e("BaseCatalogName", catalog);
+                    d.Put("BaseCatalogName", catalog);
                 }
                 if (schema != null)
                 {
-                    d.e("BaseSchemaName", schema);
+                    d.Put("BaseSchemaName", schema);
                 }
 
                 ExpressionList<IValueBag> entries = null;
@@ -785,8 +785,8 @@ namespace DataProvider
                         string entryDescription = entry.GetValue("Description");
                         bool isHidden = ValueHelper.ToBool(entry.GetValue("IsHidden"),false);
 
-                        bool IsCatalog = (catalog == null) || (catalogEntry == null) || StringHelper.i(catalog, catalogEntry);
-                        bool IsSchema = (schema == null) || (schemaEntry == null) || StringHelper.i(schema, schemaEntry);
+                        bool IsCatalog = (catalog == null) || (catalogEntry == null) || StringHelper.EqualsIgnoreCase(catalog, catalogEntry);
+                        bool IsSchema = (schema == null) || (schemaEntry == null) || StringHelper.EqualsIgnoreCase(schema, schemaEntry);
 
                         if ((IsCatalog) && (IsSchema))
                         {
@@ -818,15 +818,15 @@ namespace DataProvider
             SqlCreateTableStatement create = query.GetCreateTable();
 
             HeaderCollection var = new HeaderCollection();
-            var.e("table", create.GetTableName());
-            var.e("query", query.GetOriginal());
+            var.Put("table", create.GetTableName());
+            var.Put("query", query.GetOriginal());
 
             if (!MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.SupportDDL))
             {
                 string methods = LoadMetadata(file, true).GetItem(0).GetValue("info:methods");
                 if ((methods == null) || (!methods.ToLower().Contains("post")))
                 {
-                    throw ErrorFactory3.A("ExecuteException", "The query cannot be executed: [CREATE TABLE] is not supported.");
+                    throw ErrorFactory3.Create("ExecuteException", "The query cannot be executed: [CREATE TABLE] is not supported.");
                 }
                 TableInfoList matches = Connection.ListTables(null, null, create.GetTableName());
                 if (matches.Count() > 0)
@@ -837,7 +837,7 @@ namespace DataProvider
                     }
                     else
                     {
-                        throw ErrorFactory3.A("ExecuteException", "The table [{0}] already exists.", create.GetTableName());
+                        throw ErrorFactory3.Create("ExecuteException", "The table [{0}] already exists.", create.GetTableName());
                     }
                 }
             }
@@ -862,8 +862,8 @@ namespace DataProvider
             SqlDropStatement drop = query.GetDrop();
 
             HeaderCollection var = new HeaderCollection();
-            var.e("table", drop.GetTableName());
-            var.e("query", query.GetOriginal());
+            var.Put("table", drop.GetTableName());
+            var.Put("query", query.GetOriginal());
 
             if (!MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.SupportDDL))
             {
@@ -871,7 +871,7 @@ namespace DataProvider
 
                 if ((methods == null) || (!methods.ToLower().Contains("delete")))
                 {
-                    throw ErrorFactory3.A("ExecuteException", "The query cannot be executed: [DROP TABLE] is not supported.");
+                    throw ErrorFactory3.Create("ExecuteException", "The query cannot be executed: [DROP TABLE] is not supported.");
                 }
 
                 SqlTable table = drop.GetTable();
@@ -884,7 +884,7 @@ namespace DataProvider
                     }
                     else
                     {
-                        throw ErrorFactory3.A("ExecuteException", "The table [{0}] does not exist.", drop.GetTableName());
+                        throw ErrorFactory3.Create("ExecuteException", "The table [{0}] does not exist.", drop.GetTableName());
                     }
                 }
             }
@@ -904,7 +904,7 @@ namespace DataProvider
                 string name = names[i];
                 if (aWhere.GetValue(name,0) != null)
                 {
-                    map.e(name, aWhere.GetValue(name, 0));
+                    map.Put(name, aWhere.GetValue(name, 0));
                 }
             }
 

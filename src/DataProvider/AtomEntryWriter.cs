@@ -10,7 +10,7 @@ namespace DataProvider
 			{
 				this.WriteFeedFooter();
 			}
-			flag = (this.Operation != null && this.Operation.arf.h() > 0);
+			flag = (this.Operation != null && this.Operation.arf.GetCount() > 0);
 			if (!flag)
 			{
 				this.SetStatusCode(204);
@@ -49,18 +49,18 @@ namespace DataProvider
 			{
 				string text = "\"Internal" + this.ContainerName + "Schema." + this.EntitySetName + "Output\"";
 				this.Output.Append(ODataWriterBase.Indent1 + "<element m:type=" + text + ">\r\n");
-				bool flag = this.Operation.arf.h() != 1 || !((FormatOptions)this.Operation.arf.B(0)).alias.Equals("*");
+				bool flag = this.Operation.arf.GetCount() != 1 || !((FormatOptions)this.Operation.arf.GetItem(0)).alias.Equals("*");
 				if (!flag)
 				{
 					NodeList nodes = f.B("*");
 					int num2 = 0;
 					while (true)
 					{
-						if (num2 >= nodes.h())
+						if (num2 >= nodes.GetCount())
 						{
 							break;
 						}
-						string text2 = (string)nodes.B(num2);
+						string text2 = (string)nodes.GetItem(num2);
 						flag = text2.EndsWith("@type");
 						if (!flag)
 						{
@@ -83,9 +83,9 @@ namespace DataProvider
 				else
 				{
 					int num2 = 0;
-					while (num2 < this.Operation.arf.h())
+					while (num2 < this.Operation.arf.GetCount())
 					{
-						FormatOptions options = (FormatOptions)this.Operation.arf.B(num2);
+						FormatOptions options = (FormatOptions)this.Operation.arf.GetItem(num2);
 						string k = options.alias;
 						string text3 = f.d(k);
 						flag = text3 != null;

@@ -403,7 +403,7 @@ namespace DataProvider {
                                 if (ValueHelper.IsNullOrEmpty(name)) {
                                     name = tableNamePattern;
                                 }
-                                if (ti == null && name != null && ValueHelper.g(name, tableNamePattern)) {
+                                if (ti == null && name != null && ValueHelper.EqualsIgnoreCase(name, tableNamePattern)) {
                                     ti = info;
                                 }
                                 if (cacheManager.RetrieveColumns(name) == null) {
@@ -421,7 +421,7 @@ namespace DataProvider {
                     }
 
                     if (ti == null || ti.Length <= 0) {
-                        throw ErrorFactory3.A("ConnectionException", "Unable to retrieve columns for table [{0}].", tableNamePattern);
+                        throw ErrorFactory3.Create("ConnectionException", "Unable to retrieve columns for table [{0}].", tableNamePattern);
                     }
 
                     long end = SystemUtil.UnixTimeMillis();
@@ -644,7 +644,7 @@ namespace DataProvider {
 				String reference = column.GetReference();
 				bool defaultValue1 = ValueHelper.IsNullOrEmpty(reference);
 				if (!defaultValue1 && reference.IndexOf('.') == -1) {
-					throw ErrorFactory3.A("ConnectionException", "Reference [{0}] does not contain table name and column name.", reference);
+					throw ErrorFactory3.Create("ConnectionException", "Reference [{0}] does not contain table name and column name.", reference);
 				}
 				if (defaultValue || !defaultValue1) {
 					targetCols.Add(column);
@@ -742,7 +742,7 @@ namespace DataProvider {
 		 */
 		public int GetIntProperty(String a, int f) {
 		    try {
-		        return ValueHelper.A(GetConnectionProperty(a), f);
+		        return ValueHelper.ToInt(GetConnectionProperty(a), f);
 		    } catch(ProviderException){
 		        return f;
 		    }
@@ -880,7 +880,7 @@ namespace DataProvider {
                     if (mode == MySqlConnectionContext.EnhancedSql) dataAccess = new DataAccessNode(dataAccess);
                 }
                 String initiateOAuth = GetConnectionProperty("initiateoauth");
-                if (!ValueHelper.IsNullOrEmpty(initiateOAuth) && !StringHelper.i(initiateOAuth, "OFF")) dataAccess = new OAuthConnection(dataAccess);
+                if (!ValueHelper.IsNullOrEmpty(initiateOAuth) && !StringHelper.EqualsIgnoreCase(initiateOAuth, "OFF")) dataAccess = new OAuthConnection(dataAccess);
                 dataAccess.SetConnection(this);
             }
             return dataAccess;
@@ -980,7 +980,7 @@ namespace DataProvider {
 
 		internal String GetDataPath() {
 			String schema = ResolveSchema();
-			if (schema == null || StringHelper.i(schema, "MySQL")) { // no schema or schema not valid
+			if (schema == null || StringHelper.EqualsIgnoreCase(schema, "MySQL")) { // no schema or schema not valid
 				return GetLocation();
 			} else {
 				return ValueHelper.W(GetLocation(), schema);
@@ -1009,7 +1009,7 @@ namespace DataProvider {
 			try {
 				String property = GetConnectionProperty("Verbosity");
 				if (property != null && !property.Equals("")) {
-					ver = ValueHelper.A(GetConnectionProperty("Verbosity"), 1);
+					ver = ValueHelper.ToInt(GetConnectionProperty("Verbosity"), 1);
 				}
 			} catch(ProviderException){
 				ver = 1;
@@ -1050,7 +1050,7 @@ namespace DataProvider {
 		    NodeEnumerator names = t.S();
 			while (names.MoveNext()) {
 				String key = (String)names.GetCurrent();
-				StoreConnectionProperty(key, (String)t.U(key));
+				StoreConnectionProperty(key, (String)t.Get(key));
 			}
 		}
 
@@ -1071,8 +1071,8 @@ namespace DataProvider {
 				keys.Add(key);
 			}
 			keys.Sort();
-			for (int i = 0; i < keys.h(); i++) {
-				String key = (String)keys.L(i);
+			for (int i = 0; i < keys.GetCount(); i++) {
+				String key = (String)keys.GetItem(i);
 				String val = properties.Get(key);
 				if (val.Equals("") || key.Equals("connectionobject")) {
 					continue;
@@ -1090,7 +1090,7 @@ namespace DataProvider {
 					val = ValueHelper.NH(key, val);
 				}
 				val = "\"" + val.Replace("\"", "\"\"") + "\"";
-				if (b.T() > 0) {
+				if (b.GetLength() > 0) {
 					b.Append(";");
 				}
 				b.Append(ValueHelper.Format("{0}={1}", key, val));
@@ -1140,7 +1140,7 @@ namespace DataProvider {
 					// we have to handle wild cards because the user could return
 					// many tables. Always filter by name so caller doesn't have to
 					// also check.
-					if (k != null && !StringHelper.i(k, ti.GetTableName())) {
+					if (k != null && !StringHelper.EqualsIgnoreCase(k, ti.GetTableName())) {
 						continue;
 					}
 					rows.Add(ti);
@@ -1191,7 +1191,7 @@ namespace DataProvider {
 					// we have to handle wild cards because the user could return
 					// many sps. Always filter by name so caller doesn't have to
 					// also check.
-					if (k != null && !StringHelper.i(k, ti.GetProcedureName())) {
+					if (k != null && !StringHelper.EqualsIgnoreCase(k, ti.GetProcedureName())) {
 						continue;
 					}
 					rows.Add(ti);
@@ -1254,7 +1254,7 @@ namespace DataProvider {
 			if (!ValueHelper.IsNullOrEmpty(location)) {
 				String path = ValueHelper.i(location);
 				if (!ValueHelper.U(path)) {
-					throw ErrorFactory3.A("ConnectionException", "The file or the folder provided in the connection string does not exist. Location: {0}", location);
+					throw ErrorFactory3.Create("ConnectionException", "The file or the folder provided in the connection string does not exist. Location: {0}", location);
 				}
 			}
 		}
@@ -1279,7 +1279,7 @@ namespace DataProvider {
 					int max = int.Parse(maxConnections);
 					ConnectionPool.SetMaxConnections(max);
 				} catch (Exception) {
-					throw ErrorFactory3.A("ConnectionException", "The MaxConnections property requires an integer value.");
+					throw ErrorFactory3.Create("ConnectionException", "The MaxConnections property requires an integer value.");
 				}
 			}
 			ApplyCustomFunctionSetting();
@@ -1297,9 +1297,9 @@ namespace DataProvider {
 		        // handle the catalog, schema properties
 		        String cat = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.CatalogProperty);
 		        String sch = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.SchemaProperty);
-		        if(!ValueHelper.IsNullOrEmpty(cat) && ValueHelper.g(property, cat)) {
+		        if(!ValueHelper.IsNullOrEmpty(cat) && ValueHelper.EqualsIgnoreCase(property, cat)) {
 		            properties.Put("catalog",f);
-		        } else if(!ValueHelper.IsNullOrEmpty(sch) && ValueHelper.g(property, sch)) {
+		        } else if(!ValueHelper.IsNullOrEmpty(sch) && ValueHelper.EqualsIgnoreCase(property, sch)) {
 		            properties.Put("schema",f);
 		        }
 		        properties.Put(property, f);
@@ -1322,13 +1322,13 @@ namespace DataProvider {
 					flag = 0;
 				} else if (k.StartsWith("%") && k.EndsWith("%")) {
 					flag = 4;
-					k = StringHelper.N(k, 1, k.Length - 1);
+					k = StringHelper.Substring(k, 1, k.Length - 1);
 				} else if (k.EndsWith("%")) {
 					flag = 2;
-					k = StringHelper.N(k, 0, k.Length - 1);
+					k = StringHelper.Substring(k, 0, k.Length - 1);
 				} else if (k.StartsWith("%")) {
 					flag = 3;
-					k = StringHelper.y(k, 1);
+					k = StringHelper.Substring(k, 1);
 				} else {
 					flag = 1;
 					postName = k;
@@ -1369,7 +1369,7 @@ namespace DataProvider {
 				if (logfile != null && logfile.Length > 0) {
 				    if (progressSink != null) {
 						StoreConnectionProperty("logfile", logfile);
-						int sinkVerbosity = ValueHelper.A(GetConnectionProperty("Verbosity"), 3);
+						int sinkVerbosity = ValueHelper.ToInt(GetConnectionProperty("Verbosity"), 3);
 						if (sinkVerbosity < 3) {
 							sinkVerbosity = 3;
 						}
@@ -1419,7 +1419,7 @@ namespace DataProvider {
 			}
 			ScriptFile f = new ScriptFile(runtimeSettings);
 			if (!f.B()) {
-				throw ErrorFactory3.A("ConnectionException", "Loading runtime settings failed. The file specified does not exist. File: {0}.", runtimeSettings);
+				throw ErrorFactory3.Create("ConnectionException", "Loading runtime settings failed. The file specified does not exist. File: {0}.", runtimeSettings);
 			}
 			String value = ValueHelper.F(runtimeSettings);
 			int idx = 0;
@@ -1434,12 +1434,12 @@ namespace DataProvider {
 					break;
 				}
 			}
-			value = StringHelper.N(value, idx, lastIdx + 1).Replace("\r\n", "\n").Replace("\n", ";");
+			value = StringHelper.Substring(value, idx, lastIdx + 1).Replace("\r\n", "\n").Replace("\n", ";");
 			HeaderCollection p = SqlUtilities.ParseKeyValues(value);
 		    NodeEnumerator names = p.S();
 			while (names.MoveNext()) {
 				String key = (String) names.GetCurrent();
-				StoreConnectionProperty(key, (String)p.U(key));
+				StoreConnectionProperty(key, (String)p.Get(key));
 			}
 		}
 

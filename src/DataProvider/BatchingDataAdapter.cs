@@ -509,7 +509,7 @@ namespace DataProvider
 				{
 
 
-					throw ErrorFactory3.A("DataException", "The column [{0}] does not exist", new object[]
+					throw ErrorFactory3.Create("DataException", "The column [{0}] does not exist", new object[]
 					{
 						columnName
 					});
@@ -586,7 +586,7 @@ namespace DataProvider
 			bool res = !(values == null);
 			if (!(res))
 			{
-				throw new ArgumentNullException(ErrorFactory3.W("DataReader values are null.", new object[0]));
+				throw new ArgumentNullException(ErrorFactory3.Format("DataReader values are null.", new object[0]));
 			}
 			this.EnsureReadable();
 
@@ -934,7 +934,7 @@ namespace DataProvider
 			bool res = !(buffer == null);
 			if (!(res))
 			{
-				throw new ArgumentNullException(ErrorFactory3.W("DataReader buffer is null.", new object[0]));
+				throw new ArgumentNullException(ErrorFactory3.Format("DataReader buffer is null.", new object[0]));
 			}
 
 			string fieldValue = this.GetString(ordinal);

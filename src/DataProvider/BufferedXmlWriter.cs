@@ -23,7 +23,7 @@ namespace DataProvider
 			this.xmlWriter.B("CheckPendingException=false");
 			this.xmlWriter.An(xml);
 
-			bool succeeded = this.errors.T() == 0;
+			bool succeeded = this.errors.GetLength() == 0;
 			return succeeded;
 		}
 
@@ -36,7 +36,7 @@ namespace DataProvider
 
 			string currentPath = this.path.ToString();
 			foreach (string element in ignoredElements){
-				if (StringHelper.i(element, currentPath)){
+				if (StringHelper.EqualsIgnoreCase(element, currentPath)){
 					this.isRecording = true;
 					break;
 				}
@@ -66,7 +66,7 @@ namespace DataProvider
 				}
 			}
 
-			int length = this.path.T() - (name.Length + 1);
+			int length = this.path.GetLength() - (name.Length + 1);
 			this.path.SetLength(length);
 
 			return;
@@ -144,7 +144,7 @@ namespace DataProvider
 			int colon = name.IndexOf(':');
 			string result;
 			if (colon > -1){
-				result = StringHelper.y(name, colon + 1);
+				result = StringHelper.Substring(name, colon + 1);
 			}else{
 				result = name;
 			}

@@ -259,7 +259,7 @@ namespace DataProvider {
 
       // check primary keys to ensure they exist before hitting the data source.
       if (primaryKeys.GetCount() <= 0) {
-        throw ErrorFactory3.A("QueryException", "Primary keys are required to update cached rows.");
+        throw ErrorFactory3.Create("QueryException", "Primary keys are required to update cached rows.");
       }
 
       // no columns to set, so only select the row.
@@ -361,7 +361,7 @@ namespace DataProvider {
       }
 
       if (isFirstParameter) {
-        throw ErrorFactory3.A("QueryException", "Primary keys are required to update cached rows.");
+        throw ErrorFactory3.Create("QueryException", "Primary keys are required to update cached rows.");
       }
 
       return builder.ToString();

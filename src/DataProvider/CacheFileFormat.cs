@@ -23,16 +23,16 @@ namespace DataProvider
         public static void h(CacheStream stream, NodeList fieldNames, string table)
         {
             string sql = "CREATE TABLE IF NOT EXISTS " + Quote(table) + " (";
-            for (int i = 0; i < fieldNames.h(); i++) sql += (i > 0 ? ", " : "") + Quote((string)fieldNames.L(i)) + " TEXT";
+            for (int i = 0; i < fieldNames.GetCount(); i++) sql += (i > 0 ? ", " : "") + Quote((string)fieldNames.GetItem(i)) + " TEXT";
             stream.Run(sql + ")");
         }
 
         public static string L(string table, NodeList fieldNames)
         {
             string names = "", values = "";
-            for (int i = 0; i < fieldNames.h(); i++)
+            for (int i = 0; i < fieldNames.GetCount(); i++)
             {
-                names += (i > 0 ? ", " : "") + Quote((string)fieldNames.L(i));
+                names += (i > 0 ? ", " : "") + Quote((string)fieldNames.GetItem(i));
                 values += (i > 0 ? ", " : "") + "@p" + i;
             }
             return "INSERT INTO " + Quote(table) + " (" + names + ") VALUES (" + values + ")";

@@ -40,7 +40,7 @@ namespace DataProvider
         }
         public static void WriteCacheFile(ScriptContext context, NodeList rows, string fileName, string section)
         {
-            if (fileName == null || fileName.Length <= 0 || rows == null || rows.h() < 1)
+            if (fileName == null || fileName.Length <= 0 || rows == null || rows.GetCount() < 1)
                 return;
             CacheStream csv_conn = null;
             try
@@ -52,7 +52,7 @@ namespace DataProvider
                     CacheFileFormat.M(csv_conn, "meta");
                     CacheFileFormat.M(csv_conn, "data");
                     CacheFileFormat.M(csv_conn, "namespace");
-                    CacheFileStore.WriteMeta(csv_conn, (ElementInfo)rows.L(0));
+                    CacheFileStore.WriteMeta(csv_conn, (ElementInfo)rows.GetItem(0));
                     CacheFileStore.WriteRows(csv_conn, rows, null);
                 }
                 else
@@ -176,7 +176,7 @@ namespace DataProvider
         private static void WriteNamespaces(CacheStream stream, ElementInfo record, string type)
         {
             NodeList fieldNames = CacheFileStore.GetNamespaceFields();
-            if (fieldNames == null || fieldNames.h() <= 0)
+            if (fieldNames == null || fieldNames.GetCount() <= 0)
             {
                 return;
             }
@@ -193,7 +193,7 @@ namespace DataProvider
                 while (prefixEnum.MoveNext())
                 {
                     string prefix = (string)prefixEnum.GetCurrent();
-                    string xnamespace = (string)prefixes.U(prefix);
+                    string xnamespace = (string)prefixes.Get(prefix);
                     stream.y((string)type);
                     stream.y((string)prefix);
                     stream.y((string)xnamespace);
@@ -208,11 +208,11 @@ namespace DataProvider
         private static void WriteRows(CacheStream stream, NodeList rows, string section)
         {
             string name = (section == null || section.Length == 0) ? "data" : (string)section;
-            if (rows == null || rows.h() < 2)
+            if (rows == null || rows.GetCount() < 2)
                 return;
-            ElementInfo row = (ElementInfo)rows.L(1);
+            ElementInfo row = (ElementInfo)rows.GetItem(1);
             NodeList fieldNames = CacheFileStore.GetNameList(row);
-            if (fieldNames == null || fieldNames.h() <= 0)
+            if (fieldNames == null || fieldNames.GetCount() <= 0)
             {
                 return;
             }
@@ -225,9 +225,9 @@ namespace DataProvider
                 }
                 string stmt = CacheFileFormat.L(name, fieldNames);
                 stream.F(stmt);
-                for (int i = 1; i < rows.h(); i++)
+                for (int i = 1; i < rows.GetCount(); i++)
                 {
-                    CacheFileStore.WriteValues(stream, (ElementInfo)rows.L(i), fieldNames);
+                    CacheFileStore.WriteValues(stream, (ElementInfo)rows.GetItem(i), fieldNames);
                     stream.o();
                 }
             }
@@ -239,7 +239,7 @@ namespace DataProvider
         private static void WriteMeta(CacheStream stream, ElementInfo meta)
         {
             NodeList fieldNames = CacheFileStore.GetNameList(meta);
-            if (fieldNames == null || fieldNames.h() <= 0)
+            if (fieldNames == null || fieldNames.GetCount() <= 0)
             {
                 return;
             }
@@ -287,12 +287,12 @@ namespace DataProvider
         public static NodeList ExpandDuplicateNames(ElementInfo record, bool expand)
         {
             NodeList fieldNames = record.B((string)null);
-            for (int i = 0; expand == true && i < fieldNames.h(); i++)
+            for (int i = 0; expand == true && i < fieldNames.GetCount(); i++)
             {
                 try
                 {
                     string field;
-                    field = (string)fieldNames.B(i);
+                    field = (string)fieldNames.GetItem(i);
                     int mc = record.m(field);
                     if (mc > 1)
                     {
@@ -323,9 +323,9 @@ namespace DataProvider
         }
         public static void WriteJoined(CacheStream stream, ElementInfo record, NodeList fieldNames, string separator)
         {
-            for (int i = 0; i < fieldNames.h(); i++)
+            for (int i = 0; i < fieldNames.GetCount(); i++)
             {
-                string field = (string)fieldNames.L(i);
+                string field = (string)fieldNames.GetItem(i);
                 int count = record.m(field);
                 string value = "";
                 if (count <= 1)

@@ -21,7 +21,7 @@ namespace DataProvider {
         protected internal override IResultSet Execute() {
             var i = this.Context.GetSchemaCache();
             if (i.ActiveDatabase == null) {
-                throw ErrorFactory3.A("ExecutionException", "Cannot execute command: Cache has not been configured.",
+                throw ErrorFactory3.Create("ExecutionException", "Cannot execute command: Cache has not been configured.",
                     new object [0]);
             }
 
@@ -74,7 +74,7 @@ namespace DataProvider {
                                 y = m.GetSqlTypeName(16, 65535, -1, -1);
                             }
 
-                            if (q.T() > 0) {
+                            if (q.GetLength() > 0) {
                                 q.Append(", ");
                             }
 

@@ -120,8 +120,8 @@ namespace DataProvider
     	    {
         	    string providerName = this.GetCacheProvider();
         	    string cacheConnection = GetCacheConnectionString();
-        	    if (!StringHelper.i(providerName, "Community.CsharpSqlite.SQLiteClient.SqliteConnection") && ValueHelper.IsNullOrEmpty(cacheConnection))
-                throw ErrorFactory3.A("ConnectionException", "The Cache Connection property was not set.", new object[0]);
+        	    if (!StringHelper.EqualsIgnoreCase(providerName, "Community.CsharpSqlite.SQLiteClient.SqliteConnection") && ValueHelper.IsNullOrEmpty(cacheConnection))
+                throw ErrorFactory3.Create("ConnectionException", "The Cache Connection property was not set.", new object[0]);
         	    if (!ValueHelper.IsNullOrEmpty(cacheConnection))
         	    {
             	    ActiveDatabase = this.CreateDatabase();
@@ -153,7 +153,7 @@ namespace DataProvider
             	          {
                 	          string message = "Temp database failed to close. Error: " + ValueHelper.GetErrorMessage(error);
                 		        connection.WriteLog(message, 3);
-                		        throw new System.Exception(ErrorFactory3.W("Temp database creation failed. Error: {0}", new object[] { ValueHelper.GetErrorMessage(error) }));
+                		        throw new System.Exception(ErrorFactory3.Format("Temp database creation failed. Error: {0}", new object[] { ValueHelper.GetErrorMessage(error) }));
                     	  }
         	          connection.WriteLog("Temp database closed successfully.", 3);
         	      }
@@ -171,7 +171,7 @@ namespace DataProvider
       			      }
       			      catch (System.Exception ex)
       			      {
-           					throw ErrorFactory3.A("CacheException", "The metadata used for additional design-time integration could not be loaded.", 
+           					throw ErrorFactory3.Create("CacheException", "The metadata used for additional design-time integration could not be loaded.", 
       				          new object[]{ex.Message});
                 }
        		    }
@@ -191,7 +191,7 @@ namespace DataProvider
       			      }
       			      catch (System.Exception ex)
       			      {
-         					throw ErrorFactory3.A("CacheException", "The metadata used for additional design-time integration could not be loaded.", 
+         					throw ErrorFactory3.Create("CacheException", "The metadata used for additional design-time integration could not be loaded.", 
       				        new object[]{ex.Message});
                 }
        		    }
@@ -289,7 +289,7 @@ namespace DataProvider
               	      queryCacheLimit = int.Parse(pi);
     		            }
     		            catch (System.Exception){
-              	      throw ErrorFactory3.A("ConnectionException", "The QueryCache property requires a numeric value.", new object[0]);
+              	      throw ErrorFactory3.Create("ConnectionException", "The QueryCache property requires a numeric value.", new object[0]);
           	      }
           	      if (queryCacheLimit > 0)
           	      {
@@ -309,7 +309,7 @@ namespace DataProvider
               	      schemaCacheDuration = int.Parse(pi);
     		            }
     		            catch (System.Exception){
-              	      throw ErrorFactory3.A("ConnectionException", "The SchemaCacheDuration property requires an integer value.", new object[0]);
+              	      throw ErrorFactory3.Create("ConnectionException", "The SchemaCacheDuration property requires an integer value.", new object[0]);
           	      }
       	      }
     	    }
@@ -322,7 +322,7 @@ namespace DataProvider
     	        {
               if (statement.GetTransactionId() == null || statement.GetTransactionId().Length <= 0)
               {
-                  throw ErrorFactory3.A("ExecutionException", "Transaction Id was missing.", new object[0]);
+                  throw ErrorFactory3.Create("ExecutionException", "Transaction Id was missing.", new object[0]);
               }
     	        }
       	      if (statement.GetTransactionId() != null && statement.GetTransactionId().Length > 0)
@@ -331,7 +331,7 @@ namespace DataProvider
           	      {
               	      if (transactions.ContainsKey(statement.GetTransactionId().ToUpper()))
               	      {
-                  	      throw ErrorFactory3.A("ExecutionException", "Transaction [{0}] is already open.", new object[]{statement.GetTransactionId()});
+                  	      throw ErrorFactory3.Create("ExecutionException", "Transaction [{0}] is already open.", new object[]{statement.GetTransactionId()});
               	      }
                       DatabaseCache transactionDatabase = manager.CreateDatabase();
                       transactions.Put(statement.GetTransactionId().ToUpper(), transactionDatabase);
@@ -345,7 +345,7 @@ namespace DataProvider
                       database = transactions.Get(statement.GetTransactionId().ToUpper());
               	      if (database == null)
               	      {
-                  	      throw ErrorFactory3.A("ExecutionException", "The transaction [{0}] does not exist.", new object[]{statement.GetTransactionId()});
+                  	      throw ErrorFactory3.Create("ExecutionException", "The transaction [{0}] does not exist.", new object[]{statement.GetTransactionId()});
               	      }
               	      if (statement.GetCommitTransaction())
               	      {
@@ -421,7 +421,7 @@ namespace DataProvider
             	        }
                 	    rowCount++;
         	        }
-        	       if (errors.T() > 0) throw new System.Exception(errors.ToString());
+        	       if (errors.GetLength() > 0) throw new System.Exception(errors.ToString());
             	   success = false;
             	   r = rowCount;
     	        }
@@ -701,47 +701,47 @@ namespace DataProvider
           		    string[] options = StringHelper.m(cacheOptions, ",");
           		    foreach (string option in options)
           		    {
-              		    if (StringHelper.i(option, "AutoCommit"))
+              		    if (StringHelper.EqualsIgnoreCase(option, "AutoCommit"))
               		    {
                   		    result.SetTracingEnabled(true);
               		    }
-              		    else if (StringHelper.i(option, "AutoTruncateStrings"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "AutoTruncateStrings"))
               		    {
                   		    result.SetLocked(true);
               		    }
-              		    else if (StringHelper.i(option, "AlterSchema"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "AlterSchema"))
               		    {
                   		    result.SetReadOnly(true);
               		    }
-              		    else if (StringHelper.i(option, "WithTruncate"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "WithTruncate"))
               		    {
                   		    result.SetPooled(true);
               		    }
-              		    else if (StringHelper.i(option, "DropExisting"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "DropExisting"))
               		    {
                   		    result.SetLoaded(true);
               		    }
-              		    else if (StringHelper.i(option, "EnforcePrimaryKeys"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "EnforcePrimaryKeys"))
               		    {
                   		    result.SetCacheEnabled(true);
               		    }
-              		    else if (StringHelper.i(option, "ReplaceInvalidDatesWithNull"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "ReplaceInvalidDatesWithNull"))
               		    {
                   		    result.SetForceReload(true);
               		    }
-              		    else if (StringHelper.i(option, "StoresUppercaseIdentifiers"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "StoresUppercaseIdentifiers"))
               		    {
                   		    result.SetInitialized(true);
               		    }
-              		    else if (StringHelper.i(option, "StoresLowercaseIdentifiers"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "StoresLowercaseIdentifiers"))
               		    {
                   		    result.SetDirty(true);
               		    }
-              		    else if (StringHelper.i(option, "ContinueOnError"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "ContinueOnError"))
               		    {
                   		    result.SetShared(true);
               		    }
-              		    else if (StringHelper.i(option, "TEMP") || StringHelper.i(option, "TEMPORARY"))
+              		    else if (StringHelper.EqualsIgnoreCase(option, "TEMP") || StringHelper.EqualsIgnoreCase(option, "TEMPORARY"))
               		    {
                   		    result.SetLazy(true);
               		    }
@@ -896,27 +896,27 @@ namespace DataProvider
       	      {
       		        return h;
       	      }
-      	      if (StringHelper.i(v, "MySQL"))
+      	      if (StringHelper.EqualsIgnoreCase(v, "MySQL"))
       	      {
           		    return CacheDbType.MySQL;
       	      }
-      	      if (StringHelper.i(v, "SQLServer"))
+      	      if (StringHelper.EqualsIgnoreCase(v, "SQLServer"))
       	      {
           		    return CacheDbType.SQLServer;
       	      }
-      	      if (StringHelper.i(v, "Oracle"))
+      	      if (StringHelper.EqualsIgnoreCase(v, "Oracle"))
       	      {
           		    return CacheDbType.Oracle;
       	      }
-      	      if (StringHelper.i(v, "PostgreSQL"))
+      	      if (StringHelper.EqualsIgnoreCase(v, "PostgreSQL"))
       	      {
           		    return CacheDbType.PostgreSQL;
       	      }
-      	      if (StringHelper.i(v, "Generic"))
+      	      if (StringHelper.EqualsIgnoreCase(v, "Generic"))
       	      {
           		    return CacheDbType.Generic;
       	      }
-      	      throw ErrorFactory3.A("ConnectionException", "The value for Cache DB Type was not recognized: [{0}]. Possible values are 'MySQL', 'SQLServer', 'Oracle', and 'Generic'.", 
+      	      throw ErrorFactory3.Create("ConnectionException", "The value for Cache DB Type was not recognized: [{0}]. Possible values are 'MySQL', 'SQLServer', 'Oracle', and 'Generic'.", 
       		        new object[]{v});
     	    }
     	    

@@ -51,7 +51,7 @@ namespace DataProvider {
       this.BufferDeleted = MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(DbOptions.ReplicationGetDeletedBuffer, true);
 
       if (cachedColumns == null) {
-        throw ErrorFactory3.A("ReplicationException", "Replication is not currently supported for this data source.");
+        throw ErrorFactory3.Create("ReplicationException", "Replication is not currently supported for this data source.");
       }
 
       if (query.GetReplicate().GetAlterSchema()) {
@@ -88,7 +88,7 @@ namespace DataProvider {
       // replicate min function
       MinFunction = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.ReplicationMinFunction, null);
 
-      this.IntervalMinutes = ValueHelper.A(this.Connection.GetConnectionProperty("ReplicateInterval"), 180);
+      this.IntervalMinutes = ValueHelper.ToInt(this.Connection.GetConnectionProperty("ReplicateInterval"), 180);
 
       this.SelectColumns = new SqlTextBuilder();
       if (query.GetReplicate().GetCacheStatement() == null) {
@@ -166,7 +166,7 @@ namespace DataProvider {
     // gets the maximum last modified date from the table.
     public DateTimeValue GetMaxCacheDate() {
       // * check not allowed for last modified time, so skip all configurations related to that
-      if (StringHelper.i(TimeColumn, "*")) {
+      if (StringHelper.EqualsIgnoreCase(TimeColumn, "*")) {
         return null;
       }
 
@@ -221,7 +221,7 @@ namespace DataProvider {
     // gets the minimum last modified date from the source table.
     public DateTimeValue GetMinCacheDate() {
       // * check not allowed for last modified time, so skip all configurations related to that
-      if (StringHelper.i(TimeColumn, "*")) {
+      if (StringHelper.EqualsIgnoreCase(TimeColumn, "*")) {
         return null;
       }
 
@@ -382,7 +382,7 @@ namespace DataProvider {
       hasCheckColumn = schema.ContainsName(TimeColumn);
 
       // we check to see if the datasource allows last modified time in query processing.
-      if (!StringHelper.i(TimeColumn, "*")) {
+      if (!StringHelper.EqualsIgnoreCase(TimeColumn, "*")) {
 
         // fails early with a more informative exception.
         CheckQuery(hasCheckColumn);
@@ -400,7 +400,7 @@ namespace DataProvider {
                 minimumTime = DateTimeValue.q(starting);
               }
               catch (System.Exception) {
-                throw ErrorFactory3.A("ReplicationException", "Failed to parse ReplicateStartDate.");
+                throw ErrorFactory3.Create("ReplicationException", "Failed to parse ReplicateStartDate.");
               }
             }
           }

@@ -21,14 +21,14 @@ namespace DataProvider {
             }
 
             if (g == null) {
-                throw ErrorFactory3.A("ExecutionException", "Cannot execute command: Cache has not been configured.", new object [0]);
+                throw ErrorFactory3.Create("ExecutionException", "Cannot execute command: Cache has not been configured.", new object [0]);
             }
 
             var b = (SqlCacheStatement) a.GetStatement();
             if (b.GetCacheStatement() == null) {
                 var c = b.IsRenameStatement() || b.IsTransactionStatement();
                 if (c == false) {
-                    throw ErrorFactory3.A("ExecutionException", "Invalid query [{0}].", new object [1] {(object) this.Query.GetOriginal()});
+                    throw ErrorFactory3.Create("ExecutionException", "Invalid query [{0}].", new object [1] {(object) this.Query.GetOriginal()});
                 }
             }
 
@@ -42,7 +42,7 @@ namespace DataProvider {
                 return e;
             }
 
-            throw ErrorFactory3.A("CacheStatement", "Unsupported cache query: {0}", new object [1] {(object) StatementBase.CreateSqlBuilder().Build(b.GetCacheStatement())});
+            throw ErrorFactory3.Create("CacheStatement", "Unsupported cache query: {0}", new object [1] {(object) StatementBase.CreateSqlBuilder().Build(b.GetCacheStatement())});
         }
 
         protected internal override IResultSet ProcessResultSet(IResultSet a) {

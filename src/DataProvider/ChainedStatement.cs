@@ -20,7 +20,7 @@ namespace DataProvider
             bool flag = current == null;
             if (flag)
             {
-                throw new ProviderException("EvdeFenStatement", ErrorFactory3.W("No statement to execute.", new object[0]));
+                throw new ProviderException("EvdeFenStatement", ErrorFactory3.Format("No statement to execute.", new object[0]));
             }
             IResultSet resultSet = current.ExecuteQuery2(base.Parameters);
             this.results = new MultipleResultSet(this, resultSet);

@@ -203,13 +203,13 @@ internal class CsvDataAccess : IDataAccess, IDataNode {
 	  if(ValueHelper.IsNullOrEmpty(delimiter)) {
 		  delimiter = ",";
 	  }
-    if(StringHelper.i(delimiter, "tab")) {
+    if(StringHelper.EqualsIgnoreCase(delimiter, "tab")) {
 		  delimiter = "\t";
 	  }
-    if(StringHelper.i(delimiter, "semicolon")) {
+    if(StringHelper.EqualsIgnoreCase(delimiter, "semicolon")) {
 		  delimiter = ";";
 	  }
-    if(StringHelper.i(delimiter, "comma")) {
+    if(StringHelper.EqualsIgnoreCase(delimiter, "comma")) {
 		  delimiter = ",";
 	  }
 	  this.__delimiter = delimiter;

@@ -26,7 +26,7 @@ namespace DataProvider {
             try {
                 byte[] bt = ByteConverter.U(buffer.ToString());
                 if (rt.Writer != null) {
-                    rt.Writer.kG(bt);
+                    rt.Writer.Write(bt);
                     rt.Writer.kt();
                 }
                 buffer = new SqlTextBuilder();

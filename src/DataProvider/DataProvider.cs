@@ -42,7 +42,7 @@ namespace DataProvider {
 
             NodeList nodeVector = this.theParser.e();
 
-            if ( nodeVector != null && nodeVector.h() > 0 )
+            if ( nodeVector != null && nodeVector.GetCount() > 0 )
                 CompilePhase = 1;
 
             if ( CompilePhase == 0 )
@@ -65,17 +65,17 @@ namespace DataProvider {
                 {
                     reqUserScriptletNode = new AttributeValue( val , this.theParser );
                 }
-                else if ( StringHelper.i(key,"role") )
+                else if ( StringHelper.EqualsIgnoreCase(key,"role") )
                 {
                     reqRoleScriptletNode = new AttributeValue( val, this.theParser );
                 }
-                else if ( StringHelper.i(key,"authtoken") )
+                else if ( StringHelper.EqualsIgnoreCase(key,"authtoken") )
                 {
                     reqAuthTokenScriptletNode = new AttributeValue ( val, this.theParser );
                 }
-                else if ( StringHelper.i(key,"visibility") )
+                else if ( StringHelper.EqualsIgnoreCase(key,"visibility") )
                 {
-                    IsGlobalVisibility = !StringHelper.i(val, "local");
+                    IsGlobalVisibility = !StringHelper.EqualsIgnoreCase(val, "local");
                 }
                 else
                 {
@@ -157,9 +157,9 @@ namespace DataProvider {
 
             if ( this.reqUsersArray != null && currUserName != null )
             {
-                for ( int i=0; i<reqUsersArray.h(); i++)
+                for ( int i=0; i<reqUsersArray.GetCount(); i++)
                 {
-                    if ( StringHelper.i( currUserName, (string)reqUsersArray.L(i) ) )
+                    if ( StringHelper.EqualsIgnoreCase( currUserName, (string)reqUsersArray.GetItem(i) ) )
                     {
                         authorized = true;
                         break;
@@ -169,9 +169,9 @@ namespace DataProvider {
 
             if ( this.reqRolesArray != null && !authorized && currUserName != null)
             {
-                for ( int i=0; i<reqRolesArray.h(); i++)
+                for ( int i=0; i<reqRolesArray.GetCount(); i++)
                 {
-                    if ( wu.Y((string)reqRolesArray.L(i)))
+                    if ( wu.Y((string)reqRolesArray.GetItem(i)))
                     {
                         authorized = true;
                         break;
@@ -181,9 +181,9 @@ namespace DataProvider {
 
             if ( this.reqAuthtokenArray != null && ! authorized && authToken != null )
             {
-                for ( int i=0; i<reqAuthtokenArray.h(); i++)
+                for ( int i=0; i<reqAuthtokenArray.GetCount(); i++)
                 {
-                    if ( authToken.Equals( (string)reqAuthtokenArray.L(i) ) )
+                    if ( authToken.Equals( (string)reqAuthtokenArray.GetItem(i) ) )
                     {
                         authorized = true;
                         break;
@@ -200,7 +200,7 @@ namespace DataProvider {
                 string script = Helpers.XB(this.att);
                 string root = Helpers.XB(the.ResponseOptions.s);
                 if ( script.IndexOf(root) != -1 && root.Length < script.Length )
-                    script = StringHelper.y(script, root.Length);
+                    script = StringHelper.Substring(script, root.Length);
 
                 IValueBag input = miroRelParser.CreateItem();
                 input.Set(ConnectionKeys.UserProperty, currUserName);
@@ -227,7 +227,7 @@ namespace DataProvider {
                     allow = userRule.GetValue(ConnectionKeys.AllowProperty);
                     topMessage = userRule.GetValue(ConnectionKeys.ErrorMessageProperty);
                     bottomMessage = userRule.GetValue(ConnectionKeys.ErrorCodeProperty);
-                    if ( allow != null && StringHelper.i(allow, "true") )
+                    if ( allow != null && StringHelper.EqualsIgnoreCase(allow, "true") )
                         authorized = true;
                 }
 
@@ -278,7 +278,7 @@ namespace DataProvider {
                             allow = userRule.GetValue(ConnectionKeys.AllowProperty);
                             topMessage = userRule.GetValue(ConnectionKeys.ErrorMessageProperty);
                             bottomMessage = userRule.GetValue(ConnectionKeys.ErrorCodeProperty);
-                            if ( allow != null && StringHelper.i(allow, "true") )
+                            if ( allow != null && StringHelper.EqualsIgnoreCase(allow, "true") )
                             {
                                 if ( wu != null )
                                     currUserName = wu.X();
@@ -312,7 +312,7 @@ namespace DataProvider {
                             allow = userRule.GetValue(ConnectionKeys.AllowProperty);
                             topMessage = userRule.GetValue(ConnectionKeys.ErrorMessageProperty);
                             bottomMessage = userRule.GetValue(ConnectionKeys.ErrorCodeProperty);
-                            if ( allow != null && StringHelper.i(allow, "true") )
+                            if ( allow != null && StringHelper.EqualsIgnoreCase(allow, "true") )
                                 authorized = true;
                         }
                     }
@@ -321,7 +321,7 @@ namespace DataProvider {
 
             if ( authorized && currUserName != null && currUserName.Length > 0 )
             {
-                EngineItem keyVal = (EngineItem) the.Items.U("_mirorel");
+                EngineItem keyVal = (EngineItem) the.Items.Get("_mirorel");
                 keyVal.r = currUserName;
             }
 
@@ -384,7 +384,7 @@ namespace DataProvider {
 
             string pathInfo = jc.Q().g();
             string servPath = jc.Q().v();
-            string reqUserPath = StringHelper.y(pathInfo, servPath.Length);
+            string reqUserPath = StringHelper.Substring(pathInfo, servPath.Length);
 
             if ( reqUserPath.Length > 1 )
             {
@@ -394,7 +394,7 @@ namespace DataProvider {
                 {
                     if ( key.StartsWith ("@") && key.Length > 1)
                     {
-                        retMe = StringHelper.y(key,1);
+                        retMe = StringHelper.Substring(key,1);
                         break;
                     }
                 }

@@ -591,7 +591,7 @@ namespace DataProvider
             }
             catch (Exception ex)
             {
-                throw ErrorFactory3.A("EnsureSchemaException",
+                throw ErrorFactory3.Create("EnsureSchemaException",
                     "Unable to alter the table schema. Error: {0}",
                     ValueHelper.GetMessage(ex));
             }

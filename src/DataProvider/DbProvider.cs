@@ -86,7 +86,7 @@ namespace DataProvider
 
             if (vConn == null)
             {
-                throw ErrorFactory3.A("ConnectionException", "Unable to establish a connection using provider [{0}]. Details: {1}", GetProviderName(), s);
+                throw ErrorFactory3.Create("ConnectionException", "Unable to establish a connection using provider [{0}]. Details: {1}", GetProviderName(), s);
             }
 
             vConn.ConnectionString = pConnStr;
@@ -543,7 +543,7 @@ namespace DataProvider
                                 return null;
                             }
                             
-                            throw ErrorFactory3.A("SqlException", "Value [{0}] does not fall within the expected range,", pValue);
+                            throw ErrorFactory3.Create("SqlException", "Value [{0}] does not fall within the expected range,", pValue);
                         }
                     }
                     break;

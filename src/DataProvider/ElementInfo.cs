@@ -107,7 +107,6 @@ namespace DataProvider {
 
         public string GetValue(string name) { return GetValue(name, true); }
         public string d(string name) { return GetValue(name, true); }
-        public string XX(string name, bool eval) { return GetValue(name, eval); }
         public string g(string name, int index) { return GetIndexedValue(name, true, index); }
         public int m(string name) { return CountValues(name, true); }
         public NodeList B(string pattern) { return ListNames(pattern, true); }

@@ -10,8 +10,8 @@ namespace DataProvider
 		#region IFormula Members
 
 		public object Evaluate(object src) {
-			int nPrecision = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "NUMERICPRECISION", 16), -1);
-			int nDataType = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
+			int nPrecision = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "NUMERICPRECISION", 16), -1);
+			int nDataType = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
 			
 			if (nPrecision > -1) {
 				switch (nDataType) {
@@ -49,8 +49,8 @@ namespace DataProvider
 		#region IFormula Members
 
 		public object Evaluate(object src) {
-			int nPrecision = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "NUMERICPRECISION", 16), -1);
-			int nDataType = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
+			int nPrecision = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "NUMERICPRECISION", 16), -1);
+			int nDataType = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
 			
 			switch (nDataType) {
 				case 5:
@@ -78,8 +78,8 @@ namespace DataProvider
 		#region IFormula Members
 
 		public object Evaluate(object src) {
-			int scale = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "NUMERICSCALE", 16), -1);
-			int nDataType = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
+			int scale = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "NUMERICSCALE", 16), -1);
+			int nDataType = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
 			
 				if (scale > -1) {
 				switch (nDataType) {
@@ -112,8 +112,8 @@ namespace DataProvider
 		#region IFormula Members
 
 		public object Evaluate(object src) {
-			int nPrecision = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "PRECISION", 16), -1);
-			int nDataType = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
+			int nPrecision = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "PRECISION", 16), -1);
+			int nDataType = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
 			
 			if (nPrecision > -1) {
 				switch (nDataType) {
@@ -151,8 +151,8 @@ namespace DataProvider
 		#region IFormula Members
 
 		public object Evaluate(object src) {
-			int nPrecision = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "PRECISION", 16), -1);
-			int nDataType = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
+			int nPrecision = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "PRECISION", 16), -1);
+			int nDataType = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
 			
 			switch (nDataType) {
 				case 5:
@@ -180,8 +180,8 @@ namespace DataProvider
 		#region IFormula Members
 
 		public object Evaluate(object src) {
-			int scale = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "SCALE", 16), -1);
-			int nDataType = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
+			int scale = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "SCALE", 16), -1);
+			int nDataType = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
 			
 				if (scale > -1) {
 				switch (nDataType) {
@@ -215,8 +215,8 @@ namespace DataProvider
 		#region IFormula Members
 
 		public object Evaluate(object src) {
-			int cSize = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "COLUMN_SIZE", 16), -1);
-			int nDataType = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
+			int cSize = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "COLUMN_SIZE", 16), -1);
+			int nDataType = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
 			
 			switch (nDataType) {
 				case 1:
@@ -242,7 +242,7 @@ namespace DataProvider
 		#region IFormula Members
 
 		public object Evaluate(object src) {
-			int nDataType = ValueHelper.A((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
+			int nDataType = ValueHelper.ToInt((string)SchemaDefinitions.GetRowValue(src, "DATA_TYPE", 16), -1);
 			
 			switch (nDataType) {
 				case 16:

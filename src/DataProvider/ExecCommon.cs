@@ -133,7 +133,7 @@ namespace DataProvider
 			}
 			if (!(name[0] != '@' && (name[0] != '?' || !(name.Length > 1))))
 			{
-				name = StringHelper.y(name, 1);
+				name = StringHelper.Substring(name, 1);
 			}
 			using (var parss = pars.GetEnumerator())
 			{
@@ -143,7 +143,7 @@ namespace DataProvider
 					string pn = p.GetName();
 					if (!(pn[0] != '@' && (pn[0] != '?' || !(pn.Length > 1))))
 					{
-						pn = StringHelper.y(pn, 1);
+						pn = StringHelper.Substring(pn, 1);
 					}
 					if (StringUtil.EqualsIgnoreCase(name, pn))
 					{

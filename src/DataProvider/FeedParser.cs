@@ -11,18 +11,18 @@ namespace DataProvider
 				int num = 0;
 				while (true)
 				{
-					if (num >= nodes.h())
+					if (num >= nodes.GetCount())
 					{
 						break;
 					}
-					JsonNode2 node = (JsonNode2)nodes.L(num);
+					JsonNode2 node = (JsonNode2)nodes.GetItem(num);
 					string text = node.T();
 					bool flag = c || ValueHelper.IsNullOrEmpty(text);
 					if (!flag)
 					{
 						text = text.ToLower();
 					}
-					flag = StringHelper.i(text, FeedParser.MetadataKey);
+					flag = StringHelper.EqualsIgnoreCase(text, FeedParser.MetadataKey);
 					if (!flag)
 					{
 						flag = node.GetValueLength() > 0;
@@ -59,7 +59,7 @@ namespace DataProvider
 				reader.EndOfInput();
 				JsonNode2 node = reader.Select("/");
 				string text = node.T();
-				bool flag2 = StringHelper.i(text, "json");
+				bool flag2 = StringHelper.EqualsIgnoreCase(text, "json");
 				if (flag2)
 				{
 					ParseProperties(a, node, c);
@@ -86,7 +86,7 @@ namespace DataProvider
 						flag = (c == '"' && c2 == '"');
 						if (flag)
 						{
-							text = StringHelper.N(text, 1, text.Length - 1);
+							text = StringHelper.Substring(text, 1, text.Length - 1);
 						}
 					}
 					int num = text.IndexOf(FeedParser.DatePrefix);
@@ -97,7 +97,7 @@ namespace DataProvider
 						flag = (num2 > num);
 						if (flag)
 						{
-							text = StringHelper.N(text, num + FeedParser.DatePrefix.Length, num2);
+							text = StringHelper.Substring(text, num + FeedParser.DatePrefix.Length, num2);
 							long num3 = FeedParser.UnixEpochTicks;
 							try
 							{

@@ -40,11 +40,11 @@ namespace DataProvider
 				}
 				else
 				{
-					string text = this.FeedNode.XX("_opname", false);
+					string text = this.FeedNode.GetValue("_opname", false);
 					flag = (text != null);
 					if (flag)
 					{
-						this.Operation = (InfoResult)f.ResponseOptions.U.U(text);
+						this.Operation = (InfoResult)f.ResponseOptions.U.Get(text);
 					}
 				}
 				flag = (this.FeedNode != null && this.FeedNode.d("odata:title") != null);
@@ -61,7 +61,7 @@ namespace DataProvider
 					flag = (num > -1);
 					if (flag)
 					{
-						this.BaseUrl = StringHelper.N(this.BaseUrl, 0, num + 4) + "/";
+						this.BaseUrl = StringHelper.Substring(this.BaseUrl, 0, num + 4) + "/";
 					}
 					string text2 = RestrictKeyword.ExtractTargetName(HttpContextAccessor.GetCurrent());
 					flag = !ValueHelper.IsNullOrEmpty(text2);
@@ -79,25 +79,25 @@ namespace DataProvider
 					this.entryNamespaces.Append(" xmlns:info=\"").Append("http://www.melmetro.com/ns?MirorelOps/v2/").Append("\"");
 					this.entryNamespaces.Append(" xml:base=\"").Append(this.BaseUrl).Append("\"");
 				}
-				string text3 = this.FeedNode.XX("odata:select", true);
+				string text3 = this.FeedNode.GetValue("odata:select", true);
 				flag = !Helpers.IsNullOrEmpty(text3);
 				if (flag)
 				{
 					string[] array = ValueHelper.NW(text3, true);
 					for (int i = 0; i < array.Length; i++)
 					{
-						this.SelectedProperties.e(array[i].ToLower(), array[i]);
+						this.SelectedProperties.Put(array[i].ToLower(), array[i]);
 					}
 				}
 				flag = (this.Operation != null);
 				if (flag)
 				{
-					flag = (this.Operation.arf == null || this.Operation.arf.h() != 1 || !((FormatOptions)this.Operation.arf.B(0)).alias.Equals("*"));
+					flag = (this.Operation.arf == null || this.Operation.arf.GetCount() != 1 || !((FormatOptions)this.Operation.arf.GetItem(0)).alias.Equals("*"));
 					if (flag)
 					{
-						for (int i = 0; i < this.Operation.arh.h(); i++)
+						for (int i = 0; i < this.Operation.arh.GetCount(); i++)
 						{
-							FormatOptions options = (FormatOptions)this.Operation.arh.B(i);
+							FormatOptions options = (FormatOptions)this.Operation.arh.GetItem(i);
 							string text4 = options.owner;
 							flag = ValueHelper.IsNullOrEmpty(text4);
 							if (flag)
@@ -105,7 +105,7 @@ namespace DataProvider
 								text4 = options.alias;
 							}
 							string typeName = options.schema;
-							this.PropertyMap.e(text4.ToLower(), new FeedResponseWriter.ColumnMapping(text4, typeName));
+							this.PropertyMap.Put(text4.ToLower(), new FeedResponseWriter.ColumnMapping(text4, typeName));
 							flag = options.showHidden;
 							if (flag)
 							{
@@ -130,13 +130,13 @@ namespace DataProvider
 						}
 					}
 				}
-				for (int i = 0; i < this.keyColumns.U(); i++)
+				for (int i = 0; i < this.keyColumns.GetCount(); i++)
 				{
-					string text5 = this.keyColumns.L(i);
+					string text5 = this.keyColumns.GetItem(i);
 					flag = (text5 != null && text5.IndexOf(':') > -1);
 					if (flag)
 					{
-						this.keyColumns.V(StringHelper.y(text5, text5.IndexOf(':') + 1), i);
+						this.keyColumns.V(StringHelper.Substring(text5, text5.IndexOf(':') + 1), i);
 					}
 				}
 			}
@@ -174,9 +174,9 @@ namespace DataProvider
 				this.KeyPredicate.Append("(");
 				this.KeyString = "";
 				int num = 0;
-				for (int i = 0; i < this.keyColumns.U(); i++)
+				for (int i = 0; i < this.keyColumns.GetCount(); i++)
 				{
-					bool flag = this.keyColumns.L(i) != null;
+					bool flag = this.keyColumns.GetItem(i) != null;
 					if (flag)
 					{
 						num++;
@@ -185,9 +185,9 @@ namespace DataProvider
 				bool flag2 = num > 0;
 				if (flag2)
 				{
-					for (int i = 0; i < this.keyColumns.U(); i++)
+					for (int i = 0; i < this.keyColumns.GetCount(); i++)
 					{
-						string text = this.keyColumns.L(i);
+						string text = this.keyColumns.GetItem(i);
 						bool flag = text != null;
 						if (flag)
 						{
@@ -312,13 +312,13 @@ namespace DataProvider
 			}
 			else
 			{
-				flag = (this.requestMethod != null && StringHelper.i(this.requestMethod, "post"));
+				flag = (this.requestMethod != null && StringHelper.EqualsIgnoreCase(this.requestMethod, "post"));
 				if (flag)
 				{
 					flag = (f.FindItem("") != null);
 					if (flag)
 					{
-						flag = (this.KeyPredicate != null && this.KeyPredicate.T() > 0);
+						flag = (this.KeyPredicate != null && this.KeyPredicate.GetLength() > 0);
 						if (flag)
 						{
 							f.FindItem("").SetValue("Location", this.BaseUrl + this.FeedTitle + this.KeyPredicate);
@@ -328,7 +328,7 @@ namespace DataProvider
 				}
 				else
 				{
-					flag = (this.requestMethod != null && StringHelper.i(this.requestMethod, "delete"));
+					flag = (this.requestMethod != null && StringHelper.EqualsIgnoreCase(this.requestMethod, "delete"));
 					if (flag)
 					{
 						flag = (f.FindItem("") != null);
@@ -380,14 +380,14 @@ namespace DataProvider
 				idParts[4] = "/</id>\r\n";
 				idOutput.Append(string.Concat(idParts));
 				base.Output.Append(ODataWriterBase.Indent1 + "<updated>");
-				bool flag = this.FeedNode.XX("atom:updated", true) == null;
+				bool flag = this.FeedNode.GetValue("atom:updated", true) == null;
 				if (flag)
 				{
 					base.Output.Append(Helpers.W());
 				}
 				else
 				{
-					base.Output.Append(this.FeedNode.XX("atom:updated", true));
+					base.Output.Append(this.FeedNode.GetValue("atom:updated", true));
 				}
 				base.Output.Append("</updated>\r\n");
 				flag = (this.Operation != null);
@@ -404,7 +404,7 @@ namespace DataProvider
 				linkParts[4] = this.FeedTitle;
 				linkParts[5] = "\" />\r\n";
 				linkOutput.Append(string.Concat(linkParts));
-				string text = this.FeedNode.XX("odata:return_count", true);
+				string text = this.FeedNode.GetValue("odata:return_count", true);
 				flag = !Helpers.IsNullOrEmpty(text);
 				if (flag)
 				{
@@ -471,13 +471,13 @@ namespace DataProvider
 		{
 			checked
 			{
-				int num = ValueHelper.A(f.GetMetaItem().XX("odata:serverpagingsize", true), 0);
+				int num = ValueHelper.ToInt(f.GetMetaItem().GetValue("odata:serverpagingsize", true), 0);
 				bool flag = num > 0;
 				string result;
 				if (flag)
 				{
-					int num2 = ValueHelper.A(f.GetMetaItem().XX("odata:skip", true), 0);
-					int num3 = ValueHelper.A(f.GetMetaItem().XX("prov:count", true), 0);
+					int num2 = ValueHelper.ToInt(f.GetMetaItem().GetValue("odata:skip", true), 0);
+					int num3 = ValueHelper.ToInt(f.GetMetaItem().GetValue("prov:count", true), 0);
 					flag = (num3 >= num);
 					if (flag)
 					{
@@ -495,7 +495,7 @@ namespace DataProvider
 			string x;
 			if (flag)
 			{
-				FeedResponseWriter.ColumnMapping mapping = (FeedResponseWriter.ColumnMapping)this.PropertyMap.U(f);
+				FeedResponseWriter.ColumnMapping mapping = (FeedResponseWriter.ColumnMapping)this.PropertyMap.Get(f);
 				x = mapping.Name;
 			}
 			else
@@ -510,7 +510,7 @@ namespace DataProvider
 			string v;
 			if (flag)
 			{
-				FeedResponseWriter.ColumnMapping mapping = (FeedResponseWriter.ColumnMapping)this.PropertyMap.U(f);
+				FeedResponseWriter.ColumnMapping mapping = (FeedResponseWriter.ColumnMapping)this.PropertyMap.Get(f);
 				v = mapping.TypeName;
 			}
 			else
@@ -540,11 +540,11 @@ namespace DataProvider
 			if (flag)
 			{
 				int num2 = text.IndexOf("&;", checked(num + 1));
-				builder.Append(StringHelper.N(text, 0, num - 1));
+				builder.Append(StringHelper.Substring(text, 0, num - 1));
 				flag = (num2 > num);
 				if (flag)
 				{
-					builder.Append(StringHelper.y(text, num2));
+					builder.Append(StringHelper.Substring(text, num2));
 				}
 			}
 			else
@@ -592,13 +592,13 @@ namespace DataProvider
 				while (true)
 				{
 					int num2 = num;
-					int num3 = this.keyColumns.U();
+					int num3 = this.keyColumns.GetCount();
 					flag = (num2 >= num3);
 					if (flag)
 					{
 						break;
 					}
-					flag2 = (!Helpers.IsNullOrEmpty(this.keyColumns.L(num)) && !Helpers.IsNullOrEmpty(k.d(this.keyColumns.L(num))));
+					flag2 = (!Helpers.IsNullOrEmpty(this.keyColumns.GetItem(num)) && !Helpers.IsNullOrEmpty(k.d(this.keyColumns.GetItem(num))));
 					flag = flag2;
 					if (flag)
 					{
@@ -628,7 +628,7 @@ namespace DataProvider
 				checked
 				{
 					string text = (string)enumerator.GetCurrent();
-					flag = (this.SelectedProperties.J() > 0 && !this.SelectedProperties.ContainsKey("*") && !this.SelectedProperties.ContainsKey(text));
+					flag = (this.SelectedProperties.GetCount() > 0 && !this.SelectedProperties.ContainsKey("*") && !this.SelectedProperties.ContainsKey(text));
 					if (flag)
 					{
 						continue;

@@ -28,7 +28,7 @@ namespace DataProvider {
                 ElementInfo ds = a.PeekMeta();
                 string opName = ds.GetString("_opname", false);
                 if (opName != null) {
-                    operation = (InfoResult)a.ResponseOptions.U.U(opName);
+                    operation = (InfoResult)a.ResponseOptions.U.Get(opName);
                 }
                 if (operation != null) {
                     operation.g(ds);

@@ -70,7 +70,7 @@ namespace DataProvider {
                     try {
                         while (r.MoveNext()) {
                             SqlFormulaColumn w = r.Current;
-                            if (w.HasAlias() && ValueHelper.g(w.GetAlias(), column.GetColumnName())) {
+                            if (w.HasAlias() && ValueHelper.EqualsIgnoreCase(w.GetAlias(), column.GetColumnName())) {
                                 found = true;
                                 formula = w;
                                 break;

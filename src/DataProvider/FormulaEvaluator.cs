@@ -67,7 +67,7 @@ namespace DataProvider {
         private void ValidateArguments() {
             if (!(metaFunc != null))
 				{
-					throw ErrorFactory3.A("sql:function", "Unknown function: {0}", oColumn.GetColumnName());
+					throw ErrorFactory3.Create("sql:function", "Unknown function: {0}", oColumn.GetColumnName());
 				}
 				if (!(oColumn.GetParameters().Size() <= metaFunc.GetMaxArgs()))
 				{

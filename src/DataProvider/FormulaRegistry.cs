@@ -129,7 +129,7 @@ namespace DataProvider {
                                 newCol = new SqlFormulaColumn("EXPR", parameterList);
                             }
                         } else {
-                            throw ErrorFactory3.A("Invalid column name '{0}'.", colInfo.GetColumnName());
+                            throw ErrorFactory3.Create("Invalid column name '{0}'.", colInfo.GetColumnName());
                         }
                         string sourceFunctionProxy = MySqlProviderOptions.OptionBuilder.GetConfigAsString(DbOptions.SourceResolvesFunctions, "");
                         formulaMap.Put(colInfo.GetAlias().ToUpper(), FormulaEvaluator.Create(

@@ -11,12 +11,9 @@ namespace DataProvider
         public void Add(object value) { base.Add((T)value); }
         public new int Count() { return GetCount(); }
         public int GetSize() { return GetCount(); }
-        public int U() { return GetCount(); }
 
         public T Get(int index) { return GetItem(index); }
         public T GetAt(int index) { return GetItem(index); }
-        public T L(int index) { return GetItem(index); }
-        public T K(int index) { return GetItem(index); }
 
         public T TakeAt(int index) { T item = GetItem(index); RemoveAt(index); return item; }
 

@@ -15,8 +15,8 @@ internal class JsonDocument  {
 		public override string ToString() {
 			SqlTextBuilder builder = new SqlTextBuilder();
 
-			for(int index = 0; index < this.elements.h(); ++index) {
-				((JsonElement)this.elements.B(index)).WriteTo("", builder, this.indented);
+			for(int index = 0; index < this.elements.GetCount(); ++index) {
+				((JsonElement)this.elements.GetItem(index)).WriteTo("", builder, this.indented);
 			}
 
 			return !builder.ToString().Equals("[]") && !builder.ToString().Equals("{}") ? builder.ToString() : "";

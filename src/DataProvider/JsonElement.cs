@@ -18,7 +18,7 @@ internal class JsonElement {
 			if (childList == null) {
 				this.children = new NodeList();
 			} else {
-				if(ValueHelper.IsNullOrEmpty(name) && childList.h() > 0) {
+				if(ValueHelper.IsNullOrEmpty(name) && childList.GetCount() > 0) {
 					throw new ProviderException("JsonElement Error", "You must specify an element name.");
 				}
 
@@ -83,11 +83,11 @@ internal class JsonElement {
 		}
 
 		public JsonElement GetChild(int index) {
-			return (JsonElement)this.children.B(index);
+			return (JsonElement)this.children.GetItem(index);
 		}
 
 		public void WriteTo(string indent, SqlTextBuilder builder, bool indented) {
-			bool hasChildren = this.GetChildren().h() > 0;
+			bool hasChildren = this.GetChildren().GetCount() > 0;
 			string newLine;
 			if(indented) {
 				newLine = "\r\n";
@@ -96,7 +96,7 @@ internal class JsonElement {
 			}
 
 			int index;
-			if(builder.T() > 0) {
+			if(builder.GetLength() > 0) {
 				builder.Append(newLine);
 			}
 
@@ -117,11 +117,11 @@ internal class JsonElement {
 					} else if(this.GetElementType() == ElementObject) {
 						builder.Append(indent).Append("{");
 					} else if(indented) {
-						indent = StringHelper.y(indent, 2);
-						builder.SetLength(builder.T() - 2);
+						indent = StringHelper.Substring(indent, 2);
+						builder.SetLength(builder.GetLength() - 2);
 					}
 				} else {
-					if(builder.T() > 0) {
+					if(builder.GetLength() > 0) {
 						builder.Append(indent).Append("\"");
 						if(!this.GetName().Equals("~empty~")) {
 							builder.Append(this.GetName());
@@ -153,7 +153,7 @@ internal class JsonElement {
 						builder.Append("}");
 					}
 				} else {
-					for(index = 0; index < this.GetChildren().h(); ++index) {
+					for(index = 0; index < this.GetChildren().GetCount(); ++index) {
 						if(index > 0) {
 							builder.Append(",");
 						}

@@ -33,7 +33,7 @@ namespace DataProvider
 
 		protected internal override void WriteFeedHeader(ScriptContext f, ElementInfo k)
 		{
-			string t = FeedNode.XX("odata:callback", true);
+			string t = FeedNode.GetValue("odata:callback", true);
 			string x;
 
 			bool z = Helpers.IsNullOrEmpty(t) || !IsCallbackName(t);
@@ -54,7 +54,7 @@ namespace DataProvider
 					this.Output.Append("{\"odata.metadata\":\"");
 				}
 				this.Output.Append(BaseUrl).Append("$metadata#").Append(FeedTitle).Append("\",");
-				x = FeedNode.XX("odata:return_count", true);
+				x = FeedNode.GetValue("odata:return_count", true);
 				z = Helpers.IsNullOrEmpty(x);
 				if (!z)
 				{
@@ -100,7 +100,7 @@ namespace DataProvider
 			bool af = !FormatAsEntry;
 			if (!af)
 			{
-				t = FeedNode.XX("odata:callback", true);
+				t = FeedNode.GetValue("odata:callback", true);
 				af = Helpers.IsNullOrEmpty(t) || !IsCallbackName(t);
 				if (!af)
 				{
@@ -156,7 +156,7 @@ namespace DataProvider
 			while (z.MoveNext())
 			{
 				aa = (string)z.GetCurrent();
-				af = SelectedProperties.J() <= 0 || SelectedProperties.ContainsKey("*") || SelectedProperties.ContainsKey(aa);
+				af = SelectedProperties.GetCount() <= 0 || SelectedProperties.ContainsKey("*") || SelectedProperties.ContainsKey(aa);
 				if (af)
 				{
 					ad = k.d(aa);
@@ -248,11 +248,11 @@ namespace DataProvider
 							{
 								this.Output.Append(",\r\n\"__next\": \"").Append(k).Append("\"");
 							}
-							t = FeedNode.XX("odata:count", true);
+							t = FeedNode.GetValue("odata:count", true);
 							z = !Helpers.IsNullOrEmpty(t);
 							if (!z)
 							{
-								t = FeedNode.XX("odata:return_count", true);
+								t = FeedNode.GetValue("odata:return_count", true);
 							}
 							z = Helpers.IsNullOrEmpty(t);
 							if (!z)
@@ -264,7 +264,7 @@ namespace DataProvider
 						}
 					}
 				}
-				x = FeedNode.XX("odata:callback", true);
+				x = FeedNode.GetValue("odata:callback", true);
 				z = Helpers.IsNullOrEmpty(x) || !IsCallbackName(x);
 				if (!z)
 				{
@@ -346,12 +346,12 @@ namespace DataProvider
 			{
 				this.PropertyMap.Clear();
 				k = 0;
-				while (k < Operation.arf.h())
+				while (k < Operation.arf.GetCount())
 				{
-					t = (FormatOptions)Operation.arf.B(k);
+					t = (FormatOptions)Operation.arf.GetItem(k);
 					x = t.alias;
 					z = t.schema;
-					this.PropertyMap.e(x.ToLower(), new FeedResponseWriter.ColumnMapping(x, z));
+					this.PropertyMap.Put(x.ToLower(), new FeedResponseWriter.ColumnMapping(x, z));
 
 					k++;
 				}
@@ -362,7 +362,7 @@ namespace DataProvider
 		{
 			ElementInfo k;
 
-			bool t = Operation == null || Operation.arf != null && Operation.arf.h() != 0 || ItemCount > 0;
+			bool t = Operation == null || Operation.arf != null && Operation.arf.GetCount() != 0 || ItemCount > 0;
 			if (!t)
 			{
 				k = f.FindItem("_response");
@@ -510,7 +510,7 @@ namespace DataProvider
 				r = k <= -1;
 				if (!r)
 				{
-					BaseUrl = StringHelper.N(BaseUrl, 0, k + 4) + "/";
+					BaseUrl = StringHelper.Substring(BaseUrl, 0, k + 4) + "/";
 				}
 				n = RestrictKeyword.ExtractTargetName(HttpContextAccessor.GetCurrent());
 				r = ValueHelper.IsNullOrEmpty(n);
@@ -553,7 +553,7 @@ namespace DataProvider
 			}
 			else
 			{
-				t = !StringHelper.i(k, "xml") && !StringHelper.i(k, "application/atom+xml");
+				t = !StringHelper.EqualsIgnoreCase(k, "xml") && !StringHelper.EqualsIgnoreCase(k, "application/atom+xml");
 				if (!t)
 				{
 					r = "application/xml;charset=utf-8";

@@ -7,7 +7,7 @@ namespace DataProvider
 		public JsonFlattener(ISchemaWriter writer, string repeatPath, string mode)
 		{
 			recordWriter = writer;
-			pushMode = StringHelper.i(mode, PushDelimitedMode) ? DelimitedPush : StringHelper.i(mode, PushIndexedMode) ? IndexedPush : EachEntryPush;
+			pushMode = StringHelper.EqualsIgnoreCase(mode, PushDelimitedMode) ? DelimitedPush : StringHelper.EqualsIgnoreCase(mode, PushIndexedMode) ? IndexedPush : EachEntryPush;
 			pathToKey = new HeaderCollection();
 			keyToPath = new HeaderCollection();
 			namePaths = new HeaderCollection();
@@ -52,13 +52,13 @@ namespace DataProvider
 
 		public void MapColumn(string column, string path)
 		{
-			namePaths.e(path.TrimEnd('/'), column);
+			namePaths.Put(path.TrimEnd('/'), column);
 		}
 
 		public void MapRaw(string column, string path, string format)
 		{
-			rawPaths.e(path.TrimEnd('/'), column);
-			rawFormat = StringHelper.i(format, XmlFormat) ? XmlFormat : JsonFormat;
+			rawPaths.Put(path.TrimEnd('/'), column);
+			rawFormat = StringHelper.EqualsIgnoreCase(format, XmlFormat) ? XmlFormat : JsonFormat;
 		}
 
 		public void Read(string json)

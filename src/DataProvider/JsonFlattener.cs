@@ -254,7 +254,7 @@ namespace DataProvider
 			bool flag2 = !this.inArrayScope;
 			if (!flag2)
 			{
-				flag2 = this.arrayPath.Length > this.currentKeyPath.T();
+				flag2 = this.arrayPath.Length > this.currentKeyPath.GetLength();
 				if (!flag2)
 				{
 					text = StringHelper.K(this.currentKeyPath, this.rootPath.Length + 1);
@@ -271,18 +271,18 @@ namespace DataProvider
 					flag2 = num3 <= num || num3 == text2.Length - 1;
 					if (!flag2)
 					{
-						text = StringHelper.y(text2, num + 1);
-						text = StringHelper.y(text, text.IndexOf('/') + 1);
+						text = StringHelper.Substring(text2, num + 1);
+						text = StringHelper.Substring(text, text.IndexOf('/') + 1);
 						flag2 = !this.skipLeadingIndexes;
 						if (!flag2)
 						{
 							while (text.IndexOf('[') == 0)
 							{
-								text = StringHelper.y(text, text.IndexOf(']') + 1);
+								text = StringHelper.Substring(text, text.IndexOf(']') + 1);
 								flag2 = text.IndexOf('/') != 0;
 								if (!flag2)
 								{
-									text = StringHelper.y(text, 1);
+									text = StringHelper.Substring(text, 1);
 								}
 							}
 						}
@@ -319,7 +319,7 @@ namespace DataProvider
 			string result;
 			if (!flag)
 			{
-				result = StringHelper.N(value, 1, value.Length - 1);
+				result = StringHelper.Substring(value, 1, value.Length - 1);
 			}
 			else
 			{
@@ -360,7 +360,7 @@ namespace DataProvider
 							text = value;
 						}
 					}
-					flag = this.currentValue.T() <= 0;
+					flag = this.currentValue.GetLength() <= 0;
 					if (!flag)
 					{
 						this.currentValue.Append(this.delimiter);
@@ -386,20 +386,20 @@ namespace DataProvider
 				try
 				{
 					string text = "";
-					int num = this.pathTracker.GetNameStack().U() - 1;
+					int num = this.pathTracker.GetNameStack().GetCount() - 1;
 					flag = !this.IsInArray(num);
 					if (!flag)
 					{
-						int num2 = this.pathTracker.GetCountStack().L(num - 1);
+						int num2 = this.pathTracker.GetCountStack().GetItem(num - 1);
 						flag = !this.isCollapsed;
 						if (!flag)
 						{
 							flag = !token.Equals("[");
 							if (!flag)
 							{
-								this.pathLengths.Add(this.currentPath.T());
-								this.keyLengths.Add(this.currentKeyPath.T());
-								this.indexLengths.Add(this.currentIndexPath.T());
+								this.pathLengths.Add(this.currentPath.GetLength());
+								this.keyLengths.Add(this.currentKeyPath.GetLength());
+								this.indexLengths.Add(this.currentIndexPath.GetLength());
 								flag = !this.IsInNestedArray(num);
 								if (!flag)
 								{
@@ -416,11 +416,11 @@ namespace DataProvider
 								flag = !this.IsInNestedArray(num);
 								if (!flag)
 								{
-									this.pathLengths.Add(this.currentPath.T());
+									this.pathLengths.Add(this.currentPath.GetLength());
 									this.currentPath.Append("/").Append("[").Append(num2).Append("]");
-									this.keyLengths.Add(this.currentKeyPath.T());
+									this.keyLengths.Add(this.currentKeyPath.GetLength());
 									this.currentKeyPath.Append("/[i]");
-									this.indexLengths.Add(this.currentIndexPath.T());
+									this.indexLengths.Add(this.currentIndexPath.GetLength());
 									this.currentIndexPath.Append("/[i]");
 								}
 								else
@@ -428,14 +428,14 @@ namespace DataProvider
 									flag = (num2 < this.minIndex || this.currentPath.ToString().Equals(this.rootPath));
 									if (!flag)
 									{
-										this.pathLengths.Add(this.currentPath.T());
+										this.pathLengths.Add(this.currentPath.GetLength());
 										flag = this.currentPath.ToString().Equals(this.arrayPath);
 										if (!flag)
 										{
 											this.currentPath.Append("[").Append(num2).Append("]");
 										}
-										this.keyLengths.Add(this.currentKeyPath.T());
-										this.indexLengths.Add(this.currentIndexPath.T());
+										this.keyLengths.Add(this.currentKeyPath.GetLength());
+										this.indexLengths.Add(this.currentIndexPath.GetLength());
 									}
 								}
 							}
@@ -449,7 +449,7 @@ namespace DataProvider
 						if (!flag)
 						{
 							this.limitDepth = num - 1;
-							flag = (this.pathTracker.GetCountStack().L(this.limitDepth) >= this.itemLimit || !token.Equals("["));
+							flag = (this.pathTracker.GetCountStack().GetItem(this.limitDepth) >= this.itemLimit || !token.Equals("["));
 							if (!flag)
 							{
 								this.limitDepth = num;
@@ -462,11 +462,11 @@ namespace DataProvider
 						if (!flag)
 						{
 							text = this.currentPath + "/*";
-							this.pathLengths.Add(this.currentPath.T());
+							this.pathLengths.Add(this.currentPath.GetLength());
 							this.currentPath.Append("/").Append(token);
-							this.keyLengths.Add(this.currentKeyPath.T());
+							this.keyLengths.Add(this.currentKeyPath.GetLength());
 							this.currentKeyPath.Append("/").Append(token);
-							this.indexLengths.Add(this.currentIndexPath.T());
+							this.indexLengths.Add(this.currentIndexPath.GetLength());
 							this.currentIndexPath.Append("/").Append(token);
 						}
 						else
@@ -477,7 +477,7 @@ namespace DataProvider
 								flag = this.itemLimit < 0;
 								if (!flag)
 								{
-									flag = ((this.limitDepth >= 0 && this.pathTracker.GetCountStack().L(this.limitDepth) >= this.itemLimit) || this.rootPath.Equals(this.currentKeyPath.ToString()));
+									flag = ((this.limitDepth >= 0 && this.pathTracker.GetCountStack().GetItem(this.limitDepth) >= this.itemLimit) || this.rootPath.Equals(this.currentKeyPath.ToString()));
 									if (!flag)
 									{
 										this.limitDepth = num;
@@ -497,7 +497,7 @@ namespace DataProvider
 							flag = !this.inRepeatedScope;
 							if (!flag)
 							{
-								flag = this.currentKeyPath.T() < this.rootPath.Length;
+								flag = this.currentKeyPath.GetLength() < this.rootPath.Length;
 								if (!flag)
 								{
 									this.repeatDepth++;
@@ -515,7 +515,7 @@ namespace DataProvider
 							this.currentIndexPath.SetLength(0);
 							this.indexLengths.Clear();
 							this.indexLengths.c(this.pathLengths);
-							this.indexLengths.Add(this.currentPath.T());
+							this.indexLengths.Add(this.currentPath.GetLength());
 							this.currentIndexPath.Append(text);
 							this.rootPath = this.currentKeyPath.ToString();
 							this.inRepeatedScope = true;
@@ -550,10 +550,10 @@ namespace DataProvider
 						flag = this.rawPaths.ContainsKey(this.currentKeyPath.ToString());
 						if (!flag)
 						{
-							this.rawPaths.e(this.currentKeyPath.ToString(), this.BuildColumnName());
+							this.rawPaths.Put(this.currentKeyPath.ToString(), this.BuildColumnName());
 						}
 					}
-					flag = (this.capturingRaw || !this.inRepeatedScope || this.rawPaths.J() <= 0);
+					flag = (this.capturingRaw || !this.inRepeatedScope || this.rawPaths.GetCount() <= 0);
 					if (!flag)
 					{
 						flag = (!this.rawPaths.ContainsKey(this.currentKeyPath.ToString()) && !this.rawPaths.ContainsKey(this.currentIndexPath.ToString()));
@@ -585,14 +585,14 @@ namespace DataProvider
 							}
 						}
 					}
-					flag = (this.currentValue.T() <= 0 || (!token.Equals("{") && !token.Equals("[")));
+					flag = (this.currentValue.GetLength() <= 0 || (!token.Equals("{") && !token.Equals("[")));
 					if (!flag)
 					{
 						string text4 = this.BuildColumnName();
-						flag = (!this.isCollapsed || this.currentPath.CharAt(this.currentPath.T() - 1) != ']');
+						flag = (!this.isCollapsed || this.currentPath.CharAt(this.currentPath.GetLength() - 1) != ']');
 						if (!flag)
 						{
-							text4 = StringHelper.N(text4, 0, text4.LastIndexOf(this.separator));
+							text4 = StringHelper.Substring(text4, 0, text4.LastIndexOf(this.separator));
 						}
 						this.WriteColumn(text4, this.currentValue.ToString());
 					}
@@ -610,12 +610,12 @@ namespace DataProvider
 			bool flag = this.pendingError != null;
 			if (!flag)
 			{
-				int num = this.pathTracker.GetNameStack().U() - 1;
+				int num = this.pathTracker.GetNameStack().GetCount() - 1;
 				bool flag2 = false;
 				flag = (this.limitDepth < 0);
 				if (!flag)
 				{
-					flag = (this.pathTracker.GetCountStack().L(this.limitDepth) < this.itemLimit);
+					flag = (this.pathTracker.GetCountStack().GetItem(this.limitDepth) < this.itemLimit);
 					if (!flag)
 					{
 						flag2 = true;
@@ -714,7 +714,7 @@ namespace DataProvider
 									this.pendingError = ex;
 								}
 							}
-							flag = (!this.isCollapsed || (!token.Equals("]") && (this.pathTracker.GetCountStack().L(num - 1) < this.minIndex || this.currentPath.ToString().Equals(this.rootPath))));
+							flag = (!this.isCollapsed || (!token.Equals("]") && (this.pathTracker.GetCountStack().GetItem(num - 1) < this.minIndex || this.currentPath.ToString().Equals(this.rootPath))));
 							if (!flag)
 							{
 								this.PopScope();
@@ -749,7 +749,7 @@ namespace DataProvider
 					flag = (this.pushMode != JsonFlattener.DelimitedPush || !token.Equals("]") || this.previousToken.Length != 0 || !this.namePaths.ContainsKey(this.currentKeyPath.ToString()));
 					if (!flag)
 					{
-						string text2 = (string)this.namePaths.U(this.currentKeyPath.ToString());
+						string text2 = (string)this.namePaths.Get(this.currentKeyPath.ToString());
 						flag = !this.inArrayScope;
 						if (!flag)
 						{
@@ -795,7 +795,7 @@ namespace DataProvider
 					flag = !this.inRepeatedScope;
 					if (!flag)
 					{
-						flag = (this.currentKeyPath.T() < this.rootPath.Length || (token.Equals("}") && this.IsInArray(num)));
+						flag = (this.currentKeyPath.GetLength() < this.rootPath.Length || (token.Equals("}") && this.IsInArray(num)));
 						if (!flag)
 						{
 							this.repeatDepth--;
@@ -805,12 +805,12 @@ namespace DataProvider
 					{
 						this.repeatDepth = -1;
 					}
-					this.previousContainer = ((num > 0) ? this.pathTracker.GetNameStack().L(num - 1) : "");
+					this.previousContainer = ((num > 0) ? this.pathTracker.GetNameStack().GetItem(num - 1) : "");
 					this.previousToken = token;
 					flag = !token.Equals("]");
 					if (!flag)
 					{
-						this.previousCount = this.pathTracker.GetCountStack().L(num);
+						this.previousCount = this.pathTracker.GetCountStack().GetItem(num);
 					}
 					else
 					{
@@ -819,7 +819,7 @@ namespace DataProvider
 				}
 				else
 				{
-					string text3 = ValueHelper.IsNullOrEmpty(token) ? this.pathTracker.GetNameStack().L(num) : token;
+					string text3 = ValueHelper.IsNullOrEmpty(token) ? this.pathTracker.GetNameStack().GetItem(num) : token;
 					bool flag3 = ValueHelper.IsNullOrEmpty(token) && text3.Equals("[");
 					string text4 = this.currentPath.ToString();
 					string text5 = this.currentKeyPath.ToString();
@@ -834,7 +834,7 @@ namespace DataProvider
 						}
 						else
 						{
-							this.previousContainer = ((num > 0) ? this.pathTracker.GetNameStack().L(num - 1) : "");
+							this.previousContainer = ((num > 0) ? this.pathTracker.GetNameStack().GetItem(num - 1) : "");
 						}
 						this.previousToken = token;
 					}
@@ -856,7 +856,7 @@ namespace DataProvider
 									flag = this.previousContainer.Equals(token);
 									if (!flag)
 									{
-										text6 = (string)this.keyToPath.U(text5);
+										text6 = (string)this.keyToPath.Get(text5);
 										flag = this.inRepeatedScope;
 										if (!flag)
 										{
@@ -886,7 +886,7 @@ namespace DataProvider
 										flag = this.previousContainer.Equals(token);
 										if (!flag)
 										{
-											text6 = (string)this.namePaths.U(text5);
+											text6 = (string)this.namePaths.Get(text5);
 											flag = !this.inArrayScope;
 											if (!flag)
 											{
@@ -952,7 +952,7 @@ namespace DataProvider
 											{
 												text4,
 												"[",
-												this.pathTracker.GetCountStack().L(num),
+												this.pathTracker.GetCountStack().GetItem(num),
 												"]"
 											}));
 										}
@@ -967,7 +967,7 @@ namespace DataProvider
 											{
 												text4,
 												"[",
-												this.pathTracker.GetCountStack().L(num),
+												this.pathTracker.GetCountStack().GetItem(num),
 												"]"
 											}), token, flag3);
 										}
@@ -980,7 +980,7 @@ namespace DataProvider
 												{
 													text5,
 													"[",
-													this.pathTracker.GetCountStack().L(num),
+													this.pathTracker.GetCountStack().GetItem(num),
 													"]"
 												}));
 											}
@@ -995,7 +995,7 @@ namespace DataProvider
 												{
 													text5,
 													"[",
-													this.pathTracker.GetCountStack().L(num),
+													this.pathTracker.GetCountStack().GetItem(num),
 													"]"
 												}), token, flag3);
 											}
@@ -1004,7 +1004,7 @@ namespace DataProvider
 												flag = (this.inArrayScope && this.pathToKey.ContainsKey(text5));
 												if (flag)
 												{
-													text6 = (string)this.pathToKey.U(text5);
+													text6 = (string)this.pathToKey.Get(text5);
 												}
 												else
 												{
@@ -1015,13 +1015,13 @@ namespace DataProvider
 														flag = text3.Equals("[");
 														if (!flag)
 														{
-															int num4 = this.pathTracker.GetCountStack().L(num - 1);
+															int num4 = this.pathTracker.GetCountStack().GetItem(num - 1);
 															flag = (num4 <= 0);
 															if (!flag)
 															{
 																this.indexBuffer.SetLength(0);
 																this.indexBuffer.Append(this.separator).Append(num4);
-																text6 = StringHelper.N(text6, 0, text6.Length - this.indexBuffer.T());
+																text6 = StringHelper.Substring(text6, 0, text6.Length - this.indexBuffer.GetLength());
 															}
 														}
 													}
@@ -1068,7 +1068,7 @@ namespace DataProvider
 											{
 												text6,
 												this.separator,
-												this.pathTracker.GetCountStack().L(num)
+												this.pathTracker.GetCountStack().GetItem(num)
 											});
 										}
 										flag = (this.previousContainer.Equals(token) && !text3.Equals(this.previousToken) && !flag3);
@@ -1108,7 +1108,7 @@ namespace DataProvider
 						}
 						else
 						{
-							this.previousContainer = ((num > 0) ? this.pathTracker.GetNameStack().L(num - 1) : "");
+							this.previousContainer = ((num > 0) ? this.pathTracker.GetNameStack().GetItem(num - 1) : "");
 						}
 						this.previousToken = token;
 					}
@@ -1122,7 +1122,7 @@ namespace DataProvider
 			bool flag = this.previousContainer.Equals(token);
 			if (!flag)
 			{
-				result = (string)this.pathToKey.U(path);
+				result = (string)this.pathToKey.Get(path);
 				flag = this.inRepeatedScope;
 				if (!flag)
 				{
@@ -1156,7 +1156,7 @@ namespace DataProvider
 			}
 			else
 			{
-				flag = !this.pathTracker.GetNameStack().L(depth - 1).Equals("[");
+				flag = !this.pathTracker.GetNameStack().GetItem(depth - 1).Equals("[");
 				if (flag)
 				{
 					result = false;
@@ -1179,7 +1179,7 @@ namespace DataProvider
 			}
 			else
 			{
-				flag = !this.pathTracker.GetNameStack().L(depth - 2).Equals("[");
+				flag = !this.pathTracker.GetNameStack().GetItem(depth - 2).Equals("[");
 				if (flag)
 				{
 					result = false;
@@ -1233,7 +1233,7 @@ namespace DataProvider
 			bool flag2 = !this.inArrayScope;
 			if (!flag2)
 			{
-				flag2 = !this.currentPath.ToString().Equals(this.arrayPath + "/" + StringHelper.y(name, name.IndexOf(this.separator) + 1));
+				flag2 = !this.currentPath.ToString().Equals(this.arrayPath + "/" + StringHelper.Substring(name, name.IndexOf(this.separator) + 1));
 				if (!flag2)
 				{
 					return;
@@ -1247,11 +1247,11 @@ namespace DataProvider
 					return;
 				}
 			}
-			int num = this.pathTracker.GetNameStack().U() - 2;
-			flag2 = (!this.pathTracker.GetNameStack().L(num).Equals("{") || !this.IsInArray(num));
+			int num = this.pathTracker.GetNameStack().GetCount() - 2;
+			flag2 = (!this.pathTracker.GetNameStack().GetItem(num).Equals("{") || !this.IsInArray(num));
 			if (!flag2)
 			{
-				int num2 = this.pathTracker.GetCountStack().L(num - 1);
+				int num2 = this.pathTracker.GetCountStack().GetItem(num - 1);
 				int num3 = 0;
 				flag2 = !this.IsTopLevel();
 				if (!flag2)
@@ -1381,20 +1381,20 @@ namespace DataProvider
 
 		private void WriteRawValue(string token, bool isArrayValue)
 		{
-			int num = this.pathTracker.GetNameStack().U() - 1;
+			int num = this.pathTracker.GetNameStack().GetCount() - 1;
 			bool flag = token == null || (this.previousContainer.Equals(token) && this.previousCount >= 0);
 			if (!flag)
 			{
 				this.rowPathBuffer.SetLength(0);
 				for (int i = this.rawStartDepth; i <= num; i++)
 				{
-					flag = !this.pathTracker.GetNameStack().L(i).Equals("{");
+					flag = !this.pathTracker.GetNameStack().GetItem(i).Equals("{");
 					if (flag)
 					{
-						flag = !this.pathTracker.GetNameStack().L(i).Equals("[");
+						flag = !this.pathTracker.GetNameStack().GetItem(i).Equals("[");
 						if (!flag)
 						{
-							flag = (i == num && !this.pathTracker.GetNameStack().L(i - 1).Equals("["));
+							flag = (i == num && !this.pathTracker.GetNameStack().GetItem(i - 1).Equals("["));
 							if (!flag)
 							{
 								this.rowPathBuffer.Append("/Row");
@@ -1403,20 +1403,20 @@ namespace DataProvider
 						else
 						{
 							this.rowPathBuffer.Append("/");
-							flag = !ValueHelper.IsNullOrEmpty(this.pathTracker.GetNameStack().L(i));
+							flag = !ValueHelper.IsNullOrEmpty(this.pathTracker.GetNameStack().GetItem(i));
 							if (!flag)
 							{
 								this.rowPathBuffer.Append("~empty~");
 							}
 							else
 							{
-								this.rowPathBuffer.Append(this.pathTracker.GetNameStack().L(i));
+								this.rowPathBuffer.Append(this.pathTracker.GetNameStack().GetItem(i));
 							}
 						}
-						flag = (this.pathTracker.GetCountStack().L(i) <= 0);
+						flag = (this.pathTracker.GetCountStack().GetItem(i) <= 0);
 						if (!flag)
 						{
-							this.rowPathBuffer.Append("[").Append(this.pathTracker.GetCountStack().L(i)).Append("]");
+							this.rowPathBuffer.Append("[").Append(this.pathTracker.GetCountStack().GetItem(i)).Append("]");
 						}
 					}
 				}
@@ -1474,11 +1474,11 @@ namespace DataProvider
 					flag = !this.rawPaths.ContainsKey(text);
 					if (!flag)
 					{
-						this.WriteColumn((string)this.rawPaths.U(text), this.rawXmlBuilder.ToString());
+						this.WriteColumn((string)this.rawPaths.Get(text), this.rawXmlBuilder.ToString());
 					}
 					else
 					{
-						this.WriteColumn((string)this.rawPaths.U(text2), this.rawXmlBuilder.ToString());
+						this.WriteColumn((string)this.rawPaths.Get(text2), this.rawXmlBuilder.ToString());
 					}
 				}
 				else
@@ -1489,11 +1489,11 @@ namespace DataProvider
 						flag = !this.rawPaths.ContainsKey(text);
 						if (!flag)
 						{
-							this.WriteColumn((string)this.rawPaths.U(text), this.rawJsonWriter.ToString());
+							this.WriteColumn((string)this.rawPaths.Get(text), this.rawJsonWriter.ToString());
 						}
 						else
 						{
-							this.WriteColumn((string)this.rawPaths.U(text2), this.rawJsonWriter.ToString());
+							this.WriteColumn((string)this.rawPaths.Get(text2), this.rawJsonWriter.ToString());
 						}
 					}
 				}
@@ -1503,14 +1503,14 @@ namespace DataProvider
 
 		private void PopScope()
 		{
-			int index = this.pathLengths.U() - 1;
-			this.currentPath.SetLength(this.pathLengths.L(index));
+			int index = this.pathLengths.GetCount() - 1;
+			this.currentPath.SetLength(this.pathLengths.GetItem(index));
 			this.pathLengths.TakeAt(index);
-			index = this.keyLengths.U() - 1;
-			this.currentKeyPath.SetLength(this.keyLengths.L(index));
+			index = this.keyLengths.GetCount() - 1;
+			this.currentKeyPath.SetLength(this.keyLengths.GetItem(index));
 			this.keyLengths.TakeAt(index);
-			index = this.indexLengths.U() - 1;
-			this.currentIndexPath.SetLength(this.indexLengths.L(index));
+			index = this.indexLengths.GetCount() - 1;
+			this.currentIndexPath.SetLength(this.indexLengths.GetItem(index));
 			this.indexLengths.TakeAt(index);
 		}
 

@@ -321,7 +321,7 @@ namespace DataProvider
                             }
                             else
                             {
-                                name = nameStack.K(nameStack.U() - 1);
+                                name = nameStack.GetItem(nameStack.GetCount() - 1);
 
                                 if (!name.Equals("["))
                                 {
@@ -442,7 +442,7 @@ namespace DataProvider
                                 }
                                 else
                                 {
-                                    name = nameStack.K(nameStack.U() - 1);
+                                    name = nameStack.GetItem(nameStack.GetCount() - 1);
 
                                     if (name.Equals("json"))
                                     {
@@ -494,14 +494,14 @@ namespace DataProvider
                                 }
                                 else
                                 {
-                                    index = countStack.U() - 1;
-                                    name = nameStack.K(index);
+                                    index = countStack.GetCount() - 1;
+                                    name = nameStack.GetItem(index);
 
                                     if (!name.Equals("["))
                                     {    
                                         if (previousChar == '"')
                                         {
-                                            countStack.V(countStack.L(index) + 1, index);
+                                            countStack.V(countStack.GetItem(index) + 1, index);
                                         }
                                     
                                         EndElement(name);
@@ -573,10 +573,10 @@ namespace DataProvider
                         {
                             FlushPending(FlushValue);
 
-                            if (arrayMode && !buildDom && nameStack.K(nameStack.U() - 1).Equals("["))
+                            if (arrayMode && !buildDom && nameStack.GetItem(nameStack.GetCount() - 1).Equals("["))
                             {
-                                index = countStack.U() - 1;
-                                countStack.V(countStack.L(index) + 1, index);
+                                index = countStack.GetCount() - 1;
+                                countStack.V(countStack.GetItem(index) + 1, index);
                                 EndElement("");
                             }
                             else
@@ -604,10 +604,10 @@ namespace DataProvider
                     {
                         FlushPending(FlushValue);
 
-                        if (arrayMode && !buildDom && nameStack.K(nameStack.U() - 1).Equals("["))
+                        if (arrayMode && !buildDom && nameStack.GetItem(nameStack.GetCount() - 1).Equals("["))
                         {
-                            index = countStack.U() - 1;
-                            countStack.V(countStack.L(index) + 1, index);
+                            index = countStack.GetCount() - 1;
+                            countStack.V(countStack.GetItem(index) + 1, index);
                             EndElement("");
                         }
                         else
@@ -634,17 +634,17 @@ namespace DataProvider
                     {
                         text = pending.ToString();
 
-                        if (!(StringHelper.i(text, "true") || StringHelper.i(text, "false") || StringHelper.i(text, "null")))
+                        if (!(StringHelper.EqualsIgnoreCase(text, "true") || StringHelper.EqualsIgnoreCase(text, "false") || StringHelper.EqualsIgnoreCase(text, "null")))
                         {
                             throw new ExceptionFormatter(10232, "Invalid JSON markup.");
                         }
 
                         FlushPending(FlushValue);
 
-                        if (arrayMode && !buildDom && nameStack.K(nameStack.U() - 1).Equals("["))
+                        if (arrayMode && !buildDom && nameStack.GetItem(nameStack.GetCount() - 1).Equals("["))
                         {
-                            index = countStack.U() - 1;
-                            countStack.V(countStack.L(index) + 1, index);
+                            index = countStack.GetCount() - 1;
+                            countStack.V(countStack.GetItem(index) + 1, index);
                             EndElement("");
                         }
                         else
@@ -776,11 +776,11 @@ namespace DataProvider
 
                 if (arrayMode && isNew)
                 {
-                    index = nameStack.U() - 1;
+                    index = nameStack.GetCount() - 1;
 
-                    if (nameStack.L(index).Equals("["))
+                    if (nameStack.GetItem(index).Equals("["))
                     {
-                        count = countStack.L(index) + 1;
+                        count = countStack.GetItem(index) + 1;
                         countStack.V(count, index);
                     }
 
@@ -800,11 +800,11 @@ namespace DataProvider
                 {
                     if (isNew)
                     {
-                        index = nameStack.U() - 1;
+                        index = nameStack.GetCount() - 1;
 
-                        if (nameStack.L(index).Equals("["))
+                        if (nameStack.GetItem(index).Equals("["))
                         {
-                            count = countStack.L(index) + 1;
+                            count = countStack.GetItem(index) + 1;
                             countStack.V(count, index);
                         }
 
@@ -909,26 +909,26 @@ namespace DataProvider
         {
             string last;
 
-            if (!buildDom && nameStack.U() > 0)
+            if (!buildDom && nameStack.GetCount() > 0)
             {
                 if (arrayMode)
                 {
                     NotifyKey(name);
-                    last = nameStack.K(nameStack.U() - 1);
+                    last = nameStack.GetItem(nameStack.GetCount() - 1);
 
                     if (last.Equals(name) || (name.Equals("]") && last.Equals("[")) || (name.Equals("}") && (last.Equals("{") || !last.Equals("["))))
                     {
-                        nameStack.TakeAt(nameStack.U() - 1);
-                        countStack.TakeAt(countStack.U() - 1);
+                        nameStack.TakeAt(nameStack.GetCount() - 1);
+                        countStack.TakeAt(countStack.GetCount() - 1);
                     }
                 }
                 else
                 {
-                    name = nameStack.K(nameStack.U() - 1);
+                    name = nameStack.GetItem(nameStack.GetCount() - 1);
                     NotifyKey(name);
 
-                    nameStack.TakeAt(nameStack.U() - 1);
-                    countStack.TakeAt(countStack.U() - 1);
+                    nameStack.TakeAt(nameStack.GetCount() - 1);
+                    countStack.TakeAt(countStack.GetCount() - 1);
                 }
             }
             else

@@ -25,8 +25,8 @@ internal class JsonNode {
 			this.SetValueType(valueType);
 			this.children = new NodeList();
 			if(childList != null) {
-				for(int index = 0; index < childList.h(); ++index) {
-					JsonNode copy = this.CloneNode((JsonNode)childList.B(index));
+				for(int index = 0; index < childList.GetCount(); ++index) {
+					JsonNode copy = this.CloneNode((JsonNode)childList.GetItem(index));
 					this.children.Add(copy);
 				}
 
@@ -36,7 +36,7 @@ internal class JsonNode {
 		private JsonNode CloneNode(JsonNode source) {
 			JsonNode copy = new JsonNode(source.GetNodeType(), source.GetName(), source.GetValue(), source.GetValueType());
 
-			for(int index = 0; index < source.GetChildren().h(); ++index) {
+			for(int index = 0; index < source.GetChildren().GetCount(); ++index) {
 				copy.AddChild(this.CloneNode(source.GetChild(index)));
 			}
 
@@ -109,7 +109,7 @@ internal class JsonNode {
 		}
 
 		public JsonNode GetChild(int index) {
-			return (JsonNode)this.children.B(index);
+			return (JsonNode)this.children.GetItem(index);
 		}
 
 		public void AddChild(JsonNode child) {
@@ -121,7 +121,7 @@ internal class JsonNode {
 		}
 
 		public void WriteTo(string indent, SqlTextBuilder builder, bool indented) {
-			bool hasChildren = this.GetChildren().h() > 0;
+			bool hasChildren = this.GetChildren().GetCount() > 0;
 			string newLine;
 			if(indented) {
 				newLine = "\r\n";
@@ -130,7 +130,7 @@ internal class JsonNode {
 			}
 
 			int index;
-			if(builder.T() > 0) {
+			if(builder.GetLength() > 0) {
 				builder.Append(newLine);
 			}
 
@@ -138,9 +138,9 @@ internal class JsonNode {
 				builder.Append(indent);
 				builder.Append(this.GetValueText());
 			} else {
-				if(builder.T() > 0 && (this.GetNodeType() == NodeObject || this.GetNodeType() == NodeArray) && this.GetName().Length == 0) {
+				if(builder.GetLength() > 0 && (this.GetNodeType() == NodeObject || this.GetNodeType() == NodeArray) && this.GetName().Length == 0) {
 					builder.Append(indent);
-				} else if(builder.T() > 0) {
+				} else if(builder.GetLength() > 0) {
 					builder.Append(indent).Append("\"");
 					if(!this.GetName().Equals("~empty~")) {
 						builder.Append(this.GetName());
@@ -170,7 +170,7 @@ internal class JsonNode {
 						builder.Append("}");
 					}
 				} else {
-					for(index = 0; index < this.GetChildren().h(); ++index) {
+					for(index = 0; index < this.GetChildren().GetCount(); ++index) {
 						if(index > 0) {
 							builder.Append(",");
 						}

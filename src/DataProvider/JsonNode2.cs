@@ -37,9 +37,9 @@ namespace DataProvider
         private int IndexOfItem(JsonNode2 item)
         {
             int n = 0;
-            for (int i = 0; i < children.h(); i++)
+            for (int i = 0; i < children.GetCount(); i++)
             {
-                JsonNode2 c = (JsonNode2)children.L(i);
+                JsonNode2 c = (JsonNode2)children.GetItem(i);
                 if (c == item) return n;
                 if (c.name.Length == 0) n++;
             }
@@ -47,9 +47,9 @@ namespace DataProvider
         }
         private JsonNode2 Child(string childName, int n, bool fullMatch)
         {
-            for (int i = 0; i < children.h(); i++)
+            for (int i = 0; i < children.GetCount(); i++)
             {
-                JsonNode2 c = (JsonNode2)children.L(i);
+                JsonNode2 c = (JsonNode2)children.GetItem(i);
                 bool match = childName == "*" || (fullMatch ? c.name == childName : string.Equals(c.name, childName, StringComparison.OrdinalIgnoreCase));
                 if (match && n-- == 0) return c;
             }

@@ -79,7 +79,7 @@ internal class JsonWriter {
 								this.current.SetNodeType(JsonNode.NodeArray);
 								this.AddIndexedNodes(indexes, isLast, nodeType, nodeValue, valueType);
 							} else if(isLast) {
-								if(this.current.GetChildren().h() == 0) {
+								if(this.current.GetChildren().GetCount() == 0) {
 									this.current.SetNodeType(nodeType);
 									this.current.SetValue(nodeValue);
 								}
@@ -90,7 +90,7 @@ internal class JsonWriter {
 							bool found = false;
 							int foundIndex = -1;
 
-							for(int index = 0; !found && index < this.current.GetChildren().h(); ++index) {
+							for(int index = 0; !found && index < this.current.GetChildren().GetCount(); ++index) {
 								JsonNode child = this.current.GetChild(index);
 								if(child.GetName().Equals(name)) {
 									found = true;
@@ -114,7 +114,7 @@ internal class JsonWriter {
 								this.AddIndexedNodes(indexes, isLast, nodeType, nodeValue, valueType);
 							} else {
 								this.current = this.current.GetChild(foundIndex);
-								if(isLast && this.current.GetChildren().h() == 0) {
+								if(isLast && this.current.GetChildren().GetCount() == 0) {
 									this.current.SetNodeType(nodeType);
 									this.current.SetValue(nodeValue);
 								}
@@ -132,7 +132,7 @@ internal class JsonWriter {
 
 		private string NormalizePath(string path) {
 			if(path.IndexOf('$') == 0) {
-				path = StringHelper.y(path, 1);
+				path = StringHelper.Substring(path, 1);
 				SqlTextBuilder builder = new SqlTextBuilder("/");
 				bool quoted = false;
 				char previous = '/';
@@ -141,12 +141,12 @@ internal class JsonWriter {
 					if(path[index] == '.') {
 						if(quoted) {
 							builder.Append(".");
-						} else if(builder.CharAt(builder.T() - 1) != '/') {
+						} else if(builder.CharAt(builder.GetLength() - 1) != '/') {
 							builder.Append("/");
 						}
 					} else if(path[index] == '[') {
 						if(path[index + 1] == '\'') {
-							if(builder.CharAt(builder.T() - 1) != '/') {
+							if(builder.CharAt(builder.GetLength() - 1) != '/') {
 								builder.Append("/");
 							}
 						} else {
@@ -178,7 +178,7 @@ internal class JsonWriter {
 		}
 
 		private void PadChildren(JsonNode parent, int count, int nodeType) {
-			for(int index = parent.GetChildren().h(); index < count; ++index) {
+			for(int index = parent.GetChildren().GetCount(); index < count; ++index) {
 				JsonNode filler = new JsonNode(nodeType, "", null, JsonNode.ValueNull);
 				parent.AddChild(filler);
 			}
@@ -207,7 +207,7 @@ internal class JsonWriter {
 					this.PadChildren(this.current, indexes[position], position == indexes.Length - 1 ? JsonNode.NodeObject : nodeType);
 				}
 
-				if(indexes[position] == this.current.GetChildren().h()) {
+				if(indexes[position] == this.current.GetChildren().GetCount()) {
 					if(position == indexes.Length - 1) {
 						if(isLeaf) {
 							if(value != null || valueType == JsonNode.ValueNull) {
@@ -228,7 +228,7 @@ internal class JsonWriter {
 					this.current = this.current.GetChild(indexes[position]);
 					if(position == indexes.Length - 1) {
 						if(isLeaf) {
-							if(this.current.GetChildren().h() == 0) {
+							if(this.current.GetChildren().GetCount() == 0) {
 								this.current.SetNodeType(JsonNode.NodeLeaf);
 								this.current.SetValue(value);
 								this.current.SetValueType(valueType);
@@ -269,14 +269,14 @@ internal class JsonWriter {
 
 		private string StripPredicate(string segment) {
 			int start = segment.IndexOf('[');
-			return start >= 0 ? StringHelper.N(segment, 0, start) : segment;
+			return start >= 0 ? StringHelper.Substring(segment, 0, start) : segment;
 		}
 
 		public override string ToString() {
 			SqlTextBuilder builder = new SqlTextBuilder();
 
-			for(int index = 0; index < this.nodes.h(); ++index) {
-				((JsonNode)this.nodes.B(index)).WriteTo("", builder, this.indented);
+			for(int index = 0; index < this.nodes.GetCount(); ++index) {
+				((JsonNode)this.nodes.GetItem(index)).WriteTo("", builder, this.indented);
 			}
 
 			return !builder.ToString().Equals("[]") && !builder.ToString().Equals("{}") ? builder.ToString() : "";

@@ -44,7 +44,7 @@ namespace DataProvider
                 if (index < 0)
                     throw new ProviderException("LRUCache", "Invalid key.");
 
-                TValue value = values.L(index);
+                TValue value = values.GetItem(index);
                 keys.TakeAt(index);
                 values.TakeAt(index);
                 keys.p(key, 0);
@@ -72,10 +72,10 @@ namespace DataProvider
                     keys.TakeAt(index);
                     values.TakeAt(index);
                 }
-                else if (keys.U() == capacity)
+                else if (keys.GetCount() == capacity)
                 {
-                    keys.TakeAt(keys.U() - 1);
-                    values.TakeAt(values.U() - 1);
+                    keys.TakeAt(keys.GetCount() - 1);
+                    values.TakeAt(values.GetCount() - 1);
                 }
 
                 keys.p(key, 0);

@@ -154,7 +154,7 @@ namespace DataProvider
 
             if (t == null)
             {
-                throw ErrorFactory3.A("ExecuteException", "Unable to get table columns. {0}", table);
+                throw ErrorFactory3.Create("ExecuteException", "Unable to get table columns. {0}", table);
             }
 
             return t.GetColumns();
@@ -258,7 +258,7 @@ namespace DataProvider
             {
                 if (!stmt.GetCreateIfNotExists())
                 {
-                    throw ErrorFactory3.A("ExecuteException", "The table [{0}] already exists.", table.GetName());
+                    throw ErrorFactory3.Create("ExecuteException", "The table [{0}] already exists.", table.GetName());
                 }
 
                 return;
@@ -318,7 +318,7 @@ namespace DataProvider
 
             if (colset == null)
             {
-                throw ErrorFactory3.A("ExecuteException", "Unable to retrieve columns for table [{0}].", tName);
+                throw ErrorFactory3.Create("ExecuteException", "Unable to retrieve columns for table [{0}].", tName);
             }
 
             // Filters.
@@ -441,7 +441,7 @@ namespace DataProvider
 
                 if (crit.GetLeft() is SqlFormulaColumn || crit.GetRight() is SqlFormulaColumn)
                 {
-                    throw ErrorFactory3.A("", "This query expression is not supported.");
+                    throw ErrorFactory3.Create("", "This query expression is not supported.");
                 }
 
                 string val;
@@ -479,7 +479,7 @@ namespace DataProvider
                     return val_table == null;
                 }
 
-                return StringHelper.i(val, val_table);
+                return StringHelper.EqualsIgnoreCase(val, val_table);
             }
 
             return true;

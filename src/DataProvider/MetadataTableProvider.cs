@@ -18,37 +18,37 @@ namespace DataProvider {
         private static ExpressionList<ColumnInfo> sqlInfoColumns;
         protected internal override TypedHashtable<string, ColumnInfoCollection> BuildTableMap(String catalog, String schema, String table, ExpressionList<SqlJoin> joins) {
             TypedHashtable<String, ColumnInfoCollection> map = new TypedHashtable<String, ColumnInfoCollection>();
-            if (StringHelper.i(table, "sys_catalogs")) {
+            if (StringHelper.EqualsIgnoreCase(table, "sys_catalogs")) {
                 map.Put(table.ToLower(), GetCatalogsColumns());
             }
-            else if (StringHelper.i(table, "sys_schemas")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_schemas")) {
                 map.Put(table.ToLower(), GetSchemasColumns(catalog));
             }
-            else if (StringHelper.i(table, "sys_tables")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_tables")) {
                 map.Put(table.ToLower(), GetTablesColumns(catalog, schema, table.ToLower()));
             }
-            else if (StringHelper.i(table, "sys_views")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_views")) {
                 map.Put(table.ToLower(), GetViewsColumns(catalog, schema, table.ToLower()));
             }
-            else if (StringHelper.i(table, "sys_tablecolumns")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_tablecolumns")) {
                 map.Put(table.ToLower(), GetTableColumnsColumns(catalog, schema, table.ToLower()));
             }
-            else if (StringHelper.i(table, "sys_viewcolumns")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_viewcolumns")) {
                 map.Put(table.ToLower(), GetViewColumnsColumns(catalog, schema, table.ToLower()));
             }
-            else if (StringHelper.i(table, "sys_procedures")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_procedures")) {
                 map.Put(table.ToLower(), GetProceduresColumns(catalog, schema, table.ToLower()));
             }
-            else if (StringHelper.i(table, "sys_procedureparameters")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_procedureparameters")) {
                 map.Put(table.ToLower(), GetProcedureParametersColumns(catalog, schema, table.ToLower()));
             }
-            else if (StringHelper.i(table, "sys_keycolumns")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_keycolumns")) {
                 map.Put(table.ToLower(), GetKeyColumnsColumns(catalog, schema, table.ToLower()));
             }
-            else if (StringHelper.i(table, "sys_connection_props")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_connection_props")) {
                 map.Put(table.ToLower(), GetConnectionPropsColumns(catalog, schema, table.ToLower()));
             }
-            else if (StringHelper.i(table, "sys_sqlinfo")) {
+            else if (StringHelper.EqualsIgnoreCase(table, "sys_sqlinfo")) {
                 map.Put(table.ToLower(), GetSqlInfoColumns(catalog, schema, table.ToLower()));
             }
             return map;
@@ -56,7 +56,7 @@ namespace DataProvider {
 
         protected internal override IResultSet Execute() {
             if (base.Query.GetSelect() == null)
-                throw ErrorFactory.i(400, ErrorFactory3.W("Only SELECT queries can be executed on metadata tables.", new object[0]));
+                throw ErrorFactory.i(400, ErrorFactory3.Format("Only SELECT queries can be executed on metadata tables.", new object[0]));
             SqlQueryStatement query = base.Query.GetSelect();
             string catalog = GetCriteriaValue(query, "TABLE_CAT", Parameters), schema = GetCriteriaValue(query, "TABLE_SCHEM", Parameters), table = GetCriteriaValue(query, "TABLE_NAME", Parameters);
             if (table == null)
@@ -65,19 +65,19 @@ namespace DataProvider {
             ExpressionList<IValueBag> rows = null;
             if (query.GetCriteria() != null && (criteriaResult == null || criteriaResult.Equals(false))) {
             } else {
-                if (ValueHelper.g("sys_catalogs", query.GetTableName())) {
+                if (ValueHelper.EqualsIgnoreCase("sys_catalogs", query.GetTableName())) {
                     rows = ReadCatalogs();
-                } else if (ValueHelper.g("sys_schemas", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_schemas", query.GetTableName())) {
                     rows = ReadSchemas(catalog);
-                } else if (ValueHelper.g("sys_tables", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_tables", query.GetTableName())) {
                     rows = ReadTables(catalog, schema, table);
-                } else if (ValueHelper.g("sys_views", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_views", query.GetTableName())) {
                     rows = ReadViews(catalog, schema, table);
-                } else if (ValueHelper.g("sys_tablecolumns", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_tablecolumns", query.GetTableName())) {
                     var isKeyValue = GetCriteriaValue(query, "IS_KEY", Parameters);
                     var isKey = ValueHelper.ToBool(isKeyValue, false);
                     rows = ReadColumns(catalog, schema, table, isKey ? 3 : 1);
-                } else if (ValueHelper.g("sys_viewcolumns", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_viewcolumns", query.GetTableName())) {
                     var isKeyValue = GetCriteriaValue(query, "IS_KEY", Parameters);
                     var isKey = ValueHelper.ToBool(isKeyValue, false);
                     // no view named: the columns of each view (not of every table)
@@ -85,25 +85,25 @@ namespace DataProvider {
                     rows = views == null ? ReadColumns(catalog, schema, table, isKey ? 3 : 1) : new ExpressionList<IValueBag>();
                     for (int index = 0; views != null && index < views.Count(); index++)
                         rows.AddRange(ReadColumns(catalog, schema, views.GetTableInfo(index).GetTableName(), isKey ? 3 : 1));
-                } else if (ValueHelper.g("sys_procedures", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_procedures", query.GetTableName())) {
                     schema = GetCriteriaValue(query, "PROCEDURE_SCHEM", Parameters);
                     var procedureName = GetCriteriaValue(query, "PROCEDURE_NAME", Parameters);
                     rows = ReadProcedures(catalog, schema, procedureName);
-                } else if (ValueHelper.g("sys_procedureparameters", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_procedureparameters", query.GetTableName())) {
                     schema = GetCriteriaValue(query, "PROCEDURE_SCHEM", Parameters);
                     var procedureName = GetCriteriaValue(query, "PROCEDURE_NAME", Parameters);
                     rows = ReadProcedureParameters(catalog, schema, procedureName);
-                } else if (ValueHelper.g("sys_keycolumns", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_keycolumns", query.GetTableName())) {
                     var isForeignKeyValue = GetCriteriaValue(query, "IS_FOREIGNKEY", Parameters);
                     var isForeignKey = ValueHelper.ToBool(isForeignKeyValue, false);
                     var isKeyValue = GetCriteriaValue(query, "IS_KEY", Parameters);
                     var isKey = ValueHelper.ToBool(isKeyValue, false);
                     rows = ReadColumns(catalog, schema, table, isForeignKey ? 4 : isKey ? 3 : 2);
-                } else if (ValueHelper.g("sys_connection_props", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_connection_props", query.GetTableName())) {
                     var metadata = ProviderCapabilities.GetConnectionStringMetadata();
                     metadata.Sort();
                     rows = metadata.GetItems();
-                } else if (ValueHelper.g("sys_sqlinfo", query.GetTableName())) {
+                } else if (ValueHelper.EqualsIgnoreCase("sys_sqlinfo", query.GetTableName())) {
                     rows = ReadSqlInfo(query.GetCriteria());
                 }
             }
@@ -540,10 +540,10 @@ namespace DataProvider {
                     string rowValue = row.GetValue(columnName);
                     if (rowValue != null) {
                         bool matches = false;
-                        if (StringHelper.i(op, "LIKE")) {
+                        if (StringHelper.EqualsIgnoreCase(op, "LIKE")) {
                             matches = LikePatternMatcher.Matches(rowValue, LikeToWildcard(value));
                         } else if (op.Equals("=")) {
-                            matches = StringHelper.i(rowValue, value);
+                            matches = StringHelper.EqualsIgnoreCase(rowValue, value);
                         }
                         if (matches)
                             result.Add(row);
@@ -613,7 +613,7 @@ namespace DataProvider {
                     if (ProviderCapabilities.GetOperators() != null) {
                         string[] array = ProviderCapabilities.GetOperators();
                         foreach (string op in array) {
-                            if (operators.T() > 0)
+                            if (operators.GetLength() > 0)
                                 operators.Append(", ");
                             operators.Append(op);
                         }
@@ -671,7 +671,7 @@ namespace DataProvider {
                 foreach (string text2 in array) {
                     string name = text2.Trim();
 
-                    if (builder.T() > 0)
+                    if (builder.GetLength() > 0)
                         builder.Append(",");
 
                     builder.Append(name.ToUpper());
@@ -694,7 +694,7 @@ namespace DataProvider {
                 foreach (string text2 in array) {
                     string name = text2.Trim();
 
-                    if (builder.T() > 0)
+                    if (builder.GetLength() > 0)
                         builder.Append(",");
 
                     builder.Append(name.ToUpper());
@@ -717,7 +717,7 @@ namespace DataProvider {
                 foreach (string text2 in array) {
                     string name = text2.Trim();
 
-                    if (builder.T() > 0)
+                    if (builder.GetLength() > 0)
                         builder.Append(",");
 
                     builder.Append(name.ToUpper());
@@ -750,14 +750,14 @@ namespace DataProvider {
         private string GetCriteriaValue(SqlQueryStatement query, string name, ExpressionList<QueryParameter> parameters) {
             string columnName = name, alias = name;
             foreach (SqlColumn column in query.GetColumns()) {
-                if (StringHelper.i(name, column.GetAlias()) || StringHelper.i(name, column.GetColumnName())) {
+                if (StringHelper.EqualsIgnoreCase(name, column.GetAlias()) || StringHelper.EqualsIgnoreCase(name, column.GetColumnName())) {
                     columnName = column.GetColumnName();
                     alias = column.GetAlias();
                     break;
                 }
             }
             string value = FindCriteriaValue(query, columnName, parameters);
-            string result = value != null || StringHelper.i(columnName, alias) ? value : FindCriteriaValue(query, alias, parameters);
+            string result = value != null || StringHelper.EqualsIgnoreCase(columnName, alias) ? value : FindCriteriaValue(query, alias, parameters);
             return result;
         }
 
@@ -769,7 +769,7 @@ namespace DataProvider {
             if (ExpressionEvaluator.IsParameter(operand)) {
                 QueryParameter parameter = SqlUtilities.FindParameterByName(parameters, ((SqlValueExpression)operand).GetParameterName());
                 if (parameter == null)
-                    throw ErrorFactory.i(400, ErrorFactory3.W("Parameter {0} was not found in the parameter collection.", new object[] {
+                    throw ErrorFactory.i(400, ErrorFactory3.Format("Parameter {0} was not found in the parameter collection.", new object[] {
                         ((SqlValueExpression)operand).GetParameterName()
                     }));
                 result = parameter.GetValueAsString();

@@ -54,14 +54,14 @@ namespace DataProvider {
 			if (InnerAccess != null) {
 				return InnerAccess.GetCatalogs();
 			}
-			throw ErrorFactory3.A("ConnectionException", "Invalid object name '{0}'.", new object[] { "Catalog" });
+			throw ErrorFactory3.Create("ConnectionException", "Invalid object name '{0}'.", new object[] { "Catalog" });
 		}
 
 		public override EvdeFen.Sql.SchemaInfo[] GetSchemas(string catalog) {
 			if (InnerAccess != null) {
 				return InnerAccess.GetSchemas(catalog);
 			}
-			throw ErrorFactory3.A("ConnectionException", "Invalid object name '{0}'.", new object[] { "Schema" });
+			throw ErrorFactory3.Create("ConnectionException", "Invalid object name '{0}'.", new object[] { "Schema" });
 		}
 
 		public override EvdeFen.Sql.TableInfo[] GetTables(string catalog, string schema) {
@@ -95,9 +95,9 @@ namespace DataProvider {
 					string name = item.GetValue("TableName");
 					string description = item.GetValue("Description");
 					HeaderCollection properties = new HeaderCollection();
-					properties.e("Properties", item.GetValue("Properties"));
-					bool catalogMatches = catalog == null || itemCatalog == null || StringHelper.i(catalog, itemCatalog);
-					bool schemaMatches = schema == null || itemSchema == null || StringHelper.i(schema, itemSchema);
+					properties.Put("Properties", item.GetValue("Properties"));
+					bool catalogMatches = catalog == null || itemCatalog == null || StringHelper.EqualsIgnoreCase(catalog, itemCatalog);
+					bool schemaMatches = schema == null || itemSchema == null || StringHelper.EqualsIgnoreCase(schema, itemSchema);
 					if (catalogMatches && schemaMatches) {
 						result.Add(new EvdeFen.Sql.SpInfo(GetCatalogOrDefault(itemCatalog), GetSchemaOrDefault(itemSchema), name, "PROCEDURE", description, properties));
 					}
@@ -142,7 +142,7 @@ namespace DataProvider {
 				while (enumerator.MoveNext()) {
 					IValueBag field = enumerator.Current;
 					string type = field.GetValue("info:type");
-					if (type != null && StringHelper.i(type, "summary")) {
+					if (type != null && StringHelper.EqualsIgnoreCase(type, "summary")) {
 						title = field.GetValue("info:title");
 					} else {
 						string name = field.GetValue("info:name");
@@ -152,14 +152,14 @@ namespace DataProvider {
 							return new EvdeFen.Sql.SpParameterInfo[0];
 						}
 						if (name.EndsWith("#")) {
-							name = StringHelper.N(name, 0, name.Length - 1);
+							name = StringHelper.Substring(name, 0, name.Length - 1);
 						}
 						string columnSize = field.GetValue("info:columnsize");
 						if (columnSize == null || columnSize.Length <= 0) {
 							columnSize = "2000";
 						}
 						string direction = type == null ? null : type.ToUpper();
-						if (StringHelper.i(direction, "input")) {
+						if (StringHelper.EqualsIgnoreCase(direction, "input")) {
 							direction = "IN";
 						} else {
 							direction = "OUT";
@@ -271,7 +271,7 @@ namespace DataProvider {
 			} catch (System.Exception) {
 			}
 			if (methods != null && methods.Length > 0 && "get".Equals(methods.ToLower())) {
-				throw ErrorFactory3.A("ExecutionException", "Views cannot be updated.", new object[0]);
+				throw ErrorFactory3.Create("ExecutionException", "Views cannot be updated.", new object[0]);
 			}
 		}
 
@@ -294,11 +294,11 @@ namespace DataProvider {
 					isPseudoColumn = true;
 				}
 				string name = field.GetValue("info:name");
-				if (StringHelper.i(name, "rows@next")) {
+				if (StringHelper.EqualsIgnoreCase(name, "rows@next")) {
 					continue;
 				}
 				if (name.EndsWith("#")) {
-					name = StringHelper.N(name, 0, name.Length - 1);
+					name = StringHelper.Substring(name, 0, name.Length - 1);
 					isList = "true";
 				}
 				string dataType = field.GetValue("info:datatype");
@@ -333,22 +333,22 @@ namespace DataProvider {
 					name = name.ToUpper();
 				}
 				HeaderCollection extra = new HeaderCollection();
-				extra.e("islist", isList);
-				extra.e("info:type", type);
+				extra.Put("islist", isList);
+				extra.Put("info:type", type);
 				if (isPseudoColumn) {
-					extra.e("IsPseudoColumn", "true");
+					extra.Put("IsPseudoColumn", "true");
 				}
 				string other = field.GetValue("info:other");
 				if (other != null) {
-					extra.e("other", other);
+					extra.Put("other", other);
 				}
 				string alias = field.GetValue("info:alias");
 				if (alias != null) {
-					extra.e("alias", alias);
+					extra.Put("alias", alias);
 				}
 				string required = field.GetValue("info:required");
 				if (required != null) {
-					extra.e("required", required);
+					extra.Put("required", required);
 				}
 				string[] infoKeys = field.kM("info:*");
 				for (int keyIndex = 0; keyIndex < infoKeys.Length; keyIndex++) {
@@ -357,7 +357,7 @@ namespace DataProvider {
 					if (valueCount > 1) {
 						SqlTextBuilder builder = new SqlTextBuilder();
 						for (int valueIndex = 0; valueIndex < valueCount; valueIndex++) {
-							if (builder.T() > 0) {
+							if (builder.GetLength() > 0) {
 								builder.Append(",");
 							}
 							builder.Append(field.GetValue(infoKeys[keyIndex], valueIndex));
@@ -366,11 +366,11 @@ namespace DataProvider {
 					} else {
 						value = field.GetValue(infoKeys[keyIndex]);
 					}
-					extra.e(infoKeys[keyIndex], value);
+					extra.Put(infoKeys[keyIndex], value);
 				}
 				string[] otherKeys = field.kM("other:*");
 				for (int keyIndex = 0; keyIndex < otherKeys.Length; keyIndex++) {
-					extra.e(otherKeys[keyIndex], field.GetValue(otherKeys[keyIndex]));
+					extra.Put(otherKeys[keyIndex], field.GetValue(otherKeys[keyIndex]));
 				}
 				string references = field.GetValue("info:references");
 				EvdeFen.Sql.ColumnInfo column = ColumnMetadataFactory.BuildColumnInfo(Connection.ResolveCatalog(), Connection.ResolveSchema(), table, name, columnSize, ordinal++, dataType, isKey, isReadOnly, isNullable, description, properties, scale, false, ownedByDb, isHidden, false, references, extra);
@@ -432,8 +432,8 @@ namespace DataProvider {
 					string name = item.GetValue("TableName");
 					string properties = item.GetValue("Properties");
 					bool isHidden = ValueHelper.ToBool(item.GetValue("IsHidden"), false);
-					bool catalogMatches = catalog == null || itemCatalog == null || StringHelper.i(catalog, itemCatalog);
-					bool schemaMatches = schema == null || itemSchema == null || StringHelper.i(schema, itemSchema);
+					bool catalogMatches = catalog == null || itemCatalog == null || StringHelper.EqualsIgnoreCase(catalog, itemCatalog);
+					bool schemaMatches = schema == null || itemSchema == null || StringHelper.EqualsIgnoreCase(schema, itemSchema);
 					if (catalogMatches && schemaMatches) {
 						string tableType = kind == CacheKind.Table ? "TABLE" : "VIEW";
 						result.Add(new EvdeFen.Sql.TableInfo(GetCatalogOrDefault(itemCatalog), GetSchemaOrDefault(itemSchema), name, tableType, properties, null, isHidden, null));
@@ -464,7 +464,7 @@ namespace DataProvider {
 			if (index == -1) {
 				return "";
 			}
-			return StringHelper.N(fileName, index, fileName.Length);
+			return StringHelper.Substring(fileName, index, fileName.Length);
 		}
 
 		private static string GetLowerExtension(string fileName) {
@@ -482,19 +482,19 @@ namespace DataProvider {
 				return CacheKind.View;
 			}
 			if (!methods.Contains(",")) {
-				if (StringHelper.i(methods, "GET")) {
+				if (StringHelper.EqualsIgnoreCase(methods, "GET")) {
 					return CacheKind.View;
 				}
-				throw ErrorFactory3.A("ConnectionException", "Invalid method {0} found in the script.", new object[] { methods });
+				throw ErrorFactory3.Create("ConnectionException", "Invalid method {0} found in the script.", new object[] { methods });
 			}
 			string[] parts = ValueHelper.D(methods, true, ", ");
 			foreach (string part in parts) {
 				methodNames.Add(part.ToUpper());
 			}
 			if (!methodNames.Contains("GET")) {
-				throw ErrorFactory3.A("ConnectionException", "Invalid method {0} found in the script.", new object[] { methods });
+				throw ErrorFactory3.Create("ConnectionException", "Invalid method {0} found in the script.", new object[] { methods });
 			}
-			if (methodNames.h() > 1) {
+			if (methodNames.GetCount() > 1) {
 				return CacheKind.Table;
 			}
 			return CacheKind.View;
@@ -505,7 +505,7 @@ namespace DataProvider {
 			FileStore store = GetSqlDialect();
 			ExpressionList<IValueBag> result = new ExpressionList<IValueBag>();
 			string[] files = store.R();
-			options.e("@info", "1");
+			options.Put("@info", "1");
 			bool filtered = !ValueHelper.IsNullOrEmpty(name);
 			foreach (string file in files) {
 				string baseName = GetBaseName(file);
@@ -523,7 +523,7 @@ namespace DataProvider {
 					infoItems = RunSchemaRequest(node, options, 1, AuthTrigger.Info);
 				}
 				if (infoItems.GetCount() <= 0) {
-					throw ErrorFactory3.A("ConnectionException", "Unable to get the info item.", new object[0]);
+					throw ErrorFactory3.Create("ConnectionException", "Unable to get the info item.", new object[0]);
 				}
 				IValueBag info = infoItems.GetItem(0);
 				string embeddedName = info.GetValue("info:name");

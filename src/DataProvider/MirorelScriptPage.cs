@@ -357,7 +357,7 @@ namespace DataProvider
             if (!(this.element.c().v is CallElement))
                 throw new MirorelSyntaxException("mirorel:first", "mirorel:first can only be within mirorel:call or mirorel:enum.",
                         this.element);
-            if (element.E == null || element.E.h() == 0)
+            if (element.E == null || element.E.GetCount() == 0)
                 return;
             throw new MirorelSyntaxException("mirorel:first", "mirorel:first should not have any attributes.", this.element);
         }
@@ -410,11 +410,11 @@ namespace DataProvider
             {
                 this.columns = new NodeList();
                 NodeList names = item.ListNames(null, false);
-                if (names.h() > 0)
+                if (names.GetCount() > 0)
                     names.Sort();
-                for (int index = 0; index < names.h(); ++index)
+                for (int index = 0; index < names.GetCount(); ++index)
                 {
-                    string name = (string)names.L(index);
+                    string name = (string)names.GetItem(index);
                     ColumnInfo2 column = Helpers.XK(name);
                     if (column != null && (column.g == null || !column.g.Equals("rss") || !this.excludeNonRss))
                     {
@@ -427,9 +427,9 @@ namespace DataProvider
             }
             else
             {
-                for (int index = 0; index < this.columns.h(); ++index)
+                for (int index = 0; index < this.columns.GetCount(); ++index)
                 {
-                    string name = (string)this.columns.L(index);
+                    string name = (string)this.columns.GetItem(index);
                     this.dataRow = this.dataRow + "<td>" + this.FormatValues(item.TryGetEntry(name, true)) + "</td>";
                 }
             }
@@ -517,7 +517,7 @@ namespace DataProvider
                 byte[] buffer = ByteConverter.U(this.output.ToString());
                 if (context.Writer != null)
                 {
-                    context.Writer.kG(buffer);
+                    context.Writer.Write(buffer);
                     context.Writer.kt();
                 }
                 this.output = new SqlTextBuilder();
@@ -536,18 +536,18 @@ namespace DataProvider
             string result = "";
             if (values != null)
             {
-                if (values.h() == 1)
+                if (values.GetCount() == 1)
                 {
-                    result = Helpers.i((string)values.L(0));
+                    result = Helpers.i((string)values.GetItem(0));
                 }
                 else
                 {
                     int index = 0;
-                    for (; index < values.h(); ++index)
+                    for (; index < values.GetCount(); ++index)
                     {
                         if (index != 0)
                             result += ",";
-                        string value = (string)values.L(index);
+                        string value = (string)values.GetItem(index);
                         char[] charArray = new char[1] { ',' };
                         result = result + Helpers.T(value, charArray, '/');
                     }
@@ -598,19 +598,19 @@ namespace DataProvider
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
-                if (StringHelper.i(name, "attr"))
+                if (StringHelper.EqualsIgnoreCase(name, "attr"))
                     this.U = new AttributeValue(value, this.T);
-                else if (StringHelper.i(name, "action"))
+                else if (StringHelper.EqualsIgnoreCase(name, "action"))
                     this.apo = value;
-                else if (StringHelper.i(name, "item"))
+                else if (StringHelper.EqualsIgnoreCase(name, "item"))
                 {
                     this.G = new AttributeValue(value, this.T);
                 }
-                else if (StringHelper.i(name, "value"))
+                else if (StringHelper.EqualsIgnoreCase(name, "value"))
                     this.p = new AttributeValue(value, this.T);
                 else
                 {
-                    if (!StringHelper.i(name, "case"))
+                    if (!StringHelper.EqualsIgnoreCase(name, "case"))
                         throw new MirorelSyntaxException("mirorel:equals", "Unknown attribute " + name + ".", this.T);
                     caseMode = value;
                 }
@@ -636,11 +636,11 @@ namespace DataProvider
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
-                if (StringHelper.i(name, "attr"))
+                if (StringHelper.EqualsIgnoreCase(name, "attr"))
                     this.U = new AttributeValue(value, this.T);
-                else if (StringHelper.i(name, "action"))
+                else if (StringHelper.EqualsIgnoreCase(name, "action"))
                     this.apo = value;
-                else if (StringHelper.i(name, "item"))
+                else if (StringHelper.EqualsIgnoreCase(name, "item"))
                     this.G = new AttributeValue(value, this.T);
                 else
                     throw new MirorelSyntaxException("mirorel:notnull", "Unknown attribute " + name + ".", this.T);
@@ -664,13 +664,13 @@ namespace DataProvider
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
-                if (StringHelper.i(name, "attr"))
+                if (StringHelper.EqualsIgnoreCase(name, "attr"))
                     this.U = new AttributeValue(value, this.T);
-                else if (StringHelper.i(name, "value"))
+                else if (StringHelper.EqualsIgnoreCase(name, "value"))
                     this.p = new AttributeValue(value, this.T);
-                else if (StringHelper.i(name, "item"))
+                else if (StringHelper.EqualsIgnoreCase(name, "item"))
                     this.G = new AttributeValue(value, this.T);
-                else if (StringHelper.i(name, "action"))
+                else if (StringHelper.EqualsIgnoreCase(name, "action"))
                     this.apo = value;
                 else
                     throw new MirorelSyntaxException("mirorel:notequals", "Unknown attribute " + name + ".", this.T);
@@ -694,11 +694,11 @@ namespace DataProvider
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
                 string name = attribute.d();
                 string value = attribute.h();
-                if (StringHelper.i(name, "attr"))
+                if (StringHelper.EqualsIgnoreCase(name, "attr"))
                     this.U = new AttributeValue(value, this.T);
-                else if (StringHelper.i(name, "action"))
+                else if (StringHelper.EqualsIgnoreCase(name, "action"))
                     this.apo = value;
-                else if (StringHelper.i(name, "item"))
+                else if (StringHelper.EqualsIgnoreCase(name, "item"))
                     this.G = new AttributeValue(value, this.T);
                 else
                     throw new MirorelSyntaxException("mirorel:notexist", "Unknown attribute " + name + ".", this.T);
@@ -763,7 +763,7 @@ namespace DataProvider
                         byte[] buffer = new byte[10240];
                         int count;
                         while ((count = input.H(buffer, 0, 10240)) > 0)
-                            output.kG(ByteConverter.N(buffer, 0, count));
+                            output.Write(ByteConverter.N(buffer, 0, count));
                     }
                     finally
                     {
@@ -876,7 +876,7 @@ namespace DataProvider
         {
             string path = Helpers.o((ScriptContext)null, this.workingDirectory, this.fileAttribute.ToString());
             if (this.cache.ContainsKey(path))
-                return (string)this.cache.U(path);
+                return (string)this.cache.Get(path);
             string text = (string)null;
             try
             {
@@ -886,7 +886,7 @@ namespace DataProvider
             {
                 throw new MirorelSyntaxException("mirorel:include", "Unable to read the file specified in include." + ExceptionFormatter.GetMessage(ex), this.element);
             }
-            this.cache.e(path, text);
+            this.cache.Put(path, text);
             return text;
         }
 
@@ -896,7 +896,7 @@ namespace DataProvider
             {
                 string key = path;
                 if (this.cache.ContainsKey(key))
-                    return (IStateHolder)this.cache.U(key);
+                    return (IStateHolder)this.cache.Get(key);
                 if (path != null && !path.Equals(""))
                 {
                     string directory = this.workingDirectory;
@@ -917,7 +917,7 @@ namespace DataProvider
                         this.element.i(page.RootElement);
                         page.RootElement.S(this.element);
                     }
-                    this.cache.e(key, page);
+                    this.cache.Put(key, page);
                     return page;
                 }
             }

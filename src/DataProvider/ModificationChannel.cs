@@ -109,7 +109,7 @@ namespace DataProvider
 
             while (i < columns.GetCount())
             {
-                if (cols.T() > 0)
+                if (cols.GetLength() > 0)
                 {
                     cols.Append(", ");
                 }
@@ -153,7 +153,7 @@ namespace DataProvider
             }
             else
             {
-                throw new System.Exception(ErrorFactory3.W("Invalid query [{0}].", tableName));
+                throw new System.Exception(ErrorFactory3.Format("Invalid query [{0}].", tableName));
             }
 
             return query;

@@ -28,7 +28,7 @@ namespace DataProvider
                     flag2 = (next == null);
                     if (flag2)
                     {
-                        throw new ProviderException("EvdeFenStatement", ErrorFactory3.W("No statement to execute.", new object[0]));
+                        throw new ProviderException("EvdeFenStatement", ErrorFactory3.Format("No statement to execute.", new object[0]));
                     }
                     IResultSet resultSet = next.ExecuteQuery2(this.statement.GetCommandParameters());
                     flag2 = (resultSet == null);

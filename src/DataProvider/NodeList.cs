@@ -12,13 +12,10 @@ namespace DataProvider
 
         public new int Count() { return GetCount(); }
         public int Size() { return GetCount(); }
-        public int h() { return GetCount(); }
 
         public object Get(int index) { return GetItem(index); }
         public object ItemAt(int index) { return GetItem(index); }
         public object ValueAt(int index) { return GetItem(index); }
-        public object B(int index) { return GetItem(index); }
-        public object L(int index) { return GetItem(index); }
 
         public object h(int index) { object item = GetItem(index); RemoveAt(index); return item; }
         public object m(int index) { return h(index); }

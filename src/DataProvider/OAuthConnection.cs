@@ -420,7 +420,7 @@ namespace DataProvider
                     {
                         if (suppressErrors)
                         {
-                            throw ErrorFactory3.A("OauthException", "An error was encountered when reading the OAuthSettings: [{0}]", new object[] { ValueHelper.GetErrorMessage(e) });
+                            throw ErrorFactory3.Create("OauthException", "An error was encountered when reading the OAuthSettings: [{0}]", new object[] { ValueHelper.GetErrorMessage(e) });
                         }
                     }
                     finally
@@ -500,7 +500,7 @@ namespace DataProvider
             {
                 if (suppressErrors)
                 {
-                    throw ErrorFactory3.A("OauthException", "An error was encountered when writing the OAuthSettings to disk: [{0}]", new object[] { ValueHelper.GetErrorMessage(e) });
+                    throw ErrorFactory3.Create("OauthException", "An error was encountered when writing the OAuthSettings to disk: [{0}]", new object[] { ValueHelper.GetErrorMessage(e) });
                 }
             }
         }
@@ -537,7 +537,7 @@ namespace DataProvider
                     {
                         return;
                     }
-                    throw ErrorFactory3.A("OauthException", "'OAuthClientId' and 'OAuthClientSecret' are needed to initiate OAuth.", new object[] { });
+                    throw ErrorFactory3.Create("OauthException", "'OAuthClientId' and 'OAuthClientSecret' are needed to initiate OAuth.", new object[] { });
                 }
 
                 TokenState tokenStatus = GetTokenState();
@@ -550,7 +550,7 @@ namespace DataProvider
                         {
                             long startTime = SystemUtil.UnixTimeMillis();
                             long maxLockWait = Connection.GetTimeout() * 1000;
-                            int maxLockDuration = ValueHelper.A(GetProperty("OAuthTokenLeaseTime"), 1000);
+                            int maxLockDuration = ValueHelper.ToInt(GetProperty("OAuthTokenLeaseTime"), 1000);
                             if (maxLockDuration < 1000)
                             {
                                 maxLockDuration = 1000;
@@ -724,15 +724,15 @@ namespace DataProvider
         {
             string initiateOAuthVal = GetProperty("initiateoauth");
             if (ValueHelper.IsNullOrEmpty(initiateOAuthVal) ||
-                    StringHelper.i(initiateOAuthVal, ("OFF")))
+                    StringHelper.EqualsIgnoreCase(initiateOAuthVal, ("OFF")))
             {
                 return 0;
             }
-            else if (StringHelper.i(initiateOAuthVal, ("GETANDREFRESH")))
+            else if (StringHelper.EqualsIgnoreCase(initiateOAuthVal, ("GETANDREFRESH")))
             {
                 return 1;
             }
-            else if (StringHelper.i(initiateOAuthVal, ("REFRESH")))
+            else if (StringHelper.EqualsIgnoreCase(initiateOAuthVal, ("REFRESH")))
             {
                 return 2;
             }
@@ -805,7 +805,7 @@ namespace DataProvider
             bool checkPromptMode = Connection.GetBooleanProperty("CheckPromptMode", true);
             if (checkPromptMode && Connection.GetSettings().GetFormatVersion() == 0 && !hasConnectionToken)
             {
-                throw ErrorFactory3.A("ConnectionException", "The driver requires a user prompt for OAuth authentication which is not allowed by this application. Please use the DSN manager to authenticate before using the driver in this application.", new object[] { });
+                throw ErrorFactory3.Create("ConnectionException", "The driver requires a user prompt for OAuth authentication which is not allowed by this application. Please use the DSN manager to authenticate before using the driver in this application.", new object[] { });
             }
 
             RunTokenProcedure(1);
@@ -832,11 +832,11 @@ namespace DataProvider
             switch (mode)
             {
                 case 1:
-                    CA.e("authmode", ("APP"));
+                    CA.Put("authmode", ("APP"));
                     spRs = RunInfoQuery("GetOAuthAccessToken.mirorel", CA, 0, AuthTrigger.Query);
                     break;
                 case 0:
-                    CA.e("oauthrefreshtoken", (GetRefreshToken()));
+                    CA.Put("oauthrefreshtoken", (GetRefreshToken()));
                     spRs = RunInfoQuery("RefreshOAuthAccessToken.mirorel", CA, 0, AuthTrigger.Query);
                     break;
             }

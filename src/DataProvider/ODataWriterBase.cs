@@ -40,11 +40,11 @@ namespace DataProvider
 				}
 				else
 				{
-					string text = t.XX("_opname", false);
+					string text = t.GetValue("_opname", false);
 					flag = (text != null);
 					if (flag)
 					{
-						this.Operation = (InfoResult)f.ResponseOptions.U.U(text);
+						this.Operation = (InfoResult)f.ResponseOptions.U.Get(text);
 					}
 				}
 			}
@@ -129,7 +129,7 @@ namespace DataProvider
 						flag = (array != null && array.Length > 0);
 						if (flag)
 						{
-							stream.kG(array);
+							stream.Write(array);
 						}
 						stream.kt();
 					}
@@ -278,10 +278,10 @@ namespace DataProvider
 			checked
 			{
 				ElementInfo t = f.FindItem("");
-				bool flag = ValueHelper.IsNullOrEmpty(f.GetMetaItem().XX("odata:defaultversion", true));
+				bool flag = ValueHelper.IsNullOrEmpty(f.GetMetaItem().GetValue("odata:defaultversion", true));
 				if (!flag)
 				{
-					this.ProtocolVersion = this.ParseVersion(f.GetMetaItem().XX("odata:defaultversion", true), ODataWriterBase.Version4);
+					this.ProtocolVersion = this.ParseVersion(f.GetMetaItem().GetValue("odata:defaultversion", true), ODataWriterBase.Version4);
 				}
 				flag = (t != null);
 				if (flag)

@@ -14,9 +14,9 @@ namespace DataProvider {
                 AttributeNode ps = (AttributeNode)ot.GetCurrent();
                 string vE = ps.d();
                 string vC = ps.h();
-                if (StringHelper.i(vE, "printtofeed") && vC.ToLower().Equals("true")) {
+                if (StringHelper.EqualsIgnoreCase(vE, "printtofeed") && vC.ToLower().Equals("true")) {
                     printToFeed = true;
-                } else if (StringHelper.i(vE, "literal") && vC.ToLower().Equals("true")) {
+                } else if (StringHelper.EqualsIgnoreCase(vE, "literal") && vC.ToLower().Equals("true")) {
                     literal = true;
                 } else {
                     throw new MirorelSyntaxException("mirorel:print", "Unknown attribute \"" + vE + "\".", element);
@@ -36,11 +36,11 @@ namespace DataProvider {
                 byte[] bt = EncodeContent(a, c, SessionContext.j);
                 ResponseStream outStm = c.GetCaller();
                 if (outStm != null) {
-                    outStm.kG(bt);
+                    outStm.Write(bt);
                 }
                 if (a.printToFeed) {
                     if (c.Writer != null) {
-                        c.Writer.kG(bt);
+                        c.Writer.Write(bt);
                     }
                 }
             } catch (Exception e) {
@@ -70,12 +70,12 @@ namespace DataProvider {
         }
         public void WriteOutput(CodeWriter fm) {
             fm.WriteComment(this.content.ToString()).NewLine();
-            if (this.content.T() > 32768) {
+            if (this.content.GetLength() > 32768) {
                 BufferVariable tp1 = new BufferVariable();
                 tp1.u = fm.MakeUnique("buffer");
                 fm.Write("String ").Write(tp1.u).Write(" = \"\"").EndStatement();
-                for (int d = 0; d < this.content.T(); d += 32768) {
-                    fm.Write(tp1.u).Write(" += ").WriteString(StringHelper.i(this.content, d, System.Math.Min(this.content.T(), d + 32768))).EndStatement();
+                for (int d = 0; d < this.content.GetLength(); d += 32768) {
+                    fm.Write(tp1.u).Write(" += ").WriteString(StringHelper.i(this.content, d, System.Math.Min(this.content.GetLength(), d + 32768))).EndStatement();
                 }
                 fm.Write("MIRORELPrintKeyWord.Exec(").WriteCall("MIRORELPrintKeyWord", new object[] { tp1, printToFeed, literal }).Write(", ").WriteName().Write(")").EndStatement();
             } else {

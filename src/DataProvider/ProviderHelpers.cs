@@ -102,7 +102,7 @@ namespace DataProvider
                     bool isKey = metadata[i].GetIsKey();
                     bool flag = hiddenColumns != null && hiddenColumns.Contains(text);
                     names.Add(text);
-                    bool flag2 = builder.T() > 0;
+                    bool flag2 = builder.GetLength() > 0;
                     if (flag2)
                     {
                         builder.Append(",");
@@ -166,7 +166,7 @@ namespace DataProvider
                                 {
                                     SqlColumn current = enumerator.Current;
                                     string columnName = current.GetColumnName();
-                                    bool flag4 = StringHelper.i(columnName, text);
+                                    bool flag4 = StringHelper.EqualsIgnoreCase(columnName, text);
                                     if (flag4)
                                     {
                                         flag3 = true;
@@ -189,9 +189,9 @@ namespace DataProvider
                             }
                         }
                     }
-                    for (int i = 0; i < hiddenColumns.h(); i++)
+                    for (int i = 0; i < hiddenColumns.GetCount(); i++)
                     {
-                        string text2 = (string)hiddenColumns.B(i);
+                        string text2 = (string)hiddenColumns.GetItem(i);
                         SqlGeneralColumn value = new SqlGeneralColumn(text2, text2);
                         parser.GetStatement().GetColumns().Add(value);
                     }

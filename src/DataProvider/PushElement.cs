@@ -17,9 +17,9 @@ namespace DataProvider {
                 AttributeNode ps = (AttributeNode)ot.GetCurrent();
                 string vE = ps.d();
                 string vC = ps.h();
-                if (StringHelper.i(vE, "item")) {
+                if (StringHelper.EqualsIgnoreCase(vE, "item")) {
                     item = new AttributeValue(vC, element);
-                } else if (StringHelper.i(vE, "title")) {
+                } else if (StringHelper.EqualsIgnoreCase(vE, "title")) {
                     title = new AttributeValue(vC, element);
                 } else if (vE.ToLower().StartsWith("desc")) {
                     description = new AttributeValue(vC, element);
@@ -69,7 +69,7 @@ namespace DataProvider {
                     byte[] bt = rt.ToArray();
                     if (bt.Length > 0) {
                         if (xe != null) {
-                            xe.kG(bt);
+                            xe.Write(bt);
                         }
                         tp1 = ByteConverter.GetString(bt);
                     }
@@ -138,7 +138,7 @@ namespace DataProvider {
             }
             fm.Write("MIRORELPushKeyWord.Exec(").WriteCall("MIRORELPushKeyWord", new object[] { item, title, description, meta, encoding });
             NodeList k_ = element.e();
-            if (k_.h() > 0) {
+            if (k_.GetCount() > 0) {
                 fm.Truncate(1).Write("/*@*/) {/*@*/").NewLine().Indent();
                 fm.Write("/*@*/protected void execChildren/*@*//*#, delegate#*/(MIRORELIntContext ").Write(fm.NextVarName()).Write(") throws MIRORELException {").NewLine().Indent();
                 NodeEnumerator ot = k_.Iterate();

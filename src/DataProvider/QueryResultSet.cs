@@ -174,7 +174,7 @@ namespace DataProvider
             }
             else
             {
-                throw new ProviderException("QueryResultSet", ErrorFactory3.W("Index out of range: The index must be between 1 and {0}.", new object[]
+                throw new ProviderException("QueryResultSet", ErrorFactory3.Format("Index out of range: The index must be between 1 and {0}.", new object[]
                 {
                     0,
                     this.rows.GetCount()
@@ -227,7 +227,7 @@ namespace DataProvider
             bool flag = this.rowIndex == -1;
             if (flag)
             {
-                throw new ProviderException("CBaseResultSet", ErrorFactory3.W("You must iterate through the result set and check for the next row before reading from it.", new object[0]));
+                throw new ProviderException("CBaseResultSet", ErrorFactory3.Format("You must iterate through the result set and check for the next row before reading from it.", new object[0]));
             }
             SqlColumn sqlColumn = base.Statement.GetColumns().Get(column);
             SqlColumnMeta metadata = sqlColumn.GetMetadata();

@@ -28,19 +28,19 @@ namespace DataProvider {
                 AttributeNode ps = (AttributeNode)ot.GetCurrent();
                 string vE = ps.d();
                 string vC = ps.h();
-                if (StringHelper.i(vE, "templatedata")) {
+                if (StringHelper.EqualsIgnoreCase(vE, "templatedata")) {
                     templateData = new AttributeValue(vC, element);
-                } else if (StringHelper.i(vE, "in") || StringHelper.i(vE, "input")) {
+                } else if (StringHelper.EqualsIgnoreCase(vE, "in") || StringHelper.EqualsIgnoreCase(vE, "input")) {
                     input = new AttributeValue(vC, element);
-                } else if (StringHelper.i(vE, "out") || StringHelper.i(vE, "output")) {
+                } else if (StringHelper.EqualsIgnoreCase(vE, "out") || StringHelper.EqualsIgnoreCase(vE, "output")) {
                     output = new AttributeValue(vC, element);
-                } else if (StringHelper.i(vE, "to")) {
+                } else if (StringHelper.EqualsIgnoreCase(vE, "to")) {
                     destination = new AttributeValue(vC, element);
-                } else if (StringHelper.i(vE, "saveas")) {
+                } else if (StringHelper.EqualsIgnoreCase(vE, "saveas")) {
                     saveAs = new AttributeValue(vC, element);
                 } else if (vE.StartsWith("runlocal")) {
                     runLocal = vC.ToLower().Equals("true") || vC.ToLower().Equals("1");
-                } else if (StringHelper.i(vE, "onerror")) {
+                } else if (StringHelper.EqualsIgnoreCase(vE, "onerror")) {
                     onError = vC;
                 } else if (vE.ToLower().StartsWith("template")) {
                     template = new AttributeValue(vC, element);
@@ -104,19 +104,19 @@ namespace DataProvider {
                 data.AppendChild(a.inputItem);
                 if (a.input != null) {
                     NodeList cons = Helpers.tp(a.input.S(b).ToLower(), null);
-                    for (int d = 0; d < cons.h(); d++) {
-                        ElementInfo here = b.TryFindItem((string)cons.L(d));
+                    for (int d = 0; d < cons.GetCount(); d++) {
+                        ElementInfo here = b.TryFindItem((string)cons.GetItem(d));
                         if (here == null) {
-                            throw new MirorelSyntaxException("mirorel:render", "Item " + (string)cons.L(d) + " used as an input item does not exist.", a.element);
+                            throw new MirorelSyntaxException("mirorel:render", "Item " + (string)cons.GetItem(d) + " used as an input item does not exist.", a.element);
                         }
                         data.AppendChild(here);
                     }
                 }
                 if (a.output != null) {
                     NodeList tp4 = Helpers.tp(a.output.S(b).ToLower(), null);
-                    for (int d = 0; d < tp4.h(); d++) {
-                        ElementInfo newProp = cali.GetOrCreateItem((string)tp4.L(d));
-                        subc.Items.e(newProp.b, newProp);
+                    for (int d = 0; d < tp4.GetCount(); d++) {
+                        ElementInfo newProp = cali.GetOrCreateItem((string)tp4.GetItem(d));
+                        subc.Items.Put(newProp.b, newProp);
                     }
                 }
                 try {
@@ -126,14 +126,14 @@ namespace DataProvider {
                         try {
                             if (b64 != null && b64.Length > 0) {
                                 if (a.destination == null) {
-                                    cali.GetCallerInternal().kG(b64);
+                                    cali.GetCallerInternal().Write(b64);
                                 } else {
                                     string dest = a.destination.S(b);
                                     int pos = dest.IndexOf('.');
                                     ElementInfo t = null;
                                     if (pos > 0) {
-                                        t = b.GetOrCreateItem(StringHelper.N(dest, 0, pos));
-                                        dest = StringHelper.y(dest, pos + 1);
+                                        t = b.GetOrCreateItem(StringHelper.Substring(dest, 0, pos));
+                                        dest = StringHelper.Substring(dest, pos + 1);
                                     } else {
                                         t = b.PeekLocal();
                                     }
@@ -189,8 +189,8 @@ namespace DataProvider {
             if (catchHandler != null) {
                 return catchHandler(a, b);
             }
-            for (int d = 0; d < catches.h(); d++) {
-                CatchElement st = (CatchElement)catches.L(d);
+            for (int d = 0; d < catches.GetCount(); d++) {
+                CatchElement st = (CatchElement)catches.GetItem(d);
                 st.c(a);
                 st.XM(b);
                 if (st.h()) {
@@ -210,7 +210,7 @@ namespace DataProvider {
                 bool url = false;
                 if (src.StartsWith("template://")) {
                     url = true;
-                    src = StringHelper.y(src, "template://".Length);
+                    src = StringHelper.Substring(src, "template://".Length);
                 }
                 string[] parts = new string[2];
                 Helpers.W(src, inputItem, parts);
@@ -264,13 +264,13 @@ namespace DataProvider {
                 fm.WriteMember(element).NewLine();
             }
             fm.Write("MIRORELRenderKeyWord.Exec(").WriteCall("MIRORELRenderKeyWord", new object[] { template, templateData, input, output, destination, saveAs, onError, runLocal, "getWorkingDirectory()" });
-            if (finallyElement != null || catches.h() > 0) {
+            if (finallyElement != null || catches.GetCount() > 0) {
                 fm.Truncate(1).Write("/*@*/) {/*@*/").NewLine().Indent();
-                if (catches.h() > 0) {
+                if (catches.GetCount() > 0) {
                     fm.Write("/*@*/protected boolean execCatches/*@*//*#, delegate#*/(MIRORELException exr, MIRORELIntContext ").Write(fm.NextVarName()).Write(") throws MIRORELException {").NewLine().Indent();
                     fm.Write("boolean caughtEx = false").EndStatement();
-                    for (int d = 0; d < catches.h(); d++) {
-                        ((CatchElement)catches.L(d)).WriteOutput(fm);
+                    for (int d = 0; d < catches.GetCount(); d++) {
+                        ((CatchElement)catches.GetItem(d)).WriteOutput(fm);
                     }
                     fm.Write("return caughtEx").EndStatement();
                     fm.Dedent().Write("}").NewLine();

@@ -19,7 +19,6 @@ namespace DataProvider {
         public override void Write(byte[] buffer, int offset, int count) { Inner.Write(buffer, offset, count); }
         public override void Close() { Inner.Close(); base.Close(); }
         public void Write(byte[] data) { if (data != null) Write(data, 0, data.Length); }
-        public void kG(byte[] data) { Write(data); }
         public void kt() { Flush(); }
         public void kI() { Close(); }
         public int H(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }

@@ -88,7 +88,7 @@ namespace DataProvider {
             if (this.rowIndex == -1) {
                 throw new ProviderException(
                     "CBaseResultSet",
-                    ErrorFactory3.W(
+                    ErrorFactory3.Format(
                         "You must iterate through the result set and check for the next row before reading from it.",
                         new object[0]
                     )
@@ -204,11 +204,11 @@ namespace DataProvider {
                                     name = key.ToLower() + "." + name;
                                 }
                                 if (!dictionary.ContainsKey(name)) {
-                                    dictionary.e(name, i);
+                                    dictionary.Put(name, i);
                                 }
                             } else {
                                 if (!dictionary.ContainsKey(name)) {
-                                    dictionary.e(name, i);
+                                    dictionary.Put(name, i);
                                 }
                             }
                             i++;
@@ -253,13 +253,13 @@ namespace DataProvider {
                                 }
                             }
                             if (ckey != null) {
-                                value = dictionary.U(ckey.ToLower());
+                                value = dictionary.Get(ckey.ToLower());
                             }
                         }
                     } else if (column is SqlConstantColumn) {
                         String ckey = column.GetAlias();
                         if (ckey != null) {
-                            value = dictionary.U(ckey.ToLower());
+                            value = dictionary.Get(ckey.ToLower());
                         }
                     } else if (column is SqlFormulaColumn) {
                         if (meta != null && meta.Formula != null && meta.Formula.GetFunction() != null &&
@@ -280,11 +280,11 @@ namespace DataProvider {
                                     ckey = tableName.ToLower() + "." + ckey;
                                 }
                             }
-                            value = dictionary.U(ckey.ToLower());
+                            value = dictionary.Get(ckey.ToLower());
                         }
                     } else if (column is SqlSubQueryColumn) {
                         String ckey = column.GetAlias();
-                        value = dictionary.U(ckey.ToLower());
+                        value = dictionary.Get(ckey.ToLower());
                     }
                 }
                 int index = -1;

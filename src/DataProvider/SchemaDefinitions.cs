@@ -531,7 +531,7 @@ namespace DataProvider
 				case -1:
 					return typeof(object);
 			}
-			throw new SystemException(ErrorFactory3.W("Invalid data type"));
+			throw new SystemException(ErrorFactory3.Format("Invalid data type"));
 		}
 		public static int[] GetColumnDimensions(int datatype, string size, string scale)
 		{

@@ -204,9 +204,9 @@ namespace DataProvider {
     internal sealed class ContextItem : ContextBoundItem {
         public ContextItem(ScriptContext context) : base(context, "_context") { }
         public override string GetText(string path, bool reqType) {
-            if (StringHelper.i(path, "scriptname")) return Context.ResponseOptions.ScriptName;
-            if (StringHelper.i(path, "format")) return Context.ResponseOptions.Format;
-            if (StringHelper.i(path, "location")) return Context.ResponseOptions.Location ?? Context.ResponseOptions.ConnectionPath;
+            if (StringHelper.EqualsIgnoreCase(path, "scriptname")) return Context.ResponseOptions.ScriptName;
+            if (StringHelper.EqualsIgnoreCase(path, "format")) return Context.ResponseOptions.Format;
+            if (StringHelper.EqualsIgnoreCase(path, "location")) return Context.ResponseOptions.Location ?? Context.ResponseOptions.ConnectionPath;
             return base.GetText(path, reqType);
         }
     }

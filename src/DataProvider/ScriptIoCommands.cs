@@ -24,7 +24,7 @@ namespace DataProvider
 			while (names.MoveNext())
 			{
 				string name = (string)names.GetCurrent();
-				result.Set("header:" + name.ToLowerInvariant(), "" + http.GetResponseHeaders().U(name));
+				result.Set("header:" + name.ToLowerInvariant(), "" + http.GetResponseHeaders().Get(name));
 			}
 			writer.Flush();
 		}

@@ -93,9 +93,9 @@ namespace DataProvider {
             this.element = element;
             for (int i = 0; i < element.E.Count(); i++) {
                 AttributeNode a = (AttributeNode)element.E.ItemAt(i);
-                if (StringHelper.i(a.d(), "op")) op = new AttributeValue(a.h(), element);
-                else if (StringHelper.i(a.d(), "item") || StringHelper.i(a.d(), "in") || StringHelper.i(a.d(), "input")) item = new AttributeValue(a.h(), element);
-                else if (StringHelper.i(a.d(), "out") || StringHelper.i(a.d(), "output")) output = new AttributeValue(a.h(), element);
+                if (StringHelper.EqualsIgnoreCase(a.d(), "op")) op = new AttributeValue(a.h(), element);
+                else if (StringHelper.EqualsIgnoreCase(a.d(), "item") || StringHelper.EqualsIgnoreCase(a.d(), "in") || StringHelper.EqualsIgnoreCase(a.d(), "input")) item = new AttributeValue(a.h(), element);
+                else if (StringHelper.EqualsIgnoreCase(a.d(), "out") || StringHelper.EqualsIgnoreCase(a.d(), "output")) output = new AttributeValue(a.h(), element);
                 else throw new MirorelSyntaxException("mirorel:call", "Unknown attribute " + a.d() + ".", element);
             }
             if (op == null) throw new MirorelSyntaxException("mirorel:call", "The parameter op must be specified.", element);
@@ -139,7 +139,7 @@ namespace DataProvider {
             test = element.S().ToLowerInvariant();
             attr = element.GetAttribute("attr"); item = element.GetAttribute("item"); value = element.GetAttribute("value"); action = element.GetAttribute("action");
             string c = element.GetAttribute("case");
-            ignoreCase = c != null && (StringHelper.i(c, "ignore") || StringHelper.i(c, "insensitive"));
+            ignoreCase = c != null && (StringHelper.EqualsIgnoreCase(c, "ignore") || StringHelper.EqualsIgnoreCase(c, "insensitive"));
         }
         private bool Passes(ScriptContext context) {
             string name = attr == null ? null : AttributeValue.Evaluate(attr, context);
@@ -155,7 +155,7 @@ namespace DataProvider {
             context.Flush();
             context.SetResultCode(element.r);
             if (!Passes(context)) return;
-            if (StringHelper.i(action, "break")) throw new BreakException(element);
+            if (StringHelper.EqualsIgnoreCase(action, "break")) throw new BreakException(element);
             ScriptRunner.ExecuteChildren(element, context);
         }
         public void WriteOutput(CodeWriter writer) { writer.WriteComment("mirorel:" + test).NewLine(); ScriptRunner.WriteChildren(element, writer); }
@@ -192,7 +192,7 @@ namespace DataProvider {
         public void c(ProviderException e) { error = e; handled = false; }
         public bool h() { return handled; }
         public void XM(ScriptContext context) {
-            if (error == null || (code != "*" && !StringHelper.i(code, error.GetCode()))) return;
+            if (error == null || (code != "*" && !StringHelper.EqualsIgnoreCase(code, error.GetCode()))) return;
             ElementInfo local = context.PeekLocal();
             local.SetValue("mirorel:ecode", error.GetCode());
             local.SetValue("mirorel:emessage", ExceptionFormatter.GetMessage(error));

@@ -167,7 +167,7 @@ namespace DataProvider {
         public void h(ElementNode child) { children.Remove(child); }
         public string N() { return bkn.ToString(); }
         public string GetAttribute(string name) {
-            for (int i = 0; i < E.Count(); i++) { AttributeNode a = (AttributeNode)E.ItemAt(i); if (StringHelper.i(a.d(), name)) return a.h(); }
+            for (int i = 0; i < E.Count(); i++) { AttributeNode a = (AttributeNode)E.ItemAt(i); if (StringHelper.EqualsIgnoreCase(a.d(), name)) return a.h(); }
             return null;
         }
     }
@@ -241,7 +241,7 @@ namespace DataProvider {
                     List<string> a = inner.Trim().Length == 0 ? new List<string>() : SplitTop(inner, ',');
                     args = a.ConvertAll(x => Literal(x, context)).ToArray();
                 }
-                if (StringHelper.i(name, "def")) { if (string.IsNullOrEmpty(value)) value = args.Length > 0 ? args[0] : ""; continue; }
+                if (StringHelper.EqualsIgnoreCase(name, "def")) { if (string.IsNullOrEmpty(value)) value = args.Length > 0 ? args[0] : ""; continue; }
                 IJoinBuilder block = context.GetBlock(name);
                 if (block == null) throw new ProviderException("mirorel:formatter", "The formatter '" + name + "' could not be found.");
                 value = block.Invoke(new string[] { value ?? "" }, args);

@@ -123,7 +123,7 @@ namespace DataProvider {
 				if(tables.GetCount() == 0) throwUnknownColumn(column, null);
 
 				if(tables.GetCount() > 1 && !column.IsPseudoColumn()){
-					if(!StringHelper.i(name, "*")) ThrowDuplicateColumn(name, null);
+					if(!StringHelper.EqualsIgnoreCase(name, "*")) ThrowDuplicateColumn(name, null);
 
 					// a wildcard is bound to every table
 					foreach(SqlTable t in tables){
@@ -228,7 +228,7 @@ namespace DataProvider {
 				SqlTable table = ((IColumnNode)node).GetTable();
 				if(table != null){
 					string alias = table.GetAlias();
-					if(alias != null && !StringHelper.i(alias, ColumnNodeBase.ConstantMarker))
+					if(alias != null && !StringHelper.EqualsIgnoreCase(alias, ColumnNodeBase.ConstantMarker))
 						list.Put(alias.ToUpper(),table);
 				}						
 			}

@@ -20,11 +20,11 @@ namespace DataProvider
 				string name = attr.d();
 				string val = attr.h();
 
-				if (StringHelper.i(name, "value"))
+				if (StringHelper.EqualsIgnoreCase(name, "value"))
 				{
 					valueExpr = new AttributeValue(val, node);
 				}
-				else if (StringHelper.i(name, "attr"))
+				else if (StringHelper.EqualsIgnoreCase(name, "attr"))
 				{
 					attrExpr = new AttributeValue(val, node);
 				}
@@ -109,14 +109,14 @@ namespace DataProvider
 
 				if (indexOfDot != -1)
 				{
-					ElementInfo aic = context.GetOrCreateItem(StringHelper.N(input, 0, indexOfDot));
+					ElementInfo aic = context.GetOrCreateItem(StringHelper.Substring(input, 0, indexOfDot));
 
-					val = aic.d(StringHelper.y(input, indexOfDot + 1));
+					val = aic.d(StringHelper.Substring(input, indexOfDot + 1));
 				}
 				else
 				{
 					ElementInfo aic = context.PeekOutput();
-					val = aic.d(StringHelper.y(input, indexOfDot + 1));
+					val = aic.d(StringHelper.Substring(input, indexOfDot + 1));
 				}
 			}
 			return (val);

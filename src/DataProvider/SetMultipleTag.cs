@@ -66,9 +66,9 @@ namespace DataProvider
 			NodeList sets = ParseSets(setm);
 			try
 			{
-				for (int j = 0; j < sets.h(); j++)
+				for (int j = 0; j < sets.GetCount(); j++)
 				{
-					SetTag.ApplySet((SetTag) sets.B(j), context);
+					SetTag.ApplySet((SetTag) sets.GetItem(j), context);
 				}
 			}
 			catch (ProviderException ibre)
@@ -98,27 +98,27 @@ namespace DataProvider
 						throw new MirorelSyntaxException("mirorel:setm", "Invalid set code: \"" + line + "\".", setm.node);
 
 					}
-					string name = StringHelper.N(line, 0, indexOfEqual).Trim();
-					string val = StringHelper.y(line, indexOfEqual + 1).Trim();
+					string name = StringHelper.Substring(line, 0, indexOfEqual).Trim();
+					string val = StringHelper.Substring(line, indexOfEqual + 1).Trim();
 
 					if (val.StartsWith("'''"))
 					{
-						val = StringHelper.y(val, 3);
+						val = StringHelper.Substring(val, 3);
 						while (!val.EndsWith("'''") && i < lines.Length - 1)
 						{
 							val += newline + lines[++i];
 						}
 						if (val.EndsWith("'''"))
 						{
-							val = StringHelper.N(val, 0, val.Length - 3);
+							val = StringHelper.Substring(val, 0, val.Length - 3);
 						}
 					}
 					else if (val.StartsWith("\""))
 					{
-						val = StringHelper.y(val, 1);
+						val = StringHelper.Substring(val, 1);
 						if (val.EndsWith("\""))
 						{
-							val = StringHelper.N(val, 0, val.Length - 1);
+							val = StringHelper.Substring(val, 0, val.Length - 1);
 						}
 					}
 		
@@ -133,9 +133,9 @@ namespace DataProvider
 		{
 			mtw.WriteMember(node).NewLine();
 			NodeList sets = ParseSets(this);
-			for (int j = 0; j < sets.h(); j++)
+			for (int j = 0; j < sets.GetCount(); j++)
 			{
-				((SetTag) sets.B(j)).WriteOutput(mtw);
+				((SetTag) sets.GetItem(j)).WriteOutput(mtw);
 			}
 		}
 	}

@@ -130,8 +130,8 @@ namespace DataProvider
 				}
 				if (linNo != -1)
 				{
-					ElementInfo item = context.GetOrCreateItem(StringHelper.N(attrName, 0, linNo));
-					item.SetValue(StringHelper.y(attrName, linNo + 1), rt);
+					ElementInfo item = context.GetOrCreateItem(StringHelper.Substring(attrName, 0, linNo));
+					item.SetValue(StringHelper.Substring(attrName, linNo + 1), rt);
 				}
 				else
 				{
@@ -221,7 +221,7 @@ namespace DataProvider
 			int offset = tagn.LastIndexOf('.');
 			if (offset > 0)
 			{
-				tagn = StringHelper.y(tagn, offset + 1);
+				tagn = StringHelper.Substring(tagn, offset + 1);
 			}
 			if ((valueText == null) && (node != null))
 			{

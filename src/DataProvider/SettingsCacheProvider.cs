@@ -49,7 +49,7 @@ namespace DataProvider
                 {
                     try
                     {
-                        index = ValueHelper.A(parts[1], 1);
+                        index = ValueHelper.ToInt(parts[1], 1);
                     }
                     catch (Exception e)
                     {

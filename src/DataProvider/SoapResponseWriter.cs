@@ -39,8 +39,8 @@ namespace DataProvider
             {
                 string responseName = WsdlGenerator.GetServiceName() + "Response";
                 this.WriteStart(responseName);
-                for (int i = 0; i < items.h(); i++)
-                    this.WriteItem((ElementInfo)items.B(i));
+                for (int i = 0; i < items.GetCount(); i++)
+                    this.WriteItem((ElementInfo)items.GetItem(i));
                 this.WriteEnd(responseName);
             }
             else
@@ -58,7 +58,7 @@ namespace DataProvider
                 ResponseStream os = context.Writer;
                 if (os != null)
                 {
-                    os.kG(messages);
+                    os.Write(messages);
                     os.kt();
                 }
             }
@@ -75,19 +75,19 @@ namespace DataProvider
         {
             buffer.Append("<Item>");
             NodeList attrs = item.B("*");
-            if (attrs.h() > 0)
+            if (attrs.GetCount() > 0)
                 attrs.Sort();
-            bool genericOnly = operation.arf == null || (operation.arf.h() == 1 && ((FormatOptions)operation.arf.B(0)).alias.Equals("*"));
+            bool genericOnly = operation.arf == null || (operation.arf.GetCount() == 1 && ((FormatOptions)operation.arf.GetItem(0)).alias.Equals("*"));
             if (genericOnly)
             {
-                for (int j = 0; j < attrs.h(); j++)
+                for (int j = 0; j < attrs.GetCount(); j++)
                 {
                     buffer.Append("<Attr>").Append("<Name");
-                    string key = (string)attrs.B(j);
+                    string key = (string)attrs.GetItem(j);
                     int bIdx = key.IndexOf(':');
                     if (bIdx > 0)
                     {
-                        string prefix = StringHelper.N(key, 0, bIdx);
+                        string prefix = StringHelper.Substring(key, 0, bIdx);
                         string xnamespace = item.GetNodeByName(prefix);
                         if (xnamespace == null)
                         {
@@ -106,14 +106,14 @@ namespace DataProvider
             }
             else
             {
-                for (int i = 0; i < operation.arf.h(); i++)
+                for (int i = 0; i < operation.arf.GetCount(); i++)
                 {
-                    FormatOptions node = (FormatOptions)operation.arf.B(i);
+                    FormatOptions node = (FormatOptions)operation.arf.GetItem(i);
                     string key = node.owner;
                     if (key == null || key.Length == 0)
                         key = node.alias;
                     if (key.EndsWith("#"))
-                        key = StringHelper.N(key, 0, key.Length - 1);
+                        key = StringHelper.Substring(key, 0, key.Length - 1);
                     for (int j = 1; j <= item.m(key.ToLower()); j++)
                     {
                         String value = Helpers.i(item.g(key.ToLower(), j));
@@ -152,10 +152,10 @@ namespace DataProvider
             }
             else
             {
-                string opname = session.XX("_opname", false);
+                string opname = session.GetValue("_opname", false);
                 if (opname != null)
                 {
-                    this.operation = (InfoResult)context.ResponseOptions.U.U(opname);
+                    this.operation = (InfoResult)context.ResponseOptions.U.Get(opname);
                 }
             }
         }

@@ -81,7 +81,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                     return queryParser;
                 }
                 else {
-                    throw ErrorFactory3.A("MetadataSchemaMgr", "Unable to get schema.", new object[0]);
+                    throw ErrorFactory3.Create("MetadataSchemaMgr", "Unable to get schema.", new object[0]);
                 }
             }
 
@@ -116,7 +116,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                     return queryParser;
                 }
                 else {
-                    throw ErrorFactory3.A("MetadataSchemaMgr", "Unable to get schema.", new object[0]);
+                    throw ErrorFactory3.Create("MetadataSchemaMgr", "Unable to get schema.", new object[0]);
                 }
             }
 
@@ -165,7 +165,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                     if (tables != null && tables.ContainsKey(temptableName)) {
                         temp = tables.Get(temptableName);
                     } else {
-                        throw ErrorFactory3.A("MetadataSchemaMgr", "Unable to retrieve columns for table [{0}].", new object[] { tableName });
+                        throw ErrorFactory3.Create("MetadataSchemaMgr", "Unable to retrieve columns for table [{0}].", new object[] { tableName });
                     }
 
                 }
@@ -210,7 +210,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
                 }
 
                 if (x.GetMetadata() == null) { // no metadata could be created for this column
-                    throw ErrorFactory3.A("MetadataSchemaMgr", "Unrecognized column [{0}] in query for table [{1}].", new object[] { x.GetColumnName(), tableName });
+                    throw ErrorFactory3.Create("MetadataSchemaMgr", "Unrecognized column [{0}] in query for table [{1}].", new object[] { x.GetColumnName(), tableName });
                 }
 
                 // Fix up the original names 
@@ -347,7 +347,7 @@ namespace DataProvider { internal sealed class SqlColumnMetadataResolver : ISqlQ
 
                         String internalTableName = info.GetExtraInfo("InternalTableName");
                         if (!ValueHelper.IsNullOrEmpty(internalTableName))
-                            extraInfo.e("InternalTableName", internalTableName);
+                            extraInfo.Put("InternalTableName", internalTableName);
                     }
                     String scale = "" + 6;
                     bool isNumeric = false;

@@ -80,7 +80,7 @@ namespace DataProvider {
 
 		public ExpressionList<IValueBag> LoadMetadata (string tableName, bool resource) {
 			HeaderCollection jhsParameters = new HeaderCollection();
-			jhsParameters.e("@info", "1");
+			jhsParameters.Put("@info", "1");
 			string tablePath = ResolveMetadataPath( tableName, resource );
 			ExpressionList<IValueBag> jfaReturn = RunInfoQuery( tablePath, jhsParameters, 1, AuthTrigger.NA );
 			return jfaReturn;
@@ -88,7 +88,7 @@ namespace DataProvider {
 
 		public ExpressionList<IValueBag> LoadMetadataByPath (string path) {
 			HeaderCollection jhsParameters = new HeaderCollection();
-			jhsParameters.e("@info", "1");
+			jhsParameters.Put("@info", "1");
 			ExpressionList<IValueBag> jfaReturn = RunInfoQuery( path, jhsParameters, 1, AuthTrigger.NA );
 			return jfaReturn;
 		}
@@ -140,7 +140,7 @@ namespace DataProvider {
 				int iTypeSize = 0;
 				if (((precision != null) && (precision.Length > 0)))
 					iTypeSize = int.Parse(strPrecision);
-				if ((iTypeSize <= 0 && StringHelper.i(type, "string")))
+				if ((iTypeSize <= 0 && StringHelper.EqualsIgnoreCase(type, "string")))
 					strPrecision = string.Concat(Connection.GetDefaultColumnSize());
 			}
 			catch (Exception exc) {
@@ -156,7 +156,7 @@ namespace DataProvider {
 						maxPrecision = BoolParser.U(strMaxPrecision);
 					}
 					catch (Exception exc) {
-						throw ErrorFactory3.A("InvalidConnectionProperty", "Incorrect value for the connection property Max Precision. It requires an integer. The following value was provided: {0}.", new object[] { strMaxPrecision });
+						throw ErrorFactory3.Create("InvalidConnectionProperty", "Incorrect value for the connection property Max Precision. It requires an integer. The following value was provided: {0}.", new object[] { strMaxPrecision });
 					}
 				}
 			}
@@ -184,7 +184,7 @@ namespace DataProvider {
 						arrIgnoreTypes = ValueHelper.NF(strIgnoreTypes, ',');
 					}
 					catch (Exception exc) {
-						throw ErrorFactory3.A("InvalidConnectionProperty", "Incorrect value for the connection property Ignore Types. It must be a comma-separated string of types. The following value was provided: [{0}].", new object[] { strIgnoreTypes });
+						throw ErrorFactory3.Create("InvalidConnectionProperty", "Incorrect value for the connection property Ignore Types. It must be a comma-separated string of types. The following value was provided: [{0}].", new object[] { strIgnoreTypes });
 					}
 					for ( int iIndex = 0 ; (iIndex < arrIgnoreTypes.Length) ; iIndex++ )
 						this.ignoredTypes.Add( arrIgnoreTypes[iIndex] );
@@ -321,7 +321,7 @@ namespace DataProvider {
 				pagingState = null;
 			}
 			else {
-				headers.e( "rows@next", nextRows );
+				headers.Put( "rows@next", nextRows );
 				pagingState = new QueryContext( this, queryObject.GetQuery(), parameters, path, headers, nextRows, timestamp );
 			}
 
@@ -457,19 +457,19 @@ namespace DataProvider {
 					sqlPathVisitor.Register( handle, null );
 					sqlBinder = new SqlColumnMetadataResolver( Connection, (IFormulaResolver)sqlPathVisitor, sqlTable.GetCatalog(), sqlTable.GetSchema(), sqlTable.GetName(), mapSchemas );
 				}
-				else if (StringHelper.i(strResultsIncludeSchema, "FullSchema")) {
+				else if (StringHelper.EqualsIgnoreCase(strResultsIncludeSchema, "FullSchema")) {
 					sqlBinder = new ColumnMetadataVisitor2( Connection, sqlTable.GetName(), dataList );
 					dataList = ((ColumnMetadataVisitor2) sqlBinder).GetNonSchemaParams();
 					boundHandle = SqlColumnMetadataResolver.BuildAliasedSelect( ((ColumnMetadataVisitor2) sqlBinder).GetSchema(), sqlTable.GetName(), false );
 				}
-				else if ((StringHelper.i(strResultsIncludeSchema, "ColumnsOnly"))) {
+				else if ((StringHelper.EqualsIgnoreCase(strResultsIncludeSchema, "ColumnsOnly"))) {
 					sqlBinder = new ColumnMetadataVisitor2( Connection, sqlTable.GetName(), dataList );
 					dataList = ((ColumnMetadataVisitor2) sqlBinder).GetNonSchemaParams();
 					boundHandle = handle;
 				}
 				else {
 					string errorString = "";
-					throw new ProviderException(errorString, ErrorFactory3.W("Keyword not supported: '{0}'", new object[] { strResultsIncludeSchema }));
+					throw new ProviderException(errorString, ErrorFactory3.Format("Keyword not supported: '{0}'", new object[] { strResultsIncludeSchema }));
 				}
 
 				boundHandle.GetSelect().Accept( sqlBinder );
@@ -491,7 +491,7 @@ namespace DataProvider {
 				int iAffectedRows = 1;
 				if ((dataList.GetCount() > 0)) {
 					if ((dataList.GetItem( 0 ).GetValue( "@isnonquery" ) != null)) {
-						iAffectedRows = ValueHelper.A( dataList.GetItem( 0 ).GetValue("affectedrows"), 1 );
+						iAffectedRows = ValueHelper.ToInt( dataList.GetItem( 0 ).GetValue("affectedrows"), 1 );
 					}
 
 					SqlParser preParser = SqlColumnMetadataResolver.BuildColumnSelect( dataList.GetItem( 0 ), sqlTable.GetName() );
@@ -515,9 +515,9 @@ namespace DataProvider {
 		protected internal static string CombinePath (string basePath, string name) {
 			string fileName;
 			if ((basePath.EndsWith( "/" )))
-				basePath = StringHelper.N( basePath, 0, (basePath.Length - 1) );
+				basePath = StringHelper.Substring( basePath, 0, (basePath.Length - 1) );
 			if ( (basePath.EndsWith( "db.rsc" )))
-				basePath = StringHelper.N( basePath, 0, (basePath.Length - "db.rsc".Length) );
+				basePath = StringHelper.Substring( basePath, 0, (basePath.Length - "db.rsc".Length) );
 			if ( (name.StartsWith( "/" )) )
 				fileName = basePath + name;
 			else if (( !ValueHelper.IsNullOrEmpty( basePath ) ))
@@ -547,7 +547,7 @@ namespace DataProvider {
 						}
 					}
 					catch (Exception exc) {
-						throw ErrorFactory3.A("InvalidConnectionProperty", "Invalid schema configuration: The scale and size (precision) must be numeric.", new object[] {  });
+						throw ErrorFactory3.Create("InvalidConnectionProperty", "Invalid schema configuration: The scale and size (precision) must be numeric.", new object[] {  });
 					}
 				}
 				else {
@@ -584,19 +584,19 @@ namespace DataProvider {
 			ApplySettings( Connection, handle, parameters, behavior );
 			switch (requestMethod) {
 			case 0:
-				headers.e("@x-http-method", "GET");
+				headers.Put("@x-http-method", "GET");
 				break;
 			case 1:
-				headers.e("@x-http-method", "POST");
+				headers.Put("@x-http-method", "POST");
 				break;
 			case 2:
-				headers.e("@x-http-method", "MERGE");
+				headers.Put("@x-http-method", "MERGE");
 				break;
 			case 3:
-				headers.e("@x-http-method", "DELETE");
+				headers.Put("@x-http-method", "DELETE");
 				break;
 			case 4:
-				headers.e("@x-http-method", "GETDELETED");
+				headers.Put("@x-http-method", "GETDELETED");
 				break;
 			}
 

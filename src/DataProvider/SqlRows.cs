@@ -19,7 +19,7 @@ namespace DataProvider {
         public bool IsConsistent() {
             int i = 0;
             while (i < commands.GetCount() - 1) {
-                if (!ValueHelper.g(commands.GetItem(i).BuildUpdateOrDelete(),
+                if (!ValueHelper.EqualsIgnoreCase(commands.GetItem(i).BuildUpdateOrDelete(),
                                    commands.GetItem(i + 1).BuildUpdateOrDelete())) {
                     return false;
                 }
@@ -74,7 +74,7 @@ namespace DataProvider {
             }
             SqlTextBuilder b2 = new SqlTextBuilder();
             while (iterator.MoveNext()) {
-                if (b2.T() > 0) {
+                if (b2.GetLength() > 0) {
                     b2.Append(",");
                 }
                 string key = (string) iterator.GetCurrent();
@@ -106,7 +106,7 @@ namespace DataProvider {
                         continue;
                     }
                 }
-                if (b.T() > 0) {
+                if (b.GetLength() > 0) {
                     b.Append(",");
                 }
                 int count_paraml = parameterMap.GetCount();
@@ -115,7 +115,7 @@ namespace DataProvider {
                 parameterMap.Put(
                     "_" + count_paraml, Unquote(afterValues.Get(key)));
             }
-            if (b.T() == 0) {
+            if (b.GetLength() == 0) {
                 iterator = afterValues.GetKeys();
                 if (iterator.MoveNext()) {
                     string key = (string) iterator.GetCurrent();
@@ -135,7 +135,7 @@ namespace DataProvider {
             NodeEnumerator iterator;
             iterator = afterValues.GetKeys();
             while (iterator.MoveNext()) {
-                if (fields.T() > 0) {
+                if (fields.GetLength() > 0) {
                     fields.Append(",");
                     values.Append(",");
                 }
@@ -155,7 +155,7 @@ namespace DataProvider {
 
         private static string Unquote(string s) {
             if (s.Length > 2 && s.StartsWith("\"") && s.EndsWith("\"")) {
-                return StringHelper.N(s, 1, s.Length - 1);
+                return StringHelper.Substring(s, 1, s.Length - 1);
             }
             return s;
         }
@@ -179,7 +179,7 @@ namespace DataProvider {
                 map = beforeValues;
             }
             while (iterator.MoveNext()) {
-                if (b1.T() > 0) {
+                if (b1.GetLength() > 0) {
                     b1.Append(",");
                     values.Append(",");
                 }
@@ -208,7 +208,7 @@ namespace DataProvider {
             SqlTextBuilder b = new SqlTextBuilder();
             NodeEnumerator iterator = beforeValues.GetKeys();
             while (iterator.MoveNext()) {
-                if (b.T() > 0) {
+                if (b.GetLength() > 0) {
                     b.Append(" AND ");
                 }
                 string key = (string) iterator.GetCurrent();

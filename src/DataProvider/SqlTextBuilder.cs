@@ -24,7 +24,6 @@ namespace DataProvider
 
         public int GetLength() { return text.Length; }
         public int Length() { return text.Length; }
-        public int T() { return text.Length; }
 
         public void SetLength(int length) { text.Length = length; }
 

@@ -71,7 +71,7 @@ namespace DataProvider
             }
             else
             {
-                throw new Exception(ErrorFactory3.W("The query cannot be executed: {0} is not supported.", sql.GetOriginal()));
+                throw new Exception(ErrorFactory3.Format("The query cannot be executed: {0} is not supported.", sql.GetOriginal()));
             }
 
             string tablename = sql.GetStatement().GetTableName();
@@ -407,7 +407,7 @@ namespace DataProvider
         {
             foreach (SqlColumn col in columns)
             {
-                if (cols.T() > 0)
+                if (cols.GetLength() > 0)
                 {
                     cols.Append(", ");
                     pars.Append(", ");
@@ -492,7 +492,7 @@ namespace DataProvider
 
                 if (!ValueHelper.IsNullOrEmpty(name))
                 {
-                    if (cols.T() > 0)
+                    if (cols.GetLength() > 0)
                     {
                         cols.Append(", ");
                         pars.Append(", ");

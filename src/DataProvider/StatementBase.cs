@@ -65,7 +65,7 @@ namespace DataProvider {
                 this.StampExecutionTime();
                 var s = this.Execute();
                 if (s == null) {
-                    throw ErrorFactory3.A("ExecuteException", "The query cannot be executed: {0} is not supported.", new object [1] {(object) this.Query.GetStatementType()});
+                    throw ErrorFactory3.Create("ExecuteException", "The query cannot be executed: {0} is not supported.", new object [1] {(object) this.Query.GetStatementType()});
                 }
 
                 this.Result = this.ProcessResultSet(s);
@@ -251,37 +251,37 @@ namespace DataProvider {
                 var b = a;
                 for (var e = 0; e < b.Length; e++) {
                     var f = b [e];
-                    if (StringHelper.i(f, "ImplicitNaturalJoin")) {
+                    if (StringHelper.EqualsIgnoreCase(f, "ImplicitNaturalJoin")) {
                         d.Config(NormalizationOptions.ImplicitNaturalJoin, true);
                     }
-                    else if (StringHelper.i(f, "ImplicitCrossJoin")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "ImplicitCrossJoin")) {
                         d.Config(NormalizationOptions.ImplicitCrossJoin, true);
                     }
-                    else if (StringHelper.i(f, "ImplicitCommaJoin")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "ImplicitCommaJoin")) {
                         d.Config(NormalizationOptions.ImplicitCommaJoin, true);
                     }
-                    else if (StringHelper.i(f, "TableExprWithQuery")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "TableExprWithQuery")) {
                         d.Config(NormalizationOptions.TableExprWithQuery, true);
                     }
-                    else if (StringHelper.i(f, "CriteriaWithSubQuery")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "CriteriaWithSubQuery")) {
                         d.Config(NormalizationOptions.CriteriaWithSubQuery, true);
                     }
-                    else if (StringHelper.i(f, "CriteriaWithNot")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "CriteriaWithNot")) {
                         d.Config(NormalizationOptions.CriteriaWithNot, true);
                     }
-                    else if (StringHelper.i(f, "Criteria")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "Criteria")) {
                         d.Config(NormalizationOptions.Criteria, true);
                     }
-                    else if (StringHelper.i(f, "UnnecessaryAlias")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "UnnecessaryAlias")) {
                         d.Config(NormalizationOptions.UnnecessaryTableAlias, true);
                     }
-                    else if (StringHelper.i(f, "FixUniqueAlias")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "FixUniqueAlias")) {
                         d.Config(NormalizationOptions.FixUniqueAlias, true);
                     }
-                    else if (StringHelper.i(f, "CriteriaInJoin")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "CriteriaInJoin")) {
                         d.Config(NormalizationOptions.CriteriaInJoin, true);
                     }
-                    else if (StringHelper.i(f, "OperationExpression")) {
+                    else if (StringHelper.EqualsIgnoreCase(f, "OperationExpression")) {
                         d.Config(NormalizationOptions.OperationExpression, true);
                     }
                 }
@@ -357,7 +357,7 @@ namespace DataProvider {
             var j = g.W(b.GetColumnName()) && g.IsReadOnlyByName(b.GetColumnName());
             var k = (j == false) || i;
             if (k == false) {
-                throw ErrorFactory3.A("ReadOnlyException", "Column [{0}] could not be updated. This column is read-only.", new object [1] {(object) b.GetColumnName()});
+                throw ErrorFactory3.Create("ReadOnlyException", "Column [{0}] could not be updated. This column is read-only.", new object [1] {(object) b.GetColumnName()});
             }
         }
     }

@@ -93,7 +93,7 @@ namespace DataProvider {
         protected internal override void InitializeExecution() {
             bool writable = !Context.GetBooleanProperty("readonly", false) || Context.UsesQueryPassthrough();
             if (!writable) {
-                throw ErrorFactory3.A("ExecuteException", 
+                throw ErrorFactory3.Create("ExecuteException", 
                                        "The read-only data source supports only SELECT queries.", 
                                        new object []{});
             }
@@ -110,7 +110,7 @@ namespace DataProvider {
                         string name = aph.GetName();
                         if (name != null && name.Length > 0) {
                             if (name.StartsWith("@")) {
-                                name = StringHelper.y(name, 1);
+                                name = StringHelper.Substring(name, 1);
                             }
                             int pos = -1;
                             char ch;
@@ -160,14 +160,14 @@ namespace DataProvider {
             foreach (EvdeFen.Sql.SqlColumn an in Query.GetExec().GetColumns()) {
                 string name = an.GetColumnName();
                 if (name.StartsWith("@")) {
-                    name = StringHelper.y(name, 1);
+                    name = StringHelper.Substring(name, 1);
                 }
                 object value;
                 if (an.IsValueParameter()) {
                     string parm = ((EvdeFen.Sql.SqlGeneralColumn)an).GetValueParameterName();
                     EvdeFen.Sql.QueryParameter aph = SqlUtilities.FindParameterByName(Parameters, parm);
                     if (aph == null) {
-                        throw ErrorFactory3.A("CommandException", 
+                        throw ErrorFactory3.Create("CommandException", 
                                                 "Unable to bind the parameter: {0}.", 
                                                 new object []{name});
                     }

@@ -7,13 +7,10 @@ namespace DataProvider
     {
         public static bool EqualsIgnoreCase(string a, string b) { return ValueHelper.EqualsIgnoreCase(a, b); }
         public static bool AreEqual(string a, string b) { return EqualsIgnoreCase(a, b); }
-        public static bool i(string a, string b) { return EqualsIgnoreCase(a, b); }
 
         public static string Substring(string s, int begin) { return s.Substring(begin); }
         public static string Substring(string s, int begin, int end) { return s.Substring(begin, end - begin); }
         public static string Substring(SqlTextBuilder s, int begin, int end) { return Substring(s.ToString(), begin, end); }
-        public static string y(string s, int begin) { return Substring(s, begin); }
-        public static string N(string s, int begin, int end) { return Substring(s, begin, end); }
         public static string K(SqlTextBuilder s, int begin) { return Substring(s.ToString(), begin); }
         public static string i(SqlTextBuilder s, int begin, int end) { return Substring(s, begin, end); }
 

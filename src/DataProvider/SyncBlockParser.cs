@@ -51,23 +51,23 @@ namespace DataProvider {
             }
 
             string tag = StripPrefix(name);
-            if (mode == MODE_VALUES && StringHelper.i(tag, columnName)) {
+            if (mode == MODE_VALUES && StringHelper.EqualsIgnoreCase(tag, columnName)) {
                 if (currentValues != null) {
                     currentValues.Put(columnName, columnValue);
                 }
             }
             else {
-                if (StringHelper.i(tag, "after")) {
+                if (StringHelper.EqualsIgnoreCase(tag, "after")) {
                     if (currentBlock != null) {
                         currentBlock.pendingCommand = null;
                     }
 
                     mode = MODE_AFTER;
                 }
-                else if (StringHelper.i(tag, "before")) {
+                else if (StringHelper.EqualsIgnoreCase(tag, "before")) {
                     mode = MODE_BEFORE;
                 }
-                else if (StringHelper.i(tag, "sync")) {
+                else if (StringHelper.EqualsIgnoreCase(tag, "sync")) {
                     currentBlock = null;
                     currentValues = null;
                     mode = MODE_NONE;
@@ -102,17 +102,17 @@ namespace DataProvider {
             }
 
             string tag = StripPrefix(name);
-            if (StringHelper.i(tag, "after")) {
+            if (StringHelper.EqualsIgnoreCase(tag, "after")) {
                 if (currentBlock.pendingCommand == null) {
                     currentBlock.pendingCommand = currentBlock.AddCommand();
                 }
                 mode = MODE_AFTER;
             }
-            else if (StringHelper.i(tag, "before")) {
+            else if (StringHelper.EqualsIgnoreCase(tag, "before")) {
                 currentBlock.pendingCommand = currentBlock.AddCommand();
                 mode = MODE_BEFORE;
             }
-            else if (StringHelper.i(tag, "sync")) {
+            else if (StringHelper.EqualsIgnoreCase(tag, "sync")) {
                 currentBlock = new SyncBlock();
                 blocks.Add(currentBlock);
                 mode = MODE_SYNC;
@@ -131,7 +131,7 @@ namespace DataProvider {
                         row.tableName = tag;
                     }
                     else {
-                        if (!StringHelper.i(expTableName, tag)) {
+                        if (!StringHelper.EqualsIgnoreCase(expTableName, tag)) {
                             error = new System.Exception(
                                 "The table name does not match. Expected: [" +
                                 expTableName + "]. Error Position: (" +
@@ -161,7 +161,7 @@ namespace DataProvider {
             string rc = name;
             int pos;
             if ((pos = rc.IndexOf(':')) > -1) {
-                rc = StringHelper.y(name, pos + 1);
+                rc = StringHelper.Substring(name, pos + 1);
             }
             return rc;
         }

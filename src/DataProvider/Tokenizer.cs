@@ -71,7 +71,7 @@ namespace DataProvider
                     if (tokenType == -1) tokenType = 2;
                     if (tokenType == 2)
                     {
-                        if (c == '.' && sb.T() == 0) sb.Append('0');
+                        if (c == '.' && sb.GetLength() == 0) sb.Append('0');
                         sb.Append(c);
                     }
                     else if (tokenType == 1)
@@ -82,7 +82,7 @@ namespace DataProvider
                 else if (char.IsLetter(c))
                 {
                     if (tokenType == -1) tokenType = 2;
-                    if (sb.T() > 0)
+                    if (sb.GetLength() > 0)
                     {
                         sb.Append(c);
                     }
@@ -134,7 +134,7 @@ namespace DataProvider
             int l = t.Length;
             if (text.Length >= position + l && (text.Length == position + l || !char.IsLetterOrDigit(text[position + l])))
             {
-                if (StringHelper.N(text, position, position + l).ToLower().Equals(t.ToLower()))
+                if (StringHelper.Substring(text, position, position + l).ToLower().Equals(t.ToLower()))
                 {
                     position += l;
                     return true;

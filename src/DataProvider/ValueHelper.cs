@@ -21,7 +21,6 @@ namespace DataProvider
         public static bool AreEqual(string a, string b) { return EqualsIgnoreCase(a, b); }
         public static bool AreSame(string a, string b) { return EqualsIgnoreCase(a, b); }
         public static bool IsSameName(string a, string b) { return EqualsIgnoreCase(a, b); }
-        public static bool g(string a, string b) { return EqualsIgnoreCase(a, b); }
 
         public static string GetErrorMessage(Exception ex) { return ex == null ? "" : ex.Message; }
         public static string GetExceptionMessage(Exception ex) { return GetErrorMessage(ex); }
@@ -47,7 +46,6 @@ namespace DataProvider
         }
         public static int ParseInt(string s, int defaultValue) { return ToInt(s, defaultValue); }
         public static int ToInt32(string s, int defaultValue) { return ToInt(s, defaultValue); }
-        public static int A(string s, int defaultValue) { return ToInt(s, defaultValue); }
         public static int Al(string s) { return int.Parse(s.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture); }
         public static int lV(string certType)
         {

@@ -24,7 +24,7 @@ namespace DataProvider
                     int dpos = serviceName.IndexOf('.');
                     if (dpos > 0)
                     {
-                        serviceName = StringHelper.N(serviceName, 0, dpos);
+                        serviceName = StringHelper.Substring(serviceName, 0, dpos);
                     }
                 }
                 catch (Exception e)
@@ -80,7 +80,7 @@ namespace DataProvider
         /// <returns></returns>
         private bool IsArray(ElementInfo sample)
         {
-            bool mapToArray = (sample.B("*").h() > 1);
+            bool mapToArray = (sample.B("*").GetCount() > 1);
             return mapToArray;
         }
         /// <summary>
@@ -127,9 +127,9 @@ namespace DataProvider
             bool mapToArray = this.IsArray(sample);
             buffer.Append("<schema targetNamespace='").Append("http://ns.provider.example/ops/v2/anonymous/").Append("' ").Append("xmlns='").Append("http://www.w3.org/2001/XMLSchema").Append("' ").Append("elementFormDefault='qualified'>\r\n");
             bool genericOutput = false;
-            for (int i = 0; i < outputs.h(); i++)
+            for (int i = 0; i < outputs.GetCount(); i++)
             {
-                FormatOptions outNode = (FormatOptions)outputs.B(i);
+                FormatOptions outNode = (FormatOptions)outputs.GetItem(i);
                 if (outNode.alias.Equals("*"))
                 {
                     genericOutput = true;
@@ -142,9 +142,9 @@ namespace DataProvider
             else
             {
                 buffer.Append("<complexType name='" + responseName + "Item'>\r\n").Append("<sequence>\r\n");
-                for (int i = 0; i < outputs.h(); i++)
+                for (int i = 0; i < outputs.GetCount(); i++)
                 {
-                    FormatOptions outNode = (FormatOptions)outputs.B(i);
+                    FormatOptions outNode = (FormatOptions)outputs.GetItem(i);
                     string comp = outNode.alias;
                     int idx = 0;
                     try
@@ -159,7 +159,7 @@ namespace DataProvider
                     string maxOccurs = "1";
                     if (comp.IndexOf('#') > 0)
                     {
-                        comp = StringHelper.N(comp, 0, comp.Length - 1);
+                        comp = StringHelper.Substring(comp, 0, comp.Length - 1);
                         maxOccurs = "unbounded";
                     }
                     buffer.Append("<element name='" + comp + "' type='" + this.GetTypeName(outNode) + "' minOccurs='0' maxOccurs='" + maxOccurs + "' />\r\n");
@@ -167,9 +167,9 @@ namespace DataProvider
                 buffer.Append("</sequence>\r\n").Append("</complexType>\r\n");
             }
             buffer.Append("<element name='").Append(requestName).Append("'>\r\n").Append("<complexType><sequence>\r\n");
-            for (int i = 0; i < inputs.h(); i++)
+            for (int i = 0; i < inputs.GetCount(); i++)
             {
-                FormatOptions outNode = (FormatOptions)inputs.B(i);
+                FormatOptions outNode = (FormatOptions)inputs.GetItem(i);
                 string comp = outNode.alias;
                 int idx = 0;
                 try
@@ -184,7 +184,7 @@ namespace DataProvider
                 string maxOccurs = "1";
                 if (comp.IndexOf('#') > 0)
                 {
-                    comp = StringHelper.N(comp, 0, comp.Length - 1);
+                    comp = StringHelper.Substring(comp, 0, comp.Length - 1);
                     maxOccurs = "unbounded";
                 }
                 buffer.Append("<element name='" + comp + "' type='" + this.GetTypeName(outNode) + "' minOccurs='0' maxOccurs='" + maxOccurs + "' />\r\n");

@@ -66,11 +66,11 @@ namespace DataProvider
 						//This will correct the case when you are using an index such as
 						//row[1]/@column1
 						//and you skip the index
-						for (int k = 0; k < roots.h(); k++){
-							XmlElementNode root = (XmlElementNode)roots.B(k);
+						for (int k = 0; k < roots.GetCount(); k++){
+							XmlElementNode root = (XmlElementNode)roots.GetItem(k);
 
 							//We know we are skipping an index if we fall into the following condition
-							if ((root.GetElementName().Equals(elementName) && index == k) || (this.collapseRows && root.GetChildren().h() > 0 && root.GetChild(0).GetElementName().Equals("Row"))){
+							if ((root.GetElementName().Equals(elementName) && index == k) || (this.collapseRows && root.GetChildren().GetCount() > 0 && root.GetChild(0).GetElementName().Equals("Row"))){
 								this.current = root;
 
 								//now current is pointing to the forced child we need to append from
@@ -78,7 +78,7 @@ namespace DataProvider
 							}
 						}
 
-						while (!this.collapseRows && roots.h() < index){
+						while (!this.collapseRows && roots.GetCount() < index){
 							//roots contains # of roots.  If we skip a root, we will make it.
 							roots.Add((object)new XmlElementNode(elementName, "", "", null, escapeText));
 						}
@@ -103,7 +103,7 @@ namespace DataProvider
 						bool found = false;
 						int count = -1;
 						int position = -1;
-						for (int k = 0; count < index && k < this.current.GetChildren().h(); k++){
+						for (int k = 0; count < index && k < this.current.GetChildren().GetCount(); k++){
 							if (this.current.GetChild(k).GetElementName().Equals(elementName)){
 								found = true;
 								count++;
@@ -116,12 +116,12 @@ namespace DataProvider
 							if (this.collapseRows){
 								//This is a row and we are only populating the first row in the results
 								//It seemed we are not populating it.  We will adjust it now.
-								if (roots.h() == index && elementName.Equals("Row")){
-									for (int r = 0; r < roots.h(); r++){
-										XmlElementNode root = (XmlElementNode)roots.B(r);
+								if (roots.GetCount() == index && elementName.Equals("Row")){
+									for (int r = 0; r < roots.GetCount(); r++){
+										XmlElementNode root = (XmlElementNode)roots.GetItem(r);
 										if (root.GetElementName().Equals(this.current.GetElementName())){
 											XmlElementNode row = new XmlElementNode("Row", root.GetText());
-											((XmlElementNode)roots.B(0)).AddChild(row);
+											((XmlElementNode)roots.GetItem(0)).AddChild(row);
 											count++;
 										}
 									}
@@ -172,7 +172,7 @@ namespace DataProvider
 									}else{
 										//Check to see if we're auto recursing a row before.
 										//The first test is that we are not the first element off the root...because we need to just go up to the row line then.
-										if (this.collapseRows && index > 0 && this.current.GetChild(0).GetChildren().h() > 0 && this.current.GetChild(0).GetChild(0).GetElementName().Equals("Row")){
+										if (this.collapseRows && index > 0 && this.current.GetChild(0).GetChildren().GetCount() > 0 && this.current.GetChild(0).GetChild(0).GetElementName().Equals("Row")){
 											this.current = this.current.GetChild(position);
 											XmlElementNode row = new XmlElementNode("Row",value,attributeName,null,escapeText);
 											this.current.AddChild(row);
@@ -217,7 +217,7 @@ namespace DataProvider
 			if (at == -1){
 				result = "";
 			}else{
-				result = StringHelper.y(token, at + 1);
+				result = StringHelper.Substring(token, at + 1);
 			}
 
 			return result;
@@ -232,7 +232,7 @@ namespace DataProvider
 			int close = token.IndexOf(']');
 			string text = "0";
 			if (open >= 0 && close >= 0){
-				text = StringHelper.N(token, open + 1, close);
+				text = StringHelper.Substring(token, open + 1, close);
 			}
 			int index;
 			try{
@@ -253,12 +253,12 @@ namespace DataProvider
 			int open = token.IndexOf('[');
 			string result;
 			if (open >= 0){
-				result = StringHelper.N(token, 0, open);
+				result = StringHelper.Substring(token, 0, open);
 			}else{
 				//Parse out the attrib 
 				if (token.IndexOf('@') >= 0){
 					int at = token.IndexOf('@');
-					result = StringHelper.N(token, 0, at);
+					result = StringHelper.Substring(token, 0, at);
 				}else{
 					result = token;
 				}
@@ -289,8 +289,8 @@ namespace DataProvider
 			if (this.writeDeclaration){
 				output.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
 			}
-			for (int index = 0; index < roots.h(); index++){
-				((XmlElementNode)roots.B(index)).WriteTo("", output);
+			for (int index = 0; index < roots.GetCount(); index++){
+				((XmlElementNode)roots.GetItem(index)).WriteTo("", output);
 			}
 			string result = output.ToString();
 			return result;

@@ -129,7 +129,7 @@ namespace DataProvider
 
 		public XmlElementNode GetChild(int index)
 		{
-			XmlElementNode child = (XmlElementNode)children.B(index);
+			XmlElementNode child = (XmlElementNode)children.GetItem(index);
 			return child;
 		}
 
@@ -156,7 +156,7 @@ namespace DataProvider
 
 		public void WriteTo(string indent, SqlTextBuilder output)
 		{
-			if (output.T() > 0){
+			if (output.GetLength() > 0){
 				output.Append("\r\n");
 			}
 
@@ -165,9 +165,9 @@ namespace DataProvider
 				output.Append(GetElementName());
 			}
 
-			for (int index = 0; index < GetAttributeNames().h(); index++){
-				string attributeName = (string)attributeNames.B(index);
-				string value = (string)attributeValues.B(index);
+			for (int index = 0; index < GetAttributeNames().GetCount(); index++){
+				string attributeName = (string)attributeNames.GetItem(index);
+				string value = (string)attributeValues.GetItem(index);
 				if (!ValueHelper.IsNullOrEmpty(value)){
 					value = ValueHelper.EncodeXml(value);
 				}
@@ -176,8 +176,8 @@ namespace DataProvider
 			}
 
 			output.Append(">");
-			if (GetChildren().h() > 0){
-				for (int index = 0; index < GetChildren().h(); index++){
+			if (GetChildren().GetCount() > 0){
+				for (int index = 0; index < GetChildren().GetCount(); index++){
 					GetChild(index).WriteTo(indent + "  ", output);
 				}
 				output.Append("\r\n").Append(indent).Append("</");

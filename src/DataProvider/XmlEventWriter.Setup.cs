@@ -44,7 +44,7 @@ namespace DataProvider
 
 		public void MapColumn(string column, string path)
 		{
-			MappedPaths.e(path, column);
+			MappedPaths.Put(path, column);
 		}
 
 		public void Read(string xml)

@@ -145,11 +145,11 @@ namespace DataProvider
 			}else{
 				int count = 0;
 				if (Counters.GetItem(Depth - 1).ContainsKey((object)name)){
-					count = (int)Counters.GetItem(Depth - 1).U(name);
+					count = (int)Counters.GetItem(Depth - 1).Get(name);
 					count++;
-					Counters.GetItem(Depth - 1).e(name, (object)count);
+					Counters.GetItem(Depth - 1).Put(name, (object)count);
 				}else{
-					Counters.GetItem(Depth - 1).e(name, (object)count);
+					Counters.GetItem(Depth - 1).Put(name, (object)count);
 				}
 
 				occurrence = count;
@@ -167,7 +167,7 @@ namespace DataProvider
 		private string BuildColumnName(string path)
 		{
 			if (inContent){
-				if (rowMarker.Length <= contentPath.T()){
+				if (rowMarker.Length <= contentPath.GetLength()){
 					//We must use the element path subtract the length of the base element
 					path = StringHelper.K(contentPath, contentMarker.Length + 1);
 				}
@@ -181,7 +181,7 @@ namespace DataProvider
 						//the source xpath is just a "/", so we must use the element path
 						path = StringHelper.K(currentPath, markerLength);
 					}else{
-						if (markerLength < currentPath.T()){
+						if (markerLength < currentPath.GetLength()){
 							//the element path is longer than the source path, so we have to use it
 							path = StringHelper.K(currentPath, markerLength + 1);
 						}
@@ -247,29 +247,29 @@ namespace DataProvider
 
 			int colon = qualifiedName.IndexOf(':');
 			if (useNamespaces && colon > 0){
-				namespacePrefix = StringHelper.N(qualifiedName, 0, colon);
+				namespacePrefix = StringHelper.Substring(qualifiedName, 0, colon);
 			}
 
 			colon = name.IndexOf(':');
 			if (colon > 0){
-				name = StringHelper.y(name, colon + 1);
+				name = StringHelper.Substring(name, colon + 1);
 			}
 
 			try{
-				valueCount = valueSource.d().h();
+				valueCount = valueSource.d().GetCount();
 				string wildcardPath = currentPath.ToString() + "/*";
 				
-				pathLengths.Add((object)currentPath.T());
+				pathLengths.Add((object)currentPath.GetLength());
 				currentPath.Append("/").Append(name);
 				
-				contentLengths.Add((object)contentPath.T());
+				contentLengths.Add((object)contentPath.GetLength());
 				contentPath.Append("/").Append(name);
 				
-				repeatLengths.Add((object)repeatPath.T());
+				repeatLengths.Add((object)repeatPath.GetLength());
 				repeatPath.Append("/").Append(name);
 
 				if (inEncapsulation){
-					wrapperLengths.Add((object)encapsulationPath.T());
+					wrapperLengths.Add((object)encapsulationPath.GetLength());
 					encapsulationPath.Append("/").Append(useNamespaces ? namespacePrefix + ":" : "").Append(name);
 				}
 
@@ -289,7 +289,7 @@ namespace DataProvider
 						repeatPath.SetLength(0);
 						repeatLengths.Clear();
 						repeatLengths.c(pathLengths);
-						repeatLengths.Add((object)currentPath.T());
+						repeatLengths.Add((object)currentPath.GetLength());
 						repeatPath.Append(wildcardPath);
 
 						//push it up so subsequent events in this schema object will use
@@ -316,13 +316,13 @@ namespace DataProvider
 					occurrence = 0;
 				}
 
-				if (!inEncapsulation && inRepeat && encapsulatedColumns.J() > 0){
+				if (!inEncapsulation && inRepeat && encapsulatedColumns.GetCount() > 0){
 					//Case 4: The json representing the data in a column has a schema.
 					if (encapsulatedColumns.ContainsKey((object)destinationPath) || encapsulatedColumns.ContainsKey((object)repeatPath.ToString())){
 						inEncapsulation = true;
 						encapsulationPath.SetLength(0);
 						wrapperLengths.Clear();
-						wrapperLengths.Add((object)encapsulationPath.T());
+						wrapperLengths.Add((object)encapsulationPath.GetLength());
 						encapsulationPath.Append("/").Append(useNamespaces ? namespacePrefix + ":" : "").Append(name);
 						if (!emitIndices){
 							UpdateOccurrence(name);
@@ -346,7 +346,7 @@ namespace DataProvider
 					string sourceAttribute = sourcePath + "@" + valueSource.V(index);
 					if (ElementAliases.ContainsKey((object)elementAttribute)){
 						//handle the current item in the element aliases
-						column = (string)ElementAliases.U(elementAttribute);
+						column = (string)ElementAliases.Get(elementAttribute);
 						if (!inRepeat){
 							//we should be currently building the list from the object
 							//store key element and value
@@ -361,11 +361,11 @@ namespace DataProvider
 					}else{
 						if (inContent && ElementAliases.ContainsKey((object)destinationPath)){
 							//handle an otherwise unspecified token at the destination on the row level
-							column = (string)ElementAliases.U(destinationPath + "@" + valueSource.V(index));
+							column = (string)ElementAliases.Get(destinationPath + "@" + valueSource.V(index));
 						}else{
 							if (MappedPaths.ContainsKey((object)sourceAttribute)){
 								//handle map transformations
-								column = (string)MappedPaths.U(sourceAttribute);
+								column = (string)MappedPaths.Get(sourceAttribute);
 
 								//need to add attribtes to these items
 								if (inContent){
@@ -438,7 +438,7 @@ namespace DataProvider
 
 			//cut off the uri
 			if (name.IndexOf(':') > 0){
-				name = StringHelper.y(name, name.IndexOf(':') + 1);
+				name = StringHelper.Substring(name, name.IndexOf(':') + 1);
 			}
 
 			string elementPath = currentPath.ToString();
@@ -448,7 +448,7 @@ namespace DataProvider
 
 				string column = null;
 				if (ElementAliases.ContainsKey((object)elementPath)){
-					column = (string)ElementAliases.U(elementPath);
+					column = (string)ElementAliases.Get(elementPath);
 					if (!inRepeat){
 						//we should be currently building the list from the object
 						//store key element and value
@@ -460,7 +460,7 @@ namespace DataProvider
 					}
 				}else{
 					if (ContentAliases.ContainsKey((object)destinationPath)){
-						column = (string)ContentAliases.U(destinationPath);
+						column = (string)ContentAliases.Get(destinationPath);
 						if (!inRepeat){
 							//we should be currently building the list from the object
 							//store key element and value
@@ -472,7 +472,7 @@ namespace DataProvider
 						}
 					}else{
 						if (MappedPaths.ContainsKey((object)destinationPath)){
-							column = (string)MappedPaths.U(destinationPath);
+							column = (string)MappedPaths.Get(destinationPath);
 
 							if (inContent){
 								//Repeatable row
@@ -501,18 +501,18 @@ namespace DataProvider
 							column = null;
 						}else{
 							if (inContent && ElementAliases.ContainsKey((object)destinationPath)){
-								column = (string)ElementAliases.U(destinationPath);
+								column = (string)ElementAliases.Get(destinationPath);
 							}else{
 								if (wrapRepeats && inRepeat){
 									column = BuildColumnName("/");
-									if (textBuffer.T() > 0){
+									if (textBuffer.GetLength() > 0){
 										//There is some data
 
 										//There is a string in the form of '_n' we have to remove, 
 										//where n is the index of the element.
 										string suffix = string.Concat("_", ValueHelper.AR(occurrence));
 										if (occurrence > 0){
-											column = StringHelper.N(column, 0, column.Length - suffix.Length);
+											column = StringHelper.Substring(column, 0, column.Length - suffix.Length);
 										}
 									}
 									if (useNamespaces && !ValueHelper.IsNullOrEmpty(namespacePrefix)){
@@ -577,7 +577,7 @@ namespace DataProvider
 						CurrentNode = NodeHelper.X(nodeFactory, CurrentNode, IsCompatible());
 					}
 					if (!ValueHelper.IsNullOrEmpty(repeatMarker)){
-						contentMarker = StringHelper.N(repeatMarker, 0, repeatMarker.Length - 2);
+						contentMarker = StringHelper.Substring(repeatMarker, 0, repeatMarker.Length - 2);
 					}
 				}else{
 					if (destinationPath.Equals(rowMarker)){
@@ -606,28 +606,28 @@ namespace DataProvider
 				PendingError = ex;
 			}
 
-			int last = contentLengths.U() - 1;
-			if (!StringHelper.K(contentPath, (int)contentLengths.L(last) + 1).Equals(name)){
+			int last = contentLengths.GetCount() - 1;
+			if (!StringHelper.K(contentPath, (int)contentLengths.GetItem(last) + 1).Equals(name)){
 				if (PendingError == null){
 					PendingError = new ProviderException("MIRORELXmlBaseFireEndElement", "Unbalanced element tag: " + name);
 				}
 			}else{
-				last = contentLengths.U() - 1;
-				contentPath.SetLength(contentLengths.L(last));
+				last = contentLengths.GetCount() - 1;
+				contentPath.SetLength(contentLengths.GetItem(last));
 				contentLengths.TakeAt(last);
 			}
-			last = pathLengths.U() - 1;
-			currentPath.SetLength(pathLengths.L(last));
+			last = pathLengths.GetCount() - 1;
+			currentPath.SetLength(pathLengths.GetItem(last));
 			pathLengths.TakeAt(last);
 
-			last = repeatLengths.U() - 1;
-			repeatPath.SetLength(repeatLengths.L(last));
+			last = repeatLengths.GetCount() - 1;
+			repeatPath.SetLength(repeatLengths.GetItem(last));
 			repeatLengths.TakeAt(last);
 
 			if (inEncapsulation){
-				last = wrapperLengths.U() - 1;
+				last = wrapperLengths.GetCount() - 1;
 				if (last >= 0){
-					encapsulationPath.SetLength(wrapperLengths.L(last));
+					encapsulationPath.SetLength(wrapperLengths.GetItem(last));
 					wrapperLengths.TakeAt(last);
 				}
 			}
@@ -726,9 +726,9 @@ namespace DataProvider
 			if (bracket > 0 && ((slash < 0)  || (bracket < slash))){
 				if (at > 0 && slash < 0){
 
-					path = StringHelper.N(path, 0, bracket) + StringHelper.y(path, at);
+					path = StringHelper.Substring(path, 0, bracket) + StringHelper.Substring(path, at);
 				}else{
-					path = StringHelper.N(path, 0, bracket) + (slash > 0 ? StringHelper.y(path, slash) : "");
+					path = StringHelper.Substring(path, 0, bracket) + (slash > 0 ? StringHelper.Substring(path, slash) : "");
 				}
 			}
 
@@ -746,16 +746,16 @@ namespace DataProvider
 
 				if (encapsulationFormat.Equals(XmlFormatName)){
 					if (encapsulatedColumns.ContainsKey((object)destinationPath)){
-						SetNodeValue((string)encapsulatedColumns.U(destinationPath), xmlBuilder.ToString());
+						SetNodeValue((string)encapsulatedColumns.Get(destinationPath), xmlBuilder.ToString());
 					}else{
-						SetNodeValue((string)encapsulatedColumns.U(repeatedPath), xmlBuilder.ToString());
+						SetNodeValue((string)encapsulatedColumns.Get(repeatedPath), xmlBuilder.ToString());
 					}
 				}else{
 					if (encapsulationFormat.Equals(JsonFormatName)){
 						if (encapsulatedColumns.ContainsKey((object)destinationPath)){
-							SetNodeValue((string)encapsulatedColumns.U(destinationPath), jsonBuilder.ToString());
+							SetNodeValue((string)encapsulatedColumns.Get(destinationPath), jsonBuilder.ToString());
 						}else{
-							SetNodeValue((string)encapsulatedColumns.U(repeatedPath), jsonBuilder.ToString());
+							SetNodeValue((string)encapsulatedColumns.Get(repeatedPath), jsonBuilder.ToString());
 						}
 					}
 				}

@@ -350,8 +350,8 @@ namespace DataProvider {
           break;
       }
       HeaderCollection dictionary = new HeaderCollection();
-      dictionary.e("IsUnsigned", field.IsUnsigned() ? "true" : "false");
-      dictionary.e("ProviderType", string.Concat(field.MapColumnType()));
+      dictionary.Put("IsUnsigned", field.IsUnsigned() ? "true" : "false");
+      dictionary.Put("ProviderType", string.Concat(field.MapColumnType()));
       string languageTypeName = ProtocolHelper.GetSqlTypeName(field);
       return new ColumnInfo(ordinal, fullName, catalog, schema, orgTable, table, orgName, name, dbType, columnSize, precision, flags, languageTypeName, false, false, false, !field.IsNotNull(), field.IsAutoIncrement(), field.IsPrimaryKey(), field.IsAutoIncrement(), null, null, dictionary);
     }
@@ -419,15 +419,15 @@ namespace DataProvider {
         int minutes = 0;
         int hours = 0;
         if (dotIndex > 0 && dotIndex < length - 1) {
-          milliseconds = int.Parse((StringHelper.y(text, dotIndex + 1) + "00").Substring(0, 3));
-          seconds = int.Parse(StringHelper.N(text, dotIndex - 2, dotIndex));
-          minutes = int.Parse(StringHelper.N(text, dotIndex - 5, dotIndex - 3));
-          hours = int.Parse(StringHelper.N(text, 0, dotIndex - 6));
+          milliseconds = int.Parse((StringHelper.Substring(text, dotIndex + 1) + "00").Substring(0, 3));
+          seconds = int.Parse(StringHelper.Substring(text, dotIndex - 2, dotIndex));
+          minutes = int.Parse(StringHelper.Substring(text, dotIndex - 5, dotIndex - 3));
+          hours = int.Parse(StringHelper.Substring(text, 0, dotIndex - 6));
         }
         else {
-          seconds = int.Parse(StringHelper.y(text, length - 2));
-          minutes = int.Parse(StringHelper.N(text, length - 5, length - 3));
-          hours = int.Parse(StringHelper.N(text, 0, length - 6));
+          seconds = int.Parse(StringHelper.Substring(text, length - 2));
+          minutes = int.Parse(StringHelper.Substring(text, length - 5, length - 3));
+          hours = int.Parse(StringHelper.Substring(text, 0, length - 6));
         }
         if (hours < 0 || text.StartsWith("-", StringComparison.Ordinal)) {
           minutes = -minutes;
@@ -442,9 +442,9 @@ namespace DataProvider {
 
     private static DateTimeValue ParseDate(string B) {
       try {
-        int year = int.Parse(StringHelper.N(B, 0, 4));
-        int month = int.Parse(StringHelper.N(B, 5, 7));
-        int day = int.Parse(StringHelper.N(B, 8, 10));
+        int year = int.Parse(StringHelper.Substring(B, 0, 4));
+        int month = int.Parse(StringHelper.Substring(B, 5, 7));
+        int day = int.Parse(StringHelper.Substring(B, 8, 10));
         return new DateTimeValue(year, month, day);
       } catch (Exception) {
         throw ResourceMessages.CreateException("Parse", "The data format of the value '{0}' is invalid for type '{1}'.", new object[2] { B, "Date" });

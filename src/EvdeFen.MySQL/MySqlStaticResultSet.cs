@@ -41,7 +41,7 @@ namespace DataProvider {
 
     public object GetValue(int ordinal) {
       if (value != null) {
-        return ValueHelper.A(value, 0);
+        return ValueHelper.ToInt(value, 0);
       }
       return null;
     }

@@ -24,7 +24,7 @@ namespace DataProvider {
     }
 
     public bool MatchesTable(string id) {
-      return (id != null) && StringHelper.i(id, name);
+      return (id != null) && StringHelper.EqualsIgnoreCase(id, name);
     }
 
     public string GetDatabaseName() {

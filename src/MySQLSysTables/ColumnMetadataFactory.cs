@@ -45,7 +45,7 @@ namespace DataProvider {
             int uninitializedSize = sizes[1];
             int unknownScale = sizes[2];
 
-            if (isNumeric && ValueHelper.g("string", typeName)) {
+            if (isNumeric && ValueHelper.EqualsIgnoreCase("string", typeName)) {
                 int maxPrimaryKeyColumnSize = MySqlProviderOptions.OptionBuilder.GetConfigAsInteger(DbOptions.MaxPrimaryKeyColumnSize);
                 if (maxPrimaryKeyColumnSize > 0) {
                     unknownCalcSize = System.Math.Min(maxPrimaryKeyColumnSize, unknownCalcSize);
@@ -112,11 +112,11 @@ namespace DataProvider {
         {
             int colType = SpParameterInfo.PROC_PARAM_TYPE_UNKNOWN;
             if (paramType != null) {
-                if (StringHelper.i(paramType, "IN") || StringHelper.i(paramType, "INPUT")) {
+                if (StringHelper.EqualsIgnoreCase(paramType, "IN") || StringHelper.EqualsIgnoreCase(paramType, "INPUT")) {
                     colType = SpParameterInfo.PROC_PARAM_TYPE_IN;
-                } else if (StringHelper.i(paramType, "OUT") || StringHelper.i(paramType, "OUTPUT")) {
+                } else if (StringHelper.EqualsIgnoreCase(paramType, "OUT") || StringHelper.EqualsIgnoreCase(paramType, "OUTPUT")) {
                     colType = SpParameterInfo.PROC_PARAM_TYPE_OUT;
-                } else if (StringHelper.i(paramType, "INOUT")) {
+                } else if (StringHelper.EqualsIgnoreCase(paramType, "INOUT")) {
                     colType = SpParameterInfo.PROC_PARAM_TYPE_INOUT;
                 } else {
                     colType = SpParameterInfo.PROC_PARAM_TYPE_UNKNOWN;
@@ -163,29 +163,29 @@ namespace DataProvider {
                     typeName = typeName.Substring(7).ToLower();
                 }
 
-                if (StringHelper.i(typeName, "string")) {
+                if (StringHelper.EqualsIgnoreCase(typeName, "string")) {
                     type = 16;
-                } else if (StringHelper.i(typeName, "int") || StringHelper.i(typeName, "integer") || StringHelper.i(typeName, "int32")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "int") || StringHelper.EqualsIgnoreCase(typeName, "integer") || StringHelper.EqualsIgnoreCase(typeName, "int32")) {
                     type = 11;
-                } else if (StringHelper.i(typeName, "long") || StringHelper.i(typeName, "int64")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "long") || StringHelper.EqualsIgnoreCase(typeName, "int64")) {
                     type = 12;
-                } else if (StringHelper.i(typeName, "short") || StringHelper.i(typeName, "int16")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "short") || StringHelper.EqualsIgnoreCase(typeName, "int16")) {
                     type = 10;
-                } else if (StringHelper.i(typeName, "bool") || StringHelper.i(typeName, "boolean")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "bool") || StringHelper.EqualsIgnoreCase(typeName, "boolean")) {
                     type = 3;
-                } else if (StringHelper.i(typeName, "float") || StringHelper.i(typeName, "real")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "float") || StringHelper.EqualsIgnoreCase(typeName, "real")) {
                     type = 15;
-                } else if (StringHelper.i(typeName, "double")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "double")) {
                     type = 8;
-                } else if (StringHelper.i(typeName, "decimal")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "decimal")) {
                     type = 7;
-                } else if (StringHelper.i(typeName, "datetime") || StringHelper.i(typeName, "timestamp")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "datetime") || StringHelper.EqualsIgnoreCase(typeName, "timestamp")) {
                     type = 6;
-                } else if (StringHelper.i(typeName, "date")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "date")) {
                     type = 5;
-                } else if (StringHelper.i(typeName, "time") || StringHelper.i(typeName, "timespan")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "time") || StringHelper.EqualsIgnoreCase(typeName, "timespan")) {
                     type = 17;
-                } else if (StringHelper.i(typeName, "DATA_TYPE_NOT_SPECIFIED")) {
+                } else if (StringHelper.EqualsIgnoreCase(typeName, "DATA_TYPE_NOT_SPECIFIED")) {
                     type = -1;
                 } else {
                     type = 16;
@@ -217,7 +217,7 @@ namespace DataProvider {
         public static int GetNumericFlag(System.String typeName) {
             int isPrecisionType = 0;
 
-            if (ValueHelper.g("decimal", typeName) || ValueHelper.g("double", typeName)) {
+            if (ValueHelper.EqualsIgnoreCase("decimal", typeName) || ValueHelper.EqualsIgnoreCase("double", typeName)) {
                 isPrecisionType = 6;
             }
 
@@ -282,7 +282,7 @@ namespace DataProvider {
             using (Enumerator<PseudoColumnRule> columns = rawPairs.GetEnumerator2()) {
                 while (columns.MoveNext()) {
                     PseudoColumnRule column = columns.Current;
-                    if (ValueHelper.g(tablename, column.TableName)
+                    if (ValueHelper.EqualsIgnoreCase(tablename, column.TableName)
                         || column.TableName.Equals("*")) {
                         Results.Add(column);
                     }
@@ -306,7 +306,7 @@ namespace DataProvider {
                 foreach (string column in columns) {
                     string[] data = Regex.Split(column, "=");
                     if (data.Length != 2)
-                        throw ErrorFactory3.A("ConnectionStringException",
+                        throw ErrorFactory3.Create("ConnectionStringException",
                                      "Invalid value for Pseudo Columns connection option [{0}]. Expected 'name=value' pairs.", new object[] { value });
                     if (data[0].Equals("*")) {
                         PseudoColumnRule pseudo = new PseudoColumnRule();
@@ -369,7 +369,7 @@ namespace DataProvider {
             foreach (SqlColumn column in query.GetColumns()) {
                 if (column is SqlWildcardColumn) {
                     if (query.GetColumns().Size() > 1)
-                        throw ErrorFactory.i(400, ErrorFactory3.W("'*' must be the only column in the query when used.", new object[0]));
+                        throw ErrorFactory.i(400, ErrorFactory3.Format("'*' must be the only column in the query when used.", new object[0]));
                     return true;
                 }
             }
@@ -461,7 +461,7 @@ namespace DataProvider {
                 while (rules.MoveNext())
                 {
                     PseudoColumnRule s = rules.Current;
-                    if (ValueHelper.g(s.ColumnName, columnName))
+                    if (ValueHelper.EqualsIgnoreCase(s.ColumnName, columnName))
                     {
                         if (s.Mode == PseudoColumnMode.Exclude) return false;
                         listed = true;

@@ -26,10 +26,8 @@ namespace DataProvider
 
     internal class ErrorFactory3 : ResourceMessages
     {
-        public static ProviderException A(string code, string format, params object[] args) { return CreateException(code, format, args); }
         public static ProviderException Create(string code, string format, params object[] args) { return CreateException(code, format, args); }
         public static ProviderException New(string code, string message) { return CreateException(code, message); }
-        public static string W(string format, params object[] args) { return GetMessage(format, args); }
         public static string Format(string format, params object[] args) { return GetMessage(format, args); }
         public static string FormatMessage(string format, params object[] args) { return GetMessage(format, args); }
     }

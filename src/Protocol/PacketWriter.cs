@@ -170,7 +170,7 @@ namespace DataProvider
 		{
 			try
 			{
-				buffer.kG(bytes);
+				buffer.Write(bytes);
 			}
 			catch (System.IO.IOException e)
 			{
@@ -197,8 +197,8 @@ namespace DataProvider
 
 			try
 			{
-				buf.kG(header);
-				buf.kG(buffer.ToArray());
+				buf.Write(header);
+				buf.Write(buffer.ToArray());
 			}
 			catch (System.IO.IOException)
 			{
