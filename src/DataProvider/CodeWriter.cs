@@ -23,7 +23,7 @@ namespace DataProvider {
         public CodeWriter Dedent() { if (indent > 0) indent--; return this; }
         public CodeWriter Truncate(int count) { text.Length = Math.Max(0, text.Length - count); return this; }
         public CodeWriter WriteComment(string comment) { return Write("/* " + (comment ?? "").Replace("*/", "* /") + " */"); }
-        public CodeWriter WriteMember(ElementNode element) { return WriteComment(element.L() + " (line " + element.r + ")"); }
+        public CodeWriter WriteMember(ElementNode element) { return WriteComment(element.GetName() + " (line " + element.r + ")"); }
         public CodeWriter WriteName() { return Write(names.Peek()); }
         public CodeWriter WriteString(string value) { return Write(Quote(value)); }
         public CodeWriter WriteCall(string type, params object[] args) {

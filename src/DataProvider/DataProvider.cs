@@ -40,15 +40,15 @@ namespace DataProvider {
             att = this.theParser.q.blt;
             theTagProcessor = null;
 
-            NodeList nodeVector = this.theParser.e();
+            NodeList nodeVector = this.theParser.GetChildren();
 
             if ( nodeVector != null && nodeVector.GetCount() > 0 )
                 CompilePhase = 1;
 
             if ( CompilePhase == 0 )
             {
-                ScriptRunner.F ( the.c() );
-                if ( ! ( the.c().v is ResultItem ) )
+                ScriptRunner.F ( the.GetParent() );
+                if ( ! ( the.GetParent().v is ResultItem ) )
                     throw new MirorelSyntaxException("mirorel:restrict", "mirorel:restrict can only appear at the top of the script.",the);
             }
 
@@ -58,8 +58,8 @@ namespace DataProvider {
             {
                 AttributeNode node = (AttributeNode)attributes.GetCurrent();
 
-                string key = node.d();
-                string val = node.h();
+                string key = node.GetName();
+                string val = node.GetValue();
 
                 if ( key.ToLower().StartsWith("user") )
                 {
@@ -91,7 +91,7 @@ namespace DataProvider {
 
             if ( IsAuthorized( the ) )
             {
-                NodeEnumerator children = this.theParser.e().Iterate();
+                NodeEnumerator children = this.theParser.GetChildren().Iterate();
 
                 while ( children.MoveNext() )
                 {
@@ -433,7 +433,7 @@ namespace DataProvider {
             cc.Write("if (").WriteCall("MIRORELRestrictKeyWord", new object[] { CompilePhase, reqUserScriptletNode, reqRoleScriptletNode,
                     reqAuthTokenScriptletNode, IsGlobalVisibility, "getFileBeingParsed()" }).Write(".isAuthorized(").WriteName().Write(")) {").NewLine().Indent();
 
-            NodeEnumerator children = theParser.e().Iterate();
+            NodeEnumerator children = theParser.GetChildren().Iterate();
 
             while ( children.MoveNext() )
             {

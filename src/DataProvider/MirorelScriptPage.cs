@@ -306,21 +306,21 @@ namespace DataProvider
         public FinallyNode(ElementNode element)
         {
             this.element = element;
-            ScriptRunner.F(this.element.c());
-            if (this.element.c().S().Equals("call") || this.element.c().S().Equals(
-                "try") || this.element.c().S().Equals("render") || this.element.c().S
+            ScriptRunner.F(this.element.GetParent());
+            if (this.element.GetParent().S().Equals("call") || this.element.GetParent().S().Equals(
+                "try") || this.element.GetParent().S().Equals("render") || this.element.GetParent().S
                 ().Equals("script"))
                 return;
             throw new MirorelSyntaxException("mirorel:finally",
                 new StringBuilder().Append("mirorel:finally is not allowed as a child of ").Append(
-                    this.element.c().L()).Append(".").ToString(), this.element);
+                    this.element.GetParent().GetName()).Append(".").ToString(), this.element);
         }
 
         public void Execute(ScriptContext context)
         {
             context.Flush();
             context.SetResultCode(this.element.r);
-            NodeList children = this.element.e();
+            NodeList children = this.element.GetChildren();
             NodeEnumerator enumerator = children.Iterate();
             while (enumerator.MoveNext())
             {
@@ -334,7 +334,7 @@ namespace DataProvider
         public void WriteOutput(CodeWriter writer)
         {
             writer.WriteComment("mirorel:finally").NewLine();
-            NodeList children = this.element.e();
+            NodeList children = this.element.GetChildren();
             NodeEnumerator enumerator = children.Iterate();
             while (enumerator.MoveNext())
             {
@@ -353,8 +353,8 @@ namespace DataProvider
         public FirstNode(ElementNode element)
         {
             this.element = element;
-            ScriptRunner.F(this.element.c());
-            if (!(this.element.c().v is CallElement))
+            ScriptRunner.F(this.element.GetParent());
+            if (!(this.element.GetParent().v is CallElement))
                 throw new MirorelSyntaxException("mirorel:first", "mirorel:first can only be within mirorel:call or mirorel:enum.",
                         this.element);
             if (element.E == null || element.E.GetCount() == 0)
@@ -366,7 +366,7 @@ namespace DataProvider
         {
             context.Flush();
             context.SetResultCode(this.element.r);
-            NodeList children = this.element.e();
+            NodeList children = this.element.GetChildren();
             NodeEnumerator enumerator = children.Iterate();
             while (enumerator.MoveNext())
             {
@@ -380,7 +380,7 @@ namespace DataProvider
         public void WriteOutput(CodeWriter writer)
         {
             writer.WriteComment("mirorel:first").NewLine();
-            NodeList children = this.element.e();
+            NodeList children = this.element.GetChildren();
             NodeEnumerator enumerator = children.Iterate();
             while (enumerator.MoveNext())
             {
@@ -596,8 +596,8 @@ namespace DataProvider
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
-                string name = attribute.d();
-                string value = attribute.h();
+                string name = attribute.GetName();
+                string value = attribute.GetValue();
                 if (StringHelper.EqualsIgnoreCase(name, "attr"))
                     this.U = new AttributeValue(value, this.T);
                 else if (StringHelper.EqualsIgnoreCase(name, "action"))
@@ -634,8 +634,8 @@ namespace DataProvider
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
-                string name = attribute.d();
-                string value = attribute.h();
+                string name = attribute.GetName();
+                string value = attribute.GetValue();
                 if (StringHelper.EqualsIgnoreCase(name, "attr"))
                     this.U = new AttributeValue(value, this.T);
                 else if (StringHelper.EqualsIgnoreCase(name, "action"))
@@ -662,8 +662,8 @@ namespace DataProvider
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
-                string name = attribute.d();
-                string value = attribute.h();
+                string name = attribute.GetName();
+                string value = attribute.GetValue();
                 if (StringHelper.EqualsIgnoreCase(name, "attr"))
                     this.U = new AttributeValue(value, this.T);
                 else if (StringHelper.EqualsIgnoreCase(name, "value"))
@@ -692,8 +692,8 @@ namespace DataProvider
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
-                string name = attribute.d();
-                string value = attribute.h();
+                string name = attribute.GetName();
+                string value = attribute.GetValue();
                 if (StringHelper.EqualsIgnoreCase(name, "attr"))
                     this.U = new AttributeValue(value, this.T);
                 else if (StringHelper.EqualsIgnoreCase(name, "action"))
@@ -723,8 +723,8 @@ namespace DataProvider
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
-                string name = attribute.d();
-                string value = attribute.h();
+                string name = attribute.GetName();
+                string value = attribute.GetValue();
                 if (name.ToLower().StartsWith("file") || name.ToLower().StartsWith(
                     "document"))
                     this.fileAttribute = new AttributeValue(value, this.element);
@@ -813,8 +813,8 @@ namespace DataProvider
             while (enumerator.MoveNext())
             {
                 AttributeNode attribute = (AttributeNode)enumerator.GetCurrent();
-                string name = attribute.d();
-                string value = attribute.h();
+                string name = attribute.GetName();
+                string value = attribute.GetValue();
                 if (name.ToLower().StartsWith("file") || name.ToLower().StartsWith(
                     "document"))
                     this.fileAttribute = new AttributeValue(value, this.element);
@@ -834,7 +834,7 @@ namespace DataProvider
             if (!this.resolveLocal || this.language != null || this.fileAttribute == null)
                 return;
             ResultItem template = this.LoadPage((ScriptContext)null, this.fileAttribute.ToString()).GetRichTemplate();
-            this.element.c().v = template;
+            this.element.GetParent().v = template;
         }
 
         public void Execute(ScriptContext context)

@@ -12,8 +12,8 @@ namespace DataProvider {
             NodeEnumerator ot = element.E.Iterate();
             while (ot.MoveNext()) {
                 AttributeNode ps = (AttributeNode)ot.GetCurrent();
-                string vE = ps.d();
-                string vC = ps.h();
+                string vE = ps.GetName();
+                string vC = ps.GetValue();
                 if (StringHelper.EqualsIgnoreCase(vE, "printtofeed") && vC.ToLower().Equals("true")) {
                     printToFeed = true;
                 } else if (StringHelper.EqualsIgnoreCase(vE, "literal") && vC.ToLower().Equals("true")) {

@@ -15,8 +15,8 @@ namespace DataProvider {
             NodeEnumerator ot = element.E.Iterate();
             while (ot.MoveNext()) {
                 AttributeNode ps = (AttributeNode)ot.GetCurrent();
-                string vE = ps.d();
-                string vC = ps.h();
+                string vE = ps.GetName();
+                string vC = ps.GetValue();
                 if (StringHelper.EqualsIgnoreCase(vE, "item")) {
                     item = new AttributeValue(vC, element);
                 } else if (StringHelper.EqualsIgnoreCase(vE, "title")) {
@@ -122,7 +122,7 @@ namespace DataProvider {
             if (element == null) {
                 return;
             }
-            NodeList ns = element.e();
+            NodeList ns = element.GetChildren();
             NodeEnumerator ot = ns.Iterate();
             while (ot.MoveNext()) {
                 ElementNode vI = (ElementNode)ot.GetCurrent();
@@ -137,7 +137,7 @@ namespace DataProvider {
                 fm.WriteMember(element).NewLine();
             }
             fm.Write("MIRORELPushKeyWord.Exec(").WriteCall("MIRORELPushKeyWord", new object[] { item, title, description, meta, encoding });
-            NodeList k_ = element.e();
+            NodeList k_ = element.GetChildren();
             if (k_.GetCount() > 0) {
                 fm.Truncate(1).Write("/*@*/) {/*@*/").NewLine().Indent();
                 fm.Write("/*@*/protected void execChildren/*@*//*#, delegate#*/(MIRORELIntContext ").Write(fm.NextVarName()).Write(") throws MIRORELException {").NewLine().Indent();

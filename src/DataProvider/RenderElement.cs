@@ -26,8 +26,8 @@ namespace DataProvider {
             NodeEnumerator ot = element.E.Iterate();
             while (ot.MoveNext()) {
                 AttributeNode ps = (AttributeNode)ot.GetCurrent();
-                string vE = ps.d();
-                string vC = ps.h();
+                string vE = ps.GetName();
+                string vC = ps.GetValue();
                 if (StringHelper.EqualsIgnoreCase(vE, "templatedata")) {
                     templateData = new AttributeValue(vC, element);
                 } else if (StringHelper.EqualsIgnoreCase(vE, "in") || StringHelper.EqualsIgnoreCase(vE, "input")) {

@@ -20,20 +20,20 @@ namespace DataProvider {
         public static void F(ElementNode element) {
             if (element == null || element.v != null) return;
             Func<ElementNode, object> create;
-            if (!keywords.TryGetValue(element.S(), out create)) throw new MirorelSyntaxException("mirorel:parse", "Unknown keyword " + element.L() + ".", element);
+            if (!keywords.TryGetValue(element.S(), out create)) throw new MirorelSyntaxException("mirorel:parse", "Unknown keyword " + element.GetName() + ".", element);
             element.v = create(element);
-            ElementNode parent = element.c();
+            ElementNode parent = element.GetParent();
             if (parent == null || !(element.v is DefaultStatement || element.v is CatchElement || element.v is FinallyNode)) return;
             F(parent);
             if (parent.v is IRowPrinter) ((IRowPrinter)parent.v).SetOtherwise(element);
         }
         public static void Validate(ElementNode element) { F(element); }
         internal static void ExecuteChildren(ElementNode element, ScriptContext context) {
-            NodeList children = element.e();
+            NodeList children = element.GetChildren();
             for (int i = 0; i < children.Count(); i++) { ICacheWriter w = ((ElementNode)children.ItemAt(i)).v as ICacheWriter; if (w != null) w.Execute(context); }
         }
         internal static void WriteChildren(ElementNode element, CodeWriter writer) {
-            NodeList children = element.e();
+            NodeList children = element.GetChildren();
             for (int i = 0; i < children.Count(); i++) { ICacheWriter w = ((ElementNode)children.ItemAt(i)).v as ICacheWriter; if (w != null) w.WriteOutput(writer); }
         }
     }
@@ -44,7 +44,7 @@ namespace DataProvider {
         public string L() { return element.q == null ? "" : element.q.blt; }
         public InfoResult c() { return Find(element); }
         private static InfoResult Find(ElementNode e) {
-            NodeList children = e.e();
+            NodeList children = e.GetChildren();
             for (int i = 0; i < children.Count(); i++) {
                 ElementNode ch = (ElementNode)children.ItemAt(i);
                 if (ch.v is InfoDirective) return ((InfoDirective)ch.v).GetResult();
@@ -55,7 +55,7 @@ namespace DataProvider {
         public void Execute(ScriptContext context) {
             string methods = element.GetAttribute("method");
             if (methods != null && Array.IndexOf(methods.ToUpperInvariant().Replace(" ", "").Split(','), (AttributeValue.Lookup("_input.@x-http-method", context) ?? "GET").ToUpperInvariant()) < 0) return;
-            NodeList children = element.e();
+            NodeList children = element.GetChildren();
             for (int i = 0; i < children.Count(); i++) {
                 RestrictKeyword restrict = ((ElementNode)children.ItemAt(i)).v as RestrictKeyword;
                 if (restrict != null && restrict.CompilePhase == 0 && !restrict.IsAuthorized(context)) throw new ProviderException("mirorel:restrict", ValueHelper.IsNullOrEmpty(restrict.GetAuthorizedUser()) ? "Unauthorized." : restrict.GetAuthorizedUser());
@@ -93,10 +93,10 @@ namespace DataProvider {
             this.element = element;
             for (int i = 0; i < element.E.Count(); i++) {
                 AttributeNode a = (AttributeNode)element.E.ItemAt(i);
-                if (StringHelper.EqualsIgnoreCase(a.d(), "op")) op = new AttributeValue(a.h(), element);
-                else if (StringHelper.EqualsIgnoreCase(a.d(), "item") || StringHelper.EqualsIgnoreCase(a.d(), "in") || StringHelper.EqualsIgnoreCase(a.d(), "input")) item = new AttributeValue(a.h(), element);
-                else if (StringHelper.EqualsIgnoreCase(a.d(), "out") || StringHelper.EqualsIgnoreCase(a.d(), "output")) output = new AttributeValue(a.h(), element);
-                else throw new MirorelSyntaxException("mirorel:call", "Unknown attribute " + a.d() + ".", element);
+                if (StringHelper.EqualsIgnoreCase(a.GetName(), "op")) op = new AttributeValue(a.GetValue(), element);
+                else if (StringHelper.EqualsIgnoreCase(a.GetName(), "item") || StringHelper.EqualsIgnoreCase(a.GetName(), "in") || StringHelper.EqualsIgnoreCase(a.GetName(), "input")) item = new AttributeValue(a.GetValue(), element);
+                else if (StringHelper.EqualsIgnoreCase(a.GetName(), "out") || StringHelper.EqualsIgnoreCase(a.GetName(), "output")) output = new AttributeValue(a.GetValue(), element);
+                else throw new MirorelSyntaxException("mirorel:call", "Unknown attribute " + a.GetName() + ".", element);
             }
             if (op == null) throw new MirorelSyntaxException("mirorel:call", "The parameter op must be specified.", element);
         }
@@ -117,7 +117,7 @@ namespace DataProvider {
                 context.PushOutput(target);
                 context.PushLocal(target);
                 try {
-                    NodeList children = element.e();
+                    NodeList children = element.GetChildren();
                     for (int c = 0; c < children.Count(); c++) {
                         ICacheWriter w = ((ElementNode)children.ItemAt(c)).v as ICacheWriter;
                         if (w == null || (w is FirstNode && !first)) continue;

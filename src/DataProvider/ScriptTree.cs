@@ -104,7 +104,7 @@ namespace DataProvider {
         protected override void OnEnd(string ns, string local, string qname, bool empty) {
             if (!keyword.Pop()) { if (!empty) OnText("</" + qname + ">"); return; }
             handler.OnElementEnd(ns, local, qname, empty);
-            if (blf != null && blf.c() != null) blf = blf.c();
+            if (blf != null && blf.GetParent() != null) blf = blf.GetParent();
         }
         protected override void OnText(string text) { if (blf != null) blf.bkn.Append(text); handler.SetContent(text); }
         protected override void OnCData(string text) { OnText(text); }
@@ -117,8 +117,6 @@ namespace DataProvider {
         public AttributeNode(string name, string value) { this.name = name; this.value = value; }
         public string GetName() { return name; }
         public string GetValue() { return value; }
-        public string d() { return name; }
-        public string h() { return value; }
     }
 
     public sealed class NamespaceInfo {
@@ -155,19 +153,16 @@ namespace DataProvider {
         public int ResultCode { get { return r; } }
         public object Handler { get { return v; } set { v = value; } }
         public MirorelParser Document { get { return q; } }
-        public ElementNode c() { return parent; }
         public ElementNode GetParent() { return parent; }
         public void S(ElementNode p) { parent = p; }
         public string S() { return local; }
         public string GetName() { return qname; }
-        public string L() { return qname; }
-        public NodeList e() { return children; }
         public NodeList GetChildren() { return children; }
         public void i(ElementNode child) { children.Add(child); }
         public void h(ElementNode child) { children.Remove(child); }
         public string N() { return bkn.ToString(); }
         public string GetAttribute(string name) {
-            for (int i = 0; i < E.Count(); i++) { AttributeNode a = (AttributeNode)E.ItemAt(i); if (StringHelper.EqualsIgnoreCase(a.d(), name)) return a.h(); }
+            for (int i = 0; i < E.Count(); i++) { AttributeNode a = (AttributeNode)E.ItemAt(i); if (StringHelper.EqualsIgnoreCase(a.GetName(), name)) return a.GetValue(); }
             return null;
         }
     }

@@ -17,8 +17,8 @@ namespace DataProvider
 			for (NodeEnumerator en = node.E.Iterate(); en.MoveNext();)
 			{
 				AttributeNode attr = (AttributeNode) en.GetCurrent();
-				string name = attr.d();
-				string val = attr.h();
+				string name = attr.GetName();
+				string val = attr.GetValue();
 
 				if (StringHelper.EqualsIgnoreCase(name, "value"))
 				{
@@ -57,7 +57,7 @@ namespace DataProvider
 			{
 				if (nameWorked != null)
 				{
-					NodeList subeles = node.e();
+					NodeList subeles = node.GetChildren();
 					for (NodeEnumerator eni = subeles.Iterate(); eni.MoveNext();)
 					{
 						ElementNode sube = (ElementNode) eni.GetCurrent();
@@ -150,7 +150,7 @@ namespace DataProvider
 
 			mtw.WriteFormat("if ({0} != null) ", namewName).Write("{").NewLine().Indent();
 
-			NodeList subeles = node.e();
+			NodeList subeles = node.GetChildren();
 			for (NodeEnumerator eni = subeles.Iterate(); eni.MoveNext();)
 			{
 				ElementNode sube = (ElementNode) eni.GetCurrent();

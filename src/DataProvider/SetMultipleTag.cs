@@ -27,8 +27,8 @@ namespace DataProvider
 			for (NodeEnumerator en = node.E.Iterate(); en.MoveNext();)
 			{
 				AttributeNode attr = (AttributeNode) en.GetCurrent();
-				string name = attr.d();
-				string val = attr.h();
+				string name = attr.GetName();
+				string val = attr.GetValue();
 				if (name.Equals("item"))
 				{
 					item = val;

@@ -25,8 +25,8 @@ namespace DataProvider
 			for (NodeEnumerator en = node.E.Iterate(); en.MoveNext();)
 			{
 				AttributeNode attrs = (AttributeNode) en.GetCurrent();
-				string name = attrs.d();
-				string value = attrs.h();
+				string name = attrs.GetName();
+				string value = attrs.GetValue();
 				if (name.Equals("item"))
 				{
 					item = value;
@@ -186,7 +186,7 @@ namespace DataProvider
 					baos = context.GetCallerInternal();
 					context.SetCallerContext(sos);
 					// Calling all sub mirorel-tags
-					for (NodeEnumerator eni = node.e().Iterate(); eni.MoveNext();)
+					for (NodeEnumerator eni = node.GetChildren().Iterate(); eni.MoveNext();)
 					{
 						ElementNode sube = (ElementNode) eni.GetCurrent();
 						if (sube.v != null)
@@ -235,7 +235,7 @@ namespace DataProvider
 				mtw.WriteName().Write(".setTemplateStream(memStream)").EndStatement();
 				
 				// ...execute the children...
-				for (NodeEnumerator eni = node.e().Iterate(); eni.MoveNext();)
+				for (NodeEnumerator eni = node.GetChildren().Iterate(); eni.MoveNext();)
 				{
 					ElementNode sube = (ElementNode) eni.GetCurrent();
 					if (sube.v != null)
