@@ -534,7 +534,7 @@ namespace DataProvider
                 string c = ValueHelper.W(Connection.GetDataPath(), b);
                 RunQuery(null, null, 0, c, null, 0, AuthTrigger.Scripted);
             }
-            else
+            else if (InnerAccess == null)
             {
                 throw ErrorFactory3.Create("600", "This provider does not support testing connections.");
             }

@@ -252,6 +252,9 @@ public class HttpOAuthTests : IDisposable
             var e = Assert.ThrowsAny<Exception>(() => Select(extra));
             Assert.Contains("'OAuthClientId' and 'OAuthClientSecret' are needed to initiate OAuth.", e.Message);
             Assert.Equal(0, server.Count("POST /token"));
+            LocalHttpServer other;
+            string given = StartOAuth(out other, "GETANDREFRESH", "OAuthAccessToken=given;");
+            using (other) Select(given); // an access token given in the connection string needs no client id
         }
     }
 

@@ -48,8 +48,11 @@ public class OutputFormatTests : IDisposable
         ISchemaWriter call = engine.CreateExecution(dispatcher, new ResponseStream(output), new ResponseStream(new MemoryStream()));
         ScriptContext ctx = ((ScriptCall)call).GetContext();
         var p = query == null ? new Hashtable() : new Hashtable { ["connection"] = TestDatabase.ConnectionString, ["query"] = query };
-        int eq = format.IndexOf('=');
-        if (format.StartsWith("@")) p[eq < 0 ? format : format.Substring(0, eq)] = eq < 0 ? "" : format.Substring(eq + 1);
+        foreach (string d in format.Split('&'))
+        {
+            int eq = d.IndexOf('=');
+            if (d.StartsWith("@")) p[eq < 0 ? d : d.Substring(0, eq)] = eq < 0 ? "" : d.Substring(eq + 1);
+        }
         engine.ApplyParameters(call, p);
         if (!format.StartsWith("@")) ctx.ResponseOptions.Format = format;
         try { ctx.RunScript(script, null, null, null, null); dispatcher.Finish(ctx); }
@@ -93,6 +96,7 @@ public class OutputFormatTests : IDisposable
     [InlineData("@format=tsv", "id\tname\n1\t\"Ann & \"\"Co\"\", Ltd\"\n2\tBob")]
     [InlineData("@console", "id: 1\nname: Ann & \"Co\", Ltd\n\nid: 2\nname: Bob")]
     [InlineData("@format=fmt_custom", "BEGIN;1=Ann & \"Co\", Ltd;2=Bob;END")]
+    [InlineData("@format=tsv&@a=x", "id\tname\n1\t\"Ann & \"\"Co\"\", Ltd\"\n2\tBob")]
     public void TextFormatsWriteExactRows(string format, string expected)
     {
         Assert.Equal(expected, Run(format).Trim(), ignoreLineEndingDifferences: true);
@@ -109,6 +113,13 @@ public class OutputFormatTests : IDisposable
         Assert.Equal(Ann, doc.SelectSingleNode("//a:entry[1]//d:name", ns).InnerText);
         Assert.Equal("2", doc.SelectSingleNode("/a:feed/m:count", ns).InnerText);
         Assert.Equal("People?$skip=2", doc.SelectSingleNode("/a:feed/a:link[@rel='next']/@href", ns).Value);
+        File.WriteAllText(Path.Combine(dir, "fmt_pair.rsd"), File.ReadAllText(Path.Combine(dir, "fmt_people.rsd")).Replace("\"string\"/></mirorel:info>", "\"string\" key=\"true\"/></mirorel:info>"));
+        Assert.Equal("People(id=2,name='Bob')", Xml(Run("@odata", "fmt_pair.rsd")).SelectSingleNode("/a:feed/a:entry[2]/a:id", ns).InnerText);
+        System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("/", dir, "fmt.rsc/@a\"b/People", "", TextWriter.Null));
+        string named;
+        try { Assert.Equal("@a\"b/", Xml(Run("@odata")).DocumentElement.GetAttribute("xml:base")); named = Run("@odataj"); }
+        finally { System.Web.HttpContext.Current = null; }
+        Assert.Equal("@a\"b/$metadata#People", ((IDictionary)new JavaScriptSerializer().DeserializeObject(named))["@odata.context"]);
         var json = (IDictionary)new JavaScriptSerializer().DeserializeObject(Run("@odataj"));
         Assert.Equal(2, ((object[])json["value"]).Length);
         Assert.Equal(2, json["@odata.count"]);
@@ -122,6 +133,7 @@ public class OutputFormatTests : IDisposable
         XmlNamespaceManager ns = Ns(doc, "soap", "http://schemas.xmlsoap.org/soap/envelope/");
         Assert.Equal("soap:Server", doc.SelectSingleNode("/soap:Envelope/soap:Body/soap:Fault/faultcode", ns).InnerText);
         Assert.Contains("fmt_missing' doesn't exist", doc.SelectSingleNode("//faultstring").InnerText);
+        Assert.Equal(2, Xml(Run("@soap", "fmt_sets.rsd")).SelectNodes("//*[local-name()='Item']").Count);
     }
 
     [Theory]

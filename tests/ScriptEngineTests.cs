@@ -76,6 +76,7 @@ public class ScriptEngineTests
     [InlineData("<mirorel:render template=\"tpl.rst?who=me\"/> <mirorel:print literal=\"true\">literal [x]</mirorel:print>", "Template says me literal [x] => []")]
     [InlineData("<mirorel:set item=\"r\" attr=\"a\" value=\"1\"/><mirorel:push item=\"r\"/><mirorel:set item=\"r\" attr=\"a\" value=\"2\"/><mirorel:push item=\"r\"/>", "=> [{\"a\":\"1\"},{\"a\":\"2\"}]")]
     [InlineData("<mirorel:info title=\"t\" desc=\"d\"><attr name=\"id\" xs:type=\"int\"/></mirorel:info>I", "I => []")]
+    [InlineData("<mirorel:info title=\"&lt;t&gt;\" desc=\"Tom &amp; &quot;Jerry&quot;\"><attr name=\"id\" xs:type=\"int\"/></mirorel:info>I", "I => []")]
     [InlineData("<mirorel:restrict user=\"admin\">SECRET</mirorel:restrict>AFTER", "AFTER => []")]
     public void KeywordsRunAsImplemented(string script, string expected)
     {
@@ -220,8 +221,9 @@ public class ScriptEngineTests
             TestDatabase.Execute(server, "DROP TABLE IF EXISTS scr_log");
             TestDatabase.Execute(server, "CREATE TABLE scr_log (verb VARCHAR(20))");
         }
-        using (var conn = Open("sys"))
+        using (var conn = Open("sys", "IncludeDualTable=true;"))
         {
+            Assert.Equal(new[] { "1" }, Rows(conn, "SELECT 1 FROM DUAL")); // tests the connection; no sys_connect.rsd, the inner test stands
             Assert.Contains("scr_cat", Rows(conn, "SELECT TABLE_CAT FROM sys_catalogs"));
             Assert.Contains("scr_cat|scr_schema", Rows(conn, "SELECT TABLE_CAT, TABLE_SCHEM FROM sys_schemas"));
             Assert.Equal(new[] { "1|ann", "2|bob" }, Rows(conn, "SELECT id, name FROM scr_src ORDER BY id"));

@@ -4,7 +4,7 @@ namespace DataProvider
 {
     internal class BoolValue : ScalarValue
     {
-        public static BoolValue LogicalAnd(IListItem first, IListItem second)
+        public static BoolValue LogicalOr(IListItem first, IListItem second)
         {
             BoolValue result;
             if (first.Equals(True) || second.Equals(True))
@@ -22,7 +22,7 @@ namespace DataProvider
             return result;
         }
 
-        public static BoolValue LogicalOr(IListItem first, IListItem second)
+        public static BoolValue LogicalAnd(IListItem first, IListItem second)
         {
             BoolValue result;
             if (first.Equals(True) && second.Equals(True))
@@ -66,7 +66,7 @@ namespace DataProvider
         public override IListItem Copy()
         {
             IListItem result;
-            result = new BoolValue((bool)GetValue());
+            result = IsNull() ? new BoolValue() : new BoolValue((bool)GetValue());
             return result;
         }
         public override int GetHashCode()

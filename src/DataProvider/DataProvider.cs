@@ -254,8 +254,9 @@ namespace DataProvider {
                                 if ( userType.ToLower().Equals("basic") )
                                 {
                                     encoded = Helpers.Xm(encoded);
-                                    user = StringHelper.m(encoded, ":")[0];
-                                    password = StringHelper.m(encoded, ":")[1];
+                                    string[] userPass = encoded.Split(new char[] { ':' }, 2);
+                                    user = userPass[0];
+                                    password = userPass.Length > 1 ? userPass[1] : "";
                                 }
                             }
                         }

@@ -77,7 +77,7 @@ namespace DataProvider
 					this.entryNamespaces.Append(" xmlns=\"").Append("http://www.w3.org/2005/Atom").Append("\"");
 					this.entryNamespaces.Append(" xmlns:m=\"").Append(this.GetMetadataNamespace()).Append("\"");
 					this.entryNamespaces.Append(" xmlns:info=\"").Append("http://www.melmetro.com/ns?MirorelOps/v2/").Append("\"");
-					this.entryNamespaces.Append(" xml:base=\"").Append(this.BaseUrl).Append("\"");
+					this.entryNamespaces.Append(" xml:base=\"").Append(Helpers.i(this.BaseUrl)).Append("\"");
 				}
 				string text3 = this.FeedNode.GetValue("odata:select", true);
 				flag = !Helpers.IsNullOrEmpty(text3);
@@ -217,7 +217,7 @@ namespace DataProvider
 							}
 							else
 							{
-								this.KeyPredicate.Append(text2);
+								this.KeyPredicate.Append((num > 1) ? (text + "=") : "").Append(text2);
 							}
 						}
 					}
@@ -363,7 +363,7 @@ namespace DataProvider
 			{
 				base.Output.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
 				base.Output.Append("<feed xmlns=\"http://www.w3.org/2005/Atom\" ");
-				base.Output.Append("xml:base=\"" + this.BaseUrl + "\" ");
+				base.Output.Append("xml:base=\"" + Helpers.i(this.BaseUrl) + "\" ");
 				base.Output.Append("xmlns:m=\"" + this.GetMetadataNamespace() + "\" ");
 				base.Output.Append("xmlns:info=\"http://www.melmetro.com/ns?MirorelOps/v2/\" ");
 				base.Output.Append("xmlns:d=\"").Append(this.GetDataNamespace()).Append("\"");
@@ -580,7 +580,7 @@ namespace DataProvider
 				{
 					this.entryBuilder.Append("<entry>\n");
 				}
-				this.entryBuilder.Append("<title>").Append(this.KeyString).Append("</title>");
+				this.entryBuilder.Append("<title>").Append(Helpers.i(this.KeyString)).Append("</title>");
 				this.entryBuilder.Append("<id>").Append(Helpers.i(this.BaseUrl) + Helpers.i(this.FeedTitle) + this.KeyPredicate.ToString()).Append("</id>");
 				flag = (this.ContainerName != null && this.ContainerName.Length > 0);
 				if (flag)

@@ -49,15 +49,15 @@ namespace DataProvider {
             }
             try {
                 SqlTextBuilder builder=new SqlTextBuilder();
-                builder.Append("<mirorel:info description=\"").Append(description);
-                builder.Append("\" keywords=\"").Append(keywords);
-                builder.Append("\" title=\"").Append(title);
-                builder.Append("\" treatas=\"").Append(treatAs);
-                builder.Append("\" url=\"").Append(url);
-                builder.Append("\" properties=\"").Append(properties);
-                builder.Append("\" compileoptions=\"").Append(compileOptions);
-                builder.Append("\" connection=\"").Append(connection);
-                builder.Append("\" methods=\"").Append(methods);
+                builder.Append("<mirorel:info description=\"").Append(ValueHelper.EncodeXml(description));
+                builder.Append("\" keywords=\"").Append(ValueHelper.EncodeXml(keywords));
+                builder.Append("\" title=\"").Append(ValueHelper.EncodeXml(title));
+                builder.Append("\" treatas=\"").Append(ValueHelper.EncodeXml(treatAs));
+                builder.Append("\" url=\"").Append(ValueHelper.EncodeXml(url));
+                builder.Append("\" properties=\"").Append(ValueHelper.EncodeXml(properties));
+                builder.Append("\" compileoptions=\"").Append(ValueHelper.EncodeXml(compileOptions));
+                builder.Append("\" connection=\"").Append(ValueHelper.EncodeXml(connection));
+                builder.Append("\" methods=\"").Append(ValueHelper.EncodeXml(methods));
                 builder.Append("\" ");
                 if (validate!=-1) {
                     builder.Append("validate=\"").Append(validate==1?"true":"false").Append("\" ");

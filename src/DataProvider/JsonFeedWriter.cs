@@ -10,7 +10,7 @@ namespace DataProvider
 			base.Initialize(f);
 			typeName = "Internal" + ContainerName + "Schema." + EntitySetName;
 
-			entryUri = BaseUrl + FeedTitle;
+			entryUri = JsonFormatter.y(BaseUrl) + FeedTitle;
 		}
 
 		protected internal override bool IsJson()
@@ -53,7 +53,7 @@ namespace DataProvider
 				{
 					this.Output.Append("{\"odata.metadata\":\"");
 				}
-				this.Output.Append(BaseUrl).Append("$metadata#").Append(FeedTitle).Append("\",");
+				this.Output.Append(JsonFormatter.y(BaseUrl)).Append("$metadata#").Append(FeedTitle).Append("\",");
 				x = FeedNode.GetValue("odata:return_count", true);
 				z = Helpers.IsNullOrEmpty(x);
 				if (!z)
@@ -122,11 +122,11 @@ namespace DataProvider
 					af = !(ProtocolVersion >= ODataWriterBase.Version4);
 					if (!af)
 					{
-						this.Output.Append("\"@odata.context\":\"").Append(BaseUrl).Append("$metadata#").Append(FeedTitle).Append("/$entity\"");
+						this.Output.Append("\"@odata.context\":\"").Append(JsonFormatter.y(BaseUrl)).Append("$metadata#").Append(FeedTitle).Append("/$entity\"");
 					}
 					else
 					{
-						this.Output.Append("\"odata.metadata\":\"").Append(BaseUrl).Append("$metadata#").Append(FeedTitle).Append("/@Element\"");
+						this.Output.Append("\"odata.metadata\":\"").Append(JsonFormatter.y(BaseUrl)).Append("$metadata#").Append(FeedTitle).Append("/@Element\"");
 					}
 					WriteSeparator();
 				}
@@ -453,7 +453,7 @@ namespace DataProvider
 			{
 				f = "Default";
 			}
-			this.Output.Append(this.BaseUrl);
+			this.Output.Append(Helpers.i(this.BaseUrl));
 			this.Output.Append("\" ");
 			this.Output.Append("xmlns:atom=\"http://www.w3.org/2005/Atom\" ");
 			this.Output.Append("xmlns:app=\"http://www.w3.org/2007/app\" ");
@@ -634,14 +634,14 @@ namespace DataProvider
 			bool j = !(ProtocolVersion >= ODataWriterBase.Version4);
 			if (!j)
 			{
-				this.Output.Append("{\"@odata.context\":\"" + this.BaseUrl + "$metadata\",\"value\":[");
+				this.Output.Append("{\"@odata.context\":\"" + JsonFormatter.y(this.BaseUrl) + "$metadata\",\"value\":[");
 			}
 			else
 			{
 				j = !(ProtocolVersion > ODataWriterBase.Version2);
 				if (!j)
 				{
-					this.Output.Append("{\"odata.metadata\":\"" + this.BaseUrl + "$metadata\",\"value\":[");
+					this.Output.Append("{\"odata.metadata\":\"" + JsonFormatter.y(this.BaseUrl) + "$metadata\",\"value\":[");
 				}
 				else
 				{

@@ -27,11 +27,11 @@ namespace DataProvider
             IListItem result;
             if (condition.GetLogicOp() == SqlLogicalOperator.And)
             {
-                result = BoolValue.LogicalOr(left, right);
+                result = BoolValue.LogicalAnd(left, right);
             }
             else if (condition.GetLogicOp() == SqlLogicalOperator.Or)
             {
-                result = BoolValue.LogicalAnd(left, right);
+                result = BoolValue.LogicalOr(left, right);
             }
             else
             {

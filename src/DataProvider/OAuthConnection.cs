@@ -527,7 +527,7 @@ namespace DataProvider
 
                 string oAuthClientId = GetProperty("oauthclientid");
                 string oAuthClientSecret = GetProperty("oauthclientsecret");
-                bool connStringAccessToken = !ValueHelper.IsNullOrEmpty(GetProperty(""));
+                bool connStringAccessToken = !ValueHelper.IsNullOrEmpty(GetProperty("oauthaccesstoken"));
                 bool hasEmbeddedOAuthToken = MySqlProviderOptions.OptionBuilder.GetConfigAsBoolean(EvdeFen.Sql.DbOptions.HasEmbeddedOAuthToken);
                 if (!((oAuthClientId.Length > 0 && oAuthClientSecret.Length > 0) ||
                     (hasEmbeddedOAuthToken) || (connStringAccessToken)))

@@ -327,7 +327,7 @@ namespace DataProvider {
       CacheRowWriter statusResultSet = null;
       ResultHandler cback;
 
-      if (operationName == null) throw new ProviderException("mirorel:call", "The operation must be specified.");
+      if (operationName == null && operation == null) throw new ProviderException("mirorel:call", "The operation must be specified.");
 
       if (newResultSetInput == null) {
         newResultSetInput = new CacheRowWriter(new ElementInfo());

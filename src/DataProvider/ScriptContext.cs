@@ -368,10 +368,10 @@ namespace DataProvider {
             ElementInfo meta=PeekMeta();
             NodeList keys;
             keys=input.GetKeys("*");
-            bool isFormat=false;
             for (int i=0;i<keys.Count();i++) {
                 string key=(string)keys.ItemAt(i);
                 string value=(string)input.GetList(key,true).ItemAt(0);
+                bool isFormat=false;
                 if (key.StartsWith("@")) {
                     if (key.Equals("@format")) {
                         isFormat=true;

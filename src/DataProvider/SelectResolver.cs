@@ -65,10 +65,10 @@ namespace DataProvider {
 				string tmpTableFullname = column.GetTable().GetName();
 
 				if(tmpColumn.Equals("*")){
+					int ptr = column.GetRowIndex();
+
 					foreach(ColumnIndex.ColumnEntry entry in j.Values){
 						if(entry.IsAmbiguous()) ThrowDuplicateColumn(column.GetName2(), column.GetTable());
-
-						int ptr = column.GetRowIndex();
 
 						cmap.RemoveEntry(column);
 

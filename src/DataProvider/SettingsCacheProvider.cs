@@ -243,6 +243,7 @@ namespace DataProvider
                 request = context.CreateItem();
                 request.SetValue("action", ((SettingsCacheProvider.cachedSettings == null) ? "GET" : "GETIFNEW"));
                 SettingsCacheProvider.Run(context, "appSettings", request, binder);
+                result = SettingsCacheProvider.cachedSettings;
             }
             finally
             {
@@ -250,7 +251,6 @@ namespace DataProvider
                 if (!invalidChange)
                     System.Threading.Monitor.Exit(syncRoot);
             }
-            result = SettingsCacheProvider.cachedSettings;
             return result;
         }
         private static void Run(ScriptContext context, string script, ElementInfo input, IParameterBinder binder)

@@ -77,7 +77,7 @@ namespace DataProvider
             NodeList attrs = item.B("*");
             if (attrs.GetCount() > 0)
                 attrs.Sort();
-            bool genericOnly = operation.arf == null || (operation.arf.GetCount() == 1 && ((FormatOptions)operation.arf.GetItem(0)).alias.Equals("*"));
+            bool genericOnly = operation == null || operation.arf == null || (operation.arf.GetCount() == 1 && ((FormatOptions)operation.arf.GetItem(0)).alias.Equals("*"));
             if (genericOnly)
             {
                 for (int j = 0; j < attrs.GetCount(); j++)
