@@ -106,6 +106,23 @@ public class ProtocolTests
         c.Close();
     }
 
+    // a client certificate starts TLS: .ci/run gives the server a self-signed certificate, taken only when SSLServerCert is "*"
+    [Theory]
+    [InlineData("", false)]
+    [InlineData(";SSLServerCert=*", true)]
+    public void TlsChecksTheServerCertificate(string serverCert, bool connects)
+    {
+        string extra = "SSLClientCertPassword=pw;SSLClientCert=" + Environment.GetEnvironmentVariable("MYSQL_TEST_CLIENT_CERT") + serverCert;
+        if (!connects)
+        {
+            Assert.Contains("Authentication failed", Assert.ThrowsAny<ProviderException>(() => Open(extra)).Message);
+            return;
+        }
+        var c = Open(extra);
+        Assert.NotEqual("", Scalar(c, "SELECT VARIABLE_VALUE FROM information_schema.SESSION_STATUS WHERE VARIABLE_NAME = 'SSL_CIPHER'"));
+        c.Close();
+    }
+
     [Theory]
     [InlineData("Password=wrong", null, 1045, "Access denied for user 'cdata'")]
     [InlineData("", "SELEC 1", 1064, "You have an error in your SQL syntax")]

@@ -10,7 +10,7 @@ using System.Text;
 
 namespace DataProvider {
    internal class PacketChannel {
-      private string host, sslMode = "NONE", serverCert = "*", clientCert, clientCertPassword;
+      private string host, sslMode = "NONE", serverCert, clientCert, clientCertPassword;
       private string fwHost, fwUser, fwPassword;
       private int port, timeout = 30, fwPort, fwType, clientCertType;
       private bool useIPv6;
@@ -141,11 +141,11 @@ namespace DataProvider {
       }
 
       private bool ValidateServer(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors) {
-         if (serverCert == null || serverCert == "*" || errors == SslPolicyErrors.None) {
+         if (serverCert == "*" || errors == SslPolicyErrors.None) {
             return true;
          }
          X509Certificate2 c = new X509Certificate2(cert);
-         return StringHelper.EqualsIgnoreCase(serverCert, c.Thumbprint) || serverCert.Replace("\r", "").Trim() == ToPem(c).Trim();
+         return serverCert != null && (StringHelper.EqualsIgnoreCase(serverCert, c.Thumbprint) || serverCert.Replace("\r", "").Trim() == ToPem(c).Trim());
       }
 
       private static string ToPem(X509Certificate2 c) {

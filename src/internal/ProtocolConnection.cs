@@ -30,7 +30,7 @@ namespace DataProvider {
          prv_SSLClientCertPassword = null;
          prv_SSLClientCertSubject = "*";
          prv_SSLClientCertType = ParseCertificateType(null);
-         prv_SSLServerCert = "*";
+         prv_SSLServerCert = null;
          prv_firewallHost.Clear();
          prv_firewallUser.Clear();
          prv_firewallPassword.Clear();
